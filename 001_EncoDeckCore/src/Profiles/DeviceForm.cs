@@ -1,0 +1,10 @@
+/*
+ * Physical form of a device profile. Earbuds is value 0, the default.
+ */
+namespace EncoDeck.Core.Profiles;
+
+public enum DeviceForm
+{
+    Earbuds,
+    Headphones
+}

@@ -1,0 +1,13 @@
+/*
+ * Holds the known device profiles and picks the one matching a DeviceIdentity. Match returns a
+ * non-nullable profile.
+ */
+using EncoDeck.Core.Devices;
+
+namespace EncoDeck.Core.Profiles;
+
+public interface IDeviceProfileRegistry
+{
+    IReadOnlyList<IDeviceProfile> Profiles { get; }
+    IDeviceProfile Match(DeviceIdentity identity);
+}

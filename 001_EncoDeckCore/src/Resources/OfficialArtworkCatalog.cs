@@ -1,0 +1,790 @@
+/*
+ * Finds the catalogue entry for an audio device key, and with it the display name used to pick
+ * that device's product picture. Lookup first tries an exact model-identifier match. Only if that
+ * fails does it compare the key's device and model names, cleaned by Normalize, against the
+ * cleaned catalogue names. Both passes walk the single static Entries array in declared order. An
+ * entry counts only when its brand agrees with the caller's brand, with vivo/iqoo and xiaomi/redmi
+ * each treated as one brand. Nothing changes between calls, so the same key always gives the same
+ * result.
+ */
+using System;
+using System.Linq;
+using System.Text;
+
+namespace EncoDeck.Core.Resources;
+
+/// <summary>
+/// The class is static and has no state besides Entries, which Lookup only reads, so there is
+/// nothing to create or set up before calling it. The first use runs static initialization, which
+/// builds the whole Entries array once, and every later call reuses that array. Both matching
+/// passes use FirstOrDefault. Whenever two entries could both match, the position of an entry in
+/// Entries decides the answer, not just its content.
+/// </summary>
+public static class OfficialArtworkCatalog
+{
+    /// <summary>
+    /// Returns null when neither pass finds an entry; otherwise it returns the entry's Id and
+    /// display Name. Only four members of key are read: ModelId, Brand, DeviceName and ModelName.
+    /// Example: ModelId "vivo-68" with Brand "vivo" finds the entry whose brand is "iqoo". That
+    /// entry passes BrandMatches through the shared vivo/iqoo group, and the call returns
+    /// ("vivo-68", "iQOO TWS Air"). A key whose brand falls outside both groups must equal an
+    /// entry's Brand exactly in either pass.
+    /// </summary>
+    public static (string Id, string Name)? Lookup(DeviceResourceKey key)
+    {
+        // String == is ordinal and case-sensitive, so ModelId must be spelled exactly as in
+        // Entries, for example "xiaomi-2717-5035", not upper-cased. A null ModelId equals no
+        // listed Id, so this pass then finds nothing. The brand test still applies to an Id hit:
+        // ModelId "realme-349" with Brand "realme" is rejected because that entry's brand is
+        // "dizo", and control moves on to the name pass. If the same Id appeared twice, the
+        // earlier entry would be returned.
+        var match = Entries.FirstOrDefault(e => e.Id == key.ModelId && BrandMatches(e.Brand));
+        // The Id returned here is the entry's own Id, which equals key.ModelId after the
+        // comparison above; this is the only path that returns a non-empty Id. Because it returns
+        // at once, the device and model names are never normalized when the Id pass succeeds. A
+        // key whose names would point at a different entry still gets this Id match.
+        if (match != null) return (match.Id, match.Name);
+
+        // Both key names are normalized once, before the scan. Each entry name, by contrast, is
+        // normalized inside the lambda on every call, so editing Entries needs no precomputed
+        // table kept in step with it. A null DeviceName or ModelName becomes an empty string
+        // inside Normalize instead of throwing.
+        var device = Normalize(key.DeviceName);
+        // The model name gets the same cleanup as the device name. "Huawei freebuds-pro 3" reduces
+        // to "FREEBUDSPRO3", which is exactly the normalized form of the entry "HUAWEI FreeBuds
+        // Pro 3", so it matches.
+        var model = Normalize(key.ModelName);
+        // An entry is accepted when either key name equals its normalized name. The device name
+        // has no priority: the entry that comes first in Entries wins, even if only the model name
+        // matched it. Equality must be exact, not containment, so normalized device "TWS3" does
+        // not match "VIVOTWS3". Distinct names can reduce to one string: "HUAWEI FreeBuds Pro 2 +"
+        // and "HUAWEI FreeBuds Pro 2" both give "FREEBUDSPRO2", and array order then decides which
+        // Name is returned. Every listed name keeps at least one letter or digit, so an empty
+        // normalized input finds nothing.
+        var byName = Entries.FirstOrDefault(e => BrandMatches(e.Brand)
+            && (Normalize(e.Name) == device || Normalize(e.Name) == model));
+        // A name hit returns string.Empty in place of the entry's Id, so the result carries only
+        // the display name that was found and never a catalogue Id. The tuple is still non-null,
+        // which lets a caller tell a name match from no match. Only Name comes back here, so
+        // entries that share a name give the same result whichever is hit first; vivo-0 and
+        // vivo-1, both "vivo TWS 1", are an example.
+        return byName is null ? null : (string.Empty, byName.Name);
+
+        // This local function is declared after the return statements, which C# allows; it reads
+        // key directly. String patterns and == are case-sensitive, and every Brand in Entries is
+        // lowercase, so key.Brand "Vivo" matches nothing. Each group arm accepts both of its
+        // members either way round: key "redmi" accepts both "xiaomi" and "redmi" entries. Every
+        // other brand needs exact equality, so "realme" does not reach the "dizo" entries and
+        // "huawei" does not reach the "honor" ones. A null key.Brand falls to the discard arm, and
+        // since no entry brand is null, Lookup then returns null.
+        bool BrandMatches(string brand) => key.Brand switch
+        {
+            "vivo" or "iqoo" => brand == "vivo" || brand == "iqoo",
+            "xiaomi" or "redmi" => brand == "xiaomi" || brand == "redmi",
+            _ => brand == key.Brand,
+        };
+    }
+
+    /// <summary>
+    /// Reduces a name to a comparison key made of upper-case letters and digits, with a leading
+    /// HUAWEI or EDIFIER removed. Key names and entry names go through the same steps, so the two
+    /// sides always agree on the rules. It never returns null: a null name yields an empty string.
+    /// Worked example: "EDIFIER &amp; SANY S2" becomes "EDIFIERSANYS2" after filtering, and
+    /// "SANYS2" once the prefix is cut.
+    /// </summary>
+    private static string Normalize(string name)
+    {
+        // The steps run in a fixed order. NFKC first folds compatibility forms, such as full-width
+        // letters or the roman numeral in "Comfo Fit Ⅱ", into plain characters. Upper-casing with
+        // the invariant culture then avoids culture-specific case mappings. Last, only characters
+        // for which char.IsLetterOrDigit is true are kept. Folding must come before the filter, or
+        // the filter would judge the unfolded character. Spaces, hyphens, plus signs, parentheses,
+        // ampersands and the bullet in "漫步者•花再 N2" are dropped, while CJK characters count as
+        // letters and stay. "Comfo Fit Ⅱ" ends as "COMFOFITII".
+        var value = new string((name ?? string.Empty).Normalize(NormalizationForm.FormKC)
+            .ToUpperInvariant()
+            .Where(char.IsLetterOrDigit)
+            .ToArray());
+        // Only a leading HUAWEI or EDIFIER is removed, and only one of them, because the loop
+        // returns on the first hit. Entry names get the same treatment, so the Huawei entry
+        // "FreeBuds 3", which lacks the prefix, still matches input "HUAWEI FreeBuds 3"; both
+        // become "FREEBUDS3". The ordinal StartsWith check works on mixed-case input because the
+        // value is already upper-cased, so "Huawei" or "edifier" is cut as well. A name equal to
+        // just a prefix would become empty.
+        foreach (var brand in new[] { "HUAWEI", "EDIFIER" })
+            if (value.StartsWith(brand, StringComparison.Ordinal)) return value[brand.Length..];
+        // This is reached when neither prefix leads the string, and the filtered, upper-cased
+        // value is returned whole. Other brand words are kept: "vivo TWS 5" stays "VIVOTWS5" and
+        // "realme Buds Air7" stays "REALMEBUDSAIR7". For such brands the key names must include
+        // the same brand word for the name pass to match.
+        return value;
+    }
+
+    /// <summary>
+    /// One catalogue row. Id is the string compared against key.ModelId. Brand is the lowercase
+    /// brand that BrandMatches tests. Name is both the display name returned to callers and the
+    /// text normalized for the name pass. The record is private and sealed, and Lookup copies Id
+    /// and Name into a tuple rather than returning the record. Its value equality is not used
+    /// anywhere in the lookup.
+    /// </summary>
+    private sealed record Entry(string Id, string Brand, string Name);
+
+    /// <summary>
+    /// Both passes search this array front to back, so order matters: when several entries could
+    /// match, the earliest wins. Ids follow no single scheme across brands, for example "vivo-68",
+    /// "huawei-za07", "xiaomi-2717-5035" and "sony-wh1000xm5". An Id's prefix need not equal the
+    /// entry's Brand, as with "vivo-68" under "iqoo" or "realme-349" under "dizo". Brands must stay
+    /// lowercase for BrandMatches to find them. Several products appear under more than one Id with
+    /// the same Name, so each of those identifiers resolves by Id while the name pass returns the
+    /// one shared Name.
+    /// </summary>
+    private static readonly Entry[] Entries =
+    [
+        new("vivo-0", "vivo", "vivo TWS 1"),
+        new("vivo-1", "vivo", "vivo TWS 1"),
+        new("vivo-16", "vivo", "vivo TWS Neo"),
+        new("vivo-17", "vivo", "vivo TWS Neo"),
+        new("vivo-28", "vivo", "vivo TWS 2"),
+        new("vivo-29", "vivo", "vivo TWS 2"),
+        new("vivo-32", "vivo", "vivo TWS 2e"),
+        new("vivo-33", "vivo", "vivo TWS 2e"),
+        new("vivo-48", "vivo", "vivo TWS Air"),
+        new("vivo-80", "vivo", "vivo TWS A1"),
+        new("vivo-81", "vivo", "vivo TWS A1"),
+        new("vivo-49", "vivo", "vivo TWS Air"),
+        new("vivo-60", "vivo", "vivo TWS 3"),
+        new("vivo-61", "vivo", "vivo TWS 3"),
+        new("vivo-68", "iqoo", "iQOO TWS Air"),
+        new("vivo-69", "iqoo", "iQOO TWS Air"),
+        new("vivo-64", "vivo", "vivo TWS 3 Pro"),
+        new("vivo-65", "vivo", "vivo TWS 3 Pro"),
+        new("vivo-72", "vivo", "vivo TWS Air Pro"),
+        new("vivo-73", "vivo", "vivo TWS Air Pro"),
+        new("vivo-76", "vivo", "vivo TWS A1 Pro"),
+        new("vivo-77", "vivo", "vivo TWS A1 Pro"),
+        new("vivo-84", "iqoo", "iQOO TWS Air Pro"),
+        new("vivo-85", "iqoo", "iQOO TWS Air Pro"),
+        new("vivo-88", "vivo", "vivo TWS X1"),
+        new("vivo-89", "vivo", "vivo TWS X1"),
+        new("vivo-96", "iqoo", "iQOO TWS 1"),
+        new("vivo-97", "iqoo", "iQOO TWS 1"),
+        new("vivo-98", "iqoo", "iQOO TWS 1"),
+        new("vivo-100", "vivo", "vivo TWS Air2"),
+        new("vivo-101", "vivo", "vivo TWS Air2"),
+        new("vivo-104", "vivo", "vivo TWS A2"),
+        new("vivo-108", "iqoo", "iQOO TWS Air2"),
+        new("vivo-109", "iqoo", "iQOO TWS Air2"),
+        new("vivo-112", "vivo", "vivo TWS 3e"),
+        new("vivo-113", "vivo", "vivo TWS 3e"),
+        new("vivo-116", "iqoo", "iQOO TWS 1e"),
+        new("vivo-117", "iqoo", "iQOO TWS 1e"),
+        new("vivo-120", "vivo", "vivo TWS 4"),
+        new("vivo-121", "vivo", "vivo TWS 4"),
+        new("vivo-124", "iqoo", "iQOO TWS 2"),
+        new("vivo-125", "iqoo", "iQOO TWS 2"),
+        new("vivo-128", "vivo", "vivo TWS 4 Hi-Fi"),
+        new("vivo-129", "vivo", "vivo TWS 4 Hi-Fi"),
+        new("vivo-132", "vivo", "vivo TWS 3i"),
+        new("vivo-133", "vivo", "vivo TWS 3i"),
+        new("vivo-136", "iqoo", "iQOO TWS 1i"),
+        new("vivo-137", "iqoo", "iQOO TWS 1i"),
+        new("vivo-140", "vivo", "vivo TWS A3"),
+        new("vivo-144", "vivo", "vivo TWS 3i 长续航"),
+        new("vivo-145", "vivo", "vivo TWS 3i 长续航"),
+        new("vivo-156", "vivo", "vivo TWS Air3"),
+        new("vivo-157", "vivo", "vivo TWS Air3"),
+        new("vivo-158", "vivo", "vivo TWS Air3"),
+        new("vivo-160", "iqoo", "iQOO TWS Air3"),
+        new("vivo-161", "iqoo", "iQOO TWS Air3"),
+        new("vivo-164", "vivo", "vivo TWS A4"),
+        new("vivo-168", "vivo", "vivo TWS Air3 Pro"),
+        new("vivo-169", "vivo", "vivo TWS Air3 Pro"),
+        new("vivo-170", "vivo", "vivo TWS Air3 Pro"),
+        new("vivo-172", "iqoo", "iQOO TWS Air3 Pro"),
+        new("vivo-173", "iqoo", "iQOO TWS Air3 Pro"),
+        new("vivo-188", "vivo", "vivo TWS Air3 Pro 长续航"),
+        new("vivo-189", "vivo", "vivo TWS Air3 Pro 长续航"),
+        new("vivo-190", "vivo", "vivo TWS Air3 Pro 长续航"),
+        new("vivo-192", "vivo", "vivo TWS 5"),
+        new("vivo-193", "vivo", "vivo TWS 5"),
+        new("vivo-194", "vivo", "vivo TWS 5"),
+        new("vivo-195", "vivo", "vivo TWS 5"),
+        new("vivo-196", "vivo", "vivo TWS 5 Hi-Fi"),
+        new("vivo-197", "vivo", "vivo TWS 5 Hi-Fi"),
+        new("vivo-200", "iqoo", "iQOO TWS 5"),
+        new("vivo-201", "iqoo", "iQOO TWS 5"),
+        new("vivo-204", "vivo", "vivo TWS 5i"),
+        new("vivo-205", "vivo", "vivo TWS 5i"),
+        new("vivo-206", "vivo", "vivo TWS 5i"),
+        new("vivo-208", "vivo", "vivo TWS A5"),
+        new("vivo-212", "iqoo", "iQOO TWS 5i"),
+        new("vivo-213", "iqoo", "iQOO TWS 5i"),
+        new("vivo-216", "iqoo", "iQOO TWS 5e"),
+        new("vivo-217", "iqoo", "iQOO TWS 5e"),
+        new("vivo-220", "vivo", "vivo TWS 5e"),
+        new("vivo-221", "vivo", "vivo TWS 5e"),
+        new("vivo-222", "vivo", "vivo TWS 5e"),
+        new("vivo-256", "vivo", "vivo TWS 5 Pro"),
+        new("vivo-257", "vivo", "vivo TWS 5 Pro"),
+        new("vivo-260", "vivo", "vivo Headphones"),
+        new("vivo-261", "vivo", "vivo Headphones"),
+        new("vivo-264", "iqoo", "iQOO Headphones"),
+        new("vivo-272", "vivo", "vivo Buds Clip"),
+        new("vivo-273", "vivo", "vivo Buds Clip"),
+        new("vivo-274", "vivo", "vivo Buds Clip"),
+        new("vivo-276", "vivo", "vivo Buds Clip"),
+        new("vivo-277", "vivo", "vivo Buds Clip"),
+        new("vivo-278", "vivo", "vivo Buds Clip"),
+        new("huawei-004o", "huawei", "FreeBuds 3"),
+        new("huawei-2sfw", "huawei", "HUAWEI FreeBuds SE 5 MAX"),
+        new("huawei-2so9", "huawei", "HUAWEI FreeBuds A1"),
+        new("huawei-za02", "huawei", "HUAWEI FreeBuds 3i"),
+        new("huawei-za04", "huawei", "HUAWEI FreeLace Pro"),
+        new("huawei-za06", "huawei", "HUAWEI FreeBuds Studio"),
+        new("huawei-za07", "huawei", "HUAWEI FreeBuds Pro"),
+        new("huawei-za08", "huawei", "HUAWEI FreeBuds 4i"),
+        new("huawei-za09", "huawei", "HUAWEI FreeBuds 4"),
+        new("huawei-zaa0", "huawei", "HUAWEI FreeBuds Lipstick"),
+        new("huawei-zaa1", "huawei", "HUAWEI FreeBuds SE"),
+        new("huawei-zaa2", "huawei", "HUAWEI FreeLace 活力版"),
+        new("huawei-zaa4", "huawei", "HUAWEI FreeBuds 4E"),
+        new("huawei-zaa6", "huawei", "HUAWEI FreeBuds Pro 2 +"),
+        new("huawei-zaa7", "huawei", "HUAWEI FreeBuds Pro 2"),
+        new("huawei-zaa9", "huawei", "HUAWEI FreeBuds 5i"),
+        new("huawei-zaab", "huawei", "HUAWEI FreeBuds 5"),
+        new("huawei-zaad", "huawei", "HUAWEI FreeBuds 5i"),
+        new("huawei-zaaf", "huawei", "HUAWEI FreeBuds SE 2"),
+        new("huawei-zaag", "huawei", "HUAWEI FreeBuds Pro 3"),
+        new("huawei-zaah", "huawei", "HUAWEI FreeLace Pro 2"),
+        new("huawei-zaai", "huawei", "HUAWEI FreeClip"),
+        new("huawei-zaaj", "huawei", "HUAWEI FreeBuds Lipstick 2"),
+        new("huawei-zaak", "huawei", "HUAWEI FreeBuds 6i"),
+        new("huawei-zaal", "huawei", "HUAWEI FreeBuds 6"),
+        new("huawei-zaam", "huawei", "HUAWEI FreeBuds Pro 4"),
+        new("huawei-zaan", "huawei", "HUAWEI FreeBuds 4E 无降噪版"),
+        new("huawei-zaao", "huawei", "HUAWEI FreeBuds SE 3"),
+        new("huawei-zaap", "huawei", "HUAWEI FreeArc"),
+        new("huawei-zaaq", "huawei", "HUAWEI FreeBuds 6"),
+        new("huawei-zaas", "huawei", "HUAWEI FreeClip 2"),
+        new("huawei-zaat", "huawei", "HUAWEI FreeBuds SE 4 ANC"),
+        new("huawei-zaau", "huawei", "HUAWEI FreeBuds 7i"),
+        new("huawei-zaav", "huawei", "HUAWEI FreeBuds Pro 5"),
+        new("huawei-zaaw", "huawei", "HUAWEI FreeBuds Pro 5"),
+        new("huawei-zab1", "huawei", "HUAWEI FreeBuds 7"),
+        new("huawei-zab2", "huawei", "HUAWEI FreeClip 2 S"),
+        new("huawei-zab4", "huawei", "HUAWEI FreeBuds Neo"),
+        new("huawei-zc01", "huawei", "EYEWEAR"),
+        new("huawei-zc02", "huawei", "EYEWEAR II"),
+        new("huawei-zca0", "huawei", "HUAWEI Eyewear"),
+        new("huawei-zca1", "huawei", "HUAWEI Eyewear 2"),
+        new("xiaomi-5a4d-ea0e", "redmi", "Redmi Buds 4 Pro"),
+        new("xiaomi-2717-5034", "redmi", "Redmi Buds 4"),
+        new("xiaomi-2717-5035", "xiaomi", "Xiaomi Buds 4 Pro"),
+        new("xiaomi-2717-5044", "xiaomi", "Xiaomi Buds 4"),
+        new("xiaomi-2717-5025", "xiaomi", "Xiaomi Buds 3 Pro"),
+        new("xiaomi-2717-5026", "xiaomi", "Xiaomi Buds 3"),
+        new("xiaomi-2717-505e", "xiaomi", "Xiaomi Buds 3 Star Wars"),
+        new("xiaomi-2717-505d", "redmi", "Redmi Buds 4 哈利·波特版"),
+        new("xiaomi-2717-5066", "xiaomi", "Xiaomi 真无线降噪耳机 3 迪士尼100周年限定版"),
+        new("xiaomi-2717-5069", "redmi", "Redmi Buds 4活力版"),
+        new("xiaomi-2717-506a", "redmi", "Redmi Buds 5"),
+        new("xiaomi-2717-506c", "redmi", "Redmi Buds 5 Pro"),
+        new("xiaomi-2717-506f", "redmi", "Redmi Buds 5 Pro Gaming"),
+        new("xiaomi-2717-506b", "redmi", "Redmi Buds 5 AAPE"),
+        new("xiaomi-2717-5081", "xiaomi", "Xiaomi Buds 5"),
+        new("xiaomi-2717-5088", "redmi", "Redmi Buds 6 活力版"),
+        new("xiaomi-2717-508a", "redmi", "Redmi Buds 6 青春版"),
+        new("xiaomi-2717-507f", "xiaomi", "Xiaomi 开放式耳机"),
+        new("xiaomi-2717-5095", "redmi", "Redmi Buds 6S"),
+        new("xiaomi-2717-509c", "xiaomi", "小米 Air4 SE"),
+        new("xiaomi-2717-509a", "redmi", "REDMI Buds SE"),
+        new("xiaomi-2717-509f", "redmi", "Redmi Buds 6"),
+        new("xiaomi-2717-50ab", "xiaomi", "Xiaomi Buds 5 Pro Wi-Fi"),
+        new("xiaomi-2717-50ad", "xiaomi", "Xiaomi Buds 5 Pro"),
+        new("xiaomi-2717-509d", "redmi", "REDMI Buds 6 Pro"),
+        new("xiaomi-2717-50af", "redmi", "REDMI Buds 6 Pro 电竞版"),
+        new("xiaomi-2717-50b5", "xiaomi", "Xiaomi 骨传导耳机2"),
+        new("xiaomi-2717-50b8", "xiaomi", "Xiaomi 开放式耳机 Pro"),
+        new("xiaomi-2717-50b9", "redmi", "REDMI Buds 7S"),
+        new("xiaomi-2717-50e3", "redmi", "REDMI Buds 8 Pro"),
+        new("xiaomi-2717-50e1", "redmi", "REDMI Buds 8 活力版"),
+        new("xiaomi-2717-50ea", "xiaomi", "Xiaomi Buds 6"),
+        new("xiaomi-2717-50ee", "redmi", "REDMI Buds 8 青春版"),
+        new("xiaomi-2717-50f2", "redmi", "REDMI Buds 8"),
+        new("xiaomi-2717-50db", "xiaomi", "Xiaomi 耳夹式耳机"),
+        new("xiaomi-2717-50fb", "redmi", "REDMI 头戴降噪耳机"),
+        new("xiaomi-2717-5113", "xiaomi", "Xiaomi Air 5"),
+        new("xiaomi-2717-511c", "redmi", "REDMI Buds 8S"),
+        new("xiaomi-5a4d-ea0f", "redmi", "Redmi Buds 4 Pro"),
+        new("xiaomi-2717-5037", "redmi", "Redmi Buds 4"),
+        new("xiaomi-2717-502b", "xiaomi", "Xiaomi Buds 3"),
+        new("xiaomi-2717-502d", "xiaomi", "Xiaomi Buds 3T Pro"),
+        new("xiaomi-2717-503b", "xiaomi", "Xiaomi Buds 4 Pro"),
+        new("xiaomi-2717-505a", "xiaomi", "Xiaomi Buds 3 Star Wars"),
+        new("xiaomi-2717-505f", "redmi", "Redmi Buds 4 Active"),
+        new("xiaomi-2717-5075", "redmi", "Redmi Buds 5"),
+        new("xiaomi-2717-5082", "xiaomi", "Xiaomi Buds 5"),
+        new("xiaomi-2717-506d", "redmi", "Redmi Buds 5 Pro"),
+        new("xiaomi-2717-5089", "redmi", "Redmi Buds 6 Active"),
+        new("xiaomi-2717-508b", "redmi", "Redmi Buds 6 Lite"),
+        new("xiaomi-2717-5080", "xiaomi", "Xiaomi OpenWear Stereo"),
+        new("xiaomi-2717-50a0", "redmi", "Redmi Buds 6"),
+        new("xiaomi-2717-50ac", "xiaomi", "Xiaomi Buds 5 Pro Wi-Fi"),
+        new("xiaomi-2717-509b", "redmi", "Redmi Buds 6 Play"),
+        new("xiaomi-2717-50b4", "xiaomi", "Xiaomi Buds 5 Pro"),
+        new("xiaomi-2717-509e", "redmi", "Redmi Buds 6 Pro"),
+        new("xiaomi-2717-50e5", "redmi", "REDMI Buds 8 Pro"),
+        new("xiaomi-2717-50e2", "redmi", "REDMI Buds 8 Active"),
+        new("xiaomi-2717-50d7", "xiaomi", "Xiaomi OpenWear Stereo Pro"),
+        new("xiaomi-2717-50eb", "xiaomi", "Xiaomi Buds 6"),
+        new("xiaomi-2717-50f0", "redmi", "REDMI Headphones Neo"),
+        new("xiaomi-2717-50ef", "redmi", "REDMI Buds 8 Lite"),
+        new("xiaomi-2717-50f3", "redmi", "REDMI Buds 8"),
+        new("edifier-239", "edifier", "K750W"),
+        new("edifier-200", "edifier", "Zero Buds"),
+        new("edifier-198", "edifier", "TO-U3 Plus"),
+        new("edifier-170", "edifier", "Lolli 3"),
+        new("edifier-184", "edifier", "W220T"),
+        new("edifier-269", "edifier", "MT6"),
+        new("edifier-233", "edifier", "TWS5 Pro"),
+        new("edifier-235", "edifier", "Lolli3 ANC"),
+        new("edifier-180", "edifier", "LolliPods 2022"),
+        new("edifier-203", "edifier", "Lolli Pro 2"),
+        new("edifier-178", "edifier", "Magic Air"),
+        new("edifier-118", "edifier", "NeoBuds Pro"),
+        new("edifier-179", "edifier", "Minions的心情"),
+        new("edifier-123", "edifier", "W820NB"),
+        new("edifier-114", "edifier", "W200BT Plus"),
+        new("edifier-158", "edifier", "Lambo Pro"),
+        new("edifier-152", "edifier", "Retro pro"),
+        new("edifier-110", "edifier", "Lolli Pods Pro"),
+        new("edifier-103", "edifier", "W800BT Plus"),
+        new("edifier-120", "edifier", "FitPods"),
+        new("edifier-90", "edifier", "TWS NB"),
+        new("edifier-119", "edifier", "TWS NB3"),
+        new("edifier-133", "edifier", "FitPods DSP"),
+        new("edifier-140", "edifier", "FitPods 冇心版"),
+        new("edifier-126", "edifier", "DreamPods 2"),
+        new("edifier-143", "edifier", "STAX SPIRIT S3"),
+        new("edifier-156", "edifier", "D-Pods"),
+        new("edifier-112", "edifier", "TWS NB2 Pro"),
+        new("edifier-117", "edifier", "W280NB"),
+        new("edifier-95", "edifier", "W800X"),
+        new("edifier-124", "edifier", "GX07"),
+        new("edifier-147", "edifier", "NB2 Genie"),
+        new("edifier-108", "edifier", "TWS NB2"),
+        new("edifier-129", "edifier", "DreamPods Pro"),
+        new("edifier-128", "edifier", "TWS300 NB"),
+        new("edifier-138", "edifier", "FunBuds 小黄人"),
+        new("edifier-141", "edifier", "BH10"),
+        new("edifier-132", "edifier", "TWS330 NB"),
+        new("edifier-96", "edifier", "W200BT SE"),
+        new("edifier-121", "edifier", "Uni-Buds"),
+        new("edifier-122", "edifier", "TWS NBQ"),
+        new("edifier-111", "edifier", "FunBuds"),
+        new("edifier-116", "edifier", "Z3"),
+        new("edifier-115", "edifier", "W300BT Plus"),
+        new("edifier-105", "edifier", "DreamPods"),
+        new("edifier-125", "edifier", "EdiCall TWS600"),
+        new("edifier-85", "edifier", "W380NB"),
+        new("edifier-101", "edifier", "Ejoy5"),
+        new("edifier-97", "edifier", "W200BT"),
+        new("edifier-93", "edifier", "W281BT"),
+        new("edifier-94", "edifier", "W281BT颈挂版"),
+        new("edifier-92", "edifier", "W280X 19版"),
+        new("edifier-91", "edifier", "W300BT"),
+        new("edifier-89", "edifier", "W280BT 19版"),
+        new("edifier-88", "edifier", "W200BT经典版"),
+        new("edifier-87", "edifier", "W200BT颈挂版"),
+        new("edifier-86", "edifier", "W800BT 19版"),
+        new("edifier-100", "edifier", "W800BT"),
+        new("edifier-256", "edifier", "X3 Air"),
+        new("edifier-157", "edifier", "NeoBuds S"),
+        new("edifier-247", "edifier", "X200BT"),
+        new("edifier-401", "edifier", "LolliClip"),
+        new("edifier-107", "edifier", "冇心 TO-U2"),
+        new("edifier-168", "edifier", "MiniBuds2"),
+        new("edifier-175", "edifier", "W240TN"),
+        new("edifier-182", "edifier", "Free Pro"),
+        new("edifier-185", "edifier", "WH500"),
+        new("edifier-186", "edifier", "W200BT Free"),
+        new("edifier-187", "edifier", "W820NB 双金标版"),
+        new("edifier-191", "edifier", "TO-U7 Pro"),
+        new("edifier-194", "edifier", "Air+"),
+        new("edifier-196", "edifier", "WH950NB"),
+        new("edifier-197", "edifier", "W860NB Pro"),
+        new("edifier-201", "edifier", "我是Minions"),
+        new("edifier-210", "edifier", "V3"),
+        new("edifier-211", "edifier", "Z1 Plus"),
+        new("edifier-218", "edifier", "W820NB经典版"),
+        new("edifier-224", "edifier", "W820NB Plus"),
+        new("edifier-227", "edifier", "Zero ACE"),
+        new("edifier-236", "edifier", "Retro Pro 2"),
+        new("edifier-237", "edifier", "TWS1 ANC"),
+        new("edifier-240", "edifier", "Z2 Plus"),
+        new("edifier-243", "edifier", "X1"),
+        new("edifier-244", "edifier", "Zero Air"),
+        new("edifier-245", "edifier", "NeoBuds Pro 2"),
+        new("edifier-246", "edifier", "Zero Pro"),
+        new("edifier-250", "edifier", "ATOMBUDS at03"),
+        new("edifier-251", "edifier", "W320TN"),
+        new("edifier-252", "edifier", "TWS1 Pro 2"),
+        new("edifier-253", "edifier", "V2"),
+        new("edifier-254", "edifier", "XS1"),
+        new("edifier-257", "edifier", "W210BT"),
+        new("edifier-258", "edifier", "Atombuds AS02"),
+        new("edifier-260", "edifier", "BH 8"),
+        new("edifier-261", "edifier", "X2s"),
+        new("edifier-262", "edifier", "X3 Lite"),
+        new("edifier-263", "edifier", "TWS B8"),
+        new("edifier-264", "edifier", "AtomBuds"),
+        new("edifier-265", "edifier", "TWS B10"),
+        new("edifier-266", "edifier", "Zero X"),
+        new("edifier-267", "edifier", "Zero 喵系列"),
+        new("edifier-268", "edifier", "漫步者•花再 N2"),
+        new("edifier-270", "edifier", "STAX SPIRIT S5"),
+        new("edifier-271", "edifier", "W110T"),
+        new("edifier-272", "edifier", "WH700NB"),
+        new("edifier-274", "edifier", "TWS1 Air"),
+        new("edifier-275", "edifier", "X5 Lite"),
+        new("edifier-276", "edifier", "ATOMBUDS A1"),
+        new("edifier-281", "edifier", "Z1 Air"),
+        new("edifier-282", "edifier", "W160T"),
+        new("edifier-285", "edifier", "W820NB空间音频版"),
+        new("edifier-286", "edifier", "X2 Plus"),
+        new("edifier-287", "edifier", "LS880NB Pro 龙吟版"),
+        new("edifier-288", "edifier", "NeoBuds Pro 2"),
+        new("edifier-290", "edifier", "Evo Pro"),
+        new("edifier-293", "edifier", "Comfo Run"),
+        new("edifier-294", "edifier", "Comfo Fit"),
+        new("edifier-295", "edifier", "XS3"),
+        new("edifier-298", "edifier", "X5 Pro"),
+        new("edifier-299", "edifier", "X Fit"),
+        new("edifier-301", "edifier", "Comfo Solo"),
+        new("edifier-306", "edifier", "LS820NB PRO"),
+        new("edifier-314", "edifier", "Z3 Pro"),
+        new("edifier-317", "edifier", "Magic ANC"),
+        new("edifier-320", "edifier", "Comfo Fit Ⅱ"),
+        new("edifier-321", "edifier", "EDIFIER & SANY S2"),
+        new("edifier-324", "edifier", "Zero Open"),
+        new("edifier-325", "edifier", "K710W"),
+        new("edifier-348", "edifier", "W820NB臻品版"),
+        new("edifier-349", "edifier", "Evo Air"),
+        new("edifier-350", "edifier", "Evo Open"),
+        new("edifier-351", "edifier", "W830NB"),
+        new("edifier-352", "edifier", "W800BT FREE降噪版"),
+        new("edifier-354", "edifier", "Halo Space"),
+        new("edifier-362", "edifier", "FitBuds Pro"),
+        new("edifier-365", "edifier", "Lolli Pro 3"),
+        new("edifier-372", "edifier", "STAX SPIRIT S10"),
+        new("edifier-373", "edifier", "NeoBuds Evo"),
+        new("edifier-382", "edifier", "Lolli Pro 2S"),
+        new("edifier-383", "edifier", "Fit900NB"),
+        new("edifier-384", "edifier", "MT6 Pro"),
+        new("edifier-385", "edifier", "Comfo Clip"),
+        new("edifier-386", "edifier", "W800BT FREE"),
+        new("edifier-387", "edifier", "Atom Max"),
+        new("edifier-388", "edifier", "Lark Pro"),
+        new("edifier-391", "edifier", "MT2 Free"),
+        new("edifier-392", "edifier", "Air X"),
+        new("edifier-393", "edifier", "FitFree"),
+        new("edifier-394", "edifier", "FIT CAT"),
+        new("edifier-400", "edifier", "AtomBuds Plus"),
+        new("edifier-412", "edifier", "Lark Air"),
+        new("edifier-414", "edifier", "Comfo CC"),
+        new("edifier-415", "edifier", "Shiny 流光"),
+
+        new("edifier-416", "edifier", "NeoDots"),
+        new("edifier-422", "edifier", "K750W Air"),
+        new("edifier-429", "edifier", "Evo Space"),
+        new("edifier-430", "edifier", "X3 Pro"),
+        new("edifier-433", "edifier", "W280NB Pro"),
+        new("edifier-435", "edifier", "Zero Clip"),
+        new("edifier-441", "edifier", "G2无线版"),
+        new("edifier-442", "edifier", "NeoBuds Pro 3"),
+        new("edifier-457", "edifier", "Zero Zoo"),
+        new("edifier-458", "edifier", "TWS B9"),
+        new("edifier-460", "edifier", "花再 LINE FRIENDS 联名款"),
+        new("edifier-467", "edifier", "Lolli Pro 3i"),
+        new("edifier-468", "edifier", "Comfo Clip Q"),
+        new("edifier-469", "edifier", "X1 Evo"),
+        new("edifier-470", "edifier", "NeoBuds Planar"),
+        new("edifier-478", "edifier", "Lolli ANC"),
+        new("edifier-479", "edifier", "Lolli Pro 5"),
+        new("edifier-480", "edifier", "NewSound Buds"),
+        new("edifier-481", "edifier", "NewSound Clip"),
+        new("edifier-482", "edifier", "Atom Lace"),
+        new("edifier-483", "edifier", "W820NB三金标版"),
+        new("edifier-485", "edifier", "Atom Dot"),
+        new("edifier-486", "edifier", "X5 Evo"),
+        new("edifier-487", "edifier", "G5无线版"),
+        new("edifier-492", "edifier", "Echo Air"),
+        new("edifier-494", "edifier", "Doo Ace"),
+        new("edifier-513", "edifier", "拍拍耳机"),
+        new("edifier-518", "edifier", "Z1 Air+"),
+        new("edifier-519", "edifier", "LolliClip AI"),
+        new("edifier-522", "edifier", "Lolli Air"),
+        new("edifier-523", "edifier", "NewSound Pro"),
+        new("edifier-525", "edifier", "Zero Air Pro"),
+        new("edifier-528", "edifier", "Comfo SE"),
+        new("edifier-532", "edifier", "X2 Evo"),
+        new("edifier-534", "edifier", "Halo Buds"),
+        new("edifier-536", "edifier", "Lolli Pro SE"),
+        new("edifier-539", "edifier", "X Clip"),
+        new("edifier-540", "edifier", "FitClip Ultra"),
+        new("edifier-541", "edifier", "Atom CC"),
+        new("edifier-542", "edifier", "Auro Clip"),
+        new("edifier-544", "edifier", "Halo Clip"),
+        new("edifier-546", "edifier", "Atom ANC"),
+        new("edifier-547", "edifier", "Atom Evo"),
+        new("edifier-561", "edifier", "AIR 3"),
+        new("edifier-563", "edifier", "悦影耳夹"),
+        new("edifier-564", "edifier", "G3无线版"),
+        new("edifier-565", "edifier", "W60"),
+        new("edifier-566", "edifier", "A6"),
+        new("edifier-567", "edifier", "TWS B3"),
+        new("edifier-569", "edifier", "G5 Max 无线版"),
+        new("edifier-575", "edifier", "G3 Max"),
+        new("edifier-576", "edifier", "HECATE CP2"),
+        new("edifier-578", "edifier", "Lolli5 ANC"),
+        new("edifier-585", "edifier", "花再 Auro Ace"),
+        new("edifier-586", "edifier", "LolliClip SE"),
+        new("edifier-587", "edifier", "K750W NC"),
+        new("edifier-589", "edifier", "GX03 Ultra"),
+        new("edifier-590", "edifier", "FitBuds Turbo"),
+        new("edifier-591", "edifier", "FitFree Turbo"),
+        new("edifier-594", "edifier", "Comfo Clip Q2"),
+        new("edifier-595", "edifier", "GX05 大师版"),
+        new("edifier-605", "edifier", "Atom Max 2.0"),
+        new("edifier-606", "edifier", "W800NB"),
+        new("edifier-610", "edifier", "Fit900NB Turbo"),
+        new("edifier-612", "edifier", "G5 MAX底座版"),
+        new("edifier-613", "edifier", "G4 MAX底座版"),
+        new("realme-384", "realme", "realme Buds Air7"),
+        new("realme-386", "realme", "realme Buds T200 Lite"),
+        new("realme-387", "realme", "realme Buds Air7 Pro"),
+        new("realme-389", "realme", "realme Buds T200x"),
+        new("realme-390", "realme", "realme Buds T200"),
+        new("realme-393", "realme", "realme Buds Clip"),
+        new("realme-396", "realme", "realme Buds Air8"),
+        new("realme-398", "realme", "realme Buds T500 Pro"),
+        new("realme-400", "realme", "realme Buds Air8 Pro"),
+        new("realme-402", "realme", "realme Buds Wireless 6 Neo"),
+        new("realme-408", "realme", "realme Buds T500 Pro HP Ed"),
+        new("realme-302", "realme", "realme Buds Air"),
+        new("realme-308", "realme", "realme Buds Air Neo"),
+        new("realme-309", "realme", "realme Buds Q"),
+        new("realme-317", "realme", "realme Buds Wireless Pro"),
+        new("realme-318", "realme", "realme Buds Air Pro"),
+        new("realme-324", "realme", "realme Buds Air 2 Neo"),
+        new("realme-325", "realme", "realme Buds Air 2"),
+        new("realme-326", "realme", "realme Buds Wireless 2"),
+        new("realme-327", "realme", "realme Buds Wireless 2 Neo"),
+        new("realme-329", "realme", "realme Buds Q2"),
+        new("realme-332", "realme", "realme Cobble Speaker"),
+        new("realme-336", "realme", "realme Pocket Speaker"),
+        new("realme-349", "dizo", "DIZO Buds Z Pro"),
+        new("realme-350", "realme", "realme Brick Speaker"),
+        new("realme-351", "realme", "realme Buds Air 3"),
+        new("realme-352", "realme", "realme Buds Q2s"),
+        new("realme-357", "dizo", "DIZO Wireless Dash"),
+        new("realme-358", "dizo", "DIZO Buds P"),
+        new("realme-361", "dizo", "DIZO Wireless Active"),
+        new("realme-362", "realme", "realme Buds Air 3 Neo"),
+        new("realme-364", "realme", "realme Buds T100"),
+        new("realme-366", "realme", "realme Buds Wireless 2S"),
+        new("realme-367", "realme", "realme Buds Air 3S"),
+        new("realme-369", "realme", "realme Buds Air 5 Pro"),
+        new("realme-370", "realme", "realme Buds Wireless 3"),
+        new("realme-371", "realme", "realme Buds Air 5"),
+        new("realme-372", "realme", "realme Buds T300"),
+        new("realme-373", "realme", "realme Buds T110"),
+        new("realme-374", "realme", "realme Buds Wireless 3 Neo"),
+        new("realme-375", "realme", "realme Buds Air6"),
+        new("realme-376", "realme", "realme Buds Air6 Pro"),
+        new("realme-377", "realme", "realme Buds N1 Pro"),
+        new("realme-378", "realme", "realme Buds T310"),
+        new("realme-381", "realme", "realme Buds T01"),
+        new("realme-383", "realme", "realme Buds Wireless 5 ANC"),
+
+        new("akg-n400nc", "akg", "AKG N400NC"),
+        new("akg-n200nc", "akg", "AKG N200NC"),
+        new("akg-n700nc", "akg", "AKG N700NC"),
+        new("akg-n700ncm2", "akg", "AKG N700NCM2"),
+        new("akg-y600", "akg", "AKG Y600"),
+        new("akg-n5hybrid", "akg", "AKG N5 Hybrid"),
+        new("akg-n9hybrid", "akg", "AKG N9 Hybrid"),
+        new("sony-wfh800", "sony", "WF-H800"),
+        new("sony-linkbudsspeaker", "sony", "LinkBuds Speaker"),
+        new("sony-whch700n", "sony", "WH-CH700N"),
+        new("sony-wfsp700n", "sony", "WF-SP700N"),
+        new("sony-whxb910n", "sony", "WH-XB910N"),
+        new("sony-srsns7", "sony", "SRS-NS7"),
+        new("sony-wfc500", "sony", "WF-C500"),
+        new("sony-whh810", "sony", "WH-H810"),
+        new("sony-whxb900n", "sony", "WH-XB900N"),
+        new("sony-wfsp900", "sony", "WF-SP900"),
+        new("sony-wfc700n", "sony", "WF-C700N"),
+        new("sony-wfc510", "sony", "WF-C510"),
+        new("sony-linkbudsopen", "sony", "LinkBuds Open"),
+        new("sony-wh1000xm2", "sony", "WH-1000XM2"),
+        new("sony-wf1000xm5", "sony", "WF-1000XM5"),
+        new("sony-whch520", "sony", "WH-CH520"),
+        new("sony-wh1000xm4", "sony", "WH-1000XM4"),
+        new("sony-wfsp800n", "sony", "WF-SP800N"),
+        new("sony-wh1000xm6", "sony", "WH-1000XM6"),
+        new("sony-whh910n", "sony", "WH-H910N"),
+        new("sony-whh800", "sony", "WH-H800"),
+        new("sony-linkbudsfit", "sony", "LinkBuds Fit"),
+        new("sony-wic600n", "sony", "WI-C600N"),
+        new("sony-wfc710n", "sony", "WF-C710N"),
+        new("sony-wf1000xm3", "sony", "WF-1000XM3"),
+        new("sony-wf1000x", "sony", "WF-1000X"),
+        new("sony-wic100", "sony", "WI-C100"),
+        new("sony-whch530series", "sony", "WH-CH530 series"),
+        new("sony-linkbudss", "sony", "LinkBuds S"),
+        new("sony-linkbudsclip", "sony", "LinkBuds Clip"),
+        new("sony-whch720n", "sony", "WH-CH720N"),
+        new("sony-ultfield1", "sony", "ULT FIELD 1"),
+        new("sony-whxb700", "sony", "WH-XB700"),
+        new("sony-whh900n", "sony", "WH-H900N"),
+        new("sony-inzonebuds", "sony", "INZONE Buds"),
+        new("sony-whch730nseries", "sony", "WH-CH730N series"),
+        new("sony-braviatheatreu", "sony", "BRAVIA Theatre U"),
+        new("sony-wih700", "sony", "WI-H700"),
+        new("sony-ultfield5", "sony", "ULT FIELD 5"),
+        new("sony-wi1000x", "sony", "WI-1000X"),
+        new("sony-mdrxb950b1", "sony", "MDR-XB950B1"),
+        new("sony-ultwear", "sony", "ULT WEAR"),
+        new("sony-ulttower9", "sony", "ULT TOWER 9"),
+        new("sony-mdrxb950n1", "sony", "MDR-XB950N1"),
+        new("sony-1000xthecollexion", "sony", "1000X THE COLLEXION"),
+        new("sony-ultfield3", "sony", "ULT FIELD 3"),
+        new("sony-linkbuds", "sony", "LinkBuds"),
+        new("sony-wf1000xm6", "sony", "WF-1000XM6"),
+        new("sony-ultfield7", "sony", "ULT FIELD 7"),
+        new("sony-inzoneh9ii", "sony", "INZONE H9 II"),
+        new("sony-wi1000xm2", "sony", "WI-1000XM2"),
+        new("sony-wh1000xm5", "sony", "WH-1000XM5"),
+        new("sony-wf1000xm4", "sony", "WF-1000XM4"),
+        new("sony-linkbudsuc", "sony", "LinkBuds UC"),
+        new("sony-wisp600n", "sony", "WI-SP600N"),
+        new("sony-ulttower10", "sony", "ULT TOWER 10"),
+        new("sony-wh1000xm3", "sony", "WH-1000XM3"),
+        new("sony-wh1000xm4c", "sony", "WH-1000XM4C"),
+        new("sony-ulttowermax", "sony", "ULT TOWER MAX"),
+        new("sony-ulttower7", "sony", "ULT TOWER 7"),
+        new("sony-ulttower5", "sony", "ULT TOWER 5"),
+        new("sony-ulttower9ac", "sony", "ULT TOWER 9AC"),
+        new("sony-srsns7r", "sony", "SRS-NS7R"),
+        new("moondrop-edge", "moondrop", "MOONDROP EDGE"),
+        new("moondrop-edge2", "moondrop", "MOONDROP EDGE2"),
+        new("moondrop-pudding", "moondrop", "MOONDROP PUDDING"),
+        new("moondrop-golden-ages-2", "moondrop", "MOONDROP GOLDEN AGES 2"),
+        new("moondrop-space-travel-2", "moondrop", "MOONDROP SPACE TRAVEL 2"),
+        new("moondrop-golden-ages", "moondrop", "MOONDROP GOLDEN AGES"),
+        new("moondrop-moca", "moondrop", "MOONDROP MOCA"),
+        new("moondrop-nekocake", "moondrop", "MOONDROP NEKOCAKE"),
+        new("moondrop-pill", "moondrop", "MOONDROP PILL"),
+        new("moondrop-ultrasonic", "moondrop", "MOONDROP ULTRASONIC"),
+        new("moondrop-robin", "moondrop", "MOONDROP ROBIN"),
+        new("moondrop-alice", "moondrop", "MOONDROP ALICE"),
+        new("moondrop-sparks", "moondrop", "MOONDROP SPARKS"),
+        new("moondrop-voyager", "moondrop", "MOONDROP VOYAGER"),
+        new("moondrop-block", "moondrop", "MOONDROP BLOCK"),
+        new("moondrop-space-travel", "moondrop", "MOONDROP SPACE TRAVEL"),
+        new("moondrop-space-travel-2-ultra", "moondrop", "MOONDROP SPACE TRAVEL 2 ULTRA"),
+
+        // ========== Sennheiser ==========
+        new("sennheiser-m4", "sennheiser", "MOMENTUM 4"),
+        new("sennheiser-ac1", "sennheiser", "ACCENTUM"),
+        new("sennheiser-acp1", "sennheiser", "ACCENTUM Plus"),
+        new("sennheiser-tw3", "sennheiser", "MOMENTUM TW 3"),
+        new("sennheiser-tw4", "sennheiser", "MOMENTUM TW 4"),
+        new("sennheiser-atw1", "sennheiser", "ACCENTUM True Wireless"),
+        new("sennheiser-msport1", "sennheiser", "MOMENTUM Sport"),
+        new("sennheiser-cx200", "sennheiser", "CX True Wireless"),
+        new("sennheiser-cx200sports", "sennheiser", "SPORT True Wireless"),
+        new("sennheiser-cx400ii", "sennheiser", "CX Plus True Wireless"),
+        new("sennheiser-cx500", "sennheiser", "CX 500"),
+
+        // ---- USB Models ----
+        // ========== Edifier USB Models ==========
+        new("edifier-usb-g2-wireless", "edifier", "HECATE G2 无线版"),
+        new("edifier-usb-g3-wireless", "edifier", "HECATE G3 无线版"),
+        new("edifier-usb-g3-max", "edifier", "HECATE G3 Max"),
+        new("edifier-usb-g4s", "edifier", "HECATE G4S"),
+        new("edifier-usb-g4-max", "edifier", "HECATE G4 Max"),
+        new("edifier-usb-g5-wireless", "edifier", "HECATE G5 无线版"),
+        new("edifier-usb-g5-max", "edifier", "HECATE G5 Max"),
+
+        // ========== DAREU Models ==========
+        new("dareu-usb-a710", "dareu", "DAREU A710"),
+        new("dareu-usb-a710x", "dareu", "DAREU A710X"),
+        new("dareu-usb-a3-pro", "dareu", "DAREU A3 Pro"),
+        new("dareu-usb-a3-max", "dareu", "DAREU A3 Max"),
+        new("dareu-usb-a5-pro", "dareu", "DAREU A5 Pro"),
+        new("dareu-usb-a5-max", "dareu", "DAREU A5 Max"),
+        new("dareu-usb-eh925-ultra", "dareu", "DAREU EH925 ULTRA"),
+        new("dareu-usb-eh722x-ultra", "dareu", "DAREU EH722X ULTRA"),
+
+        // ========== Rapoo Models ==========
+        new("rapoo-usb-vh800", "rapoo", "RAPOO VH800"),
+        new("rapoo-usb-vh800-pro", "rapoo", "RAPOO VH800Pro"),
+        new("rapoo-usb-vh850", "rapoo", "RAPOO VH850"),
+
+        // ========== MCHOSE Models ==========
+        new("mchose-usb-x9", "mchose", "MCHOSE X9"),
+        new("mchose-usb-v9", "mchose", "MCHOSE V9"),
+        new("mchose-usb-v9-pro", "mchose", "MCHOSE V9 Pro"),
+        new("mchose-usb-v9-turbo-plus", "mchose", "MCHOSE V9 Turbo+"),
+        new("mchose-usb-s9-pro", "mchose", "MCHOSE S9 Pro"),
+        new("mchose-usb-g9-pro", "mchose", "MCHOSE G9 Pro"),
+        new("mchose-usb-r9", "mchose", "MCHOSE R9"),
+
+        // ========== Razer Models ==========
+        new("razer-usb-blackshark-v2-pro-2020", "razer", "Razer BlackShark V2 Pro (2020)"),
+        new("razer-usb-blackshark-v2-pro-2023", "razer", "Razer BlackShark V2 Pro (2023)"),
+        new("razer-usb-blackshark-v2-hyperspeed", "razer", "Razer BlackShark V2 HyperSpeed"),
+        new("razer-usb-blackshark-v3-pro", "razer", "Razer BlackShark V3 Pro"),
+        new("razer-usb-barracuda-x", "razer", "Razer Barracuda X"),
+        new("razer-usb-barracuda-pro", "razer", "Razer Barracuda Pro"),
+        new("razer-usb-kraken-v3-pro", "razer", "Razer Kraken V3 Pro"),
+        new("razer-usb-kraken-v4", "razer", "Razer Kraken V4"),
+        new("razer-usb-kraken-v4-pro", "razer", "Razer Kraken V4 Pro"),
+
+        // ---- HONOR ----
+        new("honor-zb05", "honor", "HONOR Earbuds 2 SE"),
+        new("honor-l001", "honor", "HONOR Earbuds 3 Pro"),
+        new("honor-l008", "honor", "HONOR Earbuds X3"),
+        new("honor-l010", "honor", "HONOR Earbuds X3i"),
+        new("honor-l012", "honor", "HONOR Earbuds 3i"),
+        new("honor-l013", "honor", "HONOR Earbuds X5"),
+        new("honor-le7p", "honor", "HONOR Earbuds 3i Premium"),
+
+        // ---- EarFun ----
+        new("earfun-tw600", "earfun", "EarFun Air Pro 4"),
+        new("earfun-tw700", "earfun", "EarFun Air Pro 4+"),
+        new("earfun-tw700ai", "earfun", "EarFun Air Pro 4+AI"),
+        new("earfun-tw800", "earfun", "EarFun Air Pro 5"),
+        new("earfun-tw500", "earfun", "EarFun Air Pro 3"),
+        new("earfun-tw500-3072", "earfun", "EarFun Air Pro 3 (3072)"),
+        new("earfun-tw400", "earfun", "EarFun Free Pro 3"),
+        new("earfun-twa01", "earfun", "EarFun Air S"),
+        new("earfun-tw201", "earfun", "EarFun Air S (TW201)"),
+        new("earfun-atvel-tw201", "earfun", "ATVEL Tune S5 ProX"),
+        new("earfun-tw101s", "earfun", "EarFun Free 2S"),
+        new("earfun-hp1000", "earfun", "EarFun Wave Pro X"),
+        new("earfun-tw220", "earfun", "EarFun Air 2 NC"),
+        new("earfun-tw220-vdl", "earfun", "EarFun Air 2 NC (VDL)"),
+        new("earfun-tw205", "earfun", "EarFun Air Life"),
+        new("earfun-tw230", "earfun", "EarFun Air Pro 4i"),
+        new("earfun-ow100", "earfun", "EarFun OpenJump"),
+        new("earfun-ow100-new", "earfun", "EarFun OpenJump (新)"),
+        new("earfun-cw100", "earfun", "EarFun Clip"),
+        new("earfun-cw200", "earfun", "EarFun Clip 2"),
+        new("earfun-hp201", "earfun", "EarFun Wave Life"),
+        new("earfun-hp220", "earfun", "EarFun Tune Pro"),
+        new("earfun-hp300", "earfun", "EarFun Wave Pro 2"),
+    ];
+}

@@ -1,0 +1,7 @@
+namespace EncoDeck.Core.State;
+
+/// Range and current level of the bass engine.
+public sealed record BassEngineState(
+    int Min,
+    int Max,
+    int Current);

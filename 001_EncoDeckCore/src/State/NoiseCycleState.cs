@@ -1,0 +1,6 @@
+namespace EncoDeck.Core.State;
+
+/// Noise-control mode bits for each ear.
+public sealed record NoiseCycleState(
+    uint LeftMask,
+    uint RightMask);

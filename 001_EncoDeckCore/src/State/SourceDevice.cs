@@ -1,0 +1,17 @@
+namespace EncoDeck.Core.State;
+
+/// Paired source device retained by the earbuds.
+public sealed record SourceDevice(
+    byte[] Address,
+    string Name,
+    int State,
+    bool IsThisDevice,
+    bool IsAudioActive,
+    int DeviceType)
+{
+    /// Whether the reported connection state is connected (2).
+    public bool IsConnected => State == 2;
+
+    /// Address in display's uppercase colon-separated form.
+    public string AddressText => string.Join(':', Address.Select(b => b.ToString("X2")));
+}
