@@ -9,7 +9,7 @@ public static class DeviceCapabilitiesExtensions
     public static bool IsAvailable(
         this IDeviceCapabilities capabilities,
         DeviceCapability capability,
-        bool allowExperimental)
+        bool allowExperimental = false)
     {
         var support = capabilities.Get(capability).Support;
         return support == CapabilitySupport.Supported

@@ -31,5 +31,12 @@ public enum DeviceCapability
     Ldac,
     Lc3,
     ChannelSwap,
-    FactoryReset
+    FactoryReset,
+    Transparency,
+    TransparencyLevel,
+    AutoAnswerCalls,
+    AutoNoiseControl,
+    AutoPowerOff,
+    BatteryHealth,
+    AutomaticEarbudSwitching
 }

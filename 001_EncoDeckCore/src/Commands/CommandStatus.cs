@@ -11,5 +11,8 @@ public enum CommandStatus
     Rejected,
     Unsupported,
     NotConnected,
-    Cancelled
+    Cancelled,
+    Failed,
+    MalformedResponse,
+    NoAck
 }

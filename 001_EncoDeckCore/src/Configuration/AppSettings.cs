@@ -54,7 +54,7 @@ public sealed record AppSettings
     public int LowBatteryThreshold { get; init; } = 20;
     public bool EnableExperimentalFeatures { get; init; }
     public bool RawProtocolLogging { get; init; }
-    public AppTheme Theme { get; init; } = AppTheme.FollowSystem;
+    public AppTheme Theme { get; init; } = AppTheme.System;
     /// <summary>
     /// Normalize does not check this string, so any value passes through.
     /// </summary>
@@ -103,7 +103,7 @@ public sealed record AppSettings
         // Language and DisconnectedDeviceIds. Bounds with a zero or negative width or height
         // become null. PopupScale resets NaN, infinity and non-positive values to 1.0 before
         // clamping, so 2.0 becomes 1.6 and 0.3 becomes 0.6. An enum value matching no declared
-        // member falls back to FollowSystem for the panel theme and BottomRight for the popup
+        // member falls back to System for the panel theme and BottomRight for the popup
         // position.
         var result = this with
         {
@@ -115,7 +115,7 @@ public sealed record AppSettings
             ShowAboveQuickSettings = ShowAboveQuickSettings ?? true,
             ShowAudioTransportSwitch = ShowAudioTransportSwitch ?? true,
             HideQuickSettingsPanelWhenBluetoothOff = HideQuickSettingsPanelWhenBluetoothOff ?? true,
-            QuickSettingsPanelTheme = Enum.IsDefined(QuickSettingsPanelTheme) ? QuickSettingsPanelTheme : AppTheme.FollowSystem,
+            QuickSettingsPanelTheme = Enum.IsDefined(QuickSettingsPanelTheme) ? QuickSettingsPanelTheme : AppTheme.System,
             PopupPosition = Enum.IsDefined(PopupPosition) ? PopupPosition : PopupPosition.BottomRight,
             LowBatteryThreshold = Math.Clamp(LowBatteryThreshold, 5, 50),
         };

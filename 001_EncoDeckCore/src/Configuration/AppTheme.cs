@@ -7,5 +7,6 @@ public enum AppTheme
 {
     System,
     Light,
-    Dark
+    Dark,
+    FollowApp = 3
 }

@@ -1,5 +1,5 @@
 /*
- * Link up covers Ready through Ready plus 4, as well as UsbHeadsetConnected; sending commands
+ * Link up covers AudioConnected through AudioConnected plus 4, as well as UsbHeadsetConnected; sending commands
  * requires exactly ControlReady.
  */
 namespace EncoDeck.Core.Devices;
@@ -9,9 +9,9 @@ public static class DeviceConnectionStateExtensions
 {
     public static bool IsLinkUp(this DeviceConnectionState state)
     {
-        // The unsigned cast wraps states below Ready to large values, so one comparison checks the
+        // The unsigned cast wraps states below AudioConnected to large values, so one comparison checks the
         // whole range.
-        if ((uint)(state - DeviceConnectionState.Ready) <= 4)
+        if ((uint)(state - DeviceConnectionState.AudioConnected) <= 4)
         {
             return true;
         }

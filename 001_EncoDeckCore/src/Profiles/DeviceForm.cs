@@ -6,5 +6,7 @@ namespace EncoDeck.Core.Profiles;
 public enum DeviceForm
 {
     Earbuds,
-    Headphones
+    Headphones,
+    Dongle = 2,
+    Neckband = 3
 }

@@ -1,6 +1,6 @@
 /*
- * Holds the known device profiles and picks the one matching a DeviceIdentity. Match returns a
- * non-nullable profile.
+ * Holds the known device profiles and picks the one matching a DeviceIdentity. Match returns null when no
+ * profile applies.
  */
 using EncoDeck.Core.Devices;
 
@@ -9,5 +9,5 @@ namespace EncoDeck.Core.Profiles;
 public interface IDeviceProfileRegistry
 {
     IReadOnlyList<IDeviceProfile> Profiles { get; }
-    IDeviceProfile Match(DeviceIdentity identity);
+    IDeviceProfile? Match(DeviceIdentity identity);
 }

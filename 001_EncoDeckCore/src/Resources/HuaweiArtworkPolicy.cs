@@ -10,14 +10,14 @@ public static class HuaweiArtworkPolicy
 		// Null, built-in and imported-pack files pass through unchanged, so only files of other
 		// origins are checked.
 		if (file is null or
-			{ Origin: DeviceResourceOrigin.BuiltIn or DeviceResourceOrigin.ImportedPack })
+			{ Origin: DeviceResourceOrigin.BundledPack or DeviceResourceOrigin.ImportedPack })
 			return file;
 		var name = Path.GetFileName(file.Path);
-		// A file named "case.reconnect.webp" is allowed for Idle but not for Firmware.
+		// A file named "case.reconnect.webp" is allowed for PopupAnimation but not for DeviceAnimation.
 		var allowed = role switch
 		{
-			DeviceResourceRole.Idle or DeviceResourceRole.Reconnect => name.Contains(".reconnect.", StringComparison.OrdinalIgnoreCase),
-			DeviceResourceRole.Firmware or DeviceResourceRole.DeviceOnce => name.EndsWith(".device-once.mp4", StringComparison.OrdinalIgnoreCase),
+			DeviceResourceRole.PopupAnimation or DeviceResourceRole.PopupAnimationDark => name.Contains(".reconnect.", StringComparison.OrdinalIgnoreCase),
+			DeviceResourceRole.DeviceAnimation or DeviceResourceRole.DeviceAnimationDark => name.EndsWith(".device-once.mp4", StringComparison.OrdinalIgnoreCase),
 			_ => true
 		};
 		return allowed ? file : null;

@@ -51,6 +51,6 @@ public static class Observed
     public static Observed<T> From<T>(
         T value,
         DateTimeOffset timestamp,
-        StateSource source) =>
+        StateSource source = StateSource.Read) =>
         new(value, timestamp, source);
 }

@@ -13,8 +13,8 @@ namespace EncoDeck.Core.State;
 
 public sealed record DeviceState
 {
-    public DeviceIdentity Device { get; init; }
-    public IDeviceProfile Profile { get; init; }
+    public DeviceIdentity? Device { get; init; }
+    public IDeviceProfile? Profile { get; init; }
 
     public DeviceConnectionState Connection { get; init; }
     public bool IsLeAudio { get; init; }

@@ -24,7 +24,7 @@ public sealed record CustomEqualizer(
 /// <summary>
 /// Battery of a single component. Level and charging state may each be unknown.
 /// </summary>
-public sealed record BatteryReading(int? Level, bool? IsCharging)
+public sealed record BatteryReading(int? Level, bool? IsCharging = null)
 {
     /// <summary>Nothing reported yet.</summary>
     public static BatteryReading Unknown { get; } = new(null, null);
@@ -89,20 +89,6 @@ public sealed record BridgeAudioLink(
     string Profile,
     bool CanCarryControl = false);
 
-/// <summary>What the codec row shows; see <see cref="CodecDisplay.Resolve"/>.</summary>
-public enum CodecDisplayKind
-{
-    UnknownBridgeStream,
-    None,
-    BridgeStream,
-    WindowsStream,
-    LhdcStream,
-    LeLink,
-    A2dpLogOff,
-    A2dpNotLogged,
-    A2dpOtherDriver,
-}
-
 /// <summary>
 /// The codec row shown for a device.
 /// </summary>
@@ -118,8 +104,8 @@ public sealed record CodecDisplay(CodecDisplayKind Kind, string? Codec = null)
     /// <summary>The codec row for <paramref name="state"/>; Kind None when no codec row shows.</summary>
     public static CodecDisplay Resolve(DeviceState state)
     {
-        // Only BluetoothEmu devices get a codec row; a null Device also yields None.
-        if (state.Device is not { Transport: EncoDeck.Core.Devices.Transport.BluetoothEmu })
+        // Only Bluetooth devices get a codec row; a null Device also yields None.
+        if (state.Device is not { Transport: EncoDeck.Core.Devices.DeviceTransport.Bluetooth })
             return new(CodecDisplayKind.None);
 
         var bridge = state.Bridge;

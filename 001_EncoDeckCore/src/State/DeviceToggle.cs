@@ -30,5 +30,15 @@ public enum DeviceToggle
     TouchControls,
     DoNotDisturb,
     AptXAdaptive,
-    AptXLossless
+    AptXLossless,
+    AptX,
+    Lhdc,
+    LhdcAdaptive,
+    AutoNoiseControl,
+    AutomaticEarbudSwitching,
+    ChargingCase,
+    IndividualAnc,
+    NoiseReductionForCalls,
+    SideTone,
+    SpatialPremium
 }

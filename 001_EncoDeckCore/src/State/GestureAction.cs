@@ -10,5 +10,6 @@ public enum GestureAction
     TripleSqueeze = 3,
     SqueezeAndHold = 4,
     Slide = 5,
-    LongHold = 6
+    LongHold = 6,
+    QuadrupleSqueeze = 7
 }

@@ -7,7 +7,7 @@ public sealed record SourceDevice(
     int State,
     bool IsThisDevice,
     bool IsAudioActive,
-    int DeviceType)
+    int DeviceType = 0)
 {
     /// Whether the reported connection state is connected (2).
     public bool IsConnected => State == 2;
