@@ -52,6 +52,21 @@ public sealed record RequestResult(RequestStatus Status, OppoFrame? Response, st
     public bool IsSuccess => Status == RequestStatus.Success;
 }
 
+/// <summary>Which way a traced frame crossed the wire.</summary>
+public enum FrameDirection
+{
+    Sent,
+    Received,
+}
+
+/// <summary>Why a session ended.</summary>
+public enum SessionCloseReason
+{
+    LocalDispose,
+    RemoteClosed,
+    TransportError,
+}
+
 /// <summary>Tracing sink for frames crossing the wire.</summary>
 public interface IProtocolTrace
 {

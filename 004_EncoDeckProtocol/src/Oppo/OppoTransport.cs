@@ -92,12 +92,12 @@ public sealed class OppoCapabilityBitmap
         var payload = handshakeResponse.Command != OppoCommand.ResponseOf(OppoCommand.Handshake)
             || handshakeResponse.Payload.Length < 2
             || handshakeResponse.Payload[0] != 0
-                ? null : handshakeResponse;
+                ? (OppoFrame?)null : handshakeResponse;
         if (payload is null) return false;
 
         // Skips the leading zero byte. A payload of 00 FF 01 gives bitmap bytes FF 01, so bits 0
         // to 8 are set.
-        bitmap = new OppoCapabilityBitmap(payload.Payload.AsSpan(1));
+        bitmap = new OppoCapabilityBitmap(payload.Value.Payload.AsSpan(1));
         return true;
     }
 

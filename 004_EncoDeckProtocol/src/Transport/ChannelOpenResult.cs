@@ -12,8 +12,14 @@ public sealed record ChannelOpenResult(
     ChannelOpenStatus Status,
     IDuplexByteChannel? Channel,
     Guid? ServiceUuid,
-    string? Detail)
+    string? Detail = null)
 {
+    /// <summary>A channel that opened, with a description of the path it took.</summary>
+    public ChannelOpenResult(IDuplexByteChannel channel, string detail)
+        : this(ChannelOpenStatus.Success, channel, null, detail)
+    {
+    }
+
     /// <summary>
     /// Failure display key.
     /// </summary>
