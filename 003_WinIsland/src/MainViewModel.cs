@@ -14,7 +14,6 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Threading;
 using WinIsland.Infrastructure;
-using WinIsland.Interop.CoreAudio;
 using WinIsland.Models;
 using WinIsland.Services;
 using WinIsland.Services.Usage;

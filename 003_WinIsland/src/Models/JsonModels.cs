@@ -370,7 +370,7 @@ public sealed partial class UsageProviderCard : ObservableObject
     /// <summary>
     /// NeedsKey and any status not listed here count as no error, regardless of ErrorText.
     /// </summary>
-    public bool HasError => Status is UsageStatus.AuthFailed or UsageStatus.PowerShellFailed or UsageStatus.ParseFailed or UsageStatus.NetworkFailed or UsageStatus.RateLimited;
+    public bool HasError => Status is UsageStatus.Unauthorized or UsageStatus.Error or UsageStatus.Offline or UsageStatus.RateLimited;
 
     private bool _hasBalance;
     public bool HasBalance
@@ -423,6 +423,8 @@ public sealed partial class UsageProviderCard : ObservableObject
         }
     }
 
+    public bool HasBudget => BudgetPercent.HasValue;
+
     private string _updatedText = string.Empty;
     public string UpdatedText
     {
@@ -467,9 +469,9 @@ public sealed class UsageProviderSettingRow : ObservableObject
     /// These callbacks fire only when Set reports a change, so the owner sees each accepted edit
     /// once.
     /// </summary>
-    public Action<bool>? EnabledChanged { get; init; }
-    public Action<decimal>? BudgetChanged { get; init; }
-    public Action<decimal>? LowBalanceChanged { get; init; }
+    public Action<bool>? EnabledChanged { get; set; }
+    public Action<decimal>? BudgetChanged { get; set; }
+    public Action<decimal>? LowBalanceChanged { get; set; }
 
     private bool _isEnabled;
     public bool IsEnabled

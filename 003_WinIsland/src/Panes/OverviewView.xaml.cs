@@ -40,7 +40,7 @@ public partial class OverviewView : UserControl
         var buds = App.Services.Buds;
         // The same toggle for ambient: from ambient it goes to off, and from any other mode to
         // ambient.
-        buds.SetNoiseControl(buds.IsNoiseTransparency ? EncoDeck.Core.State.NoiseControlMode.Off : EncoDeck.Core.State.NoiseControlMode.Ambient);
+        buds.SetNoiseControl(buds.IsNoiseTransparency ? EncoDeck.Core.State.NoiseControlMode.Off : EncoDeck.Core.State.NoiseControlMode.Transparency);
     }
 
     private void GameMode_Click(object sender, RoutedEventArgs e)

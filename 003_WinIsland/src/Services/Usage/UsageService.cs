@@ -11,6 +11,7 @@
 using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Globalization;
+using System.Net.Http;
 using System.Windows.Threading;
 using WinIsland.Models;
 

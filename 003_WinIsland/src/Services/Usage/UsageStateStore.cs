@@ -5,6 +5,7 @@
  * back, so a caller that changes the spend or balance properties must call Save itself. Read and
  * write errors are swallowed, and the in-memory values stay as they were.
  */
+using System.IO;
 using System.Text.Json;
 
 namespace WinIsland.Services.Usage;

@@ -1,0 +1,179 @@
+/*
+ * Follows the system media session (Global System Media Transport Controls): title, artist, album,
+ * the playing app, artwork, duration and position, and sends play/pause, previous, next and seek
+ * to it. Windows reports the position only now and then, so Current extrapolates it from the last
+ * report while playing. Updated fires on the thread the change arrived on.
+ */
+using System.IO;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using Windows.Media.Control;
+using WinIsland.Models;
+
+namespace WinIsland.Services;
+
+public sealed class MediaService : IDisposable
+{
+    private GlobalSystemMediaTransportControlsSessionManager? _manager;
+    private GlobalSystemMediaTransportControlsSession? _session;
+    private MediaSnapshot _snapshot = MediaSnapshot.Empty;
+    private DateTimeOffset _positionTakenAt = DateTimeOffset.Now;
+    private bool _disposed;
+
+    public event Action? Updated;
+
+    /// <summary>The last snapshot, with the position moved on by the time since it was reported.</summary>
+    public MediaSnapshot Current
+    {
+        get
+        {
+            var snapshot = _snapshot;
+            if (!snapshot.IsPlaying || snapshot.Duration <= TimeSpan.Zero) return snapshot;
+            var position = snapshot.CurrentPosition + (DateTimeOffset.Now - _positionTakenAt);
+            return new MediaSnapshot
+            {
+                HasSession = snapshot.HasSession, IsPlaying = true, Title = snapshot.Title, Artist = snapshot.Artist,
+                Album = snapshot.Album, App = snapshot.App, Art = snapshot.Art, Duration = snapshot.Duration,
+                CurrentPosition = position > snapshot.Duration ? snapshot.Duration : position,
+            };
+        }
+    }
+
+    public async Task StartAsync()
+    {
+        try
+        {
+            _manager = await GlobalSystemMediaTransportControlsSessionManager.RequestAsync();
+            _manager.CurrentSessionChanged += (_, _) => _ = AttachAsync();
+            await AttachAsync();
+        }
+        catch (Exception)
+        {
+            _manager = null;
+        }
+    }
+
+    private async Task AttachAsync()
+    {
+        if (_disposed || _manager is null) return;
+        if (_session is not null)
+        {
+            _session.MediaPropertiesChanged -= OnMediaPropertiesChanged;
+            _session.PlaybackInfoChanged -= OnPlaybackInfoChanged;
+            _session.TimelinePropertiesChanged -= OnTimelineChanged;
+        }
+        _session = _manager.GetCurrentSession();
+        if (_session is not null)
+        {
+            _session.MediaPropertiesChanged += OnMediaPropertiesChanged;
+            _session.PlaybackInfoChanged += OnPlaybackInfoChanged;
+            _session.TimelinePropertiesChanged += OnTimelineChanged;
+        }
+        await RefreshAsync();
+    }
+
+    private void OnMediaPropertiesChanged(GlobalSystemMediaTransportControlsSession sender, MediaPropertiesChangedEventArgs args) => _ = RefreshAsync();
+    private void OnPlaybackInfoChanged(GlobalSystemMediaTransportControlsSession sender, PlaybackInfoChangedEventArgs args) => _ = RefreshAsync();
+    private void OnTimelineChanged(GlobalSystemMediaTransportControlsSession sender, TimelinePropertiesChangedEventArgs args) => _ = RefreshAsync();
+
+    public async Task RefreshAsync()
+    {
+        var session = _session;
+        if (session is null)
+        {
+            _snapshot = MediaSnapshot.Empty;
+            Updated?.Invoke();
+            return;
+        }
+        try
+        {
+            var properties = await session.TryGetMediaPropertiesAsync();
+            var playback = session.GetPlaybackInfo();
+            var timeline = session.GetTimelineProperties();
+            var art = properties.Thumbnail is { } thumbnail ? await ReadArtAsync(thumbnail) : null;
+            _positionTakenAt = timeline.LastUpdatedTime == default ? DateTimeOffset.Now : timeline.LastUpdatedTime;
+            _snapshot = new MediaSnapshot
+            {
+                HasSession = true,
+                IsPlaying = playback.PlaybackStatus == GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing,
+                Title = properties.Title ?? string.Empty,
+                Artist = properties.Artist ?? string.Empty,
+                Album = properties.AlbumTitle ?? string.Empty,
+                App = session.SourceAppUserModelId ?? string.Empty,
+                Art = art,
+                Duration = timeline.EndTime - timeline.StartTime,
+                CurrentPosition = timeline.Position,
+            };
+        }
+        catch (Exception)
+        {
+            _snapshot = MediaSnapshot.Empty;
+        }
+        Updated?.Invoke();
+    }
+
+    private static async Task<ImageSource?> ReadArtAsync(Windows.Storage.Streams.IRandomAccessStreamReference reference)
+    {
+        try
+        {
+            using var stream = await reference.OpenReadAsync();
+            if (stream.Size == 0 || stream.Size > 8_388_608) return null;
+            var buffer = new byte[stream.Size];
+            using var reader = new Windows.Storage.Streams.DataReader(stream.GetInputStreamAt(0));
+            await reader.LoadAsync((uint)stream.Size);
+            reader.ReadBytes(buffer);
+            var bitmap = new BitmapImage();
+            bitmap.BeginInit();
+            bitmap.CacheOption = BitmapCacheOption.OnLoad;
+            bitmap.DecodePixelWidth = 256;
+            bitmap.StreamSource = new MemoryStream(buffer);
+            bitmap.EndInit();
+            bitmap.Freeze();
+            return bitmap;
+        }
+        catch (Exception) { return null; }
+    }
+
+    public async Task TogglePlayPauseAsync()
+    {
+        if (_session is { } s) await s.TryTogglePlayPauseAsync();
+    }
+
+    public async Task PreviousAsync()
+    {
+        if (_session is { } s) await s.TrySkipPreviousAsync();
+    }
+
+    public async Task NextAsync()
+    {
+        if (_session is { } s) await s.TrySkipNextAsync();
+    }
+
+    public async Task SeekAsync(TimeSpan position)
+    {
+        if (_session is not { } s) return;
+        if (await s.TryChangePlaybackPositionAsync(position.Ticks))
+        {
+            _positionTakenAt = DateTimeOffset.Now;
+            var old = _snapshot;
+            _snapshot = new MediaSnapshot
+            {
+                HasSession = old.HasSession, IsPlaying = old.IsPlaying, Title = old.Title, Artist = old.Artist,
+                Album = old.Album, App = old.App, Art = old.Art, Duration = old.Duration, CurrentPosition = position,
+            };
+            Updated?.Invoke();
+        }
+    }
+
+    public void Dispose()
+    {
+        _disposed = true;
+        if (_session is not null)
+        {
+            _session.MediaPropertiesChanged -= OnMediaPropertiesChanged;
+            _session.PlaybackInfoChanged -= OnPlaybackInfoChanged;
+            _session.TimelinePropertiesChanged -= OnTimelineChanged;
+        }
+        _session = null;
+    }
+}
