@@ -6,7 +6,8 @@
  * name, version prefix and digest before renaming the file. Installing writes a PowerShell script
  * that waits for this process to exit, swaps the executable through a backup and restarts it. The
  * calls must run in order: CheckAsync sets Latest, DownloadAsync needs it and sets DownloadedPath,
- * and RestartAndInstall needs that path.
+ * and RestartAndInstall needs that path. The release feed address can be pointed elsewhere with the
+ * WINISLAND_UPDATE_URL environment variable.
  */
 using System.Diagnostics;
 using System.IO;
@@ -26,7 +27,8 @@ namespace WinIsland.Services;
 /// <summary>Checks GitHub releases and safely swaps the running executable.</summary>
 public sealed class UpdateService : IDisposable
 {
-    private const string ReleaseApi = "https://api.github.com/repos/lanvenia/Winisland/releases/latest";
+    private const string DefaultReleaseApi = "https://api.github.com/repos/lanvenia/Winisland/releases/latest";
+    private static string ReleaseApi => Environment.GetEnvironmentVariable("WINISLAND_UPDATE_URL") is { Length: > 0 } url ? url : DefaultReleaseApi;
     private const string ReleasePage = "https://github.com/lanvenia/Winisland/releases/latest";
     /// <summary>
     /// Used for every check after the first one, which runs 10 seconds after the timer starts.
@@ -533,7 +535,7 @@ public sealed class UpdateService : IDisposable
         Post(() => StateChanged?.Invoke());
     }
 
-    private static bool VerifyDownloadedFile(string path, UpdateInfo info)
+    internal static bool VerifyDownloadedFile(string path, UpdateInfo info)
     {
         try
         {
@@ -555,7 +557,7 @@ public sealed class UpdateService : IDisposable
     /// A value of sha256: followed by 64 characters yields those characters; any other algorithm or
     /// length yields null, which leaves only the direct source and skips the hash check.
     /// </summary>
-    private static string? ParseSha256Digest(string? value)
+    internal static string? ParseSha256Digest(string? value)
     {
         const string prefix = "sha256:";
         if (value is null || !value.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) return null;
@@ -563,7 +565,7 @@ public sealed class UpdateService : IDisposable
         return hex.Length == 64 ? hex : null;
     }
 
-    private static bool MatchesDigest(string path, string? digest)
+    internal static bool MatchesDigest(string path, string? digest)
     {
         // No published digest means the product-name and version check is the only verification.
         if (digest is null) return true;

@@ -3,7 +3,8 @@
  * UsageFetchResult. A non-OK status is handed to UsageHttp.FromHttpStatus. Otherwise the JSON body
  * is parsed and one balance_infos entry is picked, the CNY one or else the first. ReadString and
  * ReadDecimal turn that entry into a UsageBalanceData, and a positive budget adds one
- * spent-percentage metric.
+ * spent-percentage metric. The address can be pointed elsewhere with the WINISLAND_DEEPSEEK_URL
+ * environment variable.
  */
 using System.Net;
 using System.Text.Json;
@@ -19,7 +20,9 @@ namespace WinIsland.Services.Usage;
 /// </summary>
 public sealed class DeepSeekUsageProvider : IUsageProvider
 {
-    private const string BalanceUrl = "https://api.deepseek.com/user/balance";
+    private const string DefaultBalanceUrl = "https://api.deepseek.com/user/balance";
+
+    private static string BalanceUrl => Environment.GetEnvironmentVariable("WINISLAND_DEEPSEEK_URL") is { Length: > 0 } url ? url : DefaultBalanceUrl;
 
     public string Id => "deepseek";
 
