@@ -62,8 +62,8 @@ public static class UsageHttp
             foreach (var limit in limits.EnumerateArray())
             {
                 if (!limit.TryGetProperty("used_percent", out var used) || !used.TryGetDouble(out var percent)) continue;
-                var id = limit.TryGetProperty("id", out var i) ? i.GetString() ?? string.Empty : string.Empty;
-                var name = limit.TryGetProperty("name", out var n) ? n.GetString() ?? id : id;
+                var id = limit.TryGetProperty("id", out var i) && i.ValueKind == JsonValueKind.String ? i.GetString()! : string.Empty;
+                var name = limit.TryGetProperty("name", out var n) && n.ValueKind == JsonValueKind.String ? n.GetString()! : id;
                 DateTimeOffset? reset = limit.TryGetProperty("resets_at", out var r) && r.ValueKind == JsonValueKind.String
                     && DateTimeOffset.TryParse(r.GetString(), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var at)
                     ? at : null;
