@@ -58,7 +58,7 @@ internal sealed class GoogleDeviceController : BrandControllerBase
 
     /// <summary>
     /// Frame is null whenever the call produced no usable reply, so callers test Frame first; a
-    /// malformed but delivered read keeps its Frame and carries an UnknownState Result instead.
+    /// malformed but delivered read keeps its Frame and carries a MalformedResponse Result instead.
     /// </summary>
     private sealed record Reply(GoogleRpcFrame? Frame, CommandResult Result);
 
@@ -151,9 +151,9 @@ internal sealed class GoogleDeviceController : BrandControllerBase
                 Logger.LogInformation("Maestro route {Route} confirmed", candidate);
                 Store.TryUpdate(DeviceId, s => s with
                 {
-                    Firmware = Observed.From(new FirmwareInfo(firmware, null, new Dictionary<string, string>()), Now, StateSource.Active)
+                    Firmware = Observed.From(new FirmwareInfo(firmware, null, new Dictionary<string, string>()), Now, StateSource.Read)
                 });
-                ApplyNoise(noiseMode.Value, StateSource.Active);
+                ApplyNoise(noiseMode.Value, StateSource.Read);
                 break;
             }
             if (_route is null)
@@ -228,16 +228,16 @@ internal sealed class GoogleDeviceController : BrandControllerBase
             Store.TryUpdate(DeviceId, s => s with
             {
                 Battery = new BatteryStatus(ObserveBattery(battery.Item2), ObserveBattery(battery.Item3), ObserveBattery(battery.Item1)),
-                LastUpdateSource = StateSource.Passive
+                LastUpdateSource = StateSource.Event
             });
         }
         else if (frame.Method == SubscribeToSettingsChanges)
         {
             // A push can carry noise, EQ, or both. They are parsed independently.
             if (GoogleMaestro.Noise(frame.Payload) is { } noise)
-                ApplyNoise(noise, StateSource.Passive);
+                ApplyNoise(noise, StateSource.Event);
             if (GoogleMaestro.Equalizer(frame.Payload) is { } bands)
-                ApplyEqualizer(bands, StateSource.Passive);
+                ApplyEqualizer(bands, StateSource.Event);
         }
     }
 
@@ -278,7 +278,7 @@ internal sealed class GoogleDeviceController : BrandControllerBase
                 // failure aborts the refresh as a transport failure.
                 var old = new GoogleRpcFrame(route, SubscribeRuntimeInfo, id, null, 4, 1);
                 if (!await WriteAsync(GoogleFrameCodec.Encode(old), ct).ConfigureAwait(false))
-                    return new CommandResult(CommandStatus.TransportFailure);
+                    return new CommandResult(CommandStatus.TransportError);
             }
         }
         // The runtime subscription waits for its first push, while the settings subscription
@@ -321,7 +321,7 @@ internal sealed class GoogleDeviceController : BrandControllerBase
                 if (Store.Current.NoiseControl?.Value.Mode == target.Mode) return CommandResult.Ok;
                 if (attempt < 5) await Task.Delay(TimeSpan.FromMilliseconds(200), Context.Time, ct).ConfigureAwait(false);
             }
-            return new CommandResult(CommandStatus.UnknownState, "Device reports a different noise mode.");
+            return new CommandResult(CommandStatus.Rejected, "Device reports a different noise mode.");
         }, cancellationToken);
     }
 
@@ -340,10 +340,10 @@ internal sealed class GoogleDeviceController : BrandControllerBase
             if (read.Result.Status != CommandStatus.Success) return read.Result;
             var current = Store.Current.Equalizer;
             // A single read-back is compared; if the returned curve maps to a different preset or
-            // none, the result is UnknownState.
+            // none, the result is Rejected.
             return current?.Value.RawPresetValue == id
                 ? CommandResult.Ok
-                : new CommandResult(CommandStatus.UnknownState, "Device reports a different EQ curve.");
+                : new CommandResult(CommandStatus.Rejected, "Device reports a different EQ curve.");
         }, cancellationToken);
     }
 
@@ -357,9 +357,9 @@ internal sealed class GoogleDeviceController : BrandControllerBase
         {
             SetProfile(p => p.With(noiseConfirmed: false));
             Store.TryUpdate(DeviceId, s => s with { NoiseControl = null });
-            return response with { Result = new CommandResult(CommandStatus.UnknownState, "Malformed noise-control read-back.") };
+            return response with { Result = new CommandResult(CommandStatus.MalformedResponse, "Malformed noise-control read-back.") };
         }
-        ApplyNoise(mode, StateSource.Active);
+        ApplyNoise(mode, StateSource.Read);
         return response;
     }
 
@@ -373,10 +373,10 @@ internal sealed class GoogleDeviceController : BrandControllerBase
         {
             SetProfile(p => p.With(equalizerConfirmed: false));
             Store.TryUpdate(DeviceId, s => s with { Equalizer = null });
-            return response with { Result = new CommandResult(CommandStatus.UnknownState, "Malformed EQ read-back.") };
+            return response with { Result = new CommandResult(CommandStatus.MalformedResponse, "Malformed EQ read-back.") };
         }
         _equalizerReadable = true;
-        ApplyEqualizer(bands, StateSource.Active);
+        ApplyEqualizer(bands, StateSource.Read);
         return response;
     }
 
@@ -439,7 +439,7 @@ internal sealed class GoogleDeviceController : BrandControllerBase
             if (await WriteAsync(request, ct).ConfigureAwait(false)) return CommandResult.Ok;
             // A failed write removes the reserved entry so the next refresh tries again.
             lock (_gate) _streams.Remove(id);
-            return new CommandResult(CommandStatus.TransportFailure);
+            return new CommandResult(CommandStatus.TransportError);
         }
 
         // The first runtime payload doubles as liveness evidence. On failure, drop
@@ -450,7 +450,7 @@ internal sealed class GoogleDeviceController : BrandControllerBase
         if (result.Frame is { Type: 7, Status: 0 }) return CommandResult.Ok;
         lock (_gate) _streams.Remove(id);
         return result.Frame is null ? result.Result
-            : new CommandResult(CommandStatus.UnknownState, "The earbuds refused the runtime subscription.");
+            : new CommandResult(CommandStatus.Rejected, "The earbuds refused the runtime subscription.");
     }
 
     private async Task<Reply> RpcAsync(uint method, byte[] payload, uint? selected, TimeSpan timeout, bool probe, CancellationToken ct)
@@ -468,11 +468,11 @@ internal sealed class GoogleDeviceController : BrandControllerBase
         var result = await ExchangeAsync(GoogleFrameCodec.Encode(new GoogleRpcFrame(route, method, id, payload, 0, 0)),
             f => Identifies(f, route, method, id) && f.Type is 1 or 5,
             timeout, probe, ct).ConfigureAwait(false);
-        // Only type 1 with status 0 is success; type 5 or a nonzero status becomes UnknownState
+        // Only type 1 with status 0 is success; type 5 or a nonzero status becomes Rejected
         // quoting the status.
         if (result.Frame is { Type: 1, Status: 0 }) return result;
         return result.Frame is null ? result
-            : new Reply(null, new CommandResult(CommandStatus.UnknownState, $"Maestro RPC error (status {result.Frame.Status})."));
+            : new Reply(null, new CommandResult(CommandStatus.Rejected, $"Maestro RPC error (status {result.Frame.Status})."));
     }
 
     private static bool Identifies(GoogleRpcFrame frame, uint route, uint method, uint id)
@@ -502,7 +502,7 @@ internal sealed class GoogleDeviceController : BrandControllerBase
         }
         try
         {
-            if (!await WriteAsync(request, ct).ConfigureAwait(false)) return new Reply(null, new CommandResult(CommandStatus.TransportFailure));
+            if (!await WriteAsync(request, ct).ConfigureAwait(false)) return new Reply(null, new CommandResult(CommandStatus.TransportError));
             // Waits for the reply or channel closure, bounded by the timeout on Context.Time; if
             // Closed wins, the completion is unfinished and the result is NotConnected.
             try { await Task.WhenAny(completion.Task, Closed).WaitAsync(timeout, Context.Time, ct).ConfigureAwait(false); }
@@ -514,7 +514,7 @@ internal sealed class GoogleDeviceController : BrandControllerBase
                     Logger.LogInformation("Maestro call timed out; ending the control session");
                     EndSession();
                 }
-                return new Reply(null, new CommandResult(CommandStatus.VerificationTimeout, "The earbuds did not answer the Maestro call."));
+                return new Reply(null, new CommandResult(CommandStatus.Timeout, "The earbuds did not answer the Maestro call."));
             }
             return completion.Task.IsCompletedSuccessfully
                 ? new Reply(await completion.Task.ConfigureAwait(false), CommandResult.Ok)
@@ -587,5 +587,5 @@ internal sealed class GoogleDeviceController : BrandControllerBase
     /// <summary>
     /// A missing reading stays null instead of becoming an observed empty value.
     /// </summary>
-    private Observed<BatteryReading>? ObserveBattery(BatteryReading? value) => value is null ? null : Observed.From(value, Now, StateSource.Passive);
+    private Observed<BatteryReading>? ObserveBattery(BatteryReading? value) => value is null ? null : Observed.From(value, Now, StateSource.Event);
 }

@@ -14,7 +14,7 @@ namespace EncoDeck.Protocol.Brands.Google;
 /// <summary>Pure Maestro protocol helpers ported from the HeyBuds protocol layer.</summary>
 public static class GoogleMaestro
 {
-    public const ulong NoiseSetting = 13, EqualizerSetting = 16;
+    public const int NoiseSetting = 13, EqualizerSetting = 16;
     public static readonly Guid ServiceUuid = new("25E97FF7-24CE-4C4C-8951-F764A708F7B5");
     public static readonly uint[] Candidates = [19U, 24U, 21U, 26U];
     public static readonly uint ServiceId = Hash("maestro_pw.Maestro");

@@ -22,16 +22,17 @@ public sealed class GoogleProfile : IControllableProfile
     public string ModelId { get; }
     public string DisplayName { get; }
     public string ImageKey => ModelId;
-    public DeviceForm Form => DeviceForm.Earbud;
+    public DeviceForm Form => DeviceForm.Earbuds;
     public IDeviceCapabilities Capabilities { get; }
     internal bool NoiseConfirmed { get; }
     internal bool EqualizerConfirmed { get; }
     /// <summary>
     /// Returns a new profile instead of changing this one; a null argument keeps the current flag,
-    /// so With(noise: true) leaves the equalizer flag as it was and rebuilds the capability table.
+    /// so With(noiseConfirmed: true) leaves the equalizer flag as it was and rebuilds the capability
+    /// table.
     /// </summary>
-    internal GoogleProfile With(bool? noise = null, bool? equalizer = null)
-        => new(ModelId, DisplayName, noise ?? NoiseConfirmed, equalizer ?? EqualizerConfirmed);
+    internal GoogleProfile With(bool? noiseConfirmed = null, bool? equalizerConfirmed = null)
+        => new(ModelId, DisplayName, noiseConfirmed ?? NoiseConfirmed, equalizerConfirmed ?? EqualizerConfirmed);
     /// <summary>
     /// Empty until noise control is confirmed, so no mode is offered for an unconfirmed model;
     /// Adaptive is never listed here even though GoogleMaestro can read and write it.
@@ -68,17 +69,17 @@ public sealed class GoogleProfile : IControllableProfile
         EqualizerConfirmed = equalizerConfirmed;
         Capabilities = DeviceCapabilities.CreateBuilder()
             .Set(DeviceCapability.BatteryLevel, CapabilitySupport.Supported, Evidence)
-            .Set(DeviceCapability.ChargingState, CapabilitySupport.Supported, Evidence)
-            .Set(DeviceCapability.NoiseControl, noiseConfirmed
+            .Set(DeviceCapability.ChargingStatus, CapabilitySupport.Supported, Evidence)
+            .Set(DeviceCapability.NoiseCancellation, noiseConfirmed
                 ? CapabilitySupport.Supported : CapabilitySupport.Unsupported, Evidence)
-            .Set(DeviceCapability.SoundProfile, CapabilitySupport.Unverified,
+            .Set(DeviceCapability.Equalizer, CapabilitySupport.Unknown,
                 "Not opened by the reference implementation.")
-            .Set(DeviceCapability.BassBoost, CapabilitySupport.Unverified, "Not implemented.")
+            .Set(DeviceCapability.BassEngine, CapabilitySupport.Unknown, "Not implemented.")
             .Set(DeviceCapability.Equalizer, equalizerConfirmed
                 ? CapabilitySupport.Supported : CapabilitySupport.Unsupported, Evidence)
-            .Set(DeviceCapability.EqualizerArbitraryBands, CapabilitySupport.Unsupported,
+            .Set(DeviceCapability.CustomEqualizer, CapabilitySupport.Unsupported,
                 "Arbitrary curves are not offered.")
-            .Set(DeviceCapability.Firmware, CapabilitySupport.Supported, Evidence)
+            .Set(DeviceCapability.FirmwareInformation, CapabilitySupport.Supported, Evidence)
             .Build();
     }
     const string Evidence = "Maestro protocol as ported by HeyBuds (PixelBudsMacOS / pbpctrl facts); not hardware verified.";

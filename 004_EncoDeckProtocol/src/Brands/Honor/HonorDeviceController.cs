@@ -65,7 +65,7 @@ internal sealed class HonorDeviceController : RequestReplyController
                     // null.
                     for (var i = 0; i < Math.Min(3, values.Length); i++)
                         if (values[i] <= 100) battery = battery.With(components[i], Observed.From(new BatteryReading(values[i], charging is not null && charging.Length > i && charging[i] <= 1 ? charging[i] == 1 : null), Now));
-                    return s with { Battery = battery, LastUpdateSource = StateSource.Device };
+                    return s with { Battery = battery, LastUpdateSource = StateSource.Read };
                 });
                 break;
             // Noise, wear, dual and equalizer replies have no effect unless the model flags that
@@ -75,7 +75,7 @@ internal sealed class HonorDeviceController : RequestReplyController
                 if (noise is not null) Store.TryUpdate(DeviceId, s => s with { NoiseControl = Observed.From(noise, Now) });
                 break;
             case WearGet when _profile.Model.Wear: ApplyToggle(DeviceToggle.InEarDetection, fields); break;
-            case DualGet when _profile.Model.Dual: ApplyToggle(DeviceToggle.DualConnection, fields); break;
+            case DualGet when _profile.Model.Dual: ApplyToggle(DeviceToggle.DualDeviceConnection, fields); break;
             case EqGet or EqNotify when _profile.Model.Eq:
                 if (!fields.TryGetValue(1, out var current) || current.Length != 1) return; // never replace the only known state with an invented absence/default
                 // A non-empty field 2 rebuilds the profile's equalizer data before the preset
@@ -122,21 +122,21 @@ internal sealed class HonorDeviceController : RequestReplyController
             return value[^1] switch
             {
                 0 => new(NoiseControlMode.Off),
-                1 => new(NoiseControlMode.Active),
-                2 => new(NoiseControlMode.Passive),
+                1 => new(NoiseControlMode.NoiseCancellation),
+                2 => new(NoiseControlMode.Transparency),
                 _ => null
             };
         }
         // Other models need exactly two bytes: byte 0 is the level and byte 1 the mode. With
-        // AncLevels, Active needs a known level, so [3,1] gives Active "dynamic" while [7,1] gives
-        // null; without AncLevels the level is null.
+        // AncLevels, NoiseCancellation needs a known level, so [3,1] gives NoiseCancellation
+        // "dynamic" while [7,1] gives null; without AncLevels the level is null.
         if (!fields.TryGetValue(1, out var bytes) || bytes.Length != 2) return null;
         var levelId = _profile.Model.AncLevels ? bytes[0] switch { 0 => "cozy", 1 => "general", 2 => "ultra", 3 => "dynamic", _ => null } : null;
         return bytes[1] switch
         {
             0 => new(NoiseControlMode.Off),
-            1 when !_profile.Model.AncLevels || levelId is not null => new(NoiseControlMode.Active, levelId),
-            2 => new(NoiseControlMode.Passive),
+            1 when !_profile.Model.AncLevels || levelId is not null => new(NoiseControlMode.NoiseCancellation, levelId),
+            2 => new(NoiseControlMode.Transparency),
             _ => null
         };
     }
@@ -191,19 +191,19 @@ internal sealed class HonorDeviceController : RequestReplyController
     }, cancellationToken);
     /// <summary>
     /// A reply that arrived but was rejected is a protocol error, while no reply at all maps to
-    /// TimedOut.
+    /// Timeout.
     /// </summary>
-    private static CommandResult Failure(BrandPacket? response) => response is not null ? new(CommandStatus.ProtocolError, "HONOR returned an error or malformed control response.") : TimedOut;
+    private static CommandResult Failure(BrandPacket? response) => response is not null ? new(CommandStatus.MalformedResponse, "HONOR returned an error or malformed control response.") : TimedOut;
     private async Task<CommandResult> Serialized(Func<CancellationToken, Task<CommandResult>> action, CancellationToken ct)
     {
         var entered = false;
         // entered ensures finally releases only a lock that was actually taken. Cancellation,
-        // whether while waiting or inside the action, becomes TimedOut. The action runs only while
+        // whether while waiting or inside the action, becomes Timeout. The action runs only while
         // Closed hasn't completed and the store's current device is this one.
         try { await Operations.WaitAsync(ct).ConfigureAwait(false); entered = true;
             return !Closed.IsCompleted && Store.Current.Device?.DeviceId == DeviceId ? await action(ct).ConfigureAwait(false) : CommandResult.NotConnected;
         }
-        catch (OperationCanceledException) { return new(CommandStatus.TimedOut); }
+        catch (OperationCanceledException) { return new(CommandStatus.Timeout); }
         finally { if (entered) Operations.Release(); }
     }
     private async Task<CommandResult> Confirm(ushort set, byte[] value, ushort get, Func<Dictionary<byte, byte[]>, bool> matches, CancellationToken ct)
@@ -219,15 +219,15 @@ internal sealed class HonorDeviceController : RequestReplyController
         // Returns NotConnected if another device became current while the read-back was in flight.
         if (Store.Current.Device?.DeviceId != DeviceId) return CommandResult.NotConnected;
         if (!Fields(response, out var fields)) return Failure(response);
-        return matches(fields) ? CommandResult.Ok : new(CommandStatus.ProtocolError, "The earphones did not confirm the requested setting.");
+        return matches(fields) ? CommandResult.Ok : new(CommandStatus.Rejected, "The earphones did not confirm the requested setting.");
     }
     public override Task<CommandResult> SetNoiseControlAsync(NoiseControlState target, CancellationToken cancellationToken)
     {
         // A target without a level passes if any option has the same mode.
         if (!_profile.NoiseControlOptions.Any(o => o.Matches(target) || (target.LevelId is null && o.Mode == target.Mode))) return Task.FromResult(NotSupported("Noise control"));
-        var mode = target.Mode == NoiseControlMode.Off ? (byte)0 : target.Mode == NoiseControlMode.Active ? (byte)1 : (byte)2;
-        // An unknown level maps to 0xFF and Off always writes level 0, so Active "ultra" on a
-        // non-Choice model writes [1,2,1,2].
+        var mode = target.Mode == NoiseControlMode.Off ? (byte)0 : target.Mode == NoiseControlMode.NoiseCancellation ? (byte)1 : (byte)2;
+        // An unknown level maps to 0xFF and Off always writes level 0, so NoiseCancellation "ultra"
+        // on a non-Choice model writes [1,2,1,2].
         var level = target.Mode != NoiseControlMode.Off ? target.LevelId switch { "cozy" => (byte)0, "general" => (byte)1, "ultra" => (byte)2, "dynamic" => (byte)3, _ => (byte)0xFF } : (byte)0;
         var write = _profile.Model.Choice ? new byte[] { 0x01, 0x01, mode } : new byte[] { 0x01, 0x02, mode, level };
         // The read-back is parsed again with ParseNoise, and a target without a level accepts any

@@ -60,8 +60,8 @@ public sealed class HonorDeviceProfile : IControllableProfile
     /// both toggles.
     /// </summary>
     public IReadOnlyCollection<DeviceToggle> Toggles => [
-        .. _model.Mbb && _model.Wear ? new[] { DeviceToggle.EarDetection } : Array.Empty<DeviceToggle>(),
-        .. _model.Mbb && _model.Dual ? new[] { DeviceToggle.LowLatency } : Array.Empty<DeviceToggle>()
+        .. _model.Mbb && _model.Wear ? new[] { DeviceToggle.InEarDetection } : Array.Empty<DeviceToggle>(),
+        .. _model.Mbb && _model.Dual ? new[] { DeviceToggle.DualDeviceConnection } : Array.Empty<DeviceToggle>()
     ];
 
     /// <summary>
@@ -69,17 +69,17 @@ public sealed class HonorDeviceProfile : IControllableProfile
     /// and reported ids, so a profile built without reported ids shows it as Unsupported.
     /// </summary>
     public IDeviceCapabilities Capabilities => DeviceCapabilities.CreateBuilder()
-        .Set(DeviceCapability.ReadBattery, Support(_model.Mbb), Evidence)
-        .Set(DeviceCapability.ReadSelfBattery, Support(_model.Mbb), Evidence)
-        .Set(DeviceCapability.NoiseControl, Support(_model.Mbb && _model.Noise), Evidence)
-        .Set(DeviceCapability.AncLevels, Support(_model.Mbb && _model.Noise && _model.AncLevels), Evidence)
-        .Set(DeviceCapability.EarDetection, Support(_model.Mbb && _model.Wear), Evidence)
-        .Set(DeviceCapability.LowLatency, Support(_model.Mbb && _model.Dual), Evidence)
+        .Set(DeviceCapability.BatteryLevel, Support(_model.Mbb), Evidence)
+        .Set(DeviceCapability.BatteryLevel, Support(_model.Mbb), Evidence)
+        .Set(DeviceCapability.NoiseCancellation, Support(_model.Mbb && _model.Noise), Evidence)
+        .Set(DeviceCapability.NoiseCancellationLevel, Support(_model.Mbb && _model.Noise && _model.AncLevels), Evidence)
+        .Set(DeviceCapability.InEarDetection, Support(_model.Mbb && _model.Wear), Evidence)
+        .Set(DeviceCapability.DualDeviceConnection, Support(_model.Mbb && _model.Dual), Evidence)
         .Set(DeviceCapability.Equalizer, Support(EqualizerPresets.Count > 0), Evidence)
         .Build();
 
     private static CapabilitySupport Support(bool supported) =>
-        supported ? CapabilitySupport.Confirmed : CapabilitySupport.Unsupported;
+        supported ? CapabilitySupport.Supported : CapabilitySupport.Unsupported;
 
     /// <summary>
     /// Built as Off, then either the four named cancelling levels when AncLevels holds or one plain
@@ -90,23 +90,23 @@ public sealed class HonorDeviceProfile : IControllableProfile
         _model.Mbb && _model.Noise
             ? new[]
             {
-                new NoiseControlOption(NoiseControlMode.Off, null, "Off", "NoiseMode_Off", CapabilitySupport.Confirmed)
+                new NoiseControlOption(NoiseControlMode.Off, null, "Off", "NoiseMode_Off", CapabilitySupport.Supported)
             }
             .Concat(_model.AncLevels
                 ? new[]
                 {
-                    new NoiseControlOption(NoiseControlMode.NoiseCancelling, "cozy", "Comfortable", "Honor_Anc_Cozy", CapabilitySupport.Confirmed),
-                    new NoiseControlOption(NoiseControlMode.NoiseCancelling, "general", "Moderate", "Honor_Anc_General", CapabilitySupport.Confirmed),
-                    new NoiseControlOption(NoiseControlMode.NoiseCancelling, "ultra", "Deep", "Honor_Anc_Ultra", CapabilitySupport.Confirmed),
-                    new NoiseControlOption(NoiseControlMode.NoiseCancelling, "dynamic", "Intelligent", "Honor_Anc_Dynamic", CapabilitySupport.Confirmed)
+                    new NoiseControlOption(NoiseControlMode.NoiseCancellation, "cozy", "Comfortable", "Honor_Anc_Cozy", CapabilitySupport.Supported),
+                    new NoiseControlOption(NoiseControlMode.NoiseCancellation, "general", "Moderate", "Honor_Anc_General", CapabilitySupport.Supported),
+                    new NoiseControlOption(NoiseControlMode.NoiseCancellation, "ultra", "Deep", "Honor_Anc_Ultra", CapabilitySupport.Supported),
+                    new NoiseControlOption(NoiseControlMode.NoiseCancellation, "dynamic", "Intelligent", "Honor_Anc_Dynamic", CapabilitySupport.Supported)
                 }
                 : new[]
                 {
-                    new NoiseControlOption(NoiseControlMode.NoiseCancelling, null, "Noise cancelling", "NoiseMode_NoiseCancellation", CapabilitySupport.Confirmed)
+                    new NoiseControlOption(NoiseControlMode.NoiseCancellation, null, "Noise cancelling", "NoiseMode_NoiseCancellation", CapabilitySupport.Supported)
                 })
             .Concat(new[]
             {
-                new NoiseControlOption(NoiseControlMode.Transparency, null, "Transparency", "NoiseMode_Transparency", CapabilitySupport.Confirmed)
+                new NoiseControlOption(NoiseControlMode.Transparency, null, "Transparency", "NoiseMode_Transparency", CapabilitySupport.Supported)
             })
             .ToArray()
             : Array.Empty<NoiseControlOption>();
@@ -136,7 +136,7 @@ public sealed class HonorDeviceProfile : IControllableProfile
     /// </summary>
     public IReadOnlyList<EqualizerPreset> EqualizerPresets =>
         _model.Mbb && _model.Eq && _reportedEq is not null
-            ? EqNames.Where(p => _reportedEq.Contains(p.Id)).Select(p => new EqualizerPreset(p.Id.ToString(), p.Name, p.Key, CapabilitySupport.Confirmed)).ToArray()
+            ? EqNames.Where(p => _reportedEq.Contains(p.Id)).Select(p => new EqualizerPreset(p.Id.ToString(), p.Name, p.Key, CapabilitySupport.Supported)).ToArray()
             : Array.Empty<EqualizerPreset>();
 
     /// <summary>

@@ -141,7 +141,7 @@ public sealed class HuaweiDeviceProfile : IControllableProfile
     /// <summary>
     /// A charging case marks the model as earbuds; every other model counts as headphones.
     /// </summary>
-    public DeviceForm Form => Model.HasChargingCase ? DeviceForm.EarbudsWithCase : DeviceForm.Headphones;
+    public DeviceForm Form => Model.HasChargingCase ? DeviceForm.Earbuds : DeviceForm.Headphones;
 
     public IReadOnlyCollection<DeviceToggle> Toggles
     {
@@ -152,7 +152,7 @@ public sealed class HuaweiDeviceProfile : IControllableProfile
             var toggles = new List<DeviceToggle>();
             toggles.AddRange(Model.WearDetection ? [DeviceToggle.InEarDetection] : []);
             toggles.AddRange(Model.LowLatency ? [DeviceToggle.LowLatency] : []);
-            toggles.AddRange(Model.DualConnect ? [DeviceToggle.AutoSwitchAudio] : []);
+            toggles.AddRange(Model.DualConnect ? [DeviceToggle.DualDeviceConnection] : []);
             toggles.AddRange(_reportedToggles);
             return toggles;
         }
@@ -233,21 +233,21 @@ public sealed class HuaweiDeviceProfile : IControllableProfile
         var dynamicAnc = model.NoiseControlUsable && model.AncLevels.Count > 1;
         return DeviceCapabilities.CreateBuilder()
             .Set(DeviceCapability.BatteryLevel, S(model.RfcommBattery), Evidence)
-            .Set(DeviceCapability.BatteryStatus, S(model.RfcommBattery), Evidence)
-            .Set(DeviceCapability.NoiseControl, S(model.NoiseControlUsable), Evidence)
-            .Set(DeviceCapability.NoiseControlBlockingLevels, S(dynamicAnc), Evidence)
-            .Set(DeviceCapability.DynamicNoiseControl, CapabilitySupport.Unsupported,
+            .Set(DeviceCapability.ChargingStatus, S(model.RfcommBattery), Evidence)
+            .Set(DeviceCapability.NoiseCancellation, S(model.NoiseControlUsable), Evidence)
+            .Set(DeviceCapability.NoiseCancellationLevel, S(dynamicAnc), Evidence)
+            .Set(DeviceCapability.AdaptiveNoiseCancellation, CapabilitySupport.Unsupported,
                 "Dynamic ANC is exposed as a noise-cancelling level.")
             .Set(DeviceCapability.Equalizer, S(hasEq), Evidence)
-            .Set(DeviceCapability.CustomEqualizerBands, CapabilitySupport.Unsupported,
+            .Set(DeviceCapability.CustomEqualizer, CapabilitySupport.Unsupported,
                 "HUAWEI custom EQ is not ported; a selected custom preset is shown as its raw id.")
             .Set(DeviceCapability.InEarDetection, S(model.WearDetection), Evidence)
-            .Set(DeviceCapability.LowLatencyMode, S(model.LowLatency), Evidence)
-            .Set(DeviceCapability.DualDevicePreferredAudio, S(model.DualConnect), Evidence)
+            .Set(DeviceCapability.GamingMode, S(model.LowLatency), Evidence)
+            .Set(DeviceCapability.DualDeviceConnection, S(model.DualConnect), Evidence)
             .Set(DeviceCapability.SpatialAudio, S(spatialModes.Count > 0), "Feature 24, enabled after live readback.")
             .Set(DeviceCapability.HeadTracking, S(spatialModes.Contains(SpatialAudioMode.HeadTracking)),
                 "Independent spatial audio mode 1, confirmed by device.")
-            .Set(DeviceCapability.FindDevice, CapabilitySupport.Unsupported,
+            .Set(DeviceCapability.FindMyEarbuds, CapabilitySupport.Unsupported,
                 "Find-device commands are unverified upstream.")
             .Build();
     }

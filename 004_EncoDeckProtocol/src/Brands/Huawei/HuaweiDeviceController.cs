@@ -62,8 +62,8 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
     /// </summary>
     private static readonly SmartFeature[] SmartFeatureTable =
     {
-        new(0x02, DeviceToggle.AdaptiveVolume, HuaweiSmartFeatures.AdaptiveVolume, new byte[] { 0x01, 0x01, 0x02, 0x02, 0x00 }),
-        new(0x0B, DeviceToggle.NodToAnswerCalls, HuaweiSmartFeatures.HeadGestures, new byte[] { 0x01, 0x01, 0x0B }),
+        new(0x02, DeviceToggle.AutoVolume, HuaweiSmartFeatures.AdaptiveVolume, new byte[] { 0x01, 0x01, 0x02, 0x02, 0x00 }),
+        new(0x0B, DeviceToggle.HeadGestures, HuaweiSmartFeatures.HeadGestures, new byte[] { 0x01, 0x01, 0x0B }),
     };
     /// <summary>
     /// Read-back for spatial audio; ParseSpatial reads its reply as the entry with feature ID 0x18.
@@ -211,7 +211,7 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
     /// <summary>
     /// Queries each facet the model supports one after another, each waiting up to RequestTimeout,
     /// so six unanswered queries take about eighteen seconds. Record keeps only the first failure:
-    /// a Timeout on noise followed by a DeviceError on wear returns Timeout. If the model supports
+    /// a Timeout on noise followed by a Rejected on wear returns Timeout. If the model supports
     /// no facet and skipBattery is set, nothing is sent and Success is returned.
     /// </summary>
     private async Task<CommandStatus> RefreshAllAsync(bool skipBattery, CancellationToken ct)
@@ -302,8 +302,8 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
                 if (!ack)
                 {
                     // Acks carry no state and are not applied. The source records whether this
-                    // frame answered a query (Device) or arrived on its own (Unsolicited).
-                    Apply(frame, resolved is { Count: > 0 } ? StateSource.Device : StateSource.Unsolicited);
+                    // frame answered a query (Read) or arrived on its own (Event).
+                    Apply(frame, resolved is { Count: > 0 } ? StateSource.Read : StateSource.Event);
                 }
             }
             finally
@@ -344,7 +344,7 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
             case CommandIds.NoiseChanged:
                 // A notice that is not a single byte of at most 2 is ignored. The re-query's reply
                 // has no waiter unless a noise query is already pending, so it is normally applied
-                // as Unsolicited.
+                // as Event.
                 if (Model.NoiseControlUsable && fields.TryGetValue(0x01, out var noiseNotice) && noiseNotice is { Length: 1 } && noiseNotice[0] <= 2)
                 {
                     _ = WriteAsync(_codec.Encode(CommandIds.Noise, AncQuery), CancellationToken.None);
@@ -356,7 +356,7 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
                 Store.TryUpdate(DeviceId, state => state with { NoiseControl = Observed.From(noise, Now, source), LastUpdateSource = source });
                 break;
             case CommandIds.Wear:
-                ApplyToggle(DeviceToggle.WearDetection, ParseBool(fields, 0x01), source);
+                ApplyToggle(DeviceToggle.InEarDetection, ParseBool(fields, 0x01), source);
                 break;
             case CommandIds.WearState:
                 ApplyWearState(fields, source);
@@ -369,7 +369,7 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
                 ApplyToggle(DeviceToggle.LowLatency, ParseBool(fields, 0x02), source);
                 break;
             case CommandIds.DualConnect:
-                ApplyToggle(DeviceToggle.DualConnect, ParseBool(fields, 0x01), source);
+                ApplyToggle(DeviceToggle.DualDeviceConnection, ParseBool(fields, 0x01), source);
                 break;
             // On models without dual connection, source-device frames are ignored entirely.
             case CommandIds.SourceDevice when Model.DualConnect:
@@ -461,7 +461,7 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
 
     /// <summary>
     /// Field 1 must carry at least two bytes. The second byte picks the mode, and the first is
-    /// matched against the model's level SubMode to find LevelId. Example: {5, 1} gives Anc with
+    /// matched against the model's level SubMode to find LevelId. Example: {5, 1} gives NoiseCancellation with
     /// the ANC level whose SubMode is 5, or a null LevelId when none matches. Off ignores the first
     /// byte, and any other mode byte returns null. IsDeviceProbeResponse also uses this as its
     /// plausibility test for noise replies.
@@ -476,7 +476,7 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
         return value[1] switch
         {
             0x00 => new NoiseControlState(NoiseControlMode.Off, null),
-            0x01 => new NoiseControlState(NoiseControlMode.Anc, Model.AncLevels.FirstOrDefault(l => l.SubMode == sub)?.LevelId),
+            0x01 => new NoiseControlState(NoiseControlMode.NoiseCancellation, Model.AncLevels.FirstOrDefault(l => l.SubMode == sub)?.LevelId),
             0x02 => new NoiseControlState(NoiseControlMode.Transparency, Model.TransparencyLevels.FirstOrDefault(l => l.SubMode == sub)?.LevelId),
             _ => null,
         };
@@ -517,8 +517,8 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
 
     /// <summary>
     /// Registers the waiter before writing, so a reply that arrives at once is not missed and
-    /// applied as unsolicited. Returns the reply with Success or DeviceError. Otherwise it returns
-    /// a null frame with ConnectionLost when the write fails or the channel closes, or with Timeout
+    /// applied as unsolicited. Returns the reply with Success or Rejected. Otherwise it returns
+    /// a null frame with NotConnected when the write fails or the channel closes, or with Timeout
     /// when the delay wins. The waiter is always unregistered, which does nothing if OnReceived
     /// already removed it.
     /// </summary>
@@ -529,7 +529,7 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
         {
             if (!await WriteAsync(_codec.Encode(command, payload), ct).ConfigureAwait(false))
             {
-                return (null, CommandStatus.ConnectionLost);
+                return (null, CommandStatus.NotConnected);
             }
             using var timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(ct);
             // The delay runs on the context's time provider, and its linked token lets it stop
@@ -545,10 +545,10 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
             if (winner == waiter.Task)
             {
                 // A reply counts as Success even if its content cannot be applied; only
-                // HuaweiWire.IsError on its fields makes it DeviceError.
-                return (waiter.Task.Result, HuaweiWire.IsError(HuaweiWire.ParseTlv(waiter.Task.Result.Payload)) ? CommandStatus.DeviceError : CommandStatus.Success);
+                // HuaweiWire.IsError on its fields makes it Rejected.
+                return (waiter.Task.Result, HuaweiWire.IsError(HuaweiWire.ParseTlv(waiter.Task.Result.Payload)) ? CommandStatus.Rejected : CommandStatus.Success);
             }
-            return (null, winner == Closed ? CommandStatus.ConnectionLost : CommandStatus.Timeout);
+            return (null, winner == Closed ? CommandStatus.NotConnected : CommandStatus.Timeout);
         }
         finally
         {
@@ -600,7 +600,7 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
             return Task.FromResult(NotSupported("Noise control"));
         }
         var matches = Profile.NoiseControlOptions.Any(o => o.Matches(target));
-        // A target without a level is accepted if any option of that mode exists, for example Anc
+        // A target without a level is accepted if any option of that mode exists, for example NoiseCancellation
         // with no LevelId when the profile lists only specific ANC levels.
         if (!matches && target.LevelId is null)
         {
@@ -617,7 +617,7 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
                 mode = 0x00;
                 sub = 0x00;
                 break;
-            case NoiseControlMode.Anc:
+            case NoiseControlMode.NoiseCancellation:
                 mode = 0x01;
                 // When no ANC level matches the target's LevelId, the sub-mode falls back to 0xFF
                 // and the write is still sent.
@@ -634,17 +634,17 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
             default:
                 return Task.FromResult(NotSupported(target.Mode.ToString()));
         }
-        // The optimistic value is tagged MappedGuess and confirmation demands a different source,
+        // The optimistic value is tagged OptimisticWrite and confirmation demands a different source,
         // so only a state the device itself reported can confirm it. The level is compared only
         // when the target names one.
         return ExecuteConfirmedAsync(
             name: "noise-control",
-            applyOptimistic: s => s with { NoiseControl = Observed.From(target, Now, StateSource.MappedGuess) },
+            applyOptimistic: s => s with { NoiseControl = Observed.From(target, Now, StateSource.OptimisticWrite) },
             setCommand: CommandIds.NoiseSet,
             setPayload: new byte[] { 0x01, 0x02, mode, sub },
             queryCommand: CommandIds.Noise,
             queryPayload: AncQuery,
-            confirmed: s => s.NoiseControl is { } noise && noise.Source != StateSource.MappedGuess && noise.Value.Mode == target.Mode
+            confirmed: s => s.NoiseControl is { } noise && noise.Source != StateSource.OptimisticWrite && noise.Value.Mode == target.Mode
                 && (target.LevelId is null || noise.Value.LevelId == target.LevelId),
             cancellationToken: cancellationToken);
     }
@@ -660,12 +660,12 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
         }
         return ExecuteConfirmedAsync(
             name: "equalizer",
-            applyOptimistic: s => s with { Equalizer = Observed.From(new EqualizerState(presetId, preset.ProtocolId, null), Now, StateSource.MappedGuess) },
+            applyOptimistic: s => s with { Equalizer = Observed.From(new EqualizerState(presetId, preset.ProtocolId, null), Now, StateSource.OptimisticWrite) },
             setCommand: CommandIds.EqualizerSet,
             setPayload: new byte[] { 0x01, 0x01, preset.ProtocolId },
             queryCommand: CommandIds.Equalizer,
             queryPayload: EqQuery,
-            confirmed: s => s.Equalizer is { } eq && eq.Source != StateSource.MappedGuess && eq.Value.RawPresetValue == preset.ProtocolId,
+            confirmed: s => s.Equalizer is { } eq && eq.Source != StateSource.OptimisticWrite && eq.Value.RawPresetValue == preset.ProtocolId,
             cancellationToken: cancellationToken);
     }
 
@@ -680,10 +680,10 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
         var on = enabled ? (byte)0x01 : (byte)0x00;
         var (supported, command, payload, queryCommand, queryPayload) = toggle switch
         {
-            DeviceToggle.WearDetection => (Model.WearDetection, CommandIds.WearSet, new byte[] { 0x01, 0x01, on }, CommandIds.Wear, WearQuery),
+            DeviceToggle.InEarDetection => (Model.WearDetection, CommandIds.WearSet, new byte[] { 0x01, 0x01, on }, CommandIds.Wear, WearQuery),
             DeviceToggle.LowLatency => (Model.LowLatency, CommandIds.LowLatencySet, new byte[] { 0x01, 0x01, on }, CommandIds.LowLatency, LowLatencyQuery),
-            DeviceToggle.DualConnect => (Model.DualConnect, CommandIds.DualConnectSet, new byte[] { 0x01, 0x01, on }, CommandIds.DualConnect, DualQuery),
-            DeviceToggle.AdaptiveVolume or DeviceToggle.NodToAnswerCalls when FeatureFor(toggle) is { } feature =>
+            DeviceToggle.DualDeviceConnection => (Model.DualConnect, CommandIds.DualConnectSet, new byte[] { 0x01, 0x01, on }, CommandIds.DualConnect, DualQuery),
+            DeviceToggle.AutoVolume or DeviceToggle.HeadGestures when FeatureFor(toggle) is { } feature =>
                 (Profile.Toggles.Contains(toggle), CommandIds.SmartFeature, FeatureWrite(feature.Id, 0x02, on), CommandIds.SmartFeature, feature.Query),
             _ => (false, (ushort)0, Array.Empty<byte>(), (ushort)0, Array.Empty<byte>()),
         };
@@ -693,12 +693,12 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
         }
         return ExecuteConfirmedAsync(
             name: "toggle:" + toggle,
-            applyOptimistic: s => s with { Toggles = s.Toggles.SetItem(toggle, Observed.From(enabled, Now, StateSource.MappedGuess)) },
+            applyOptimistic: s => s with { Toggles = s.Toggles.SetItem(toggle, Observed.From(enabled, Now, StateSource.OptimisticWrite)) },
             setCommand: command,
             setPayload: payload,
             queryCommand: queryCommand,
             queryPayload: queryPayload,
-            confirmed: s => s.Toggles.TryGetValue(toggle, out var value) && value.Source != StateSource.MappedGuess && value.Value == enabled,
+            confirmed: s => s.Toggles.TryGetValue(toggle, out var value) && value.Source != StateSource.OptimisticWrite && value.Value == enabled,
             cancellationToken: cancellationToken);
     }
 
@@ -714,7 +714,7 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
     /// Applies the optimistic state and records a pending command, then writes the setting. After
     /// ReadBackDelay it checks any ack-waiter reply for an error, then reads back until the
     /// confirmed predicate holds or SettleDelays run out. Whatever the outcome, the pending entry
-    /// is removed. On failure, facets still holding a MappedGuess value return to their state from
+    /// is removed. On failure, facets still holding an OptimisticWrite value return to their state from
     /// before the command, and LastError is set. Callers must already hold _operations, as
     /// ExecuteConfirmedAsync and SetHeadMotionTypeAsync do.
     /// </summary>
@@ -748,7 +748,7 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
         {
             if (!await WriteAsync(_codec.Encode(setCommand, setPayload), cancellationToken).ConfigureAwait(false))
             {
-                result = new CommandResult(CommandStatus.ConnectionLost, $"{name}: control channel error.");
+                result = new CommandResult(CommandStatus.TransportError, $"{name}: control channel error.");
             }
             else
             {
@@ -759,7 +759,7 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
                 // A rejected write skips the read-back entirely and goes straight to rollback.
                 if (fields is not null && HuaweiWire.IsError(fields))
                 {
-                    result = new CommandResult(CommandStatus.DeviceError, $"Device rejected {name} (error {Convert.ToHexString(fields[0x7F])}).");
+                    result = new CommandResult(CommandStatus.Rejected, $"Device rejected {name} (error {Convert.ToHexString(fields[0x7F])}).");
                 }
                 else
                 {
@@ -785,12 +785,12 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
                         confirmedNow = status is CommandStatus.Success && confirmed(Store.Current);
                     }
                     // A failed read-back takes precedence. Otherwise, a value that still differs
-                    // after all settle delays is reported as DeviceError.
+                    // after all settle delays is reported as Rejected.
                     result = status switch
                     {
                         not CommandStatus.Success => new CommandResult(status, $"{name}: no read-back from the device."),
                         _ when confirmedNow => CommandResult.Ok,
-                        _ => new CommandResult(CommandStatus.DeviceError, "The device reports a different value."),
+                        _ => new CommandResult(CommandStatus.Rejected, "The device reports a different value."),
                     };
                 }
             }
@@ -804,8 +804,8 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
         catch (Exception ex)
         {
             Logger.LogWarning(ex, "Command {Name} failed", name);
-            // Any other exception is logged and reported as ConnectionLost, carrying its message.
-            result = new CommandResult(CommandStatus.ConnectionLost, ex.Message);
+            // Any other exception is logged and reported as TransportError, carrying its message.
+            result = new CommandResult(CommandStatus.TransportError, ex.Message);
         }
         finally
         {
@@ -828,16 +828,16 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
             if (before is not null)
             {
                 // A facet that a device reply replaced during the round-trip no longer carries
-                // MappedGuess, so it keeps the device value.
-                if (s2.NoiseControl?.Source == StateSource.MappedGuess)
+                // OptimisticWrite, so it keeps the device value.
+                if (s2.NoiseControl?.Source == StateSource.OptimisticWrite)
                 {
                     s2 = s2 with { NoiseControl = before.NoiseControl };
                 }
-                if (s2.Equalizer?.Source == StateSource.MappedGuess)
+                if (s2.Equalizer?.Source == StateSource.OptimisticWrite)
                 {
                     s2 = s2 with { Equalizer = before.Equalizer };
                 }
-                foreach (var (toggle, _) in s2.Toggles.Where(t => t.Value.Source == StateSource.MappedGuess).ToList())
+                foreach (var (toggle, _) in s2.Toggles.Where(t => t.Value.Source == StateSource.OptimisticWrite).ToList())
                 {
                     // A toggle that was absent before the command is removed rather than left as a
                     // guess.
@@ -846,7 +846,7 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
             }
             // The message falls back to the status name when the result carries no detail, as with
             // Cancelled.
-            return s2 with { LastError = new DeviceError(result.Detail ?? result.Status.ToString(), result.Status, Now, null) };
+            return s2 with { LastError = new DeviceError(result.Detail ?? result.Status.ToString(), result.Status, Now) };
         });
         Logger.LogInformation("Command {Name} -> {Result}", name, result);
         return result;
@@ -882,9 +882,8 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
         {
             await QueryAsync(CommandIds.WearState, WearStateQuery, ct, ProbeTimeout).ConfigureAwait(false);
         }
-        // On refresh, the device list is re-queried only when the store holds a list from a source
-        // other than Capability.
-        if (Model.DualConnect && (!confirmedOnly || Store.Current.SourceDevices?.Source is not (null or StateSource.Capability)))
+        // On refresh, the device list is re-queried only when the store already holds one.
+        if (Model.DualConnect && (!confirmedOnly || Store.Current.SourceDevices?.Source is not null))
         {
             await QueryAsync(CommandIds.SourceDevice, DeviceListQuery, ct, ProbeTimeout).ConfigureAwait(false);
         }
@@ -957,13 +956,13 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
     /// </summary>
     public override Task<CommandResult> SetHeadMotionTypeAsync(int type, CancellationToken cancellationToken = default)
     {
-        if (!Profile.Toggles.Contains(DeviceToggle.NodToAnswerCalls) || type is not (0 or 1))
+        if (!Profile.Toggles.Contains(DeviceToggle.HeadGestures) || type is not (0 or 1))
         {
             return Task.FromResult(NotSupported("Head gestures"));
         }
         var nod = type == 0 ? (byte)0x01 : (byte)0x02;
         var shake = type == 0 ? (byte)0x02 : (byte)0x01;
-        var query = FeatureFor(DeviceToggle.NodToAnswerCalls)!.Query;
+        var query = FeatureFor(DeviceToggle.HeadGestures)!.Query;
         return SerializedAsync(async ct =>
         {
             foreach (var (field, value) in new[] { ((byte)0x03, nod), ((byte)0x04, shake) })
@@ -1099,7 +1098,7 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
     }
 
     /// <summary>
-    /// Field 2 of feature 0x18 must be one byte. The values 0, 1 and 2 map to Off, FixedSpace and
+    /// Field 2 of feature 0x18 must be one byte. The values 0, 1 and 2 map to Off, Fixed and
     /// HeadTracking, and anything else yields null.
     /// </summary>
     internal static SpatialAudioMode? ParseSpatial(ReadOnlySpan<byte> payload)
@@ -1108,7 +1107,7 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
         return fields is { } f && f.TryGetValue(0x02, out var value) && value is [var v] ? v switch
         {
             0x00 => SpatialAudioMode.Off,
-            0x01 => SpatialAudioMode.FixedSpace,
+            0x01 => SpatialAudioMode.Fixed,
             0x02 => SpatialAudioMode.HeadTracking,
             _ => null,
         } : null;
@@ -1175,7 +1174,7 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
             {
                 SpatialAudioMode.Off => (byte)0x00,
                 SpatialAudioMode.HeadTracking => (byte)0x02,
-                SpatialAudioMode.FixedSpace => (byte)0x01,
+                SpatialAudioMode.Fixed => (byte)0x01,
                 _ => (byte)0xFF,
             };
             // Modes outside the three mapped values are refused before anything is written.
@@ -1185,7 +1184,7 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
             }
             if (!await WriteAsync(_codec.Encode(CommandIds.SmartFeature, FeatureWrite(0x18, 0x02, value)), ct).ConfigureAwait(false))
             {
-                return new CommandResult(CommandStatus.ConnectionLost, null);
+                return new CommandResult(CommandStatus.NotConnected, null);
             }
             // The reference app queries after a short delay, to give the headset time to switch modes.
             await Task.Delay(ReadBackDelay, Context.Time, ct).ConfigureAwait(false);
@@ -1198,17 +1197,17 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
             }
             var reported = frame is { } f ? ParseSpatial(f.Payload) : (SpatialAudioMode?)null;
             // A successful read-back that reports a different mode, or no parseable mode at all,
-            // is a DeviceError.
+            // is Rejected.
             var result = status is CommandStatus.Success
-                ? (reported == mode ? CommandResult.Ok : new CommandResult(CommandStatus.DeviceError, "The device did not confirm the requested spatial mode."))
+                ? (reported == mode ? CommandResult.Ok : new CommandResult(CommandStatus.Rejected, "The device did not confirm the requested spatial mode."))
                 : new CommandResult(status, null);
             if (reported is not null)
             {
                 // The reported mode is stored either way, marked Confirmed only when it matched
                 // the request.
-                ApplySpatial(frame!.Value.Payload, result.IsSuccess ? StateSource.Confirmed : StateSource.Device);
+                ApplySpatial(frame!.Value.Payload, result.IsSuccess ? StateSource.WriteConfirmed : StateSource.Read);
             }
-            if (result.Status is CommandStatus.DeviceError)
+            if (result.Status is CommandStatus.Rejected)
             {
                 // The device has proved this firmware family does not report this mode back.
                 // Stop offering a control that can never be confirmed; connecting again re-probes it.
@@ -1218,7 +1217,7 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
                 Store.TryUpdate(DeviceId, s => s with { Profile = Profile });
             }
             // LastError is cleared on success and set on any failure.
-            Store.TryUpdate(DeviceId, state => state with { LastError = result.IsSuccess ? null : new DeviceError(result.Detail ?? result.Status.ToString(), result.Status, Now, null) });
+            Store.TryUpdate(DeviceId, state => state with { LastError = result.IsSuccess ? null : new DeviceError(result.Detail ?? result.Status.ToString(), result.Status, Now) });
             return result;
         }, cancellationToken);
 

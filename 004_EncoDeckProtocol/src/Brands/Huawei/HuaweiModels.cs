@@ -52,7 +52,7 @@ public static class HuaweiModels
     /// One array instance shared by every model that assigns SpatialModes below.
     /// </summary>
     private static readonly SpatialAudioMode[] AllSpatialModes =
-        [SpatialAudioMode.Off, SpatialAudioMode.Small, SpatialAudioMode.Large];
+        [SpatialAudioMode.Off, SpatialAudioMode.Fixed, SpatialAudioMode.HeadTracking];
 
     /// <summary>
     /// Builds the resource key from the suffix, e.g. Eq(2, "bass", "Bass boost", "Bass") gives the
@@ -150,23 +150,23 @@ public static class HuaweiModels
         bool shortAlias = true,
         string[]? extraAliases = null) =>
         new(
-            Id: id,
-            Name: name,
+            ModelId: id,
+            DisplayName: name,
             Aliases: shortAlias
                 ? [name, name["HUAWEI ".Length..], .. extraAliases ?? []]
                 : [name, .. extraAliases ?? []],
-            HasAnc: anc,
-            HasTransparency: transparency,
-            CanReadSettings: readback,
-            Levels: levels ?? [],
-            HasBattery: battery,
-            HasWearState: wear,
+            Anc: anc,
+            Transparency: transparency,
+            AncReadback: readback,
+            AncLevels: levels ?? [],
+            RfcommBattery: battery,
+            WearDetection: wear,
             EqPresets: eq ?? [],
-            HasLowLatency: lowLatency,
-            SupportsDualDevice: dual,
-            HasCase: hasCase,
+            LowLatency: lowLatency,
+            DualConnect: dual,
+            HasChargingCase: hasCase,
             TransparencySubMode: transparencySub,
-            SpeakerChannel: channel);
+            PreferredSppChannel: channel);
 
     /// <summary>
     /// Properties that M does not take (SmartFeatures, SpatialModes, TransparencyLevels, WearState)
@@ -277,21 +277,21 @@ public static class HuaweiModels
     /// Fallback for an unrecognised device name: battery only.
     /// </summary>
     public static HuaweiModel Generic { get; } = new(
-        Id: "huawei-generic",
-        Name: "HUAWEI earbuds",
+        ModelId: "huawei-generic",
+        DisplayName: "HUAWEI earbuds",
         Aliases: [],
-        HasAnc: false,
-        HasTransparency: false,
-        CanReadSettings: false,
-        Levels: [],
-        HasBattery: true,
-        HasWearState: false,
+        Anc: false,
+        Transparency: false,
+        AncReadback: false,
+        AncLevels: [],
+        RfcommBattery: true,
+        WearDetection: false,
         EqPresets: [],
-        HasLowLatency: false,
-        SupportsDualDevice: false,
-        HasCase: true,
+        LowLatency: false,
+        DualConnect: false,
+        HasChargingCase: true,
         TransparencySubMode: 255,
-        SpeakerChannel: 0,
+        PreferredSppChannel: 0,
         IsGeneric: true);
 
     /// <summary>
