@@ -9,9 +9,7 @@
  * requests and sorts their replies by kind.
  */
 using EncoDeck.Core.Capabilities;
-using EncoDeck.Core.Diagnostics;
 using EncoDeck.Core.Profiles;
-using EncoDeck.Core.Protocols;
 
 namespace EncoDeck.Protocol.Brands.Usb;
 
@@ -100,13 +98,13 @@ public static class BarracudaXSettingValues
     {
         var presets = new List<EqualizerPreset>();
         presets.AddRange(Presets.Select(p => new EqualizerPreset(
-            p.Id, p.Display, p.Legacy, CapabilitySupport.WriteReadVerified, false)));
+            p.Id, p.Display, p.Legacy, CapabilitySupport.Supported, false)));
         presets.AddRange(customBandsKnown
             ? Array.Empty<EqualizerPreset>()
             : new[]
             {
                 new EqualizerPreset("custom", "Custom", "UsbEq_Custom",
-                    CapabilitySupport.WriteReadVerified, false)
+                    CapabilitySupport.Supported, false)
             });
         return [.. presets];
     }
@@ -145,8 +143,8 @@ public static class BarracudaXSettingValues
     /// </summary>
     public static IReadOnlyList<RazerPaSetting> Offered { get; } =
     [
-        RazerPaSetting.EqPreset, RazerPaSetting.CustomEq, RazerPaSetting.DoNotDisturb,
-        RazerPaSetting.AutoOff
+        RazerPaSetting.Equalizer, RazerPaSetting.CustomEqualizer, RazerPaSetting.DoNotDisturb,
+        RazerPaSetting.AutoPowerOff
     ];
 
     /// <summary>Idle timeouts in minutes before the headset powers off.</summary>
@@ -302,15 +300,15 @@ public static class RazerPaSettings
     /// </summary>
     public static bool Supports(ushort product, RazerPaSetting setting) => product switch
     {
-        BarracudaX => setting is RazerPaSetting.EqPreset or RazerPaSetting.CustomEq or RazerPaSetting.DoNotDisturb or RazerPaSetting.AutoOff,
-        BlackSharkV2Pro => setting is RazerPaSetting.EqPreset or RazerPaSetting.Sidetone or RazerPaSetting.SidetoneLevel or RazerPaSetting.DoNotDisturb or RazerPaSetting.AutoOff,
+        BarracudaX => setting is RazerPaSetting.Equalizer or RazerPaSetting.CustomEqualizer or RazerPaSetting.DoNotDisturb or RazerPaSetting.AutoPowerOff,
+        BlackSharkV2Pro => setting is RazerPaSetting.Equalizer or RazerPaSetting.Sidetone or RazerPaSetting.SidetoneLevel or RazerPaSetting.DoNotDisturb or RazerPaSetting.AutoPowerOff,
         _ => false
     };
 
     public static bool IsValid(ushort product, RazerPaSetting setting, ReadOnlySpan<byte> values)
     {
         if (!Supports(product, setting)) return false;
-        if (setting == RazerPaSetting.CustomEq)
+        if (setting == RazerPaSetting.CustomEqualizer)
         {
             // A custom curve must be exactly ten raw band bytes of 0..10, the layout
             // BarracudaXSettingValues.Bands produces.
@@ -325,10 +323,10 @@ public static class RazerPaSettings
         return setting switch
         {
             RazerPaSetting.Sidetone or RazerPaSetting.DoNotDisturb => parameters <= 1,
-            _ when product == BarracudaX && setting == RazerPaSetting.EqPreset => parameters is 0 or >= 7 and <= 9 or 255,
-            _ when product == BarracudaX && setting == RazerPaSetting.AutoOff => parameters is 0 or 5 or 15 or 30 or 45 or 60,
-            _ when product == BlackSharkV2Pro && setting == RazerPaSetting.EqPreset => parameters is >= 250 and <= 254 or 255 or >= 7 and <= 9,
-            _ when product == BlackSharkV2Pro && setting == RazerPaSetting.AutoOff => parameters is >= 15 and <= 60 or 0,
+            _ when product == BarracudaX && setting == RazerPaSetting.Equalizer => parameters is 0 or >= 7 and <= 9 or 255,
+            _ when product == BarracudaX && setting == RazerPaSetting.AutoPowerOff => parameters is 0 or 5 or 15 or 30 or 45 or 60,
+            _ when product == BlackSharkV2Pro && setting == RazerPaSetting.Equalizer => parameters is >= 250 and <= 254 or 255 or >= 7 and <= 9,
+            _ when product == BlackSharkV2Pro && setting == RazerPaSetting.AutoPowerOff => parameters is >= 15 and <= 60 or 0,
             _ when product == BlackSharkV2Pro && setting == RazerPaSetting.SidetoneLevel => parameters is >= 1 and <= 10,
             _ => false
         };
@@ -415,4 +413,100 @@ public static class RazerPaSettings
     public static bool IsSetReply(ReadOnlySpan<byte> frame, RazerPaSetting setting) =>
         frame.Length >= 12 && frame[0] == 'P' && frame[1] == 'I' && frame[2] == 8 &&
         frame[10] == (byte)((byte)setting | 0x80);
+}
+
+/// <summary>
+/// Razer "PA" setting ids; the value is the setting byte on the wire (a write sets bit 7).
+/// Equalizer (preset register 13) and CustomEqualizer (ten-band register 15) are the documented
+/// ones; the others are the README's listed choices.
+/// </summary>
+public enum RazerPaSetting : byte
+{
+    Equalizer = 0x0D,
+    CustomEqualizer = 0x0F,
+    DoNotDisturb = 0x10,
+    AutoPowerOff = 0x11,
+    Sidetone = 0x12,
+    SidetoneLevel = 0x13
+}
+
+/// <summary>
+/// Barracuda X receiver framing, with no device I/O. A request is a "PA" frame: 'P', 'A', group,
+/// sequence, body length and body. Group 8 queries a value with the body command, 0, 0; group 14
+/// sets a route or mode with the body command, 1 or 0 (E1 selects the headset route, E0 reports
+/// the route, E3 the wireless link, 21 the battery and 2A the charging cable). The original
+/// receiver takes the frame in report 1 as 1, 0x80, frame length, frame; the replacement receiver
+/// (product 0x0550) takes the YS tech report 2 as 2, frame length, frame; both are zero padded to
+/// 64 bytes, the same two layouts BarracudaXDecoder reads back. Replies are "PI" frames cut out by
+/// that decoder: an acknowledgement is a bare 10-byte header echoing the sequence at byte 3, and
+/// a value reply carries the command at byte 10, 1 at byte 11, the value count at 12 and the
+/// values from 13, as RazerPaSettings.Values reads them.
+/// </summary>
+public static class BarracudaXProtocol
+{
+    public const ushort VendorId = 0x1532;
+    public const ushort UsagePage = 0xFF00;
+    public const ushort Usage = 0x0001;
+    public const int ReportLength = 64;
+
+    private const byte QueryGroup = 8;
+    private const byte RouteGroup = 14;
+    public const byte RouteCommand = 0xE0;
+    public const byte SelectRouteCommand = 0xE1;
+    public const byte LinkCommand = 0xE3;
+
+    /// <summary>The receiver this file documents is Razer's 0x0550.</summary>
+    public static bool IsReceiver(ushort vendor, ushort product) =>
+        vendor == VendorId && product == RazerPaSettings.BarracudaX;
+
+    /// <summary>Only the receiver's vendor collection, page 0xFF00 usage 1, carries the protocol.</summary>
+    public static bool IsCollection(ushort vendor, ushort product, ushort page, ushort usage) =>
+        IsReceiver(vendor, product) && page == UsagePage && usage == Usage;
+
+    /// <summary>Report 1 with 0x40, 1; the receiver answers a report starting 1, 0x40, 1, 1.</summary>
+    public static byte[] Handshake() => Pad([1, 0x40, 1]);
+
+    public static byte[] Query(byte sequence, byte command) => Original(Pa(QueryGroup, sequence, [command, 0, 0]));
+
+    public static byte[] Query(byte sequence, byte command, bool remote) =>
+        Original(Pa(RouteGroup, sequence, [command, (byte)(remote ? 1 : 0)]));
+
+    public static byte[] ReplacementQuery(byte sequence, byte command) => YsTech(Pa(QueryGroup, sequence, [command, 0, 0]));
+
+    public static byte[] ReplacementQuery(byte sequence, byte command, bool remote) =>
+        YsTech(Pa(RouteGroup, sequence, [command, (byte)(remote ? 1 : 0)]));
+
+    /// <summary>The replacement receiver's report: 2, frame length, frame, zero padding.</summary>
+    public static byte[] YsTech(byte[] frame) => Pad([2, (byte)frame.Length, .. frame]);
+
+    public static bool IsAck(ReadOnlySpan<byte> frame, byte sequence) =>
+        frame.Length == 10 && IsPi(frame) && frame[3] == sequence && frame[8] == 0 && frame[9] == 0;
+
+    /// <summary>The first value of a reply to the command, or null for any other frame.</summary>
+    public static int? Value(ReadOnlySpan<byte> frame, byte command) =>
+        frame.Length >= 14 && IsPi(frame) && frame[10] == command && frame[11] == 1 && frame[12] >= 1 &&
+        frame.Length >= 13 + frame[12]
+            ? frame[13]
+            : null;
+
+    /// <summary>Link reply: 1 is up, 0 is down; other values give null.</summary>
+    public static bool? Link(ReadOnlySpan<byte> frame) => Value(frame, LinkCommand) is { } v and <= 1 ? v == 1 : null;
+
+    /// <summary>Route reply: 0 is the receiver's local route.</summary>
+    public static int? Route(ReadOnlySpan<byte> frame) => Value(frame, RouteCommand);
+
+    private static bool IsPi(ReadOnlySpan<byte> frame) => frame[0] == (byte)'P' && frame[1] == (byte)'I';
+
+    private static byte[] Pa(byte group, byte sequence, byte[] body) =>
+        [(byte)'P', (byte)'A', group, sequence, (byte)body.Length, .. body];
+
+    private static byte[] Original(byte[] frame) => Pad([1, 0x80, (byte)frame.Length, .. frame]);
+
+    private static byte[] Pad(byte[] prefix)
+    {
+        if (prefix.Length > ReportLength) throw new ArgumentOutOfRangeException(nameof(prefix));
+        var report = new byte[ReportLength];
+        prefix.CopyTo(report, 0);
+        return report;
+    }
 }

@@ -20,7 +20,7 @@ public sealed class UsbHeadsetProfile(string brand, string model, string name, s
   public string ModelId => brand + "-usb-" + model;
   public string DisplayName => name;
   public string ImageKey => ModelId;
-  public DeviceForm Form => DeviceForm.Headset;
+  public DeviceForm Form => DeviceForm.Headphones;
 
   public UsbHeadsetProfile WithBattery(bool ready) => new(brand, model, name, aliases, ready, settings);
 
@@ -39,15 +39,15 @@ public sealed class UsbHeadsetProfile(string brand, string model, string name, s
     Offers(RazerPaSetting.DoNotDisturb) ? [DeviceToggle.DoNotDisturb] : Array.Empty<DeviceToggle>();
 
   public IReadOnlyList<int> AutoPowerOffMinutes =>
-    Offers(RazerPaSetting.AutoOff) ? BarracudaXSettingValues.AutoOffMinutes : Array.Empty<int>();
+    Offers(RazerPaSetting.AutoPowerOff) ? BarracudaXSettingValues.AutoOffMinutes : Array.Empty<int>();
 
   public IDeviceCapabilities Capabilities {
     get {
-      var builder = DeviceCapabilities.CreateBuilder().Set(DeviceCapability.Battery, batteryReady ? CapabilitySupport.Supported : CapabilitySupport.Unsupported, "Read-only standard HID percentage, or a documented query gated by exact receiver VID/PID and HID collection. No lighting or firmware writes.");
-      if (Offers(RazerPaSetting.EqPreset)) builder.Set(DeviceCapability.EqualizerPreset, CapabilitySupport.Supported, "Barracuda X preset register 13, written only with read-back confirmation.");
+      var builder = DeviceCapabilities.CreateBuilder().Set(DeviceCapability.BatteryLevel, batteryReady ? CapabilitySupport.Supported : CapabilitySupport.Unsupported, "Read-only standard HID percentage, or a documented query gated by exact receiver VID/PID and HID collection. No lighting or firmware writes.");
+      if (Offers(RazerPaSetting.Equalizer)) builder.Set(DeviceCapability.Equalizer, CapabilitySupport.Supported, "Barracuda X preset register 13, written only with read-back confirmation.");
       // Custom bands are reported only together with presets, so CustomEq on its own adds no
       // capability.
-      if (Offers(RazerPaSetting.EqPreset) && Offers(RazerPaSetting.CustomEq)) builder.Set(DeviceCapability.CustomEqualizer, CapabilitySupport.Supported, "Barracuda X ten-band register 15, written only with read-back confirmation.");
+      if (Offers(RazerPaSetting.Equalizer) && Offers(RazerPaSetting.CustomEqualizer)) builder.Set(DeviceCapability.CustomEqualizer, CapabilitySupport.Supported, "Barracuda X ten-band register 15, written only with read-back confirmation.");
       return builder.Build();
     }
   }
@@ -55,7 +55,7 @@ public sealed class UsbHeadsetProfile(string brand, string model, string name, s
   public IReadOnlyList<NoiseControlOption> NoiseControlOptions => Array.Empty<NoiseControlOption>();
 
   public IReadOnlyList<EqualizerPreset> EqualizerPresets =>
-    Offers(RazerPaSetting.EqPreset) ? BarracudaXSettingValues.EqualizerPresets(Offers(RazerPaSetting.CustomEq)) : Array.Empty<EqualizerPreset>();
+    Offers(RazerPaSetting.Equalizer) ? BarracudaXSettingValues.EqualizerPresets(Offers(RazerPaSetting.CustomEqualizer)) : Array.Empty<EqualizerPreset>();
 
   public IReadOnlyList<Guid> ControlServiceUuids => Array.Empty<Guid>();
 
@@ -67,7 +67,7 @@ public sealed class UsbHeadsetProfile(string brand, string model, string name, s
   /// from that name.
   /// </summary>
   public int MatchScore(DeviceIdentity identity) {
-    if (identity.Transport != DeviceTransport.UsbHid) return 0;
+    if (identity.Transport != DeviceTransport.Usb) return 0;
     return new[] { name }.Concat(aliases)
       .Where(n => Regex.IsMatch(identity.Name, "(?<![\\p{L}\\p{N}])" + Regex.Escape(n).Replace("\\ ", "[\\s_-]*") + "(?![\\p{L}\\p{N}])(?![\\s_-]+(?:Pro|Max|Plus|X|Chroma|Turbo|Lite|Ultra|HyperSpeed)\\b)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))
       .Select(n => 110 + n.Length)

@@ -29,7 +29,7 @@ public static class UsbVendorBatteryProtocol
         (0x1038, 0x22A1) => new("steelseries-usb-arctis-nova-7", UsbQueryKind.Request, 0xFFC0, [0x0001], 0x00, null),
         (0x35BB, 0xA226) => new("edifier-usb-g3-max", UsbQueryKind.Request, null, null, 0xD0),
         (0x0ECB, 0x2088) => new("jbl-usb-quantum-910", UsbQueryKind.Passive, 0xFF13, [0x0001], 0x00),
-        (0x046D, 0x0AF7) => new("logitech-usb-g-pro-x-2", UsbQueryKind.Centurion, 0xFFA0, [0x0001], 0x51),
+        (0x046D, 0x0AF7) => new("logitech-usb-g-pro-x-2", UsbQueryKind.LogitechCenturion, 0xFFA0, [0x0001], 0x51),
         _ => null
     };
     public static string? Model(ushort vendor, ushort product) => Find(vendor, product)?.Model;
@@ -243,4 +243,18 @@ public static class UsbVendorBatteryProtocol
     /// Length defaults to 64 and is null only for the Arctis entry.
     /// </summary>
     private sealed record Spec(string Model, UsbQueryKind Kind, ushort? Page, ushort[] Usages, byte ReportId, int? Length = 64);
+}
+
+/// <summary>
+/// How a receiver's battery is read: a request/response pair per UsbRequest, a feature report,
+/// a Razer PA query with remote mode, reports the receiver pushes on its own, or the Logitech
+/// Centurion feature exchange.
+/// </summary>
+public enum UsbQueryKind
+{
+    Request,
+    Feature,
+    PaRemote,
+    Passive,
+    LogitechCenturion
 }

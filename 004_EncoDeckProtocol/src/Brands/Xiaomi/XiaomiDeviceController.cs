@@ -124,7 +124,7 @@ internal sealed class XiaomiDeviceController(
     {
         bool info = await ReadTargetInfoAsync(cancellationToken).ConfigureAwait(false);
         await ReadFeaturesAsync(discover: false, cancellationToken).ConfigureAwait(false);
-        return info ? CommandResult.Ok : new CommandResult(CommandStatus.TimedOut, "The earbuds did not answer the device-info query.");
+        return info ? CommandResult.Ok : new CommandResult(CommandStatus.Timeout, "The earbuds did not answer the device-info query.");
     }
 
     /// <summary>
@@ -284,8 +284,8 @@ internal sealed class XiaomiDeviceController(
                         XiaomiProtocol.DecodeBattery(value[0]),
                         XiaomiProtocol.DecodeBattery(value[1]),
                         XiaomiProtocol.DecodeBattery(value[2]),
-                        now, StateSource.DeviceReport),
-                    LastUpdateSource = StateSource.DeviceReport,
+                        now, StateSource.Event),
+                    LastUpdateSource = StateSource.Event,
                 });
             }
         }
@@ -472,7 +472,7 @@ internal sealed class XiaomiDeviceController(
         foreach (var (id, value) in values)
         {
             bool reported = frame.OpCode == XiaomiProtocol.ConfigChangedOpCode;
-            ApplyConfig(id, value, reported ? StateSource.DeviceReport : StateSource.Read);
+            ApplyConfig(id, value, reported ? StateSource.Event : StateSource.Read);
         }
     }
 
@@ -536,15 +536,15 @@ internal sealed class XiaomiDeviceController(
                     // changes and the rest stay as they were.
                     return next with { Toggles = s.Toggles.SetItem(DeviceToggle.GamingMode, Observed.From(value[0] == 1, Now, source)) };
                 case XiaomiProtocol.DualConnectionId:
-                    return next with { Toggles = s.Toggles.SetItem(DeviceToggle.DualConnection, Observed.From(value[0] == 1, Now, source)) };
+                    return next with { Toggles = s.Toggles.SetItem(DeviceToggle.DualDeviceConnection, Observed.From(value[0] == 1, Now, source)) };
                 case XiaomiProtocol.WearDetectionId:
-                    return next with { Toggles = s.Toggles.SetItem(DeviceToggle.AutoPlayPause, Observed.From(value[0] == 1, Now, source)) };
+                    return next with { Toggles = s.Toggles.SetItem(DeviceToggle.InEarDetection, Observed.From(value[0] == 1, Now, source)) };
                 case XiaomiProtocol.SpatialAudioId:
                     return next with
                     {
                         Spatial = Observed.From(
                             (value[0] & 0x01) == 0 ? SpatialAudioMode.Off
-                            : (value[0] & 0x08) != 0 ? SpatialAudioMode.TrackFollowing
+                            : (value[0] & 0x08) != 0 ? SpatialAudioMode.HeadTracking
                             : SpatialAudioMode.Fixed,
                             Now, source),
                     };
@@ -585,14 +585,14 @@ internal sealed class XiaomiDeviceController(
         }
         if (option is null)
             return state;
-        var mode = option[0] switch { 0x01 => NoiseControlMode.On, 0x02 => NoiseControlMode.Transparency, _ => NoiseControlMode.Off };
-        if (mode == NoiseControlMode.On && adaptive is [1] && _profile.HasAdaptiveAnc)
+        var mode = option[0] switch { 0x01 => NoiseControlMode.NoiseCancellation, 0x02 => NoiseControlMode.Transparency, _ => NoiseControlMode.Off };
+        if (mode == NoiseControlMode.NoiseCancellation && adaptive is [1] && _profile.HasAdaptiveAnc)
             // The adaptive switch on top of ANC means adaptive, not the bare level.
-            return state with { NoiseControl = Observed.From<NoiseControlState>(new(NoiseControlMode.AdaptiveAnc, null), Now, source) };
+            return state with { NoiseControl = Observed.From<NoiseControlState>(new(NoiseControlMode.Adaptive, null), Now, source) };
         // Both Off and Transparency get the "ambient" prefix. For example, [1, 5] gives "nc-5" and
         // [2, 3] gives "ambient-3". The level stays null unless the profile lists that exact
         // option for the mode.
-        string? level = $"{(mode == NoiseControlMode.On ? "nc" : "ambient")}-{option[1]}";
+        string? level = $"{(mode == NoiseControlMode.NoiseCancellation ? "nc" : "ambient")}-{option[1]}";
         string? selected = _profile.NoiseControlOptions.Any(o => o.Mode == mode && o.LevelId == level) ? level : null;
         return state with { NoiseControl = Observed.From(new NoiseControlState(mode, selected), Now, source) };
     }
@@ -689,7 +689,7 @@ internal sealed class XiaomiDeviceController(
         if (Closed.IsCompleted)
             return new CommandResult(CommandStatus.NotConnected);
         return response is { Status: not XiaomiStatus.OK } failed
-            ? new CommandResult(CommandStatus.DeviceRefused, $"The earbuds refused the setting (status {failed.Status}).")
+            ? new CommandResult(CommandStatus.Rejected, $"The earbuds refused the setting (status {failed.Status}).")
             : null; // null means nothing was refused in time — the readback decides success
     }
 
@@ -716,13 +716,13 @@ internal sealed class XiaomiDeviceController(
             // would make the result meaningless for this controller.
             if (Store.Current.Device?.DeviceId != DeviceId)
                 return CommandResult.NotConnected;
-            result = actual is null ? new CommandResult(CommandStatus.TimedOut, "No fresh readback after write.")
+            result = actual is null ? new CommandResult(CommandStatus.Timeout, "No fresh readback after write.")
                 : matches(actual) ? CommandResult.Ok
-                : new CommandResult(CommandStatus.DeviceRefused, "The device kept a different value.");
+                : new CommandResult(CommandStatus.Rejected, "The device kept a different value.");
             // A readback that kept a different value is stored as a plain Read, so the state shows
             // what the device actually holds.
             if (actual is not null)
-                ApplyConfig(id, actual, result.IsSuccess ? StateSource.Verified : StateSource.Read);
+                ApplyConfig(id, actual, result.IsSuccess ? StateSource.WriteConfirmed : StateSource.Read);
         }
         Report(result);
         return result;
@@ -735,9 +735,11 @@ internal sealed class XiaomiDeviceController(
     private void Report(CommandResult result) =>
         Store.TryUpdate(DeviceId, s =>
         {
-            var next = s with { };
-            next.LastError = result.IsSuccess ? null
-                : new DeviceError(result.Detail ?? result.Status.ToString(), result.Status, Now);
+            var next = s with
+            {
+                LastError = result.IsSuccess ? null
+                    : new DeviceError(result.Detail ?? result.Status.ToString(), result.Status, Now),
+            };
             return next;
         });
 
@@ -777,11 +779,11 @@ internal sealed class XiaomiDeviceController(
         {
             DeviceToggle.GamingMode when _profile.HasGamingMode
                 => await WriteConfirmedAsync(XiaomiProtocol.GamingModeId, [(byte)(enabled ? 1 : 0)], ct).ConfigureAwait(false),
-            DeviceToggle.AutoPlayPause
+            DeviceToggle.InEarDetection
                 => await WriteConfirmedAsync(XiaomiProtocol.WearDetectionId, [(byte)(enabled ? 1 : 0)], ct).ConfigureAwait(false),
             DeviceToggle.AutomaticEarbudSwitching
                 => await SetWearDetectionCoreAsync(enabled, ct).ConfigureAwait(false),
-            DeviceToggle.DualConnection
+            DeviceToggle.DualDeviceConnection
                 => await WriteConfirmedAsync(XiaomiProtocol.DualConnectionId, [(byte)(enabled ? 1 : 0)], ct).ConfigureAwait(false),
             _ => NotSupported(toggle.ToString()),
         }, cancellationToken);
@@ -801,14 +803,14 @@ internal sealed class XiaomiDeviceController(
             bool? actual = await ReadWearDetectionAsync(RequestTimeout, ct).ConfigureAwait(false);
             if (Store.Current.Device?.DeviceId != DeviceId)
                 return CommandResult.NotConnected;
-            result = actual is null ? new CommandResult(CommandStatus.TimedOut, "No fresh readback after write.")
+            result = actual is null ? new CommandResult(CommandStatus.Timeout, "No fresh readback after write.")
                 : actual == enabled ? CommandResult.Ok
-                : new CommandResult(CommandStatus.DeviceRefused, "The device kept a different value.");
+                : new CommandResult(CommandStatus.Rejected, "The device kept a different value.");
             if (result.IsSuccess)
                 Store.TryUpdate(DeviceId, s => s with
                 {
-                    Toggles = s.Toggles.SetItem(DeviceToggle.AutomaticEarbudSwitching, Observed.From(enabled, Now, StateSource.Verified)),
-                    LastUpdateSource = StateSource.Verified,
+                    Toggles = s.Toggles.SetItem(DeviceToggle.AutomaticEarbudSwitching, Observed.From(enabled, Now, StateSource.WriteConfirmed)),
+                    LastUpdateSource = StateSource.WriteConfirmed,
                 });
         }
         Report(result);
@@ -827,10 +829,10 @@ internal sealed class XiaomiDeviceController(
             // level fallback depend on it.
             byte[]? current = await ReadValueAsync(XiaomiProtocol.NoiseControlId, ct).ConfigureAwait(false);
             if (current is not { Length: 2 })
-                return new CommandResult(CommandStatus.TimedOut);
+                return new CommandResult(CommandStatus.Timeout);
 
             // Adaptive ANC is the adaptive switch on top of ANC, so the buds are put into ANC first.
-            if (target.Mode == NoiseControlMode.AdaptiveAnc)
+            if (target.Mode == NoiseControlMode.Adaptive)
             {
                 // Keeps the current level while switching to ANC, so only the mode changes before
                 // the adaptive switch is set.
@@ -845,7 +847,7 @@ internal sealed class XiaomiDeviceController(
 
             byte mode = target.Mode switch
             {
-                NoiseControlMode.On => XiaomiProtocol.NoiseControlOn,
+                NoiseControlMode.NoiseCancellation => XiaomiProtocol.NoiseControlOn,
                 NoiseControlMode.Transparency => XiaomiProtocol.NoiseControlTransparency,
                 _ => XiaomiProtocol.NoiseControlOff,
             };
@@ -919,7 +921,7 @@ internal sealed class XiaomiDeviceController(
             // the request is checked against.
             byte[]? current = await ReadValueAsync(XiaomiProtocol.CustomEqualizerId, ct).ConfigureAwait(false);
             if (current is null || !XiaomiCustomCurve.TryParse(current, out var parsed))
-                return new CommandResult(CommandStatus.TimedOut, "The custom EQ could not be read.");
+                return new CommandResult(CommandStatus.Timeout, "The custom EQ could not be read.");
             // Band count and frequencies are fixed by the device's own curve — never assumed (spec 4.5):
             // only gains within its declared range change.
             if (preset.Name != parsed.Name)
@@ -941,7 +943,7 @@ internal sealed class XiaomiDeviceController(
         SpatialAudioMode mode, CancellationToken cancellationToken = default)
         => SerializedAsync(async ct =>
         {
-            if (mode is not (SpatialAudioMode.Off or SpatialAudioMode.Fixed or SpatialAudioMode.TrackFollowing))
+            if (mode is not (SpatialAudioMode.Off or SpatialAudioMode.Fixed or SpatialAudioMode.HeadTracking))
                 return NotSupported("Spatial mode");
             // The state bits are undocumented — a fresh read keeps what the device last said and
             // varies only the bits understood.
@@ -953,7 +955,7 @@ internal sealed class XiaomiDeviceController(
             byte value = (byte)(current[0] & ~0b1001);
             if (mode != SpatialAudioMode.Off)
                 value |= 0b0001;
-            if (mode == SpatialAudioMode.TrackFollowing)
+            if (mode == SpatialAudioMode.HeadTracking)
                 value |= 0b1000;
             return await WriteConfirmedAsync(XiaomiProtocol.SpatialAudioId, [value], ct).ConfigureAwait(false);
         }, cancellationToken);
@@ -978,7 +980,7 @@ internal sealed class XiaomiDeviceController(
         {
             // Only touch gestures on the left or right bud qualify, and only for an action kind
             // and function the gesture tables allow for this model.
-            if (!_profile.HasGestures || assignment.Button != KeyButton.Touch || assignment.Side is not (EarSide.Left or EarSide.Right)
+            if (!_profile.HasGestures || assignment.Button != 0 || assignment.Side is not (EarSide.Left or EarSide.Right)
                 || XiaomiGestures.KindOf(assignment.Action) is not { } kind
                 || !XiaomiGestures.Functions(assignment.Action, _profile.HasNoiseControl).Contains(assignment.Function))
             {
@@ -986,7 +988,7 @@ internal sealed class XiaomiDeviceController(
             }
             byte[]? current = await ReadValueAsync(XiaomiProtocol.GesturesId, ct).ConfigureAwait(false);
             if (current is null || !XiaomiGestures.TryParse(current, out var assignments))
-                return new CommandResult(CommandStatus.TimedOut, "The gestures could not be read.");
+                return new CommandResult(CommandStatus.Timeout, "The gestures could not be read.");
             // The buds' current gesture table decides which kinds can be written. A kind the buds
             // do not report is refused before any write.
             if (!assignments.ContainsKey(kind))
@@ -1013,9 +1015,9 @@ internal sealed class XiaomiDeviceController(
                 // Physically worn earbuds refuse a finding sound (spec 4.6) — checked just before ringing.
                 byte[]? worn = await ReadValueAsync(XiaomiProtocol.WearDetectionStatusId, ct).ConfigureAwait(false);
                 if (worn is not { Length: 1 } || worn[0] > 0x0F)
-                    result = new CommandResult(CommandStatus.TimedOut, "The wear state could not be read.");
+                    result = new CommandResult(CommandStatus.Timeout, "The wear state could not be read.");
                 else if ((worn[0] & 0x0C) != 0)
-                    result = new CommandResult(CommandStatus.DeviceRefused, "find-worn");
+                    result = new CommandResult(CommandStatus.Rejected, "find-worn");
             }
             // Sent directly instead of through WriteConfirmedAsync, because there is no readback
             // for ringing. The ack alone decides, and a missing ack means NotConnected or TimedOut
@@ -1024,8 +1026,8 @@ internal sealed class XiaomiDeviceController(
                     XiaomiProtocol.Flags, XiaomiProtocol.ConfigWriteStandardOpCode, NextSequence(),
                     XiaomiConfigCodec.WritePayload(XiaomiProtocol.FindEarbudsId, [(byte)(ring ? 1 : 0), 0x03])),
                     f => f.OpCode == XiaomiProtocol.ConfigWriteStandardOpCode, RequestTimeout, ct).ConfigureAwait(false) is not { } response
-                ? new CommandResult(Closed.IsCompleted ? CommandStatus.NotConnected : CommandStatus.TimedOut, "The earbuds did not acknowledge.")
-                : response.Status != XiaomiStatus.OK ? new CommandResult(CommandStatus.DeviceRefused, $"The earbuds refused (status {response.Status}).")
+                ? new CommandResult(Closed.IsCompleted ? CommandStatus.NotConnected : CommandStatus.Timeout, "The earbuds did not acknowledge.")
+                : response.Status != XiaomiStatus.OK ? new CommandResult(CommandStatus.Rejected, $"The earbuds refused (status {response.Status}).")
                 : CommandResult.Ok;
             // A successful ring sets the flag to true and a successful stop sets it to false. A
             // failed ring sets it to false, while a failed stop leaves it as it was.

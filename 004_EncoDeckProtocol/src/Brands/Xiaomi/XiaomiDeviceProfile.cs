@@ -14,7 +14,6 @@ using EncoDeck.Core.Commands;
 using EncoDeck.Core.Devices;
 using EncoDeck.Core.Profiles;
 using EncoDeck.Core.State;
-using EncoDeck.Protocol.Brands.Generic;
 using EncoDeck.Protocol.Transport;
 
 namespace EncoDeck.Protocol.Brands.Xiaomi;
@@ -51,7 +50,7 @@ public sealed partial class XiaomiDeviceProfile : IControllableProfile, IDeviceP
                                 bool gamingMode, XiaomiModelFeatures? model = null,
                                 XiaomiCommunityModel? community = null, IReadOnlySet<ushort>? confirmed = null)
     {
-        CapabilitySupport S(bool on) => on ? CapabilitySupport.Enabled : CapabilitySupport.Unknown;
+        CapabilitySupport S(bool on) => on ? CapabilitySupport.Supported : CapabilitySupport.Unknown;
         _score = score;
         ModelId = modelId;
         DisplayName = displayName;
@@ -62,29 +61,29 @@ public sealed partial class XiaomiDeviceProfile : IControllableProfile, IDeviceP
         // Configs the device itself reported answering, whatever the model.
         _confirmed = confirmed ?? new HashSet<ushort>();
         var builder = DeviceCapabilities.CreateBuilder()
-            .Set(DeviceCapability.AnyAmbienceMode, CapabilitySupport.Enabled,
+            .Set(DeviceCapability.BatteryLevel, CapabilitySupport.Supported,
                  "Device-info record 7: left, right, case (community captures).")
-            .Set(DeviceCapability.AnyAmbienceLevel, CapabilitySupport.Enabled, "Bit 7 of each battery byte (community captures).")
-            .Set(DeviceCapability.NoiseControlMode, S(HasNoiseControl),
+            .Set(DeviceCapability.ChargingStatus, CapabilitySupport.Supported, "Bit 7 of each battery byte (community captures).")
+            .Set(DeviceCapability.NoiseCancellation, S(HasNoiseControl),
                  "Config 11 readback on a model with noise control; the firmware also answers on models without ANC.")
-            .Set(DeviceCapability.NoiseControlLevel, S(HasNoiseControl && (_model?.NoiseLevels.Length ?? 0) > 0),
+            .Set(DeviceCapability.NoiseCancellationLevel, S(HasNoiseControl && (_model?.NoiseLevels.Length ?? 0) > 0),
                  "Levels from the regional product catalogs.")
-            .Set(DeviceCapability.AdaptiveNoiseControl, S(HasAdaptiveAnc), $"Config 37 (adaptive noise cancellation) readback. {ProtocolNote}")
+            .Set(DeviceCapability.AdaptiveNoiseCancellation, S(HasAdaptiveAnc), $"Config 37 (adaptive noise cancellation) readback. {ProtocolNote}")
             .Set(DeviceCapability.Equalizer, S(HasEqualizer), "Catalog EQ preset list and config 7 readback.")
             .Set(DeviceCapability.CustomEqualizer, S(HasCustomEqualizer), $"Config 55 custom curve readback. {ProtocolNote}")
-            .Set(DeviceCapability.MultipointConnection, S(HasConfig(4)), "Config 4, confirmed by live response.")
-            .Set(DeviceCapability.AutoPlayPause, S(HasConfig(29)), "Config 29 bit 0.")
-            .Set(DeviceCapability.AutoAnswerCall, S(HasConfig(29)), "Config 29 bit 3.")
-            .Set(DeviceCapability.VoicePromptLanguage, S(HasConfig(161)), "Config 161 with device-reported bounds.")
-            .Set(DeviceCapability.GestureBinding, S(HasGestures), $"Config 2 per-earbud gestures. {ProtocolNote}")
-            .Set(DeviceCapability.GameModeLatency, S(HasConfig(61450)), $"Run-info record 10 (inverted). {ProtocolNote}")
-            .Set(DeviceCapability.DeviceLocator, S(HasFind), $"Config 9; refused while config 12 reports an earbud in the ear. {ProtocolNote}");
+            .Set(DeviceCapability.DualDeviceConnection, S(HasConfig(4)), "Config 4, confirmed by live response.")
+            .Set(DeviceCapability.InEarDetection, S(HasConfig(29)), "Config 29 bit 0.")
+            .Set(DeviceCapability.AutoAnswerCalls, S(HasConfig(29)), "Config 29 bit 3.")
+            .Set(DeviceCapability.PromptVolume, S(HasConfig(161)), "Config 161 with device-reported bounds.")
+            .Set(DeviceCapability.TouchCustomization, S(HasGestures), $"Config 2 per-earbud gestures. {ProtocolNote}")
+            .Set(DeviceCapability.AutomaticEarbudSwitching, S(HasConfig(61450)), $"Run-info record 10 (inverted). {ProtocolNote}")
+            .Set(DeviceCapability.FindMyEarbuds, S(HasFind), $"Config 9; refused while config 12 reports an earbud in the ear. {ProtocolNote}");
 
         // LowLatencyMode follows gamingMode, which WithConfig turns on once config 47 is
         // confirmed.
         builder = gamingMode
-            ? builder.Set(DeviceCapability.LowLatencyMode, CapabilitySupport.Enabled, "The earbuds answered a read of low-latency config id 47.")
-            : builder.Set(DeviceCapability.LowLatencyMode, CapabilitySupport.Unknown, "Low-latency config id 47 has not been read from these earbuds yet.");
+            ? builder.Set(DeviceCapability.GamingMode, CapabilitySupport.Supported, "The earbuds answered a read of low-latency config id 47.")
+            : builder.Set(DeviceCapability.GamingMode, CapabilitySupport.Unknown, "Low-latency config id 47 has not been read from these earbuds yet.");
 
         // Built once per instance, so a profile's capabilities change only by creating a new
         // profile.
@@ -105,9 +104,9 @@ public sealed partial class XiaomiDeviceProfile : IControllableProfile, IDeviceP
     /// </summary>
     public IReadOnlyCollection<DeviceToggle> Toggles =>
         [
-            ..HasGamingMode ? new[] { DeviceToggle.Gaming } : [],
-            ..HasConfig(4) ? new[] { DeviceToggle.MultipointConnection } : [],
-            ..HasConfig(61450) ? new[] { DeviceToggle.LowLatency } : [],
+            ..HasGamingMode ? new[] { DeviceToggle.GamingMode } : [],
+            ..HasConfig(4) ? new[] { DeviceToggle.DualDeviceConnection } : [],
+            ..HasConfig(61450) ? new[] { DeviceToggle.AutomaticEarbudSwitching } : [],
             ..HasConfig(3) ? new[] { DeviceToggle.NoiseReductionForCalls } : [],
         ];
     /// <summary>
@@ -152,18 +151,18 @@ public sealed partial class XiaomiDeviceProfile : IControllableProfile, IDeviceP
     /// </summary>
     public IReadOnlyList<NoiseControlOption> NoiseControlOptions =>
         HasNoiseControl
-            ? [new NoiseControlOption(NoiseControlMode.Off, null, "Off", "NoiseMode_Off", CapabilitySupport.Enabled),
-               new NoiseControlOption(NoiseControlMode.NoiseCancelling, null, "Noise cancelling", "NoiseMode_NoiseCancellation", CapabilitySupport.Enabled),
-               new NoiseControlOption(NoiseControlMode.Transparency, null, "Transparency", "NoiseMode_Transparency", CapabilitySupport.Enabled),
+            ? [new NoiseControlOption(NoiseControlMode.Off, null, "Off", "NoiseMode_Off", CapabilitySupport.Supported),
+               new NoiseControlOption(NoiseControlMode.NoiseCancellation, null, "Noise cancelling", "NoiseMode_NoiseCancellation", CapabilitySupport.Supported),
+               new NoiseControlOption(NoiseControlMode.Transparency, null, "Transparency", "NoiseMode_Transparency", CapabilitySupport.Supported),
                .. HasAdaptiveAnc
-                   ? [new NoiseControlOption(NoiseControlMode.Adaptive, null, "Adaptive", "NoiseMode_Adaptive", CapabilitySupport.Enabled)]
+                   ? new[] { new NoiseControlOption(NoiseControlMode.Adaptive, null, "Adaptive", "NoiseMode_Adaptive", CapabilitySupport.Supported) }
                    : [],
                .. NamedLevels(_model?.NoiseLevels ?? [])
-                   .Select(n => new NoiseControlOption(NoiseControlMode.NoiseCancelling, $"nc-{n}", $"Level {n + 1}",
-                                                      LevelKey("Anc", n, _model!.NoiseLevels), CapabilitySupport.Enabled)),
+                   .Select(n => new NoiseControlOption(NoiseControlMode.NoiseCancellation, $"nc-{n}", $"Level {n + 1}",
+                                                      LevelKey("Anc", n, _model!.NoiseLevels), CapabilitySupport.Supported)),
                .. NamedLevels(_model?.AmbientLevels ?? [])
                    .Select(n => new NoiseControlOption(NoiseControlMode.Transparency, $"ambient-{n}", $"Level {n + 1}",
-                                                      LevelKey("Ambient", n, _model!.AmbientLevels), CapabilitySupport.Enabled))]
+                                                      LevelKey("Ambient", n, _model!.AmbientLevels), CapabilitySupport.Supported))]
             : [];
 
     // When every level lies within 0..2 the key names the kind; otherwise the
@@ -178,7 +177,7 @@ public sealed partial class XiaomiDeviceProfile : IControllableProfile, IDeviceP
     public IReadOnlyList<EqualizerPreset> EqualizerPresets =>
         HasEqualizer
             ? _model!.Equalizers.Where(n => n != 10).Select(n => new EqualizerPreset(
-                  $"xiaomi-{n}", $"EQ {n}", $"Xiaomi_Eq_{n}", CapabilitySupport.Enabled)).ToArray()
+                  $"xiaomi-{n}", $"EQ {n}", $"Xiaomi_Eq_{n}", CapabilitySupport.Supported)).ToArray()
             : [];
 
     /// <summary>More specific profiles win at equal name match.</summary>
@@ -242,8 +241,8 @@ public sealed partial class XiaomiDeviceProfile : IControllableProfile, IDeviceP
     /// Carries gaming mode over from a saved state that held a Gaming toggle; this never switches
     /// gaming off.
     /// </summary>
-    public IControllableProfile Remember(DeviceState known) =>
-        WithGamingMode(HasGamingMode || known.Toggles.ContainsKey(DeviceToggle.Gaming));
+    public IControllableProfile Remember(DeviceState? known) =>
+        WithGamingMode(HasGamingMode || known?.Toggles.ContainsKey(DeviceToggle.GamingMode) == true);
 
     public IDeviceController CreateController(IDuplexByteChannel channel, ControllerContext context) =>
         new XiaomiDeviceController(channel, context, this);
