@@ -127,12 +127,12 @@ public sealed class MoondropDeviceController : BrandControllerBase
     {
         // SOF order is unreliable, so the first GET_VERSION is its own probe. The
         // firmware confirms header support only with MESSAGE_TYPE 0x03.
-        _decoder.Reset(4);
+        _decoder.Reset();
         // Feature -1 makes RequestAsync send the version probe instead of a normal command. A
         // reply that is null, an error or anything other than type 3 leaves the link headerless.
         var version = await RequestAsync(-1, 0, [], ct).ConfigureAwait(false);
         if (version?.Type == 3) _usesHeader = true;
-        else { _usesHeader = false; _decoder.Reset(3); }
+        else { _usesHeader = false; _decoder.Reset(); }
     }
 
     /// <summary>
@@ -239,7 +239,7 @@ public sealed class MoondropDeviceController : BrandControllerBase
             // timed out.
             if (completion is not null) completion.TrySetResult(frame);
             else if (frame.Type == 1)
-                Apply(frame, StateSource.Notification);
+                Apply(frame, StateSource.Event);
         }
     }
 
@@ -318,17 +318,17 @@ public sealed class MoondropDeviceController : BrandControllerBase
         if (_profile.HasFeature(0x10))
         {
             // A switch already listed and available is not probed again. Otherwise a single 0 or 1
-            // reply adds it to the profile through WithCodec, and IndividualAnc also needs LHDC
-            // support to be advertised or supported.
-            foreach (var toggle in new[] { DeviceToggle.IndividualAnc, DeviceToggle.ChargingCase, DeviceToggle.LhdcAdaptive })
+            // reply adds it to the profile through WithCodec, and Lhdc also needs LHDC
+            // support to be supported or experimental.
+            foreach (var toggle in new[] { DeviceToggle.Lhdc, DeviceToggle.Ldac, DeviceToggle.Lc3 })
             {
                 if (_profile.Toggles.Contains(toggle) &&
                     _profile.Capabilities.IsAvailable(MoondropProfile.ToggleCapability(toggle), Context.AllowExperimental())) continue;
                 var (getFeature, getCommand, _) = ToggleCommand(toggle);
                 var response = await RequestAsync(getFeature, getCommand, [], ct).ConfigureAwait(false);
                 if (response?.Payload is [var b] && b <= 1
-                    && (toggle is not DeviceToggle.IndividualAnc
-                        || _profile.LhdcSupport is CapabilitySupport.Advertised or CapabilitySupport.Supported))
+                    && (toggle is not DeviceToggle.Lhdc
+                        || _profile.LhdcSupport is CapabilitySupport.Supported or CapabilitySupport.Experimental))
                 {
                     _profile = _profile.WithCodec(toggle);
                 }
@@ -340,11 +340,11 @@ public sealed class MoondropDeviceController : BrandControllerBase
         foreach (var toggle in _profile.Toggles)
         {
             // The prompt switch comes from the VoiceConf read and the spatial pair from
-            // RefreshSpatialAsync. ToggleCommand has no entry for VoicePrompt and would throw.
-            if (toggle is DeviceToggle.VoicePrompt or DeviceToggle.SpatialAudio or DeviceToggle.SpatialHeadTracking) continue;
+            // RefreshSpatialAsync. ToggleCommand has no entry for PromptTone and would throw.
+            if (toggle is DeviceToggle.PromptTone or DeviceToggle.SpatialAudio or DeviceToggle.HeadTracking) continue;
             // The two codec switches are read only when their capability is available under the
             // current experimental setting.
-            if (toggle is DeviceToggle.ChargingCase or DeviceToggle.LhdcAdaptive
+            if (toggle is DeviceToggle.Ldac or DeviceToggle.Lc3
                 && !_profile.Capabilities.IsAvailable(MoondropProfile.ToggleCapability(toggle), Context.AllowExperimental()))
                 continue;
             var (feature, command, _) = ToggleCommand(toggle);
@@ -358,7 +358,7 @@ public sealed class MoondropDeviceController : BrandControllerBase
             if (voice is not null) answered |= Apply(voice);
         }
         answered |= await RefreshEqualizerAsync(ct).ConfigureAwait(false);
-        return answered ? CommandResult.Ok : new CommandResult(CommandStatus.DeviceError, "No valid GAIA state response.");
+        return answered ? CommandResult.Ok : new CommandResult(CommandStatus.Failed, "No valid GAIA state response.");
     }
 
     /// <summary>
@@ -366,7 +366,7 @@ public sealed class MoondropDeviceController : BrandControllerBase
     /// VoiceConf. It returns true only when a valid value was stored, which is how refreshes and
     /// write verifications recognise a usable reply.
     /// </summary>
-    private bool Apply(GaiaFrame frame, StateSource source = StateSource.Poll)
+    private bool Apply(GaiaFrame frame, StateSource source = StateSource.Read)
     {
         var p = frame.Payload;
         // Version strings are UTF-8, possibly NUL-padded.
@@ -442,15 +442,15 @@ public sealed class MoondropDeviceController : BrandControllerBase
         }
         DeviceToggle? toggle = frame switch
         {
-            { Feature: 0x10, Command: 1 } => DeviceToggle.LhdcAdaptive,
-            { Feature: 0x10, Command: 2 } => DeviceToggle.ChargingCase,
-            { Feature: 0x10, Command: 5 } => DeviceToggle.IndividualAnc,
-            { Feature: 0x11, Command: 1 } => DeviceToggle.SideTone,
+            { Feature: 0x10, Command: 1 } => DeviceToggle.Lc3,
+            { Feature: 0x10, Command: 2 } => DeviceToggle.Ldac,
+            { Feature: 0x10, Command: 5 } => DeviceToggle.Lhdc,
+            { Feature: 0x11, Command: 1 } => DeviceToggle.AutoNoiseControl,
             { Feature: 0x12, Command: 1 } => DeviceToggle.SpatialAudio,
-            { Feature: 0x12, Command: 3 } => DeviceToggle.SpatialHeadTracking,
-            { Feature: 0x14, Command: 1 } => DeviceToggle.SpatialPremium,
-            { Feature: 0x1B, Command: 1 } => DeviceToggle.TipsTones,
-            { Feature: 0x1E, Command: 1 } => DeviceToggle.Gaming,
+            { Feature: 0x12, Command: 3 } => DeviceToggle.HeadTracking,
+            { Feature: 0x14, Command: 1 } => DeviceToggle.DualDeviceConnection,
+            { Feature: 0x1B, Command: 1 } => DeviceToggle.BassEngine,
+            { Feature: 0x1E, Command: 1 } => DeviceToggle.ChannelSwap,
             _ => null
         };
         // Switch frames count only as exactly one byte that is 0 or 1. WriteToggleAsync relies on
@@ -461,12 +461,12 @@ public sealed class MoondropDeviceController : BrandControllerBase
             {
                 Toggles = s.Toggles.SetItem(t, Observed.From(p[0] == 1, Now, source)),
                 // Switching this mode invalidates the reported bass-engine state.
-                BassEngine = t == DeviceToggle.TipsTones ? Observed.From(new BassEngineState(0, 0, 0), Now, source) : s.BassEngine,
+                BassEngine = t == DeviceToggle.BassEngine ? Observed.From(new BassEngineState(0, 0, 0), Now, source) : s.BassEngine,
                 LastUpdateSource = source
             });
             // A spatial switch update refreshes the combined spatial mode only after
             // RefreshSpatialAsync or a spatial write has created it.
-            if (t is DeviceToggle.SpatialAudio or DeviceToggle.SpatialHeadTracking
+            if (t is DeviceToggle.SpatialAudio or DeviceToggle.HeadTracking
                 && Store.Current.Spatial is not null) UpdateSpatial(source);
             return true;
         }
@@ -477,7 +477,7 @@ public sealed class MoondropDeviceController : BrandControllerBase
             Store.TryUpdate(DeviceId, s => s with
             {
                 PromptVolume = Observed.From((int)p[1], Now, source),
-                Toggles = s.Toggles.SetItem(DeviceToggle.VoicePrompt, Observed.From(p[0] == 1, Now, source)),
+                Toggles = s.Toggles.SetItem(DeviceToggle.PromptTone, Observed.From(p[0] == 1, Now, source)),
                 LastUpdateSource = source
             });
             return true;
@@ -489,11 +489,11 @@ public sealed class MoondropDeviceController : BrandControllerBase
     /// The combined mode is derived only when both spatial switches are known in the store.
     /// Otherwise it is cleared to null. Spatial off gives Off regardless of head tracking.
     /// </summary>
-    private void UpdateSpatial(StateSource source = StateSource.Poll) => Store.TryUpdate(DeviceId, s =>
+    private void UpdateSpatial(StateSource source = StateSource.Read) => Store.TryUpdate(DeviceId, s =>
         s with
         {
             Spatial = s.Toggles.TryGetValue(DeviceToggle.SpatialAudio, out var enabled)
-            && s.Toggles.TryGetValue(DeviceToggle.SpatialHeadTracking, out var tracking)
+            && s.Toggles.TryGetValue(DeviceToggle.HeadTracking, out var tracking)
                 ? Observed.From(!enabled.Value ? SpatialAudioMode.Off
                     : tracking.Value ? SpatialAudioMode.HeadTracking : SpatialAudioMode.Fixed, Now, source)
                 : null
@@ -502,9 +502,9 @@ public sealed class MoondropDeviceController : BrandControllerBase
     public override Task<CommandResult> SetNoiseControlAsync(NoiseControlState target,
         CancellationToken cancellationToken)
     {
-        // Requires the AncMode capability, an ANC feature the device listed and a target the
+        // Requires the NoiseCancellation capability, an ANC feature the device listed and a target the
         // profile can encode. Otherwise nothing is queued.
-        if (!_profile.Capabilities.IsAvailable(DeviceCapability.AncMode, Context.AllowExperimental())
+        if (!_profile.Capabilities.IsAvailable(DeviceCapability.NoiseCancellation, Context.AllowExperimental())
             || _profile.AncFeature is not { } feature || !_profile.HasFeature(feature)
             || _profile.EncodeNoise(target) is not { } value) return Task.FromResult(NotSupported("Noise mode"));
         return RunWriteAsync("noise-control", async ct =>
@@ -513,28 +513,28 @@ public sealed class MoondropDeviceController : BrandControllerBase
             // refreshes the stored noise mode through Apply.
             await RequestAsync(feature, feature == 2 ? 2 : 4, [value], ct).ConfigureAwait(false);
             var verify = await RequestAsync(feature, feature == 2 ? 1 : 3, [], ct).ConfigureAwait(false);
-            if (verify is null || !Apply(verify)) return new CommandResult(CommandStatus.DeviceError);
+            if (verify is null || !Apply(verify)) return new CommandResult(CommandStatus.Failed);
             return Store.Current.NoiseControl?.Value == target
-                ? CommandResult.Ok : new CommandResult(CommandStatus.Verification, "Device reports a different noise mode.");
+                ? CommandResult.Ok : new CommandResult(CommandStatus.Rejected, "Device reports a different noise mode.");
         }, cancellationToken);
     }
 
     /// <summary>
-    /// Returns (feature, read command, write command) for each switch. VoicePrompt and any switch
+    /// Returns (feature, read command, write command) for each switch. PromptTone and any switch
     /// not listed throw, so callers must route those elsewhere.
     /// </summary>
     private static (int FeatureId, int Get, int Set) ToggleCommand(DeviceToggle toggle) => toggle switch
     {
         DeviceToggle.SpatialAudio => (0x12, 1, 2),
-        DeviceToggle.LhdcAdaptive => (0x10, 1, 3),
-        DeviceToggle.ChargingCase => (0x10, 2, 4),
-        DeviceToggle.SpatialPremium => (0x14, 1, 2),
-        DeviceToggle.SpatialHeadTracking => (0x12, 3, 4),
-        DeviceToggle.SideTone => (0x11, 1, 2),
-        DeviceToggle.TipsTones => (0x1B, 1, 2),
-        DeviceToggle.DualConnection => (0x13, 1, 2),
-        DeviceToggle.Gaming => (0x1E, 1, 2),
-        DeviceToggle.IndividualAnc => (16, 5, 6),
+        DeviceToggle.Lc3 => (0x10, 1, 3),
+        DeviceToggle.Ldac => (0x10, 2, 4),
+        DeviceToggle.DualDeviceConnection => (0x14, 1, 2),
+        DeviceToggle.HeadTracking => (0x12, 3, 4),
+        DeviceToggle.AutoNoiseControl => (0x11, 1, 2),
+        DeviceToggle.BassEngine => (0x1B, 1, 2),
+        DeviceToggle.IndicatorLight => (0x13, 1, 2),
+        DeviceToggle.ChannelSwap => (0x1E, 1, 2),
+        DeviceToggle.Lhdc => (16, 5, 6),
         _ => throw new ArgumentOutOfRangeException(nameof(toggle))
     };
 
@@ -543,25 +543,25 @@ public sealed class MoondropDeviceController : BrandControllerBase
         // The switch must be in the profile before any capability check. Prompt tone has its own
         // path because it shares the VoiceConf record with prompt volume.
         if (!_profile.Toggles.Contains(toggle)) return Task.FromResult(NotSupported(toggle.ToString()));
-        if (toggle == DeviceToggle.VoicePrompt)
+        if (toggle == DeviceToggle.PromptTone)
         {
-            if (!CanWrite(DeviceCapability.VoicePrompt, 0x0E)) return Task.FromResult(NotSupported("Prompt tone"));
+            if (!CanWrite(DeviceCapability.PromptTone, 0x0E)) return Task.FromResult(NotSupported("Prompt tone"));
             return WriteVoiceAsync(enabled, null, cancellationToken);
         }
-        // IndividualAnc is gated by LHDC support rather than by its own capability. Advertised
-        // always allows the write, Supported needs experimental mode, and any other level is
+        // Lhdc is gated by LHDC support rather than by its own capability. Supported always
+        // allows the write, Experimental needs experimental mode, and any other level is
         // refused.
-        var support = toggle == DeviceToggle.IndividualAnc ? _profile.LhdcSupport
+        var support = toggle == DeviceToggle.Lhdc ? _profile.LhdcSupport
             : _profile.Capabilities.Get(MoondropProfile.ToggleCapability(toggle)).Support;
-        if (support is not CapabilitySupport.Advertised
-            and not (CapabilitySupport.Supported) || support == CapabilitySupport.Supported && !Context.AllowExperimental())
+        if (support is not CapabilitySupport.Supported
+            and not (CapabilitySupport.Experimental) || support == CapabilitySupport.Experimental && !Context.AllowExperimental())
             return Task.FromResult(NotSupported(toggle.ToString()));
         return RunWriteAsync($"toggle:{toggle}", async ct =>
         {
             // These two switches exclude each other; enabling one first clears the other.
-            if (enabled && toggle is DeviceToggle.SpatialPremium or DeviceToggle.IndividualAnc)
+            if (enabled && toggle is DeviceToggle.DualDeviceConnection or DeviceToggle.Lhdc)
             {
-                var exclusive = toggle == DeviceToggle.IndividualAnc ? DeviceToggle.SpatialPremium : DeviceToggle.IndividualAnc;
+                var exclusive = toggle == DeviceToggle.Lhdc ? DeviceToggle.DualDeviceConnection : DeviceToggle.Lhdc;
                 if (_profile.Toggles.Contains(exclusive))
                 {
                     // If clearing the other switch fails, the requested switch is not written and
@@ -583,18 +583,18 @@ public sealed class MoondropDeviceController : BrandControllerBase
         var (feature, get, set) = ToggleCommand(toggle);
         await RequestAsync(feature, set, [(byte)(enabled ? 1 : 0)], ct).ConfigureAwait(false);
         var verify = await RequestAsync(feature, get, [], ct).ConfigureAwait(false);
-        if (verify is null || !Apply(verify)) return new CommandResult(CommandStatus.DeviceError);
+        if (verify is null || !Apply(verify)) return new CommandResult(CommandStatus.Failed);
         // Compares the raw echoed byte with the requested value. Apply has already stored what the
         // device reported.
         return verify.Payload[0] == (enabled ? 1 : 0)
-            ? CommandResult.Ok : new CommandResult(CommandStatus.Verification, "Device reports a different switch state.");
+            ? CommandResult.Ok : new CommandResult(CommandStatus.Rejected, "Device reports a different switch state.");
     }
 
     public override Task<CommandResult> SetPromptVolumeAsync(int level, CancellationToken cancellationToken = default)
     {
         // The range is checked before capability, so an out-of-range level is rejected as
-        // Verification even on a device without the feature.
-        if (level is < 0 or > 100) return Task.FromResult(new CommandResult(CommandStatus.Verification, "Volume must be 0–100."));
+        // Unsupported even on a device without the feature.
+        if (level is < 0 or > 100) return Task.FromResult(new CommandResult(CommandStatus.Unsupported, "Volume must be 0–100."));
         if (!CanWrite(DeviceCapability.PromptVolume, 0x0E)) return Task.FromResult(NotSupported("Prompt volume"));
         return WriteVoiceAsync(null, level, cancellationToken);
     }
@@ -733,7 +733,7 @@ public sealed class MoondropDeviceController : BrandControllerBase
     /// the profile, the active preset and the user curve together. It does nothing until a preset
     /// list has been read.
     /// </summary>
-    private void PublishEqualizer(StateSource source = StateSource.Poll)
+    private void PublishEqualizer(StateSource source = StateSource.Read)
     {
         if (_eqPresets is null) return;
         var factory = _eqPresets.Where(a => a != UserCurvePreset).ToArray();
@@ -774,7 +774,7 @@ public sealed class MoondropDeviceController : BrandControllerBase
         // string finds no byte and is refused.
         var preset = _eqPresets?.Where(a => a != UserCurvePreset)
             .Select(a => (byte?)a).FirstOrDefault(a => MoondropProfile.FactoryPresetId(a!.Value) == presetId);
-        if (!CanUseEqualizer(DeviceCapability.Equaliser) || preset is not { } id)
+        if (!CanUseEqualizer(DeviceCapability.Equalizer) || preset is not { } id)
             return Task.FromResult(NotSupported("EQ preset"));
         return RunWriteAsync("equalizer", ct => SelectPresetAsync(id, ct), cancellationToken);
     }
@@ -792,10 +792,10 @@ public sealed class MoondropDeviceController : BrandControllerBase
     {
         await RequestAsync(5, 3, [id], ct).ConfigureAwait(false);
         var active = await RequestAsync(5, 2, [], ct).ConfigureAwait(false);
-        if (active?.Payload is not [var actual]) return new CommandResult(CommandStatus.DeviceError);
+        if (active?.Payload is not [var actual]) return new CommandResult(CommandStatus.Failed);
         _activePreset = actual;
         PublishEqualizer();
-        return actual == id ? CommandResult.Ok : new CommandResult(CommandStatus.Verification, "Device reports a different EQ preset.");
+        return actual == id ? CommandResult.Ok : new CommandResult(CommandStatus.Rejected, "Device reports a different EQ preset.");
     }
 
     public override async Task<CommandResult> SaveCustomEqualizerAsync(CustomEqualizer preset,
@@ -811,13 +811,13 @@ public sealed class MoondropDeviceController : BrandControllerBase
             // The device's real PEQ length varies with its DSP; never infer a
             // layout from the profile. Unknown layout or identity means no write.
             current = await ReadCurveAsync(ct).ConfigureAwait(false);
-            if (current is null) return new CommandResult(CommandStatus.DeviceError, "Complete PEQ curve unavailable; nothing written.");
+            if (current is null) return new CommandResult(CommandStatus.Failed, "Complete PEQ curve unavailable; nothing written.");
             // Band count and every frequency must match the fresh read. On a mismatch the fresh
             // curve is published and nothing is written.
             if (preset.Bands.Count != current.Bands.Count || preset.Bands.Where((b, i) => b.FrequencyHz != current.Bands[i].FrequencyHz).Any())
             {
                 PublishEqualizer();
-                return new CommandResult(CommandStatus.Verification, "The device PEQ layout changed; nothing written.");
+                return new CommandResult(CommandStatus.Failed, "The device PEQ layout changed; nothing written.");
             }
             var bands = current.Bands.Select((b, i) =>
             {
@@ -832,7 +832,7 @@ public sealed class MoondropDeviceController : BrandControllerBase
             if (bands.Where((b, i) => b != current.Bands[i]
                     && (preset.Bands[i].Gain < range.MinGain || preset.Bands[i].Gain > range.MaxGain))
                 .Any())
-                return new CommandResult(CommandStatus.Verification, "PEQ gain is outside the supported range.");
+                return new CommandResult(CommandStatus.Unsupported, "PEQ gain is outside the supported range.");
             var desired = current with { Bands = bands };
             byte[] target = desired.Encode();
             // A single top-byte lock ACK means EQ_SET was accepted for
@@ -850,8 +850,8 @@ public sealed class MoondropDeviceController : BrandControllerBase
             // Publishes whatever curve was last read successfully, whether or not the write
             // matched.
             PublishEqualizer();
-            return verify is null ? new CommandResult(CommandStatus.DeviceError)
-                : verify.Encode().SequenceEqual(target) ? CommandResult.Ok : new CommandResult(CommandStatus.Verification, "Device reports a different PEQ curve.");
+            return verify is null ? new CommandResult(CommandStatus.Failed)
+                : verify.Encode().SequenceEqual(target) ? CommandResult.Ok : new CommandResult(CommandStatus.Rejected, "Device reports a different PEQ curve.");
         }, cancellationToken);
     }
 
@@ -881,14 +881,14 @@ public sealed class MoondropDeviceController : BrandControllerBase
             // from the switch, so never substitute an unconfirmed 0.
             var before = await RequestAsync(14, 1, [], ct).ConfigureAwait(false);
             // Nothing is written unless a complete, valid record was read first.
-            if (before is null || !ValidVoice(before.Payload)) return new CommandResult(CommandStatus.DeviceError, "Complete VoiceConf unavailable; nothing written.");
+            if (before is null || !ValidVoice(before.Payload)) return new CommandResult(CommandStatus.Failed, "Complete VoiceConf unavailable; nothing written.");
             byte[] target = [enabled is null ? before.Payload[0] : enabled.Value ? (byte)1 : (byte)0, (byte)(volume ?? before.Payload[1]), before.Payload[2]];
             await RequestAsync(14, 2, target, ct).ConfigureAwait(false);
             var verify = await RequestAsync(14, 1, [], ct).ConfigureAwait(false);
-            if (verify is null || !Apply(verify)) return new CommandResult(CommandStatus.DeviceError);
+            if (verify is null || !Apply(verify)) return new CommandResult(CommandStatus.Failed);
             // All three bytes must match, including the preserved third byte.
             return verify.Payload.AsSpan().SequenceEqual(target) ? CommandResult.Ok
-                : new CommandResult(CommandStatus.Verification, "Device reports a different VoiceConf.");
+                : new CommandResult(CommandStatus.Rejected, "Device reports a different VoiceConf.");
         }, cancellationToken);
 
     public override Task<CommandResult> SetSpatialAudioAsync(SpatialAudioMode mode, CancellationToken cancellationToken = default)
@@ -908,14 +908,14 @@ public sealed class MoondropDeviceController : BrandControllerBase
             // Both read-backs must be accepted by Apply, which stores the two switches that are
             // read below.
             if (spatial is null || tracking is null || !Apply(spatial) || !Apply(tracking))
-                return new CommandResult(CommandStatus.DeviceError);
+                return new CommandResult(CommandStatus.Failed);
             bool on = Store.Current.Toggles[DeviceToggle.SpatialAudio].Value;
-            bool head = Store.Current.Toggles[DeviceToggle.SpatialHeadTracking].Value;
+            bool head = Store.Current.Toggles[DeviceToggle.HeadTracking].Value;
             var actual = !on ? SpatialAudioMode.Off : head ? SpatialAudioMode.HeadTracking : SpatialAudioMode.Fixed;
             // Rebuilds the combined mode from the stored switches, even if Apply skipped it
             // because no combined mode existed yet.
             UpdateSpatial();
-            return actual == mode ? CommandResult.Ok : new CommandResult(CommandStatus.Verification, "Device reports a different spatial audio mode.");
+            return actual == mode ? CommandResult.Ok : new CommandResult(CommandStatus.Rejected, "Device reports a different spatial audio mode.");
         }, cancellationToken);
     }
 
@@ -923,20 +923,19 @@ public sealed class MoondropDeviceController : BrandControllerBase
     /// Slot order, where a slot's index is its byte index in the TOUCHV2 payload.
     /// </summary>
     private static readonly GestureAction[] GestureSlots =
-        [GestureAction.Single, GestureAction.Double, GestureAction.Triple, GestureAction.Quadruple, GestureAction.LongPress];
+        [GestureAction.SingleSqueeze, GestureAction.DoubleSqueeze, GestureAction.TripleSqueeze, GestureAction.QuadrupleSqueeze, GestureAction.SqueezeAndHold];
 
     public override Task<CommandResult> SetGainAsync(int level, CancellationToken cancellationToken = default)
     {
         if (!CanWrite(DeviceCapability.Gain, 0x0F)) return Task.FromResult(NotSupported("Gain"));
-        // An unknown level is refused before anything is queued, with a Verification status rather
-        // than Unsupported.
-        if (_profile.EncodeGain(level) is not { } value) return Task.FromResult(new CommandResult(CommandStatus.Verification, "Unknown gain level."));
+        // An unknown level is refused before anything is queued, with an Unsupported status.
+        if (_profile.EncodeGain(level) is not { } value) return Task.FromResult(new CommandResult(CommandStatus.Unsupported, "Unknown gain level."));
         return RunWriteAsync("gain", async ct =>
         {
             await RequestAsync(0x0F, 2, [value], ct).ConfigureAwait(false);
             var verify = await RequestAsync(0x0F, 1, [], ct).ConfigureAwait(false);
-            if (verify is null || !Apply(verify)) return new CommandResult(CommandStatus.DeviceError);
-            return verify.Payload[0] == value ? CommandResult.Ok : new CommandResult(CommandStatus.Verification,
+            if (verify is null || !Apply(verify)) return new CommandResult(CommandStatus.Failed);
+            return verify.Payload[0] == value ? CommandResult.Ok : new CommandResult(CommandStatus.Rejected,
                 "Device reports a different gain.");
         }, cancellationToken);
     }
@@ -944,7 +943,7 @@ public sealed class MoondropDeviceController : BrandControllerBase
     public override Task<CommandResult> SetKeyFunctionAsync(KeyFunction key,
         CancellationToken cancellationToken = default)
     {
-        if (!CanWrite(DeviceCapability.Gesture, 0x16)) return Task.FromResult(NotSupported("Gestures"));
+        if (!CanWrite(DeviceCapability.TouchCustomization, 0x16)) return Task.FromResult(NotSupported("Gestures"));
         // Slot is −1 for an action that is not in GestureSlots, and such a request is refused
         // below.
         var slot = Array.IndexOf(GestureSlots, key.Action);
@@ -960,7 +959,7 @@ public sealed class MoondropDeviceController : BrandControllerBase
             // other slots are written back unchanged.
             var current = await RequestAsync(0x16, 2, [], ct).ConfigureAwait(false);
             if (current?.Payload is not { Length: 5 } payload)
-                return new CommandResult(CommandStatus.DeviceError, "Complete TOUCHV2 configuration unavailable; nothing written.");
+                return new CommandResult(CommandStatus.Failed, "Complete TOUCHV2 configuration unavailable; nothing written.");
             var target = (byte[])payload.Clone();
             void Set(int index, int function)
             {
@@ -974,9 +973,9 @@ public sealed class MoondropDeviceController : BrandControllerBase
             if (key.Function != 0 && slot is 3 or 4) Set(slot == 3 ? 4 : 3, 0);
             await RequestAsync(0x16, 3, target, ct).ConfigureAwait(false);
             var verify = await RequestAsync(0x16, 2, [], ct).ConfigureAwait(false);
-            if (verify is null || !Apply(verify)) return new CommandResult(CommandStatus.DeviceError);
+            if (verify is null || !Apply(verify)) return new CommandResult(CommandStatus.Failed);
             return verify.Payload.AsSpan().SequenceEqual(target) ? CommandResult.Ok : new CommandResult(
-                CommandStatus.Verification, "Device reports a different complete TOUCHV2 configuration.");
+                CommandStatus.Rejected, "Device reports a different complete TOUCHV2 configuration.");
         }, cancellationToken);
     }
 
@@ -1002,7 +1001,7 @@ public sealed class MoondropDeviceController : BrandControllerBase
         (0x0F, 1, DeviceCapability.Gain),
         // The five raw per-action query commands return 0xFC00 in Sol's V28
         // image. Use the complete TOUCHV2 table command instead.
-        (0x16, 2, DeviceCapability.Gesture)
+        (0x16, 2, DeviceCapability.TouchCustomization)
     ];
 
     /// <summary>
@@ -1039,13 +1038,13 @@ public sealed class MoondropDeviceController : BrandControllerBase
                 });
                 return true;
             }
-        // Dual connection is read through the switch loop in RefreshCoreAsync, using feature 0x13
-        // from ToggleCommand.
+        // The indicator light is read through the switch loop in RefreshCoreAsync, using feature
+        // 0x13 from ToggleCommand.
         if (frame is { Feature: 19, Command: 1 } && payload is [<= 1])
         {
             Store.TryUpdate(DeviceId, s => s with
             {
-                Toggles = s.Toggles.SetItem(DeviceToggle.DualConnection, Observed.From(payload[0] == 1, Now, source)),
+                Toggles = s.Toggles.SetItem(DeviceToggle.IndicatorLight, Observed.From(payload[0] == 1, Now, source)),
                 LastUpdateSource = source
             });
             return true;

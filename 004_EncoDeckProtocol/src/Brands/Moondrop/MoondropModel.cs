@@ -20,12 +20,12 @@ internal sealed record MoondropModel(
     bool Verified,
     int? AncFeature,
     byte[] AncSetMap,
-    byte[] AncGetMap,
+    byte[]? AncGetMap,
     bool SingleDeviceBattery = false,
     bool Lhdc = false,
     bool PromptVolume = false,
     bool DualConnection = false,
-    DeviceForm Form = DeviceForm.Earbud,
+    DeviceForm Form = DeviceForm.Earbuds,
     uint? RfcommChannel = null,
     bool PeqVerified = false);
 

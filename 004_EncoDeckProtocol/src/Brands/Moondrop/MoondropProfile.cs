@@ -52,11 +52,11 @@ public sealed class MoondropProfile :
         // an undiscovered profile has no effect.
         _equalizer = _features?.Contains(5) == true ? equalizer : null;
         // Unknown before discovery or when feature 5 is present without equalizer data,
-        // Unsupported when the discovered features lack 5, and otherwise Verified or CatalogOnly
+        // Unsupported when the discovered features lack 5, and otherwise Supported or Experimental
         // according to PeqVerified.
         var equalizerSupport = _equalizer is null
             ? _features is not null && !_features.Contains(5) ? CapabilitySupport.Unsupported : CapabilitySupport.Unknown
-            : model.PeqVerified ? CapabilitySupport.Verified : CapabilitySupport.CatalogOnly;
+            : model.PeqVerified ? CapabilitySupport.Supported : CapabilitySupport.Experimental;
         // Maps the UI gain level 0/1/2 (low/mid/high) to the device byte, and the two model groups
         // use opposite orders: level 0 is 0x02 on "pudding" but 0x00 on "voyager". Models not
         // listed get no gain support.
@@ -85,25 +85,25 @@ public sealed class MoondropProfile :
             : ancFeature == 2 ? [0,1] : [1, 2, 3, 4];
         _getMap = discovered ? model.AncGetMap : null;
         _noiseSupport = ancFeature is null ? (features is null ? CapabilitySupport.Unknown : CapabilitySupport.Unsupported)
-            : model.Verified && discovered ? CapabilitySupport.Verified : CapabilitySupport.CatalogOnly;
+            : model.Verified && discovered ? CapabilitySupport.Supported : CapabilitySupport.Experimental;
         // The number of options equals the number of SET bytes, so index i in both refers to the
         // same mode.
         NoiseControlOptions = CreateNoiseOptions(_setMap.Length, _noiseSupport);
         Capabilities = DeviceCapabilities.CreateBuilder()
-            .Set(DeviceCapability.Battery, FeatureSupport(13, confirmed: model.Verified, hint: true), Evidence("GAIA battery feature 13"))
-            .Set(DeviceCapability.NoiseControl, _noiseSupport, Evidence("Model-specific ANC GET and SET mappings"))
-            .Set(DeviceCapability.AmbientSound, _setMap.Length >= 5? _noiseSupport : CapabilitySupport.Unsupported,  Evidence("ANC mode table"))
-            .Set(DeviceCapability.WindNoiseReduction, _setMap.Length >= 4 ? _noiseSupport : CapabilitySupport.Unsupported,
+            .Set(DeviceCapability.BatteryLevel, FeatureSupport(13, confirmed: model.Verified, hint: true), Evidence("GAIA battery feature 13"))
+            .Set(DeviceCapability.NoiseCancellation, _noiseSupport, Evidence("Model-specific ANC GET and SET mappings"))
+            .Set(DeviceCapability.Transparency, _setMap.Length >= 5? _noiseSupport : CapabilitySupport.Unsupported,  Evidence("ANC mode table"))
+            .Set(DeviceCapability.NoiseCancellationLevel, _setMap.Length >= 4 ? _noiseSupport : CapabilitySupport.Unsupported,
                 Evidence("Anti-wind ANC mode"))
             .Set(DeviceCapability.PromptVolume, FeatureSupport(14, model.Id == "pudding", model.PromptVolume),
                 Evidence("GAIA voice configuration; percentage volume"))
-            .Set(DeviceCapability.DualConnection, FeatureSupport(20, model.Id is "edge" or "pudding", model.DualConnection),
+            .Set(DeviceCapability.DualDeviceConnection, FeatureSupport(20, model.Id is "edge" or "pudding", model.DualConnection),
                 Evidence("GAIA ONEBRINGTWO"))
-            .Set(DeviceCapability.TouchAction, _gainMap is null ? CapabilitySupport.Unsupported : DiscoveredSupport(15, model.Verified),
+            .Set(DeviceCapability.Gain, _gainMap is null ? CapabilitySupport.Unsupported : DiscoveredSupport(15, model.Verified),
                 Evidence("Catalogued UI low/mid/high to DAC_GAIN device mapping"))
-            .Set(DeviceCapability.TouchToggle, DiscoveredSupport(19, model.Id == "pudding"),
+            .Set(DeviceCapability.IndicatorLight, DiscoveredSupport(19, model.Id == "pudding"),
                 Evidence("GAIA LED GET/SET 1/2"))
-            .Set(DeviceCapability.PromptAutoPlay, DiscoveredSupport(14, model.Id == "pudding"),
+            .Set(DeviceCapability.PromptTone, DiscoveredSupport(14, model.Id == "pudding"),
                 Evidence("Complete three-byte VoiceConf read-modify-write"))
             .Set(DeviceCapability.Equalizer, _equalizer is null ? equalizerSupport : _equalizer.FactoryPresets.Count > 0 ? equalizerSupport : CapabilitySupport.Unsupported,
                 Evidence("GAIA Music Processing (feature 5) factory presets, confirmed by readback of the active preset"))
@@ -116,29 +116,29 @@ public sealed class MoondropProfile :
                 Evidence("GAIA SPATIAL_AUDIO head-tracking GET/SET 3/4; protocol implementation, not hardware-verified"))
             .Set(DeviceCapability.AutoNoiseControl, DiscoveredSupport(17, false),
                 Evidence("GAIA LIGHT_SENSOR GET/SET 1/2; protocol implementation, not hardware-verified"))
-            .Set(DeviceCapability.ExtraLowLatency, DiscoveredSupport(27, false),
+            .Set(DeviceCapability.BassEngine, DiscoveredSupport(27, false),
                 Evidence("GAIA DYBASS GET/SET 1/2; protocol implementation, not hardware-verified"))
-            .Set(DeviceCapability.ChannelBalance, DiscoveredSupport(30, false),
+            .Set(DeviceCapability.ChannelSwap, DiscoveredSupport(30, false),
                 Evidence("GAIA LR_CHANNEL GET/SET 1/2; protocol implementation, not hardware-verified"))
-            .Set(DeviceCapability.Lhdc, CodecSupport(DeviceToggle.Lhdc),
+            .Set(DeviceCapability.HiResCodec, CodecSupport(DeviceToggle.Lhdc),
                 Evidence("GAIA CODEC_TYPE LHDC GET/SET 5/6; enabled only after a valid LHDC response"))
             .Set(DeviceCapability.Ldac, CodecSupport(DeviceToggle.Ldac),
                 Evidence("GAIA CODEC_TYPE LDAC GET/SET 2/4; enabled only after a valid LDAC response"))
-            .Set(DeviceCapability.LeAudio, CodecSupport(DeviceToggle.LeAudio),
+            .Set(DeviceCapability.Lc3, CodecSupport(DeviceToggle.Lc3),
                 Evidence("GAIA CODEC_TYPE LC3 GET/SET 1/3; enabled only after a valid LC3 response"))
-            .Set(DeviceCapability.Gesture, DiscoveredSupport(22, model.Id == "pudding"),
+            .Set(DeviceCapability.TouchCustomization, DiscoveredSupport(22, model.Id == "pudding"),
                 Evidence("Five-byte TOUCHV2 both-ear configuration; action IDs 4/5 are inferred"))
             .Build();
         // Empty before discovery. Codec toggles appear only when feature 16 is present, and each
         // other toggle only when its feature number was discovered.
         Toggles = features is null ? [] : [.. features.Contains(16) ? _codecs.ToArray() : [],
-            .. features.Contains(20) ? new[] { DeviceToggle.OneBringTwo } : [],
-            .. features.Contains(19) ? new[] { DeviceToggle.TouchToggle } : [],
-            .. features.Contains(14) ? new[] { DeviceToggle.PromptAutoPlay } : [],
+            .. features.Contains(20) ? new[] { DeviceToggle.DualDeviceConnection } : [],
+            .. features.Contains(19) ? new[] { DeviceToggle.IndicatorLight } : [],
+            .. features.Contains(14) ? new[] { DeviceToggle.PromptTone } : [],
             .. features.Contains(17) ? new[] { DeviceToggle.AutoNoiseControl } : [],
             ..features.Contains(18) ? new[]{DeviceToggle.SpatialAudio,DeviceToggle.HeadTracking} : [],
-            .. features.Contains(27) ? new[] { DeviceToggle.ExtraLowLatency } : [],
-            .. features.Contains(30) ? new[] { DeviceToggle.ChannelBalance } : []];
+            .. features.Contains(27) ? new[] { DeviceToggle.BassEngine } : [],
+            .. features.Contains(30) ? new[] { DeviceToggle.ChannelSwap } : []];
         // For example "<model id>/0,5,13" plus an equalizer suffix. The features are sorted, so
         // the same set gives the same key whatever order it arrived in.
         ProfileKey = ModelId + (features is null ? string.Empty : "/" + string.Join(',', features.Order())) +
@@ -177,20 +177,20 @@ public sealed class MoondropProfile :
     public uint? RfcommChannel => _model.RfcommChannel;
     public IReadOnlyCollection<DeviceToggle> Toggles { get; }
     /// <summary>
-    /// Any toggle not listed, such as OneBringTwo, maps to DualConnection.
+    /// Any toggle not listed, here DualDeviceConnection, maps to DualDeviceConnection.
     /// </summary>
     public static DeviceCapability ToggleCapability(DeviceToggle toggle) => toggle switch {
         DeviceToggle.AutoNoiseControl => DeviceCapability.AutoNoiseControl,
-        DeviceToggle.ExtraLowLatency => DeviceCapability.ExtraLowLatency,
-        DeviceToggle.ChannelBalance => DeviceCapability.ChannelBalance,
+        DeviceToggle.BassEngine => DeviceCapability.BassEngine,
+        DeviceToggle.ChannelSwap => DeviceCapability.ChannelSwap,
         DeviceToggle.SpatialAudio => DeviceCapability.SpatialAudio,
         DeviceToggle.HeadTracking => DeviceCapability.HeadTracking,
-        DeviceToggle.PromptAutoPlay => DeviceCapability.PromptAutoPlay,
-        DeviceToggle.TouchToggle => DeviceCapability.TouchToggle,
-        DeviceToggle.Lhdc => DeviceCapability.Lhdc,
+        DeviceToggle.PromptTone => DeviceCapability.PromptTone,
+        DeviceToggle.IndicatorLight => DeviceCapability.IndicatorLight,
+        DeviceToggle.Lhdc => DeviceCapability.HiResCodec,
         DeviceToggle.Ldac => DeviceCapability.Ldac,
-        DeviceToggle.LeAudio => DeviceCapability.LeAudio,
-        _ => DeviceCapability.DualConnection,
+        DeviceToggle.Lc3 => DeviceCapability.Lc3,
+        _ => DeviceCapability.DualDeviceConnection,
     };
     /// <summary>
     /// The uint cast makes negative levels out of range too, so -1 returns null instead of
@@ -217,12 +217,12 @@ public sealed class MoondropProfile :
         return features;
     }
     /// <summary>
-    /// Unknown before discovery, Unsupported when the feature is absent, and Verified only when the
+    /// Unknown before discovery, Unsupported when the feature is absent, and Supported only when the
     /// caller passes confirmed.
     /// </summary>
     private CapabilitySupport DiscoveredSupport(int feature, bool confirmed) =>
         _features is null ? CapabilitySupport.Unknown :
-        _features.Contains(feature) ? confirmed ? CapabilitySupport.Verified : CapabilitySupport.CatalogOnly :
+        _features.Contains(feature) ? confirmed ? CapabilitySupport.Supported : CapabilitySupport.Experimental :
         CapabilitySupport.Unsupported;
     /// <summary>
     /// LHDC takes the catalog hint into account; LDAC and LC3 depend only on discovered feature 16.
@@ -238,7 +238,7 @@ public sealed class MoondropProfile :
     public MoondropProfile WithCodec(DeviceToggle codec) {
         // Only the three codec toggles are accepted, and adding one already present returns this
         // same instance.
-        if (codec is not (DeviceToggle.Lhdc or DeviceToggle.Ldac or DeviceToggle.LeAudio) ||
+        if (codec is not (DeviceToggle.Lhdc or DeviceToggle.Ldac or DeviceToggle.Lc3) ||
             _codecs.Contains(codec)) return this;
         // Copies the set so the current profile's codecs stay unchanged.
         var codecs = new HashSet<DeviceToggle>(_codecs) { codec };
@@ -302,12 +302,12 @@ public sealed class MoondropProfile :
         new MoondropDeviceController(channel, context, this);
 
     /// <summary>
-    /// Before discovery, confirmed gives Verified and a catalog hint gives CatalogOnly (never for
+    /// Before discovery, confirmed gives Supported and a catalog hint gives Experimental (never for
     /// the generic model). After discovery the feature must be present.
     /// </summary>
     private CapabilitySupport FeatureSupport(int feature, bool confirmed, bool hint) =>
-        _features is null ? confirmed ? CapabilitySupport.Verified : hint && !IsGeneric ? CapabilitySupport.CatalogOnly : CapabilitySupport.Unknown :
-        _features.Contains(feature) ? confirmed ? CapabilitySupport.Verified : CapabilitySupport.CatalogOnly : CapabilitySupport.Unsupported;
+        _features is null ? confirmed ? CapabilitySupport.Supported : hint && !IsGeneric ? CapabilitySupport.Experimental : CapabilitySupport.Unknown :
+        _features.Contains(feature) ? confirmed ? CapabilitySupport.Supported : CapabilitySupport.Experimental : CapabilitySupport.Unsupported;
     private string Evidence(string detail) => _model.Verified
         ? $"MiuixMoondrop model catalog (hardware-verified model); {detail}. Individual features require device discovery."
         : $"MiuixMoondrop chip-level inference, not hardware-verified for this model; {detail}.";

@@ -262,3 +262,8 @@ public static class NothingProfiles
     public static IReadOnlyList<EncoDeck.Core.Profiles.IDeviceProfile> CreateBuiltIn()
         => NothingModel.All.Select(m => new NothingProfile(m)).ToArray();
 }
+
+/// <summary>
+/// The catalogue's models, one per entry in NothingModel.All.
+/// </summary>
+public enum NothingModelKind { EarA, Headphone1, CmfBuds2, CmfBudsPro2 }

@@ -11,7 +11,6 @@
 using EncoDeck.Core.Commands;
 using EncoDeck.Core.Profiles;
 using EncoDeck.Core.State;
-using EncoDeck.Core.Telemetry;
 using EncoDeck.Protocol.Transport;
 using Microsoft.Extensions.Logging;
 using System.Collections.Immutable;
@@ -104,7 +103,7 @@ internal sealed class NothingDeviceController : BrandControllerBase
             Store.TryUpdate(DeviceId, s => s with
             {
                 Firmware = Observed.From(new FirmwareInfo(version, _model.ModelCode,
-                    new Dictionary<string, string>()), Now, StateSource.Solicited)
+                    new Dictionary<string, string>()), Now, StateSource.Read)
             });
         }
         // Battery is required; a timeout or an unparseable payload fails the start.
@@ -192,7 +191,8 @@ internal sealed class NothingDeviceController : BrandControllerBase
         var value = target.Mode switch
         {
             NoiseControlMode.Off => (byte)0x05,
-            NoiseControlMode.ActiveNoiseCancellation => (byte)0x01,
+            NoiseControlMode.NoiseCancellation => target.LevelId switch { "medium" => (byte)0x02, "low" => (byte)0x03, _ => (byte)0x01 },
+            NoiseControlMode.Adaptive => (byte)0x04,
             _ => (byte)0x07
         };
         return Serialized(async ct =>
@@ -202,7 +202,7 @@ internal sealed class NothingDeviceController : BrandControllerBase
                 return NotSupported("Noise control has not been read back from this device.");
             // SendAsync registers no pending reply; it only reports whether the bytes went out.
             if (!await SendAsync(NothingModel.NoiseWrite(value), ct).ConfigureAwait(false))
-                return new CommandResult(CommandStatus.TransportFailed);
+                return new CommandResult(CommandStatus.TransportError);
             // Up to six reads, stopping at the first one whose state equals the target by value.
             for (var attempt = 0; attempt < 6; attempt++)
             {
@@ -217,7 +217,7 @@ internal sealed class NothingDeviceController : BrandControllerBase
                 if (attempt < 5)
                     await Task.Delay(ReadbackDelay, Context.Time, ct).ConfigureAwait(false);
             }
-            return new CommandResult(CommandStatus.DeviceRejected,
+            return new CommandResult(CommandStatus.Rejected,
                 "The earbuds did not confirm the requested noise mode.");
         }, cancellationToken);
     }
@@ -241,7 +241,7 @@ internal sealed class NothingDeviceController : BrandControllerBase
             if (current is null)
                 return failed ? NotSupported("Advanced EQ is active or the preset reply was invalid.") : TimedOut;
             if (!await SendAsync(write, ct).ConfigureAwait(false))
-                return new CommandResult(CommandStatus.TransportFailed);
+                return new CommandResult(CommandStatus.TransportError);
             for (var attempt = 0; attempt < 6; attempt++)
             {
                 // Here the second flag separates an undecodable or advanced-EQ reply, reported as
@@ -256,7 +256,7 @@ internal sealed class NothingDeviceController : BrandControllerBase
                 if (attempt < 5)
                     await Task.Delay(ReadbackDelay, Context.Time, ct).ConfigureAwait(false);
             }
-            return new CommandResult(CommandStatus.DeviceRejected,
+            return new CommandResult(CommandStatus.Rejected,
                 "The earbuds did not confirm the requested EQ preset.");
         }, cancellationToken);
     }
@@ -268,7 +268,7 @@ internal sealed class NothingDeviceController : BrandControllerBase
         new(CommandStatus.Timeout, "The device did not return a valid control response.");
 
     private static CommandResult Malformed =>
-        new(CommandStatus.DeviceRejected, "The device returned a malformed setting response.");
+        new(CommandStatus.MalformedResponse, "The device returned a malformed setting response.");
 
     private async Task<bool> ReadBatteryAsync(CancellationToken ct)
     {
@@ -286,10 +286,10 @@ internal sealed class NothingDeviceController : BrandControllerBase
         // A component missing from the readings becomes a null entry instead of failing the whole
         // status.
         Observed<BatteryReading>? Convert(BatteryComponent c) =>
-            readings.TryGetValue(c, out var r) ? Observed.From(r, Now, StateSource.Solicited) : null;
+            readings.TryGetValue(c, out var r) ? Observed.From(r, Now, StateSource.Read) : null;
         var battery = new BatteryStatus(Convert(BatteryComponent.Left), Convert(BatteryComponent.Right),
             Convert(BatteryComponent.Case));
-        Store.TryUpdate(DeviceId, s => s with { Battery = battery, LastUpdateSource = StateSource.Solicited });
+        Store.TryUpdate(DeviceId, s => s with { Battery = battery, LastUpdateSource = StateSource.Read });
         return true;
     }
 
@@ -302,9 +302,9 @@ internal sealed class NothingDeviceController : BrandControllerBase
         // flag, so writes are refused until a later read decodes.
         NoiseControlState? state = _model.ParseNoise(frame.Payload) switch
         {
-            1 => new NoiseControlState(NoiseControlMode.ActiveNoiseCancellation),
-            2 => new NoiseControlState(NoiseControlMode.ActiveNoiseCancellation, "medium"),
-            3 => new NoiseControlState(NoiseControlMode.ActiveNoiseCancellation, "low"),
+            1 => new NoiseControlState(NoiseControlMode.NoiseCancellation),
+            2 => new NoiseControlState(NoiseControlMode.NoiseCancellation, "medium"),
+            3 => new NoiseControlState(NoiseControlMode.NoiseCancellation, "low"),
             4 => new NoiseControlState(NoiseControlMode.Adaptive),
             5 => new NoiseControlState(NoiseControlMode.Off),
             7 => new NoiseControlState(NoiseControlMode.Transparency),
@@ -315,7 +315,7 @@ internal sealed class NothingDeviceController : BrandControllerBase
         {
             NoiseControl = state is null
                 ? null
-                : Observed.From(state, Now, StateSource.Solicited)
+                : Observed.From(state, Now, StateSource.Read)
         });
         PublishProfile();
         return state;
@@ -357,7 +357,7 @@ internal sealed class NothingDeviceController : BrandControllerBase
         Store.TryUpdate(DeviceId, s => s with
         {
             Equalizer = Observed.From(new EqualizerState(id.ToString(), id),
-                Now, StateSource.Solicited)
+                Now, StateSource.Read)
         });
         PublishProfile();
         return (id, false);

@@ -24,9 +24,12 @@ public sealed class NothingProfile : IControllableProfile
     /// no modes before then.
     /// </summary>
     private static readonly IReadOnlyList<NoiseControlOption> Options = [
-        new NoiseControlOption(NoiseControlMode.Off, null, "Off", "NoiseMode_Off"),
-        new NoiseControlOption(NoiseControlMode.Anc, null, "Noise cancelling", "NoiseMode_NoiseCancellation"),
-        new NoiseControlOption(NoiseControlMode.Transparency, null, "Transparency", "NoiseMode_Transparency"),
+        new NoiseControlOption(NoiseControlMode.Off, null, "Off", "NoiseMode_Off", CapabilitySupport.Supported),
+        new NoiseControlOption(NoiseControlMode.NoiseCancellation, null, "Noise cancelling", "NoiseMode_NoiseCancellation", CapabilitySupport.Supported),
+        new NoiseControlOption(NoiseControlMode.Transparency, null, "Transparency", "NoiseMode_Transparency", CapabilitySupport.Supported),
+        new NoiseControlOption(NoiseControlMode.NoiseCancellation, "medium", "Medium", "NoiseLevel_Medium", CapabilitySupport.Supported),
+        new NoiseControlOption(NoiseControlMode.NoiseCancellation, "low", "Low", "NoiseLevel_Low", CapabilitySupport.Supported),
+        new NoiseControlOption(NoiseControlMode.Adaptive, null, "Adaptive", "NoiseMode_Adaptive", CapabilitySupport.Supported),
     ];
     private const string Evidence = "HeyBuds Nothing / CMF port (swift-nothing-ear, nothing-x-macos protocol facts); not hardware verified.";
     internal NothingProfile(NothingModel model, bool noiseConfirmed = false, bool eqConfirmed = false)
@@ -36,13 +39,13 @@ public sealed class NothingProfile : IControllableProfile
         EqConfirmed = eqConfirmed;
         // The confirmation flags choose between Supported and Unknown, never Unsupported, so
         // unconfirmed features stay open rather than ruled out.
-        Capabilities = DeviceCapabilities.CreateBuilder().Set(DeviceCapability.Battery, CapabilitySupport.Supported, Evidence).Set(DeviceCapability.CaseBattery, CapabilitySupport.Supported, Evidence)
-            .Set(DeviceCapability.NoiseControl, noiseConfirmed ? CapabilitySupport.Supported : CapabilitySupport.Unknown, Evidence)
+        Capabilities = DeviceCapabilities.CreateBuilder().Set(DeviceCapability.BatteryLevel, CapabilitySupport.Supported, Evidence).Set(DeviceCapability.BatteryLevel, CapabilitySupport.Supported, Evidence)
+            .Set(DeviceCapability.NoiseCancellation, noiseConfirmed ? CapabilitySupport.Supported : CapabilitySupport.Unknown, Evidence)
             .Set(DeviceCapability.Equalizer, eqConfirmed ? CapabilitySupport.Supported : CapabilitySupport.Unknown, Evidence)
-            .Set(DeviceCapability.PowerControl, CapabilitySupport.Supported, Evidence)
+            .Set(DeviceCapability.AutoPowerOff, CapabilitySupport.Supported, Evidence)
             .Set(DeviceCapability.InEarDetection, CapabilitySupport.Unsupported, "Not offered by the HeyBuds profile.")
-            .Set(DeviceCapability.Latency, CapabilitySupport.Unsupported, "Not offered by the HeyBuds profile.")
-            .Set(DeviceCapability.AdvancedEq, CapabilitySupport.Unsupported, "Advanced / custom EQ is not implemented.").Build();
+            .Set(DeviceCapability.GamingMode, CapabilitySupport.Unsupported, "Not offered by the HeyBuds profile.")
+            .Set(DeviceCapability.CustomEqualizer, CapabilitySupport.Unsupported, "Advanced / custom EQ is not implemented.").Build();
     }
     internal NothingModel Model { get; }
     internal bool NoiseConfirmed { get; }
@@ -57,7 +60,7 @@ public sealed class NothingProfile : IControllableProfile
     /// <summary>
     /// A model reporting a single battery is presented as one earbud rather than a pair.
     /// </summary>
-    public DeviceForm Form => Model.SingleBattery ? DeviceForm.Earbud : DeviceForm.Earbuds;
+    public DeviceForm Form => Model.SingleBattery ? DeviceForm.Headphones : DeviceForm.Earbuds;
     public IDeviceCapabilities Capabilities { get; }
     public IReadOnlyList<NoiseControlOption> NoiseControlOptions => NoiseConfirmed ? Options : Array.Empty<NoiseControlOption>();
     /// <summary>
@@ -65,7 +68,7 @@ public sealed class NothingProfile : IControllableProfile
     /// PresetIds, so the third preset gets id "2" whatever its model id. The resource key appends
     /// the label with its spaces removed, so "Bass Boost" ends in "BassBoost".
     /// </summary>
-    public IReadOnlyList<EqualizerPreset> EqualizerPresets => EqConfirmed ? [.. Model.PresetIds.Select(id => Model.PresetLabel(id)).Select((label, id) => new EqualizerPreset(id.ToString(), label, "Nothing_Eq_" + label.Replace(" ", "", StringComparison.Ordinal)))] : [];
+    public IReadOnlyList<EqualizerPreset> EqualizerPresets => EqConfirmed ? [.. Model.PresetIds.Select(id => Model.PresetLabel(id)).Select((label, id) => new EqualizerPreset(id.ToString(), label, "Nothing_Eq_" + label.Replace(" ", "", StringComparison.Ordinal), CapabilitySupport.Supported))] : [];
     public IReadOnlyList<Guid> ControlServiceUuids => [NothingModel.ServiceId];
     /// <summary>
     /// Scores 100 only when looking up the advertised name returns this very model instance; any

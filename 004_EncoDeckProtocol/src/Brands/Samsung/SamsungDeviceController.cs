@@ -58,7 +58,7 @@ internal sealed class SamsungDeviceController : RequestReplyController
                 _ = WriteAsync(SamsungFrameCodec.Encode(Ack, [ExtendedStatus, 0], response: false), CancellationToken.None).GetAwaiter().GetResult();
                 var ack = SamsungProfiles.ParseStatus(Model, packet.Payload);
                 if (ack is not null)
-                    Apply(ack, StateSource.Unsolicited);
+                    Apply(ack, StateSource.Event);
                 break;
             // Seven bytes are needed because the case level sits at index 6, with left and right
             // at 1 and 2. Charging is unknown here. Example: bytes 80, 255 and 40 at those indexes
@@ -68,20 +68,20 @@ internal sealed class SamsungDeviceController : RequestReplyController
                 {
                     Battery = new(Reading(packet.Payload[1], null), Reading(packet.Payload[2], null), Reading(packet.Payload[6], null)),
                     LastResponseAt = Now,
-                    LastUpdateSource = StateSource.Unsolicited,
+                    LastUpdateSource = StateSource.Event,
                 });
                 break;
             // Takes a one-byte mode, at most 3 on the model with four modes and at most 2
             // otherwise, and only once the profile has a confirmed status. Mode 3 maps to
             // AdaptiveOrAdvanced.
             case NoiseChanged when packet.Payload is [var mode] && mode <= (Model == SamsungModel.Buds4Pro ? 3 : 2) && _profile.StatusConfirmed:
-                var noise = mode switch { 0 => NoiseControlMode.Off, 1 => NoiseControlMode.On, 2 => NoiseControlMode.Transparency, _ => NoiseControlMode.AdaptiveOrAdvanced };
+                var noise = mode switch { 0 => NoiseControlMode.Off, 1 => NoiseControlMode.NoiseCancellation, 2 => NoiseControlMode.Transparency, _ => NoiseControlMode.Adaptive };
                 Store.TryUpdate(DeviceId, s =>
                 {
                     // The stored level survives only when the mode was already On; switching to On
                     // from another mode leaves the level unknown until a full status arrives.
-                    var levelId = noise == NoiseControlMode.On && s.NoiseControl?.Value.Mode == noise ? s.NoiseControl.Value.LevelId : null;
-                    return s with { NoiseControl = Observed.From(new NoiseControlState(noise, levelId), Now, StateSource.Unsolicited), LastResponseAt = Now };
+                    var levelId = noise == NoiseControlMode.NoiseCancellation && s.NoiseControl?.Value.Mode == noise ? s.NoiseControl.Value.LevelId : null;
+                    return s with { NoiseControl = Observed.From(new NoiseControlState(noise, levelId), Now, StateSource.Event), LastResponseAt = Now };
                 });
                 break;
         }
@@ -91,14 +91,14 @@ internal sealed class SamsungDeviceController : RequestReplyController
     /// Levels are percentages, and anything over 100 yields no reading.
     /// </summary>
     private Observed<BatteryReading>? Reading(byte level, bool? charging) =>
-        level > 100 ? null : Observed.From(new BatteryReading(level, charging), Now, StateSource.Transport);
+        level > 100 ? null : Observed.From(new BatteryReading(level, charging), Now, StateSource.Read);
 
     private void Apply(SamsungStatus status, StateSource source)
     {
         _profile = _profile.WithStatus(status);
         // Level ids are one-based strings built from the zero-based AncLevel, so level 2 becomes
         // "level3". They are kept only in On mode.
-        var noise = new NoiseControlState(status.Noise, status.Noise == NoiseControlMode.On && status.AncLevel is { } level ? $"level{level + 1}" : null);
+        var noise = new NoiseControlState(status.Noise, status.Noise == NoiseControlMode.NoiseCancellation && status.AncLevel is { } level ? $"level{level + 1}" : null);
         Store.TryUpdate(DeviceId, s =>
         {
             // Every setting is overwritten from the status, and a missing equalizer clears the
@@ -110,7 +110,7 @@ internal sealed class SamsungDeviceController : RequestReplyController
                 Battery = new(Reading(status.Left, status.Charging?.Left), Reading(status.Right, status.Charging?.Right), Reading(status.Case, status.Charging?.Case)),
                 NoiseControl = Observed.From(noise, Now, source),
                 Equalizer = status.Equalizer is { } eq ? Observed.From(new EqualizerState(eq.ToString(), eq, null), Now, source) : null,
-                Toggles = Model == SamsungModel.Buds4Pro ? s.Toggles : s.Toggles.SetItem(DeviceToggle.TouchControlLock, Observed.From(!status.TouchLocked, Now, source)),
+                Toggles = Model == SamsungModel.Buds4Pro ? s.Toggles : s.Toggles.SetItem(DeviceToggle.TouchControls, Observed.From(!status.TouchLocked, Now, source)),
                 LastResponseAt = Now,
                 LastUpdateSource = source,
             };
@@ -130,7 +130,7 @@ internal sealed class SamsungDeviceController : RequestReplyController
             Profile = _profile,
             NoiseControl = null,
             Equalizer = null,
-            Toggles = s.Toggles.Remove(DeviceToggle.TouchControlLock),
+            Toggles = s.Toggles.Remove(DeviceToggle.TouchControls),
         });
     }
 
@@ -160,7 +160,7 @@ internal sealed class SamsungDeviceController : RequestReplyController
             Withdraw();
             return (ReadResult.Malformed, null);
         }
-        Apply(status, StateSource.Transport);
+        Apply(status, StateSource.Read);
         return (ReadResult.Valid, status);
     }
 
@@ -193,7 +193,7 @@ internal sealed class SamsungDeviceController : RequestReplyController
         }, cancellationToken);
 
     private enum ReadResult { Valid, Malformed, TimedOut }
-    private static CommandResult Malformed => new(CommandStatus.ProtocolError, "Galaxy Buds returned a malformed extended status.");
+    private static CommandResult Malformed => new(CommandStatus.MalformedResponse, "Galaxy Buds returned a malformed extended status.");
 
     /// <summary>
     /// Waits on the shared gate, then refuses work if the session has closed or the store now holds
@@ -237,7 +237,7 @@ internal sealed class SamsungDeviceController : RequestReplyController
             if (attempt < ReadbackAttempts - 1)
                 await Task.Delay(ReadbackDelay, Context.Time, ct).ConfigureAwait(false);
         }
-        return new(CommandStatus.ProtocolError, "The earbuds did not confirm the requested setting.");
+        return new(CommandStatus.Rejected, "The earbuds did not confirm the requested setting.");
     }
 
     public override Task<CommandResult> SetNoiseControlAsync(NoiseControlState target, CancellationToken cancellationToken)
@@ -277,7 +277,7 @@ internal sealed class SamsungDeviceController : RequestReplyController
     public override Task<CommandResult> SetToggleAsync(DeviceToggle toggle, bool enabled, CancellationToken cancellationToken)
     {
         // Only the touch lock toggle is writable, and enabled means unlocked.
-        if (toggle != DeviceToggle.TouchControlLock || !_profile.Toggles.Contains(toggle))
+        if (toggle != DeviceToggle.TouchControls || !_profile.Toggles.Contains(toggle))
             return Task.FromResult(NotSupported(toggle.ToString()));
         var locked = !enabled;
         return Serialized(async ct =>

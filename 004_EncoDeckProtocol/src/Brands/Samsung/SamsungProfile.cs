@@ -48,16 +48,15 @@ public sealed class SamsungProfile : IControllableProfile
         // give false.
         AncLevelConfirmed = statusConfirmed && ancLevelConfirmed && model == SamsungModel.Buds4Pro;
         Capabilities = DeviceCapabilities.CreateBuilder()
-            .Set(DeviceCapability.SideIdentification, CapabilitySupport.Supported, Evidence)
             .Set(
-                DeviceCapability.Battery,
+                DeviceCapability.ChargingStatus,
                 model == SamsungModel.Buds4Pro ? CapabilitySupport.Unsupported : CapabilitySupport.Supported,
                 model == SamsungModel.Buds4Pro ? "No confirmed charge field for this generation." : "Charge flags on Buds2 revision 10+ / Buds2 Pro revision 11+ only.")
             .Set(DeviceCapability.InEarDetection, Confirmed(StatusConfirmed), Evidence)
-            .Set(DeviceCapability.NoiseControl, model == SamsungModel.Buds4Pro ? Confirmed(StatusConfirmed) : CapabilitySupport.Unsupported, Evidence)
-            .Set(DeviceCapability.NoiseControlLevels, model == SamsungModel.Buds4Pro ? Confirmed(AncLevelConfirmed) : CapabilitySupport.Unsupported, Evidence)
-            .Set(DeviceCapability.EqualizerPresets, Confirmed(EqualizerConfirmed), Evidence)
-            .Set(DeviceCapability.FirmwareVersion, CapabilitySupport.Unsupported, "Not implemented.")
+            .Set(DeviceCapability.NoiseCancellation, model == SamsungModel.Buds4Pro ? Confirmed(StatusConfirmed) : CapabilitySupport.Unsupported, Evidence)
+            .Set(DeviceCapability.NoiseCancellationLevel, model == SamsungModel.Buds4Pro ? Confirmed(AncLevelConfirmed) : CapabilitySupport.Unsupported, Evidence)
+            .Set(DeviceCapability.Equalizer, Confirmed(EqualizerConfirmed), Evidence)
+            .Set(DeviceCapability.FirmwareInformation, CapabilitySupport.Unsupported, "Not implemented.")
             .Build();
 
         // An unconfirmed feature is reported as Unknown rather than Unsupported.
@@ -75,6 +74,18 @@ public sealed class SamsungProfile : IControllableProfile
 
     /// <summary>True when the Buds4 Pro numeric ANC level setter/status index group is confirmed; level options are hidden otherwise.</summary>
     internal bool AncLevelConfirmed { get; }
+
+    /// <summary>
+    /// The profile a status message confirms: any status confirms the status settings, its
+    /// equalizer and ANC level confirm theirs, and null clears all three. Returns this same
+    /// instance when no flag changes.
+    /// </summary>
+    internal SamsungProfile WithStatus(SamsungStatus? status)
+    {
+        var next = new SamsungProfile(Model, status is not null, status?.Equalizer is not null, status?.AncLevel is not null);
+        return next.StatusConfirmed == StatusConfirmed && next.EqualizerConfirmed == EqualizerConfirmed
+            && next.AncLevelConfirmed == AncLevelConfirmed ? this : next;
+    }
 
     public string Brand => "samsung";
 
@@ -94,17 +105,17 @@ public sealed class SamsungProfile : IControllableProfile
 
     public string ImageKey => ModelId;
 
-    public DeviceForm Form => DeviceForm.Buds;
+    public DeviceForm Form => DeviceForm.Earbuds;
 
     public IDeviceCapabilities Capabilities { get; }
 
     /// <summary>
-    /// Off-head detection is offered only on confirmed non-Buds4Pro models. Otherwise the list is
+    /// The touch lock is offered only on confirmed non-Buds4Pro models. Otherwise the list is
     /// empty.
     /// </summary>
     public IReadOnlyCollection<Core.State.DeviceToggle> Toggles =>
         StatusConfirmed && Model != SamsungModel.Buds4Pro
-            ? new[] { Core.State.DeviceToggle.OffHeadDetection }
+            ? new[] { Core.State.DeviceToggle.TouchControls }
             : Array.Empty<Core.State.DeviceToggle>();
 
     /// <summary>
@@ -116,11 +127,11 @@ public sealed class SamsungProfile : IControllableProfile
         StatusConfirmed
             ?
             [
-                new(Core.State.NoiseControlMode.Off, null, "Off", "NoiseMode_Off"),
-                new(Core.State.NoiseControlMode.NoiseCancelling, null, "Noise cancelling", "NoiseMode_NoiseCancellation"),
-                .. AncLevelConfirmed ? Enumerable.Range(1, 5).Select(i => new NoiseControlOption(Core.State.NoiseControlMode.NoiseCancelling, $"level{i}", $"Level {i}", $"Samsung_AncLevel_{i}")) : Array.Empty<NoiseControlOption>(),
-                new(Core.State.NoiseControlMode.Transparency, null, "Ambient sound", "NoiseMode_Transparency"),
-                .. Model == SamsungModel.Buds4Pro ? new[] { new NoiseControlOption(Core.State.NoiseControlMode.Adaptive, null, "Adaptive", "NoiseMode_Adaptive") } : Array.Empty<NoiseControlOption>(),
+                new(Core.State.NoiseControlMode.Off, null, "Off", "NoiseMode_Off", CapabilitySupport.Supported),
+                new(Core.State.NoiseControlMode.NoiseCancellation, null, "Noise cancelling", "NoiseMode_NoiseCancellation", CapabilitySupport.Supported),
+                .. AncLevelConfirmed ? Enumerable.Range(1, 5).Select(i => new NoiseControlOption(Core.State.NoiseControlMode.NoiseCancellation, $"level{i}", $"Level {i}", $"Samsung_AncLevel_{i}", CapabilitySupport.Supported)) : Array.Empty<NoiseControlOption>(),
+                new(Core.State.NoiseControlMode.Transparency, null, "Ambient sound", "NoiseMode_Transparency", CapabilitySupport.Supported),
+                .. Model == SamsungModel.Buds4Pro ? new[] { new NoiseControlOption(Core.State.NoiseControlMode.Adaptive, null, "Adaptive", "NoiseMode_Adaptive", CapabilitySupport.Supported) } : Array.Empty<NoiseControlOption>(),
             ]
             : [];
 
@@ -129,7 +140,7 @@ public sealed class SamsungProfile : IControllableProfile
     /// confirmed.
     /// </summary>
     public IReadOnlyList<EqualizerPreset> EqualizerPresets =>
-        EqualizerConfirmed ? [ .. Presets.Select(p => new EqualizerPreset(p.id, p.label, p.key)) ] : [];
+        EqualizerConfirmed ? [ .. Presets.Select(p => new EqualizerPreset(p.id, p.label, p.key, CapabilitySupport.Supported)) ] : [];
 
     public IReadOnlyList<Guid> ControlServiceUuids => [SamsungProfiles.ServiceId];
 

@@ -94,6 +94,11 @@ public sealed class SamsungFrameDecoder
     }
 }
 
+/// <summary>
+/// The Galaxy Buds generations this profile set covers; CreateBuiltIn and Named walk every value.
+/// </summary>
+public enum SamsungModel { Buds2, Buds2Pro, Buds4Pro }
+
 public sealed record SamsungStatus(
     byte Revision,
     byte Left,
@@ -151,7 +156,7 @@ public static partial class SamsungProfiles
             SamsungModel.Buds2Pro when revision >= 11 => (byte?)p[43],
             _ => null
         };
-        var noise = p[12] switch { 0 => NoiseControlMode.Off, 1 => NoiseControlMode.Anc, 2 => NoiseControlMode.Ambient, _ => NoiseControlMode.Adaptive };
+        var noise = p[12] switch { 0 => NoiseControlMode.Off, 1 => NoiseControlMode.NoiseCancellation, 2 => NoiseControlMode.Transparency, _ => NoiseControlMode.Adaptive };
         // In the charging byte, bit 0x10 is left, 0x04 is right and 0x01 is the case. An
         // out-of-range equalizer or ANC level gives null, and the whole status is not rejected.
         return new SamsungStatus(revision, p[2], p[3], p[7], charging is { } c ? (0 != (c & 0x10), 0 != (c & 0x04), 0 != (c & 0x01)) : null,
@@ -172,8 +177,8 @@ public static partial class SamsungProfiles
     public static byte? NoiseByte(SamsungModel model, NoiseControlMode mode) => mode switch
     {
         NoiseControlMode.Off => 0,
-        NoiseControlMode.Anc => 1,
-        NoiseControlMode.Ambient => 2,
+        NoiseControlMode.NoiseCancellation => 1,
+        NoiseControlMode.Transparency => 2,
         NoiseControlMode.Adaptive when model == SamsungModel.Buds4Pro => 3,
         _ => null
     };
