@@ -15,3 +15,11 @@ public sealed record SourceDevice(
     /// Address in display's uppercase colon-separated form.
     public string AddressText => string.Join(':', Address.Select(b => b.ToString("X2")));
 }
+
+/// Values of <see cref="SourceDevice.State"/>; only Connected (2) counts as connected.
+public static class SourceDeviceState
+{
+    public const int Disconnected = 0;
+    public const int Connecting = 1;
+    public const int Connected = 2;
+}

@@ -127,16 +127,16 @@ public static class SennheiserGattFraming
 public static class SennheiserGestures
 {
     public static IReadOnlyList<GestureAction> Actions { get; } =
-        [GestureAction.NextTrack, GestureAction.PreviousTrack, GestureAction.PlayPause, GestureAction.AmbientMode];
+        [GestureAction.SingleSqueeze, GestureAction.DoubleSqueeze, GestureAction.TripleSqueeze, GestureAction.SqueezeAndHold];
 
     /// <summary>
     /// Function codes offered for each action; an action not in Actions gets an empty list.
     /// </summary>
     public static IReadOnlyList<int> Functions(GestureAction action) => action switch
     {
-        GestureAction.NextTrack or GestureAction.PreviousTrack => [0, 1, 2, 3, 6, 7, 9],
-        GestureAction.PlayPause => [0, 1, 2, 3, 6, 7, 9, 13],
-        GestureAction.AmbientMode => [0, 4, 5, 6, 7, 9, 13],
+        GestureAction.SingleSqueeze or GestureAction.DoubleSqueeze => [0, 1, 2, 3, 6, 7, 9],
+        GestureAction.TripleSqueeze => [0, 1, 2, 3, 6, 7, 9, 13],
+        GestureAction.SqueezeAndHold => [0, 4, 5, 6, 7, 9, 13],
         _ => Array.Empty<int>(),
     };
 

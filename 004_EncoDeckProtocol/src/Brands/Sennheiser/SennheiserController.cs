@@ -158,7 +158,7 @@ internal sealed class SennheiserController : RequestReplyController
         };
         // Publishes the combined mode now, because the replies may have updated the flags during
         // the reads above.
-        if (status) { PublishNoise(StateSource.Device); }
+        if (status) { PublishNoise(StateSource.Read); }
     }
 
     /// <summary>
@@ -194,11 +194,11 @@ internal sealed class SennheiserController : RequestReplyController
         if (!(_ancEnabled is { } anc && _transparencyEnabled is { } transparency)) { return; }
         bool adaptive = Has(SennheiserTraits.Adaptive) && _adaptiveEnabled == true;
         var mode = Has(SennheiserTraits.TransparencyNeedsAnc)
-            ? anc ? transparency ? NoiseControlMode.Transparency : adaptive ? NoiseControlMode.Adaptive : NoiseControlMode.Anc : NoiseControlMode.Off
-            : transparency ? NoiseControlMode.Transparency : !anc ? NoiseControlMode.Off : adaptive ? NoiseControlMode.Adaptive : NoiseControlMode.Anc;
+            ? anc ? transparency ? NoiseControlMode.Transparency : adaptive ? NoiseControlMode.Adaptive : NoiseControlMode.NoiseCancellation : NoiseControlMode.Off
+            : transparency ? NoiseControlMode.Transparency : !anc ? NoiseControlMode.Off : adaptive ? NoiseControlMode.Adaptive : NoiseControlMode.NoiseCancellation;
         // The wind level is attached only in plain Anc mode. Value 0 gives "normal", 1 gives
         // "anti-wind", and any other value, such as 2, gives "wind:2".
-        string? level = mode == NoiseControlMode.Anc && Has(SennheiserTraits.AntiWind) && _wind is { } w
+        string? level = mode == NoiseControlMode.NoiseCancellation && Has(SennheiserTraits.AntiWind) && _wind is { } w
             ? w switch { 0 => "normal", 1 => "anti-wind", _ => $"wind:{w}" }
             : null;
         Store.TryUpdate(DeviceId, s => s with
@@ -209,7 +209,7 @@ internal sealed class SennheiserController : RequestReplyController
 
     /// <summary>
     /// Ignored entirely unless the profile has the status endpoints. A notification is recorded as
-    /// Initiated and a query reply as Device.
+    /// Event and a query reply as Read.
     /// </summary>
     private bool HandleNoisePacket(BrandPacket packet, ushort command)
     {
@@ -217,7 +217,7 @@ internal sealed class SennheiserController : RequestReplyController
         { return false; }
         var p = packet.Payload;
         // Update to the stored flag for the command, then republish.
-        var source = packet.Type == SennheiserPacketType.Notification ? StateSource.Initiated : StateSource.Device;
+        var source = packet.Type == SennheiserPacketType.Notification ? StateSource.Event : StateSource.Read;
         // Profiles where IsTw4 holds also move the transparency flag from slider notifications:
         // any level above 0 counts as on.
         if (command == 6661 && Boolean(p)) { _ancEnabled = p[0] == 1; }
@@ -247,14 +247,14 @@ internal sealed class SennheiserController : RequestReplyController
     private bool HandleControlPacket(BrandPacket packet, ushort command)
     {
         var p = packet.Payload;
-        var source = packet.Type == SennheiserPacketType.Notification ? StateSource.Initiated : StateSource.Device;
+        var source = packet.Type == SennheiserPacketType.Notification ? StateSource.Event : StateSource.Read;
         // A toggle packet with an invalid payload falls through to the gesture check and then
         // returns false, so other handlers can still see it.
         if ((command == 2061 && Has(SennheiserTraits.SmartPause)) || (command == 2072 && Has(SennheiserTraits.LowLatency)))
         {
             if (Boolean(p))
             {
-                var toggle = command == 2061 ? DeviceToggle.SmartPause : DeviceToggle.LowLatency;
+                var toggle = command == 2061 ? DeviceToggle.InEarDetection : DeviceToggle.LowLatency;
                 Store.TryUpdate(DeviceId, s => s with
                 {
                     Toggles = s.Toggles.SetItem(toggle, Observed.From(p[0] == 1, Now, source))
@@ -265,9 +265,9 @@ internal sealed class SennheiserController : RequestReplyController
         if (Has(SennheiserTraits.Gestures) && packet.Type == SennheiserPacketType.Query && command == 5633
             && SennheiserGestures.ValidSlot(p))
         {
-            // Slot payload is [side, action, function]. Side byte 1 maps to Left and any other
-            // byte to Right.
-            var key = new KeyFunction(p[0] == 1 ? EarSide.Left : EarSide.Right, 0, (GestureAction)p[1], p[2]);
+            // Slot payload is [side, action, function]. Side byte 1 maps to Right and any other
+            // byte to Left, as WireSide writes them.
+            var key = new KeyFunction(p[0] == 1 ? EarSide.Right : EarSide.Left, 0, (GestureAction)p[1], p[2]);
             // Replaces the entry with the same side and action, or appends it, so the list holds
             // at most one function per slot.
             Store.TryUpdate(DeviceId, s => s with
@@ -291,9 +291,9 @@ internal sealed class SennheiserController : RequestReplyController
     {
         if (!_live.StatusNoise)
         { return await SetSliderNoiseAsync(target, cancellationToken).ConfigureAwait(false); }
-        if (target.Mode is not (NoiseControlMode.Off or NoiseControlMode.Anc or NoiseControlMode.Transparency or NoiseControlMode.Adaptive)
+        if (target.Mode is not (NoiseControlMode.Off or NoiseControlMode.NoiseCancellation or NoiseControlMode.Transparency or NoiseControlMode.Adaptive)
             || target.Mode == NoiseControlMode.Adaptive && (!_live.Adaptive || target.LevelId is not null)
-            || target.LevelId is not null && (target.Mode != NoiseControlMode.Anc || !_live.Wind || target.LevelId is not ("normal" or "anti-wind")))
+            || target.LevelId is not null && (target.Mode != NoiseControlMode.NoiseCancellation || !_live.Wind || target.LevelId is not ("normal" or "anti-wind")))
         {
             return NotSupported("Sennheiser noise mode");
         }
@@ -315,7 +315,7 @@ internal sealed class SennheiserController : RequestReplyController
             // Success needs the published mode to equal the target. For Anc with wind live, the
             // stored wind value must also match (1 for "anti-wind", 0 otherwise).
             return Store.Current.NoiseControl?.Value.Mode == target.Mode
-                && (target.Mode != NoiseControlMode.Anc || !_live.Wind || _wind == (target.LevelId == "anti-wind" ? 1 : 0))
+                && (target.Mode != NoiseControlMode.NoiseCancellation || !_live.Wind || _wind == (target.LevelId == "anti-wind" ? 1 : 0))
                 ? CommandResult.Ok
                 : new CommandResult(CommandStatus.Rejected, "Noise-control readback did not match.");
         }
@@ -352,9 +352,9 @@ internal sealed class SennheiserController : RequestReplyController
         }
         // Anc with adaptive live first sets entry 3 to 0 so that the result is plain Anc rather
         // than Adaptive.
-        if (target.Mode == NoiseControlMode.Anc && _live.Adaptive)
+        if (target.Mode == NoiseControlMode.NoiseCancellation && _live.Adaptive)
         { off = await SetValueAsync(6656, [3, 0], ct).ConfigureAwait(false); }
-        if (off.IsSuccess && target.Mode == NoiseControlMode.Anc && _live.Wind)
+        if (off.IsSuccess && target.Mode == NoiseControlMode.NoiseCancellation && _live.Wind)
         { off = await SetValueAsync(6656, [1, (byte)(target.LevelId == "anti-wind" ? 1 : 0)], ct).ConfigureAwait(false); }
         return off.IsSuccess
             ? await SetValueAsync(6660, [(byte)(target.Mode == NoiseControlMode.Off ? 0 : 1)], ct).ConfigureAwait(false) : off;
@@ -367,7 +367,7 @@ internal sealed class SennheiserController : RequestReplyController
     private async Task<CommandResult> SetSliderNoiseAsync(NoiseControlState target, CancellationToken cancellationToken)
     {
         if (!_sliderReady || target.LevelId is not null
-            || (target.Mode != NoiseControlMode.Transparency && target.Mode != NoiseControlMode.Anc))
+            || (target.Mode != NoiseControlMode.Transparency && target.Mode != NoiseControlMode.NoiseCancellation))
         {
             return CommandResult.Unsupported("This model exposes confirmed ANC/transparency endpoints only; ANC off is not inferred.");
         }
@@ -394,14 +394,14 @@ internal sealed class SennheiserController : RequestReplyController
     /// </summary>
     public override async Task<CommandResult> SetToggleAsync(DeviceToggle toggle, bool enabled, CancellationToken cancellationToken)
     {
-        if (toggle != DeviceToggle.SmartPause && (toggle != DeviceToggle.LowLatency || !_live.LowLatency)
-            || (toggle == DeviceToggle.SmartPause && !_live.SmartPause))
+        if (toggle != DeviceToggle.InEarDetection && (toggle != DeviceToggle.LowLatency || !_live.LowLatency)
+            || (toggle == DeviceToggle.InEarDetection && !_live.SmartPause))
         { return NotSupported(toggle.ToString()); }
         await Operations.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
             if (Closed.IsCompleted) { return CommandResult.NotConnected; }
-            ushort set = toggle == DeviceToggle.SmartPause ? (ushort)2060 : (ushort)2071;
+            ushort set = toggle == DeviceToggle.InEarDetection ? (ushort)2060 : (ushort)2071;
             var result = await SetValueAsync(set, [enabled ? (byte)1 : (byte)0], cancellationToken).ConfigureAwait(false);
             // The read code is the set code plus one (2061 or 2072). The readback is attempted
             // even after a failed write.
@@ -580,7 +580,7 @@ internal sealed class SennheiserController : RequestReplyController
                 Store.TryUpdate(DeviceId, s => s with
                 {
                     Battery = s.Battery.With((BatteryComponent)index, Observed.From(new BatteryReading(
-                        p[index], s.Battery.Get((BatteryComponent)index)?.Value.IsCharging), Now, StateSource.Device))
+                        p[index], s.Battery.Get((BatteryComponent)index)?.Value.IsCharging), Now, StateSource.Read))
                 });
             }
             return true;
@@ -597,7 +597,7 @@ internal sealed class SennheiserController : RequestReplyController
                 Store.TryUpdate(DeviceId, s => s with
                 {
                     Battery = s.Battery.With((BatteryComponent)index, Observed.From(new BatteryReading(
-                        s.Battery.Get((BatteryComponent)index)?.Value.Level, p[index] == 1), Now, StateSource.Device))
+                        s.Battery.Get((BatteryComponent)index)?.Value.Level, p[index] == 1), Now, StateSource.Read))
                 });
             }
             return true;
@@ -611,8 +611,8 @@ internal sealed class SennheiserController : RequestReplyController
             Store.TryUpdate(DeviceId, s => s with
             {
                 NoiseControl = Observed.From(new NoiseControlState(
-                    noise == 0 ? NoiseControlMode.Anc : NoiseControlMode.Transparency,
-                    noise is 0 or 100 ? null : "percent:" + p[0]), Now, StateSource.Device)
+                    noise == 0 ? NoiseControlMode.NoiseCancellation : NoiseControlMode.Transparency,
+                    noise is 0 or 100 ? null : "percent:" + p[0]), Now, StateSource.Read)
             });
         }
         else if (command == 4609 && p.Length == 6)
@@ -635,7 +635,7 @@ internal sealed class SennheiserController : RequestReplyController
         {
             Store.TryUpdate(DeviceId, s => s with
             {
-                Firmware = Observed.From((s.Firmware?.Value ?? FirmwareInfo.Empty) with { ModelCode = model }, Now, StateSource.Device)
+                Firmware = Observed.From((s.Firmware?.Value ?? FirmwareInfo.Empty) with { ModelCode = model }, Now, StateSource.Read)
             });
         }
         else { return false; }
@@ -659,7 +659,7 @@ internal sealed class SennheiserController : RequestReplyController
         => Store.TryUpdate(DeviceId, s => s with
         {
             Firmware = Observed.From((s.Firmware?.Value ?? FirmwareInfo.Empty) with
-            { Version = version }, Now, StateSource.Device)
+            { Version = version }, Now, StateSource.Read)
         });
 
     /// <summary>
@@ -685,7 +685,7 @@ internal sealed class SennheiserController : RequestReplyController
     {
         var snapshot = await ReadPairedAsync(ct).ConfigureAwait(false);
         _live = _live with { PairedDevices = snapshot is not null };
-        if (snapshot is not null) { PublishPaired(snapshot, StateSource.Device); }
+        if (snapshot is not null) { PublishPaired(snapshot, StateSource.Read); }
     }
 
     /// <summary>
@@ -720,7 +720,7 @@ internal sealed class SennheiserController : RequestReplyController
     private void PublishPaired(PairedSnapshot snapshot, StateSource source)
     {
         var devices = snapshot.Hosts.Select(h => new SourceDevice(
-            [(byte)h.Index], h.Name, h.Connected ? SourceDeviceState.Connected : SourceDeviceState.Available,
+            [(byte)h.Index], h.Name, h.Connected ? SourceDeviceState.Connected : SourceDeviceState.Disconnected,
             h.Index == snapshot.Own, false)).ToArray();
         Store.TryUpdate(DeviceId, s => s with
         {
@@ -742,9 +742,9 @@ internal sealed class SennheiserController : RequestReplyController
                 {
                     SourceDevices = Observed.From<IReadOnlyList<SourceDevice>>(
                         devices.Value.Select(d => d.Address is [var address] && address == p[0]
-                            ? d with { State = p[1] == 1 ? SourceDeviceState.Connected : SourceDeviceState.Available }
+                            ? d with { State = p[1] == 1 ? SourceDeviceState.Connected : SourceDeviceState.Disconnected }
                             : d).ToArray(), Now,
-                        packet.Type == SennheiserPacketType.Notification ? StateSource.Initiated : StateSource.Device)
+                        packet.Type == SennheiserPacketType.Notification ? StateSource.Event : StateSource.Read)
                 };
             });
             return true;
@@ -778,7 +778,7 @@ internal sealed class SennheiserController : RequestReplyController
             if (Closed.IsCompleted) { return CommandResult.NotConnected; }
             var before = await ReadPairedAsync(cancellationToken).ConfigureAwait(false);
             if (before is null) { return TimedOut; }
-            PublishPaired(before, StateSource.Device);
+            PublishPaired(before, StateSource.Read);
             var target = before.Hosts.FirstOrDefault(h => h.Index == index);
             // Nothing is sent unless all of these hold: the target still exists under the same
             // name, that name is unique, the target is not the own device, and the own device is
@@ -805,7 +805,7 @@ internal sealed class SennheiserController : RequestReplyController
             }
             var after = await ReadPairedAsync(cancellationToken).ConfigureAwait(false);
             if (after is null) { return TimedOut; }
-            PublishPaired(after, StateSource.Device);
+            PublishPaired(after, StateSource.Read);
             // The final list must show the target connected under the same name and the own device
             // still connected.
             return connected && after.Hosts.Any(h => h.Index == index && h.Name == target.Name && h.Connected)
@@ -931,7 +931,7 @@ internal sealed class SennheiserController : RequestReplyController
             available = gains && mode;
         }
         _live = _live with { Equalizer = available ? _eqRange : null };
-        if (available) { PublishEqualizer(StateSource.Device); }
+        if (available) { PublishEqualizer(StateSource.Read); }
     }
 
     /// <summary>
@@ -942,7 +942,7 @@ internal sealed class SennheiserController : RequestReplyController
     {
         if (!Has(SennheiserTraits.Equalizer)) { return false; }
         var p = packet.Payload;
-        var source = packet.Type == SennheiserPacketType.Notification ? StateSource.Initiated : StateSource.Device;
+        var source = packet.Type == SennheiserPacketType.Notification ? StateSource.Event : StateSource.Read;
         if (((command == 4099 && packet.Type == SennheiserPacketType.Query)
             || (command == 4098 && packet.Type == SennheiserPacketType.Notification))
             && p.Length == _eqFrequencies.Length && p.Length != 0)

@@ -36,8 +36,8 @@ public sealed class SennheiserProfile : IControllableProfile, IBandEqualizerProf
         Traits = traits;
         _aliases = aliases;
         // Without a snapshot, every live flag is false and the equalizer spec is null. Every
-        // live-gated capability then reports Unavailable and the option lists come back empty;
-        // only battery level stays Known.
+        // live-gated capability then reports Unsupported and the option lists come back empty;
+        // only battery level stays Supported.
         _live = live ?? new SennheiserLive(false, false, false, false, false, false, false, null, false, false);
     }
 
@@ -94,7 +94,7 @@ public sealed class SennheiserProfile : IControllableProfile, IBandEqualizerProf
     {
         get
         {
-            var smartPause = _live.SmartPause ? [DeviceToggle.SmartPause] : Array.Empty<DeviceToggle>();
+            var smartPause = _live.SmartPause ? [DeviceToggle.InEarDetection] : Array.Empty<DeviceToggle>();
             var lowLatency = _live.LowLatency ? [DeviceToggle.LowLatency] : Array.Empty<DeviceToggle>();
             // SmartPause comes before LowLatency; the result is empty when neither live flag is
             // set.
@@ -103,38 +103,38 @@ public sealed class SennheiserProfile : IControllableProfile, IBandEqualizerProf
     }
 
     /// <summary>
-    /// Maps a live flag to Known or Unavailable; no capability here is reported as partially
+    /// Maps a live flag to Supported or Unsupported; no capability here is reported as partially
     /// supported.
     /// </summary>
-    private static CapabilitySupport Live(bool ready) => ready ? CapabilitySupport.Known : CapabilitySupport.Unavailable;
+    private static CapabilitySupport Live(bool ready) => ready ? CapabilitySupport.Supported : CapabilitySupport.Unsupported;
 
     /// <summary>
-    /// Battery level is Known regardless of the snapshot. Equalizer and BandEqualizer are both
+    /// Battery level is Supported regardless of the snapshot. Equalizer and BandEqualizer are both
     /// keyed on whether the live equalizer spec exists.
     /// </summary>
     public IDeviceCapabilities Capabilities => DeviceCapabilities.CreateBuilder()
-        .Set(DeviceCapability.BatteryLevel, CapabilitySupport.Known, "GAIA v3 battery query 0x0603.")
-        .Set(DeviceCapability.SmartPause, Live(_live.SmartPause),
+        .Set(DeviceCapability.BatteryLevel, CapabilitySupport.Supported, "GAIA v3 battery query 0x0603.")
+        .Set(DeviceCapability.InEarDetection, Live(_live.SmartPause),
             "Smart Pause 0x080C/0x080D; valid live readback required.")
-        .Set(DeviceCapability.LowLatencyMode, Live(_live.LowLatency),
+        .Set(DeviceCapability.GamingMode, Live(_live.LowLatency),
             "TW4 device-side low latency; valid live readback required.")
-        .Set(DeviceCapability.GestureControls, Live(_live.Gestures),
+        .Set(DeviceCapability.TouchCustomization, Live(_live.Gestures),
             "TW4 per-ear MMI mappings; only read-back slots are writable.")
-        .Set(DeviceCapability.NoiseControl, Live(_live.Noise),
+        .Set(DeviceCapability.NoiseCancellation, Live(_live.Noise),
             _live.StatusNoise
                 ? "Independent ANC and transparent-hearing statuses, confirmed by readback."
                 : "Headband transparency endpoints only after valid live readback; no ANC-off command is inferred.")
-        .Set(DeviceCapability.WindNoiseReduction, Live(_live.Wind),
+        .Set(DeviceCapability.NoiseCancellationLevel, Live(_live.Wind),
             "Anti-wind entry of the ANC mode table (0x1A00/0x1A01).")
-        .Set(DeviceCapability.AdaptiveNoiseControl, Live(_live.Adaptive),
+        .Set(DeviceCapability.AdaptiveNoiseCancellation, Live(_live.Adaptive),
             "Adaptive entry of the ANC mode table (0x1A00/0x1A01).")
         .Set(DeviceCapability.Equalizer, Live(_live.Equalizer is not null),
             "Sound mode 0x0803/0x0804; firmware 3.x and later.")
-        .Set(DeviceCapability.BandEqualizer, Live(_live.Equalizer is not null),
+        .Set(DeviceCapability.CustomEqualizer, Live(_live.Equalizer is not null),
             "User EQ band gains 0x1001/0x1003 in 0.1 dB, confirmed by readback.")
-        .Set(DeviceCapability.BondedDevices, Live(_live.PairedDevices),
+        .Set(DeviceCapability.DualDeviceConnection, Live(_live.PairedDevices),
             "Paired-host list 0x1400/0x1401; connect only where verified.")
-        .Set(DeviceCapability.Find, Live(_live.Find),
+        .Set(DeviceCapability.FindMyEarbuds, Live(_live.Find),
             "TW4 per-earbud ring 0x2C02/0x2C01 with state query 0x2C03.")
         .Build();
 
@@ -150,24 +150,24 @@ public sealed class SennheiserProfile : IControllableProfile, IBandEqualizerProf
         : [
             .. _live.StatusNoise
                 ? new[] { new NoiseControlOption(NoiseControlMode.Off, null, "Off",
-                    "NoiseMode_Off", CapabilitySupport.Known) }
+                    "NoiseMode_Off", CapabilitySupport.Supported) }
                 : Array.Empty<NoiseControlOption>(),
-            new NoiseControlOption(NoiseControlMode.Noise, null, "Noise cancelling",
-                "NoiseMode_NoiseCancellation", CapabilitySupport.Known),
+            new NoiseControlOption(NoiseControlMode.NoiseCancellation, null, "Noise cancelling",
+                "NoiseMode_NoiseCancellation", CapabilitySupport.Supported),
             .. _live.Wind
-                ? new[] { new NoiseControlOption(NoiseControlMode.Noise, "normal", "Normal",
-                    "Sennheiser_NormalAnc", CapabilitySupport.Known) }
+                ? new[] { new NoiseControlOption(NoiseControlMode.NoiseCancellation, "normal", "Normal",
+                    "Sennheiser_NormalAnc", CapabilitySupport.Supported) }
                 : Array.Empty<NoiseControlOption>(),
             .. _live.Wind
-                ? new[] { new NoiseControlOption(NoiseControlMode.Noise, "anti-wind",
-                    "Wind noise reduction", "NoiseLevel_AntiWind", CapabilitySupport.Known) }
+                ? new[] { new NoiseControlOption(NoiseControlMode.NoiseCancellation, "anti-wind",
+                    "Wind noise reduction", "NoiseLevel_AntiWind", CapabilitySupport.Supported) }
                 : Array.Empty<NoiseControlOption>(),
             .. _live.Adaptive
                 ? new[] { new NoiseControlOption(NoiseControlMode.Adaptive, null, "Adaptive",
-                    "NoiseMode_Adaptive", CapabilitySupport.Known) }
+                    "NoiseMode_Adaptive", CapabilitySupport.Supported) }
                 : Array.Empty<NoiseControlOption>(),
             new NoiseControlOption(NoiseControlMode.Transparency, null, "Transparency",
-                "NoiseMode_Transparency", CapabilitySupport.Known),
+                "NoiseMode_Transparency", CapabilitySupport.Supported),
         ];
 
     /// <summary>
@@ -179,10 +179,10 @@ public sealed class SennheiserProfile : IControllableProfile, IBandEqualizerProf
         ? Array.Empty<EqualizerPreset>()
         : [
             new EqualizerPreset(SoundModePreset(0), "Off", "Sennheiser_EqOff",
-                CapabilitySupport.Known, VendorSupported: false),
+                CapabilitySupport.Supported, EditableBands: false),
             .. Traits.HasFlag(SennheiserTraits.Podcast)
                 ? new[] { new EqualizerPreset(SoundModePreset(2), "Podcast", "Sennheiser_EqPodcast",
-                    CapabilitySupport.Known, VendorSupported: false) }
+                    CapabilitySupport.Supported, EditableBands: false) }
                 : Array.Empty<EqualizerPreset>(),
         ];
 

@@ -168,7 +168,7 @@ public sealed class VivoDeviceController : BrandControllerBase
     }
 
     /// <summary>
-    /// Returns Ok when at least one query in the sweep was answered, and DeviceRejected only when
+    /// Returns Ok when at least one query in the sweep was answered, and Timeout only when
     /// all of them went unanswered.
     /// </summary>
     public override async Task<CommandResult> RefreshAsync(CancellationToken cancellationToken)
@@ -181,7 +181,7 @@ public sealed class VivoDeviceController : BrandControllerBase
         var answered = await QueryAllAsync(cancellationToken).ConfigureAwait(false);
         return answered
             ? CommandResult.Ok
-            : new CommandResult(CommandStatus.DeviceRejected, "The earbuds did not answer.");
+            : new CommandResult(CommandStatus.Timeout, "The earbuds did not answer.");
     }
 
     /// <summary>
@@ -203,7 +203,7 @@ public sealed class VivoDeviceController : BrandControllerBase
                 0x020D, [], 0x820D, ct).ConfigureAwait(false) is not null;
         }
 
-        if (Supported(DeviceCapability.NoiseControl))
+        if (Supported(DeviceCapability.NoiseCancellation))
         {
             answered |= await QueryAsync(
                 0x0230, Model.NoiseQueryPayload, 0x8230,
@@ -216,7 +216,7 @@ public sealed class VivoDeviceController : BrandControllerBase
                 0x0218, [], 0x8218, ct).ConfigureAwait(false) is not null;
         }
 
-        if (Supported(DeviceCapability.EnhancedBass))
+        if (Supported(DeviceCapability.GamingMode))
         {
             answered |= await QueryAsync(
                 0x0251, [], 0x8251, ct).ConfigureAwait(false) is not null;
@@ -291,7 +291,7 @@ public sealed class VivoDeviceController : BrandControllerBase
     /// </summary>
     public override async Task<CommandResult> SetNoiseControlAsync(NoiseControlState target, CancellationToken cancellationToken)
     {
-        if (!Supported(DeviceCapability.NoiseControl)
+        if (!Supported(DeviceCapability.NoiseCancellation)
             || !_profile.NoiseControlOptions.Any(o => o.Matches(target)))
         {
             return NotSupported("This noise control option");
@@ -316,14 +316,14 @@ public sealed class VivoDeviceController : BrandControllerBase
         if (result.IsSuccess)
         {
             // Apply may already have stored the same mode from the confirming report; this
-            // overwrites it and marks it with the Write source.
+            // overwrites it and marks it with the WriteConfirmed source.
             Store.TryUpdate(DeviceId, s => s with
             {
                 NoiseControl = Observed.From(
                     new NoiseControlState(target.Mode),
                     Now,
-                    StateSource.Write),
-                LastUpdateSource = StateSource.Write
+                    StateSource.WriteConfirmed),
+                LastUpdateSource = StateSource.WriteConfirmed
             });
         }
 
@@ -363,8 +363,8 @@ public sealed class VivoDeviceController : BrandControllerBase
             Store.TryUpdate(DeviceId, s => s with
             {
                 Equalizer = Observed.From(
-                    new EqualizerState(presetId, effect), Now, StateSource.Write),
-                LastUpdateSource = StateSource.Write
+                    new EqualizerState(presetId, effect), Now, StateSource.WriteConfirmed),
+                LastUpdateSource = StateSource.WriteConfirmed
             });
         }
 
@@ -372,7 +372,7 @@ public sealed class VivoDeviceController : BrandControllerBase
     }
 
     /// <summary>
-    /// In-ear detection takes the pending-command path; enhanced bass is the only other toggle
+    /// In-ear detection takes the pending-command path; low latency is the only other toggle
     /// handled, and every other toggle is refused.
     /// </summary>
     public override async Task<CommandResult> SetToggleAsync(DeviceToggle toggle, bool enabled, CancellationToken cancellationToken)
@@ -383,7 +383,7 @@ public sealed class VivoDeviceController : BrandControllerBase
                 .ConfigureAwait(false);
         }
 
-        if (toggle != DeviceToggle.EnhancedBass || !Supported(DeviceCapability.EnhancedBass))
+        if (toggle != DeviceToggle.LowLatency || !Supported(DeviceCapability.GamingMode))
         {
             return NotSupported(toggle.ToString());
         }
@@ -410,8 +410,8 @@ public sealed class VivoDeviceController : BrandControllerBase
             {
                 Toggles = s.Toggles.SetItem(
                     toggle,
-                    Observed.From(enabled, Now, StateSource.Write)),
-                LastUpdateSource = StateSource.Write
+                    Observed.From(enabled, Now, StateSource.WriteConfirmed)),
+                LastUpdateSource = StateSource.WriteConfirmed
             });
         }
 
@@ -424,7 +424,7 @@ public sealed class VivoDeviceController : BrandControllerBase
     /// </summary>
     public override async Task<CommandResult> FindEarbudsAsync(bool ring, CancellationToken cancellationToken = default)
     {
-        if (!Supported(DeviceCapability.FindEarbuds))
+        if (!Supported(DeviceCapability.FindMyEarbuds))
         {
             return NotSupported("Find earbuds");
         }
@@ -436,14 +436,14 @@ public sealed class VivoDeviceController : BrandControllerBase
             f => f.Command == 0x8120,
             ConfirmTimeout,
             cancellationToken).ConfigureAwait(false);
-        // With no reply, the result is NotConnected if the session has closed and DeviceRejected
+        // With no reply, the result is NotConnected if the session has closed and Timeout
         // otherwise. With a reply, success means its non-zero state equals ring: asking to ring
-        // and getting 0x01 is Ok, and any mismatch is IgnoredByDevice.
+        // and getting 0x01 is Ok, and any mismatch is Rejected.
         var result = response is null
-            ? (Closed.IsCompleted ? new CommandResult(CommandStatus.NotConnected) : new CommandResult(CommandStatus.DeviceRejected, "The earbuds did not acknowledge."))
+            ? (Closed.IsCompleted ? new CommandResult(CommandStatus.NotConnected) : new CommandResult(CommandStatus.Timeout, "The earbuds did not acknowledge."))
             : VivoParsers.TryParseValue(response.Payload, out var ok) && (ok != 0) == ring
                 ? CommandResult.Ok
-                : new CommandResult(CommandStatus.IgnoredByDevice, "The earbuds refused (are they in the case?).");
+                : new CommandResult(CommandStatus.Rejected, "The earbuds refused (are they in the case?).");
 
         // Only a successful ring request sets the finding flag; a stop request, or any failed
         // request, clears it.
@@ -486,8 +486,8 @@ public sealed class VivoDeviceController : BrandControllerBase
             {
                 Toggles = s.Toggles.SetItem(
                     DeviceToggle.InEarDetection,
-                    Observed.From(enabled, Now, StateSource.Write)),
-                LastUpdateSource = StateSource.Write
+                    Observed.From(enabled, Now, StateSource.WriteConfirmed)),
+                LastUpdateSource = StateSource.WriteConfirmed
             });
         }
 
@@ -503,7 +503,7 @@ public sealed class VivoDeviceController : BrandControllerBase
         KeyFunction assignment,
         CancellationToken cancellationToken = default)
     {
-        if (!HasEarbudSettings || !Supported(DeviceCapability.KeyFunctions))
+        if (!HasEarbudSettings || !Supported(DeviceCapability.TouchCustomization))
         {
             return NotSupported("Gestures");
         }
@@ -524,7 +524,7 @@ public sealed class VivoDeviceController : BrandControllerBase
 
         // Double tap on button 0 for one earbud: the function must be a known double-tap code, and
         // a double-tap report must already have arrived.
-        if (assignment is { Button: 0, Action: GestureAction.DoubleTap } && earbudSide
+        if (assignment is { Button: 0, Action: GestureAction.DoubleSqueeze } && earbudSide
             && VivoGestures.DoubleTapCodes.Contains(assignment.Function) && snapshot.HasValue)
         {
             var right = assignment.Side == EarSide.Right;
@@ -552,7 +552,7 @@ public sealed class VivoDeviceController : BrandControllerBase
         // write carries the leading byte 0x03.
         var pressAndHoldExtra = assignment is
         {
-            Button: 0, Action: GestureAction.PressAndHold, Side: EarSide.Both
+            Button: 0, Action: GestureAction.SqueezeAndHold, Side: EarSide.Both
         } && assignment.Function is 1 or 2 or 3;
         if (pressAndHoldExtra && longPress.HasValue)
         {
@@ -574,7 +574,7 @@ public sealed class VivoDeviceController : BrandControllerBase
 
         // The noise-cycle write for button 1 press and hold needs a known cycle and a long-press
         // value of exactly 2.
-        if (assignment is { Button: 1, Action: GestureAction.PressAndHold }
+        if (assignment is { Button: 1, Action: GestureAction.SqueezeAndHold }
             && earbudSide && VivoGestures.CycleCodes.Contains(assignment.Function) && cycle is { } wear
             && longPress is (byte)2)
         {
@@ -611,7 +611,7 @@ public sealed class VivoDeviceController : BrandControllerBase
         byte[] address,
         CancellationToken cancellationToken = default)
     {
-        if (!Supported(DeviceCapability.MultiConnect))
+        if (!Supported(DeviceCapability.DualDeviceConnection))
         {
             return NotSupported("Dual connection");
         }
@@ -687,7 +687,7 @@ public sealed class VivoDeviceController : BrandControllerBase
             case MultiConnectOperation.Remove:
                 if (connected)
                 {
-                    return new CommandResult(CommandStatus.IgnoredByDevice, "remove-connected");
+                    return new CommandResult(CommandStatus.Rejected, "remove-connected");
                 }
                 if (device.State == 0x00 && _hostAddress is not null)
                 {
@@ -836,7 +836,7 @@ public sealed class VivoDeviceController : BrandControllerBase
         }
 
         // The fallback waits for any frame with the report command and then judges it with
-        // confirms, so a report showing another value gives IgnoredByDevice.
+        // confirms, so a report showing another value gives Rejected.
         var response = await RequestAsync(
             queryCommand,
             queryPayload,
@@ -844,10 +844,10 @@ public sealed class VivoDeviceController : BrandControllerBase
             QueryTimeout,
             ct).ConfigureAwait(false);
         return response is null
-            ? (Closed.IsCompleted ? new CommandResult(CommandStatus.NotConnected) : new CommandResult(CommandStatus.DeviceRejected, "The earbuds did not confirm the change."))
+            ? (Closed.IsCompleted ? new CommandResult(CommandStatus.NotConnected) : new CommandResult(CommandStatus.Timeout, "The earbuds did not confirm the change."))
             : confirms(response)
                 ? CommandResult.Ok
-                : new CommandResult(CommandStatus.IgnoredByDevice, "The earbuds kept the previous setting.");
+                : new CommandResult(CommandStatus.Rejected, "The earbuds kept the previous setting.");
     }
 
     /// <summary>
@@ -986,12 +986,12 @@ public sealed class VivoDeviceController : BrandControllerBase
     /// </summary>
     private void Apply(VivoFrame frame)
     {
-        // Any registered waiter marks the update as Query, even when this frame is an unsolicited
+        // Any registered waiter marks the update as Read, even when this frame is an unsolicited
         // report unrelated to that waiter.
         StateSource source;
         lock (_waitersGate)
         {
-            source = _waiters.Count > 0 ? StateSource.Query : StateSource.ProtocolReport;
+            source = _waiters.Count > 0 ? StateSource.Read : StateSource.Event;
         }
 
         var now = Now;
@@ -1072,7 +1072,7 @@ public sealed class VivoDeviceController : BrandControllerBase
                         s => s with
                         {
                             Toggles = s.Toggles.SetItem(
-                                DeviceToggle.EnhancedBass,
+                                DeviceToggle.LowLatency,
                                 Observed.From(bassEnabled == 0x01, now, source)),
                             LastUpdateSource = source
                         });
@@ -1080,7 +1080,7 @@ public sealed class VivoDeviceController : BrandControllerBase
 
                 break;
 
-            // Firmware is always marked as Query and leaves LastUpdateSource untouched; once it is
+            // Firmware is always marked as Read and leaves LastUpdateSource untouched; once it is
             // stored, QueryAllAsync stops asking for it.
             case 0x821C:
                 if (VivoParsers.ParseFirmware(payload) is { } version)
@@ -1093,7 +1093,7 @@ public sealed class VivoDeviceController : BrandControllerBase
                             Firmware = Observed.From(
                                 info,
                                 now,
-                                StateSource.Query)
+                                StateSource.Read)
                         });
                 }
 
@@ -1243,26 +1243,26 @@ public sealed class VivoDeviceController : BrandControllerBase
                 functions.Add(new KeyFunction(
                     EarSide.Left,
                     0,
-                    GestureAction.DoubleTap,
+                    GestureAction.DoubleSqueeze,
                     VivoGestures.DoubleTapFunction(EarSide.Left, left)));
                 functions.Add(new KeyFunction(
                     EarSide.Right,
                     0,
-                    GestureAction.DoubleTap,
+                    GestureAction.DoubleSqueeze,
                     VivoGestures.DoubleTapFunction(EarSide.Right, right)));
             }
 
             if (_longPress is { } hold)
             {
-                functions.Add(new KeyFunction(EarSide.Both, 0, GestureAction.PressAndHold, hold));
+                functions.Add(new KeyFunction(EarSide.Both, 0, GestureAction.SqueezeAndHold, hold));
             }
 
             if (_noiseCycle is (var wearLeft, var wearRight))
             {
                 functions.Add(new KeyFunction(
-                    EarSide.Left, 1, GestureAction.PressAndHold, wearLeft));
+                    EarSide.Left, 1, GestureAction.SqueezeAndHold, wearLeft));
                 functions.Add(new KeyFunction(
-                    EarSide.Right, 1, GestureAction.PressAndHold, wearRight));
+                    EarSide.Right, 1, GestureAction.SqueezeAndHold, wearRight));
             }
         }
 

@@ -60,7 +60,7 @@ public sealed class VivoDeviceProfile(
     public string ModelId => Model.ModelId;
     public string DisplayName => Model.DisplayName;
     public string ImageKey => Model.ModelId;
-    public DeviceForm Form => Model.Headphones ? DeviceForm.Headphone : DeviceForm.Earbud;
+    public DeviceForm Form => Model.Headphones ? DeviceForm.Headphones : DeviceForm.Earbuds;
     /// <summary>
     /// Computed once at construction, so a change in Confirmed needs a new profile, which
     /// WithConfirmed provides.
@@ -73,13 +73,13 @@ public sealed class VivoDeviceProfile(
         {
             // The low-latency switch appears only for Supported. A generic profile whose model
             // does not declare low latency gets Unknown and so no switch. The result puts switches
-            // before wear detection, so both present gives [LowLatency, WearDetection].
-            DeviceToggle[] switches = Capabilities.Get(DeviceCapability.LowLatencyMode).Support
+            // before wear detection, so both present gives [LowLatency, InEarDetection].
+            DeviceToggle[] switches = Capabilities.Get(DeviceCapability.GamingMode).Support
                 == CapabilitySupport.Supported
                 ? [DeviceToggle.LowLatency]
                 : [];
             DeviceToggle[] wear = OffersWearDetectionSwitch
-                ? [DeviceToggle.WearDetection]
+                ? [DeviceToggle.InEarDetection]
                 : [];
             return [.. switches, .. wear];
         }
@@ -135,7 +135,7 @@ public sealed class VivoDeviceProfile(
         ? [
             new NoiseControlOption(NoiseControlMode.Off, null, "Off", "NoiseMode_Off",
                 CapabilitySupport.Supported),
-            new NoiseControlOption(NoiseControlMode.NoiseCancelling, null, "Noise cancelling", "NoiseMode_NoiseCancellation",
+            new NoiseControlOption(NoiseControlMode.NoiseCancellation, null, "Noise cancelling", "NoiseMode_NoiseCancellation",
                 CapabilitySupport.Supported),
             new NoiseControlOption(NoiseControlMode.Transparency, null, "Transparency", "NoiseMode_Transparency",
                 CapabilitySupport.Supported),
@@ -255,24 +255,24 @@ public sealed class VivoDeviceProfile(
 
         // Capabilities are known from the model alone; live state comes from the read-backs.
         var builder = DeviceCapabilities.CreateBuilder()
-            .Set(DeviceCapability.Battery, CapabilitySupport.Supported, ProtocolEvidence)
-            .Set(DeviceCapability.CaseBattery, CapabilitySupport.Supported, ProtocolEvidence)
-            .Set(DeviceCapability.AutoPower, CapabilitySupport.Supported, ProtocolEvidence)
-            .Set(DeviceCapability.AdaptiveNoiseControl, CapabilitySupport.Unsupported,
+            .Set(DeviceCapability.BatteryLevel, CapabilitySupport.Supported, ProtocolEvidence)
+            .Set(DeviceCapability.BatteryLevel, CapabilitySupport.Supported, ProtocolEvidence)
+            .Set(DeviceCapability.AutoPowerOff, CapabilitySupport.Supported, ProtocolEvidence)
+            .Set(DeviceCapability.AdaptiveNoiseCancellation, CapabilitySupport.Unsupported,
                 "No adaptive mode in the vivo protocol.")
-            .Set(DeviceCapability.WindNoiseReduction, CapabilitySupport.Unsupported,
+            .Set(DeviceCapability.NoiseCancellationLevel, CapabilitySupport.Unsupported,
                 "Not implemented for vivo.")
-            .Set(DeviceCapability.ListeningMode, CapabilitySupport.Unsupported,
+            .Set(DeviceCapability.NoiseCancellation, CapabilitySupport.Unsupported,
                 "Not implemented for vivo.")
-            .Set(DeviceCapability.ImmersiveSpatialAudio, CapabilitySupport.Unsupported,
+            .Set(DeviceCapability.SpatialAudio, CapabilitySupport.Unsupported,
                 "Not implemented for vivo.")
-            .Set(DeviceCapability.EarTipFitTest, CapabilitySupport.Unsupported,
+            .Set(DeviceCapability.FitTest, CapabilitySupport.Unsupported,
                 "Not implemented for vivo.")
             .Set(DeviceCapability.DualDeviceConnection, CapabilitySupport.Unsupported,
                 "Not implemented for vivo.")
-            .Set(DeviceCapability.MultipointConnection, CapabilitySupport.Unsupported,
+            .Set(DeviceCapability.DualDeviceConnection, CapabilitySupport.Unsupported,
                 "Not implemented for vivo.")
-            .Set(DeviceCapability.SpeakerChannelAssignment, CapabilitySupport.Unsupported,
+            .Set(DeviceCapability.ChannelSwap, CapabilitySupport.Unsupported,
                 "Not implemented for vivo.");
 
         // Battery health is claimed only for catalogued earbuds; headphones and the generic
@@ -283,17 +283,17 @@ public sealed class VivoDeviceProfile(
                 : CapabilitySupport.Supported,
             ProtocolEvidence);
 
-        builder.Set(DeviceCapability.NoiseControl, Declared(model.Noise), CatalogEvidence);
-        builder.Set(DeviceCapability.EqualizerPreset, Declared(model.AudioEffect > 0), CatalogEvidence);
-        builder.Set(DeviceCapability.FindMyDevice, Declared(model.Find), CatalogEvidence);
-        builder.Set(DeviceCapability.LowLatencyMode, Declared(model.LowLatency), CatalogEvidence);
+        builder.Set(DeviceCapability.NoiseCancellation, Declared(model.Noise), CatalogEvidence);
+        builder.Set(DeviceCapability.Equalizer, Declared(model.AudioEffect > 0), CatalogEvidence);
+        builder.Set(DeviceCapability.FindMyEarbuds, Declared(model.Find), CatalogEvidence);
+        builder.Set(DeviceCapability.GamingMode, Declared(model.LowLatency), CatalogEvidence);
 
         // Device controls need reported gesture settings, and any one of the DoubleTap, LongPress
         // or NoiseCycle flags suffices. Example: an earbud where IsTws3e is false, with only
         // LongPress confirmed, gets Experimental with ProtocolOnlyEvidence.
         if (model.Headphones || isGeneric)
         {
-            builder.Set(DeviceCapability.DeviceControls, CapabilitySupport.Unknown,
+            builder.Set(DeviceCapability.TouchCustomization, CapabilitySupport.Unknown,
                 "No gesture evidence for this model.");
         }
         else if (confirmed.HasFlag(VivoConfirmed.DoubleTap)
@@ -301,13 +301,13 @@ public sealed class VivoDeviceProfile(
                  || confirmed.HasFlag(VivoConfirmed.NoiseCycle))
         {
             bool evidenced = IsTws3e(model);
-            builder.Set(DeviceCapability.DeviceControls,
+            builder.Set(DeviceCapability.TouchCustomization,
                 evidenced ? CapabilitySupport.Supported : CapabilitySupport.Experimental,
                 evidenced ? Tws3eEvidence : ProtocolOnlyEvidence);
         }
         else
         {
-            builder.Set(DeviceCapability.DeviceControls, CapabilitySupport.Unknown,
+            builder.Set(DeviceCapability.TouchCustomization, CapabilitySupport.Unknown,
                 "Offered after the earbuds report their gesture settings.");
         }
 
@@ -316,20 +316,20 @@ public sealed class VivoDeviceProfile(
         // IsTws5 holds and Experimental otherwise.
         if (!model.DualConnection || isGeneric)
         {
-            builder.Set(DeviceCapability.RecentlyConnectedDevices,
+            builder.Set(DeviceCapability.DualDeviceConnection,
                 isGeneric ? CapabilitySupport.Unknown : CapabilitySupport.Unsupported,
                 "No manageable dual connection list declared.");
         }
         else if (confirmed.HasFlag(VivoConfirmed.SourceDevices))
         {
             bool evidenced = IsTws5(model);
-            builder.Set(DeviceCapability.RecentlyConnectedDevices,
+            builder.Set(DeviceCapability.DualDeviceConnection,
                 evidenced ? CapabilitySupport.Supported : CapabilitySupport.Experimental,
                 evidenced ? Tws5Evidence : ProtocolOnlyEvidence);
         }
         else
         {
-            builder.Set(DeviceCapability.RecentlyConnectedDevices, CapabilitySupport.Unknown,
+            builder.Set(DeviceCapability.DualDeviceConnection, CapabilitySupport.Unknown,
                 "Offered after the earbuds report the device list.");
         }
 

@@ -65,20 +65,20 @@ public static class VivoGestures
 
         // Both cycle slots receive this dual-ear noise-control long-press as their KeyFunction
         // argument.
-        var noiseControlHold = new KeyFunction(EarSide.DualEar, 0, GestureAction.ChangeNoiseControl,
+        var noiseControlHold = new KeyFunction(EarSide.Both, 0, GestureAction.SqueezeAndHold,
             LongPressNoiseControl);
 
         // Both earbuds share one double-tap choice list and one cycle list, while the long-press
         // is a single dual-ear slot at button 0.
         return
         [
-            new BrandGestureSlot(EarSide.LeftEar, 0, GestureAction.DoubleTap, "Gesture_Tap2", singles),
-            new BrandGestureSlot(EarSide.RightEar, 0, GestureAction.DoubleTap, "Gesture_Tap2", singles),
-            new BrandGestureSlot(EarSide.DualEar, 0, GestureAction.ChangeNoiseControl,
+            new BrandGestureSlot(EarSide.Left, 0, GestureAction.DoubleSqueeze, "Gesture_Tap2", singles),
+            new BrandGestureSlot(EarSide.Right, 0, GestureAction.DoubleSqueeze, "Gesture_Tap2", singles),
+            new BrandGestureSlot(EarSide.Both, 0, GestureAction.SqueezeAndHold,
                 "Gesture_TapHold", holds),
-            new BrandGestureSlot(EarSide.LeftEar, CycleButton, GestureAction.ChangeNoiseControl,
+            new BrandGestureSlot(EarSide.Left, CycleButton, GestureAction.SqueezeAndHold,
                 "Vivo_HoldCycle", cycle, noiseControlHold),
-            new BrandGestureSlot(EarSide.RightEar, CycleButton, GestureAction.ChangeNoiseControl,
+            new BrandGestureSlot(EarSide.Right, CycleButton, GestureAction.SqueezeAndHold,
                 "Vivo_HoldCycle", cycle, noiseControlHold),
         ];
     }
@@ -89,7 +89,7 @@ public static class VivoGestures
     {
         // Examples: right earbud code 18 gives 2, right code 3 gives 259, left code 20 gives 276,
         // and left code 5 stays 5.
-        int baseCode = side == EarSide.RightEar ? 16 : 0;
+        int baseCode = side == EarSide.Right ? 16 : 0;
         return code < baseCode || code >= baseCode + 16 ? 256 + code : code - baseCode;
     }
 }
