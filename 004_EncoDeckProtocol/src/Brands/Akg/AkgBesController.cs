@@ -7,6 +7,7 @@
  * RefreshAsync uses to shape the profile and which the setters require. The _commands semaphore
  * serializes every public operation, so at most one exchange is outstanding.
  */
+using EncoDeck.Core.Capabilities;
 using EncoDeck.Core.Commands;
 using EncoDeck.Core.Profiles;
 using EncoDeck.Core.State;
@@ -76,10 +77,10 @@ internal sealed class AkgBesController(
 
     protected override async Task<bool> StartSessionAsync(CancellationToken cancellationToken)
     {
-        // The session starts only if a refresh returns Succeeded, which requires a device-info
+        // The session starts only if a refresh returns Success, which requires a device-info
         // reply.
         var refresh = await RefreshAsync(cancellationToken).ConfigureAwait(false);
-        return refresh.Status == CommandStatus.Succeeded;
+        return refresh.Status == CommandStatus.Success;
     }
 
     /// <summary>
@@ -143,7 +144,7 @@ internal sealed class AkgBesController(
                 .WithNoiseSupport(canControl)
                 .WithAmbientModes(canControl)
                 .WithWearDetection(autoPlay is not null)
-                .WithEqualizers(_eq is null ? [] : EqPresets.Select((p, i) => new EqualizerPreset($"akg-eq-{i}", p.Label, p.Key)).ToArray());
+                .WithEqualizers(_eq is null ? [] : EqPresets.Select((p, i) => new EqualizerPreset($"akg-eq-{i}", p.Label, p.Key, CapabilitySupport.Supported)).ToArray());
             Store.TryUpdate(DeviceId, s => s with { Profile = _profile });
             // Success depends only on the device-info reply. Status reads that fail still leave
             // the result Ok, with the affected features not advertised.
@@ -160,9 +161,9 @@ internal sealed class AkgBesController(
         var ambientMode = target switch
         {
             { Mode: NoiseControlMode.Off, LevelId: null } => (byte?)0,
-            { Mode: NoiseControlMode.CancellationEnabled, LevelId: null } => (byte?)0,
-            { Mode: NoiseControlMode.AmbientHearingEnabled, LevelId: null or "akg-ambient" } => (byte?)2,
-            { Mode: NoiseControlMode.AmbientHearingEnabled, LevelId: "akg-talkthru" } => (byte?)1,
+            { Mode: NoiseControlMode.NoiseCancellation, LevelId: null } => (byte?)0,
+            { Mode: NoiseControlMode.Transparency, LevelId: null or "akg-ambient" } => (byte?)2,
+            { Mode: NoiseControlMode.Transparency, LevelId: "akg-talkthru" } => (byte?)1,
             _ => null
         };
         if (ambientMode is null) return CommandResult.Unsupported("This protocol exposes off, noise cancelling, ambient aware and TalkThru only.");
@@ -172,8 +173,8 @@ internal sealed class AkgBesController(
             if (_anc is null || _ambient is null) return CommandResult.Unsupported("ANC and ambient status have not been confirmed on this device.");
             (byte Command, byte Value)[] writes = target.Mode switch
             {
-                NoiseControlMode.CancellationEnabled => [(SetAmbient, 0), (SetAnc, 1)],
-                NoiseControlMode.AmbientHearingEnabled => [(SetAnc, 0), (SetAmbient, ambientMode.Value)],
+                NoiseControlMode.NoiseCancellation => [(SetAmbient, 0), (SetAnc, 1)],
+                NoiseControlMode.Transparency => [(SetAnc, 0), (SetAmbient, ambientMode.Value)],
                 _ => [(SetAnc, 0), (SetAmbient, 0)]
             };
             // The writes are sent without waiting for replies. For noise cancelling, the ambient
@@ -182,7 +183,7 @@ internal sealed class AkgBesController(
             foreach (var write in writes)
             {
                 if (!await WriteAsync(AkgFrameCodec.Encode(write.Command, [write.Value]), ct).ConfigureAwait(false))
-                    return new CommandResult(CommandStatus.Disconnected);
+                    return new CommandResult(CommandStatus.NotConnected);
             }
             // The readback succeeds if the combined read answers, or otherwise if both the ANC and
             // ambient reads answer. Handle republishes NoiseControl from those frames, so the
@@ -197,7 +198,7 @@ internal sealed class AkgBesController(
             return current?.Mode == target.Mode
                 && (target.LevelId is null || current.LevelId == target.LevelId)
                 ? CommandResult.Ok
-                : new CommandResult(CommandStatus.RequiresConfirmation, "Device readback differs from requested mode.");
+                : new CommandResult(CommandStatus.Rejected, "Device readback differs from requested mode.");
         }, cancellationToken).ConfigureAwait(false);
     }
 
@@ -212,30 +213,30 @@ internal sealed class AkgBesController(
         {
             if (_eq is null) return NotSupported("EQ preset");
             if (!await WriteAsync(AkgFrameCodec.Encode(SetEqPreset, [index]), ct).ConfigureAwait(false))
-                return new CommandResult(CommandStatus.Disconnected);
+                return new CommandResult(CommandStatus.NotConnected);
             if (await ReadStatus(StatusAll, ct).ConfigureAwait(false) is null
                 && await ReadStatus(StatusEq, ct).ConfigureAwait(false) is null)
                 return new CommandResult(CommandStatus.Failed, "Write was not confirmed by a fresh device readback.");
             // _eq was just refreshed by Handle during the readback.
             return _eq == index
                 ? CommandResult.Ok
-                : new CommandResult(CommandStatus.RequiresConfirmation, "The device kept a different EQ preset.");
+                : new CommandResult(CommandStatus.Rejected, "The device kept a different EQ preset.");
         }, cancellationToken).ConfigureAwait(false);
     }
 
     public override async Task<CommandResult> SetToggleAsync(DeviceToggle toggle, bool enabled, CancellationToken cancellationToken)
     {
-        if (toggle != DeviceToggle.AutomaticPlaybackControl) return NotSupported(toggle.ToString());
+        if (toggle != DeviceToggle.InEarDetection) return NotSupported(toggle.ToString());
         return await Exclusive(async ct =>
         {
-            if (!_profile.Toggles.Contains(DeviceToggle.AutomaticPlaybackControl)) return NotSupported(toggle.ToString());
+            if (!_profile.Toggles.Contains(DeviceToggle.InEarDetection)) return NotSupported(toggle.ToString());
             if (!await WriteAsync(AkgFrameCodec.Encode(SetAutoPlay, [(byte)(enabled ? 1 : 0)]), ct).ConfigureAwait(false))
-                return new CommandResult(CommandStatus.Disconnected);
+                return new CommandResult(CommandStatus.NotConnected);
             var status = await ReadStatus(StatusAutoPlay, ct).ConfigureAwait(false);
             // status[4] exists because ValidStatus requires length 5 for auto-play. The expression
             // reads as (status[4] == 1) == enabled.
             return status is null ? new CommandResult(CommandStatus.Failed) : status[4] == 1 == enabled
-                ? CommandResult.Ok : new CommandResult(CommandStatus.RequiresConfirmation, "The device kept its previous auto-play/pause setting.");
+                ? CommandResult.Ok : new CommandResult(CommandStatus.Rejected, "The device kept its previous auto-play/pause setting.");
         }, cancellationToken).ConfigureAwait(false);
     }
 
@@ -256,7 +257,7 @@ internal sealed class AkgBesController(
             Store.TryUpdate(DeviceId, s => s with { LastError = result.IsSuccess ? null : new DeviceError(result.Detail ?? result.Status.ToString(), result.Status, Now) });
             return result;
         }
-        catch (OperationCanceledException) { return new CommandResult(CommandStatus.TimedOut); }
+        catch (OperationCanceledException) { return new CommandResult(CommandStatus.Timeout); }
         finally { if (entered) _commands.Release(); }
     }
 
@@ -280,7 +281,7 @@ internal sealed class AkgBesController(
         foreach (var frame in _codec.Feed(data))
         {
             if (Handle(frame))
-                Store.TryUpdate(DeviceId, s => s with { LastResponseAt = Now, LastUpdateSource = Core.State.StateSource.DeviceRead });
+                Store.TryUpdate(DeviceId, s => s with { LastResponseAt = Now, LastUpdateSource = Core.State.StateSource.Read });
             // The match runs after Handle, so the cached fields are already updated when Exchange
             // resumes. TrySetResult ignores later matches.
             lock (_gate) { if (_match?.Invoke(frame) == true) _pending?.TrySetResult(frame); }
@@ -297,7 +298,7 @@ internal sealed class AkgBesController(
             if ((charge & 0x7F) <= 100)
                 Store.TryUpdate(DeviceId, s => s with
                 {
-                    Battery = s.Battery.With(BatteryComponent.Primary,
+                    Battery = s.Battery.With(BatteryComponent.Left,
                         Observed.From(new BatteryReading(charge & 0x7F, (charge & 0x80) != 0), Now))
                 });
             if (f.Length >= 32)
@@ -323,7 +324,7 @@ internal sealed class AkgBesController(
             case StatusAmbient: _ambient = f[4]; break;
             case StatusEq: _eq = f[4]; break;
             case StatusAutoPlay:
-                Store.TryUpdate(DeviceId, s => s with { Toggles = s.Toggles.SetItem(DeviceToggle.AutomaticPlaybackControl, Observed.From(f[4] == 1, Now)) });
+                Store.TryUpdate(DeviceId, s => s with { Toggles = s.Toggles.SetItem(DeviceToggle.InEarDetection, Observed.From(f[4] == 1, Now)) });
                 // Returns early, so auto-play replies never republish noise or EQ state.
                 return true;
         }
@@ -333,8 +334,8 @@ internal sealed class AkgBesController(
             // cancelling or Off.
             var state = _ambient switch
             {
-                1 or 2 => new NoiseControlState(NoiseControlMode.AmbientHearingEnabled, _ambient == 1 ? "akg-talkthru" : "akg-ambient"),
-                _ => new NoiseControlState(_anc.Value ? NoiseControlMode.CancellationEnabled : NoiseControlMode.Off, null)
+                1 or 2 => new NoiseControlState(NoiseControlMode.Transparency, _ambient == 1 ? "akg-talkthru" : "akg-ambient"),
+                _ => new NoiseControlState(_anc.Value ? NoiseControlMode.NoiseCancellation : NoiseControlMode.Off, null)
             };
             Store.TryUpdate(DeviceId, s => s with { NoiseControl = Observed.From(state, Now) });
         }

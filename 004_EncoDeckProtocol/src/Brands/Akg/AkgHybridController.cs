@@ -220,12 +220,10 @@ internal sealed class AkgHybridController : RequestReplyController
         var ready = new AkgAncProbe(AkgAncStatus.Ready, ambient, detail);
         // Profile and noise mode are set in one update, so the Ready status and the mode read with
         // it appear together.
-        Store.TryUpdate(DeviceId, s =>
+        Store.TryUpdate(DeviceId, s => s with
         {
-            var state = s with { };
-            state.Profile = Same(s.Profile, ready) ? s.Profile : new AkgHybridProfile(_earbuds, ready);
-            state.NoiseControl = Observed.From(new NoiseControlState(mode), Now, StateSource.Event);
-            return state;
+            Profile = Same(s.Profile, ready) ? s.Profile : new AkgHybridProfile(_earbuds, ready),
+            NoiseControl = Observed.From(new NoiseControlState(mode), Now, StateSource.Event),
         });
     }
 
@@ -237,12 +235,10 @@ internal sealed class AkgHybridController : RequestReplyController
     /// clearNoise drops the stored mode, so a failed or un-opted probe never leaves an old mode on
     /// show.
     /// </summary>
-    private void Publish(AkgAncProbe probe, bool clearNoise) => Store.TryUpdate(DeviceId, s =>
+    private void Publish(AkgAncProbe probe, bool clearNoise) => Store.TryUpdate(DeviceId, s => s with
     {
-        var state = s with { };
-        state.Profile = Same(s.Profile, probe) ? s.Profile : new AkgHybridProfile(_earbuds, probe);
-        state.NoiseControl = clearNoise ? null : s.NoiseControl;
-        return state;
+        Profile = Same(s.Profile, probe) ? s.Profile : new AkgHybridProfile(_earbuds, probe),
+        NoiseControl = clearNoise ? null : s.NoiseControl,
     });
 
     /// <summary>
@@ -320,7 +316,7 @@ internal sealed class AkgHybridController : RequestReplyController
         // Checked before taking the lock: level-based targets and modes other than these three are
         // rejected at once.
         if (target.LevelId is not null || target.Mode is not (NoiseControlMode.Off
-            or NoiseControlMode.NoiseCancelling or NoiseControlMode.Ambient))
+            or NoiseControlMode.NoiseCancellation or NoiseControlMode.Transparency))
             return CommandResult.Unsupported("Unsupported ANC mode.");
         await Operations.WaitAsync(cancellationToken).ConfigureAwait(false);
         try

@@ -14,6 +14,15 @@ using EncoDeck.Protocol.Transport;
 
 namespace EncoDeck.Protocol.Brands.Akg;
 
+/// <summary>Where the noise-control probe stands; NotProbed is the default.</summary>
+public enum AkgAncStatus
+{
+    NotProbed,
+    NeedsOptIn,
+    Ready,
+    Failed,
+}
+
 /// <summary>
 /// ANC probe outcome on AKG Hybrid bands.
 /// </summary>
@@ -42,13 +51,13 @@ public sealed class AkgHybridProfile(bool earbuds, AkgAncProbe? anc = null) : IC
     /// the two fixed texts.
     /// </summary>
     public IDeviceCapabilities Capabilities => DeviceCapabilities.CreateBuilder()
-        .Set(DeviceCapability.BatteryLevel, CapabilitySupport.Confirmed,
+        .Set(DeviceCapability.BatteryLevel, CapabilitySupport.Supported,
             "RACE battery 0x0CD6 / charging 0x0009 / case 0x000B, observed on a real N9 Hybrid (example-user/example-app); Windows validation pending.")
-        .Set(DeviceCapability.ChargingStatus, CapabilitySupport.Confirmed,
+        .Set(DeviceCapability.ChargingStatus, CapabilitySupport.Supported,
             "RACE GET_CHARGE_INFO 0x0009 per role.")
-        .Set(DeviceCapability.NoiseControl, Anc.Status switch
+        .Set(DeviceCapability.NoiseCancellation, Anc.Status switch
         {
-            AkgAncStatus.Ready => CapabilitySupport.Confirmed,
+            AkgAncStatus.Ready => CapabilitySupport.Supported,
             AkgAncStatus.NeedsOptIn => CapabilitySupport.Experimental,
             AkgAncStatus.Failed => CapabilitySupport.Unsupported,
             _ => CapabilitySupport.Unknown,
@@ -60,9 +69,9 @@ public sealed class AkgHybridProfile(bool earbuds, AkgAncProbe? anc = null) : IC
             })
         .Build();
 
-    private static readonly NoiseControlOption OffOption = new(NoiseControlMode.Off, null, "Off", "NoiseMode_Off", CapabilitySupport.Confirmed);
-    private static readonly NoiseControlOption AncOption = new(NoiseControlMode.NoiseCancelling, null, "Noise cancelling", "NoiseMode_NoiseCancellation", CapabilitySupport.Confirmed);
-    private static readonly NoiseControlOption AmbientOption = new(NoiseControlMode.Ambient, null, "Ambient sound", "NoiseMode_Transparency", CapabilitySupport.Confirmed);
+    private static readonly NoiseControlOption OffOption = new(NoiseControlMode.Off, null, "Off", "NoiseMode_Off", CapabilitySupport.Supported);
+    private static readonly NoiseControlOption AncOption = new(NoiseControlMode.NoiseCancellation, null, "Noise cancelling", "NoiseMode_NoiseCancellation", CapabilitySupport.Supported);
+    private static readonly NoiseControlOption AmbientOption = new(NoiseControlMode.Transparency, null, "Ambient sound", "NoiseMode_Transparency", CapabilitySupport.Supported);
 
     /// <summary>
     /// No options are offered unless the probe is Ready, and Ambient is added only when the probe
@@ -85,7 +94,7 @@ public sealed class AkgHybridProfile(bool earbuds, AkgAncProbe? anc = null) : IC
     public int MatchScore(DeviceIdentity identity)
     {
         // Only Classic connections are claimed; a score of 0 means no match.
-        if (identity.Transport != DeviceTransport.Classic)
+        if (identity.Transport != DeviceTransport.Bluetooth)
             return 0;
 
         // Example: "AKG N9 Hybrid" normalizes to akgn9hybrid and matches the headphone profile,

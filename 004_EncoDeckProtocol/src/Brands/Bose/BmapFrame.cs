@@ -40,3 +40,14 @@ public static class BoseFrameCodec
         return [.. bytes];
     }
 }
+
+/// <summary>The 4-bit BMAP operation carried in the low nibble of the type byte.</summary>
+public enum BoseOperation : byte
+{
+    Set = 0,
+    Get = 1,
+    Status = 3,
+    Error = 4,
+    Start = 5,
+    Result = 6,
+}

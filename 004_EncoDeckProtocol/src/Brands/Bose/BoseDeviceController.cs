@@ -99,14 +99,14 @@ internal sealed class BoseDeviceController : RequestReplyController
             var reported = BosePayload.Battery(frame.Payload);
             if (reported is not null)
             {
-                ApplyBattery(reported, StateSource.PushEvent);
+                ApplyBattery(reported, StateSource.Event);
             }
         }
         else if (frame.Matches(31, 3) && frame.Payload.Length == 1)
         {
             // A pushed mode updates _currentMode but does not set _modeObserved, so on its own it
             // cannot confirm noise control in PublishNoise.
-            ApplyCurrentMode(frame.Payload[0], StateSource.PushEvent);
+            ApplyCurrentMode(frame.Payload[0], StateSource.Event);
         }
     }
 
@@ -135,7 +135,7 @@ internal sealed class BoseDeviceController : RequestReplyController
             {
                 Store.TryUpdate(DeviceId, s => s with
                 {
-                    Firmware = Observed.From(new FirmwareInfo(firmwareVersion, null, new Dictionary<string, string>()), Now, StateSource.DeviceResponse),
+                    Firmware = Observed.From(new FirmwareInfo(firmwareVersion, null, new Dictionary<string, string>()), Now, StateSource.Read),
                 });
             }
 
@@ -167,7 +167,7 @@ internal sealed class BoseDeviceController : RequestReplyController
             if (current is { Length: 1 })
             {
                 _modeObserved = true;
-                ApplyCurrentMode(current[0], StateSource.DeviceResponse);
+                ApplyCurrentMode(current[0], StateSource.Read);
             }
 
             // Set last, after every required read, so HandlePacket starts applying pushes only
@@ -217,13 +217,13 @@ internal sealed class BoseDeviceController : RequestReplyController
     {
         // Refused before anything is written: levels always, and the modes only once the
         // presets have been confirmed.
-        if (!_profile.NoiseConfirmed || target.LevelId is not null || target.Mode is not (NoiseControlMode.Quiet or NoiseControlMode.Transparency))
+        if (!_profile.NoiseConfirmed || target.LevelId is not null || target.Mode is not (NoiseControlMode.NoiseCancellation or NoiseControlMode.Transparency))
         {
             return Task.FromResult(NotSupported($"Noise mode {target.Mode}/{target.LevelId}"));
         }
 
         // Quiet is the first preset and Transparency the second.
-        var index = (byte)(target.Mode == NoiseControlMode.Quiet ? 0 : 1);
+        var index = (byte)(target.Mode == NoiseControlMode.NoiseCancellation ? 0 : 1);
 
         // Everything below runs under the gate, so no refresh can slip a read in between the
         // preset check, the set and the read-back.
@@ -243,7 +243,7 @@ internal sealed class BoseDeviceController : RequestReplyController
             var written = await Request(31, 3, BoseOperation.Set, [index, 0], null, ct).ConfigureAwait(false);
             if (written.Error is { } writeError)
             {
-                return new CommandResult(CommandStatus.ExecutionFailed, $"Bose rejected the mode change (error {writeError}).");
+                return new CommandResult(CommandStatus.Rejected, $"Bose rejected the mode change (error {writeError}).");
             }
 
             // A read-back right after the set may still return the old mode, so it is read a few
@@ -256,7 +256,7 @@ internal sealed class BoseDeviceController : RequestReplyController
                 {
                     // An unreadable current mode has also cleared the published noise control
                     // inside ReadCurrentMode.
-                    return new CommandResult(CommandStatus.ExecutionFailed, "Bose returned an invalid current mode.");
+                    return new CommandResult(CommandStatus.MalformedResponse, "Bose returned an invalid current mode.");
                 }
 
                 if (read == index)
@@ -272,7 +272,7 @@ internal sealed class BoseDeviceController : RequestReplyController
                 }
             }
 
-            return new CommandResult(CommandStatus.ExecutionFailed, "The headphones did not confirm the requested mode.");
+            return new CommandResult(CommandStatus.Rejected, "The headphones did not confirm the requested mode.");
         }, cancellationToken);
     }
 
@@ -288,7 +288,7 @@ internal sealed class BoseDeviceController : RequestReplyController
             return false;
         }
 
-        ApplyBattery(components, StateSource.DeviceResponse);
+        ApplyBattery(components, StateSource.Read);
         return true;
     }
 
@@ -332,7 +332,7 @@ internal sealed class BoseDeviceController : RequestReplyController
             if (optional && OptionalErrors.Contains(error))
             {
                 _modes.Remove(index);
-                PublishNoise(StateSource.DeviceResponse);
+                PublishNoise(StateSource.Read);
                 return null;
             }
 
@@ -345,7 +345,7 @@ internal sealed class BoseDeviceController : RequestReplyController
         if (mode is null || mode.Index != index)
         {
             _modes.Remove(index);
-            PublishNoise(StateSource.DeviceResponse);
+            PublishNoise(StateSource.Read);
             if (optional)
             {
                 return null;
@@ -355,7 +355,7 @@ internal sealed class BoseDeviceController : RequestReplyController
         }
 
         _modes[index] = mode;
-        PublishNoise(StateSource.DeviceResponse);
+        PublishNoise(StateSource.Read);
         return mode;
     }
 
@@ -377,7 +377,7 @@ internal sealed class BoseDeviceController : RequestReplyController
         }
 
         _modeObserved = true;
-        ApplyCurrentMode(reply.Payload[0], StateSource.DeviceResponse);
+        ApplyCurrentMode(reply.Payload[0], StateSource.Read);
         return reply.Payload[0];
     }
 
@@ -392,7 +392,7 @@ internal sealed class BoseDeviceController : RequestReplyController
         // Noise control is confirmed only once both presets are observed in the listing, so a
         // listing that stops reporting them clears it again.
         var confirmed = _modeObserved
-            && BosePayload.Noise(0, _modes) == NoiseControlMode.Quiet
+            && BosePayload.Noise(0, _modes) == NoiseControlMode.NoiseCancellation
             && BosePayload.Noise(1, _modes) == NoiseControlMode.Transparency;
         // Example: with preset 0 = Quiet, preset 1 = Transparency and a mode read at least once,
         // the flag is true. If preset 1 later drops out of _modes, the next publish sets it to
@@ -511,7 +511,7 @@ internal sealed class BoseDeviceController : RequestReplyController
     private CommandResult Fail(string detail)
     {
         EndSession();
-        return new CommandResult(CommandStatus.ExecutionFailed, detail);
+        return new CommandResult(CommandStatus.MalformedResponse, detail);
     }
 
     private async Task<CommandResult> Serialized(Func<CancellationToken, Task<CommandResult>> action, CancellationToken ct)
@@ -538,11 +538,11 @@ internal sealed class BoseDeviceController : RequestReplyController
         {
             // Cancellation while still waiting for the gate also lands here, even though nothing
             // has been sent at that point.
-            return new CommandResult(CommandStatus.DeliveryUnknown, null);
+            return new CommandResult(CommandStatus.Cancelled, null);
         }
         catch (BmapException exception)
         {
-            return Closed.IsCompleted ? TimedOut : new CommandResult(CommandStatus.ExecutionFailed, exception.Message);
+            return Closed.IsCompleted ? TimedOut : new CommandResult(CommandStatus.Failed, exception.Message);
         }
         finally
         {

@@ -7,7 +7,8 @@ namespace EncoDeck.Protocol.Brands.Bose;
 public enum BoseModel
 {
     QuietComfort45,
-    QuietComfortUltraHeadphones2
+    QuietComfortUltraHeadphones2,
+    NoiseCancellation700
 }
 
 public static class BoseModelExtensions

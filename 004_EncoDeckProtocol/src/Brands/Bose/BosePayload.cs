@@ -116,9 +116,9 @@ public static class BosePayload
         // Only a non-editable slot 0 with prompt 1 maps to Quiet, and only slot 1 with prompt 2
         // maps to Aware.
         return value == 0 && mode.Prompt == 1
-            ? NoiseControlMode.Quiet
+            ? NoiseControlMode.NoiseCancellation
             : value == 1 && mode.Prompt == 2
-                ? NoiseControlMode.Aware
+                ? NoiseControlMode.Transparency
                 : null;
     }
 

@@ -45,8 +45,8 @@ public sealed class BoseProfile : IControllableProfile
     private const string Evidence = "BMAP protocol facts via HeyBuds (bosectl / bozo); simulated device tests only, not hardware verified.";
     private static readonly IReadOnlyList<NoiseControlOption> Options =
     [
-        new(NoiseControlMode.Quiet, null, "Quiet", "NoiseMode_NoiseCancellation", CapabilitySupport.Confirmed),
-        new(NoiseControlMode.Aware, null, "Aware", "NoiseMode_Transparency", CapabilitySupport.Confirmed)
+        new(NoiseControlMode.NoiseCancellation, null, "Quiet", "NoiseMode_NoiseCancellation", CapabilitySupport.Supported),
+        new(NoiseControlMode.Transparency, null, "Aware", "NoiseMode_Transparency", CapabilitySupport.Supported)
     ];
     internal BoseProfile(BoseModel model, bool noiseConfirmed = false)
     {
@@ -69,13 +69,13 @@ public sealed class BoseProfile : IControllableProfile
     public string ModelId => Model == BoseModel.QuietComfort45 ? "bose-qc45" : "bose-qc-ultra-headphones-2";
     public string DisplayName => Model == BoseModel.QuietComfort45 ? "Bose QuietComfort 45" : "Bose QuietComfort Ultra Headphones (2nd Gen)";
     public string ImageKey => ModelId;
-    public DeviceForm Form => DeviceForm.Headphone;
+    public DeviceForm Form => DeviceForm.Headphones;
     public IDeviceCapabilities Capabilities => DeviceCapabilities.CreateBuilder()
-        .Set(DeviceCapability.Battery, CapabilitySupport.Confirmed, Evidence)
-        .Set(DeviceCapability.Charging, CapabilitySupport.Unsupported, "Charging is not reported by the battery component.")
-        .Set(DeviceCapability.NoiseControl, NoiseConfirmed ? CapabilitySupport.Confirmed : CapabilitySupport.Likely, Evidence)
-        .Set(DeviceCapability.WindReduction, CapabilitySupport.Unsupported, "Not implemented.")
-        .Set(DeviceCapability.Cnc, CapabilitySupport.Unsupported, "CNC level is not implemented.")
+        .Set(DeviceCapability.BatteryLevel, CapabilitySupport.Supported, Evidence)
+        .Set(DeviceCapability.ChargingStatus, CapabilitySupport.Unsupported, "Charging is not reported by the battery component.")
+        .Set(DeviceCapability.NoiseCancellation, NoiseConfirmed ? CapabilitySupport.Supported : CapabilitySupport.Unknown, Evidence)
+        .Set(DeviceCapability.NoiseCancellationLevel, CapabilitySupport.Unsupported, "Not implemented.")
+        .Set(DeviceCapability.NoiseCancellationLevel, CapabilitySupport.Unsupported, "CNC level is not implemented.")
         .Set(DeviceCapability.Equalizer, CapabilitySupport.Unsupported, "Not implemented.").Build();
     /// <summary>
     /// Without confirmation no options are offered, which matches the Likely support level set

@@ -22,7 +22,7 @@ namespace EncoDeck.Protocol.Brands.Sony;
 public sealed class SonyAkgProfile : IControllableProfile
 {
     /// <summary>
-    /// Option ids sent with NoiseControlMode.Ambient to tell each brand's two ambient variants
+    /// Option ids sent with NoiseControlMode.Transparency to tell each brand's two ambient variants
     /// apart when _ambientModes is set.
     /// </summary>
     public const string SonyAmbient = "sony-ambient";
@@ -44,7 +44,7 @@ public sealed class SonyAkgProfile : IControllableProfile
     private readonly bool _ambientModes;
 
     internal SonyAkgProfile(string brand, string name, bool earbuds,
-        CapabilitySupport noiseSupport = CapabilitySupport.Unverified,
+        CapabilitySupport noiseSupport = CapabilitySupport.Unknown,
         IReadOnlyList<EqualizerPreset>? presets = null,
         System.Collections.Immutable.ImmutableHashSet<DeviceToggle>? toggles = null,
         bool ambientModes = false)
@@ -87,7 +87,7 @@ public sealed class SonyAkgProfile : IControllableProfile
     /// Adds or removes only the wear-detection entry and keeps every other toggle.
     /// </summary>
     internal SonyAkgProfile WithWearDetection(bool confirmed)
-        => With(toggles: confirmed ? _toggles.Add(DeviceToggle.WearDetection) : _toggles.Remove(DeviceToggle.WearDetection));
+        => With(toggles: confirmed ? _toggles.Add(DeviceToggle.InEarDetection) : _toggles.Remove(DeviceToggle.InEarDetection));
     internal SonyAkgProfile WithAmbientModes(bool available) => With(ambientModes: available);
     public IReadOnlyCollection<DeviceToggle> Toggles => _toggles;
     public string Brand { get; }
@@ -111,19 +111,19 @@ public sealed class SonyAkgProfile : IControllableProfile
     /// profile built with default arguments advertises no equalizer, wear detection or multipoint.
     /// </summary>
     public IDeviceCapabilities Capabilities => DeviceCapabilities.CreateBuilder()
-        .Set(DeviceCapability.Battery, CapabilitySupport.Supported,
+        .Set(DeviceCapability.BatteryLevel, CapabilitySupport.Supported,
             Sony
                 ? "MDR battery query."
                 : "BES device-info charge byte (confirmed on a real N400NC by sample-user/bes-headset-tool).")
-        .Set(DeviceCapability.NoiseControl, _noiseSupport, "Enabled only after a successful live parameter query.")
+        .Set(DeviceCapability.NoiseCancellation, _noiseSupport, "Enabled only after a successful live parameter query.")
         .Set(DeviceCapability.Equalizer,
-            _presets.Count > 0 ? CapabilitySupport.Supported : CapabilitySupport.NotAdvertised,
+            _presets.Count > 0 ? CapabilitySupport.Supported : CapabilitySupport.Unsupported,
             "Preset list and current preset read from the device.")
-        .Set(DeviceCapability.AutomaticWear,
-            _toggles.Contains(DeviceToggle.WearDetection) ? CapabilitySupport.Supported : CapabilitySupport.NotAdvertised,
+        .Set(DeviceCapability.InEarDetection,
+            _toggles.Contains(DeviceToggle.InEarDetection) ? CapabilitySupport.Supported : CapabilitySupport.Unsupported,
             "Enabled after live readback.")
-        .Set(DeviceCapability.Multipoint,
-            _toggles.Contains(DeviceToggle.Multipoint) ? CapabilitySupport.Supported : CapabilitySupport.NotAdvertised,
+        .Set(DeviceCapability.DualDeviceConnection,
+            _toggles.Contains(DeviceToggle.DualDeviceConnection) ? CapabilitySupport.Supported : CapabilitySupport.Unsupported,
             "MDR multipoint general setting; enabled after live readback.")
         .Build();
 
@@ -136,21 +136,21 @@ public sealed class SonyAkgProfile : IControllableProfile
             var options = new List<NoiseControlOption>
             {
                 new(NoiseControlMode.Off, null, "Off", "NoiseMode_Off", _noiseSupport),
-                new(NoiseControlMode.NoiseCancelling, null, "Noise cancelling", "NoiseMode_NoiseCancellation", _noiseSupport)
+                new(NoiseControlMode.NoiseCancellation, null, "Noise cancelling", "NoiseMode_NoiseCancellation", _noiseSupport)
             };
             // Without ambient modes one ambient entry with no option id is added; with them, two
             // entries carrying the brand's constants above are added.
             if (!_ambientModes)
-                options.Add(new(NoiseControlMode.Ambient, null, "Ambient sound", "NoiseMode_Transparency", _noiseSupport));
+                options.Add(new(NoiseControlMode.Transparency, null, "Ambient sound", "NoiseMode_Transparency", _noiseSupport));
             else if (Sony)
             {
-                options.Add(new(NoiseControlMode.Ambient, SonyAmbient, "Ambient sound", "NoiseLevel_SonyAmbient", _noiseSupport));
-                options.Add(new(NoiseControlMode.Ambient, SonyVoice, "Focus on voice", "NoiseLevel_SonyVoice", _noiseSupport));
+                options.Add(new(NoiseControlMode.Transparency, SonyAmbient, "Ambient sound", "NoiseLevel_SonyAmbient", _noiseSupport));
+                options.Add(new(NoiseControlMode.Transparency, SonyVoice, "Focus on voice", "NoiseLevel_SonyVoice", _noiseSupport));
             }
             else
             {
-                options.Add(new(NoiseControlMode.Ambient, AkgAmbientAware, "Ambient aware", "NoiseLevel_AkgAmbientAware", _noiseSupport));
-                options.Add(new(NoiseControlMode.Ambient, AkgTalkThrough, "TalkThru", "NoiseLevel_AkgTalkThrough", _noiseSupport));
+                options.Add(new(NoiseControlMode.Transparency, AkgAmbientAware, "Ambient aware", "NoiseLevel_AkgAmbientAware", _noiseSupport));
+                options.Add(new(NoiseControlMode.Transparency, AkgTalkThrough, "TalkThru", "NoiseLevel_AkgTalkThrough", _noiseSupport));
             }
             return options;
         }
@@ -217,8 +217,8 @@ internal static class SonyEqualizer
             var entry = string.IsNullOrWhiteSpace(name) ? SonySettings.PresetLabel(id, legacy) : null;
             result.Add(new EqualizerPreset(
                 $"sony-{id}",
-                entry?.Label ?? (string.IsNullOrWhiteSpace(name) ? $"EQ {id}" : name),
-                entry?.Summary ?? "",
+                entry?.Fallback ?? (string.IsNullOrWhiteSpace(name) ? $"EQ {id}" : name),
+                entry?.Key ?? "",
                 CapabilitySupport.Supported,
                 EditablePreset(id)));
             offset += length + 2;

@@ -33,16 +33,16 @@ public static class SonyAkgProfiles
             "sony",
             n,
             n.StartsWith("WF-", StringComparison.Ordinal) || n.StartsWith("LinkBuds", StringComparison.Ordinal),
-            EncoDeck.Core.Capabilities.CapabilitySupport.Full)));
+            EncoDeck.Core.Capabilities.CapabilitySupport.Supported)));
         // Among the AKG names, only N400 sets that flag.
         profiles.AddRange(new[] { "AKG N400NC", "AKG N700NCM2", "AKG N200NC", "AKG Y600" }
-            .Select(n => new SonyAkgProfile("akg", n, n.Contains("N400", StringComparison.Ordinal), EncoDeck.Core.Capabilities.CapabilitySupport.Full)));
+            .Select(n => new SonyAkgProfile("akg", n, n.Contains("N400", StringComparison.Ordinal), EncoDeck.Core.Capabilities.CapabilitySupport.Supported)));
         // The N700NC is added separately as an artwork-only profile, so its name is not in the
         // list above.
         profiles.Add(new AkgArtworkProfile("akg-n700nc", "AKG N700NC", earbuds: false));
-        // Hybrid profiles are added in both wireless and wired variants.
-        profiles.Add(new EncoDeck.Protocol.Brands.Akg.AkgHybridProfile(wireless: true));
-        profiles.Add(new EncoDeck.Protocol.Brands.Akg.AkgHybridProfile(wireless: false));
+        // Hybrid profiles are added for the N5 (earbuds) and the N9 (headphones).
+        profiles.Add(new EncoDeck.Protocol.Brands.Akg.AkgHybridProfile(earbuds: true));
+        profiles.Add(new EncoDeck.Protocol.Brands.Akg.AkgHybridProfile(earbuds: false));
         return profiles;
     }
 }

@@ -134,7 +134,7 @@ internal sealed class SonyMdrController : BrandControllerBase
         {
             // A missing table is treated as EQ-capable, and on a headset as battery type 1.
             if (_functions is null || Has(81)) _eqType = 1;
-            _batteryType = Has(21) || (_functions is null && _profile.Form == DeviceForm.Headset) ? (byte)1 : (byte)0;
+            _batteryType = Has(21) || (_functions is null && _profile.Form == DeviceForm.Headphones) ? (byte)1 : (byte)0;
             if (Has(24)) _caseType = 2;
         }
         // Options are cleared before the first refresh so only options reported in this session
@@ -143,7 +143,7 @@ internal sealed class SonyMdrController : BrandControllerBase
         var refresh = await RefreshAsync(cancellationToken).ConfigureAwait(false);
         // The session counts as started only when the refresh gets a battery reply; the other
         // reads may fail.
-        return refresh.Status == CommandStatus.Ok;
+        return refresh.Status == CommandStatus.Success;
     }
 
     async Task<byte[]?> Query(byte command, byte expected, byte subtype, CancellationToken ct, byte[]? payload = null)
@@ -269,7 +269,7 @@ internal sealed class SonyMdrController : BrandControllerBase
         var isVoice = target.LevelId switch { standard => (bool?)false, voice => true, _ => null };
         // The uint cast also rejects negative enum values. A level id is accepted only with
         // Ambient mode and a known id.
-        if ((uint)target.Mode > (uint)NoiseControlMode.Ambient || (target.LevelId is not null && (target.Mode != NoiseControlMode.Ambient || isVoice is null)))
+        if ((uint)target.Mode > (uint)NoiseControlMode.Transparency || (target.LevelId is not null && (target.Mode != NoiseControlMode.Transparency || isVoice is null)))
             return CommandResult.Unsupported("This protocol exposes off, noise cancelling and ambient sound (standard or focus on voice) only.");
         return await Exclusive(async ct =>
         {
@@ -280,17 +280,17 @@ internal sealed class SonyMdrController : BrandControllerBase
             var current = await ReadNoise(ct).ConfigureAwait(false);
             if (current is null) return new(CommandStatus.Failed, "Noise parameters unavailable.");
             var payload = _v2
-                ? SonyV2Noise.SetPayload(current, target.Mode, isVoice)
+                ? SonyV2Noise.SetPayload(current, target.Mode, isVoice, null)
                 : SonyV1Noise.SetPayload(current, target.Mode, isVoice, _ambientLevel);
             if (payload is null) return CommandResult.Unsupported("Unknown noise parameter layout.");
-            if (!await Send(104, payload, ct).ConfigureAwait(false)) return new(CommandStatus.Disconnected);
+            if (!await Send(104, payload, ct).ConfigureAwait(false)) return new(CommandStatus.NotConnected);
             // The readback reply goes through Handle → Noise, which updates the store before this
             // line checks it.
             if (await ReadNoise(ct).ConfigureAwait(false) is null) return new(CommandStatus.Failed, "Write was not confirmed by a fresh device readback.");
             var state = Store.Current.NoiseControl?.Value;
             // The mode must match; the level id is compared only when one was requested. Example:
             // Ambient with "sony-voice" needs the readback to report voice focus on.
-            return state?.Mode == target.Mode && (target.LevelId is null || state.LevelId == target.LevelId) ? CommandResult.Ok : new(CommandStatus.ValidationFailed, "Device readback differs from requested mode.");
+            return state?.Mode == target.Mode && (target.LevelId is null || state.LevelId == target.LevelId) ? CommandResult.Ok : new(CommandStatus.Rejected, "Device readback differs from requested mode.");
         }, cancellationToken).ConfigureAwait(false);
     }
 
@@ -308,9 +308,9 @@ internal sealed class SonyMdrController : BrandControllerBase
             var result = await body(cancellationToken).ConfigureAwait(false);
             // A successful result becomes NotConnected if the store no longer shows this device;
             // failures pass through unchanged.
-            return Store.Current.Device?.DeviceId == DeviceId || result.Status != CommandStatus.Ok ? result : CommandResult.NotConnected;
+            return Store.Current.Device?.DeviceId == DeviceId || result.Status != CommandStatus.Success ? result : CommandResult.NotConnected;
         }
-        catch (OperationCanceledException) { return new(CommandStatus.TimedOut); }
+        catch (OperationCanceledException) { return new(CommandStatus.Timeout); }
         finally { if (entered) _commands.Release(); }
     }
 
@@ -360,15 +360,15 @@ internal sealed class SonyMdrController : BrandControllerBase
             // Subtype 9 is ignored unless the device is a headset. Subtypes 1 and 9 carry left
             // then right level and charging byte pairs; 2 and 10 are the case; 0 and 8 are stored
             // as the left earbud.
-            if (p[1] == 9 && _profile.Form != DeviceForm.Headset) { handled = true; }
-            else if (p[1] is 1 or 9 && p.Length >= 6) { Battery(BatteryComponent.LeftEarbud, p[2], p[3]); Battery(BatteryComponent.RightEarbud, p[4], p[5]); handled = true; }
+            if (p[1] == 9 && _profile.Form != DeviceForm.Headphones) { handled = true; }
+            else if (p[1] is 1 or 9 && p.Length >= 6) { Battery(BatteryComponent.Left, p[2], p[3]); Battery(BatteryComponent.Right, p[4], p[5]); handled = true; }
             else if (p[1] is 0 or 2 or 8 or 10 && p.Length >= 4)
-            { Battery(p[1] is 2 or 10 ? BatteryComponent.Case : BatteryComponent.LeftEarbud, p[2], p[3]); handled = true; }
+            { Battery(p[1] is 2 or 10 ? BatteryComponent.Case : BatteryComponent.Left, p[2], p[3]); handled = true; }
         }
         else if (p[0] is 103 or 105 && p[1] == (_v2 ? _noiseType : (byte)2)
             && TryReadNoise(p, out var mode, out var voice, out var level)) { Noise(mode, voice, level); handled = true; }
         else if (p[0] is 1 or 5 or 7 or 81) handled = true;
-        if (handled) Store.TryUpdate(DeviceId, s => s with { LastResponseAt = Now, LastUpdateSource = StateSource.Device });
+        if (handled) Store.TryUpdate(DeviceId, s => s with { LastResponseAt = Now, LastUpdateSource = StateSource.Read });
         lock (_gate) if (p[0] == _expected && p[1] == _subtype) _pending?.TrySetResult(p);
     }
 
@@ -377,11 +377,11 @@ internal sealed class SonyMdrController : BrandControllerBase
         // A zero level leaves the remembered level alone; it also removes the ambient level option
         // below.
         if (level > 0) _ambientLevel = level;
-        var levelId = mode == NoiseControlMode.Ambient ? (voice ? "sony-voice" : "sony-ambient") : null;
+        var levelId = mode == NoiseControlMode.Transparency ? (voice ? "sony-voice" : "sony-ambient") : null;
         Store.TryUpdate(DeviceId, s => s with
         {
             NoiseControl = Observed.From(new NoiseControlState(mode, levelId), Now),
-            Options = mode == NoiseControlMode.Ambient && level > 0
+            Options = mode == NoiseControlMode.Transparency && level > 0
                 ? s.Options.SetItem(AmbientLevelOption, Observed.From(new DeviceOption(AmbientLevelOption, "SonyOption_AmbientLevel", level, [], 0) { Minimum = 1, Maximum = 20 }, Now))
                 : s.Options.Remove(AmbientLevelOption)
         });
@@ -424,7 +424,7 @@ internal sealed class SonyMdrController : BrandControllerBase
             // five-character prefix becomes the wire value.
             if (_eqType is null || _equalizers.Count == 0 || !_equalizers.Any(p => p.Id == presetId) || !byte.TryParse(presetId.AsSpan(5), out var id))
                 return NotSupported("EQ preset has not been reported by this device.");
-            if (!await Send(88, [_eqType.Value, id, 0], ct).ConfigureAwait(false)) return new(CommandStatus.Disconnected);
+            if (!await Send(88, [_eqType.Value, id, 0], ct).ConfigureAwait(false)) return new(CommandStatus.NotConnected);
             var reply = await Query(86, 87, _eqType.Value, ct).ConfigureAwait(false);
             // Checked again after the await, since the device may have been replaced while this
             // call waited.
@@ -433,13 +433,13 @@ internal sealed class SonyMdrController : BrandControllerBase
             byte selected = 0;
             int[]? bands = null;
             if (reply is not null && SonyEqualizer.TryParameter(reply, out selected, out bands, !_v2)) current = true;
-            var result = reply is null ? new CommandResult(CommandStatus.Failed) : current && selected == id ? CommandResult.Ok : new(CommandStatus.ValidationFailed, "The device kept a different EQ preset.");
+            var result = reply is null ? new CommandResult(CommandStatus.Failed) : current && selected == id ? CommandResult.Ok : new(CommandStatus.Rejected, "The device kept a different EQ preset.");
             // On success the readback is stored as Optimistic, replacing what Handle stored from
             // the same reply. On failure the equalizer stays as it was and the failure is recorded
             // in LastError.
             Store.TryUpdate(DeviceId, s => s with
             {
-                Equalizer = result.IsSuccess && current ? Observed.From(new EqualizerState(presetId, id, bands!), Now, StateSource.Optimistic) : s.Equalizer,
+                Equalizer = result.IsSuccess && current ? Observed.From(new EqualizerState(presetId, id, bands!), Now, StateSource.WriteConfirmed) : s.Equalizer,
                 LastError = result.IsSuccess ? null : new(result.Detail ?? result.Status.ToString(), result.Status, Now)
             });
             return result;
@@ -449,7 +449,7 @@ internal sealed class SonyMdrController : BrandControllerBase
         => Exclusive(async ct =>
         {
             if (_eqType is null) return NotSupported("Equalizer");
-            if (bands.Count == 0) return new(CommandStatus.ValidationFailed, "No band values were supplied.");
+            if (bands.Count == 0) return new(CommandStatus.Unsupported, "No band values were supplied.");
             // Bands can be written only while the stored active preset is editable; the write goes
             // to that preset.
             if (Store.Current.Equalizer?.Value?.RawPresetValue is not { } active || !SonyEqualizer.EditablePreset((byte)active))
@@ -459,17 +459,17 @@ internal sealed class SonyMdrController : BrandControllerBase
             var payload = new byte[3 + bands.Count];
             payload[0] = _eqType.Value; payload[1] = (byte)active; payload[2] = (byte)bands.Count;
             SonyEqualizer.ToBandBytes(bands).CopyTo(payload, 3);
-            if (!await Send(88, payload, ct).ConfigureAwait(false)) return new(CommandStatus.Disconnected);
+            if (!await Send(88, payload, ct).ConfigureAwait(false)) return new(CommandStatus.NotConnected);
             var reply = await Query(86, 87, _eqType.Value, ct).ConfigureAwait(false);
             if (Store.Current.Device?.DeviceId != DeviceId) return CommandResult.NotConnected;
             if (reply is null) return new(CommandStatus.Failed);
-            if (!SonyEqualizer.TryParameter(reply, out var reported, out var applied, !_v2)) return new(CommandStatus.ValidationFailed, "The device sent an unexpected equalizer report.");
-            Store.TryUpdate(DeviceId, s => s with { Equalizer = Observed.From(new EqualizerState($"sony-{reported}", reported, applied), Now, StateSource.Optimistic) });
+            if (!SonyEqualizer.TryParameter(reply, out var reported, out var applied, !_v2)) return new(CommandStatus.MalformedResponse, "The device sent an unexpected equalizer report.");
+            Store.TryUpdate(DeviceId, s => s with { Equalizer = Observed.From(new EqualizerState($"sony-{reported}", reported, applied), Now, StateSource.WriteConfirmed) });
             // Each applied value must equal the request clamped to -6..6; a request of [8, -2]
             // passes on a readback of [6, -2].
-            return applied.Length != bands.Count ? new(CommandStatus.ValidationFailed, "The device reported a different number of bands.")
+            return applied.Length != bands.Count ? new(CommandStatus.Rejected, "The device reported a different number of bands.")
                 : applied.Select((value, index) => value == Math.Clamp(bands[index], -6, 6)).All(end => end) ? CommandResult.Ok
-                : new(CommandStatus.ValidationFailed, "The device kept different band values.");
+                : new(CommandStatus.Rejected, "The device kept different band values.");
         }, cancellationToken);
 
     IReadOnlyList<SonyBoolSetting>? _boolSettings;
@@ -603,13 +603,13 @@ internal sealed class SonyMdrController : BrandControllerBase
             bool? readback;
             if (_boolSettings?.FirstOrDefault(s => s.Toggle == toggle) is { } setting)
             {
-                if (!await Send(setting.Set, setting.Payload(enabled), ct).ConfigureAwait(false)) return new(CommandStatus.Disconnected);
+                if (!await Send(setting.Set, setting.Payload(enabled), ct).ConfigureAwait(false)) return new(CommandStatus.NotConnected);
                 var response = await Query(setting.Get, (byte)(setting.Get + 1), setting.Type, ct).ConfigureAwait(false);
                 readback = response is null ? null : setting.Parse(response);
             }
             else if (_generalSettings?.FirstOrDefault(g => g.Value == toggle) is { } general && general.Value == toggle)
             {
-                if (!await Send(216, SonySettings.GeneralSettingPayload(_v2, general.Key, enabled), ct).ConfigureAwait(false)) return new(CommandStatus.Disconnected);
+                if (!await Send(216, SonySettings.GeneralSettingPayload(_v2, general.Key, enabled), ct).ConfigureAwait(false)) return new(CommandStatus.NotConnected);
                 var ret = await Query(214, 215, general.Key, ct).ConfigureAwait(false);
                 readback = ret is null ? null : SonySettings.TryGeneralSettingValue(ret, _v2, general.Key);
             }
@@ -618,7 +618,7 @@ internal sealed class SonyMdrController : BrandControllerBase
             // is reported as ValidationFailed.
             return readback is null ? new(CommandStatus.Failed, "The setting was not confirmed by a device readback.")
                 : readback == enabled ? CommandResult.Ok
-                : new(CommandStatus.ValidationFailed, "The device kept its previous setting.");
+                : new(CommandStatus.Rejected, "The device kept its previous setting.");
         }, cancellationToken);
 
     public override Task<CommandResult> SetOptionAsync(string id, int value, CancellationToken cancellationToken = default)
@@ -636,10 +636,10 @@ internal sealed class SonyMdrController : BrandControllerBase
                     // parameters, and it is refused outside ambient mode.
                     if (await ReadNoise(ct).ConfigureAwait(false) is not { } current || !TryReadNoise(current, out var mode, out _, out _))
                         return new(CommandStatus.Failed, "Noise parameters unavailable.");
-                    if (mode != NoiseControlMode.Ambient) return CommandResult.Unsupported("The ambient level applies to ambient sound only.");
+                    if (mode != NoiseControlMode.Transparency) return CommandResult.Unsupported("The ambient level applies to ambient sound only.");
                     var payload = _v2 ? SonyV2Noise.SetPayload(current, mode, null, value) : SonyV1Noise.SetPayload(current, mode, null, value);
                     if (payload is null) return CommandResult.Unsupported("Unknown noise parameter layout.");
-                    if (!await Send(104, payload, ct).ConfigureAwait(false)) return new(CommandStatus.Disconnected);
+                    if (!await Send(104, payload, ct).ConfigureAwait(false)) return new(CommandStatus.NotConnected);
                     readback = await ReadNoise(ct).ConfigureAwait(false);
                     break;
                 }
@@ -650,7 +650,7 @@ internal sealed class SonyMdrController : BrandControllerBase
                     // with command 252.
                     var ok = _v2 ? await Send(40, [type, (byte)value, 0], ct).ConfigureAwait(false)
                         : await Send(252, [type, 1, (byte)value, (byte)value], ct).ConfigureAwait(false);
-                    if (!ok) return new(CommandStatus.Disconnected);
+                    if (!ok) return new(CommandStatus.NotConnected);
                     readback = await Query(_v2 ? (byte)38 : (byte)246,
                         _v2 ? (byte)39 : (byte)247, type, ct).ConfigureAwait(false);
                     break;
@@ -667,7 +667,7 @@ internal sealed class SonyMdrController : BrandControllerBase
                     // assignments. Keys [2, 3] with index 1 set to 5 send [3, 2, 2, 5].
                     var changed = (byte[])keys.Clone();
                     changed[index] = (byte)value;
-                    if (!await Send(248, [3, (byte)changed.Length, .. changed], ct).ConfigureAwait(false)) return new(CommandStatus.Disconnected);
+                    if (!await Send(248, [3, (byte)changed.Length, .. changed], ct).ConfigureAwait(false)) return new(CommandStatus.NotConnected);
                     readback = await Query(246, 247, 3, ct).ConfigureAwait(false);
                     break;
             }
@@ -675,6 +675,6 @@ internal sealed class SonyMdrController : BrandControllerBase
             // requested value.
             return readback is null ? new(CommandStatus.Failed, "The setting was not confirmed by a device readback.")
                 : Store.Current.Options.TryGetValue(id, out var set) && set.Value.Value == value ? CommandResult.Ok
-                : new(CommandStatus.ValidationFailed, "The device kept its previous setting.");
+                : new(CommandStatus.Rejected, "The device kept its previous setting.");
         }, cancellationToken);
 }

@@ -65,20 +65,20 @@ internal static class SonySettings
         var settings = new List<SonyBoolSetting>();
         if (!v2)
         {
-            if (functions.Contains(V1Upscaling)) settings.Add(new(DeviceToggle.DetailSetting, 0xE6, 0x02, 0xE8, static p => p is [_, 2, 0, <= 1 and var b] ? b == 1 : null, static on => [0x02, 0x00, (byte)(on ? 1 : 0)]));
-            if (functions.Contains(V1ControlByWearing)) settings.Add(new(DeviceToggle.PauseWhenTakenOff, 0xF6, 0x03, 0xFC, static p => p is [_, 3, 0, <= 1 and var b] ? b == 1 : null, static on => [0x03, 0x00, (byte)(on ? 1 : 0)]));
+            if (functions.Contains(V1Upscaling)) settings.Add(new(DeviceToggle.Upscaling, 0xE6, 0x02, 0xE8, static p => p is [_, 2, 0, <= 1 and var b] ? b == 1 : null, static on => [0x02, 0x00, (byte)(on ? 1 : 0)]));
+            if (functions.Contains(V1ControlByWearing)) settings.Add(new(DeviceToggle.InEarDetection, 0xF6, 0x03, 0xFC, static p => p is [_, 3, 0, <= 1 and var b] ? b == 1 : null, static on => [0x03, 0x00, (byte)(on ? 1 : 0)]));
             // Reads as on when byte 2 is 2, whatever the flag is, so a reply ending 05 02 00 is
             // on. Writes always send 01 in that position.
-            if (functions.Contains(V1SmartTalking)) settings.Add(new(DeviceToggle.AutomaticPowerOff, 0xF6, 0x05, 0xF8, static p => p is [_, 0x05, _, <= 1 and var b] ? p[2] == 2 || b == 1 : null, static on => [0x05, 0x01, (byte)(on ? 1 : 0)]));
+            if (functions.Contains(V1SmartTalking)) settings.Add(new(DeviceToggle.SpeakToChat, 0xF6, 0x05, 0xF8, static p => p is [_, 0x05, _, <= 1 and var b] ? p[2] == 2 || b == 1 : null, static on => [0x05, 0x01, (byte)(on ? 1 : 0)]));
         }
         else
         {
-            if (functions.Contains(V2Upscaling)) settings.Add(new(DeviceToggle.DetailSetting, 0xE6, 0x01, 0xE8, static p => p is [_, 1, <= 1 and var b] ? b == 1 : null, static on => [0x01, (byte)(on ? 1 : 0)]));
+            if (functions.Contains(V2Upscaling)) settings.Add(new(DeviceToggle.Upscaling, 0xE6, 0x01, 0xE8, static p => p is [_, 1, <= 1 and var b] ? b == 1 : null, static on => [0x01, (byte)(on ? 1 : 0)]));
             // The polarity is inverted: a stored 0 means on, and the writer sends 0 for on.
-            if (functions.Contains(V2PlaybackByWearing)) settings.Add(new(DeviceToggle.PauseWhenTakenOff, 0xF6, 0x01, 0xF8, static p => p is [_, 1, <= 1 and var b] ? b == 0 : null, static on => [0x01, (byte)(on ? 0 : 1)]));
+            if (functions.Contains(V2PlaybackByWearing)) settings.Add(new(DeviceToggle.InEarDetection, 0xF6, 0x01, 0xF8, static p => p is [_, 1, <= 1 and var b] ? b == 0 : null, static on => [0x01, (byte)(on ? 0 : 1)]));
             // The first flag is inverted. The second must be 0 or 1 but is ignored when reading,
             // and writes always send 01 there.
-            if (functions.Contains(V2SmartTalkingType2)) settings.Add(new(DeviceToggle.AutomaticPowerOff, 0xF6, 0x0C, 0xF8, static p => p is [_, 0x0C, <= 1 and var a, <= 1] ? a == 0 : null, static on => [0x0C, (byte)(on ? 0 : 1), 0x01]));
+            if (functions.Contains(V2SmartTalkingType2)) settings.Add(new(DeviceToggle.SpeakToChat, 0xF6, 0x0C, 0xF8, static p => p is [_, 0x0C, <= 1 and var a, <= 1] ? a == 0 : null, static on => [0x0C, (byte)(on ? 0 : 1), 0x01]));
         }
         return settings;
     }
@@ -109,7 +109,7 @@ internal static class SonySettings
         offset += 1 + p[offset];
         return true;
     }
-    public static DeviceToggle? GeneralSettingToggle(string name) => name switch { "TOUCH_PANEL_SETTING" => DeviceToggle.TouchSensorControl, "MULTIPOINT_SETTING" => DeviceToggle.MultipointStatus, _ => null };
+    public static DeviceToggle? GeneralSettingToggle(string name) => name switch { "TOUCH_PANEL_SETTING" => DeviceToggle.TouchControls, "MULTIPOINT_SETTING" => DeviceToggle.DualDeviceConnection, _ => null };
     /// <summary>
     /// The reply must be exactly four bytes with a marker of 1 for v1 or 0 for v2. Polarity flips
     /// with the layout: v1 treats 1 as on, and v2 treats 0 as on.
@@ -226,7 +226,7 @@ public static class SonyV2Noise
         var i = LevelIndex(p[1]); if (p[i - 1] > 1 || p[i] > MaximumAmbientLevel) return false;
         voice = p[i - 1] == 1; level = p[i]; if (p[3] == 0) return true;
         // Types 0x13 and 0x14 signal ambient through a non-zero level; the other types use byte 4.
-        mode = p[1] is 0x13 or 0x14 ? (p[6] > 0 ? NoiseControlMode.Ambient : NoiseControlMode.Anc) : (p[4] == 1 ? NoiseControlMode.Ambient : NoiseControlMode.Anc);
+        mode = p[1] is 0x13 or 0x14 ? (p[6] > 0 ? NoiseControlMode.Transparency : NoiseControlMode.NoiseCancellation) : (p[4] == 1 ? NoiseControlMode.Transparency : NoiseControlMode.NoiseCancellation);
         return true;
     }
     public static byte[]? SetPayload(ReadOnlySpan<byte> current, NoiseControlMode target) => SetPayload(current, target, null, null);
@@ -240,10 +240,10 @@ public static class SonyV2Noise
         {
             // A given level wins; otherwise a non-zero current level is kept, or else it becomes
             // 20. Any target other than ambient zeroes byte 6.
-            p[4] = target == NoiseControlMode.Anc ? (byte)(p[1] == 0x14 ? 2 : 1) : (byte)0;
-            p[6] = (byte)(target == NoiseControlMode.Ambient ? level ?? (p[6] > 0 ? p[6] : MaximumAmbientLevel) : 0);
+            p[4] = target == NoiseControlMode.NoiseCancellation ? (byte)(p[1] == 0x14 ? 2 : 1) : (byte)0;
+            p[6] = (byte)(target == NoiseControlMode.Transparency ? level ?? (p[6] > 0 ? p[6] : MaximumAmbientLevel) : 0);
         }
-        else { p[4] = (byte)(target == NoiseControlMode.Ambient ? 1 : 0); if (level is { } n) p[i] = (byte)n; else if (target == NoiseControlMode.Ambient && p[i] == 0) p[i] = MaximumAmbientLevel; }
+        else { p[4] = (byte)(target == NoiseControlMode.Transparency ? 1 : 0); if (level is { } n) p[i] = (byte)n; else if (target == NoiseControlMode.Transparency && p[i] == 0) p[i] = MaximumAmbientLevel; }
         // The leading command byte is dropped, so a 7-byte reply gives a 6-byte payload that
         // starts with the type.
         return p[1..];

@@ -26,7 +26,7 @@ public static class SonyV1Noise
         voice = p[6] == 1;
         level = p[7];
         if (p[2] == 0) return true;
-        mode = p[7] > 0 ? NoiseControlMode.Ambient : NoiseControlMode.Anc;
+        mode = p[7] > 0 ? NoiseControlMode.Transparency : NoiseControlMode.NoiseCancellation;
         return true;
     }
 
@@ -50,10 +50,10 @@ public static class SonyV1Noise
         if (target == NoiseControlMode.Off) return p;
         p[2] = 0x01;
         p[4] = 0x01;
-        p[3] = target == NoiseControlMode.Anc ? (byte)0x02 : (byte)0x00;
+        p[3] = target == NoiseControlMode.NoiseCancellation ? (byte)0x02 : (byte)0x00;
         // For example, an Off report with voice set, target Ambient, null voice and level 5 gives
         // 02 01 01 00 01 01 05.
-        p[6] = target == NoiseControlMode.Ambient ? (byte)ambientLevel
+        p[6] = target == NoiseControlMode.Transparency ? (byte)ambientLevel
                                                   : (byte)0;
         return p;
     }
