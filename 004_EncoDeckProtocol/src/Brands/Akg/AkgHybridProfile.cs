@@ -46,7 +46,7 @@ public sealed class AkgHybridProfile(bool earbuds, AkgAncProbe? anc = null) : IC
     public bool IsGeneric => false;
 
     /// <summary>
-    /// Noise-control support follows the probe: Ready is Confirmed, NeedsOptIn is Experimental,
+    /// Noise-control support follows the probe: Ready is Supported, NeedsOptIn is Experimental,
     /// Failed is Unsupported and NotProbed is Unknown. The note is the probe's Detail except for
     /// the two fixed texts.
     /// </summary>

@@ -78,7 +78,7 @@ public sealed class BoseProfile : IControllableProfile
         .Set(DeviceCapability.NoiseCancellationLevel, CapabilitySupport.Unsupported, "CNC level is not implemented.")
         .Set(DeviceCapability.Equalizer, CapabilitySupport.Unsupported, "Not implemented.").Build();
     /// <summary>
-    /// Without confirmation no options are offered, which matches the Likely support level set
+    /// Without confirmation no options are offered, which matches the Unknown support level set
     /// above.
     /// </summary>
     public IReadOnlyList<NoiseControlOption> NoiseControlOptions => NoiseConfirmed ? Options : Array.Empty<NoiseControlOption>();

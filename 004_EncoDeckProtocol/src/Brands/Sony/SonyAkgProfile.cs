@@ -31,7 +31,7 @@ public sealed class SonyAkgProfile : IControllableProfile
     public const string AkgTalkThrough = "akg-talkthru";
 
     /// <summary>
-    /// Unverified unless the constructor is told otherwise; WithNoiseSupport replaces it with
+    /// Unknown unless the constructor is told otherwise; WithNoiseSupport replaces it with
     /// Supported or Unsupported.
     /// </summary>
     private readonly CapabilitySupport _noiseSupport;
