@@ -108,7 +108,7 @@ public sealed partial class PairedDeviceWatcher : IDisposable
             .Select(d => new PairedDevice(
                 new DeviceIdentity(d.DeviceId, d.Name, new BluetoothAddress(d.Address)),
                 IsConnected: false,
-                BluetoothCodMajorClass: 4)); // 4 = Audio/Video
+                MajorClass: 4)); // 4 = Audio/Video
 
     /// <summary>True when a connected bonded LE entry matches the device's address, or its name
     /// and upper address bytes.</summary>
@@ -140,7 +140,7 @@ public sealed partial class PairedDeviceWatcher : IDisposable
             return;
         }
 
-        string pairedSelector = BluetoothDevice.GetDeviceSelectorFromPairingState(paired: true);
+        string pairedSelector = BluetoothDevice.GetDeviceSelectorFromPairingState(pairingState: true);
 
         try
         {
@@ -174,7 +174,7 @@ public sealed partial class PairedDeviceWatcher : IDisposable
         try
         {
             _leWatcher = DeviceInformation.CreateWatcher(
-                BluetoothLEDevice.GetDeviceSelectorFromPairingState(paired: true),
+                BluetoothLEDevice.GetDeviceSelectorFromPairingState(pairingState: true),
                 new[] { IsConnectedKey, AddressKey },
                 DeviceInformationKind.AssociationEndpoint);
             _leWatcher.Added += OnLeAdded;

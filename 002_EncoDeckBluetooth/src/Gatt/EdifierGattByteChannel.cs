@@ -75,7 +75,7 @@ internal sealed class EdifierGattByteChannel : IDuplexByteChannel
             foreach (GattDeviceService candidate in services.Services)
                 if (service is null) service = candidate; else candidate.Dispose();
             if (services.Status != GattCommunicationStatus.Success || service is null)
-                return ChannelOpenResult.Failed(ChannelOpenStatus.CapabilityUnavailable, $"EDIFIER GATT service: {services.Status}");
+                return ChannelOpenResult.Failed(ChannelOpenStatus.Unavailable, $"EDIFIER GATT service: {services.Status}");
             GattCharacteristicsResult characteristics = await service.GetCharacteristicsAsync(BluetoothCacheMode.Uncached).AsTask(operation.Token).ConfigureAwait(false);
             if (characteristics.Status != GattCommunicationStatus.Success)
                 return ChannelOpenResult.Failed(ChannelOpenStatus.Failed, $"EDIFIER GATT characteristics: {characteristics.Status}");
@@ -84,7 +84,7 @@ internal sealed class EdifierGattByteChannel : IDuplexByteChannel
             // The write characteristic must allow a write with or without response; whether the
             // read one can notify is checked next.
             if (read is null || write is null || (write.CharacteristicProperties & (GattCharacteristicProperties.Write | GattCharacteristicProperties.WriteWithoutResponse)) == 0)
-                return ChannelOpenResult.Failed(ChannelOpenStatus.CapabilityUnavailable, "EDIFIER read/write characteristic missing.");
+                return ChannelOpenResult.Failed(ChannelOpenStatus.Unavailable, "EDIFIER read/write characteristic missing.");
 
             // Notify is preferred over Indicate when the characteristic offers both.
             GattClientCharacteristicConfigurationDescriptorValue cccd =

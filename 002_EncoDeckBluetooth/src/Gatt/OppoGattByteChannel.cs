@@ -121,10 +121,10 @@ internal sealed class OppoGattByteChannel : IDuplexByteChannel
                 .FromBluetoothAddressAsync(bluetoothAddress, BluetoothAddressType.Public)
                 .AsTask(owner.Token)
                 .ConfigureAwait(false);
-            // A null result returns Lost rather than throwing, so the caller can retry once the
+            // A null result returns Disconnected rather than throwing, so the caller can retry once the
             // device is known.
             if (primary is null)
-                return ChannelOpenResult.Failed(ChannelOpenStatus.Lost,
+                return ChannelOpenResult.Failed(ChannelOpenStatus.Disconnected,
                     "The paired LE Audio identity is not available yet.");
 
             // Stored before the secondary search so that, if that search or a later step throws,
@@ -174,11 +174,11 @@ internal sealed class OppoGattByteChannel : IDuplexByteChannel
             }
             if (channel._endpoints.IsEmpty)
                 return lastFailure
-                    ?? ChannelOpenResult.Failed(ChannelOpenStatus.Lost,
+                    ?? ChannelOpenResult.Failed(ChannelOpenStatus.Disconnected,
                         "The earbuds are not connected over LE Audio.");
 
             var opened = new ChannelOpenResult(
-                ChannelOpenStatus.Ok,
+                ChannelOpenStatus.Success,
                 channel,
                 ServiceId,
                 null);
@@ -254,7 +254,7 @@ internal sealed class OppoGattByteChannel : IDuplexByteChannel
             if (services.Status != GattCommunicationStatus.Success)
                 return Failed(services.Status, "OPPO GATT service discovery");
             if (service is null)
-                return ChannelOpenResult.Failed(ChannelOpenStatus.NotAvailable,
+                return ChannelOpenResult.Failed(ChannelOpenStatus.Unavailable,
                     "OPPO GATT service not found.");
 
             GattCharacteristicsResult characteristics = await service.GetCharacteristicsAsync(
@@ -274,7 +274,7 @@ internal sealed class OppoGattByteChannel : IDuplexByteChannel
                 !notify.CharacteristicProperties.HasFlag(GattCharacteristicProperties.Notify) ||
                 (write.CharacteristicProperties &
                     (GattCharacteristicProperties.Write | GattCharacteristicProperties.WriteWithoutResponse)) == 0)
-                return ChannelOpenResult.Failed(ChannelOpenStatus.NotAvailable,
+                return ChannelOpenResult.Failed(ChannelOpenStatus.Unavailable,
                     "OPPO GATT write or notify characteristic is missing.");
 
             // The handler is attached before notifications are enabled so a notification sent
@@ -297,7 +297,7 @@ internal sealed class OppoGattByteChannel : IDuplexByteChannel
             if (device.ConnectionStatus != BluetoothConnectionStatus.Connected)
             {
                 notify.ValueChanged -= OnValueChanged;
-                return ChannelOpenResult.Failed(ChannelOpenStatus.Lost,
+                return ChannelOpenResult.Failed(ChannelOpenStatus.Disconnected,
                     "The earbud disconnected during subscription.");
             }
             var endpoint = new Endpoint(device, session, service, write, notify)
@@ -321,7 +321,7 @@ internal sealed class OppoGattByteChannel : IDuplexByteChannel
             }
 
             notify.ValueChanged -= OnValueChanged;
-            return ChannelOpenResult.Failed(ChannelOpenStatus.Lost,
+            return ChannelOpenResult.Failed(ChannelOpenStatus.Disconnected,
                 "The channel closed while an earbud joined.");
         }
         catch (Exception ex) when (ex is COMException or UnauthorizedAccessException
@@ -342,15 +342,15 @@ internal sealed class OppoGattByteChannel : IDuplexByteChannel
     }
 
     /// <summary>
-    /// Maps a GATT status to an open status, for example Unreachable to Lost and AccessDenied to
-    /// Denied, keeping the status text in the message such as "OPPO GATT subscription:
+    /// Maps a GATT status to an open status, for example Unreachable to Disconnected and AccessDenied to
+    /// AccessDenied, keeping the status text in the message such as "OPPO GATT subscription:
     /// Unreachable".
     /// </summary>
     private static ChannelOpenResult Failed(GattCommunicationStatus status, string operation) =>
         ChannelOpenResult.Failed(status switch
         {
-            GattCommunicationStatus.Unreachable => ChannelOpenStatus.Lost,
-            GattCommunicationStatus.AccessDenied => ChannelOpenStatus.Denied,
+            GattCommunicationStatus.Unreachable => ChannelOpenStatus.Disconnected,
+            GattCommunicationStatus.AccessDenied => ChannelOpenStatus.AccessDenied,
             _ => ChannelOpenStatus.Failed,
         }, $"{operation}: {status}");
 

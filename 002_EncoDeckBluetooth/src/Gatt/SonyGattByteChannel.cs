@@ -129,7 +129,7 @@ internal sealed class SonyGattByteChannel : IDuplexByteChannel
                 return Failed(servicesResult.Status, "Sony LE Audio control service");
             if (servicesResult.Services.Count == 0)
                 return ChannelOpenResult.Failed(
-                    ChannelOpenStatus.ProtocolUnsupported,
+                    ChannelOpenStatus.Unsupported,
                     "The headset does not expose Sony's LE Audio control service in its current Bluetooth mode.");
             // Only the first matching service is used.
             service = servicesResult.Services[0];
@@ -146,11 +146,11 @@ internal sealed class SonyGattByteChannel : IDuplexByteChannel
                 .FirstOrDefault(c => c.Uuid == NotifyCharacteristicUuid);
             if (write is null)
                 return ChannelOpenResult.Failed(
-                    ChannelOpenStatus.ProtocolUnsupported,
+                    ChannelOpenStatus.Unsupported,
                     "The Sony LE Audio write characteristic is missing.");
             if (notify is null)
                 return ChannelOpenResult.Failed(
-                    ChannelOpenStatus.ProtocolUnsupported,
+                    ChannelOpenStatus.Unsupported,
                     "The Sony LE Audio notification characteristic is missing.");
             // At least one write mode is required; WriteAsync later prefers WriteWithoutResponse
             // when both are present.

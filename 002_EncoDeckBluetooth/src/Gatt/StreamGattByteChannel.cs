@@ -281,7 +281,7 @@ internal sealed class StreamGattByteChannel : IDuplexByteChannel
                 .IsBondedAsync(address, cancellationToken).ConfigureAwait(false))
             {
                 // Without an LE bond there is nothing to try, which is reported as Disconnected
-                // rather than Failure.
+                // rather than Failed.
                 return ChannelOpenResult.Failed(ChannelOpenStatus.Disconnected, $"{endpoint.Name}: the earbuds are not bonded over LE.");
             }
 
@@ -318,9 +318,9 @@ internal sealed class StreamGattByteChannel : IDuplexByteChannel
         }
         catch (Exception ex) when (ex is ArgumentException or UnauthorizedAccessException or COMException)
         {
-            // Errors while collecting candidates map to Failure, with the HResult shown as eight
+            // Errors while collecting candidates map to Failed, with the HResult shown as eight
             // hex digits.
-            return ChannelOpenResult.Failed(ChannelOpenStatus.Failure, $"{endpoint.Name}: 0x{ex.HResult:X8}");
+            return ChannelOpenResult.Failed(ChannelOpenStatus.Failed, $"{endpoint.Name}: 0x{ex.HResult:X8}");
         }
 
         ChannelOpenResult? lastFailure = null;
@@ -337,7 +337,7 @@ internal sealed class StreamGattByteChannel : IDuplexByteChannel
                 ? $", {Describe(stalledTarget)} last (write stalled recently)"
                 : "");
 
-        // Attempts run one at a time in order and stop at the first Opened. Each passes the
+        // Attempts run one at a time in order and stop at the first Success. Each passes the
         // address as stall key, so a later write stall on the opened channel is recorded against
         // that identity.
         foreach (var target in ordered)
@@ -345,7 +345,7 @@ internal sealed class StreamGattByteChannel : IDuplexByteChannel
             var result = await OpenAtAsync(
                 address, target, expectedName: null, endpoint, stallKey: address, logger, cancellationToken)
                 .ConfigureAwait(false);
-            if (result.Status == ChannelOpenStatus.Opened)
+            if (result.Status == ChannelOpenStatus.Success)
             {
                 return result;
             }
@@ -434,17 +434,17 @@ internal sealed class StreamGattByteChannel : IDuplexByteChannel
             if (servicesResult.Status != GattCommunicationStatus.Success || service == null)
             {
                 // A successful query that returns no service means the device lacks it, which is
-                // Unsupported. Any other status is Failure.
+                // Unsupported. Any other status is Failed.
                 var status = servicesResult.Status == GattCommunicationStatus.Success
                     ? ChannelOpenStatus.Unsupported
-                    : ChannelOpenStatus.Failure;
+                    : ChannelOpenStatus.Failed;
                 return ChannelOpenResult.Failed(status, $"{endpoint.Name} service: {servicesResult.Status}");
             }
 
             var charResult = await service.GetCharacteristicsAsync(BluetoothCacheMode.Uncached).AsTask(attempt.Token).ConfigureAwait(false);
             if (charResult.Status != GattCommunicationStatus.Success)
             {
-                var status = ChannelOpenStatus.Failure;
+                var status = ChannelOpenStatus.Failed;
                 return ChannelOpenResult.Failed(status, $"{endpoint.Name} characteristics: {charResult.Status}");
             }
             // Each characteristic is picked by its configured UUID when that one has a suitable
@@ -476,7 +476,7 @@ internal sealed class StreamGattByteChannel : IDuplexByteChannel
             var subscribe = await notify.WriteClientCharacteristicConfigurationDescriptorAsync(configuration).AsTask(attempt.Token).ConfigureAwait(false);
             if (subscribe != GattCommunicationStatus.Success)
             {
-                return ChannelOpenResult.Failed(ChannelOpenStatus.Failure, $"{endpoint.Name} subscription: {subscribe}");
+                return ChannelOpenResult.Failed(ChannelOpenStatus.Failed, $"{endpoint.Name} subscription: {subscribe}");
             }
 
             // The link can drop while the CCCD write is in flight. Checking after it keeps a dead
@@ -493,7 +493,7 @@ internal sealed class StreamGattByteChannel : IDuplexByteChannel
                 write.CharacteristicProperties,
                 notify.CharacteristicProperties,
                 channel.MaxPduSize());
-            var opened = new ChannelOpenResult(ChannelOpenStatus.Opened, channel, endpoint.Service);
+            var opened = new ChannelOpenResult(ChannelOpenStatus.Success, channel, endpoint.Service);
             // Cleared so that finally does not dispose the channel handed to the caller.
             channel = null;
             return opened;
@@ -502,7 +502,7 @@ internal sealed class StreamGattByteChannel : IDuplexByteChannel
         {
             // Reached only when the attempt's own 15-second timer fired. If the caller cancelled,
             // the exception propagates, because the remaining catches do not take it.
-            return ChannelOpenResult.Failed(ChannelOpenStatus.Failure, $"{endpoint.Name}: connection timed out.");
+            return ChannelOpenResult.Failed(ChannelOpenStatus.Failed, $"{endpoint.Name}: connection timed out.");
         }
         catch (UnauthorizedAccessException)
         {
@@ -510,8 +510,8 @@ internal sealed class StreamGattByteChannel : IDuplexByteChannel
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            // Any other error becomes Failure, carrying the HResult in hex.
-            return ChannelOpenResult.Failed(ChannelOpenStatus.Failure, $"{endpoint.Name}: 0x{ex.HResult:X8}");
+            // Any other error becomes Failed, carrying the HResult in hex.
+            return ChannelOpenResult.Failed(ChannelOpenStatus.Failed, $"{endpoint.Name}: 0x{ex.HResult:X8}");
         }
         finally
         {

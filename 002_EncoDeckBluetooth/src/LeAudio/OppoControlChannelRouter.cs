@@ -50,17 +50,17 @@ internal static class OppoControlChannelRouter
         if (hasClassicBond?.Invoke() == true)
         {
             classic = await openClassic().ConfigureAwait(false);
-            if (classic.Status == ChannelOpenStatus.Ready)
+            if (classic.Status == ChannelOpenStatus.Success)
             {
                 return classic;
             }
         }
 
         var gatt = await openGatt().ConfigureAwait(false);
-        // A GATT result of NotAvailable or Unsupported becomes Transient, with GATT's detail
+        // A GATT result of Unavailable or Unsupported becomes Transient, with GATT's detail
         // preferred, then the failed Classic attempt's, then a fixed message; any other GATT
         // result is returned unchanged.
-        return gatt.Status is ChannelOpenStatus.NotAvailable or ChannelOpenStatus.Unsupported
+        return gatt.Status is ChannelOpenStatus.Unavailable or ChannelOpenStatus.Unsupported
             ? ChannelOpenResult.Failed(
                 ChannelOpenStatus.Transient,
                 gatt.Detail ?? classic?.Detail ?? "OPPO GATT is not ready.")
