@@ -147,7 +147,7 @@ public sealed class RfcommChannelConnector : IChannelConnector
         {
             await socket.ConnectAsync(service.ConnectionHostName, service.ConnectionServiceName,
                 SocketProtectionLevel.BluetoothEncryptionAllowNullAuthentication).AsTask(ct).ConfigureAwait(false);
-            var opened = new ChannelOpenResult(new RfcommByteChannel(socket, $"RFCOMM {uuid}"), $"RFCOMM {uuid}");
+            var opened = new ChannelOpenResult(ChannelOpenStatus.Success, new RfcommByteChannel(socket, $"RFCOMM {uuid}"), uuid, $"RFCOMM {uuid}");
             socket = null;
             return opened;
         }

@@ -7,7 +7,11 @@ using EncoDeck.Bluetooth.Control;
 using EncoDeck.Core.Connection;
 using EncoDeck.Core.Devices;
 using EncoDeck.Core.Privacy;
+using EncoDeck.Core.Profiles;
 using EncoDeck.Core.State;
+using EncoDeck.Protocol.Brands;
+using EncoDeck.Protocol.Brands.Honor;
+using EncoDeck.Protocol.Brands.Huawei;
 using EncoDeck.Protocol.Transport;
 using EncoDeck.Tests.Support;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -16,14 +20,14 @@ namespace WinIsland.Tests.Bluetooth;
 
 public sealed class ControlChannelSupervisorTests
 {
-    private static readonly DeviceIdentity Identity = new("BTHENUM#001122334455", "Echo", new BluetoothAddress(0x001122334455));
+    private static readonly DeviceIdentity Identity = new("BTHENUM#001122334455", "HONOR Earbuds 3 Pro", new BluetoothAddress(0x001122334455));
     private static readonly ReconnectPolicy Fast = new(TimeSpan.FromMilliseconds(20), TimeSpan.FromMilliseconds(50), TimeSpan.FromSeconds(5));
 
     private static (ControlChannelSupervisor Supervisor, DeviceStateStore Store, List<DeviceConnectionState> States) Create(
         TestLink link, TestConnector connector)
     {
         var store = new DeviceStateStore();
-        var profile = new EchoProfile();
+        var profile = (IControllableProfile)new DeviceProfileRegistry(HonorProfiles.CreateBuiltIn()).Match(Identity)!;
         store.Reset(DeviceState.Empty with { Device = Identity, Profile = profile, Connection = DeviceConnectionState.AudioConnected });
         var states = new List<DeviceConnectionState>();
         store.StateChanged += (_, e) => { lock (states) states.Add(e.Current.Connection); };
@@ -51,9 +55,12 @@ public sealed class ControlChannelSupervisorTests
         await InMemoryDuplexChannel.WaitUntilAsync(() => store.Current.Connection == DeviceConnectionState.ControlReady);
 
         Assert.Equal(1, connected);
-        var result = await supervisor.Controller!.RefreshAsync(CancellationToken.None);
-        Assert.True(result.IsSuccess);
-        Assert.Equal([[0x01], [0x02]], connector.Opened[0].Written);
+        Assert.Equal(80, store.Current.Battery.Left?.Value.Level);
+        connector.Opened[0].ClearWritten();
+        var result = await supervisor.Controller!.SetNoiseControlAsync(
+            new NoiseControlState(NoiseControlMode.NoiseCancellation, "dynamic"), CancellationToken.None);
+        Assert.True(result.IsSuccess, result.Detail);
+        Assert.Equal(0x2B04, new MbbFrameCodec().Feed(connector.Opened[0].AllWritten).First().Command);
     }
 
     [Fact]

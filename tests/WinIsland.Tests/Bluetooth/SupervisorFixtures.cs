@@ -1,15 +1,11 @@
 /*
  * What the supervisor tests stand on: a link source the test switches up and down, a connector
- * that hands out in-memory device channels (or the failures queued for it), and a minimal profile
- * whose controller starts its session with a 01 exchange and refreshes with a 02 exchange.
+ * that hands out in-memory channels to HONOR earbuds (or the failures queued for it); the earbuds
+ * answer with frames built by the brand's own MBB codec.
  */
 using System.Collections.Concurrent;
 using EncoDeck.Bluetooth.Control;
-using EncoDeck.Core.Capabilities;
-using EncoDeck.Core.Commands;
-using EncoDeck.Core.Devices;
-using EncoDeck.Core.Profiles;
-using EncoDeck.Protocol.Brands;
+using EncoDeck.Protocol.Brands.Huawei;
 using EncoDeck.Protocol.Transport;
 using EncoDeck.Tests.Support;
 
@@ -46,43 +42,33 @@ internal sealed class TestConnector : IChannelConnector
     {
         Interlocked.Increment(ref Calls);
         if (Failures.TryDequeue(out var failure)) return Task.FromResult(failure);
-        // The device echoes every write, so each exchange is answered.
-        var channel = new InMemoryDuplexChannel { Device = bytes => [bytes] };
+        var channel = new InMemoryDuplexChannel { Device = new HonorEarbuds().Answer };
         lock (Opened) Opened.Add(channel);
         return Task.FromResult(new ChannelOpenResult(channel, channel.Description));
     }
 }
 
-internal sealed class EchoProfile : IControllableProfile
+/// <summary>HONOR earbuds as far as the controller's start-up, refresh and noise control need them.</summary>
+internal sealed class HonorEarbuds
 {
-    public string Brand => "test";
-    public bool IsGeneric => false;
-    public string ModelId => "echo";
-    public string DisplayName => "Echo";
-    public string ImageKey => "echo";
-    public IDeviceCapabilities Capabilities => DeviceCapabilities.Empty;
-    public IReadOnlyList<NoiseControlOption> NoiseControlOptions => [];
-    public IReadOnlyList<EqualizerPreset> EqualizerPresets => [];
-    public IReadOnlyList<Guid> ControlServiceUuids => [new("00001101-0000-1000-8000-00805f9b34fb")];
-    public int MatchScore(DeviceIdentity identity) => 1;
+    private static readonly byte[] Ack = [0x7F, 4, 0x00, 0x01, 0x86, 0xA0];
+    private readonly MbbFrameCodec _in = new(), _out = new();
+    private byte _noiseMode, _noiseLevel;
 
-    public IDeviceController CreateController(IDuplexByteChannel channel, ControllerContext context) =>
-        new EchoController(channel, context);
+    public IEnumerable<byte[]> Answer(byte[] written) =>
+        _in.Feed(written).SelectMany(Reply).Select(r => _out.Encode(r.Command, r.Payload)).ToList();
 
-    private sealed class EchoController(IDuplexByteChannel channel, ControllerContext context)
-        : RequestReplyController(channel, context)
+    private IEnumerable<(ushort Command, byte[] Payload)> Reply(HuaweiFrame frame)
     {
-        protected override async Task<bool> StartSessionAsync(CancellationToken ct) =>
-            await ExchangeAsync([0x01], p => p.Command == 0x01, ct) is not null;
-
-        public override async Task<CommandResult> RefreshAsync(CancellationToken ct) =>
-            await ExchangeAsync([0x02], p => p.Command == 0x02, ct) is not null ? CommandResult.Ok : TimedOut;
-
-        protected override IReadOnlyList<BrandPacket> Decode(ReadOnlySpan<byte> bytes) =>
-            [new BrandPacket(bytes[0], 0, bytes[1..].ToArray())];
-
-        protected override void HandlePacket(BrandPacket packet)
+        var value = HuaweiWire.ParseTlv(frame.Payload).GetValueOrDefault((byte)1);
+        switch (frame.Command)
         {
+            case 0x0108: yield return (0x0108, [2, 3, 80, 70, 50, 3, 3, 0, 0, 1]); break;
+            case 0x2B2A: yield return (0x2B2A, [1, 2, _noiseLevel, _noiseMode]); break;
+            case 0x2B04: (_noiseMode, _noiseLevel) = (value![0], value[1]); yield return (0x2B04, Ack); break;
+            case 0x2B11: yield return (0x2B11, [1, 1, 1]); break;
+            case 0x2B2E: yield return (0x2B2E, [1, 1, 1]); break;
+            case 0x2B6D: yield return (0x2B6D, [1, 1, 4, 2, 3, 0, 4, 5]); break;
         }
     }
 }
