@@ -31,10 +31,10 @@ public sealed partial class OppoDeviceController
         // Turning spatial audio on for a model with the mutex first turns high-resolution audio
         // off, and a failure there ends the call before spatial audio is touched.
         if (Model.SpatialHiResMutex && mode != SpatialAudioMode.Off
-            && Model.FeatureSwitches.Any(f => f.Toggle == DeviceToggle.HighResolutionAudio))
+            && Model.FeatureSwitches.Any(f => f.Toggle == DeviceToggle.HiRes))
         {
             // The firmware keeps spatial audio and high-resolution audio mutually exclusive.
-            var hifi = await SetToggleAsync(DeviceToggle.HighResolutionAudio, false, cancellationToken)
+            var hifi = await SetToggleAsync(DeviceToggle.HiRes, false, cancellationToken)
                 .ConfigureAwait(false);
             if (!hifi.IsSuccess)
             {
@@ -52,7 +52,7 @@ public sealed partial class OppoDeviceController
                     d => d.Spatial?.Value == mode, ct),
                 cancellationToken).ConfigureAwait(false);
         }
-        if (mode == SpatialAudioMode.HeadTracked)
+        if (mode == SpatialAudioMode.HeadTracking)
         {
             return CommandResult.Unsupported("Head tracking needs spatial audio V2.");
         }
@@ -79,7 +79,7 @@ public sealed partial class OppoDeviceController
             {
                 return (false, RequestStatus.Success);
             }
-            ApplyFeatureResponse(frame, StateSource.Confirmed);
+            ApplyFeatureResponse(frame, StateSource.WriteConfirmed);
             return (value.Enabled == enabled, RequestStatus.Success);
         }, cancellationToken).ConfigureAwait(false);
         // Best-effort diagnostic trace.
@@ -97,7 +97,7 @@ public sealed partial class OppoDeviceController
 
     /// <returns>Result.</returns>
     public Task<CommandResult> SetGameSoundAsync(int type, CancellationToken cancellationToken = default) =>
-        IsAvailable(DeviceCapability.GameSound) && Model.GameSoundTypes.Contains(type)
+        IsAvailable(DeviceCapability.GamingMode) && Model.GameSoundTypes.Contains(type)
             ? ExecuteConfirmedAsync("game-sound",
                 state => state,
                 new OppoRequest(0x0423, [(byte)type, 0x01], SequenceMode.FixedSet),
@@ -111,7 +111,7 @@ public sealed partial class OppoDeviceController
     /// </summary>
     public async Task<CommandResult> RefreshGameModeAsync(CancellationToken cancellationToken = default)
     {
-        if (!IsAvailable(DeviceCapability.GameSound))
+        if (!IsAvailable(DeviceCapability.GamingMode))
         {
             return CommandResult.Unsupported("Game mode is not available on this model.");
         }
@@ -123,7 +123,7 @@ public sealed partial class OppoDeviceController
         // state; RunQueriesAsync only ranks battery and noise failures, so here only a transport
         // error or closure changes the result.
         var toggles = Model.FeatureSwitches
-            .Where(f => f.Toggle is DeviceToggle.GameMode or DeviceToggle.LowLatency)
+            .Where(f => f.Toggle is DeviceToggle.GamingMode or DeviceToggle.LowLatency)
             .Select(f => f.FeatureId).ToArray();
         var requests = new List<OppoRequest>();
         if (toggles.Length > 0)
@@ -197,7 +197,7 @@ public sealed partial class OppoDeviceController
     public Task<CommandResult> SetKeyFunctionAsync(
         KeyFunction assignment, CancellationToken cancellationToken = default)
     {
-        if (!IsAvailable(DeviceCapability.Gestures))
+        if (!IsAvailable(DeviceCapability.TouchCustomization))
         {
             return Task.FromResult(CommandResult.Unsupported("Gestures are not available on this model."));
         }
@@ -245,7 +245,7 @@ public sealed partial class OppoDeviceController
         // Too few modes is refused locally, with the model's minimum deciding the detail text.
         if (System.Numerics.BitOperations.PopCount(mask) < Model.NoiseCycleMinimum)
         {
-            return Task.FromResult(new CommandResult(CommandStatus.DeviceError, Model.NoiseCycleMinimum >= 2 ? "at-least-two" : "at-least-one"));
+            return Task.FromResult(new CommandResult(CommandStatus.Rejected, Model.NoiseCycleMinimum >= 2 ? "at-least-two" : "at-least-one"));
         }
         // Wire type 1 for a shared cycle, 3 for left and 4 for right; the same byte selects the
         // read-back query.
@@ -283,7 +283,7 @@ public sealed partial class OppoDeviceController
     public async Task<CommandResult> FindEarbudsAsync(
         bool ring, CancellationToken cancellationToken = default)
     {
-        if (!IsAvailable(DeviceCapability.FindEarbuds))
+        if (!IsAvailable(DeviceCapability.FindMyEarbuds))
         {
             return CommandResult.Unsupported("Find my earbuds is not available on this model.");
         }
@@ -344,7 +344,7 @@ public sealed partial class OppoDeviceController
             }
             if (IsNotWornInBothEars(_store.Current.Wear?.Value))
             {
-                return new CommandResult(CommandStatus.DeviceError, WearRequiredDetail);
+                return new CommandResult(CommandStatus.Rejected, WearRequiredDetail);
             }
         }
         // The waiter is created before the start command, so an event arriving right after the ack
@@ -380,7 +380,7 @@ public sealed partial class OppoDeviceController
             _store.TryUpdate(_identity.DeviceId, s => s with
             {
                 IsFitTestRunning = false,
-                FitTest = new FitTestResult(FitQuality.NoResult, FitQuality.NoResult),
+                FitTest = new FitTestResult(FitQuality.Failed, FitQuality.Failed),
             });
             return new CommandResult(CommandStatus.Timeout, "Fit test did not report a result.");
         }
@@ -399,7 +399,7 @@ public sealed partial class OppoDeviceController
     public async Task<CommandResult> MultiConnectAsync(
         MultiConnectOperation operation, byte[] address, CancellationToken cancellationToken = default)
     {
-        if (!IsAvailable(DeviceCapability.MultiConnect))
+        if (!IsAvailable(DeviceCapability.DualDeviceConnection))
         {
             return CommandResult.Unsupported("Dual connection is not available on this model.");
         }
@@ -430,7 +430,7 @@ public sealed partial class OppoDeviceController
         }
         if (operation == MultiConnectOperation.Remove && target?.IsConnected == true)
         {
-            return new CommandResult(CommandStatus.DeviceError, "remove-connected");
+            return new CommandResult(CommandStatus.Rejected, "remove-connected");
         }
         // Payload is the operation byte followed by the six address bytes.
         return await ExecuteConfirmedAsync("multi-connect",
@@ -473,7 +473,7 @@ public sealed partial class OppoDeviceController
     public async Task<CommandResult> SetPreferredDeviceAsync(
         byte[]? address, CancellationToken cancellationToken = default)
     {
-        if (!IsAvailable(DeviceCapability.MultiConnect))
+        if (!IsAvailable(DeviceCapability.DualDeviceConnection))
         {
             return CommandResult.Unsupported("Dual connection is not available on this model.");
         }
@@ -531,7 +531,7 @@ public sealed partial class OppoDeviceController
         var name = preset.Name.Trim();
         if (name.Length is 0 or > 42)
         {
-            return Task.FromResult(new CommandResult(CommandStatus.DeviceError, "invalid-name"));
+            return Task.FromResult(new CommandResult(CommandStatus.Rejected, "invalid-name"));
         }
         // Gains are clamped into the model range, for example +15 with a range of -12 to +12
         // becomes +12, and the read-back compares against the clamped gains.
@@ -562,7 +562,7 @@ public sealed partial class OppoDeviceController
         // Refused locally once the stored list holds the model's maximum.
         if (list.Count >= spec.MaxPresets)
         {
-            return Task.FromResult(new CommandResult(CommandStatus.DeviceError, "max-presets"));
+            return Task.FromResult(new CommandResult(CommandStatus.Rejected, "max-presets"));
         }
         // The default name takes the highest number after the fixed prefix plus one; names without
         // the prefix count as 0, so prefix2 and prefix5 give prefix6, and an empty list gives
@@ -614,7 +614,7 @@ public sealed partial class OppoDeviceController
                     .ConfigureAwait(false);
                 if (response.Response is { } frame)
                 {
-                    ApplyResponse(frame, StateSource.Confirmed);
+                    ApplyResponse(frame, StateSource.WriteConfirmed);
                 }
                 // The result comes only from the custom list check; the stock preset answer is
                 // applied but never fails the command.
@@ -636,7 +636,7 @@ public sealed partial class OppoDeviceController
         {
             return (false, response.Status);
         }
-        ApplyResponse(frame, StateSource.Confirmed);
+        ApplyResponse(frame, StateSource.WriteConfirmed);
         return (confirmed(_store.Current), RequestStatus.Success);
     }
 
@@ -661,7 +661,7 @@ public sealed partial class OppoDeviceController
         }
         if (!OppoParsers.TryParseAck(frame, request.Command, out var status))
         {
-            return new CommandResult(CommandStatus.DeviceError, "Malformed acknowledgement.");
+            return new CommandResult(CommandStatus.MalformedResponse, "Malformed acknowledgement.");
         }
         // Status 0 gives Ok; any other status becomes a device error through MapAckStatus.
         return MapAckStatus(status);

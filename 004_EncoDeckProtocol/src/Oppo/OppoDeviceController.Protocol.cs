@@ -33,7 +33,7 @@ public sealed partial class OppoDeviceController
         // answers.
         if (frame.IsResponse)
         {
-            ApplyResponse(frame, StateSource.Observed);
+            ApplyResponse(frame, StateSource.Read);
             return;
         }
         // Event frames: body[0] is the event kind. Unlisted kinds count as unhandled.
@@ -43,9 +43,9 @@ public sealed partial class OppoDeviceController
             // counted as unhandled.
             switch (frame.Payload[0])
             {
-                case 0x01: ApplyBattery(frame, StateSource.Notification); return;
-                case 0x02: ApplyWear(frame, StateSource.Notification); return;
-                case 0x03: ApplyNoise(frame, StateSource.Notification); return;
+                case 0x01: ApplyBattery(frame, StateSource.Event); return;
+                case 0x02: ApplyWear(frame, StateSource.Event); return;
+                case 0x03: ApplyNoise(frame, StateSource.Event); return;
                 case 0x04: ApplyFitTest(frame); return;
                 case 0x06: ApplySourceDevices(frame); return;
                 // These kinds need a reply; ReplyAsync is not awaited, so the handler returns at
@@ -59,20 +59,20 @@ public sealed partial class OppoDeviceController
             case 0x0504:
                 if (OppoParsers.TryParseEqualizerChanged(frame, out var equalizerSlot))
                 {
-                    ApplyEqualizer(equalizerSlot, StateSource.Notification);
+                    ApplyEqualizer(equalizerSlot, StateSource.Event);
                     return;
                 }
                 break;
             case 0x0503:
                 if (OppoParsers.TryParseFeatureChanged(frame, out var changed))
                 {
-                    ApplyFeatures(changed, StateSource.Notification);
+                    ApplyFeatures(changed, StateSource.Event);
                     return;
                 }
                 break;
             case 0x0506:
             case 0x0508:
-                ApplyFeatureResponse(frame, StateSource.Notification);
+                ApplyFeatureResponse(frame, StateSource.Event);
                 return;
             // Device-side queries: each gets an answer so the device's request does not stay open.
             case 0x0500: // time query
@@ -250,7 +250,7 @@ public sealed partial class OppoDeviceController
         // Finding auto-cancels when both buds are back in the case.
         StopFindingIfDocked(wear);
         // Only when the case holds a bud.
-        if (source == StateSource.Notification
+        if (source == StateSource.Event
             && lidWasOpen is false && wear.CaseLidOpen is true
             && (wear.LeftInCase is true || wear.RightInCase is true))
         {
@@ -365,7 +365,7 @@ public sealed partial class OppoDeviceController
                 state = state with
                 {
                     Spatial = Observed.From(
-                        spatialValue.Value != 0 ? SpatialAudioMode.On : SpatialAudioMode.Off, now, source),
+                        spatialValue.Value != 0 ? SpatialAudioMode.Fixed : SpatialAudioMode.Off, now, source),
                 };
             }
             return state with { Toggles = toggles, LastUpdateSource = source };
@@ -448,7 +448,7 @@ public sealed partial class OppoDeviceController
             var now = _time.GetUtcNow();
             _store.TryUpdate(_identity.DeviceId, s => s with
             {
-                SourceDevices = Observed.From(devices, now, query ? StateSource.Observed : StateSource.Notification),
+                SourceDevices = Observed.From(devices, now, query ? StateSource.Read : StateSource.Event),
             });
         }
         _logger.LogDebug("Source-device list: {Count} entr(ies) (names/addresses not logged)", devices.Count);
@@ -500,8 +500,8 @@ public sealed partial class OppoDeviceController
     /// support level never does.
     /// </summary>
     private bool IsAllowed(CapabilitySupport support) =>
-        support == CapabilitySupport.Verified
-        || support == CapabilitySupport.ProtocolDerived && _allowExperimental();
+        support == CapabilitySupport.Supported
+        || support == CapabilitySupport.Experimental && _allowExperimental();
 
     internal static byte[] MaskBytes(int index)
     {
@@ -532,7 +532,7 @@ public sealed partial class OppoDeviceController
     {
         RequestStatus.Success => CommandResult.Ok,
         RequestStatus.Timeout => new CommandResult(CommandStatus.Timeout, $"{what}: no response from the device."),
-        RequestStatus.TransportError => new CommandResult(CommandStatus.ControlChannelError, $"{what}: control channel error."),
+        RequestStatus.TransportError => new CommandResult(CommandStatus.TransportError, $"{what}: control channel error."),
         RequestStatus.Cancelled => new CommandResult(CommandStatus.Cancelled, null),
         _ => CommandResult.NotConnected,
     };
@@ -543,11 +543,11 @@ public sealed partial class OppoDeviceController
     internal static CommandResult MapAckStatus(byte status) => status switch
     {
         0 => CommandResult.Ok,
-        14 => new CommandResult(CommandStatus.DeviceError, WearRequiredDetail),
-        15 => new CommandResult(CommandStatus.DeviceError, "busy-other-device"),
-        16 => new CommandResult(CommandStatus.DeviceError, "battery-low"),
-        9 => new CommandResult(CommandStatus.DeviceError, "busy-other-device"),
-        _ => new CommandResult(CommandStatus.DeviceError, $"Device answered status 0x{status:X2}."),
+        14 => new CommandResult(CommandStatus.Rejected, WearRequiredDetail),
+        15 => new CommandResult(CommandStatus.Rejected, "busy-other-device"),
+        16 => new CommandResult(CommandStatus.Rejected, "battery-low"),
+        9 => new CommandResult(CommandStatus.Rejected, "busy-other-device"),
+        _ => new CommandResult(CommandStatus.Rejected, $"Device answered status 0x{status:X2}."),
     };
 
     /// <summary>

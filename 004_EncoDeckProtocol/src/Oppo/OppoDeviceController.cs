@@ -309,7 +309,23 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
         // status becomes a device error that names the status.
         return ok ? CommandResult.Ok
             : result.Response is null ? ToCommandResult(result.Status, "LE Audio transport")
-                : new CommandResult(CommandStatus.DeviceError, $"LE Audio transport: status 0x{status:X2}");
+                : new CommandResult(CommandStatus.Rejected, $"LE Audio transport: status 0x{status:X2}");
+    }
+
+    /// <summary>
+    /// Event subscription (0x0205: count, then the event kinds) for the model's subscribed events.
+    /// Nothing is sent when the model lists none or the bitmap lacks 0x0205; no reply is awaited.
+    /// </summary>
+    private async Task SubscribeAsync(CancellationToken cancellationToken)
+    {
+        if (Model.SubscribedEvents is not { Count: > 0 } events
+            || _remoteCapabilities is { } remote && !remote.Allows(OppoCommand.SubscribeEvents))
+        {
+            return;
+        }
+        await _session.SendFrameAsync(
+            new OppoFrame(OppoCommand.SubscribeEvents, OppoSequenceAllocator.FixedSet, [(byte)events.Count, .. events]),
+            cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>Proof-of-life query during idle windows (never while a command waits for its answer).</summary>
@@ -388,7 +404,7 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
             if (result?.Response is { } frame)
             {
                 // An answer is applied as Observed on whichever try it arrives.
-                ApplyResponse(frame, StateSource.Observed);
+                ApplyResponse(frame, StateSource.Read);
             }
             if (result?.Status != RequestStatus.Timeout)
             {
@@ -522,12 +538,12 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
                 requests.Add(new OppoRequest(0x0124, [], SequenceMode.Auto));
             }
             // Dual connection: the paired-device list, then the preferred device.
-            if (Model.FeatureSwitches.Any(f => f.Toggle == DeviceToggle.DualConnection))
+            if (Model.FeatureSwitches.Any(f => f.Toggle == DeviceToggle.DualDeviceConnection))
             {
                 requests.Add(new OppoRequest(0x0112, [], SequenceMode.Auto));
                 requests.Add(new OppoRequest(0x0132, [0x02], SequenceMode.Auto));
             }
-            if (Model.FeatureSwitches.Any(f => f.Toggle == DeviceToggle.HeadMotion))
+            if (Model.FeatureSwitches.Any(f => f.Toggle == DeviceToggle.HeadGestures))
             {
                 requests.Add(new OppoRequest(0x0134, [], SequenceMode.Auto));
             }
@@ -563,7 +579,7 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
             // not parse.
             if (result.Response is { } frame)
             {
-                ApplyResponse(frame, StateSource.Observed);
+                ApplyResponse(frame, StateSource.Read);
                 continue;
             }
             // The channel is gone, so the remaining queries are abandoned.
@@ -640,7 +656,7 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
     /// </summary>
     public async Task<CommandResult> SetNoiseControlAsync(NoiseControlState target, CancellationToken cancellationToken)
     {
-        if (!IsAvailable(DeviceCapability.NoiseControl))
+        if (!IsAvailable(DeviceCapability.NoiseCancellation))
         {
             return CommandResult.Unsupported("Noise control is not available on this model.");
         }
@@ -659,7 +675,7 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
             wear = _store.Current.Wear?.Value;
             if (wear is { LeftInEar: false, RightInEar: false })
             {
-                return new CommandResult(CommandStatus.DeviceError, WearRequiredDetail);
+                return new CommandResult(CommandStatus.Rejected, WearRequiredDetail);
             }
         }
         // The lambdas below capture target1, so the prediction and the read-back both use the
@@ -713,7 +729,7 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
             state => state with
             {
                 NoiseControl = new Observed<NoiseControlState>(
-                    target1, _time.GetUtcNow(), StateSource.Predicted),
+                    target1, _time.GetUtcNow(), StateSource.OptimisticWrite),
             },
             setMode,
             async ct =>
@@ -727,7 +743,7 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
                 }
                 // Applied as Confirmed even when it shows another mode; a match needs the same
                 // mode and, only when a level was requested, the same level.
-                var state = ApplyNoise(frame, StateSource.Confirmed);
+                var state = ApplyNoise(frame, StateSource.WriteConfirmed);
                 return (state is not null && state.Mode == target1.Mode
                     && (target1.LevelId is null || state.LevelId == target1.LevelId), RequestStatus.Success);
             },
@@ -746,7 +762,7 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
     public async Task<CommandResult> SetEqualizerPresetAsync(
         string presetId, CancellationToken cancellationToken)
     {
-        if (!IsAvailable(DeviceCapability.EqualizerPresets))
+        if (!IsAvailable(DeviceCapability.Equalizer))
         {
             return CommandResult.Unsupported("Device EQ is not available on this model.");
         }
@@ -765,8 +781,8 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
             state => DeselectCustomEqualizer(state with
             {
                 Equalizer = new Observed<EqualizerState>(
-                    new EqualizerState(presetId, index, null), _time.GetUtcNow(), StateSource.Predicted),
-            }, _time.GetUtcNow(), StateSource.Predicted),
+                    new EqualizerState(presetId, index, null), _time.GetUtcNow(), StateSource.OptimisticWrite),
+            }, _time.GetUtcNow(), StateSource.OptimisticWrite),
             set,
             async ct =>
             {
@@ -778,13 +794,13 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
                 {
                     return (false, response.Status);
                 }
-                ApplyEqualizer(selected, StateSource.Confirmed);
+                ApplyEqualizer(selected, StateSource.WriteConfirmed);
                 // Only a read-back naming the requested slot marks the custom presets as
                 // deselected with Confirmed; on a mismatch the custom list is left as it is.
                 if (selected == index)
                 {
                     _store.TryUpdate(_identity.DeviceId, s =>
-                        DeselectCustomEqualizer(s, _time.GetUtcNow(), StateSource.Confirmed));
+                        DeselectCustomEqualizer(s, _time.GetUtcNow(), StateSource.WriteConfirmed));
                 }
                 return (selected == index, RequestStatus.Success);
             },
@@ -797,9 +813,9 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
     {
         // Enabling dual connection is refused while an LE Audio bond exists; disabling it is still
         // allowed.
-        if (toggle == DeviceToggle.DualConnection && enabled && _store.Current.IsLeAudioBonded)
+        if (toggle == DeviceToggle.DualDeviceConnection && enabled && _store.Current.IsLeAudioBonded)
         {
-            return new CommandResult(CommandStatus.DeviceError, "le-audio-multipoint");
+            return new CommandResult(CommandStatus.Rejected, "le-audio-multipoint");
         }
         var feature = Model.FeatureSwitches.FirstOrDefault(f => f.Toggle == toggle);
         if (feature is null || !IsAllowed(feature.Support))
@@ -808,7 +824,7 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
         }
         // Smart volume can only be written once the device has reported its value, so a stored
         // toggle entry is required first.
-        if (toggle == DeviceToggle.AutomaticVolume && !_store.Current.Toggles.ContainsKey(toggle))
+        if (toggle == DeviceToggle.AutoVolume && !_store.Current.Toggles.ContainsKey(toggle))
         {
             return CommandResult.Unsupported("Smart volume has not been reported by the earbuds.");
         }
@@ -819,7 +835,7 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
             state => state with
             {
                 Toggles = state.Toggles.SetItem(toggle,
-                    new Observed<bool>(enabled, _time.GetUtcNow(), StateSource.Predicted)),
+                    new Observed<bool>(enabled, _time.GetUtcNow(), StateSource.OptimisticWrite)),
             },
             set,
             async ct =>
@@ -833,7 +849,7 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
                 {
                     return (false, response.Status);
                 }
-                ApplyFeatures(values, StateSource.Confirmed);
+                ApplyFeatures(values, StateSource.WriteConfirmed);
                 // Confirmed only when the answer contains this feature and whether its value is
                 // non-zero equals the requested state.
                 return (values.Any(v => v.FeatureId == feature.FeatureId) && (values.FirstOrDefault(v => v.FeatureId == feature.FeatureId).Value != 0) == enabled,
@@ -897,7 +913,7 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
                 {
                     result = OppoParsers.TryParseAck(ack, request.Command, out var code)
                         ? MapAckStatus(code)
-                        : new CommandResult(CommandStatus.DeviceError, "Malformed acknowledgement.");
+                        : new CommandResult(CommandStatus.MalformedResponse, "Malformed acknowledgement.");
                 }
                 else
                 {
@@ -926,7 +942,7 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
                         : confirmed
                             ? CommandResult.Ok
                             : new CommandResult(
-                                CommandStatus.DeviceError,
+                                CommandStatus.Failed,
                                 "Device acknowledged but reports a different value.");
                 }
             }
@@ -953,7 +969,7 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Command {Name} failed", name);
-            result = new CommandResult(CommandStatus.ControlChannelError, ex.Message);
+            result = new CommandResult(CommandStatus.TransportError, ex.Message);
         }
 
         // The final update always removes this command's pending marker; on success the state
@@ -970,17 +986,17 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
             if (before is { } previous)
             {
                 // Only predictions this command made; observed mask state stands.
-                if (next.NoiseControl?.Source == StateSource.Predicted)
+                if (next.NoiseControl?.Source == StateSource.OptimisticWrite)
                 {
                     next = next with { NoiseControl = previous.NoiseControl };
                 }
-                if (next.Equalizer?.Source == StateSource.Predicted)
+                if (next.Equalizer?.Source == StateSource.OptimisticWrite)
                 {
                     next = next with { Equalizer = previous.Equalizer };
                 }
                 // A predicted toggle that had no entry before the command is removed rather than
                 // restored.
-                foreach (var (toggle, value) in next.Toggles.Where(t => t.Value.Source == StateSource.Predicted).ToList())
+                foreach (var (toggle, value) in next.Toggles.Where(t => t.Value.Source == StateSource.OptimisticWrite).ToList())
                 {
                     next = next with
                     {
@@ -1024,7 +1040,7 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
         // ProductId formatted as at least six hex digits, or null when no product id has been seen
         // yet.
         var info = new FirmwareInfo(display, ProductId?.ToString("X6"), components);
-        _store.TryUpdate(_identity.DeviceId, s => s with { Firmware = Observed.From(info, _time.GetUtcNow(), StateSource.Observed) });
+        _store.TryUpdate(_identity.DeviceId, s => s with { Firmware = Observed.From(info, _time.GetUtcNow(), StateSource.Read) });
 
         // The lowest numeric bud build adapts the model profile.
         var builds = versions

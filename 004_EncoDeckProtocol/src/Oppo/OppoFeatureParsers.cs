@@ -35,10 +35,10 @@ public static class OppoFeatureParsers
     public static bool TryParseSpatialType(OppoFrame frame, out SpatialAudioMode mode)
     {
         mode = default;
-        // Values above SpatialAudioMode.Dolby are rejected, so the cast below only ever yields 0,
+        // Values above SpatialAudioMode.HeadTracking are rejected, so the cast below only ever yields 0,
         // 1 or 2.
-        if (!IsOkResponse(frame, OppoCommand.DspSpatialSetType, 2) ||
-            frame.Payload[1] > (byte)SpatialAudioMode.Dolby)
+        if (!IsOkResponse(frame, OppoCommand.QuerySpatialType, 2) ||
+            frame.Payload[1] > (byte)SpatialAudioMode.HeadTracking)
         {
             return false;
         }
@@ -52,7 +52,7 @@ public static class OppoFeatureParsers
     {
         state = new GameSoundState(0, []);
         var payload = frame.Payload;
-        if (!IsOkResponse(frame, OppoCommand.DspSpatialSwitchOrSet, 3))
+        if (!IsOkResponse(frame, OppoCommand.QueryGameSound, 3))
         {
             return false;
         }
@@ -73,7 +73,7 @@ public static class OppoFeatureParsers
     public static bool TryParsePromptVolume(OppoFrame frame, out int volume)
     {
         volume = 0;
-        if (!IsOkResponse(frame, OppoCommand.SetPromptSoundVolume, 2))
+        if (!IsOkResponse(frame, OppoCommand.QueryPromptVolume, 2))
         {
             return false;
         }
@@ -92,11 +92,11 @@ public static class OppoFeatureParsers
         int offset;
         // The get response carries a status byte, so its triple starts at offset 1; the change
         // event has none and starts at offset 0.
-        if (IsOkResponse(frame, OppoCommand.BassEngineGet, 4))
+        if (IsOkResponse(frame, OppoCommand.QueryBassEngine, 4))
         {
             offset = 1;
         }
-        else if (frame.Command == OppoCommand.BassEngineChanged && payload.Length >= 3)
+        else if (frame.Command == OppoCommand.BassEngineChangedNotification && payload.Length >= 3)
         {
             offset = 0;
         }
@@ -128,7 +128,7 @@ public static class OppoFeatureParsers
     {
         functions = [];
         var payload = frame.Payload;
-        if (!IsOkResponse(frame, OppoCommand.TouchTypeGet, 2))
+        if (!IsOkResponse(frame, OppoCommand.QueryTouchControls, 2))
         {
             return false;
         }
@@ -171,7 +171,7 @@ public static class OppoFeatureParsers
         result = new FitTestResult(default, default);
         var payload = frame.Payload;
         // Five bytes are required so that both side/result pairs after the leading 4 are present.
-        if (frame.Command != OppoCommand.FitTestResult || payload.Length < 5 || payload[0] != 4)
+        if (frame.Command != OppoCommand.DeviceEvent || payload.Length < 5 || payload[0] != 4)
         {
             return false;
         }
@@ -184,9 +184,9 @@ public static class OppoFeatureParsers
         {
             var quality = payload[index + 1] switch
             {
-                1 => FitQuality.Fit,
-                0 => FitQuality.NotFit,
-                6 => FitQuality.WearingDetectionOff,
+                1 => FitQuality.Good,
+                0 => FitQuality.Poor,
+                6 => FitQuality.Failed,
                 _ => FitQuality.Unknown,
             };
             if (payload[index] == 1)
@@ -208,7 +208,7 @@ public static class OppoFeatureParsers
     {
         state = new PreferredDeviceState(null);
         var payload = frame.Payload;
-        if (!IsOkResponse(frame, OppoCommand.SetPreferredConnect, 3) || payload[1] != 2)
+        if (!IsOkResponse(frame, OppoCommand.QueryPriorityDevice, 3) || payload[1] != 2)
         {
             return false;
         }
@@ -242,7 +242,7 @@ public static class OppoFeatureParsers
     public static bool TryParseLeAudioSwitch(OppoFrame frame, out LeAudioSwitchState state)
     {
         state = new LeAudioSwitchState(false, false, false);
-        if (!IsOkResponse(frame, OppoCommand.SetLeAudio, 2))
+        if (!IsOkResponse(frame, OppoCommand.QueryLeBrSwitch, 2))
         {
             return false;
         }
@@ -267,10 +267,10 @@ public static class OppoFeatureParsers
         var candidate = frame;
         // The broadcast lacks the status byte. A zero is prepended and the command swapped for the
         // list response, so the shared list parser accepts it. The sequence is kept.
-        if (frame.Command == OppoCommand.CustomEqualizerChanged)
+        if (frame.Command == OppoCommand.CustomEqualizerChangedNotification)
         {
             candidate = new OppoFrame(
-                OppoCommand.ResponseOf(OppoCommand.CustomEqualizerGetList),
+                OppoCommand.ResponseOf(OppoCommand.QueryEqualizerList),
                 frame.Sequence,
                 [0x00, .. frame.Payload]);
         }
@@ -287,7 +287,7 @@ public static class OppoFeatureParsers
             e.MinGain,
             e.MaxGain,
             e.IsSelected,
-            e.Bands.Select(b => new EqualizerBand(b.Freq, b.Gain)).ToArray())).ToArray();
+            e.Bands.Select(b => new EqualizerBand(b.Frequency, b.Gain)).ToArray())).ToArray();
         return true;
     }
 

@@ -9,8 +9,9 @@ namespace EncoDeck.Protocol.Oppo;
 public enum SequenceMode
 {
     Auto,
-    Zero,
+    FixedQuery,
     ContinueBurst,
+    FixedSet,
 }
 
 /// <summary>
@@ -41,7 +42,8 @@ public enum RequestStatus
     Success,
     Timeout,
     Cancelled,
-    Disconnected,
+    Closed,
+    TransportError,
 }
 
 /// <summary>

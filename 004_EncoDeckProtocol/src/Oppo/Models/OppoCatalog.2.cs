@@ -8,7 +8,6 @@
  * matching capabilities with the table's confidence.
  */
 using System.Collections.Immutable;
-using EncoDeck.Core.Abstractions;
 using EncoDeck.Core.Capabilities;
 using EncoDeck.Core.State;
 using Microsoft.Extensions.Logging;
@@ -144,11 +143,11 @@ internal static partial class OppoCatalog
     // Folds the device's overlapping action codes onto the shared gesture actions.
     internal static GestureAction WireAction(int action) => action switch
     {
-        11 or 19 or 20 or 27 => GestureAction.Pause,
-        16 or 28 or 32 => GestureAction.Single,
-        17 or 26 or 29 or 33 or 36 => GestureAction.Double,
-        18 or 30 or 34 => GestureAction.Triple,
-        22 or 31 or 35 => GestureAction.Dash,
+        11 or 19 or 20 or 27 => GestureAction.SqueezeAndHold,
+        16 or 28 or 32 => GestureAction.SingleSqueeze,
+        17 or 26 or 29 or 33 or 36 => GestureAction.DoubleSqueeze,
+        18 or 30 or 34 => GestureAction.TripleSqueeze,
+        22 or 31 or 35 => GestureAction.LongHold,
         _ => (GestureAction)action,
     };
 
@@ -358,17 +357,17 @@ internal static partial class OppoCatalog
         // never adds one the caller did not report.
         if (hasNoise)
         {
-            var (level, source) = Confidence(facts.NoiseConfirmed);
+            var (level, source) = RealmeTableSupport(facts.NoiseConfirmed);
             capabilities.Set(DeviceCapability.NoiseCancellation, level, source);
             // AmbientSound reuses the noise confidence, but only for the two level shapes.
             if (facts.Noise is RealmeNoise.Levels or RealmeNoise.LevelsWithSmart)
             {
-                capabilities.Set(DeviceCapability.AmbientSound, level, source);
+                capabilities.Set(DeviceCapability.Transparency, level, source);
             }
         }
         if (hasEqualizer)
         {
-            var (level, source) = Confidence(facts.EqualizerConfirmed);
+            var (level, source) = RealmeTableSupport(facts.EqualizerConfirmed);
             capabilities.Set(DeviceCapability.Equalizer, level, source);
         }
     }

@@ -12,19 +12,19 @@ namespace EncoDeck.Protocol.Oppo.Models;
 
     internal static partial class OppoCatalog {
         private static void SetSupported(DeviceCapability capability, string evidence, DeviceCapabilities.Builder capabilities) {
-            capabilities.Set(capability, CapabilitySupport.SUPPORTED, $"Official client configuration: {evidence}");
+            capabilities.Set(capability, CapabilitySupport.Supported, $"Official client configuration: {evidence}");
         }
 
         private static void AddSwitch(DeviceToggle toggle, byte id, List<OppoFeatureSwitch> switches) {
-            switches.Add(new OppoFeatureSwitch(toggle, id, CapabilitySupport.SUPPORTED));
+            switches.Add(new OppoFeatureSwitch(toggle, id, CapabilitySupport.Supported));
         }
 
         /// <summary>
         /// The index being set is always listed first among the reported indices. For example,
         /// index 2 with alsoReported [5] reports as [2, 5].
         /// </summary>
-        private static void AddNoiseMode(NoiseControlMode mode, string id, string label, string key, int index, int[] alsoReported, List<OppoNoiseMode> modes) {
-            modes.Add(new OppoNoiseMode(new NoiseControlOption(mode, id, label, key, CapabilitySupport.SUPPORTED), index, [index, .. alsoReported]));
+        private static void AddNoiseMode(NoiseControlMode mode, string? id, string label, string key, int index, int[] alsoReported, List<OppoNoiseMode> modes) {
+            modes.Add(new OppoNoiseMode(new NoiseControlOption(mode, id, label, key, CapabilitySupport.Supported), index, [index, .. alsoReported]));
         }
 
         private static void AddParentMode(
@@ -40,14 +40,14 @@ namespace EncoDeck.Protocol.Oppo.Models;
             // children 3 and 4 under node 1 give [3, 4, 1].
             modes.Add(
                 new OppoNoiseMode(
-                    new NoiseControlOption(mode, null, label, key, CapabilitySupport.SUPPORTED),
+                    new NoiseControlOption(mode, null, label, key, CapabilitySupport.Supported),
                     node.ProtocolIndex,
                     [.. node.Children.Select(c => c.ProtocolIndex), node.ProtocolIndex]
                 )
             );
             // The indexer replaces an earlier parent for the same mode instead of throwing on a
             // duplicate.
-            parents[mode] = new OppoNoiseParent(node.ProtocolIndex, CapabilitySupport.SUPPORTED);
+            parents[mode] = new OppoNoiseParent(node.ProtocolIndex, CapabilitySupport.Supported);
         }
 
         private static void AddIdsIf(bool condition, byte[] add, List<byte> ids) {
@@ -66,8 +66,8 @@ namespace EncoDeck.Protocol.Oppo.Models;
         /// </summary>
         internal static (CapabilitySupport Support, string Evidence) RealmeTableSupport(bool confirmed) =>
             confirmed
-                ? (CapabilitySupport.SUPPORTED, "realme table (QuickBuds), confirmed on hardware by an owner: 0x0404 / 0x010C, 0x0406 / 0x010F.")
-                : (CapabilitySupport.UNKNOWN, "realme table (QuickBuds), not yet confirmed on this model's hardware.");
+                ? (CapabilitySupport.Supported, "realme table (QuickBuds), confirmed on hardware by an owner: 0x0404 / 0x010C, 0x0406 / 0x010F.")
+                : (CapabilitySupport.Unknown, "realme table (QuickBuds), not yet confirmed on this model's hardware.");
     }
 
     /// <summary>

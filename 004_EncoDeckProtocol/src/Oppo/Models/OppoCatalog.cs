@@ -7,23 +7,32 @@
  * Noise flattens the device's noise nodes into modes, parent entries and cycle labels. Equalizer
  * merges three preset lists by their order value.
  */
+using EncoDeck.Core.Capabilities;
+using EncoDeck.Core.Profiles;
+using EncoDeck.Core.State;
+
 namespace EncoDeck.Protocol.Oppo.Models;
 
 internal static partial class OppoCatalog
 {
     private const string Official = "Official client configuration";
-    private static readonly (int Mask, int Capability)[] SupportBits;
+    // Bit n of a control's support mask (and of the longPressType flag) offers function n.
+    private static readonly (int Bit, int Function)[] SupportBits = [.. Enumerable.Range(0, 31).Select(f => (1 << f, f))];
 
-    private static readonly (int Mask, int Capability)[] LongPressBits;
+    private static readonly (int Bit, int Function)[] LongPressBits = SupportBits;
 
     private const int AiSummaryBit = 1 << 17;
     private const int ZenBit = 1 << 16;
 
-    private static readonly HashSet<int> InfoActions;
+    private static readonly HashSet<int> InfoActions = [];
 
-    private static readonly HashSet<int> NoiseCycleActions;
+    // The hold codes that WireAction folds onto the hold gesture, the one that edits the cycle.
+    private static readonly HashSet<int> NoiseCycleActions = [11, 19, 20, 27];
 
-    private static readonly Lazy<OppoModelDefinition[]> LazyDefinitions;
+    // The official models, then supplement and hand-added models whose product id is not yet listed.
+    private static readonly Lazy<OppoModelDefinition[]> LazyDefinitions = new(() =>
+        [.. Models.Concat(SupplementModels).Concat(RealmeExtraModels).DistinctBy(m => m.ProductIdValue)
+            .Select(WithRealmeFacts).Select(ToDefinition)]);
 
     public const long SourceVersion = 117006008;
     public const long SupplementSourceVersion = 16007000;
@@ -33,7 +42,10 @@ internal static partial class OppoCatalog
     internal const int RealmeEqPureVoice = 103;
     internal const int RealmeEqPureBass = 104;
 
-    private static readonly Dictionary<uint, RealmeFacts> RealmeTable;
+    private static readonly Dictionary<uint, RealmeFacts> RealmeTable = new()
+    {
+        [0x067852] = new(RealmeNoise.Plain, true, false, false),
+    };
 
     /// <summary>
     /// The first read runs the lazy factory, and every later read returns that same array.
@@ -45,9 +57,9 @@ internal static partial class OppoCatalog
         // These three are set for every model, so even a model with no flags reports battery,
         // charging and firmware.
         var capabilities = DeviceCapabilities.CreateBuilder()
-            .Set(CoreCaps.BatteryLevel, CapabilitySupport.Supported, "Shared OPPO battery query 0x0106.")
-            .Set(CoreCaps.ChargingState, CapabilitySupport.Supported, "Shared OPPO battery query 0x0106.")
-            .Set(CoreCaps.FirmwareVersion, CapabilitySupport.Supported, "Shared OPPO version query 0x0105.");
+            .Set(DeviceCapability.BatteryLevel, CapabilitySupport.Supported, "Shared OPPO battery query 0x0106.")
+            .Set(DeviceCapability.ChargingStatus, CapabilitySupport.Supported, "Shared OPPO battery query 0x0106.")
+            .Set(DeviceCapability.FirmwareInformation, CapabilitySupport.Supported, "Shared OPPO version query 0x0105.");
         // Prefixes the evidence with the Official text, giving for example "Official client
         // configuration: wear detection feature 4.", and always marks the capability Supported.
         void Offer(DeviceCapability capability, string evidence) => capabilities.Set(capability, CapabilitySupport.Supported, $"{Official}: {evidence}");
@@ -55,14 +67,14 @@ internal static partial class OppoCatalog
         var noise = Noise(model);
         if (noise.Modes.Count > 0)
         {
-            Offer(CoreCaps.NoiseControlMode, "noise-control tree, 0x0404 / 0x010C.");
+            Offer(DeviceCapability.NoiseCancellation, "noise-control tree, 0x0404 / 0x010C.");
             // Only modes added with a non-null level id count: children of a type-5 node, or
             // top-level types 3, 4 and 7. A childless type-5 node has no level id, so it alone
             // does not offer adjustment.
-            if (noise.Modes.Any(m => m.Option.Mode == NoiseControlMode.NoiseCancelling && m.Option.LevelId is not null))
-                Offer(CoreCaps.NoiseCancellingAdjustment, "noise-cancelling levels.");
+            if (noise.Modes.Any(m => m.Option.Mode == NoiseControlMode.NoiseCancellation && m.Option.LevelId is not null))
+                Offer(DeviceCapability.NoiseCancellationLevel, "noise-cancelling levels.");
             if (noise.Modes.Any(m => m.Option.Mode == NoiseControlMode.Adaptive))
-                Offer(OppoCapabilities.Adaptive, "adaptive noise cancelling.");
+                Offer(DeviceCapability.AdaptiveNoiseCancellation, "adaptive noise cancelling.");
         }
 
         var switches = new List<OppoFeatureSwitch>();
@@ -71,7 +83,7 @@ internal static partial class OppoCatalog
         void Switch(DeviceToggle toggle, byte index) => switches.Add(new OppoFeatureSwitch(toggle, index, CapabilitySupport.Supported));
 
         var eq = Equalizer(model);
-        if (eq.Presets.Count > 0) Offer(OppoCapabilities.Equalizer, "EQ presets, 0x0406 + 0x010F.");
+        if (eq.Presets.Count > 0) Offer(DeviceCapability.Equalizer, "EQ presets, 0x0406 + 0x010F.");
 
         // Takes whether any noise modes and presets were found, so it must run after Noise and
         // Equalizer.
@@ -85,7 +97,7 @@ internal static partial class OppoCatalog
             // is fixed at -6 to 6, and the customEqMax flag defaults to 3 when missing.
             custom = new OppoCustomEqualizerSpec(frequencies is not { Count: > 0 } ? [62, 250, 1000, 4000, 8000, 16000] : frequencies,
                 -6, 6, model.Flags.TryGetValue("customEqMax", out var max) ? max : 3);
-            Offer(OppoCapabilities.CustomEqualizer, "custom EQ, 0x0418 + 0x0122.");
+            Offer(DeviceCapability.CustomEqualizer, "custom EQ, 0x0418 + 0x0122.");
         }
 
         var game = model.GameSoundTypes;
@@ -93,38 +105,38 @@ internal static partial class OppoCatalog
         // With game sound types, game mode goes on feature 40 and low latency on 6. Without them,
         // game mode alone goes on 6 if the gameMode flag is 1 or a gameModeList key exists.
         // Otherwise no game switch is added.
-        if (game.Count > 0) { Switch(DeviceToggle.GameMode, 40); Switch(DeviceToggle.LowLatency, 6); Offer(OppoCapabilities.GameMode, "game mode 40, low latency 6, game sound 0x0423."); }
-        else if (gameAvailable) { Switch(DeviceToggle.GameMode, 6); Offer(OppoCapabilities.GameMode, "game mode feature 6."); }
+        if (game.Count > 0) { Switch(DeviceToggle.GamingMode, 40); Switch(DeviceToggle.LowLatency, 6); Offer(DeviceCapability.GamingMode, "game mode 40, low latency 6, game sound 0x0423."); }
+        else if (gameAvailable) { Switch(DeviceToggle.GamingMode, 6); Offer(DeviceCapability.GamingMode, "game mode feature 6."); }
         // Flags matched with "is 1 or 2" treat both values as enabled, while the others need
         // exactly 1.
-        if (model.Flag("wearDetection") is 1 or 2) { Switch(DeviceToggle.WearDetection, 4); Offer(OppoCapabilities.WearDetection, "wear detection feature 4."); }
-        if (model.Flag("multiDevicesConnect") is 1 or 2) { Switch(DeviceToggle.Multipoint, 17); Offer(OppoCapabilities.Multipoint, "feature 17, 0x0112, 0x0429, 0x0132."); }
+        if (model.Flag("wearDetection") is 1 or 2) { Switch(DeviceToggle.InEarDetection, 4); Offer(DeviceCapability.InEarDetection, "wear detection feature 4."); }
+        if (model.Flag("multiDevicesConnect") is 1 or 2) { Switch(DeviceToggle.DualDeviceConnection, 17); Offer(DeviceCapability.DualDeviceConnection, "feature 17, 0x0112, 0x0429, 0x0132."); }
         // These switches appear in FeatureSwitches but add no capability, because Offer is not
         // called.
         if (model.Flag("sleepDetection") == 1) Switch(DeviceToggle.SleepDetection, 58);
         if (model.Flag("swiftPair") == 1) Switch(DeviceToggle.SwiftPair, 55);
-        if (model.Flag("voiceCommand") is 1 or 2) Switch(DeviceToggle.VoiceCommand, 25);
-        if (model.Flag("headMotion") == 1) Switch(DeviceToggle.HeadMotion, 59);
-        if (model.Flag("bassEngineSupport") == 1) { Switch(DeviceToggle.AdaptiveBass, 29); Offer(OppoCapabilities.AdaptiveBass, "feature 29, 0x0124 / 0x041B."); }
-        if (model.Flag("highToneQuality") is 1 or 2) Switch(DeviceToggle.HighSoundQuality, 24);
+        if (model.Flag("voiceCommand") is 1 or 2) Switch(DeviceToggle.VoiceCommands, 25);
+        if (model.Flag("headMotion") == 1) Switch(DeviceToggle.HeadGestures, 59);
+        if (model.Flag("bassEngineSupport") == 1) { Switch(DeviceToggle.BassEngine, 29); Offer(DeviceCapability.BassEngine, "feature 29, 0x0124 / 0x041B."); }
+        if (model.Flag("highToneQuality") is 1 or 2) Switch(DeviceToggle.HiRes, 24);
         if (model.Flag("controlAutoVolumeSupport") == 1) Switch(DeviceToggle.AutoVolume, 28);
 
         var spatial = model.List("spatialTypes");
         if (spatial.Count > 0)
         {
             Switch(DeviceToggle.SpatialAudio, 27);
-            Offer(OppoCapabilities.SpatialAudio, "spatial audio, 0x0422 / 0x012A or feature 27.");
+            Offer(DeviceCapability.SpatialAudio, "spatial audio, 0x0422 / 0x012A or feature 27.");
             // Spatial type 2 also adds head tracking on top of the spatial capability.
-            if (spatial.Contains(2)) Offer(OppoCapabilities.HeadTracking, "spatial mode 2 (follow head).");
+            if (spatial.Contains(2)) Offer(DeviceCapability.HeadTracking, "spatial mode 2 (follow head).");
         }
-        if (model.Has("heyFindDevice") || model.Has("findDevice")) Offer(OppoCapabilities.FindDevice, "0x0400 start/stop.");
-        if (model.Flag("fitDetection") == 1) Offer(OppoCapabilities.FitTest, "0x0405 + event 04.");
-        if (model.Flag("promptVolume") == 1) Offer(OppoCapabilities.PromptVolume, "0x0130 / 0x0427.");
+        if (model.Has("heyFindDevice") || model.Has("findDevice")) Offer(DeviceCapability.FindMyEarbuds, "0x0400 start/stop.");
+        if (model.Flag("fitDetection") == 1) Offer(DeviceCapability.FitTest, "0x0405 + event 04.");
+        if (model.Flag("promptVolume") == 1) Offer(DeviceCapability.PromptVolume, "0x0130 / 0x0427.");
 
         var gestures = Gestures(model);
         // Input binding is offered only if at least one gesture row is written. Rows that only
         // edit the noise cycle still enable the cycle indices below.
-        if (gestures.Any(g => g.IsWritten)) Offer(CoreCaps.InputBinding, "0x0401 + 0x0108.");
+        if (gestures.Any(g => g.IsWritten)) Offer(DeviceCapability.TouchCustomization, "0x0401 + 0x0108.");
         var customActions = gestures.Any(g => g.EditsNoiseCycle);
         var longPress = model.Flag("longPressType");
         // The first control whose action is in NoiseCycleActions sets the minimum, but only if its
@@ -222,24 +234,24 @@ internal static partial class OppoCatalog
                     // A childless type-5 node is one plain cancelling mode. With children it
                     // becomes a parent, with one level per known child type, and any other child
                     // types are dropped.
-                    if (node.Children.Count == 0) AddNode(NoiseControlMode.NoiseCancelling, "Noise cancelling", "NoiseMode_NoiseCancellation", node);
+                    if (node.Children.Count == 0) AddNode(NoiseControlMode.NoiseCancellation, "Noise cancelling", "NoiseMode_NoiseCancellation", node);
                     else
                     {
-                        parents[NoiseControlMode.NoiseCancelling] = new OppoNoiseParent(node.ProtocolIndex, CapabilitySupport.Supported, null);
+                        parents[NoiseControlMode.NoiseCancellation] = new OppoNoiseParent(node.ProtocolIndex, CapabilitySupport.Supported, null);
                         foreach (var child in node.Children) switch (child.ModeType)
                         {
-                            case 7: Add(NoiseControlMode.NoiseCancelling, "smart", "Auto", "NoiseLevel_Smart", child.ProtocolIndex, []); break;
-                            case 4: Add(NoiseControlMode.NoiseCancelling, "deep", "High", "NoiseLevel_Deep", child.ProtocolIndex, []); break;
-                            case 8: Add(NoiseControlMode.NoiseCancelling, "medium", "Moderate", "NoiseLevel_Medium", child.ProtocolIndex, []); break;
-                            case 3: Add(NoiseControlMode.NoiseCancelling, "light", "Low", "NoiseLevel_Light", child.ProtocolIndex, []); break;
+                            case 7: Add(NoiseControlMode.NoiseCancellation, "smart", "Auto", "NoiseLevel_Smart", child.ProtocolIndex, []); break;
+                            case 4: Add(NoiseControlMode.NoiseCancellation, "deep", "High", "NoiseLevel_Deep", child.ProtocolIndex, []); break;
+                            case 8: Add(NoiseControlMode.NoiseCancellation, "medium", "Moderate", "NoiseLevel_Medium", child.ProtocolIndex, []); break;
+                            case 3: Add(NoiseControlMode.NoiseCancellation, "light", "Low", "NoiseLevel_Light", child.ProtocolIndex, []); break;
                         }
                     }
                     break;
                 // Top-level types 3, 4 and 7 add cancelling levels with no parent. The fallback
                 // below may then promote one of them.
-                case 4: Add(NoiseControlMode.NoiseCancelling, "deep", "Max noise cancellation", "NoiseLevel_Strong", node.ProtocolIndex, []); break;
-                case 3: Add(NoiseControlMode.NoiseCancelling, "light", "Noise cancellation", "NoiseLevel_Weak", node.ProtocolIndex, []); break;
-                case 7: Add(NoiseControlMode.NoiseCancelling, "smart", "Smart", "NoiseLevel_SmartTop", node.ProtocolIndex, []); break;
+                case 4: Add(NoiseControlMode.NoiseCancellation, "deep", "Max noise cancellation", "NoiseLevel_Strong", node.ProtocolIndex, []); break;
+                case 3: Add(NoiseControlMode.NoiseCancellation, "light", "Noise cancellation", "NoiseLevel_Weak", node.ProtocolIndex, []); break;
+                case 7: Add(NoiseControlMode.NoiseCancellation, "smart", "Smart", "NoiseLevel_SmartTop", node.ProtocolIndex, []); break;
                 case 10:
                     if (node.Children.Count == 0) AddNode(NoiseControlMode.Adaptive, "Adaptive", "NoiseMode_Adaptive", node);
                     else
@@ -281,10 +293,10 @@ internal static partial class OppoCatalog
 
         // With no cancelling parent, the first cancelling level stands in as parent at its own
         // index, marked Experimental.
-        if (!parents.ContainsKey(NoiseControlMode.NoiseCancelling))
+        if (!parents.ContainsKey(NoiseControlMode.NoiseCancellation))
         {
-            var fallback = modes.FirstOrDefault(m => m.Option.Mode == NoiseControlMode.NoiseCancelling && m.Option.LevelId is not null);
-            if (fallback is not null) parents[NoiseControlMode.NoiseCancelling] = new OppoNoiseParent(fallback.SetIndex, CapabilitySupport.Experimental, fallback.Option.LevelId);
+            var fallback = modes.FirstOrDefault(m => m.Option.Mode == NoiseControlMode.NoiseCancellation && m.Option.LevelId is not null);
+            if (fallback is not null) parents[NoiseControlMode.NoiseCancellation] = new OppoNoiseParent(fallback.SetIndex, CapabilitySupport.Experimental, fallback.Option.LevelId);
         }
 
         // The two orders differ only in where Off (type 1) falls. The map is filled type by type
@@ -305,10 +317,7 @@ internal static partial class OppoCatalog
 
         void Add(NoiseControlMode mode, string? option, string label, string key, int index, int[] parentIndices)
         {
-            // The mode's own index comes first, then any parent indices.
-            int[] reported = [index, .. parentIndices];
-            // Every mode gets the same setting shape, differing only in its own index.
-            modes.Add(new OppoNoiseMode(new NoiseModeOption(mode, option, label, index, key), new OppoNoiseSetting(2, index, 1), index, reported));
+            AddNoiseMode(mode, option, label, key, index, parentIndices, modes);
         }
     }
 

@@ -84,7 +84,7 @@ namespace EncoDeck.Protocol.Oppo.Models
             {
                 // Multi-connect operations are turned off only for models that list a
                 // multi-connect switch and whose bitmap lacks 1065.
-                if (FeatureSwitches.Any(f => f.Toggle == DeviceToggle.MultiConnectSwitch)
+                if (FeatureSwitches.Any(f => f.Toggle == DeviceToggle.DualDeviceConnection)
                     && !bits.Allows(1065))
                 {
                     result = result with { SupportsMultiConnectOperations = false };
@@ -108,7 +108,7 @@ namespace EncoDeck.Protocol.Oppo.Models
                     // equal to single moves to id 40. Ids 39 and 40 are appended after the
                     // existing status ids, skipping any already present.
                     if (single is not null && single.FeatureId == 6
-                        && FeatureSwitches.All(f => f.Toggle != DeviceToggle.HiResAudio))
+                        && FeatureSwitches.All(f => f.Toggle != DeviceToggle.HiRes))
                     {
                         result = result with
                         {
