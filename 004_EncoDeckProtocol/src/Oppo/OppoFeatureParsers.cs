@@ -229,7 +229,7 @@ public static class OppoFeatureParsers
     public static bool TryParseHeadMotionType(OppoFrame frame, out int type)
     {
         type = 0;
-        if (!IsOkResponse(frame, OppoCommand.SetHeadMotionType, 2))
+        if (!IsOkResponse(frame, OppoCommand.QueryHeadMotionType, 2))
         {
             return false;
         }
