@@ -48,6 +48,17 @@ public sealed class OppoJobTests
     }
 
     [Fact]
+    public async Task Generic_profile_subscribes_to_its_events()
+    {
+        var device = new OppoTestDevice();
+        var identity = ControllerHarness.Identity("OPPO Enco Free");
+        var profile = (OppoDeviceProfile)new DeviceProfileRegistry(OppoDeviceProfile.CreateBuiltIn()).Match(identity)!;
+        Assert.True(profile.IsGeneric);
+        await using var h = await ControllerHarness.CreateAsync(profile, new InMemoryDuplexChannel { Device = device.Answer }, identity);
+        Assert.Equal([1, 1], device.Payloads(OppoCommand.SubscribeEvents).Single());
+    }
+
+    [Fact]
     public async Task Handshake_refused_fails_initialize()
     {
         var (h, device) = await StartAsync(d => d.Refuse[0x0100] = 1, expectInitialized: false);
