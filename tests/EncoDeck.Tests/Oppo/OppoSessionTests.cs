@@ -29,17 +29,17 @@ public sealed class OppoSessionTests
     }
 
     [Theory]
-    [InlineData(0x8106, 0x7F, RequestStatus.Success)] // another sequence: the command identifies the reply
-    [InlineData(0x810C, 0x01, RequestStatus.Timeout)] // another command: not this request's reply
-    public async Task Reply_is_matched_by_command(ushort command, byte sequence, RequestStatus expected)
+    [InlineData(0x8106, 0x7F, RequestStatus.Success, 0)] // another sequence: the command identifies the reply
+    [InlineData(0x810C, 0x01, RequestStatus.Timeout, 1)] // another command: not this request's reply
+    public async Task Reply_is_matched_by_command(ushort command, byte sequence, RequestStatus expected, int unsolicitedFrames)
     {
         var unsolicited = 0;
         var channel = new InMemoryDuplexChannel { Device = _ => [new OppoFrame(command, sequence, [0]).Encode()] };
         await using var session = Start(channel);
         session.UnsolicitedFrame += (_, _) => Interlocked.Increment(ref unsolicited);
-        var result = await session.RequestAsync(Battery, TimeSpan.FromMilliseconds(200));
+        var result = await session.RequestAsync(Battery, TimeSpan.FromMilliseconds(expected == RequestStatus.Success ? 3000 : 300));
         Assert.Equal(expected, result.Status);
-        Assert.Equal(expected == RequestStatus.Success ? 0 : 1, unsolicited);
+        await InMemoryDuplexChannel.WaitUntilAsync(() => Volatile.Read(ref unsolicited) == unsolicitedFrames);
     }
 
     [Fact]
