@@ -33,7 +33,7 @@ public static class DemoDiscovery
 
     /// <summary>
     /// A Sennheiser profile gains live state only when IsTw4 is set. A Sony/AKG profile gets wear
-    /// detection only for the EarBud form, and it gets no presets unless Brand is "sony". A Xiaomi
+    /// detection only for the Earbuds form, and it gets no presets unless Brand is "sony". A Xiaomi
     /// profile starts from ForDevice(deviceName) and applies WithConfig for each id in order, for
     /// example ForDevice(name).WithConfig(4).WithConfig(7) and so on.
     /// </summary>
@@ -43,7 +43,7 @@ public static class DemoDiscovery
             ? sennheiser.WithLive(new SennheiserLive(true, true, true, false, true, true, true, null, false, false))
             : sennheiser,
         SonyAkgProfile sony => sony.WithNoiseSupport(true)
-            .WithWearDetection(sony.Form == DeviceForm.EarBud)
+            .WithWearDetection(sony.Form == DeviceForm.Earbuds)
             .WithEqualizers(sony.Brand == "sony" ? SonyPresets : []),
         XiaomiDeviceProfile xiaomi => new ushort[] { 4, 7, 11, 29, 47, 161, 2, 3, 12, 61450 }
             .Aggregate(xiaomi.ForDevice(deviceName), (p, id) => p.WithConfig(id)),
