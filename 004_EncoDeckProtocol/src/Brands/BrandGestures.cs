@@ -30,3 +30,9 @@ public sealed record BrandGestureSlot(
     public bool Matches(KeyFunction function) =>
         function.Side == Side && function.Button == Button && function.Action == Action;
 }
+
+/// <summary>A profile that offers gesture-assignment menus, one slot per assignable control.</summary>
+public interface IBrandGestureProfile
+{
+    IReadOnlyList<BrandGestureSlot> GestureSlots { get; }
+}

@@ -175,7 +175,7 @@ internal sealed class EarFunDeviceController : RequestReplyController
   protected override void HandlePacket(BrandPacket packet)
   {
     if (!Closed.IsCompleted && packet.Type == 0 && Model.Has("list") && ApplySource(packet)) return;
-    if (!Closed.IsCompleted && packet.Type == 0 && Apply(packet, StateSource.Notification))
+    if (!Closed.IsCompleted && packet.Type == 0 && Apply(packet, StateSource.Event))
     {
       _values[packet.Command] = packet.Payload;
       _profile = new EarFunProfile(Model, _values.Keys.ToHashSet());
@@ -271,10 +271,10 @@ internal sealed class EarFunDeviceController : RequestReplyController
       // number.
       devices = [.. _sources.Where(s => s.Connected || !Model.Has("connectedonly")).OrderBy(s => s.Number)
         .Select(s => new SourceDevice(new[] { s.Number }.Concat(s.Mac).ToArray(), s.Name,
-          s.Connected ? SourceDeviceStatus.Connected : SourceDeviceStatus.Disconnected,
+          s.Connected ? 2 : 0,
           IsThisHost(s), _playing.TryGetValue(Convert.ToHexString(s.Mac), out var p) && p))];
     }
-    Store.TryUpdate(DeviceId, s => s with { SourceDevices = Observed.From<IReadOnlyList<SourceDevice>>(devices, Now, StateSource.Device) });
+    Store.TryUpdate(DeviceId, s => s with { SourceDevices = Observed.From<IReadOnlyList<SourceDevice>>(devices, Now, StateSource.Read) });
   }
 
   /// Matches the host's own address where it is known; otherwise the name
@@ -331,7 +331,7 @@ internal sealed class EarFunDeviceController : RequestReplyController
   /// </summary>
   public override Task<CommandResult> MultiConnectAsync(MultiConnectOperation operation, byte[] address, CancellationToken cancellationToken = default)
   {
-    if (!Model.Has("list") || operation is MultiConnectOperation.QueryStatus || address.Length < 2)
+    if (!Model.Has("list") || address.Length < 2)
       return Task.FromResult(NotSupported("Dual connection operation"));
     var connect = operation == MultiConnectOperation.Connect;
     return Serialized(async ct =>
@@ -340,12 +340,12 @@ internal sealed class EarFunDeviceController : RequestReplyController
       // The session closed during the read, so no list can be trusted.
       if (Closed.IsCompleted) return TimedOut;
       var source = devices?.FirstOrDefault(d => d.Address.AsSpan().SequenceEqual(address));
-      if (source is null) return new CommandResult(CommandStatus.InvalidResponse, "The paired-device list changed; nothing was sent.");
+      if (source is null) return new CommandResult(CommandStatus.Failed, "The paired-device list changed; nothing was sent.");
       // An entry already in the wanted state returns success without sending anything.
       if (source.IsConnected == connect) return CommandResult.Ok;
-      if (!connect && source.IsThisDevice) return new CommandResult(CommandStatus.InvalidResponse, "This PC disconnects through Windows.");
+      if (!connect && source.IsThisDevice) return new CommandResult(CommandStatus.Unsupported, "This PC disconnects through Windows.");
       // Connecting a third source is refused while two are connected.
-      if (connect && devices!.Count(d => d.IsConnected) >= 2) return new CommandResult(CommandStatus.InvalidResponse, "Two devices are already connected; disconnect one first.");
+      if (connect && devices!.Count(d => d.IsConnected) >= 2) return new CommandResult(CommandStatus.Rejected, "Two devices are already connected; disconnect one first.");
 
       var command = connect ? EarFunSettings.ConnectHost(Model) : EarFunSettings.DisconnectHost(Model);
       // The acknowledgement is optional; only the list decides whether the switch happened.
@@ -364,7 +364,7 @@ internal sealed class EarFunDeviceController : RequestReplyController
         }
       }
       return Closed.IsCompleted ? TimedOut
-        : new CommandResult(CommandStatus.InvalidResponse, $"The earbuds did not report the host as {(connect ? "connected" : "disconnected")}.");
+        : new CommandResult(CommandStatus.Rejected, $"The earbuds did not report the host as {(connect ? "connected" : "disconnected")}.");
     }, cancellationToken);
   }
 
@@ -412,7 +412,7 @@ internal sealed class EarFunDeviceController : RequestReplyController
     // One flat curve keeps EncoDeck's EQ available; flat means neutral, so
     // nothing about the audio changes.
     Store.TryUpdate(DeviceId, s => s.CustomEqualizers?.Value is [var equalizer] && EarFunEqualizer.Fits(Model, equalizer)
-      ? s : s with { CustomEqualizers = Observed.From<IReadOnlyList<CustomEqualizer>>([EarFunEqualizer.Flat(Model)], Now, StateSource.Discovery) });
+      ? s : s with { CustomEqualizers = Observed.From<IReadOnlyList<CustomEqualizer>>([EarFunEqualizer.Flat(Model)], Now, StateSource.OptimisticWrite) });
     // Reports still unconfirmed after startup are requested again on the next three refreshes.
     _rereads = 3;
     StartPolling();
@@ -469,8 +469,8 @@ internal sealed class EarFunDeviceController : RequestReplyController
       // Headphones send one byte and earbuds send two (left, right). Each byte must be 0 to 100 or
       // 0xFF, which Battery turns into an unknown level.
       if (payload.Length != (Model.Headphones ? 1 : 2) || payload.Any(v => v > 100 && v != 0xFF)) return false;
-      Battery(BatteryComponent.LeftEarbud, payload[0], null, source);
-      if (!Model.Headphones) Battery(BatteryComponent.RightEarbud, payload[1], null, source);
+      Battery(BatteryComponent.Left, payload[0], null, source);
+      if (!Model.Headphones) Battery(BatteryComponent.Right, payload[1], null, source);
       return true;
     }
     if (setting == EarFunSetting.Find && !Model.Gaia)
@@ -498,19 +498,19 @@ internal sealed class EarFunDeviceController : RequestReplyController
         // TW700's case byte carries its charging flag in the top bit.
         var masked = setting == EarFunSetting.Case && Model.Tw700 && value2 != 0xFF ? (byte)(value2 & 0x7F) : value2;
         if (masked is > 100 and not 0xFF) return false;
-        Battery(setting == EarFunSetting.Battery ? BatteryComponent.LeftEarbud : setting == EarFunSetting.RightBattery ? BatteryComponent.RightEarbud : BatteryComponent.ChargingCase,
+        Battery(setting == EarFunSetting.Battery ? BatteryComponent.Left : setting == EarFunSetting.RightBattery ? BatteryComponent.Right : BatteryComponent.Case,
           (byte)masked, setting == EarFunSetting.Case && Model.Tw700 && value2 != 0xFF ? (value2 & 0x80) != 0 : null, source);
         break;
       case EarFunSetting.Charging:
         // Only bits 1 and 3 may be set: 0x02 means left charging, 0x08 right, 0x0A both; any other
         // bit rejects the packet.
         if ((value2 & ~0b1010) != 0) return false;
-        Charge(BatteryComponent.LeftEarbud, (value2 & 2) != 0, source);
-        Charge(BatteryComponent.RightEarbud, (value2 & 8) != 0, source);
+        Charge(BatteryComponent.Left, (value2 & 2) != 0, source);
+        Charge(BatteryComponent.Right, (value2 & 8) != 0, source);
         break;
       case EarFunSetting.CaseCharging:
         if (value2 is not (0 or 1)) return false;
-        Charge(BatteryComponent.ChargingCase, value2 == 1, source);
+        Charge(BatteryComponent.Case, value2 == 1, source);
         break;
       case EarFunSetting.Noise:
         // Bytes without an entry in the model's noise table are rejected.
@@ -526,7 +526,7 @@ internal sealed class EarFunDeviceController : RequestReplyController
         var enabled = setting == EarFunSetting.Wear ? Model.Tw700 ? (value2 & 0xF) != 0xF : value2 != 1 : value2 == (Model.Gaia ? 1 : 2);
         if (setting == EarFunSetting.Spatial)
           Store.TryUpdate(DeviceId, s => s with { Spatial = Observed.From(enabled ? SpatialAudioMode.HeadTracking : SpatialAudioMode.Off, Now, source) });
-        else Store.TryUpdate(DeviceId, s => s with { Toggles = s.Toggles.SetItem(setting == EarFunSetting.Game ? DeviceToggle.GameMode : setting == EarFunSetting.Dual ? DeviceToggle.DualConnection : DeviceToggle.WearDetection, Observed.From(enabled, Now, source)) });
+        else Store.TryUpdate(DeviceId, s => s with { Toggles = s.Toggles.SetItem(setting == EarFunSetting.Game ? DeviceToggle.GamingMode : setting == EarFunSetting.Dual ? DeviceToggle.DualDeviceConnection : DeviceToggle.InEarDetection, Observed.From(enabled, Now, source)) });
         break;
       case EarFunSetting.Prompt:
         if (Model.Gaia ? value2 > 4 : value2 is < 1 or > 5) return false;
@@ -602,7 +602,7 @@ internal sealed class EarFunDeviceController : RequestReplyController
     // A write that restarted the buds does not answer.
     if (Closed.IsCompleted) return Restarted(write, restarts);
     if (reply is null) Logger.LogInformation("EarFun write {Command:X4} not acknowledged; confirming by readback", write);
-    else if (reply.Type != 0 || !Model.Gaia && reply.Payload.Length != 0 && !reply.Payload.AsSpan().SequenceEqual([0])) return new CommandResult(CommandStatus.InvalidResponse, "EarFun rejected the setting.");
+    else if (reply.Type != 0 || !Model.Gaia && reply.Payload.Length != 0 && !reply.Payload.AsSpan().SequenceEqual((ReadOnlySpan<byte>)[0])) return new CommandResult(CommandStatus.Rejected, "EarFun rejected the setting.");
 
     var attempts = 0;
     var answered = 0;
@@ -625,7 +625,7 @@ internal sealed class EarFunDeviceController : RequestReplyController
     while (true);
     Logger.LogInformation("EarFun write {Command:X4} not confirmed: {Answered} of {Attempts} readbacks answered", write, answered, attempts);
     // The buds answered but kept a different value, so the session stays open.
-    if (answered > 0) return new CommandResult(CommandStatus.InvalidResponse, "EarFun did not confirm the requested value.");
+    if (answered > 0) return new CommandResult(CommandStatus.Rejected, "EarFun did not confirm the requested value.");
     // Nothing answered at all.
     EndSession();
     return TimedOut;
@@ -648,7 +648,7 @@ internal sealed class EarFunDeviceController : RequestReplyController
   /// </summary>
   private async Task<byte[]?> Read(EarFunSetting setting, CancellationToken ct) =>
     await Request(EarFunSettings.Command(Model, setting).read, [], ct) is { } packet
-    && packet.Type == 0 && Apply(packet, StateSource.Device) ? packet.Payload : null;
+    && packet.Type == 0 && Apply(packet, StateSource.Read) ? packet.Payload : null;
 
   /// One exchange in flight per device.
   private Task<CommandResult> Serialized(Func<CancellationToken, Task<CommandResult>> action, CancellationToken ct) => Run(action, ct);
@@ -686,7 +686,7 @@ internal sealed class EarFunDeviceController : RequestReplyController
     var commands = EarFunSettings.Command(Model, setting);
     if (commands.write == 0 || !stopping && !Model.Has(Feature(setting))) return NotSupported("EarFun setting");
     return await WriteConfirmed(commands.write, payload, commands.read,
-      reply => reply.Type == 0 && Apply(reply, StateSource.Device) && matches(reply.Payload), token, restarts).ConfigureAwait(false);
+      reply => reply.Type == 0 && Apply(reply, StateSource.Read) && matches(reply.Payload), token, restarts).ConfigureAwait(false);
   }
 
   /// <summary>
@@ -719,8 +719,8 @@ internal sealed class EarFunDeviceController : RequestReplyController
   private async Task<CommandResult> SetDual(bool enabled, CancellationToken ct)
   {
     // Two connection methods cannot be active at once.
-    if (enabled && Store.Current.Toggles.TryGetValue(DeviceToggle.Custom, out var custom) && custom.Value)
-      if (await WriteCodec(DeviceToggle.Custom, false, ct).ConfigureAwait(false) is var lost && (!lost.IsSuccess || Closed.IsCompleted)) return lost;
+    if (enabled && Store.Current.Toggles.TryGetValue(DeviceToggle.Ldac, out var custom) && custom.Value)
+      if (await WriteCodec(DeviceToggle.Ldac, false, ct).ConfigureAwait(false) is var lost && (!lost.IsSuccess || Closed.IsCompleted)) return lost;
     // Whether the dual write restarts the buds depends on the "dualrestart" and "dualrestartoff"
     // feature flags for the chosen direction.
     var result = await WriteToggle(EarFunSetting.Dual, enabled, ct, restarts: Model.Has(enabled ? "dualrestart" : "dualrestartoff")).ConfigureAwait(false);
@@ -738,22 +738,22 @@ internal sealed class EarFunDeviceController : RequestReplyController
     var bit = EarFunSettings.CodecBits(Model)[toggle];
     // The connection methods are mutually exclusive: enabling this one clears
     // dual connection first.
-    if (enabled && toggle == DeviceToggle.Custom && Store.Current.Toggles.TryGetValue(DeviceToggle.DualConnection, out var other) && other.Value && !Model.Has("dualrestartoff"))
+    if (enabled && toggle == DeviceToggle.Ldac && Store.Current.Toggles.TryGetValue(DeviceToggle.DualDeviceConnection, out var other) && other.Value && !Model.Has("dualrestartoff"))
       if (await WriteToggle(EarFunSetting.Dual, false, ct).ConfigureAwait(false) is { IsSuccess: false } lost) return lost;
     // The current byte is read with a full request, so a missing reply ends the session. It must
     // be type 0, carry at least one byte and pass Apply before it is used.
-    if (await Request(read, [], ct).ConfigureAwait(false) is not { Type: 0 } current || current.Payload is not [var bits, ..] || !Apply(current, StateSource.Device)) return TimedOut;
+    if (await Request(read, [], ct).ConfigureAwait(false) is not { Type: 0 } current || current.Payload is not [var bits, ..] || !Apply(current, StateSource.Read)) return TimedOut;
     // For example, bits 0b0101 with mask 0b0010 enabled give 0b0111, while disabling mask 0b0100
     // gives 0b0001; an unchanged byte returns success without writing.
     var next = (byte)(enabled ? bits | bit : bits & ~bit);
     if (next == bits) return CommandResult.Ok;
     // Only the target bit is checked on readback, and the write is treated as restarting the buds.
-    var result = await WriteConfirmed(write, [next], read, reply => reply.Type == 0 && Apply(reply, StateSource.Device) && reply.Payload is [var b, ..] && (b & bit) != 0 == enabled, ct, restarts: true).ConfigureAwait(false);
-    // After enabling Custom, dual connection is re-read so its published toggle follows whatever
+    var result = await WriteConfirmed(write, [next], read, reply => reply.Type == 0 && Apply(reply, StateSource.Read) && reply.Payload is [var b, ..] && (b & bit) != 0 == enabled, ct, restarts: true).ConfigureAwait(false);
+    // After enabling LDAC, dual connection is re-read so its published toggle follows whatever
     // the buds now report.
-    if (result.IsSuccess && enabled && toggle == DeviceToggle.Custom && Model.Has("dual") && !Closed.IsCompleted &&
+    if (result.IsSuccess && enabled && toggle == DeviceToggle.Ldac && Model.Has("dual") && !Closed.IsCompleted &&
       await Request(EarFunSettings.Command(Model, EarFunSetting.Dual).read, [], ct, optional: true).ConfigureAwait(false) is { Type: 0 } reread)
-      Apply(reread, StateSource.Device);
+      Apply(reread, StateSource.Read);
     return result;
   }
 
@@ -765,7 +765,7 @@ internal sealed class EarFunDeviceController : RequestReplyController
       // and the refresh reports a timeout.
       foreach (var setting in Settings().Where(s => s is EarFunSetting.Firmware or EarFunSetting.Battery || _profile.Confirmed(EarFunSettings.Command(Model, s).read)))
         if (await Read(setting, ct).ConfigureAwait(false) is null)
-          return Closed.IsCompleted ? TimedOut : new CommandResult(CommandStatus.InvalidResponse, "EarFun returned an invalid or rejected refresh response.");
+          return Closed.IsCompleted ? TimedOut : new CommandResult(CommandStatus.MalformedResponse, "EarFun returned an invalid or rejected refresh response.");
       // The list is only requested here; its frames are handled by HandlePacket.
       if (Model.Has("list"))
         await RequestSourcesAsync(ct).ConfigureAwait(false);
@@ -797,7 +797,7 @@ internal sealed class EarFunDeviceController : RequestReplyController
   public override Task<CommandResult> SetToggleAsync(DeviceToggle toggle, bool enabled, CancellationToken cancellationToken)
   {
     if (EarFunSettings.CodecBits(Model).ContainsKey(toggle)) return Serialized(ct => WriteCodec(toggle, enabled, ct), cancellationToken);
-    var setting = toggle switch { DeviceToggle.GameMode => EarFunSetting.Game, DeviceToggle.DualConnection => EarFunSetting.Dual, DeviceToggle.WearDetection => EarFunSetting.Wear, _ => (EarFunSetting?)null };
+    var setting = toggle switch { DeviceToggle.GamingMode => EarFunSetting.Game, DeviceToggle.DualDeviceConnection => EarFunSetting.Dual, DeviceToggle.InEarDetection => EarFunSetting.Wear, _ => (EarFunSetting?)null };
     return setting is not { } s || !Model.Has(Feature(s)) ? Task.FromResult(NotSupported("Toggle")) : Serialized(ct =>
       s == EarFunSetting.Dual ? SetDual(enabled, ct) : WriteToggle(s, enabled, ct), cancellationToken);
   }
@@ -865,7 +865,7 @@ internal sealed class EarFunDeviceController : RequestReplyController
       {
         // Gaia payloads name one side: an action and a function in that side's half, zeros in the
         // other half; an unknown action is sent as 0x11.
-        var action = assignment.Action == GestureAction.Unknown ? (byte)0x11 : (byte)assignment.Action;
+        var action = assignment.Action == default(GestureAction) ? (byte)0x11 : (byte)assignment.Action;
         payload = assignment.Side == EarSide.Left
           ? [action, (byte)assignment.Function, 0, 0]
           : [0, 0, action, (byte)assignment.Function];
@@ -907,7 +907,7 @@ internal sealed class EarFunDeviceController : RequestReplyController
     if (EarFunEqualizer.Combined(Model)
       ? !await WriteAsync(frames.SelectMany(f => f).ToArray(), ct).ConfigureAwait(false)
       : !await FrameGaps(frames, ct).ConfigureAwait(false)) return TimedOut;
-    Store.TryUpdate(DeviceId, s => s with { CustomEqualizers = Observed.From<IReadOnlyList<CustomEqualizer>>([EarFunEqualizer.Curve(Model, gains)], Now, StateSource.Controller) });
+    Store.TryUpdate(DeviceId, s => s with { CustomEqualizers = Observed.From<IReadOnlyList<CustomEqualizer>>([EarFunEqualizer.Curve(Model, gains)], Now, StateSource.OptimisticWrite) });
     return CommandResult.Ok;
 
     async Task<bool> FrameGaps(IReadOnlyList<byte[]> all, CancellationToken token)

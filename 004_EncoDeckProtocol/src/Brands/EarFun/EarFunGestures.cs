@@ -39,11 +39,11 @@ public static class EarFunGestures
         // cw100 and cw200 it has no requirement.
         DeviceCapability? Requirement(int v) => v switch
         {
-            7 => DeviceCapability.GameMode,
-            8 or 9 => DeviceCapability.NoiseControl,
-            10 or 11 when model.Gaia => DeviceCapability.NoiseControl,
-            14 or 15 when model.Variant == "tw230" => DeviceCapability.NoiseControl,
-            12 when !model.Gaia && model.Variant is not ("tw230" or "cw100" or "cw200") => DeviceCapability.DualConnection,
+            7 => DeviceCapability.GamingMode,
+            8 or 9 => DeviceCapability.NoiseCancellation,
+            10 or 11 when model.Gaia => DeviceCapability.NoiseCancellation,
+            14 or 15 when model.Variant == "tw230" => DeviceCapability.NoiseCancellation,
+            12 when !model.Gaia && model.Variant is not ("tw230" or "cw100" or "cw200") => DeviceCapability.DualDeviceConnection,
             _ => null,
         };
         // Codes that need noise control or dual connection are dropped when the model lacks them,
@@ -52,8 +52,8 @@ public static class EarFunGestures
         // GAIA.
         BrandGestureChoice[] choices = [.. actions.Where(v => Requirement(v) switch
         {
-            DeviceCapability.NoiseControl => model.Has("noise"),
-            DeviceCapability.DualConnection => model.Has("dual"),
+            DeviceCapability.NoiseCancellation => model.Has("noise"),
+            DeviceCapability.DualDeviceConnection => model.Has("dual"),
             _ => true,
         }).Select(v => new BrandGestureChoice(
             v,
@@ -68,8 +68,8 @@ public static class EarFunGestures
         {
             foreach (var i in new[] { 0, 1, 2 })
             {
-                Add(EarSide.Both, i, GestureAction.Single, "EarFun_Button" + i.ToString(System.Globalization.CultureInfo.InvariantCulture) + "Tap");
-                Add(EarSide.Both, i, GestureAction.Hold, "EarFun_Button" + i.ToString(System.Globalization.CultureInfo.InvariantCulture) + "Hold");
+                Add(EarSide.Both, i, GestureAction.SingleSqueeze, "EarFun_Button" + i.ToString(System.Globalization.CultureInfo.InvariantCulture) + "Tap");
+                Add(EarSide.Both, i, GestureAction.SqueezeAndHold, "EarFun_Button" + i.ToString(System.Globalization.CultureInfo.InvariantCulture) + "Hold");
             }
         }
         else if (model.Gaia)
@@ -101,8 +101,8 @@ public static class EarFunGestures
             {
                 foreach (EarSide side in new[] { EarSide.Left, EarSide.Right })
                 {
-                    Add(side, 6, GestureAction.Triple, "EarFun_CallTriple");
-                    Add(side, 6, GestureAction.Hold, "EarFun_CallHold");
+                    Add(side, 6, GestureAction.TripleSqueeze, "EarFun_CallTriple");
+                    Add(side, 6, GestureAction.SqueezeAndHold, "EarFun_CallHold");
                 }
             }
         }

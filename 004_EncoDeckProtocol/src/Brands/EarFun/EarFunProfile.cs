@@ -42,7 +42,7 @@ public sealed class EarFunProfile(EarFunModel model, System.Collections.Generic.
     public string ImageKey => ModelId;
 
     /// <inheritdoc />
-    public DeviceForm Form => Model.Headphones ? DeviceForm.Headphones : DeviceForm.Earbud;
+    public DeviceForm Form => Model.Headphones ? DeviceForm.Headphones : DeviceForm.Earbuds;
 
     /// <inheritdoc />
     public System.Collections.Generic.IReadOnlyList<System.Guid> ControlServiceUuids => [new System.Guid("00001101-0000-1000-8000-00805f9b34fb")];
@@ -64,21 +64,21 @@ public sealed class EarFunProfile(EarFunModel model, System.Collections.Generic.
             // Battery, device info, equalizer and firmware version are marked supported for every
             // model, whatever its feature string says.
             var b = DeviceCapabilities.CreateBuilder()
-                .Set(DeviceCapability.Battery, CapabilitySupport.Supported, Evidence)
-                .Set(DeviceCapability.DeviceInfo, CapabilitySupport.Supported, Evidence)
+                .Set(DeviceCapability.BatteryLevel, CapabilitySupport.Supported, Evidence)
+                .Set(DeviceCapability.FirmwareInformation, CapabilitySupport.Supported, Evidence)
                 .Set(DeviceCapability.Equalizer, CapabilitySupport.Supported, Evidence)
-                .Set(DeviceCapability.FirmwareVersion, CapabilitySupport.Supported, Evidence);
+                .Set(DeviceCapability.FirmwareInformation, CapabilitySupport.Supported, Evidence);
             // Each pair maps a capability to the feature key checked by Has. Every listed
             // capability is set explicitly, so a missing key yields Unsupported instead of leaving
             // the capability unset. For example, a model with no "noise" token gets NoiseControl
             // Unsupported, and "keys" is false only for HP1000.
             foreach (var (cap, feature) in new[]
             {
-                (DeviceCapability.NoiseControl, "noise"), (DeviceCapability.GameMode, "game"),
-                (DeviceCapability.DualConnection, "dual"), (DeviceCapability.AutoPowerOff, "ear"),
-                (DeviceCapability.VoicePrompts, "prompt"), (DeviceCapability.FindMyEarbud, "find"),
-                (DeviceCapability.SpatialAudio, "spatial"), (DeviceCapability.PerEarControls, "keys"),
-                (DeviceCapability.LdacCodec, "ldac"),
+                (DeviceCapability.NoiseCancellation, "noise"), (DeviceCapability.GamingMode, "game"),
+                (DeviceCapability.DualDeviceConnection, "dual"), (DeviceCapability.InEarDetection, "ear"),
+                (DeviceCapability.PromptVolume, "prompt"), (DeviceCapability.FindMyEarbuds, "find"),
+                (DeviceCapability.SpatialAudio, "spatial"), (DeviceCapability.TouchCustomization, "keys"),
+                (DeviceCapability.Ldac, "ldac"),
             })
             {
                 b.Set(cap, Model.Has(feature) ? CapabilitySupport.Supported : CapabilitySupport.Unsupported, Evidence);
@@ -93,13 +93,13 @@ public sealed class EarFunProfile(EarFunModel model, System.Collections.Generic.
     {
         get
         {
-            // A new list is built on each read, in a fixed order: low latency, multi-device, auto
-            // power off, then the codec toggles from the settings table. Empty arrays keep a
+            // A new list is built on each read, in a fixed order: game mode, dual connection, in-ear
+            // detection, then the codec toggles from the settings table. Empty arrays keep a
             // missing feature from adding anything.
             var t = new System.Collections.Generic.List<DeviceToggle>();
-            t.AddRange(Model.Has("game") ? new[] { DeviceToggle.LowLatency } : []);
-            t.AddRange(Model.Has("dual") ? new[] { DeviceToggle.MultiDevice } : []);
-            t.AddRange(Model.Has("ear") ? new[] { DeviceToggle.AutoPowerOff } : []);
+            t.AddRange(Model.Has("game") ? new[] { DeviceToggle.GamingMode } : []);
+            t.AddRange(Model.Has("dual") ? new[] { DeviceToggle.DualDeviceConnection } : []);
+            t.AddRange(Model.Has("ear") ? new[] { DeviceToggle.InEarDetection } : []);
             t.AddRange(EarFunSettings.CodecBits(Model).Keys);
             return t;
         }

@@ -20,6 +20,16 @@ namespace EncoDeck.Protocol.Brands.EarFun;
 /// </summary>
 public sealed record EarFunSource(byte Number, string Name, byte[] Mac, bool Connected);
 
+/// <summary>
+/// The settings a model can report or write. The names are load-bearing: lowercased, they build
+/// the option ids ("earfun-" + name) and the feature keys.
+/// </summary>
+public enum EarFunSetting
+{
+    Firmware, Battery, RightBattery, Case, Charging, CaseCharging, Noise, Game, Dual, Wear, Prompt,
+    Find, Spatial, Sub, Ambient, AutoOff, Mic, Quality, TouchLock
+}
+
 public static class EarFunSettings
 {
     public const ushort PlayList = 0x0358;
@@ -90,7 +100,7 @@ public static class EarFunSettings
     /// The second code is 0 for settings that have only one code, and both are 0 for settings the
     /// family lacks, such as Spatial or Charging on Gaia.
     /// </summary>
-    public static (ushort, ushort) Command(EarFunModel model, EarFunSetting setting)
+    public static (ushort read, ushort write) Command(EarFunModel model, EarFunSetting setting)
     {
         if (model.Gaia) return setting switch
         {
@@ -135,7 +145,7 @@ public static class EarFunSettings
         };
     }
 
-    public static IReadOnlyList<(byte Value, NoiseControlState State, string Name, string Key)> NoiseModes(EarFunModel model)
+    public static IReadOnlyList<(byte Value, NoiseControlState Level, string Name, string SemanticId)> NoiseModes(EarFunModel model)
     {
         // Models without the "noise" feature get no modes; Gaia numbers its modes from 0, while
         // the other models start at 1.

@@ -117,7 +117,7 @@ public sealed partial class EdifierDeviceController : BrandControllerBase
 	{
 		_profile = profile ?? new EdifierProfile(
 			"edifier", "EDIFIER headphones", "edifier",
-			KnownProfile: true, Experimental: false, Reversible: true);
+			isGeneric: true);
 		_version2 = Spec.Framing != EdifierFraming.V1;
 		_xor = Spec.Framing == EdifierFraming.V2Xor;
 		_xorKnown = Spec.Framing != EdifierFraming.Negotiate;
@@ -294,7 +294,7 @@ public sealed partial class EdifierDeviceController : BrandControllerBase
 	async Task<EdifierFrame?> QueryAsync(byte command, byte[] payload, CancellationToken ct)
 	{
 		var frame = await RequestAsync(command, payload, ct).ConfigureAwait(false);
-		return frame is not null && Apply(frame, StateSource.Observed) ? frame : null;
+		return frame is not null && Apply(frame, StateSource.Read) ? frame : null;
 	}
 
 	/// <summary>
@@ -343,7 +343,7 @@ public sealed partial class EdifierDeviceController : BrandControllerBase
 				// Counted for scene refusal detection and then applied like any other unsolicited
 				// frame.
 				if (frame.Command == 0x16) Interlocked.Increment(ref _notices);
-				Apply(frame, StateSource.Unsolicited);
+				Apply(frame, StateSource.Event);
 			}
 		}
 	}
@@ -442,7 +442,7 @@ public sealed partial class EdifierDeviceController : BrandControllerBase
 			{
 				// Shown as assumed until the device confirms it: a refusal must not
 				// leave an app claiming a mode the earphone never accepted.
-				NoiseControl = Observed.From(target, Now, StateSource.Assumed),
+				NoiseControl = Observed.From(target, Now, StateSource.OptimisticWrite),
 				PendingCommands = s.PendingCommands.Add(pending),
 				LastError = null,
 			};
@@ -475,7 +475,7 @@ public sealed partial class EdifierDeviceController : BrandControllerBase
 		catch (Exception ex)
 		{
 			Logger.LogWarning(ex, "Noise control command failed");
-			result = new(CommandStatus.Error, ex.Message);
+			result = new(CommandStatus.TransportError, ex.Message);
 		}
 
 		Store.TryUpdate(DeviceId, s =>
@@ -484,7 +484,7 @@ public sealed partial class EdifierDeviceController : BrandControllerBase
 			if (!result.IsSuccess)
 			{
 				// A failed write must not leave an app showing the unverified target.
-				if (before is not null && next.NoiseControl?.Source == StateSource.Assumed) next = next with { NoiseControl = before.NoiseControl };
+				if (before is not null && next.NoiseControl?.Source == StateSource.OptimisticWrite) next = next with { NoiseControl = before.NoiseControl };
 				next = next with { LastError = new(result.Detail ?? result.Status.ToString(), result.Status, Now) };
 			}
 
@@ -502,11 +502,11 @@ public sealed partial class EdifierDeviceController : BrandControllerBase
 		// the same command as the scene write, but with a single byte.
 		return toggle switch
 		{
-			DeviceToggle.GameMode when CurrentProfile.Offers(EdifierFeatures.GameMode) => WriteSettingAsync(
+			DeviceToggle.GamingMode when CurrentProfile.Offers(EdifierFeatures.GameMode) => WriteSettingAsync(
 				$"toggle:{toggle}", 0x09, [value],
 				0x08, [],
 				s => s.Toggles.TryGetValue(toggle, out var observed) && observed.Value == enabled, cancellationToken),
-			DeviceToggle.InEarSwitch when CurrentProfile.Offers(EdifierFeatures.InEarSwitch) => WriteSettingAsync(
+			DeviceToggle.InEarDetection when CurrentProfile.Offers(EdifierFeatures.InEarSwitch) => WriteSettingAsync(
 				$"toggle:{toggle}", 0xFC, [value],
 				0xFB, [],
 				s => s.Toggles.TryGetValue(toggle, out var observed) && observed.Value == enabled, cancellationToken),
@@ -559,7 +559,7 @@ public sealed partial class EdifierDeviceController : BrandControllerBase
 					: m % 60 is 0
 						? new DeviceOptionChoice(m, "PowerOff_Hours", (m / 60).ToString(CultureInfo.InvariantCulture))
 						: new DeviceOptionChoice(m, "PowerOff_Minutes", m.ToString(CultureInfo.InvariantCulture)))
-				.ToArray(), order: 10)
+				.ToArray(), Order: 10)
 		{ DescriptionKey = "PowerOff_Timer_Description" };
 	}
 
@@ -691,7 +691,7 @@ public sealed partial class EdifierDeviceController : BrandControllerBase
 		catch (Exception ex)
 		{
 			Logger.LogWarning(ex, "Command {Description} failed", description);
-			result = new(CommandStatus.Error, ex.Message);
+			result = new(CommandStatus.TransportError, ex.Message);
 		}
 
 		Store.TryUpdate(DeviceId, s =>
@@ -710,13 +710,13 @@ public sealed partial class EdifierDeviceController : BrandControllerBase
 		// StateBattery models read battery through 0xF2, whose reply also settles XOR in Decrypt;
 		// the others use 0xD0.
 		var frame = await RequestAsync(Spec.StateBattery ? (byte)0xF2 : (byte)0xD0, [], cancellationToken).ConfigureAwait(false);
-		return frame is not null && Apply(frame, StateSource.Observed);
+		return frame is not null && Apply(frame, StateSource.Read);
 	}
 
 	async Task<NoiseControlState?> RefreshNoiseAsync(CancellationToken cancellationToken)
 	{
 		var frame = await RequestAsync(0xCC, [], cancellationToken).ConfigureAwait(false);
-		if (frame is null || !Apply(frame, StateSource.Observed)) return null;
+		if (frame is null || !Apply(frame, StateSource.Read)) return null;
 		// The result is read from the store after Apply, not parsed from the frame here.
 		return Store.Current.NoiseControl?.Value;
 	}

@@ -35,8 +35,8 @@ public sealed class EdifierProfile : IControllableProfile, IBrandGestureProfile
     private readonly bool _offerExperimental;
 
     internal EdifierProfile(string modelId, string displayName, string nameKey,
-        bool isGeneric, bool isTws = false, bool hasSpp = true, bool noiseConfirmed = false,
-        string? gattService = null, EdifierSpec? spec = null, string? alternateGattService = null,
+        bool isGeneric = false, bool isTws = false, bool hasSpp = true, bool noiseConfirmed = false,
+        string? serviceUuid = null, EdifierSpec? spec = null, string? legacyServiceUuid = null,
         EdifierFeatures confirmed = EdifierFeatures.None, bool offerExperimental = false)
     {
         ModelId = modelId;
@@ -45,8 +45,8 @@ public sealed class EdifierProfile : IControllableProfile, IBrandGestureProfile
         IsGeneric = isGeneric;
         IsTws = isTws;
         HasSpp = hasSpp;
-        GattService = gattService;
-        AlternateGattService = alternateGattService;
+        GattService = serviceUuid;
+        AlternateGattService = legacyServiceUuid;
         // Spec and Confirmed are assigned before the Build calls below because both builders read
         // them; without a spec, the TWS flag picks the preset.
         Spec = spec ?? (isTws ? EdifierSpec.LegacyTws : EdifierSpec.LegacyHeadphones);
@@ -128,11 +128,11 @@ public sealed class EdifierProfile : IControllableProfile, IBrandGestureProfile
 
     /// <summary>
     /// Rebuilt on every read; each toggle appears only when Offers passes, so an experimental
-    /// feature stays out without the opt-in, and LowLatency always comes before AutoPause.
+    /// feature stays out without the opt-in, and GamingMode always comes before InEarDetection.
     /// </summary>
     public IReadOnlyCollection<DeviceToggle> Toggles =>
-        [.. (Offers(EdifierFeatures.GameMode) ? new[] { DeviceToggle.LowLatency } : Array.Empty<DeviceToggle>()),
-         .. (Offers(EdifierFeatures.InEarSwitch) ? new[] { DeviceToggle.AutoPause } : Array.Empty<DeviceToggle>())];
+        [.. (Offers(EdifierFeatures.GameMode) ? new[] { DeviceToggle.GamingMode } : Array.Empty<DeviceToggle>()),
+         .. (Offers(EdifierFeatures.InEarSwitch) ? new[] { DeviceToggle.InEarDetection } : Array.Empty<DeviceToggle>())];
 
     /// <summary>
     /// The order is the SPP service, then the primary and then the alternate GATT service. The GATT
@@ -212,11 +212,10 @@ public sealed class EdifierProfile : IControllableProfile, IBrandGestureProfile
     {
         string evidence = Spec.Evidence;
         var builder = DeviceCapabilities.CreateBuilder()
-            .Set(DeviceCapability.Identity, CapabilitySupport.Supported, evidence)
-            .Set(DeviceCapability.BatteryPerComponent, CapabilitySupport.NotSupported,
+            .Set(DeviceCapability.ChargingStatus, CapabilitySupport.Unsupported,
                 "No per-component charging evidence.")
-            .Set(DeviceCapability.FitTest, CapabilitySupport.NotSupported, "Not implemented.")
-            .Set(DeviceCapability.Firmware, CapabilitySupport.NotSupported, "Not implemented.");
+            .Set(DeviceCapability.FitTest, CapabilitySupport.Unsupported, "Not implemented.")
+            .Set(DeviceCapability.FirmwareInformation, CapabilitySupport.Unsupported, "Not implemented.");
 
         // A feature the model does not list is not supported; a listed one is pending until the
         // headset confirms it, and experimental-listed features are marked as such.
@@ -224,54 +223,54 @@ public sealed class EdifierProfile : IControllableProfile, IBrandGestureProfile
         {
             if (!Spec.Features.HasFlag(feature))
             {
-                builder.Set(capability, CapabilitySupport.NotSupported, "Not implemented for this model.");
+                builder.Set(capability, CapabilitySupport.Unsupported, "Not implemented for this model.");
                 return;
             }
 
             if (!Confirmed.HasFlag(feature))
             {
-                builder.Set(capability, CapabilitySupport.SupportedPendingConfirmation,
+                builder.Set(capability, CapabilitySupport.Unknown,
                     "Offered after the headset answers the query.");
                 return;
             }
 
             bool experimental = Spec.Experimental.HasFlag(feature);
             builder.Set(capability,
-                experimental ? CapabilitySupport.SupportedExperimental : CapabilitySupport.Supported,
+                experimental ? CapabilitySupport.Experimental : CapabilitySupport.Supported,
                 experimental ? evidence + "; no reply samples, so experimental after read-back." : evidence);
         }
 
-        // A V1 noise kind is reported as not supported here; any other kind is supported once
-        // noise is confirmed and pending until then.
+        // A model without noise control is reported as not supported here; any other kind is
+        // supported once noise is confirmed and pending until then.
         CapabilitySupport noiseSupport = Spec.Anc switch
         {
-            EdifierAnc.V1 => CapabilitySupport.NotSupported,
+            EdifierAnc.None => CapabilitySupport.Unsupported,
             _ when Spec.StaticNoise && !IsTws => CapabilitySupport.Supported,
-            _ => NoiseConfirmed ? CapabilitySupport.Supported : CapabilitySupport.SupportedPendingConfirmation,
+            _ => NoiseConfirmed ? CapabilitySupport.Supported : CapabilitySupport.Unknown,
         };
-        builder.Set(DeviceCapability.NoiseControl, noiseSupport, evidence);
+        builder.Set(DeviceCapability.NoiseCancellation, noiseSupport, evidence);
 
         // Ambient levels need noise confirmed first, then either a confirmed AmbientLevel
         // read-back or one of the three slot kinds, whose extra options BuildNoiseOptions always
         // appends.
         bool offersLevels = NoiseConfirmed && (Confirmed.HasFlag(EdifierFeatures.AmbientLevel)
             || Spec.Anc is EdifierAnc.SlotEvo or EdifierAnc.SlotW860 or EdifierAnc.SlotW830);
-        builder.Set(DeviceCapability.AmbientNoiseLevel,
-            offersLevels ? CapabilitySupport.Supported : CapabilitySupport.NotSupported,
+        builder.Set(DeviceCapability.TransparencyLevel,
+            offersLevels ? CapabilitySupport.Supported : CapabilitySupport.Unsupported,
             offersLevels ? evidence : "No level read back.");
 
-        Feature(DeviceCapability.LowLatency, EdifierFeatures.GameMode);
-        Feature(DeviceCapability.PhysicalGestures, EdifierFeatures.KeyControl);
-        Feature(DeviceCapability.AutoPause, EdifierFeatures.InEarSwitch);
-        Feature(DeviceCapability.HeadTracking, EdifierFeatures.SoundEffect);
+        Feature(DeviceCapability.GamingMode, EdifierFeatures.GameMode);
+        Feature(DeviceCapability.TouchCustomization, EdifierFeatures.KeyControl);
+        Feature(DeviceCapability.InEarDetection, EdifierFeatures.InEarSwitch);
+        Feature(DeviceCapability.Equalizer, EdifierFeatures.SoundEffect);
         return builder.Build();
     }
 
     private IReadOnlyList<NoiseControlOption> BuildNoiseOptions()
     {
-        // The list stays empty for a V1 noise kind and, for the other kinds, until the headset
-        // confirms noise control.
-        if (Spec.Anc == EdifierAnc.V1 || !NoiseConfirmed && (!Spec.StaticNoise || IsTws))
+        // The list stays empty for a model without noise control and, for the other kinds, until
+        // the headset confirms noise control.
+        if (Spec.Anc == EdifierAnc.None || !NoiseConfirmed && (!Spec.StaticNoise || IsTws))
         {
             return Array.Empty<NoiseControlOption>();
         }

@@ -26,7 +26,7 @@ public static class EdifierProfiles
         // A new list is built on every call. The W820NB pair and W200BT Plus build their spec
         // through EdifierSpec.Headphones with the V1 or None noise scheme, and W200BT passes no
         // spec at all. W860NB PRO and W830NB construct EdifierSpec directly with V2Xor framing,
-        // Headphones: false and their own slot schemes.
+        // StateBattery: false and their own slot schemes.
         var profiles = new List<IDeviceProfile>
         {
             new EdifierProfile(
@@ -49,21 +49,21 @@ public static class EdifierProfiles
                     anc: EdifierAnc.None)),
             new EdifierProfile(
                 "edifier-w860nb-pro", "EDIFIER W860NB PRO", "w860nbpro",
-                spec: new EdifierSpec(EdifierFraming.V2Xor, Headphones: false, EdifierAnc.SlotW860,
+                spec: new EdifierSpec(EdifierFraming.V2Xor, StateBattery: false, EdifierAnc.SlotW860,
                     EdifierFeatures.Noise,
-                    Description: "W860NB PRO: HyperEars real-device verification (battery, noise slot 0x10)")),
+                    Evidence: "W860NB PRO: HyperEars real-device verification (battery, noise slot 0x10)")),
             new EdifierProfile(
                 "edifier-w830nb", "EDIFIER W830NB", "w830nb",
-                spec: new EdifierSpec(EdifierFraming.V2Xor, Headphones: false, EdifierAnc.SlotW830,
+                spec: new EdifierSpec(EdifierFraming.V2Xor, StateBattery: false, EdifierAnc.SlotW830,
                     EdifierFeatures.Noise | EdifierFeatures.SoundEffect | EdifierFeatures.SceneMode,
-                    Description: "W830NB: devicePEQ capture (BES v2, XOR payloads, sound effect), issue #18 recordings (noise slot 0x1B with ambient level, scene mode) and beta.3 hardware confirmation of scene switching")),
+                    Evidence: "W830NB: devicePEQ capture (BES v2, XOR payloads, sound effect), issue #18 recordings (noise slot 0x1B with ambient level, scene mode) and beta.3 hardware confirmation of scene switching")),
         };
         // AddRange enumerates both iterators fully here, so every true wireless profile is created
         // at this point and placed after the over-ear models.
         profiles.AddRange(CreateTwsProfiles());
-        // The entry marked FamilyFallback is added after every specific model, so it always ends
+        // The entry marked isGeneric is added after every specific model, so it always ends
         // the list.
-        profiles.Add(new EdifierProfile("edifier", "EDIFIER headphones", "edifier", FamilyFallback: true));
+        profiles.Add(new EdifierProfile("edifier", "EDIFIER headphones", "edifier", isGeneric: true));
         return profiles.AsReadOnly();
     }
 
@@ -203,33 +203,33 @@ public static class EdifierProfiles
         // Uses V2Xor framing with the SlotEvo scheme and marks its spec Community: true.
         yield return new EdifierProfile(
             "edifier-evo-pro", "EDIFIER 花再 Evo Pro", "evopro", false, true,
-            spec: new EdifierSpec(EdifierFraming.V2Xor, Headphones: true, EdifierAnc.SlotEvo,
+            spec: new EdifierSpec(EdifierFraming.V2Xor, StateBattery: true, EdifierAnc.SlotEvo,
                 EdifierFeatures.Noise,
-                Description: "花再 Evo Pro: HyperEars community real-device capture (L/R battery, noise slot 0x1B incl. wind)",
+                Evidence: "花再 Evo Pro: HyperEars community real-device capture (L/R battery, noise slot 0x1B incl. wind)",
                 Community: true));
         // This is the only shown profile using EdifierFraming.V2 instead of V2Xor. It shares the
         // SlotEvo scheme with Evo Pro and adds GameMode.
         yield return new EdifierProfile(
             "edifier-fitbuds-turbo", "EDIFIER FitBuds Turbo", "fitbudsturbo", false, true,
-            spec: new EdifierSpec(EdifierFraming.V2, Headphones: true, EdifierAnc.SlotEvo,
+            spec: new EdifierSpec(EdifierFraming.V2, StateBattery: true, EdifierAnc.SlotEvo,
                 EdifierFeatures.Noise | EdifierFeatures.GameMode,
-                Description: "FitBuds Turbo: HyperEars PR #62 contributor device (plaintext payloads, slot 0x1B, game mode)"));
+                Evidence: "FitBuds Turbo: HyperEars PR #62 contributor device (plaintext payloads, slot 0x1B, game mode)"));
         // Uses EdifierAnc.None and lists GameMode without Noise.
         yield return new EdifierProfile(
             "edifier-fitclip-ultra", "EDIFIER FitClip Ultra", "fitclipultra", false, true,
-            spec: new EdifierSpec(EdifierFraming.V2Xor, Headphones: true, EdifierAnc.None,
+            spec: new EdifierSpec(EdifierFraming.V2Xor, StateBattery: true, EdifierAnc.None,
                 EdifierFeatures.GameMode,
-                Description: "FitClip Ultra: HyperEars PR #33 / #54 real device (L/R battery, game mode; no noise control)"));
+                Evidence: "FitClip Ultra: HyperEars PR #33 / #54 real device (L/R battery, game mode; no noise control)"));
         // This is the only profile here with both a serviceUuid and a legacyServiceUuid, and, like
         // Lolli Pods Pro, it passes a third positional false. Its spec takes a second feature set
         // equal to the first minus Noise.
         yield return new EdifierProfile(
             "edifier-x5-pro", "EDIFIER X5 Pro", "x5pro", false, true,
             false, serviceUuid: "48098001-1a48-11e9-ab14-d663bd873d93",
-            spec: new EdifierSpec(EdifierFraming.V2Xor, Headphones: true, EdifierAnc.SlotX5,
+            spec: new EdifierSpec(EdifierFraming.V2Xor, StateBattery: true, EdifierAnc.SlotX5,
                 EdifierFeatures.Noise | EdifierFeatures.GameMode | EdifierFeatures.InEarSwitch,
                 EdifierFeatures.GameMode | EdifierFeatures.InEarSwitch,
-                Description: "X5 Pro: BudsLink PR #76 contributor test (L/R/case battery and noise group 0x17 samples)",
+                Evidence: "X5 Pro: BudsLink PR #76 contributor test (L/R/case battery and noise group 0x17 samples)",
                 Community: true),
             legacyServiceUuid: "48090302-1a48-11e9-ab14-d663bd873d93");
     }

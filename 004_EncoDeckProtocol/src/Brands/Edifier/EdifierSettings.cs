@@ -81,7 +81,7 @@ internal static class EdifierSettings
     public static BrandGestureSlot KeyControlSlot { get; } = new(
         EarSide.Right,
         0,
-        GestureAction.ButtonCycle,
+        GestureAction.SingleSqueeze,
         "Edifier_ButtonCycle",
         [
             .. EdifierConstants.KeyControlMasks.Select(mask => new BrandGestureChoice(mask, MaskLabels(mask))),
@@ -123,11 +123,11 @@ internal static class EdifierSettings
             // handled before the table below, which has no 0x05 entry for this model.
             if (anc is EdifierAnc.SlotW830 && p[1] == W830Ambient)  // ambient[-3…+3] carries its own level
             {
-                if (p.Length < 3) return new NoiseControlState(NoiseControlMode.AmbientSound);
+                if (p.Length < 3) return new NoiseControlState(NoiseControlMode.Transparency);
                 // A level byte outside 6…12 gives null here, whereas the selector path falls back
                 // to plain ambient. For example, [0x1B, 0x05, 0x08] decodes to ambient with level
                 // "ambient+2".
-                return AmbientLevel(p[2]) is { } lvl ? new(NoiseControlMode.AmbientSound, AmbientLevelId(lvl)) : null;
+                return AmbientLevel(p[2]) is { } lvl ? new(NoiseControlMode.Transparency, AmbientLevelId(lvl)) : null;
             }
 
             // Evo values 0x01 through 0x03 all decode to plain Anc. A state read back from that
@@ -135,38 +135,38 @@ internal static class EdifierSettings
             // for it.
             return (anc, p[1]) switch
             {
-                (EdifierAnc.SlotW860, 0x01) => new(NoiseControlMode.Anc, DeepLevel),
-                (EdifierAnc.SlotW860, 0x02) => new(NoiseControlMode.Anc, ComfortLevel),
-                (EdifierAnc.SlotW860, 0x03) => new(NoiseControlMode.Anc, WindLevel),
-                (EdifierAnc.SlotW860, 0x04) => new(NoiseControlMode.AmbientSound),
+                (EdifierAnc.SlotW860, 0x01) => new(NoiseControlMode.NoiseCancellation, DeepLevel),
+                (EdifierAnc.SlotW860, 0x02) => new(NoiseControlMode.NoiseCancellation, ComfortLevel),
+                (EdifierAnc.SlotW860, 0x03) => new(NoiseControlMode.NoiseCancellation, WindLevel),
+                (EdifierAnc.SlotW860, 0x04) => new(NoiseControlMode.Transparency),
                 (EdifierAnc.SlotW860, 0x05) => new(NoiseControlMode.Off),
-                (EdifierAnc.SlotEvo, 0x01 or 0x02 or 0x03) => new(NoiseControlMode.Anc),
-                (EdifierAnc.SlotEvo, 0x04) => new(NoiseControlMode.Anc, WindLevel),
-                (EdifierAnc.SlotEvo, 0x05) => new(NoiseControlMode.AmbientSound),
+                (EdifierAnc.SlotEvo, 0x01 or 0x02 or 0x03) => new(NoiseControlMode.NoiseCancellation),
+                (EdifierAnc.SlotEvo, 0x04) => new(NoiseControlMode.NoiseCancellation, WindLevel),
+                (EdifierAnc.SlotEvo, 0x05) => new(NoiseControlMode.Transparency),
                 (EdifierAnc.SlotEvo, 0x06) => new(NoiseControlMode.Off),
-                (EdifierAnc.SlotW830, 0x01) => new(NoiseControlMode.Anc, DeepLevel),
-                (EdifierAnc.SlotW830, 0x02) => new(NoiseControlMode.Anc, ComfortLevel),
-                (EdifierAnc.SlotW830, 0x03) => new(NoiseControlMode.Anc, BroadbandLevel),
-                (EdifierAnc.SlotW830, 0x04) => new(NoiseControlMode.Anc, WindLevel),
+                (EdifierAnc.SlotW830, 0x01) => new(NoiseControlMode.NoiseCancellation, DeepLevel),
+                (EdifierAnc.SlotW830, 0x02) => new(NoiseControlMode.NoiseCancellation, ComfortLevel),
+                (EdifierAnc.SlotW830, 0x03) => new(NoiseControlMode.NoiseCancellation, BroadbandLevel),
+                (EdifierAnc.SlotW830, 0x04) => new(NoiseControlMode.NoiseCancellation, WindLevel),
                 (EdifierAnc.SlotW830, 0x06) => new(NoiseControlMode.Off),
-                (EdifierAnc.SlotX5, 0x01) => new(NoiseControlMode.Anc),
-                (EdifierAnc.SlotX5, 0x02) => new(NoiseControlMode.AmbientSound),
+                (EdifierAnc.SlotX5, 0x01) => new(NoiseControlMode.NoiseCancellation),
+                (EdifierAnc.SlotX5, 0x02) => new(NoiseControlMode.Transparency),
                 (EdifierAnc.SlotX5, 0x03) => new(NoiseControlMode.Off),
                 _ => null,
             };
         }
         // An enum value that has neither a slot nor a selector form decodes to null, as does an
         // empty payload.
-        if (anc is not (EdifierAnc.Selector or EdifierAnc.SelectorAmbient) || p.IsEmpty) return null;
+        if (anc is not (EdifierAnc.V1 or EdifierAnc.Probe) || p.IsEmpty) return null;
         // The second byte is read only when ambientLevels is set, and an out-of-range byte
         // degrades to ambient without a level. For example, [0x03, 0x0D] gives 13-6=7, which is
         // rejected, so the result is plain ambient.
         return p[0] switch
         {
             0x01 => new(NoiseControlMode.Off),
-            0x02 => new(NoiseControlMode.Anc),
+            0x02 => new(NoiseControlMode.NoiseCancellation),
             0x03 => ambientLevels && p.Length >= 2 && AmbientLevel(p[1]) is { } lvl2
-                ? new(NoiseControlMode.AmbientSound, AmbientLevelId(lvl2)) : new(NoiseControlMode.AmbientSound),
+                ? new(NoiseControlMode.Transparency, AmbientLevelId(lvl2)) : new(NoiseControlMode.Transparency),
             _ => null,
         };
     }
@@ -185,7 +185,7 @@ internal static class EdifierSettings
     {
         // W830 ambient needs three bytes, so it is built before the two-byte slot table. The 0x1B
         // written here equals Slot(SlotW830).
-        if (anc is EdifierAnc.SlotW830 && target.Mode is NoiseControlMode.AmbientSound)
+        if (anc is EdifierAnc.SlotW830 && target.Mode is NoiseControlMode.Transparency)
         {
             int lvl = ambientFallback;
             // Without a LevelId the fallback is used. A LevelId that is present but not a valid
@@ -205,37 +205,37 @@ internal static class EdifierSettings
             byte? value = (anc, target.Mode, target.LevelId) switch
             {
                 (EdifierAnc.SlotW860, NoiseControlMode.Off, null) => 0x05,
-                (EdifierAnc.SlotW860, NoiseControlMode.Anc, null) => 0x01,
-                (EdifierAnc.SlotW860, NoiseControlMode.Anc, DeepLevel) => 0x01,
-                (EdifierAnc.SlotW860, NoiseControlMode.Anc, ComfortLevel) => 0x02,
-                (EdifierAnc.SlotW860, NoiseControlMode.Anc, WindLevel) => 0x03,
-                (EdifierAnc.SlotW860, NoiseControlMode.AmbientSound, null) => 0x04,
+                (EdifierAnc.SlotW860, NoiseControlMode.NoiseCancellation, null) => 0x01,
+                (EdifierAnc.SlotW860, NoiseControlMode.NoiseCancellation, DeepLevel) => 0x01,
+                (EdifierAnc.SlotW860, NoiseControlMode.NoiseCancellation, ComfortLevel) => 0x02,
+                (EdifierAnc.SlotW860, NoiseControlMode.NoiseCancellation, WindLevel) => 0x03,
+                (EdifierAnc.SlotW860, NoiseControlMode.Transparency, null) => 0x04,
                 (EdifierAnc.SlotEvo, NoiseControlMode.Off, null) => 0x06,
-                (EdifierAnc.SlotEvo, NoiseControlMode.Anc, null) => 0x01,
-                (EdifierAnc.SlotEvo, NoiseControlMode.Anc, WindLevel) => 0x04,
-                (EdifierAnc.SlotEvo, NoiseControlMode.AmbientSound, null) => 0x05,
+                (EdifierAnc.SlotEvo, NoiseControlMode.NoiseCancellation, null) => 0x01,
+                (EdifierAnc.SlotEvo, NoiseControlMode.NoiseCancellation, WindLevel) => 0x04,
+                (EdifierAnc.SlotEvo, NoiseControlMode.Transparency, null) => 0x05,
                 (EdifierAnc.SlotW830, NoiseControlMode.Off, null) => 0x06,
-                (EdifierAnc.SlotW830, NoiseControlMode.Anc, null) => 0x01,
-                (EdifierAnc.SlotW830, NoiseControlMode.Anc, DeepLevel) => 0x01,
-                (EdifierAnc.SlotW830, NoiseControlMode.Anc, ComfortLevel) => 0x02,
-                (EdifierAnc.SlotW830, NoiseControlMode.Anc, BroadbandLevel) => 0x03,
-                (EdifierAnc.SlotW830, NoiseControlMode.Anc, WindLevel) => 0x04,
+                (EdifierAnc.SlotW830, NoiseControlMode.NoiseCancellation, null) => 0x01,
+                (EdifierAnc.SlotW830, NoiseControlMode.NoiseCancellation, DeepLevel) => 0x01,
+                (EdifierAnc.SlotW830, NoiseControlMode.NoiseCancellation, ComfortLevel) => 0x02,
+                (EdifierAnc.SlotW830, NoiseControlMode.NoiseCancellation, BroadbandLevel) => 0x03,
+                (EdifierAnc.SlotW830, NoiseControlMode.NoiseCancellation, WindLevel) => 0x04,
                 (EdifierAnc.SlotX5, NoiseControlMode.Off, null) => 0x03,
-                (EdifierAnc.SlotX5, NoiseControlMode.Anc, null) => 0x01,
-                (EdifierAnc.SlotX5, NoiseControlMode.AmbientSound, null) => 0x02,
+                (EdifierAnc.SlotX5, NoiseControlMode.NoiseCancellation, null) => 0x01,
+                (EdifierAnc.SlotX5, NoiseControlMode.Transparency, null) => 0x02,
                 _ => null,
             };
             return value is { } v ? [slot, v] : null;
         }
-        // The ambientLevels flag alone decides whether a level byte may be sent; Selector and
-        // SelectorAmbient are not otherwise told apart here.
-        if (anc is not (EdifierAnc.Selector or EdifierAnc.SelectorAmbient)) return null;
+        // The ambientLevels flag alone decides whether a level byte may be sent; V1 and Probe are
+        // not otherwise told apart here.
+        if (anc is not (EdifierAnc.V1 or EdifierAnc.Probe)) return null;
         return (target.Mode, target.LevelId) switch
         {
             (NoiseControlMode.Off, null) => [0x01],
-            (NoiseControlMode.Anc, null) => [0x02],
-            (NoiseControlMode.AmbientSound, null) => [0x03],
-            (NoiseControlMode.AmbientSound, var id) when ambientLevels && TryParseAmbientLevelId(id, out int lvl) => [0x03, (byte)(lvl + 6)],
+            (NoiseControlMode.NoiseCancellation, null) => [0x02],
+            (NoiseControlMode.Transparency, null) => [0x03],
+            (NoiseControlMode.Transparency, var id) when ambientLevels && TryParseAmbientLevelId(id, out int lvl) => [0x03, (byte)(lvl + 6)],
             _ => null,
         };
     }

@@ -8,6 +8,49 @@
  */
 namespace EncoDeck.Protocol.Brands.Edifier;
 
+/// <summary>The feature groups a model lists, confirms or offers.</summary>
+[Flags]
+public enum EdifierFeatures
+{
+    None = 0,
+    Noise = 1,
+    AmbientLevel = 2,
+    GameMode = 4,
+    PowerOffTimer = 8,
+    KeyControl = 16,
+    SoundEffect = 32,
+    InEarSwitch = 64,
+    SceneMode = 128,
+}
+
+/// <summary>
+/// The noise-control scheme: none, the v1 selector (0x01 off, 0x02 noise cancelling, 0x03
+/// ambient), Probe for the same selector offered only after a read-back, or one of the
+/// [slot][value] schemes.
+/// </summary>
+public enum EdifierAnc
+{
+    None,
+    V1,
+    Probe,
+    SlotW860,
+    SlotEvo,
+    SlotW830,
+    SlotX5,
+}
+
+/// <summary>
+/// The frame dialect: v1, BES v2 with plain or XOR-ed payloads, or v2 with the XOR decided by the
+/// first reply (and v1 when v2 stays silent).
+/// </summary>
+public enum EdifierFraming
+{
+    V1,
+    V2,
+    V2Xor,
+    Negotiate,
+}
+
 /// <summary>
 /// Features lists what the model can offer, while Experimental marks the subset that the profile
 /// only offers after an opt-in. Evidence becomes the reason text on supported capabilities. Aliases
@@ -22,7 +65,8 @@ internal sealed record EdifierSpec(
     EdifierFeatures Experimental = EdifierFeatures.None,
     string Evidence = "EDIFIER v1 protocol (mEDIFIER via OppoPodsManager). No local hardware verification.",
     IReadOnlyList<string>? Aliases = null,
-    bool RequireBrand = false)
+    bool RequireBrand = false,
+    bool Community = false)
 {
     /// <summary>The spec assumed for a headphone model with no catalogue entry.</summary>
     public static EdifierSpec LegacyHeadphones { get; } = new(
@@ -37,8 +81,8 @@ internal sealed record EdifierSpec(
     /// <summary>A headphone spec using the v1 framing. Aliases are further normalized names that
     /// match the model.</summary>
     public static EdifierSpec Headphones(EdifierFeatures features, string evidence,
-        IReadOnlyList<string>? aliases = null, EdifierAnc noise = EdifierAnc.V1) =>
-        new(EdifierFraming.V1, StateBattery: false, noise, features, Evidence: evidence, Aliases: aliases);
+        IReadOnlyList<string>? aliases = null, EdifierAnc anc = EdifierAnc.V1) =>
+        new(EdifierFraming.V1, StateBattery: false, anc, features, Evidence: evidence, Aliases: aliases);
 
     /// <summary>A listed product whose battery answered over the BES v2 framing. Battery only:
     /// no other command family on the variant is documented, so nothing else is claimed.</summary>
