@@ -31,7 +31,7 @@ public sealed record BrandGestureSlot(
         function.Side == Side && function.Button == Button && function.Action == Action;
 }
 
-/// <summary>A profile that offers gesture-assignment menus, one slot per assignable control.</summary>
+/// <summary>A profile that offers gesture-assignment menus.</summary>
 public interface IBrandGestureProfile
 {
     IReadOnlyList<BrandGestureSlot> GestureSlots { get; }
