@@ -84,7 +84,7 @@ internal static class LogitechCenturionBattery
                 ct,
                 known.Bridge,
                 known.BatteryIndex,
-                LogitechCenturionProtocol.Function.Zero).ConfigureAwait(false);
+                LogitechCenturionProtocol.Function.BatteryState).ConfigureAwait(false);
             if (raw != null && LogitechCenturionProtocol.ReadBattery(raw) is { } reading)
                 return reading;
 
@@ -113,7 +113,7 @@ internal static class LogitechCenturionBattery
     {
         // The parameters [0x00, 0x01] are feature id 0x0001 as two bytes, high byte first. The
         // first reply byte is that feature's index.
-        var rootReply = await ask(0, LogitechCenturionProtocol.Function.Zero,
+        var rootReply = await ask(0, LogitechCenturionProtocol.Function.GetFeature,
             [0x00, 0x01]).ConfigureAwait(false);
         if (rootReply is not { Length: >= 1 } rootInfo)
             return null;
@@ -123,7 +123,7 @@ internal static class LogitechCenturionBattery
 
         // With function Zero and no parameters, the feature set reports its entry count in the
         // first reply byte.
-        var countReply = await ask(rootIndex, LogitechCenturionProtocol.Function.Zero, []).ConfigureAwait(false);
+        var countReply = await ask(rootIndex, LogitechCenturionProtocol.Function.Count, []).ConfigureAwait(false);
         if (countReply is not { Length: >= 1 } countInfo)
             return null;
         var count = countInfo[0];
@@ -133,7 +133,7 @@ internal static class LogitechCenturionBattery
         // entry with no reply costs up to one full window.
         for (byte n = 0; n < count; n++)
         {
-            var entryReply = await ask(rootIndex, LogitechCenturionProtocol.Function.One, [n])
+            var entryReply = await ask(rootIndex, LogitechCenturionProtocol.Function.FeatureId, [n])
                 .ConfigureAwait(false);
             if (entryReply != null && LogitechCenturionProtocol.FeatureId(entryReply) is { } entryFeature
                 && entryFeature == feature)
@@ -163,7 +163,7 @@ internal static class LogitechCenturionBattery
         }).ConfigureAwait(false);
         // Any ending kind other than Value also yields null, so callers can't tell a refused
         // command from a timeout.
-        return reply is { Kind: LogitechCenturionProtocol.ReplyKind.Value } v ? v.Payload : null;
+        return reply is { Kind: LogitechCenturionProtocol.ReplyKind.Data } v ? v.Payload : null;
     }
 
     private static async Task<byte[]?> SendBridgedAsync(
@@ -200,7 +200,7 @@ internal static class LogitechCenturionBattery
         if (reply == null && accepted)
             throw new HeadsetOffline();
 
-        return reply is { Kind: LogitechCenturionProtocol.ReplyKind.Value } v ? v.Payload : null;
+        return reply is { Kind: LogitechCenturionProtocol.ReplyKind.Data } v ? v.Payload : null;
     }
 
     /// <returns>The match, or null when the window elapses without one.</returns>

@@ -113,7 +113,7 @@ public static class UsbHeadsetSettings
             // On 0x0555 the preset slot is not set with a plain set request. It is applied through
             // the longer preset sequence and confirmed by read-back, with four tries and a 100 ms
             // settle time before each read.
-            if (product == 0x0555 && setting == RazerPaSetting.EqPresetSlot)
+            if (product == 0x0555 && setting == RazerPaSetting.Equalizer)
             {
                 for (int attempt = 0; attempt < 4; attempt++)
                 {
@@ -228,7 +228,7 @@ public static class UsbHeadsetSettings
             await RemoteAsync(true, ct).ConfigureAwait(false);
             await send(RazerPaSettings.PrepareEq(0), ct).ConfigureAwait(false);
             await RemoteAsync(true, ct).ConfigureAwait(false);
-            await send(RazerPaSettings.Set(product, 0, RazerPaSetting.EqPresetSlot, new[] { preset }), ct).ConfigureAwait(false);
+            await send(RazerPaSettings.Set(product, 0, RazerPaSetting.Equalizer, new[] { preset }), ct).ConfigureAwait(false);
             await RemoteAsync(true, ct).ConfigureAwait(false);
             await send(RazerPaSettings.EqFamily(0, preset), ct).ConfigureAwait(false);
             await RemoteAsync(true, ct).ConfigureAwait(false);

@@ -178,7 +178,7 @@ internal sealed class UsbHeadsetSettingsController
                 s.Equalizer is null &&
                 s.CustomEqualizers is null &&
                 !s.Options.ContainsKey(AutoOffOption) &&
-                !s.Toggles.ContainsKey(DeviceToggle.VirtualSurround))
+                !s.Toggles.ContainsKey(DeviceToggle.DoNotDisturb))
             {
                 return s;
             }
@@ -193,7 +193,7 @@ internal sealed class UsbHeadsetSettingsController
                 Equalizer = null,
                 CustomEqualizers = null,
                 Options = s.Options.Remove(AutoOffOption),
-                Toggles = s.Toggles.Remove(DeviceToggle.VirtualSurround),
+                Toggles = s.Toggles.Remove(DeviceToggle.DoNotDisturb),
             };
         });
     }
@@ -239,13 +239,13 @@ internal sealed class UsbHeadsetSettingsController
 
     public Task<CommandResult> SetToggleAsync(DeviceToggle toggle, bool enabled, CancellationToken ct)
     {
-        if (toggle != DeviceToggle.VirtualSurround)
+        if (toggle != DeviceToggle.DoNotDisturb)
         {
             return Task.FromResult(CommandResult.Unsupported($"{toggle} is not a Barracuda X setting."));
         }
 
         // One byte, 1 for on and 0 for off, matching Apply, which counts only 1 as on.
-        return WriteAsync(RazerPaSetting.VirtualSurround, [enabled ? (byte)1 : (byte)0], $"toggle:{toggle}", ct);
+        return WriteAsync(RazerPaSetting.DoNotDisturb, [enabled ? (byte)1 : (byte)0], $"toggle:{toggle}", ct);
     }
 
     public const string AutoOffOption = "usb-auto-power-off";
@@ -338,7 +338,7 @@ internal sealed class UsbHeadsetSettingsController
                     // would only be written and then overwritten.
                     if (_latest[setting] != ticket)
                     {
-                        return new CommandResult(CommandStatus.Canceled, "Superseded by a newer value.");
+                        return new CommandResult(CommandStatus.Cancelled, "Superseded by a newer value.");
                     }
                 }
 
@@ -391,19 +391,19 @@ internal sealed class UsbHeadsetSettingsController
             // Whether the write reached the device is unknown at this point, so the next sync must
             // re-read.
             _stale = true;
-            return new CommandResult(CommandStatus.Canceled);
+            return new CommandResult(CommandStatus.Cancelled);
         }
         catch (OperationCanceledException)
         {
             _stale = true;
-            return new CommandResult(CommandStatus.Failed, "The headset did not answer in time.");
+            return new CommandResult(CommandStatus.Timeout, "The headset did not answer in time.");
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
             _stale = true;
             _logger?.LogWarning(
                 "Barracuda X setting write failed: 0x{HResult:X8}", ex.HResult);
-            return new CommandResult(CommandStatus.Unavailable, "USB headset access is unavailable.");
+            return new CommandResult(CommandStatus.TransportError, "USB headset access is unavailable.");
         }
         finally
         {
@@ -458,7 +458,7 @@ internal sealed class UsbHeadsetSettingsController
                             Equalizer = Observed.From(
                                 new EqualizerState(BarracudaXSettingValues.PresetId(raw[0]),
                                     raw[0], null),
-                                now, StateSource.Device),
+                                now, StateSource.Read),
                         };
                         break;
                     case RazerPaSetting.CustomEqualizer:
@@ -476,16 +476,16 @@ internal sealed class UsbHeadsetSettingsController
                                             BarracudaXSettingValues.BandFrequencies[i],
                                             BarracudaXSettingValues.Gain(b))).ToArray()),
                                 ],
-                                now, StateSource.Device),
+                                now, StateSource.Read),
                         };
                         break;
                     // Any byte other than 1 is read as off.
-                    case RazerPaSetting.VirtualSurround:
+                    case RazerPaSetting.DoNotDisturb:
                         s = s with
                         {
                             Toggles = s.Toggles.SetItem(
-                                DeviceToggle.VirtualSurround,
-                                Observed.From(raw[0] == 1, now, StateSource.Device)),
+                                DeviceToggle.DoNotDisturb,
+                                Observed.From(raw[0] == 1, now, StateSource.Read)),
                         };
                         break;
                     // The byte is taken as minutes; a value outside the standard list appears as
@@ -494,7 +494,7 @@ internal sealed class UsbHeadsetSettingsController
                         s = s with
                         {
                             Options = s.Options.SetItem(AutoOffOption,
-                                Observed.From<DeviceOption>(AutoOffOptionFor(raw[0]), now, StateSource.Device)),
+                                Observed.From<DeviceOption>(AutoOffOptionFor(raw[0]), now, StateSource.Read)),
                         };
                         break;
                 }

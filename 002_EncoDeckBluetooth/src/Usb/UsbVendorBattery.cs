@@ -11,7 +11,6 @@ using System.Buffers.Binary;
 using System.IO;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Threading.Channels;
-using EncoDeck.Protocol.Brands.Logitech;
 using EncoDeck.Protocol.Brands.Usb;
 using Windows.Devices.HumanInterfaceDevice;
 using Windows.Foundation;
@@ -61,7 +60,7 @@ internal static class UsbVendorBattery
         int? exact =
             UsbVendorBatteryProtocol.ReportLength(vendor, product);
         // Listen devices only push reports, so no output report is probed for them.
-        if (queryKind != UsbQueryKind.Listen)
+        if (queryKind != UsbQueryKind.Passive)
         {
             try
             {
@@ -166,7 +165,7 @@ internal static class UsbVendorBattery
                             .AsTask(),
                     ct
                 ).ConfigureAwait(false),
-                UsbQueryKind.Listen => await ListenAsync(
+                UsbQueryKind.Passive => await ListenAsync(
                     bytes => UsbVendorBatteryProtocol.ReadPushed(
                         vendor, product, bytes),
                     async token =>
