@@ -521,9 +521,9 @@ public static class LeAudioPairing
 
     /// <summary>
     /// Maps link and endpoint results to an outcome, checking in this order: links, missing
-    /// inspection, missing LE render, a missing or timed-out render outcome, residual Classic
+    /// inspection, missing LE render, a missing render outcome, residual Classic
     /// audio, then the suppression outcome. Links up, LE render present, no residual Classic audio
-    /// and outcome AlreadySuppressed give Paired; the same inputs with outcome Failed give
+    /// and outcome AlreadyLeAudioOnly give Paired; the same inputs with outcome Failed give
     /// PairedWithClassicAudio.
     /// </summary>
     public static LeAudioPairingOutcome ClassifyOutcome(bool bothConnected, LeAudioEndpointResult? endpoint)
@@ -545,7 +545,7 @@ public static class LeAudioPairing
             return LeAudioPairingOutcome.PairedButLeAudioEndpointMissing;
         }
 
-        if (endpoint.Outcome is LeAudioEndpointOutcome.LeAudioRenderMissing or LeAudioEndpointOutcome.LeAudioRenderTimedOut)
+        if (endpoint.Outcome is LeAudioEndpointOutcome.BlockedLeAudioEndpointMissing)
         {
             return LeAudioPairingOutcome.PairedButLeAudioEndpointMissing;
         }
@@ -556,7 +556,7 @@ public static class LeAudioPairing
             return LeAudioPairingOutcome.PairedWithClassicAudio;
         }
 
-        return endpoint.Outcome is LeAudioEndpointOutcome.Suppressed or LeAudioEndpointOutcome.AlreadySuppressed or LeAudioEndpointOutcome.NoClassicEndpoint
+        return endpoint.Outcome is LeAudioEndpointOutcome.Disabled or LeAudioEndpointOutcome.AlreadyLeAudioOnly
             ? LeAudioPairingOutcome.Paired
             : LeAudioPairingOutcome.PairedWithClassicAudio;
     }
