@@ -45,7 +45,7 @@ namespace EncoDeck.Bluetooth;
 /// One device at a time: the device the user connected most recently wins, then the chosen one,
 /// then a connected one, then the active one, and finally the best profile match.
 /// </remarks>
-public sealed class DeviceManager : IDeviceManager, IDeviceCommandService, IAdvancedDeviceCommands, IAsyncDisposable
+public sealed class DeviceManager : IDeviceCommandService, IAdvancedDeviceCommands, IAsyncDisposable
 {
     // The USB product whose settings interface is driven here.
     private const ushort SettingsProductId = 0x0550;
@@ -504,7 +504,7 @@ public sealed class DeviceManager : IDeviceManager, IDeviceCommandService, IAdva
                 {
                     Device = choice.Identity,
                     Profile = usbProfile,
-                    Connection = DeviceConnectionState.ReceiverOnly
+                    Connection = DeviceConnectionState.UsbReceiverConnected
                 });
                 // Battery stays Unknown until the first read below fills it in.
                 _store.TryUpdate(choice.Identity.DeviceId, s => s with { Battery = BatteryStatus.Unknown });
@@ -525,7 +525,7 @@ public sealed class DeviceManager : IDeviceManager, IDeviceCommandService, IAdva
             {
                 Device = choice.Identity,
                 Profile = choice.Profile,
-                Connection = choice.IsConnected ? DeviceConnectionState.Connected : DeviceConnectionState.Paired
+                Connection = choice.IsConnected ? DeviceConnectionState.AudioConnected : DeviceConnectionState.PairedNotConnected
             });
 
             // The profile may carry remembered settings from the current state.
@@ -566,8 +566,8 @@ public sealed class DeviceManager : IDeviceManager, IDeviceCommandService, IAdva
             try
             {
                 link = bridgeOnly ? null : await BluetoothLinkMonitor.CreateAsync(choice.Identity.DeviceId,
-                    isHeadphone: profile.Form == DeviceForm.HeadphoneTips,
-                    leAudioLink: profile.ManagesLeAudioLink,
+                    singleUnit: profile.Form == DeviceForm.Headphones,
+                    managesLe: profile.ManagesLeAudioLink,
                     cancellationToken: cancellationToken).ConfigureAwait(false);
             }
             catch (COMException ex) when (bridgeable)
@@ -593,7 +593,7 @@ public sealed class DeviceManager : IDeviceManager, IDeviceCommandService, IAdva
                 _logger.LogWarning("Could not open {Device} for link monitoring", choice.Identity);
                 _store.TryUpdate(choice.Identity.DeviceId, s => s with
                 {
-                    Connection = DeviceConnectionState.Error,
+                    Connection = DeviceConnectionState.ControlUnavailable,
                     LastError = new DeviceError("Windows could not open the Bluetooth device.", CommandStatus.Failed, DateTimeOffset.UtcNow)
                 });
                 return;
@@ -1135,11 +1135,11 @@ public sealed class DeviceManager : IDeviceManager, IDeviceCommandService, IAdva
             // response time.
             _store.TryUpdate(identity.DeviceId, s => s with
             {
-                Connection = status.IsConnected == true ? DeviceConnectionState.Usb : DeviceConnectionState.ReceiverOnly,
+                Connection = status.IsConnected == true ? DeviceConnectionState.UsbHeadsetConnected : DeviceConnectionState.UsbReceiverConnected,
                 Profile = s.Profile is UsbHeadsetProfile profile ? profile.WithBattery(level is not null) : s.Profile,
                 Battery = level is null && status.IsCharging is null
                     ? BatteryStatus.Unknown
-                    : new BatteryStatus(Observed.From(new BatteryReading(level, status.IsCharging), DateTimeOffset.UtcNow, StateSource.Observed), null, null),
+                    : new BatteryStatus(Observed.From(new BatteryReading(level, status.IsCharging), DateTimeOffset.UtcNow, StateSource.Read), null, null),
                 LastResponseAt = level is null && status.IsConnected is null ? null : DateTimeOffset.UtcNow
             });
             // Created once, and only while _usbStop exists, so a read finishing after StopUsbAsync
@@ -1168,7 +1168,7 @@ public sealed class DeviceManager : IDeviceManager, IDeviceCommandService, IAdva
             // Reached only when the 8-second bound fired, not when the caller or the manager
             // cancelled. The stale reading is then cleared.
             ClearUsbReading(identity);
-            return new CommandResult(CommandStatus.TimedOut, "USB battery read timed out.");
+            return new CommandResult(CommandStatus.Timeout, "USB battery read timed out.");
         }
         catch (Exception ex) when (ex is not OperationCanceledException and not OutOfMemoryException)
         {
@@ -1241,7 +1241,7 @@ public sealed class DeviceManager : IDeviceManager, IDeviceCommandService, IAdva
         _usbSettings?.Clear();
         _store.TryUpdate(identity.DeviceId, s => s with
         {
-            Connection = DeviceConnectionState.ReceiverOnly,
+            Connection = DeviceConnectionState.UsbReceiverConnected,
             Profile = s.Profile is UsbHeadsetProfile profile ? profile.WithBattery(false) : s.Profile,
             Battery = BatteryStatus.Unknown,
             LastResponseAt = null

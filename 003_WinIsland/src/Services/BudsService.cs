@@ -169,7 +169,7 @@ public sealed class BudsService : INotifyPropertyChanged, IDisposable
             () => _settings.Current.PreferredBudsDeviceId,
             () => false,
             NullLoggerFactory.Instance,
-            persistedDisconnectedDevices: new PersistedDisconnectedDevices(settings));
+            disconnected: new PersistedDisconnectedDevices(settings));
         // All three sources just schedule a refresh; RefreshCore re-reads the whole state, so the
         // event arguments are not needed.
         _stateChangedHandler = (_, _) => QueueRefresh();
