@@ -9,6 +9,7 @@
  * shared settings and saved on every change.
  */
 using System.Collections.ObjectModel;
+using System.IO;
 using System.ComponentModel;
 using EncoDeck.Core.Capabilities;
 using EncoDeck.Core.Commands;
@@ -202,17 +203,17 @@ public sealed class BudsService : INotifyPropertyChanged, IDisposable
     /// True when there is an active device or any known paired device, even if none is connected.
     /// </summary>
     public bool HasDevice => State.Device != null || _manager.KnownDevices.Count > 0;
-    public bool IsConnected => State.Connection == DeviceConnectionState.Connected;
+    public bool IsConnected => State.Connection == DeviceConnectionState.ControlReady;
     public bool IsLinkUp => State.Connection.IsLinkUp();
-    public bool SupportsConnectionActions => State.Device is { Transport: DeviceTransport.BluetoothClassic };
+    public bool SupportsConnectionActions => State.Device is { Transport: DeviceTransport.Bluetooth };
     /// <summary>
     /// The button is disabled while this service is busy or while the manager is already moving
     /// through a connecting state, so a second request cannot race the first.
     /// </summary>
     public bool CanUseConnectionActions => SupportsConnectionActions
                                            && !_connectionBusy
-                                           && State.Connection is not (DeviceConnectionState.Connecting
-                                               or DeviceConnectionState.ControlChannelConnecting
+                                           && State.Connection is not (DeviceConnectionState.AudioConnected
+                                               or DeviceConnectionState.ControlConnecting
                                                or DeviceConnectionState.Reconnecting);
     public bool IsConnectionBusy => _connectionBusy;
     /// <summary>
@@ -227,11 +228,11 @@ public sealed class BudsService : INotifyPropertyChanged, IDisposable
                 return "处理中…";
             return State.Connection switch
             {
-                DeviceConnectionState.Connected => "断开连接",
-                DeviceConnectionState.ControlChannelUnavailable => "重新连接",
-                DeviceConnectionState.Connecting or DeviceConnectionState.ControlChannelConnecting
+                DeviceConnectionState.ControlReady => "断开连接",
+                DeviceConnectionState.ControlUnavailable => "重新连接",
+                DeviceConnectionState.AudioConnected or DeviceConnectionState.ControlConnecting
                     or DeviceConnectionState.Reconnecting => "连接中…",
-                DeviceConnectionState.BluetoothOnly or DeviceConnectionState.Disconnected or DeviceConnectionState.UserDisconnected
+                DeviceConnectionState.PairedNotConnected or DeviceConnectionState.Disconnected or DeviceConnectionState.DisconnectedByUser
                     => "连接耳机",
                 _ => IsLinkUp ? "断开连接" : "连接耳机",
             };
@@ -241,9 +242,9 @@ public sealed class BudsService : INotifyPropertyChanged, IDisposable
     /// Only classic Bluetooth devices can be preferred, because auto-connect and the connection
     /// actions handle only that transport.
     /// </summary>
-    public bool IsPreferredDevice => State.Device is { Transport: DeviceTransport.BluetoothClassic }
+    public bool IsPreferredDevice => State.Device is { Transport: DeviceTransport.Bluetooth }
         && string.Equals(_settings.Current.PreferredBudsDeviceId, State.Device.DeviceId, StringComparison.Ordinal);
-    public bool CanSetPreferredDevice => State.Device is { Transport: DeviceTransport.BluetoothClassic } && !IsPreferredDevice;
+    public bool CanSetPreferredDevice => State.Device is { Transport: DeviceTransport.Bluetooth } && !IsPreferredDevice;
     public string PreferredButtonText => IsPreferredDevice ? "已设为首选" : "设为首选";
     public string DeviceName
     {
@@ -270,16 +271,16 @@ public sealed class BudsService : INotifyPropertyChanged, IDisposable
             // also show the battery summary.
             string status = !HasDevice ? "未找到已配对的耳机" : State.Connection switch
             {
-                DeviceConnectionState.BluetoothOnly => "已配对，等待连接",
-                DeviceConnectionState.Connecting => "已连接，正在打开控制通道…",
-                DeviceConnectionState.ControlChannelConnecting => "正在连接控制通道…",
-                DeviceConnectionState.Connected => "已连接 · " + DetailText,
-                DeviceConnectionState.ControlChannelUnavailable => "控制通道不可用",
+                DeviceConnectionState.PairedNotConnected => "已配对，等待连接",
+                DeviceConnectionState.AudioConnected => "已连接，正在打开控制通道…",
+                DeviceConnectionState.ControlConnecting => "正在连接控制通道…",
+                DeviceConnectionState.ControlReady => "已连接 · " + DetailText,
+                DeviceConnectionState.ControlUnavailable => "控制通道不可用",
                 DeviceConnectionState.Reconnecting => "连接丢失，正在重连…",
                 DeviceConnectionState.Disconnected => "已断开",
-                DeviceConnectionState.UserDisconnected => "已在应用中断开",
-                DeviceConnectionState.UsbRfBaseOnline => "USB 接收器已连接",
-                DeviceConnectionState.UsbEarbudsConnected => "USB 耳机已连接 · " + DetailText,
+                DeviceConnectionState.DisconnectedByUser => "已在应用中断开",
+                DeviceConnectionState.UsbReceiverConnected => "USB 接收器已连接",
+                DeviceConnectionState.UsbHeadsetConnected => "USB 耳机已连接 · " + DetailText,
                 _ => "等待系统蓝牙连接",
             };
             // Any failure text from the last connection action is appended until the next action
@@ -300,6 +301,8 @@ public sealed class BudsService : INotifyPropertyChanged, IDisposable
     public bool LeftCharging => State.Battery.Left?.Value.IsCharging == true;
     public bool RightCharging => State.Battery.Right?.Value.IsCharging == true;
     public bool CaseCharging => State.Battery.Case?.Value.IsCharging == true;
+    /// <summary>Whether a connected headset reports an earbud battery level.</summary>
+    public bool HasBattery => IsConnected && (LeftBattery.HasValue || RightBattery.HasValue);
     public string LeftBatteryText => FormatBattery(LeftBattery);
     public string RightBatteryText => FormatBattery(RightBattery);
     public string CaseBatteryText => FormatBattery(CaseBattery);
@@ -321,14 +324,14 @@ public sealed class BudsService : INotifyPropertyChanged, IDisposable
     public bool IsNoiseCancellation => NoiseMode == NoiseControlMode.NoiseCancellation;
     public bool IsNoiseTransparency => NoiseMode == NoiseControlMode.Transparency;
     public bool IsNoiseAdaptive => NoiseMode == NoiseControlMode.Adaptive;
-    public bool CanNoiseControl => HasCapability(DeviceCapability.NoiseControl);
+    public bool CanNoiseControl => HasCapability(DeviceCapability.NoiseCancellation);
     /// <summary>
     /// A mode is offered when the profile lists it with any support other than Unavailable; this
     /// checks the profile only, not whether the device is connected.
     /// </summary>
-    public bool CanNoiseCancellation => Profile?.NoiseControlOptions.Any(o => o.Mode == NoiseControlMode.NoiseCancellation && o.Support != CapabilitySupport.Unavailable) == true;
-    public bool CanNoiseTransparency => Profile?.NoiseControlOptions.Any(o => o.Mode == NoiseControlMode.Transparency && o.Support != CapabilitySupport.Unavailable) == true;
-    public bool CanNoiseAdaptive => Profile?.NoiseControlOptions.Any(o => o.Mode == NoiseControlMode.Adaptive && o.Support != CapabilitySupport.Unavailable) == true;
+    public bool CanNoiseCancellation => Profile?.NoiseControlOptions.Any(o => o.Mode == NoiseControlMode.NoiseCancellation && o.Support != CapabilitySupport.Unsupported) == true;
+    public bool CanNoiseTransparency => Profile?.NoiseControlOptions.Any(o => o.Mode == NoiseControlMode.Transparency && o.Support != CapabilitySupport.Unsupported) == true;
+    public bool CanNoiseAdaptive => Profile?.NoiseControlOptions.Any(o => o.Mode == NoiseControlMode.Adaptive && o.Support != CapabilitySupport.Unsupported) == true;
     public bool HasMultipleDevices => Devices.Count > 1;
     /// <summary>
     /// Both counts are also cleared by their refresh methods when disconnected; the IsConnected
@@ -336,27 +339,27 @@ public sealed class BudsService : INotifyPropertyChanged, IDisposable
     /// </summary>
     public bool HasOptions => IsConnected && Options.Count > 0;
     public bool HasEqualizer => IsConnected && EqualizerOptions.Count > 0;
-    public bool CanGameMode => HasCapability(DeviceCapability.GameMode);
-    public bool CanWearDetection => HasCapability(DeviceCapability.WearDetection);
+    public bool CanGameMode => HasCapability(DeviceCapability.GamingMode);
+    public bool CanWearDetection => HasCapability(DeviceCapability.InEarDetection);
     public bool CanDualDevice => HasCapability(DeviceCapability.DualDeviceConnection);
-    public bool CanFindEarbuds => HasCapability(DeviceCapability.FindEarbuds);
+    public bool CanFindEarbuds => HasCapability(DeviceCapability.FindMyEarbuds);
     public bool CanFitTest => HasCapability(DeviceCapability.FitTest);
-    public bool CanSpatialAudioModes => HasCapability(DeviceCapability.SpatialAudioMode);
+    public bool CanSpatialAudioModes => HasCapability(DeviceCapability.SpatialAudio);
     /// <summary>
     /// Hidden when the device has full spatial audio modes, so only one spatial control is shown.
     /// </summary>
-    public bool CanSpatialSound => HasCapability(DeviceCapability.SpatialSound) && !CanSpatialAudioModes;
+    public bool CanSpatialSound => HasCapability(DeviceCapability.SpatialAudio) && !CanSpatialAudioModes;
     /// <summary>
     /// Toggle-backed properties read false when the device has not reported the toggle, because the
     /// lookup then returns null.
     /// </summary>
-    public bool SpatialSound { get => Toggle(DeviceToggle.SonySpatialSound) == true; set => SetToggle(DeviceToggle.SonySpatialSound, value); }
+    public bool SpatialSound { get => Toggle(DeviceToggle.SpatialAudio) == true; set => SetToggle(DeviceToggle.SpatialAudio, value); }
     public SpatialAudioMode SpatialAudioMode => State.Spatial?.Value ?? SpatialAudioMode.Off;
     public bool IsSpatialAudioOff => SpatialAudioMode == SpatialAudioMode.Off;
-    public bool IsSpatialAudioFixed => SpatialAudioMode == SpatialAudioMode.FixedVirtualSurround;
+    public bool IsSpatialAudioFixed => SpatialAudioMode == SpatialAudioMode.Fixed;
     public bool IsSpatialAudioHeadTracking => SpatialAudioMode == SpatialAudioMode.HeadTracking;
-    public bool GameMode { get => Toggle(DeviceToggle.GameMode) == true; set => SetToggle(DeviceToggle.GameMode, value); }
-    public bool WearDetection { get => Toggle(DeviceToggle.WearDetection) == true; set => SetToggle(DeviceToggle.WearDetection, value); }
+    public bool GameMode { get => Toggle(DeviceToggle.GamingMode) == true; set => SetToggle(DeviceToggle.GamingMode, value); }
+    public bool WearDetection { get => Toggle(DeviceToggle.InEarDetection) == true; set => SetToggle(DeviceToggle.InEarDetection, value); }
     public bool DualDevice { get => Toggle(DeviceToggle.DualDeviceConnection) == true; set => SetToggle(DeviceToggle.DualDeviceConnection, value); }
     public bool IsFindingEarbuds => State.IsFindingEarbuds;
     public string FindEarbudsText => IsFindingEarbuds ? "停止响铃" : "查找耳机";
@@ -445,22 +448,22 @@ public sealed class BudsService : INotifyPropertyChanged, IDisposable
     /// </summary>
     public async Task ToggleConnectionAsync()
     {
-        if (_connectionBusy || State.Device is not { Transport: DeviceTransport.BluetoothClassic } device)
+        if (_connectionBusy || State.Device is not { Transport: DeviceTransport.Bluetooth } device)
             return;
         RememberPreferredDevice(device.DeviceId);
         // ConfigureAwait(true) resumes on the captured context, so later state changes stay on the
         // UI thread.
         await RunConnectionActionAsync(async () => State.Connection switch
         {
-            DeviceConnectionState.Connected => await _manager.DisconnectDeviceAsync(device.DeviceId),
-            DeviceConnectionState.ControlChannelUnavailable => await RetryOrConnectAsync(device.DeviceId),
+            DeviceConnectionState.ControlReady => await _manager.DisconnectDeviceAsync(device.DeviceId),
+            DeviceConnectionState.ControlUnavailable => await RetryOrConnectAsync(device.DeviceId),
             _ => await _manager.ConnectDeviceAsync(device.DeviceId),
         }).ConfigureAwait(true);
     }
 
     public void SetPreferredDevice()
     {
-        if (State.Device is not { Transport: DeviceTransport.BluetoothClassic } device)
+        if (State.Device is not { Transport: DeviceTransport.Bluetooth } device)
             return;
         RememberPreferredDevice(device.DeviceId);
         QueueRefresh();
@@ -518,7 +521,7 @@ public sealed class BudsService : INotifyPropertyChanged, IDisposable
         var known = _manager.KnownDevices.FirstOrDefault(d => string.Equals(d.Identity.DeviceId, deviceId, StringComparison.Ordinal));
         // Respects a disconnect the user asked for in the app and skips transports that the
         // connection actions do not handle.
-        if (known is null || known.IsDisconnectedByUser || known.Identity.Transport != DeviceTransport.BluetoothClassic)
+        if (known is null || known.IsDisconnectedByUser || known.Identity.Transport != DeviceTransport.Bluetooth)
             return;
 
         await RunConnectionActionAsync(async () =>
@@ -541,7 +544,7 @@ public sealed class BudsService : INotifyPropertyChanged, IDisposable
     private async Task<CommandResult> RetryOrConnectAsync(string deviceId)
     {
         var retry = await _manager.ReconnectAsync();
-        return retry.Status == CommandStatus.NotAvailable ? await _manager.ConnectDeviceAsync(deviceId) : retry;
+        return retry.Status == CommandStatus.NotConnected ? await _manager.ConnectDeviceAsync(deviceId) : retry;
     }
 
     /// <summary>
@@ -590,8 +593,8 @@ public sealed class BudsService : INotifyPropertyChanged, IDisposable
     private static string DescribeConnectionFailure(CommandResult result) => result.Status switch
     {
         CommandStatus.Timeout => "连接超时，请重试",
-        CommandStatus.TransportFailure => "蓝牙连接失败，请重试",
-        CommandStatus.NotAvailable => "未找到可连接的耳机",
+        CommandStatus.TransportError => "蓝牙连接失败，请重试",
+        CommandStatus.NotConnected => "未找到可连接的耳机",
         CommandStatus.Unsupported => "当前耳机不支持此操作",
         _ => "操作失败，请重试",
     };
@@ -750,7 +753,7 @@ public sealed class BudsService : INotifyPropertyChanged, IDisposable
         // Presets marked Unavailable are left out, and the list is empty while disconnected.
         var profilePresets = profile is null
             ? Array.Empty<EncoDeck.Core.Profiles.EqualizerPreset>()
-            : profile.EqualizerPresets.Where(p => p.Support != CapabilitySupport.Unavailable).ToArray();
+            : profile.EqualizerPresets.Where(p => p.Support != CapabilitySupport.Unsupported).ToArray();
         bool same = EqualizerOptions.Count == profilePresets.Length;
         if (same)
         {
@@ -858,7 +861,7 @@ public sealed class BudsService : INotifyPropertyChanged, IDisposable
     private static string FitText(FitQuality quality) => quality switch
     {
         FitQuality.Good => "良好",
-        FitQuality.Fair => "一般",
+        FitQuality.Average => "一般",
         FitQuality.Poor => "较差",
         FitQuality.Failed => "失败",
         _ => "未知",
