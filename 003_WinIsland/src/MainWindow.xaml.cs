@@ -1361,7 +1361,7 @@ public partial class MainWindow : Window
     private static string PaneTitle(int index) => index switch
     {
         1 => "正在播放", 2 => "计时与提醒", 3 => "日历", 4 => "系统与耳机",
-        5 => "", 6 => "", 7 => "", 8 => "",
+        5 => "用量", 6 => "剪贴板", 7 => "文件架", 8 => "通知",
         9 => "设置", 10 => "更多控制", _ => "WinIsland"
     };
     /// <summary>
