@@ -4,9 +4,7 @@
  * to it. Windows reports the position only now and then, so Current extrapolates it from the last
  * report while playing. Updated fires on the thread the change arrived on.
  */
-using System.IO;
 using System.Windows.Media;
-using System.Windows.Media.Imaging;
 using Windows.Media.Control;
 using WinIsland.Models;
 
@@ -114,23 +112,7 @@ public sealed class MediaService : IDisposable
 
     private static async Task<ImageSource?> ReadArtAsync(Windows.Storage.Streams.IRandomAccessStreamReference reference)
     {
-        try
-        {
-            using var stream = await reference.OpenReadAsync();
-            if (stream.Size == 0 || stream.Size > 8_388_608) return null;
-            var buffer = new byte[stream.Size];
-            using var reader = new Windows.Storage.Streams.DataReader(stream.GetInputStreamAt(0));
-            await reader.LoadAsync((uint)stream.Size);
-            reader.ReadBytes(buffer);
-            var bitmap = new BitmapImage();
-            bitmap.BeginInit();
-            bitmap.CacheOption = BitmapCacheOption.OnLoad;
-            bitmap.DecodePixelWidth = 256;
-            bitmap.StreamSource = new MemoryStream(buffer);
-            bitmap.EndInit();
-            bitmap.Freeze();
-            return bitmap;
-        }
+        try { return await SystemNotificationWatcher.ReadBitmapAsync(reference, 256); }
         catch (Exception) { return null; }
     }
 

@@ -226,30 +226,13 @@ public sealed class SystemNotificationWatcher : IDisposable
                 _iconCache[cacheKey] = null;
                 return null;
             }
-            using var stream = await logo.OpenReadAsync();
+            var bitmap = await ReadBitmapAsync(logo, 96);
             // Empty streams and those over the size cap are cached as null and never decoded.
-            if (stream.Size == 0 || stream.Size > 8_388_608)
+            if (bitmap == null)
             {
                 _iconCache[cacheKey] = null;
                 return null;
             }
-            var buffer = new byte[stream.Size];
-            // The whole logo is copied into a byte array so the bitmap decodes from memory,
-            // independent of the WinRT stream that is disposed on return.
-            using var reader = new Windows.Storage.Streams.DataReader(stream.GetInputStreamAt(0));
-            await reader.LoadAsync((uint)stream.Size);
-            reader.ReadBytes(buffer);
-
-            var bitmap = new BitmapImage();
-            bitmap.BeginInit();
-            // OnLoad decodes during EndInit, so the MemoryStream is not needed afterwards; Freeze
-            // makes the bitmap usable from any thread.
-            bitmap.CacheOption = BitmapCacheOption.OnLoad;
-            // Only the width is set, so the height scales to keep the logo's aspect ratio.
-            bitmap.DecodePixelWidth = 96;
-            bitmap.StreamSource = new MemoryStream(buffer);
-            bitmap.EndInit();
-            bitmap.Freeze();
             // 裁掉四周透明留白，避免「头像/徽标太小」（例如钉钉的透明画布 + 居中小图标）。
             var trimmed = TrimTransparent(bitmap);
             _iconCache[cacheKey] = trimmed;
@@ -261,6 +244,34 @@ public sealed class SystemNotificationWatcher : IDisposable
             _iconCache[cacheKey] = null;
             return null;
         }
+    }
+
+    /// <summary>
+    /// Decodes an image stream into a frozen bitmap of the given width; empty streams and those
+    /// over 8 MiB give null.
+    /// </summary>
+    internal static async Task<BitmapImage?> ReadBitmapAsync(Windows.Storage.Streams.IRandomAccessStreamReference reference, int decodeWidth)
+    {
+        using var stream = await reference.OpenReadAsync();
+        if (stream.Size == 0 || stream.Size > 8_388_608) return null;
+        var buffer = new byte[stream.Size];
+        // The whole image is copied into a byte array so the bitmap decodes from memory,
+        // independent of the WinRT stream that is disposed on return.
+        using var reader = new Windows.Storage.Streams.DataReader(stream.GetInputStreamAt(0));
+        await reader.LoadAsync((uint)stream.Size);
+        reader.ReadBytes(buffer);
+
+        var bitmap = new BitmapImage();
+        bitmap.BeginInit();
+        // OnLoad decodes during EndInit, so the MemoryStream is not needed afterwards; Freeze
+        // makes the bitmap usable from any thread.
+        bitmap.CacheOption = BitmapCacheOption.OnLoad;
+        // Only the width is set, so the height scales to keep the image's aspect ratio.
+        bitmap.DecodePixelWidth = decodeWidth;
+        bitmap.StreamSource = new MemoryStream(buffer);
+        bitmap.EndInit();
+        bitmap.Freeze();
+        return bitmap;
     }
 
     /// <summary>裁掉与通知无关的透明外框，让头像在小岛内看起来实际填充圆形槽位。</summary>

@@ -1,44 +1,27 @@
 /*
- * Fetches the plan quota of OpenDesign with the user's key (see UsageHttp.ParseQuota for the answer's
- * form). The address can be pointed elsewhere with the WINISLAND_OPENDESIGN_URL environment variable.
+ * The plan quota of OpenDesign, fetched with the user's key (QuotaUsageProvider). The address can be
+ * pointed elsewhere with the WINISLAND_OPENDESIGN_URL environment variable.
  */
-using System.Net;
-using System.Threading;
-using System.Threading.Tasks;
-
 namespace WinIsland.Services.Usage;
 
 /// <summary>
 /// 查询 OpenDesign 账户套餐的用量额度，凭据以 Bearer 方式发送。
 /// </summary>
-public sealed class OpenDesignUsageProvider : IUsageProvider
+public sealed class OpenDesignUsageProvider : QuotaUsageProvider
 {
-    private const string DefaultUsageUrl = "https://api.opendesign.ai/v1/usage";
+    protected override string DefaultUsageUrl => "https://api.opendesign.ai/v1/usage";
 
-    private static string UsageUrl => Environment.GetEnvironmentVariable("WINISLAND_OPENDESIGN_URL") is { Length: > 0 } url ? url : DefaultUsageUrl;
+    protected override string UsageUrlVariable => "WINISLAND_OPENDESIGN_URL";
 
-    public string Id => "opendesign";
+    public override string Id => "opendesign";
 
-    public string Name => "OpenDesign";
+    public override string Name => "OpenDesign";
 
-    public string ShortName => "OD";
+    public override string ShortName => "OD";
 
-    public string Glyph => "◇";
+    public override string Glyph => "◇";
 
-    public string EnvironmentKey => "OPENDESIGN_API_KEY";
+    public override string EnvironmentKey => "OPENDESIGN_API_KEY";
 
-    public string Description => "套餐用量";
-
-    public bool HasBalanceSettings => false;
-
-    public TimeSpan Interval => TimeSpan.FromMinutes(5);
-
-    public bool IsEnabled(AppSettings settings) =>
-        settings.UsageEnabled && UsageProviderSettings.IsEnabled(settings, Id);
-
-    public async Task<UsageFetchResult> FetchAsync(string apiKey, string? extra, AppSettings settings, CancellationToken cancellationToken)
-    {
-        var (statusCode, body) = await UsageHttp.GetAsync(UsageUrl, apiKey, cancellationToken).ConfigureAwait(false);
-        return statusCode == HttpStatusCode.OK ? UsageHttp.ParseQuota(body) : UsageHttp.FromHttpStatus(statusCode);
-    }
+    public override string Description => "套餐用量";
 }
