@@ -6,6 +6,7 @@
  * DisconnectLink sends the radio's disconnect request for the address.
  */
 using System.Runtime.InteropServices;
+using EncoDeck.Bluetooth.LeAudio;
 
 namespace EncoDeck.Bluetooth.Link;
 
@@ -166,25 +167,6 @@ public static class BluetoothAudioLink
         public Guid Set;
         public uint Id;
         public uint Flags;
-    }
-
-    [ComImport, Guid("BCDE0395-E52F-467C-8E3D-C4579291692E")]
-    private class MMDeviceEnumerator
-    {
-    }
-
-    [ComImport, Guid("A95664D2-9614-4F35-A746-DE8DB63617E6"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    private interface IMMDeviceEnumerator
-    {
-        [PreserveSig] int EnumAudioEndpoints(int dataFlow, int stateMask, out nint devices);
-        [PreserveSig] int GetDefaultAudioEndpoint(int dataFlow, int role, out nint endpoint);
-        [PreserveSig] int GetDevice([MarshalAs(UnmanagedType.LPWStr)] string id, out IMMDevice device);
-    }
-
-    [ComImport, Guid("D666063F-1587-4E43-81F1-B948E807363F"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    private interface IMMDevice
-    {
-        [PreserveSig] int Activate(ref Guid iid, int context, nint parameters, out nint instance);
     }
 
     [ComImport, Guid("2A07407E-6497-4A18-9787-32F79BD0D98F"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
