@@ -116,9 +116,10 @@ public static class BluetoothAudioLink
                     try
                     {
                         var controlIid = typeof(IKsControl).GUID;
-                        return filterDevice.Activate(ref controlIid, ClsctxAll, 0, out var control) < 0
-                            ? null
-                            : (IKsControl)Marshal.GetObjectForIUnknown(control);
+                        if (filterDevice.Activate(ref controlIid, ClsctxAll, 0, out var control) < 0) return null;
+                        // The wrapper holds its own reference, so the one Activate returned is released.
+                        try { return (IKsControl)Marshal.GetObjectForIUnknown(control); }
+                        finally { Marshal.Release(control); }
                     }
                     finally
                     {
