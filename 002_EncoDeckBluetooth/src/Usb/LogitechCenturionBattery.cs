@@ -161,7 +161,7 @@ internal static class LogitechCenturionBattery
             var (kind, payload) = LogitechCenturionProtocol.DirectReply(r, index, function);
             return kind != LogitechCenturionProtocol.ReplyKind.None ? (kind, payload) : null;
         }).ConfigureAwait(false);
-        // Any ending kind other than Value also yields null, so callers can't tell a refused
+        // Any ending kind other than Data also yields null, so callers can't tell a refused
         // command from a timeout.
         return reply is { Kind: LogitechCenturionProtocol.ReplyKind.Data } v ? v.Payload : null;
     }

@@ -323,7 +323,7 @@ internal static class UsbVendorBattery
                     await Task.Delay(35, ct).ConfigureAwait(false);
                     await send(
                         UsbVendorBatteryProtocol.Query(
-                            0x153A, product, command), ct
+                            0x1532, product, command), ct
                     ).ConfigureAwait(false);
                     value = await WaitAsync(
                         receive, bytes => UsbVendorBatteryProtocol.ReadPa(

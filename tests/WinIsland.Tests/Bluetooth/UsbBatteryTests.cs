@@ -74,7 +74,7 @@ public sealed class UsbBatteryTests
         : report.SequenceEqual(UsbVendorBatteryProtocol.Query(0x1532, product, 0x2A)) && cableHex != "" ? [Hex64(cableHex)]
         : []);
 
-    [Theory(Skip = "UsbVendorBattery.PaRemoteAsync queries vendor 0x153A, which UsbVendorBatteryProtocol rejects; passes once it is 0x1532")]
+    [Theory]
     [InlineData(0x053A, "0180085049000000000000000021010146", "018008504900000000000000002A010101", 70)] // Barracuda Pro
     [InlineData(0x0555, "02085049000000000000000021010132", "0208504900000000000000002A010101", 50)]     // BlackShark V2 Pro 2023
     public async Task Pa_remote_reads_battery_and_charging_inside_remote_mode(int product, string batteryHex, string cableHex, int level)
@@ -89,7 +89,7 @@ public sealed class UsbBatteryTests
         Assert.Equal([on, on, UsbVendorBatteryProtocol.Query(0x1532, id, 0x21), on, UsbVendorBatteryProtocol.Query(0x1532, id, 0x2A), off], io.Sent);
     }
 
-    [Theory(Skip = "UsbVendorBattery.PaRemoteAsync queries vendor 0x153A, which UsbVendorBatteryProtocol rejects; passes once it is 0x1532")]
+    [Theory]
     [InlineData("")]                                    // no answer
     [InlineData("018008504900000000000000002A010101")]  // reply to the charging command
     [InlineData("01800850490000000000000000210101FF")]  // level out of range
