@@ -104,7 +104,7 @@ public partial class NowPlayingView : UserControl
         // Clamped to the bar: width 200 and x 50 give 0.25, which with a 240-second duration sets
         // SeekBar to 60; pointer positions past either edge pin to 0 or the full duration.
         double fraction = Math.Clamp(x / width, 0d, 1d);
-        SeekBar.Value = fraction * ViewModel.MediaDuration;
+        SeekBar.SetCurrentValue(Slider.ValueProperty, fraction * ViewModel.MediaDuration);
     }
 
     private void ShowSeekHint()
