@@ -70,7 +70,7 @@ public sealed class TrayService : IDisposable
         AppendMenu(menu, MF_STRING, CmdTest, "测试通知");
         AppendMenu(menu, MF_SEPARATOR, 0, null);
         AppendMenu(menu, MF_STRING, CmdExit, "退出");
-        GetCursorPos(out var point);
+        WinIsland.Interop.Native.GetCursorPos(out var point);
         // The menu closes when the user clicks elsewhere only if the owner is foreground.
         SetForegroundWindow(_window.Handle);
         var command = TrackPopupMenu(menu, TPM_RETURNCMD | TPM_RIGHTBUTTON, point.X, point.Y, 0, _window.Handle, IntPtr.Zero);
@@ -131,7 +131,4 @@ public sealed class TrayService : IDisposable
 
     [DllImport("user32.dll")]
     private static extern bool SetForegroundWindow(IntPtr hwnd);
-
-    [DllImport("user32.dll")]
-    private static extern bool GetCursorPos(out WinIsland.Interop.Native.POINT point);
 }
