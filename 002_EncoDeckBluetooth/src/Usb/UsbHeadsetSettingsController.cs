@@ -396,7 +396,7 @@ internal sealed class UsbHeadsetSettingsController
         catch (OperationCanceledException)
         {
             _stale = true;
-            return new CommandResult(CommandStatus.Timeout, "The headset did not answer in time.");
+            return new CommandResult(CommandStatus.Failed, "The headset did not answer in time.");
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
