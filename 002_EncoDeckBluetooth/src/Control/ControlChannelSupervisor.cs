@@ -175,7 +175,7 @@ public sealed class ControlChannelSupervisor : IAsyncDisposable
                 }
 
                 failures = 0;
-                var closedByDevice = await WatchAsync(controller, ct).ConfigureAwait(false);
+                var closedByDevice = await WatchAsync(controller, page && !_link.IsConnected, ct).ConfigureAwait(false);
                 wake = WakeTask;
                 await TearDownAsync().ConfigureAwait(false);
                 if (closedByDevice && _link.IsConnected && !_held)
@@ -196,15 +196,17 @@ public sealed class ControlChannelSupervisor : IAsyncDisposable
 
     /// <summary>
     /// Waits while the session is open. True when the controller's session closed; false when the
-    /// link dropped or a reopen was asked for.
+    /// link dropped or a reopen was asked for. A session a page opened while the link was down
+    /// stays until the link has come up and dropped again.
     /// </summary>
-    private async Task<bool> WatchAsync(IDeviceController controller, CancellationToken ct)
+    private async Task<bool> WatchAsync(IDeviceController controller, bool paged, CancellationToken ct)
     {
         while (true)
         {
             var wake = WakeTask;
             if (controller.Closed.IsCompleted) return true;
-            if (!_link.IsConnected || Interlocked.Exchange(ref _reopen, 0) != 0) return false;
+            paged &= !_link.IsConnected;
+            if ((!_link.IsConnected && !paged) || Interlocked.Exchange(ref _reopen, 0) != 0) return false;
             // A page while a session is open has nothing to do.
             Interlocked.Exchange(ref _page, 0);
             await Task.WhenAny(controller.Closed, wake).WaitAsync(ct).ConfigureAwait(false);

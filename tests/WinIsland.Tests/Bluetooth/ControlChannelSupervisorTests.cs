@@ -119,4 +119,25 @@ public sealed class ControlChannelSupervisorTests
              DeviceConnectionState.ControlConnecting, DeviceConnectionState.ControlReady],
             Transitions(states));
     }
+
+    [Fact]
+    public async Task A_page_opens_once_while_the_link_is_down_and_keeps_that_session()
+    {
+        var link = new TestLink(false);
+        var connector = new TestConnector();
+        var (supervisor, store, _) = Create(link, connector);
+        await using var _ = supervisor;
+        supervisor.Start();
+
+        supervisor.RequestPage();
+        await InMemoryDuplexChannel.WaitUntilAsync(() => store.Current.Connection == DeviceConnectionState.ControlReady);
+        await Task.Delay(100);
+
+        Assert.NotNull(supervisor.Controller);
+        Assert.Equal(1, connector.Calls);
+        link.Set(true);
+        await Task.Delay(100);
+        link.Set(false);
+        await InMemoryDuplexChannel.WaitUntilAsync(() => supervisor.Controller is null);
+    }
 }
