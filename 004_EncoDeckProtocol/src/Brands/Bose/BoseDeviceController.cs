@@ -477,7 +477,7 @@ internal sealed class BoseDeviceController : RequestReplyController
         catch (OperationCanceledException)
         {
             // Cancellation also ends the session before rethrowing. Serialized then reports
-            // DeliveryUnknown, since the frame may already have been written.
+            // Cancelled, since the frame may already have been written.
             EndSession();
             throw;
         }

@@ -113,8 +113,8 @@ public static class BosePayload
         {
             return null;
         }
-        // Only a non-editable slot 0 with prompt 1 maps to Quiet, and only slot 1 with prompt 2
-        // maps to Aware.
+        // Only a non-editable slot 0 with prompt 1 maps to NoiseCancellation (Quiet), and only
+        // slot 1 with prompt 2 maps to Transparency (Aware).
         return value == 0 && mode.Prompt == 1
             ? NoiseControlMode.NoiseCancellation
             : value == 1 && mode.Prompt == 2

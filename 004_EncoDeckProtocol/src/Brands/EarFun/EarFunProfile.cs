@@ -70,7 +70,7 @@ public sealed class EarFunProfile(EarFunModel model, System.Collections.Generic.
                 .Set(DeviceCapability.FirmwareInformation, CapabilitySupport.Supported, Evidence);
             // Each pair maps a capability to the feature key checked by Has. Every listed
             // capability is set explicitly, so a missing key yields Unsupported instead of leaving
-            // the capability unset. For example, a model with no "noise" token gets NoiseControl
+            // the capability unset. For example, a model with no "noise" token gets NoiseCancellation
             // Unsupported, and "keys" is false only for HP1000.
             foreach (var (cap, feature) in new[]
             {

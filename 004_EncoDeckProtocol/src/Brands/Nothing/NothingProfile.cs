@@ -58,7 +58,7 @@ public sealed class NothingProfile : IControllableProfile
     internal NothingProfile WithConfirmed(bool noise, bool eq) => noise != NoiseConfirmed || eq != EqConfirmed ? new NothingProfile(Model, noise, eq) : this;
     public string Brand => "nothing"; public bool IsGeneric => false; public string ModelId => Model.ModelId; public string DisplayName => Model.DisplayName; public string ImageKey => ModelId;
     /// <summary>
-    /// A model reporting a single battery is presented as one earbud rather than a pair.
+    /// A model reporting a single battery is presented as headphones rather than a pair of earbuds.
     /// </summary>
     public DeviceForm Form => Model.SingleBattery ? DeviceForm.Headphones : DeviceForm.Earbuds;
     public IDeviceCapabilities Capabilities { get; }
