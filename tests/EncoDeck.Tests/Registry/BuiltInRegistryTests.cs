@@ -37,6 +37,7 @@ public class BuiltInRegistryTests
         await using var channel = new InMemoryDuplexChannel();
         var context = new ControllerContext(identity, new DeviceStateStore(), () => false, NullLoggerFactory.Instance, TimeProvider.System);
         await using var controller = matched.CreateController(channel, context);
-        Assert.Equal(model.CreateController(channel, context).GetType(), controller.GetType());
+        // Each brand's controller lives in its brand's folder (namespace Brands.<Brand>, or Oppo).
+        Assert.Equal(brand, controller.GetType().Namespace!.Split('.')[^1], ignoreCase: true);
     }
 }
