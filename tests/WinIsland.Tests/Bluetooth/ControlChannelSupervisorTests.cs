@@ -136,7 +136,7 @@ public sealed class ControlChannelSupervisorTests
         Assert.NotNull(supervisor.Controller);
         Assert.Equal(1, connector.Calls);
         link.Set(true);
-        await Task.Delay(100);
+        await InMemoryDuplexChannel.WaitUntilAsync(() => Volatile.Read(ref link.ReadsWhileConnected) > 0);
         link.Set(false);
         await InMemoryDuplexChannel.WaitUntilAsync(() => supervisor.Controller is null);
     }

@@ -17,7 +17,18 @@ internal sealed class TestLink : ILinkStateSource
 
     public TestLink(bool connected) => _connected = connected;
 
-    public bool IsConnected => _connected;
+    public bool IsConnected
+    {
+        get
+        {
+            var connected = _connected;
+            if (connected) Interlocked.Increment(ref ReadsWhileConnected);
+            return connected;
+        }
+    }
+
+    /// <summary>How often the supervisor saw the link up, so a test can wait until it has.</summary>
+    public int ReadsWhileConnected;
 
     public event EventHandler<bool>? ConnectionChanged;
 
