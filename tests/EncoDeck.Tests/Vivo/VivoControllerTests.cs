@@ -49,12 +49,13 @@ public sealed class VivoControllerTests
         var device = new FakeVivo();
         await using var h = await StartAsync(device);
 
+        var year = DateTime.Now.Year;
         device.Channel.Send(new VivoFrame(0x8509, []).Encode(4));
         await InMemoryDuplexChannel.WaitUntilAsync(() => device.Last(0x0509) is not null);
 
         var time = device.Last(0x0509)!.Payload;
         Assert.Equal(7, time.Length);
-        Assert.Equal(DateTime.Now.Year, time[0] * 100 + time[1]);
+        Assert.InRange(time[0] * 100 + time[1], year, DateTime.Now.Year);
     }
 
     [Fact]
