@@ -73,12 +73,12 @@ internal sealed class SamsungDeviceController : RequestReplyController
                 break;
             // Takes a one-byte mode, at most 3 on the model with four modes and at most 2
             // otherwise, and only once the profile has a confirmed status. Mode 3 maps to
-            // AdaptiveOrAdvanced.
+            // Adaptive.
             case NoiseChanged when packet.Payload is [var mode] && mode <= (Model == SamsungModel.Buds4Pro ? 3 : 2) && _profile.StatusConfirmed:
                 var noise = mode switch { 0 => NoiseControlMode.Off, 1 => NoiseControlMode.NoiseCancellation, 2 => NoiseControlMode.Transparency, _ => NoiseControlMode.Adaptive };
                 Store.TryUpdate(DeviceId, s =>
                 {
-                    // The stored level survives only when the mode was already On; switching to On
+                    // The stored level survives only when the mode was already NoiseCancellation; switching to it
                     // from another mode leaves the level unknown until a full status arrives.
                     var levelId = noise == NoiseControlMode.NoiseCancellation && s.NoiseControl?.Value.Mode == noise ? s.NoiseControl.Value.LevelId : null;
                     return s with { NoiseControl = Observed.From(new NoiseControlState(noise, levelId), Now, StateSource.Event), LastResponseAt = Now };
@@ -97,12 +97,12 @@ internal sealed class SamsungDeviceController : RequestReplyController
     {
         _profile = _profile.WithStatus(status);
         // Level ids are one-based strings built from the zero-based AncLevel, so level 2 becomes
-        // "level3". They are kept only in On mode.
+        // "level3". They are kept only in NoiseCancellation mode.
         var noise = new NoiseControlState(status.Noise, status.Noise == NoiseControlMode.NoiseCancellation && status.AncLevel is { } level ? $"level{level + 1}" : null);
         Store.TryUpdate(DeviceId, s =>
         {
             // Every setting is overwritten from the status, and a missing equalizer clears the
-            // stored one. Except on the four-mode model, the TouchControlLock toggle stores the
+            // stored one. Except on the four-mode model, the TouchControls toggle stores the
             // negation of TouchLocked.
             var updated = s with
             {
@@ -254,8 +254,8 @@ internal sealed class SamsungDeviceController : RequestReplyController
         {
             var current = Store.Current.NoiseControl?.Value;
             var writes = new List<byte[]>();
-            // The mode frame is skipped when only the level changes. For example, going from On
-            // level1 to On level3 sends only SetAncLevel with 2, while a target without a level
+            // The mode frame is skipped when only the level changes. For example, going from NoiseCancellation
+            // level1 to level3 sends only SetAncLevel with 2, while a target without a level
             // always resends the mode.
             if (level is null || current?.Mode != target.Mode)
                 writes.Add(SamsungFrameCodec.Encode(SetNoise, [mode], false));
