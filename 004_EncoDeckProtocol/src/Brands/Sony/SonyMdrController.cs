@@ -226,7 +226,7 @@ internal sealed class SonyMdrController : BrandControllerBase
         try
         {
             // Runs under the command semaphore directly rather than Exclusive, so cancellation
-            // surfaces as an exception instead of TimedOut.
+            // surfaces as an exception instead of Timeout.
             if (Closed.IsCompleted) return CommandResult.NotConnected;
             // Battery read is command 34 on v2 and 16 on v1, with the reply one higher, e.g. 34 →
             // 35.
@@ -268,7 +268,7 @@ internal sealed class SonyMdrController : BrandControllerBase
         // Only the two ambient level ids map to a voice flag; any other id leaves isVoice null.
         var isVoice = target.LevelId switch { standard => (bool?)false, voice => true, _ => null };
         // The uint cast also rejects negative enum values. A level id is accepted only with
-        // Ambient mode and a known id.
+        // Transparency mode and a known id.
         if ((uint)target.Mode > (uint)NoiseControlMode.Transparency || (target.LevelId is not null && (target.Mode != NoiseControlMode.Transparency || isVoice is null)))
             return CommandResult.Unsupported("This protocol exposes off, noise cancelling and ambient sound (standard or focus on voice) only.");
         return await Exclusive(async ct =>
@@ -289,13 +289,13 @@ internal sealed class SonyMdrController : BrandControllerBase
             if (await ReadNoise(ct).ConfigureAwait(false) is null) return new(CommandStatus.Failed, "Write was not confirmed by a fresh device readback.");
             var state = Store.Current.NoiseControl?.Value;
             // The mode must match; the level id is compared only when one was requested. Example:
-            // Ambient with "sony-voice" needs the readback to report voice focus on.
+            // Transparency with "sony-voice" needs the readback to report voice focus on.
             return state?.Mode == target.Mode && (target.LevelId is null || state.LevelId == target.LevelId) ? CommandResult.Ok : new(CommandStatus.Rejected, "Device readback differs from requested mode.");
         }, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
-    /// Serializes a body with the other operations and turns cancellation into TimedOut.
+    /// Serializes a body with the other operations and turns cancellation into Timeout.
     /// </summary>
     async Task<CommandResult> Exclusive(Func<CancellationToken, Task<CommandResult>> body, CancellationToken cancellationToken)
     {
@@ -434,7 +434,7 @@ internal sealed class SonyMdrController : BrandControllerBase
             int[]? bands = null;
             if (reply is not null && SonyEqualizer.TryParameter(reply, out selected, out bands, !_v2)) current = true;
             var result = reply is null ? new CommandResult(CommandStatus.Failed) : current && selected == id ? CommandResult.Ok : new(CommandStatus.Rejected, "The device kept a different EQ preset.");
-            // On success the readback is stored as Optimistic, replacing what Handle stored from
+            // On success the readback is stored as WriteConfirmed, replacing what Handle stored from
             // the same reply. On failure the equalizer stays as it was and the failure is recorded
             // in LastError.
             Store.TryUpdate(DeviceId, s => s with
@@ -615,7 +615,7 @@ internal sealed class SonyMdrController : BrandControllerBase
             }
             else return NotSupported(toggle.ToString());
             // A missing readback is reported as Failed; a readback that differs from the request
-            // is reported as ValidationFailed.
+            // is reported as Rejected.
             return readback is null ? new(CommandStatus.Failed, "The setting was not confirmed by a device readback.")
                 : readback == enabled ? CommandResult.Ok
                 : new(CommandStatus.Rejected, "The device kept its previous setting.");

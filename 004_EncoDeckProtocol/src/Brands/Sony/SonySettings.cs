@@ -217,7 +217,7 @@ public static class SonyV2Noise
     /// <summary>
     /// The length is fixed per type, and unknown types fail. When the on flag in byte 3 is 0, mode
     /// keeps its default while voice and level are still returned. For example, type 0x17 with
-    /// bytes 3 to 6 set to 01 00 01 0A reads as Anc, voice on, level 10.
+    /// bytes 3 to 6 set to 01 00 01 0A reads as NoiseCancellation, voice on, level 10.
     /// </summary>
     public static bool TryRead(ReadOnlySpan<byte> p, out NoiseControlMode mode, out bool voice, out int level)
     {

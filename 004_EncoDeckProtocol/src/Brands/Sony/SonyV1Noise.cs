@@ -51,7 +51,7 @@ public static class SonyV1Noise
         p[2] = 0x01;
         p[4] = 0x01;
         p[3] = target == NoiseControlMode.NoiseCancellation ? (byte)0x02 : (byte)0x00;
-        // For example, an Off report with voice set, target Ambient, null voice and level 5 gives
+        // For example, an Off report with voice set, target Transparency, null voice and level 5 gives
         // 02 01 01 00 01 01 05.
         p[6] = target == NoiseControlMode.Transparency ? (byte)ambientLevel
                                                   : (byte)0;
