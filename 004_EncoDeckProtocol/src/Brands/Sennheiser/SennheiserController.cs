@@ -187,7 +187,7 @@ internal sealed class SennheiserController : RequestReplyController
     /// Turns the two flags into one mode. With TransparencyNeedsAnc, ANC off always means Off, and
     /// transparency counts only while ANC is on. Otherwise transparency wins over ANC. For example,
     /// anc=false and transparency=true give Off with the trait and Transparency without it.
-    /// Adaptive replaces Anc only when the trait is set and the device reported it enabled.
+    /// Adaptive replaces NoiseCancellation only when the trait is set and the device reported it enabled.
     /// </summary>
     private void PublishNoise(StateSource source)
     {
@@ -196,7 +196,7 @@ internal sealed class SennheiserController : RequestReplyController
         var mode = Has(SennheiserTraits.TransparencyNeedsAnc)
             ? anc ? transparency ? NoiseControlMode.Transparency : adaptive ? NoiseControlMode.Adaptive : NoiseControlMode.NoiseCancellation : NoiseControlMode.Off
             : transparency ? NoiseControlMode.Transparency : !anc ? NoiseControlMode.Off : adaptive ? NoiseControlMode.Adaptive : NoiseControlMode.NoiseCancellation;
-        // The wind level is attached only in plain Anc mode. Value 0 gives "normal", 1 gives
+        // The wind level is attached only in plain NoiseCancellation mode. Value 0 gives "normal", 1 gives
         // "anti-wind", and any other value, such as 2, gives "wind:2".
         string? level = mode == NoiseControlMode.NoiseCancellation && Has(SennheiserTraits.AntiWind) && _wind is { } w
             ? w switch { 0 => "normal", 1 => "anti-wind", _ => $"wind:{w}" }
@@ -284,7 +284,7 @@ internal sealed class SennheiserController : RequestReplyController
     /// <summary>
     /// Without status endpoints the request goes to the slider path. Otherwise the target is
     /// validated against the live features before anything is sent. Adaptive needs live adaptive
-    /// and no level. A level is allowed only for Anc with live wind, and only as "normal" or
+    /// and no level. A level is allowed only for NoiseCancellation with live wind, and only as "normal" or
     /// "anti-wind".
     /// </summary>
     public override async Task<CommandResult> SetNoiseControlAsync(NoiseControlState target, CancellationToken cancellationToken)
@@ -312,7 +312,7 @@ internal sealed class SennheiserController : RequestReplyController
             }
             if (!result.IsSuccess) { return result; }
             if (!readback) { return TimedOut; }
-            // Success needs the published mode to equal the target. For Anc with wind live, the
+            // Success needs the published mode to equal the target. For NoiseCancellation with wind live, the
             // stored wind value must also match (1 for "anti-wind", 0 otherwise).
             return Store.Current.NoiseControl?.Value.Mode == target.Mode
                 && (target.Mode != NoiseControlMode.NoiseCancellation || !_live.Wind || _wind == (target.LevelId == "anti-wind" ? 1 : 0))
@@ -350,7 +350,7 @@ internal sealed class SennheiserController : RequestReplyController
             off = await SetValueAsync(6660, [1], ct).ConfigureAwait(false);
             return off.IsSuccess ? await SetValueAsync(6656, [3, 1], ct).ConfigureAwait(false) : off;
         }
-        // Anc with adaptive live first sets entry 3 to 0 so that the result is plain Anc rather
+        // NoiseCancellation with adaptive live first sets entry 3 to 0 so that the result is plain NoiseCancellation rather
         // than Adaptive.
         if (target.Mode == NoiseControlMode.NoiseCancellation && _live.Adaptive)
         { off = await SetValueAsync(6656, [3, 0], ct).ConfigureAwait(false); }
@@ -361,7 +361,7 @@ internal sealed class SennheiserController : RequestReplyController
     }
 
     /// <summary>
-    /// The slider path can express only two states: level 100 for Transparency and 0 for Anc. Off
+    /// The slider path can express only two states: level 100 for Transparency and 0 for NoiseCancellation. Off
     /// and levels are refused.
     /// </summary>
     private async Task<CommandResult> SetSliderNoiseAsync(NoiseControlState target, CancellationToken cancellationToken)
@@ -390,7 +390,7 @@ internal sealed class SennheiserController : RequestReplyController
     }
 
     /// <summary>
-    /// Only SmartPause with live SmartPause, or LowLatency with live LowLatency, passes this check.
+    /// Only InEarDetection with live SmartPause, or LowLatency with live LowLatency, passes this check.
     /// </summary>
     public override async Task<CommandResult> SetToggleAsync(DeviceToggle toggle, bool enabled, CancellationToken cancellationToken)
     {
@@ -603,7 +603,7 @@ internal sealed class SennheiserController : RequestReplyController
             return true;
         }
         // Slider levels are published only when the status endpoints are not live. Level 0 means
-        // Anc and anything above means Transparency. The level is attached only for values between
+        // NoiseCancellation and anything above means Transparency. The level is attached only for values between
         // the ends, so 40 gives "percent:40".
         if (_profile.Traits.HasFlag(SennheiserTraits.Slider) && !_live.StatusNoise
             && command == 6659 && p is [{ } noise] && noise <= 100)

@@ -96,7 +96,7 @@ public sealed class SennheiserProfile : IControllableProfile, IBandEqualizerProf
         {
             var smartPause = _live.SmartPause ? [DeviceToggle.InEarDetection] : Array.Empty<DeviceToggle>();
             var lowLatency = _live.LowLatency ? [DeviceToggle.LowLatency] : Array.Empty<DeviceToggle>();
-            // SmartPause comes before LowLatency; the result is empty when neither live flag is
+            // InEarDetection (Smart Pause) comes before LowLatency; the result is empty when neither live flag is
             // set.
             return [.. smartPause, .. lowLatency];
         }
