@@ -373,7 +373,7 @@ public sealed partial class OppoDeviceController
         }
         catch (TimeoutException)
         {
-            // On timeout the test is stopped with payload 0, ignoring cancellation, and NoResult
+            // On timeout the test is stopped with payload 0, ignoring cancellation, and Failed
             // is stored for both sides.
             await SendAckedAsync(
                 new OppoRequest(0x0405, [0x00], SequenceMode.FixedSet), CancellationToken.None).ConfigureAwait(false);
@@ -624,7 +624,7 @@ public sealed partial class OppoDeviceController
     }
 
     /// <summary>
-    /// The answer is applied as Confirmed and the predicate then runs against the whole store, so a
+    /// The answer is applied as WriteConfirmed and the predicate then runs against the whole store, so a
     /// stale value gives a mismatch rather than an error.
     /// </summary>
     private async Task<(bool Confirmed, RequestStatus Status)> ReadBackAsync(

@@ -29,7 +29,7 @@ public sealed partial class OppoDeviceController
             _store.TryUpdate(_identity.DeviceId, s => s with { LastResponseAt = now });
         }
 
-        // Response frames arriving here are applied as Observed through the same routing as query
+        // Response frames arriving here are applied as Read through the same routing as query
         // answers.
         if (frame.IsResponse)
         {
@@ -496,7 +496,7 @@ public sealed partial class OppoDeviceController
         Model.Capabilities.IsAvailable(capability, _allowExperimental());
 
     /// <summary>
-    /// Verified always passes, ProtocolDerived only with experimental features on, and every other
+    /// Supported always passes, Experimental only with experimental features on, and every other
     /// support level never does.
     /// </summary>
     private bool IsAllowed(CapabilitySupport support) =>

@@ -344,7 +344,7 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
                 // interleave one with a command in flight.
                 if (_store.Current.PendingCommands.Count <= 0)
                 {
-                    // QueryAsync applies the battery answer to the store as Observed and retries a
+                    // QueryAsync applies the battery answer to the store as Read and retries a
                     // timeout once.
                     await QueryAsync(new OppoRequest(0x0106, [], SequenceMode.FixedSet),
                         cancellationToken).ConfigureAwait(false);
@@ -403,7 +403,7 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
             result = await RequestIfAllowedAsync(request, cancellationToken).ConfigureAwait(false);
             if (result?.Response is { } frame)
             {
-                // An answer is applied as Observed on whichever try it arrives.
+                // An answer is applied as Read on whichever try it arrives.
                 ApplyResponse(frame, StateSource.Read);
             }
             if (result?.Status != RequestStatus.Timeout)
@@ -575,7 +575,7 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
                 // Skipped: the capability bitmap disallows it.
                 continue;
             }
-            // Any answer counts as success and is applied as Observed, even when its content does
+            // Any answer counts as success and is applied as Read, even when its content does
             // not parse.
             if (result.Response is { } frame)
             {
@@ -741,7 +741,7 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
                 {
                     return (false, response.Status);
                 }
-                // Applied as Confirmed even when it shows another mode; a match needs the same
+                // Applied as WriteConfirmed even when it shows another mode; a match needs the same
                 // mode and, only when a level was requested, the same level.
                 var state = ApplyNoise(frame, StateSource.WriteConfirmed);
                 return (state is not null && state.Mode == target1.Mode
@@ -796,7 +796,7 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
                 }
                 ApplyEqualizer(selected, StateSource.WriteConfirmed);
                 // Only a read-back naming the requested slot marks the custom presets as
-                // deselected with Confirmed; on a mismatch the custom list is left as it is.
+                // deselected with WriteConfirmed; on a mismatch the custom list is left as it is.
                 if (selected == index)
                 {
                     _store.TryUpdate(_identity.DeviceId, s =>
@@ -981,8 +981,8 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
             {
                 return next;
             }
-            // On failure only fields still marked Predicted are rolled back; for example a toggle
-            // predicted on and then read back off as Confirmed keeps the read-back value.
+            // On failure only fields still marked OptimisticWrite are rolled back; for example a toggle
+            // predicted on and then read back off as WriteConfirmed keeps the read-back value.
             if (before is { } previous)
             {
                 // Only predictions this command made; observed mask state stands.

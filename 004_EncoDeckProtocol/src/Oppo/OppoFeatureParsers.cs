@@ -178,8 +178,8 @@ public static class OppoFeatureParsers
 
         var left = default(FitQuality);
         var right = default(FitQuality);
-        // The loop visits only indexes 1 and 3. For example, [4, 1, 1, 2, 0] sets left to Fit and
-        // right to NotFit. A side byte other than 1 or 2 is ignored.
+        // The loop visits only indexes 1 and 3. For example, [4, 1, 1, 2, 0] sets left to Good and
+        // right to Poor. A side byte other than 1 or 2 is ignored.
         for (var index = 1; index + 1 < payload.Length && index <= 3; index += 2)
         {
             var quality = payload[index + 1] switch

@@ -37,7 +37,7 @@ public static class OppoModels
     /// parent values in NoiseModeParents and the keys of NoiseCycleLabels, so those three must be
     /// kept in step. The Adaptive parent carries the id "standard", the same id as the Standard
     /// entry in NoiseModes, whose byte list also contains 11. Every FeatureSwitches number also
-    /// appears in FeatureStatusIds, for example LeAudio 59 and BassEngine 29. Every GestureRows row
+    /// appears in FeatureStatusIds, for example HeadGestures 59 and BassEngine 29. Every GestureRows row
     /// allows 0, and each call row sets DefaultFunction to its only other allowed value, 29 or 28.
     /// </summary>
     public static OppoModelDefinition EncoX4 { get; } = new()
