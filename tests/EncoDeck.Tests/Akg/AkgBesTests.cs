@@ -2,7 +2,6 @@
  * AKG BES headphones (N400NC) through SonyAkgProfile → AkgBesController over the in-memory
  * channel. FakeBes answers with AkgFrameCodec frames and keeps what the controller writes.
  */
-using EncoDeck.Core.Profiles;
 using EncoDeck.Core.State;
 using EncoDeck.Protocol.Brands;
 using EncoDeck.Protocol.Brands.Akg;
@@ -36,12 +35,8 @@ public sealed class AkgBesTests
         private static byte[]? Set(Action change) { change(); return null; }
     }
 
-    private static async Task<ControllerHarness> StartAsync(FakeBes device)
-    {
-        var identity = ControllerHarness.Identity("AKG N400NC");
-        var profile = (IControllableProfile)new DeviceProfileRegistry(SonyAkgProfiles.CreateBuiltIn()).Match(identity)!;
-        return await ControllerHarness.CreateAsync(profile, device.Channel, identity);
-    }
+    private static Task<ControllerHarness> StartAsync(FakeBes device) =>
+        ControllerHarness.CreateAsync(SonyAkgProfiles.CreateBuiltIn(), "AKG N400NC", device.Channel);
 
     [Fact]
     public async Task StartUpReadsBatteryFirmwareAndStatus()

@@ -3,7 +3,6 @@
  * FakeRace answers with RaceFrameCodec frames: role 0 is the right earbud, the chip is an AB1562
  * and the ANC filter the controller writes is kept.
  */
-using EncoDeck.Core.Profiles;
 using EncoDeck.Core.State;
 using EncoDeck.Protocol.Brands;
 using EncoDeck.Protocol.Brands.Akg;
@@ -35,12 +34,8 @@ public sealed class AkgHybridTests
         };
     }
 
-    private static async Task<ControllerHarness> StartAsync(FakeRace device)
-    {
-        var identity = ControllerHarness.Identity("AKG N5 Hybrid");
-        var profile = (IControllableProfile)new DeviceProfileRegistry(SonyAkgProfiles.CreateBuiltIn()).Match(identity)!;
-        return await ControllerHarness.CreateAsync(profile, device.Channel, identity, allowExperimental: true);
-    }
+    private static Task<ControllerHarness> StartAsync(FakeRace device) =>
+        ControllerHarness.CreateAsync(SonyAkgProfiles.CreateBuiltIn(), "AKG N5 Hybrid", device.Channel, allowExperimental: true);
 
     [Fact]
     public async Task RefreshReadsBatteryPerRoleCaseAndAncStatus()

@@ -4,7 +4,6 @@
  * and the current mode, which a Set changes.
  */
 using EncoDeck.Core.Commands;
-using EncoDeck.Core.Profiles;
 using EncoDeck.Core.State;
 using EncoDeck.Protocol.Brands;
 using EncoDeck.Protocol.Brands.Bose;
@@ -48,12 +47,8 @@ public sealed class BoseTests
         }
     }
 
-    private static async Task<ControllerHarness> StartAsync(FakeBmap device)
-    {
-        var identity = ControllerHarness.Identity("Bose QC45");
-        var profile = (IControllableProfile)new DeviceProfileRegistry(BoseProfiles.CreateBuiltIn()).Match(identity)!;
-        return await ControllerHarness.CreateAsync(profile, device.Channel, identity);
-    }
+    private static Task<ControllerHarness> StartAsync(FakeBmap device) =>
+        ControllerHarness.CreateAsync(BoseProfiles.CreateBuiltIn(), "Bose QC45", device.Channel);
 
     [Fact]
     public async Task StartUpReadsFirmwareBatteryAndCurrentMode()

@@ -50,8 +50,13 @@ public sealed class EarFunControllerTests
         d.Sources.Add(EarFunDevice.Source(2, "Tablet", false, 0xB1, 0xB2, 0xB3));
     });
 
-    private static Task WaitAsync(ControllerHarness h, Func<DeviceState, bool> condition) =>
-        InMemoryDuplexChannel.WaitUntilAsync(() => condition(h.State));
+    /// <summary>EarFun Air 2 NC (native) answering firmware and battery, plus what <paramref name="setup"/> adds.</summary>
+    private static Task<(ControllerHarness Harness, EarFunDevice Device)> StartNativeAsync(Action<EarFunDevice> setup) => StartAsync("EarFun Air 2 NC", d =>
+    {
+        d.Values[d.Read(EarFunSetting.Firmware)] = Encoding.ASCII.GetBytes("0.9.4");
+        d.Values[d.Read(EarFunSetting.Battery)] = [55, 66];
+        setup(d);
+    });
 
     [Fact]
     public async Task Refresh_Gaia_ReadsEveryReport()
@@ -62,7 +67,7 @@ public sealed class EarFunControllerTests
         d.Values[d.Read(EarFunSetting.Noise)] = [2];
 
         Assert.True((await h.Controller.RefreshAsync(default)).IsSuccess);
-        await WaitAsync(h, s => s.SourceDevices is { Value.Count: 2 } && s.KeyFunctions is not null);
+        await h.WaitUntilAsync(s => s.SourceDevices is { Value.Count: 2 } && s.KeyFunctions is not null);
 
         Assert.Contains(d.Received, r => r.Command == d.Read(EarFunSetting.Noise));
         var s = h.State;
@@ -90,10 +95,8 @@ public sealed class EarFunControllerTests
     [Fact]
     public async Task Refresh_Native_ReadsBatteryChargingAndSpatial()
     {
-        var (h, d) = await StartAsync("EarFun Air 2 NC", d =>
+        var (h, d) = await StartNativeAsync(d =>
         {
-            d.Values[d.Read(EarFunSetting.Firmware)] = Encoding.ASCII.GetBytes("0.9.4");
-            d.Values[d.Read(EarFunSetting.Battery)] = [55, 66];
             d.Values[d.Read(EarFunSetting.Case)] = [40];
             d.Values[d.Read(EarFunSetting.Charging)] = [0x02];
             d.Values[d.Read(EarFunSetting.CaseCharging)] = [1];
@@ -132,7 +135,7 @@ public sealed class EarFunControllerTests
     {
         var (h, d) = await StartGaiaAsync();
         await using var _ = h;
-        await WaitAsync(h, s => s.Toggles.ContainsKey(toggle));
+        await h.WaitUntilAsync(s => s.Toggles.ContainsKey(toggle));
         Assert.Contains(toggle, ((IControllableProfile)h.State.Profile!).Toggles);
 
         var result = await h.Controller.SetToggleAsync(toggle, false, default);
@@ -147,7 +150,7 @@ public sealed class EarFunControllerTests
     {
         var (h, d) = await StartGaiaAsync();
         await using var _ = h;
-        await WaitAsync(h, s => s.Toggles.ContainsKey(DeviceToggle.DualDeviceConnection));
+        await h.WaitUntilAsync(s => s.Toggles.ContainsKey(DeviceToggle.DualDeviceConnection));
 
         var result = await h.Controller.SetToggleAsync(DeviceToggle.Ldac, true, default);
 
@@ -162,12 +165,7 @@ public sealed class EarFunControllerTests
     [Fact]
     public async Task SetSpatialAudio_WritesHeadTracking()
     {
-        var (h, d) = await StartAsync("EarFun Air 2 NC", d =>
-        {
-            d.Values[d.Read(EarFunSetting.Firmware)] = Encoding.ASCII.GetBytes("0.9.4");
-            d.Values[d.Read(EarFunSetting.Battery)] = [55, 66];
-            d.Values[d.Read(EarFunSetting.Spatial)] = [1];
-        });
+        var (h, d) = await StartNativeAsync(d => d.Values[d.Read(EarFunSetting.Spatial)] = [1]);
         await using var _ = h;
 
         var result = await h.Advanced.SetSpatialAudioAsync(SpatialAudioMode.HeadTracking);
@@ -213,7 +211,7 @@ public sealed class EarFunControllerTests
     {
         var (h, d) = await StartGaiaAsync();
         await using var _ = h;
-        await WaitAsync(h, s => s.Options.ContainsKey(id));
+        await h.WaitUntilAsync(s => s.Options.ContainsKey(id));
 
         var result = await h.Advanced.SetOptionAsync(id, value);
 

@@ -37,23 +37,18 @@ public sealed class EdifierControllerTests
 
     private static async Task<(ControllerHarness Harness, EdifierDevice Device)> StartAsync(string name, EdifierDevice? device = null)
     {
-        var identity = ControllerHarness.Identity(name);
-        var profile = (IControllableProfile)new DeviceProfileRegistry(EdifierProfiles.CreateBuiltIn()).Match(identity)!;
         device ??= Device(name);
-        var harness = await ControllerHarness.CreateAsync(profile, new InMemoryDuplexChannel { Device = device.Answer }, identity,
+        var harness = await ControllerHarness.CreateAsync(EdifierProfiles.CreateBuiltIn(), name, new InMemoryDuplexChannel { Device = device.Answer },
             allowExperimental: name == X5);
         return (harness, device);
     }
-
-    private static Task WaitAsync(ControllerHarness h, Func<DeviceState, bool> condition) =>
-        InMemoryDuplexChannel.WaitUntilAsync(() => condition(h.State));
 
     [Fact]
     public async Task Refresh_ReadsBatteryNoiseAndGameMode()
     {
         var (h, d) = await StartAsync(W820);
         await using var _ = h;
-        await WaitAsync(h, s => s.Toggles.ContainsKey(DeviceToggle.GamingMode) && s.Options.ContainsKey("edifier-power-off-timer"));
+        await h.WaitUntilAsync(s => s.Toggles.ContainsKey(DeviceToggle.GamingMode) && s.Options.ContainsKey("edifier-power-off-timer"));
         d.Values[0xD0] = [60];
         d.Values[0xCC] = [0x02];
         d.Values[0x08] = [0];
@@ -93,7 +88,7 @@ public sealed class EdifierControllerTests
     {
         var (h, d) = await StartAsync(name);
         await using var _ = h;
-        await WaitAsync(h, s => s.Toggles.ContainsKey(toggle));
+        await h.WaitUntilAsync(s => s.Toggles.ContainsKey(toggle));
         Assert.Contains(toggle, ((IControllableProfile)h.State.Profile!).Toggles);
 
         var result = await h.Controller.SetToggleAsync(toggle, false, default);
@@ -139,7 +134,7 @@ public sealed class EdifierControllerTests
     {
         var (h, d) = await StartAsync(name);
         await using var _ = h;
-        await WaitAsync(h, s => s.Options.ContainsKey(id));
+        await h.WaitUntilAsync(s => s.Options.ContainsKey(id));
 
         var result = await h.Advanced.SetOptionAsync(id, value);
 

@@ -3,7 +3,6 @@
  * creates the controller over the in-memory channel and runs it up; the far end answers each RPC
  * the way the earbuds do, with frames built by the brand's own codec and Maestro writers.
  */
-using EncoDeck.Core.Profiles;
 using EncoDeck.Core.State;
 using EncoDeck.Protocol.Brands;
 using EncoDeck.Protocol.Brands.Google;
@@ -68,11 +67,8 @@ public sealed class GoogleControllerTests
 
     private static async Task<(ControllerHarness Harness, Earbuds Device)> StartAsync(uint route = 19)
     {
-        var identity = ControllerHarness.Identity("Pixel Buds Pro 2");
-        var profile = (IControllableProfile)new DeviceProfileRegistry(GoogleProfiles.CreateBuiltIn()).Match(identity)!;
         var device = new Earbuds(route);
-        var channel = new InMemoryDuplexChannel { Device = device.Answer };
-        return (await ControllerHarness.CreateAsync(profile, channel, identity), device);
+        return (await ControllerHarness.CreateAsync(GoogleProfiles.CreateBuiltIn(), "Pixel Buds Pro 2", new InMemoryDuplexChannel { Device = device.Answer }), device);
     }
 
     [Fact]
@@ -108,7 +104,7 @@ public sealed class GoogleControllerTests
 
         h.Channel.Send(device.Frame(Settings, device.SettingsCall, GoogleMaestro.NoiseWrite(NoiseControlMode.Transparency), 7));
         h.Channel.Send(device.RuntimePush(55, 60, 20));
-        await InMemoryDuplexChannel.WaitUntilAsync(() => h.State.Battery.Case?.Value.Level == 20);
+        await h.WaitUntilAsync(s => s.Battery.Case?.Value.Level == 20);
         Assert.Equal((NoiseControlMode.Transparency, StateSource.Event), (h.State.NoiseControl.Value.Mode, h.State.NoiseControl.Source));
         Assert.Equal((55, 60), (h.State.Battery.Left!.Value.Level, h.State.Battery.Right!.Value.Level));
     }

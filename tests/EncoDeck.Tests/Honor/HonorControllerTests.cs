@@ -3,7 +3,6 @@
  * controller over the in-memory channel and runs it up; the far end answers each written frame the
  * way the earbuds do, with frames built by the MBB codec the brand speaks.
  */
-using EncoDeck.Core.Profiles;
 using EncoDeck.Core.State;
 using EncoDeck.Protocol.Brands;
 using EncoDeck.Protocol.Brands.Honor;
@@ -46,11 +45,8 @@ public sealed class HonorControllerTests
 
     private static async Task<(ControllerHarness Harness, Earbuds Device)> StartAsync(string name)
     {
-        var identity = ControllerHarness.Identity(name);
-        var profile = (IControllableProfile)new DeviceProfileRegistry(HonorProfiles.CreateBuiltIn()).Match(identity)!;
         var device = new Earbuds();
-        var channel = new InMemoryDuplexChannel { Device = device.Answer };
-        return (await ControllerHarness.CreateAsync(profile, channel, identity), device);
+        return (await ControllerHarness.CreateAsync(HonorProfiles.CreateBuiltIn(), name, new InMemoryDuplexChannel { Device = device.Answer }), device);
     }
 
     private static bool Wrote(ControllerHarness h, ushort command, params byte[] payload)

@@ -3,7 +3,6 @@
  * controller over the in-memory channel and runs it up; the far end answers each written frame the
  * way the headset does, with frames built by the brand's own codec.
  */
-using EncoDeck.Core.Profiles;
 using EncoDeck.Core.State;
 using EncoDeck.Protocol.Brands;
 using EncoDeck.Protocol.Brands.Huawei;
@@ -74,11 +73,8 @@ public sealed class HuaweiControllerTests
 
     private static async Task<(ControllerHarness Harness, Headset Device)> StartAsync(string name)
     {
-        var identity = ControllerHarness.Identity(name);
-        var profile = (IControllableProfile)new DeviceProfileRegistry(HuaweiProfiles.CreateBuiltIn()).Match(identity)!;
         var device = new Headset();
-        var channel = new InMemoryDuplexChannel { Device = device.Answer };
-        return (await ControllerHarness.CreateAsync(profile, channel, identity), device);
+        return (await ControllerHarness.CreateAsync(HuaweiProfiles.CreateBuiltIn(), name, new InMemoryDuplexChannel { Device = device.Answer }), device);
     }
 
     private static bool Wrote(ControllerHarness h, ushort command, params byte[] payload)
@@ -113,7 +109,7 @@ public sealed class HuaweiControllerTests
         Assert.Equal(SpatialAudioMode.Fixed, s.Spatial.Value);
         Assert.Equal(1, s.HeadMotionType.Value);
         Assert.Equal((true, false), (s.Wear.Value.LeftInEar, s.Wear.Value.RightInEar));
-        await InMemoryDuplexChannel.WaitUntilAsync(() => h.State.SourceDevices?.Value is [_, { Name: "Tablet" }]);
+        await h.WaitUntilAsync(s => s.SourceDevices?.Value is [_, { Name: "Tablet" }]);
         Assert.Equal([1, 2, 3, 4, 5, 6], h.State.PreferredDevice.Value.Address);
     }
 

@@ -19,10 +19,8 @@ public sealed class OppoJobTests
     {
         var device = new OppoTestDevice();
         setup?.Invoke(device);
-        var identity = ControllerHarness.Identity("OPPO Enco X4");
-        var profile = (IControllableProfile)new DeviceProfileRegistry(OppoDeviceProfile.CreateBuiltIn()).Match(identity)!;
-        var harness = await ControllerHarness.CreateAsync(profile, new InMemoryDuplexChannel { Device = device.Answer }, identity,
-            expectInitialized: expectInitialized);
+        var harness = await ControllerHarness.CreateAsync(OppoDeviceProfile.CreateBuiltIn(), "OPPO Enco X4",
+            new InMemoryDuplexChannel { Device = device.Answer }, expectInitialized: expectInitialized);
         device.Clear();
         return (harness, device);
     }

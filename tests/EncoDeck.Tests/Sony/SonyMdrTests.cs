@@ -5,7 +5,6 @@
  */
 using EncoDeck.Core.Capabilities;
 using EncoDeck.Core.Commands;
-using EncoDeck.Core.Profiles;
 using EncoDeck.Core.State;
 using EncoDeck.Protocol.Brands;
 using EncoDeck.Protocol.Brands.Sony;
@@ -76,12 +75,8 @@ public sealed class SonyMdrTests
         public byte[] LastRequest(byte command) { lock (Requests) return Requests.Last(r => r[0] == command); }
     }
 
-    private static async Task<ControllerHarness> StartAsync(FakeMdr device)
-    {
-        var identity = ControllerHarness.Identity("WF-1000XM4");
-        var profile = (IControllableProfile)new DeviceProfileRegistry(SonyAkgProfiles.CreateBuiltIn()).Match(identity)!;
-        return await ControllerHarness.CreateAsync(profile, device.Channel, identity);
-    }
+    private static Task<ControllerHarness> StartAsync(FakeMdr device) =>
+        ControllerHarness.CreateAsync(SonyAkgProfiles.CreateBuiltIn(), "WF-1000XM4", device.Channel);
 
     [Fact]
     public async Task StartUpReadsBatteryCaseFirmwareAndNoise()

@@ -5,6 +5,7 @@
 using EncoDeck.Core.Commands;
 using EncoDeck.Core.Devices;
 using EncoDeck.Core.Privacy;
+using EncoDeck.Core.Profiles;
 using EncoDeck.Core.State;
 using EncoDeck.Protocol.Brands;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -23,6 +24,19 @@ public sealed class ControllerHarness : IAsyncDisposable
 
     public static DeviceIdentity Identity(string name, ulong address = 0x0011223344556677) =>
         new($"BTHENUM#{address:X12}", name, new BluetoothAddress(address));
+
+    /// <summary>Matches <paramref name="name"/> against <paramref name="profiles"/> as the program does, then creates and initializes its controller.</summary>
+    public static Task<ControllerHarness> CreateAsync(
+        IEnumerable<IDeviceProfile> profiles,
+        string name,
+        InMemoryDuplexChannel channel,
+        bool allowExperimental = false,
+        bool expectInitialized = true)
+    {
+        var identity = Identity(name);
+        var profile = (IControllableProfile)new DeviceProfileRegistry(profiles).Match(identity)!;
+        return CreateAsync(profile, channel, identity, allowExperimental, expectInitialized);
+    }
 
     /// <summary>
     /// Creates and initializes the controller; the channel's Device answers the start-up exchange.
@@ -49,6 +63,9 @@ public sealed class ControllerHarness : IAsyncDisposable
         if (expectInitialized) Assert.True(ok, "InitializeAsync failed");
         return new ControllerHarness { Channel = channel, Store = store, Controller = controller, Initialized = ok };
     }
+
+    /// <summary>Waits until the device state satisfies <paramref name="condition"/>, or fails after a few seconds.</summary>
+    public Task WaitUntilAsync(Func<DeviceState, bool> condition) => InMemoryDuplexChannel.WaitUntilAsync(() => condition(State));
 
     public ValueTask DisposeAsync() => Controller is IAsyncDisposable d ? d.DisposeAsync() : ValueTask.CompletedTask;
 }
