@@ -1,7 +1,7 @@
 /*
  * The one GET every usage provider makes: the key goes as a bearer token, the answer comes back as
- * its status code and body, and a failed connection reads as ServiceUnavailable. FromHttpStatus
- * turns a non-OK status into the result the card shows; ParseQuota reads the quota answer of the
+ * its status code and body; a failed connection or a timeout throws, for UsageService to report.
+ * FromHttpStatus turns a non-OK status into the result the card shows; ParseQuota reads the quota answer of the
  * plan-based providers: {"plan": name, "limits": [{"id", "name", "used_percent", "resets_at"}]}.
  */
 using System.Net;
@@ -20,23 +20,12 @@ public static class UsageHttp
 
     public static async Task<(HttpStatusCode StatusCode, string Body)> GetAsync(string url, string apiKey, CancellationToken cancellationToken)
     {
-        try
-        {
-            using var request = new HttpRequestMessage(HttpMethod.Get, url);
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", apiKey);
-            request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-            using var response = await Client.SendAsync(request, cancellationToken).ConfigureAwait(false);
-            var body = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
-            return (response.StatusCode, body);
-        }
-        catch (HttpRequestException)
-        {
-            return (HttpStatusCode.ServiceUnavailable, string.Empty);
-        }
-        catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested)
-        {
-            return (HttpStatusCode.RequestTimeout, string.Empty);
-        }
+        using var request = new HttpRequestMessage(HttpMethod.Get, url);
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", apiKey);
+        request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+        using var response = await Client.SendAsync(request, cancellationToken).ConfigureAwait(false);
+        var body = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
+        return (response.StatusCode, body);
     }
 
     public static UsageFetchResult FromHttpStatus(HttpStatusCode statusCode) => statusCode switch
