@@ -48,7 +48,6 @@ public sealed class IslandAlert : ObservableObject
     /// <summary>info, success, warning, error, timer, reminder or system.</summary>
     public string Kind { get; init; } = "info";
     public ImageSource? Icon { get; init; }
-    public DateTime Time { get; init; } = DateTime.Now;
 
     public string Glyph => Kind switch
     {
@@ -131,7 +130,6 @@ public sealed class ClipboardItem
 {
     public string? Text { get; init; }
     public IReadOnlyList<string>? Files { get; init; }
-    public DateTime Time { get; init; } = DateTime.Now;
 
     public string Preview
     {
@@ -158,7 +156,7 @@ public sealed class SystemNotificationInfo
 }
 
 /// <summary>The system media session as last read.</summary>
-public sealed class MediaSnapshot
+public sealed record MediaSnapshot
 {
     public static MediaSnapshot Empty { get; } = new();
 

@@ -47,7 +47,6 @@ public sealed class ClipboardWatcher : IDisposable
                 if (!string.IsNullOrWhiteSpace(text)) item = new ClipboardItem { Text = text };
             }
         }
-        catch (COMException) { return; }
         catch (ExternalException) { return; }
         if (item is null) return;
 
@@ -75,7 +74,6 @@ public sealed class ClipboardWatcher : IDisposable
                 Clipboard.SetText(item.Text ?? string.Empty);
             }
         }
-        catch (COMException) { _ignoreNext = false; }
         catch (ExternalException) { _ignoreNext = false; }
     }
 

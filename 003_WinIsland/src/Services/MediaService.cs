@@ -28,12 +28,7 @@ public sealed class MediaService : IDisposable
             var snapshot = _snapshot;
             if (!snapshot.IsPlaying || snapshot.Duration <= TimeSpan.Zero) return snapshot;
             var position = snapshot.CurrentPosition + (DateTimeOffset.Now - _positionTakenAt);
-            return new MediaSnapshot
-            {
-                HasSession = snapshot.HasSession, IsPlaying = true, Title = snapshot.Title, Artist = snapshot.Artist,
-                Album = snapshot.Album, App = snapshot.App, Art = snapshot.Art, Duration = snapshot.Duration,
-                CurrentPosition = position > snapshot.Duration ? snapshot.Duration : position,
-            };
+            return snapshot with { CurrentPosition = position > snapshot.Duration ? snapshot.Duration : position };
         }
     }
 
@@ -54,12 +49,7 @@ public sealed class MediaService : IDisposable
     private async Task AttachAsync()
     {
         if (_disposed || _manager is null) return;
-        if (_session is not null)
-        {
-            _session.MediaPropertiesChanged -= OnMediaPropertiesChanged;
-            _session.PlaybackInfoChanged -= OnPlaybackInfoChanged;
-            _session.TimelinePropertiesChanged -= OnTimelineChanged;
-        }
+        Detach();
         _session = _manager.GetCurrentSession();
         if (_session is not null)
         {
@@ -137,25 +127,23 @@ public sealed class MediaService : IDisposable
         if (await s.TryChangePlaybackPositionAsync(position.Ticks))
         {
             _positionTakenAt = DateTimeOffset.Now;
-            var old = _snapshot;
-            _snapshot = new MediaSnapshot
-            {
-                HasSession = old.HasSession, IsPlaying = old.IsPlaying, Title = old.Title, Artist = old.Artist,
-                Album = old.Album, App = old.App, Art = old.Art, Duration = old.Duration, CurrentPosition = position,
-            };
+            _snapshot = _snapshot with { CurrentPosition = position };
             Updated?.Invoke();
         }
+    }
+
+    private void Detach()
+    {
+        if (_session is null) return;
+        _session.MediaPropertiesChanged -= OnMediaPropertiesChanged;
+        _session.PlaybackInfoChanged -= OnPlaybackInfoChanged;
+        _session.TimelinePropertiesChanged -= OnTimelineChanged;
     }
 
     public void Dispose()
     {
         _disposed = true;
-        if (_session is not null)
-        {
-            _session.MediaPropertiesChanged -= OnMediaPropertiesChanged;
-            _session.PlaybackInfoChanged -= OnPlaybackInfoChanged;
-            _session.TimelinePropertiesChanged -= OnTimelineChanged;
-        }
+        Detach();
         _session = null;
     }
 }

@@ -22,9 +22,8 @@ public class UsageProviderTests
         {
             Wallets = [new("USD", 0m, 9m), new("CNY", 2.5m, 40m)],
         };
-        Environment.SetEnvironmentVariable("WINISLAND_DEEPSEEK_URL", api.Url);
 
-        var result = await new DeepSeekUsageProvider().FetchAsync("sk-good", null, new AppSettings { DeepSeekBudget = 100m }, CancellationToken.None);
+        var result = await Provider("deepseek", api.Url).FetchAsync("sk-good", null, new AppSettings { DeepSeekBudget = 100m }, CancellationToken.None);
 
         Assert.Equal(UsageStatus.Ok, result.Status);
         Assert.Equal(new UsageBalanceData(42.5m, 2.5m, 40m, "CNY", true), result.Balance);
