@@ -85,12 +85,12 @@ public static partial class WindowsAudioTransport
     private static extern int RoGetActivationFactory(nint activatableClassId, ref Guid iid, out nint factory);
 
     [DllImport("bthprops.cpl", SetLastError = true)]
-    private static extern nint BluetoothFindFirstRadio(
+    internal static extern nint BluetoothFindFirstRadio(
         ref FindRadioParams parameters,
         out nint radio);
 
     [DllImport("bthprops.cpl", SetLastError = true)]
-    private static extern bool BluetoothFindRadioClose(nint search);
+    internal static extern bool BluetoothFindRadioClose(nint search);
 
     [DllImport("bthprops.cpl")]
     private static extern int BluetoothGetDeviceInfo(nint radio, ref BluetoothDeviceInfo info);
@@ -103,7 +103,7 @@ public static partial class WindowsAudioTransport
         uint flags);
 
     [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool CloseHandle(nint handle);
+    internal static extern bool CloseHandle(nint handle);
 
     /// <summary>
     /// The two readers differ only in the vtable slot passed to AudioService.Read: 6 for the stored
@@ -476,7 +476,7 @@ public static partial class WindowsAudioTransport
     /// Only the size field is set, so the radio search matches the first radio present.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
-    private struct FindRadioParams
+    internal struct FindRadioParams
     {
         public int Size;
     }

@@ -7,6 +7,7 @@
  */
 using System.Runtime.InteropServices;
 using EncoDeck.Bluetooth.LeAudio;
+using static EncoDeck.Bluetooth.LeAudio.WindowsAudioTransport;
 
 namespace EncoDeck.Bluetooth.Link;
 
@@ -100,12 +101,9 @@ public static class BluetoothAudioLink
     private static IKsControl? FilterOf(IMMDeviceEnumerator enumerator, string mmDeviceId)
     {
         if (enumerator.GetDevice(mmDeviceId, out var endpoint) < 0) return null;
-        nint topologyPointer = 0;
         try
         {
-            var topologyIid = typeof(IDeviceTopology).GUID;
-            if (endpoint.Activate(ref topologyIid, ClsctxAll, 0, out topologyPointer) < 0) return null;
-            var topology = (IDeviceTopology)Marshal.GetObjectForIUnknown(topologyPointer);
+            if (Activate<IDeviceTopology>(endpoint) is not { } topology) return null;
             try
             {
                 if (topology.GetConnector(0, out var connector) < 0) return null;
@@ -115,11 +113,7 @@ public static class BluetoothAudioLink
                     if (enumerator.GetDevice(filterId, out var filterDevice) < 0) return null;
                     try
                     {
-                        var controlIid = typeof(IKsControl).GUID;
-                        if (filterDevice.Activate(ref controlIid, ClsctxAll, 0, out var control) < 0) return null;
-                        // The wrapper holds its own reference, so the one Activate returned is released.
-                        try { return (IKsControl)Marshal.GetObjectForIUnknown(control); }
-                        finally { Marshal.Release(control); }
+                        return Activate<IKsControl>(filterDevice);
                     }
                     finally
                     {
@@ -138,29 +132,23 @@ public static class BluetoothAudioLink
         }
         finally
         {
-            if (topologyPointer != 0) Marshal.Release(topologyPointer);
             Marshal.ReleaseComObject(endpoint);
         }
     }
 
-    [DllImport("bthprops.cpl", SetLastError = true)]
-    private static extern nint BluetoothFindFirstRadio(ref FindRadioParams parameters, out nint radio);
-
-    [DllImport("bthprops.cpl", SetLastError = true)]
-    private static extern bool BluetoothFindRadioClose(nint search);
+    /// <summary>Activates the interface on the device; null when Activate fails.</summary>
+    private static T? Activate<T>(IMMDevice device) where T : class
+    {
+        var iid = typeof(T).GUID;
+        if (device.Activate(ref iid, ClsctxAll, 0, out var instance) < 0) return null;
+        // The wrapper holds its own reference, so the one Activate returned is released.
+        try { return (T)Marshal.GetObjectForIUnknown(instance); }
+        finally { Marshal.Release(instance); }
+    }
 
     [DllImport("kernel32.dll", SetLastError = true)]
     private static extern bool DeviceIoControl(nint device, uint code, ref ulong input, int inputSize,
         nint output, int outputSize, out int returned, nint overlapped);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool CloseHandle(nint handle);
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct FindRadioParams
-    {
-        public int Size;
-    }
 
     [StructLayout(LayoutKind.Sequential)]
     private struct KsProperty
