@@ -1131,7 +1131,7 @@ public sealed class DeviceManager : IDeviceCommandService, IAdvancedDeviceComman
             var level = status.Level;
             // Battery becomes Unknown only when both level and charging are null, and
             // LastResponseAt is null only when both level and radio state are null. For example,
-            // level 80 with no radio state gives ReceiverOnly, a known battery and a fresh
+            // level 80 with no radio state gives UsbReceiverConnected, a known battery and a fresh
             // response time.
             _store.TryUpdate(identity.DeviceId, s => s with
             {

@@ -75,7 +75,7 @@ internal static class LogitechCenturionBattery
                 Known[key] = known;
             }
 
-            // The query is function Zero on the cached battery index, routed through the cached
+            // The query is function BatteryState on the cached battery index, routed through the cached
             // bridge. If this throws HeadsetOffline, the removal below is skipped, so the learned
             // indexes survive while the headset is off.
             var raw = await SendBridgedAsync(
@@ -121,7 +121,7 @@ internal static class LogitechCenturionBattery
         if (rootIndex == 0)
             return null; // not present
 
-        // With function Zero and no parameters, the feature set reports its entry count in the
+        // With function Count and no parameters, the feature set reports its entry count in the
         // first reply byte.
         var countReply = await ask(rootIndex, LogitechCenturionProtocol.Function.Count, []).ConfigureAwait(false);
         if (countReply is not { Length: >= 1 } countInfo)

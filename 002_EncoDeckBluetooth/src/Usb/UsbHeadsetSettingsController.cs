@@ -384,7 +384,7 @@ internal sealed class UsbHeadsetSettingsController
             }
         }
         // The adapter's own timeout is reported as such; a caller's
-        // cancellation never is, because Canceled means superseded to both
+        // cancellation never is, because Cancelled means superseded to both
         // the UI and the teardown paths that cancel through shutdown.
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {

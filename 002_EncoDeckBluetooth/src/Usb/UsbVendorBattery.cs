@@ -59,7 +59,7 @@ internal static class UsbVendorBattery
         // a null value accepts any size that can hold the request.
         int? exact =
             UsbVendorBatteryProtocol.ReportLength(vendor, product);
-        // Listen devices only push reports, so no output report is probed for them.
+        // Passive devices only push reports, so no output report is probed for them.
         if (queryKind != UsbQueryKind.Passive)
         {
             try
