@@ -33,12 +33,7 @@ public enum DeviceToggle
     AptXLossless,
     AptX,
     Lhdc,
-    LhdcAdaptive,
     AutoNoiseControl,
     AutomaticEarbudSwitching,
-    ChargingCase,
-    IndividualAnc,
-    NoiseReductionForCalls,
-    SideTone,
-    SpatialPremium
+    NoiseReductionForCalls
 }
