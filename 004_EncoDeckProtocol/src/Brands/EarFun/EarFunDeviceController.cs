@@ -271,7 +271,7 @@ internal sealed class EarFunDeviceController : RequestReplyController
       // number.
       devices = [.. _sources.Where(s => s.Connected || !Model.Has("connectedonly")).OrderBy(s => s.Number)
         .Select(s => new SourceDevice(new[] { s.Number }.Concat(s.Mac).ToArray(), s.Name,
-          s.Connected ? 2 : 0,
+          s.Connected ? SourceDeviceState.Connected : SourceDeviceState.Disconnected,
           IsThisHost(s), _playing.TryGetValue(Convert.ToHexString(s.Mac), out var p) && p))];
     }
     Store.TryUpdate(DeviceId, s => s with { SourceDevices = Observed.From<IReadOnlyList<SourceDevice>>(devices, Now, StateSource.Read) });
