@@ -4,8 +4,8 @@
  * Audio slot links. Unreported values stay null, and each reading is an Observed value carrying
  * its time and source, so cache-loaded values can be told apart from live ones. Derived properties
  * classify the connection, and HeadsetBatteryPercent reads across the earbuds. IsContinuationOf
- * holds when this revision is equal to or higher than the other by at most int.MaxValue, so 10
- * continues 7 but 7 does not continue 10.
+ * holds when this revision is equal to or higher than the other by at most one, so 8
+ * continues 7 but 7 does not continue 8.
  */
 using EncoDeck.Core.Devices;
 using EncoDeck.Core.Profiles;
@@ -103,7 +103,7 @@ public sealed record DeviceState
     /// </summary>
     public bool IsContinuationOf(DeviceState predecessor) =>
         Revision >= predecessor.Revision &&
-        Revision - predecessor.Revision <= int.MaxValue;
+        Revision - predecessor.Revision <= 1;
 
     /// <summary>
     /// ControlReady counts as LE Audio here; it also counts as link-up below, together with BrEdr,
