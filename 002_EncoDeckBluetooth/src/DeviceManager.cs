@@ -334,9 +334,9 @@ public sealed class DeviceManager : IDeviceCommandService, IAdvancedDeviceComman
     {
         // Pages only when the link is down but LE Audio bonded, a supervisor exists, and the
         // matched profile declares LE Audio pairing support.
-        if (_active is { Link: { IsConnected: false, IsLeAudioBonded: true } link } &&
-            _active.Supervisor is { } supervisor &&
-            _profiles.Match(_active.Identity) is OppoDeviceProfile { Definition.SupportsLeAudioPairing: true })
+        if (_active is { Link: { IsConnected: false, IsLeAudioBonded: true } link } active &&
+            active.Supervisor is { } supervisor &&
+            _profiles.Match(active.Identity) is OppoDeviceProfile { Definition.SupportsLeAudioPairing: true })
         {
             supervisor.RequestPage();
         }
@@ -348,7 +348,7 @@ public sealed class DeviceManager : IDeviceCommandService, IAdvancedDeviceComman
     /// </summary>
     private void OnLePairingOperationEnded(ulong address)
     {
-        if (_active is null || _active.Identity.Address.Value != address)
+        if (_active is not { } active || active.Identity.Address.Value != address)
         {
             return;
         }
