@@ -235,6 +235,11 @@ public sealed class BluetoothLinkMonitor : ILinkStateSource, IDisposable
         {
             return ImmutableCollectionsMarshal.AsImmutableArray(new[] { primary });
         }
+        catch
+        {
+            primary.Dispose();
+            throw;
+        }
     }
 
     private async Task FindSecondaryAsync(int attempts)
