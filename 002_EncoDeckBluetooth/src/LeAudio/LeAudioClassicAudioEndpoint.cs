@@ -255,7 +255,7 @@ public static class LeAudioClassicAudioEndpoint
         }
         // Re-inspects because the disable call succeeding does not prove Windows kept the LE
         // endpoint usable.
-        var after = await InspectAsync(primary, platform, cancellationToken).ConfigureAwait(false);
+        var after = await InspectAsync(primary, platform, CancellationToken.None).ConfigureAwait(false);
         if (!after.LeAudioRenderPresent)
         {
             // The rollback uses its own five-second token rather than the caller's, so a cancelled
@@ -302,7 +302,8 @@ public static class LeAudioClassicAudioEndpoint
                 inspection.ClassicA2dpRender is null &&
                 inspection.ClassicHfpRender is null) ||
             (inspection.State == LeAudioAudioEndpointState.Unknown &&
-                (inspection.ClassicA2dpRender is not null || inspection.ClassicHfpRender is not null)))
+                (inspection.ClassicA2dpRender is { IsStateKnown: false } ||
+                    inspection.ClassicHfpRender is { IsStateKnown: false })))
         {
             return new LeAudioEndpointResult(
                 LeAudioEndpointOutcome.Failed,

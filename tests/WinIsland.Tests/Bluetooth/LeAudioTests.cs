@@ -72,6 +72,17 @@ public sealed class LeAudioTests
         Assert.Equal(["default le", "disable a2dp", "enable a2dp"], platform.Calls);
     }
 
+    [Fact]
+    public async Task Restore_re_enables_a_known_disabled_classic_endpoint_beside_an_unreadable_le_endpoint()
+    {
+        var platform = new TestPlatform(Le() with { IsStateKnown = false }, A2dp(disabled: true));
+
+        var result = await LeAudioClassicAudioEndpoint.RestoreAsync(Primary, platform);
+
+        Assert.Equal(LeAudioEndpointOutcome.Enabled, result.Outcome);
+        Assert.Equal(["enable a2dp"], platform.Calls);
+    }
+
     [Theory]
     [InlineData(false, LeAudioEndpointOutcome.BlockedLeLinks)]     // links down: nothing is touched
     [InlineData(true, LeAudioEndpointOutcome.Ambiguous)]           // two LE endpoints, neither usable
