@@ -837,6 +837,11 @@ public static class LeAudioPairing
                 }
             }
         }
+        catch
+        {
+            new Holds(sessions).Dispose();
+            throw;
+        }
         finally
         {
             foreach (BluetoothLEDevice secondary in secondaries)
