@@ -314,8 +314,9 @@ internal sealed class LeAudioSetPairing
                     // pairing's outcome instead of reporting failure.
                     if (result is DevicePairingResultStatus.OperationAlreadyInProgress)
                     {
+                        var memberAddress = await MemberAddressAsync(id).ConfigureAwait(false);
                         result = await LeAudioPairing
-                            .WaitForExistingPairingAsync(_secondary, ct, _log)
+                            .WaitForExistingPairingAsync(memberAddress, ct, _log)
                             .ConfigureAwait(false);
                     }
 
