@@ -9,6 +9,8 @@
  * service or island window to reapply.
  */
 using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using System.ComponentModel;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Media;
@@ -105,22 +107,22 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         _s = services;
 
         _s.Media.Updated += ApplyMedia;
-        _s.Audio.Changed += (_, _) => ApplyAudio();
+        _s.Audio.Changed += OnAudioChanged;
         _s.Audio.PeakChanged += ApplyAudioPeak;
         _s.AudioSpectrum.SpectrumChanged += ApplyAudioSpectrum;
         _s.Audio.DevicesChanged += RefreshOutputDevices;
         // HasIdleStatus also depends on the buds battery, which is not mirrored here, so any buds
         // property change re-announces it.
-        _s.Buds.PropertyChanged += (_, _) => OnPropertyChanged(nameof(HasIdleStatus));
-        _s.Brightness.Changed += _ => ApplyBrightness();
+        _s.Buds.PropertyChanged += OnBudsChanged;
+        _s.Brightness.Changed += OnBrightnessChanged;
         _s.Power.Updated += ApplyPower;
         _s.Monitor.Updated += ApplyMonitor;
         _s.Sensors.Changed += ApplySensors;
         _s.Timers.Updated += ApplyTimers;
         // The clipboard and shelf collections belong to their services and are bound as they are;
         // only the derived flag and count text need re-raising here.
-        _s.Clipboard.Items.CollectionChanged += (_, _) => OnClipboardChanged();
-        _s.Shelf.Items.CollectionChanged += (_, _) => OnShelfChanged();
+        _s.Clipboard.Items.CollectionChanged += OnClipboardItemsChanged;
+        _s.Shelf.Items.CollectionChanged += OnShelfItemsChanged;
         // AddAlert and ClearAlerts rely on this handler to refresh the unread count and count
         // text, because neither calls UpdateAlertMeta itself.
         Alerts.CollectionChanged += (_, _) => UpdateAlertMeta();
@@ -891,6 +893,12 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         return $"{bytesPerSecond:0} B/s";
     }
 
+    private void OnAudioChanged(float volume, bool muted) => ApplyAudio();
+    private void OnBudsChanged(object? sender, PropertyChangedEventArgs e) => OnPropertyChanged(nameof(HasIdleStatus));
+    private void OnBrightnessChanged(int percent) => ApplyBrightness();
+    private void OnClipboardItemsChanged(object? sender, NotifyCollectionChangedEventArgs e) => OnClipboardChanged();
+    private void OnShelfItemsChanged(object? sender, NotifyCollectionChangedEventArgs e) => OnShelfChanged();
+
     public void Dispose()
     {
         // Stops both timers first, so no tick runs TickClock or TickPosition after disposal, then
@@ -904,5 +912,11 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         _s.Monitor.Updated -= ApplyMonitor;
         _s.Sensors.Changed -= ApplySensors;
         _s.Timers.Updated -= ApplyTimers;
+        _s.Audio.Changed -= OnAudioChanged;
+        _s.Audio.DevicesChanged -= RefreshOutputDevices;
+        _s.Buds.PropertyChanged -= OnBudsChanged;
+        _s.Brightness.Changed -= OnBrightnessChanged;
+        _s.Clipboard.Items.CollectionChanged -= OnClipboardItemsChanged;
+        _s.Shelf.Items.CollectionChanged -= OnShelfItemsChanged;
     }
 }
