@@ -1227,7 +1227,7 @@ public partial class MainWindow : Window
     private void CompactSeek_Move(object sender, MouseEventArgs e)
     {
         if (!_compactSeeking) return;
-        if (e.LeftButton != MouseButtonState.Pressed) { EndCompactSeek(restore: false); return; }  // 兜底：松开事件漏掉（常见于触摸）
+        if (e.LeftButton != MouseButtonState.Pressed) { EndCompactSeek(restore: false); CompactSeekHit.ReleaseMouseCapture(); return; }  // 兜底：松开事件漏掉（常见于触摸）
         UpdateCompactSeek(e.GetPosition(CompactSeekHit).X);
         e.Handled = true;
     }
