@@ -285,9 +285,8 @@ public sealed class AudioService : IDisposable
             _volume = (float)scalar;
             _hasReading = true;
             _zeroStreak = 0;
-            if (_muted)
+            if (_muted && _endpoint.SetMute(false, ref context) >= 0)
             {
-                _endpoint.SetMute(false, ref context);
                 _muted = false;
             }
             Changed?.Invoke(_volume, _muted);
@@ -306,7 +305,7 @@ public sealed class AudioService : IDisposable
             var context = Guid.Empty;
             // The new state is the opposite of the cached _muted. Poll keeps that cache in step
             // with changes made by other apps within about 300 ms.
-            _endpoint.SetMute(!_muted, ref context);
+            if (_endpoint.SetMute(!_muted, ref context) < 0) return;
             _muted = !_muted;
             Changed?.Invoke(_volume, _muted);
         }
