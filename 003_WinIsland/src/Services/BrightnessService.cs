@@ -18,6 +18,11 @@ namespace WinIsland.Services;
 public sealed class BrightnessService : IDisposable
 {
     private readonly object _gate = new();
+    /// <summary>
+    /// Held by background writes and by Dispose, so handles are not destroyed mid-write while
+    /// SetPercent on the UI thread never waits for a write to finish.
+    /// </summary>
+    private readonly object _writeGate = new();
     private readonly DispatcherTimer _uiTimer = new() { Interval = TimeSpan.FromMilliseconds(600) };
     private Timer? _pollTimer;
     /// <summary>
@@ -38,6 +43,7 @@ public sealed class BrightnessService : IDisposable
     private int _zeroStreak; // consecutive 0% samples
     private bool _polling;
     private volatile bool _available;
+    private volatile bool _disposed;
 
     public bool IsAvailable => _available;
     public int Percent => _percent;
@@ -58,7 +64,7 @@ public sealed class BrightnessService : IDisposable
     {
         // Skipping during a backoff keeps the 600 ms timer from probing every tick after a
         // failure.
-        if (_available || DateTime.Now < _nextRetry)
+        if (_disposed || _available || DateTime.Now < _nextRetry)
         {
             return;
         }
@@ -99,7 +105,7 @@ public sealed class BrightnessService : IDisposable
                 _maximum = max;
                 // The percentage is relative to the device's range. With min 10, max 110 and
                 // current 60, this gives 50.
-                _percent = (int)Math.Round((current - min) * 100d / (max - min));
+                _percent = Math.Clamp((int)Math.Round((Math.Max(current, min) - min) * 100d / (max - min)), 0, 100);
                 _lastReported = _percent;
                 _available = true;
             }
@@ -133,8 +139,14 @@ public sealed class BrightnessService : IDisposable
         }
 
         _polling = true;
+        System.Threading.Monitor.Enter(_gate);
         try
         {
+            if (!_available || DateTime.UtcNow < _ignorePollUntil)
+            {
+                return;
+            }
+
             if (!Native.GetMonitorBrightness(_handle, out _, out uint raw, out _))
             {
                 return;
@@ -169,7 +181,7 @@ public sealed class BrightnessService : IDisposable
             {
                 _lastReported = percent;
                 _percent = percent;
-                Application.Current?.Dispatcher.BeginInvoke(() => Changed?.Invoke(percent));
+                Application.Current?.Dispatcher.BeginInvoke(() => { if (_lastReported == percent) Changed?.Invoke(percent); });
             }
         }
         catch
@@ -177,6 +189,7 @@ public sealed class BrightnessService : IDisposable
         }
         finally
         {
+            System.Threading.Monitor.Exit(_gate);
             _polling = false;
         }
     }
@@ -188,11 +201,14 @@ public sealed class BrightnessService : IDisposable
             return;
         }
 
-        percent = Math.Clamp(percent, 0, 100);
-        _percent = percent;
-        _lastReported = percent;
-        _zeroStreak = 0;
-        _ignorePollUntil = DateTime.UtcNow.AddMilliseconds(1200);
+        lock (_gate)
+        {
+            percent = Math.Clamp(percent, 0, 100);
+            _percent = percent;
+            _lastReported = percent;
+            _zeroStreak = 0;
+            _ignorePollUntil = DateTime.UtcNow.AddMilliseconds(1200);
+        }
 
         // The values are copied so the background write uses the range that was in effect when it
         // was called.
@@ -205,7 +221,13 @@ public sealed class BrightnessService : IDisposable
         {
             try
             {
-                Native.SetMonitorBrightness(handle, target);
+                lock (_writeGate)
+                {
+                    if (_available)
+                    {
+                        Native.SetMonitorBrightness(handle, target);
+                    }
+                }
             }
             catch
             {
@@ -221,6 +243,7 @@ public sealed class BrightnessService : IDisposable
         _uiTimer.Stop();
         _pollTimer?.Dispose();
         lock (_gate)
+        lock (_writeGate)
         {
             if (_monitors != null)
             {
@@ -237,6 +260,7 @@ public sealed class BrightnessService : IDisposable
             _handle = nint.Zero;
             // Clearing this makes later SetPercent calls do nothing.
             _available = false;
+            _disposed = true;
         }
     }
 }
