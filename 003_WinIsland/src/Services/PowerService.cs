@@ -33,7 +33,7 @@ public sealed class PowerService : IDisposable
     public int Percent => _percent;
     public string StateText { get; private set; } = "已接通电源";
     public string TimeText { get; private set; } = string.Empty;
-    public bool IsCharging => _onAc;
+    public bool IsCharging => _isCharging;
     public bool HasBattery => _hasBattery;
 
     public event Action? Updated;
@@ -100,6 +100,12 @@ public sealed class PowerService : IDisposable
 
         if (!_firstPoll && onAc != wasCharging)
             AcChanged?.Invoke(onAc);
+
+        if (_firstPoll && !onAc && hasBattery)
+        {
+            _low20Notified = percent <= 20;
+            _low10Notified = percent <= 10;
+        }
 
         // 未插电时若电量低于阈值则提示一次 (每段放电周期每档至多一次)
         if (!_firstPoll && !onAc && hasBattery)
