@@ -159,7 +159,11 @@ public sealed class ReminderService : ObservableObject, IDisposable
             foreach (var item in data.Reminders.Where(r => r.Id != Guid.Empty && r.TargetTime > DateTime.MinValue).OrderBy(r => r.TargetTime))
                 Reminders.Add(item);
         }
-        catch { }
+        catch
+        {
+            // An unreadable file is copied aside so the next Save does not replace its only copy.
+            try { if (File.Exists(_path)) File.Copy(_path, _path + ".bak", true); } catch { }
+        }
     }
 
     private void Save()
