@@ -233,8 +233,8 @@ public sealed class UpdateService : IDisposable
 
     public async Task<bool> DownloadAsync()
     {
-        // Only a running download blocks this; it may start from Available, Downloaded or Failed.
-        if (_disposed || State == UpdateState.Downloading) return false;
+        // A running download or check blocks this; it may start from Available, Downloaded or Failed.
+        if (_disposed || State is UpdateState.Downloading or UpdateState.Checking) return false;
         // Snapshots are taken so that a check finishing mid-transfer cannot change the URL,
         // version or digest being verified.
         var info = Latest;
@@ -493,7 +493,10 @@ public sealed class UpdateService : IDisposable
             output.Seek(existing, SeekOrigin.Begin);
         var buffer = new byte[bufferSize];
         int read;
-        while ((read = await input.ReadAsync(buffer.AsMemory()).ConfigureAwait(false)) > 0)
+        var stallLimit = TimeSpan.FromSeconds(2 * slowWindowsToAbort);
+        using var stall = new CancellationTokenSource();
+        stall.CancelAfter(stallLimit);
+        while ((read = await input.ReadAsync(buffer.AsMemory(), stall.Token).ConfigureAwait(false)) > 0)
         {
             await output.WriteAsync(buffer.AsMemory(0, read)).ConfigureAwait(false);
             received += read;
@@ -513,6 +516,7 @@ public sealed class UpdateService : IDisposable
             // With an unknown total, progress stays at the value reported before the loop.
             if (total > 0)
                 ReportProgress(Math.Clamp((double)received / total, 0, 1), ref lastReport);
+            stall.CancelAfter(stallLimit);
         }
         // Ending short of the total, or past it, returns false, so the caller tries the next
         // source and keeps the bytes.
