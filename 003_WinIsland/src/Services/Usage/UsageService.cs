@@ -309,7 +309,7 @@ public sealed class UsageService : INotifyPropertyChanged, IDisposable
         // resets happen.
         if (_disposed || !_settings.Current.UsageEnabled)
         {
-            UpdateChip();
+            Publish(UpdateChip);
             return;
         }
 
@@ -1041,6 +1041,7 @@ public sealed class UsageService : INotifyPropertyChanged, IDisposable
         {
             string currency = string.IsNullOrWhiteSpace(command.Currency) ? "CNY" : command.Currency;
             card.HasBalance = true;
+            card.BalanceAmount = (decimal)command.Balance;
             card.BalanceText = $"{SymbolFor(currency)}{command.Balance:0.##}";
             card.BalanceDetailText = string.Empty;
         }
