@@ -98,7 +98,7 @@ internal sealed class AkgHybridController : RequestReplyController
         => Send(command, payload, p => p.Command == command
             && ((p.Type == type && valid(p.Payload))
                 || (p.Type == 0x5B && type != 0x5B
-                    && p.Payload is [> 0])), ct);
+                    && p.Payload is [> 0, ..])), ct);
 
     /// <summary>Whether a frame of the given type answered the query.</summary>
     private static bool Answered(BrandPacket? packet, byte type) =>
