@@ -375,6 +375,7 @@ internal sealed class SennheiserController : RequestReplyController
         await Operations.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
+            if (Closed.IsCompleted) { return CommandResult.NotConnected; }
             byte level = target.Mode == NoiseControlMode.Transparency ? (byte)100 : (byte)0;
             // The set reply must have an empty payload. The separate read then confirms that the
             // stored level equals the written one.
