@@ -763,6 +763,12 @@ internal sealed class XiaomiDeviceController(
         {
             return new CommandResult(CommandStatus.Cancelled);
         }
+        catch (IOException)
+        {
+            // A stalled write has already ended the session inside RequestAsync.
+            Report(CommandResult.NotConnected);
+            return CommandResult.NotConnected;
+        }
         finally
         {
             if (entered)
