@@ -197,14 +197,17 @@ public sealed class OppoSession : IAsyncDisposable
                 return new RequestResult(RequestStatus.Timeout, null,
                     $"No response to {OppoCommand.Describe(request.Command)}.");
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested || !pending.Completion.Task.IsFaulted)
             {
                 return Cancelled(cancellationToken);
             }
-            catch (SessionClosedException sce)
+            catch (Exception e) when (e is SessionClosedException or OperationCanceledException)
             {
-                // Only a TransportError close maps to RequestStatus.TransportError; RemoteClosed
-                // and LocalDispose both report Closed.
+                // CloseAsync faults the request before it cancels the lifetime, but that cancellation
+                // can overtake the fault's asynchronous continuation, so the reason is read from the
+                // fault itself. Only a TransportError close maps to RequestStatus.TransportError;
+                // RemoteClosed and LocalDispose both report Closed.
+                var sce = (SessionClosedException)pending.Completion.Task.Exception!.InnerException!;
                 return new RequestResult(
                     sce.Reason == SessionCloseReason.TransportError ? RequestStatus.TransportError : RequestStatus.Closed,
                     null, sce.Message);
@@ -304,9 +307,11 @@ public sealed class OppoSession : IAsyncDisposable
 
             for (var i = 0; i < links.Count; i++)
             {
+                // Once the first link frame is out, the rest of the frame is always completed so
+                // the stream stays aligned.
                 if (i > 0)
-                    await Task.Delay(FragmentGap, _time, cancellationToken).ConfigureAwait(false);
-                await _channel.WriteAsync(links[i], cancellationToken).ConfigureAwait(false);
+                    await Task.Delay(FragmentGap, _time, CancellationToken.None).ConfigureAwait(false);
+                await _channel.WriteAsync(links[i], i == 0 ? cancellationToken : CancellationToken.None).ConfigureAwait(false);
             }
         }
         finally
@@ -415,10 +420,6 @@ public sealed class OppoSession : IAsyncDisposable
 #pragma warning restore CA1848
         }
 
-        // Cancelling the lifetime ends the read loop and wakes every wait linked to it in
-        // RequestAsync.
-        _lifetime.Cancel();
-
         PendingRequest? pending;
         lock (_pendingGate)
             pending = _pending;
@@ -426,6 +427,10 @@ public sealed class OppoSession : IAsyncDisposable
         // keeps that reply.
         if (pending?.Completion.TrySetException(new SessionClosedException(reason)) == true)
             _ = pending.Completion.Task.Exception; // retrieved: no unobserved-task noise when nobody waits
+
+        // Cancelling the lifetime ends the read loop and wakes every wait linked to it in
+        // RequestAsync.
+        _lifetime.Cancel();
 
         return dispose.AsTask();
     }

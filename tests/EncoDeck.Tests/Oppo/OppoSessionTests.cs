@@ -1,9 +1,10 @@
 /*
  * The session's error paths and the Link-V1 codec rules the OPPO jobs rest on: a silent device, a
- * reply with another sequence or command, a link that drops or fails to write, and frames that
+ * reply with another sequence or command, a link that drops or fails to write or read, and frames that
  * arrive split, behind garbage, with a bad length, or in fragments.
  */
 using EncoDeck.Protocol.Oppo;
+using EncoDeck.Protocol.Transport;
 using EncoDeck.Tests.Support;
 
 namespace EncoDeck.Tests.Oppo;
@@ -67,6 +68,33 @@ public sealed class OppoSessionTests
         Assert.Equal(RequestStatus.TransportError, (await session.RequestAsync(Battery)).Status);
         Assert.Equal(SessionCloseReason.TransportError, reason);
         Assert.False(session.IsOpen);
+    }
+
+    /// <summary>A link whose read fails when the test breaks it, as a transport that errors mid-session.</summary>
+    private sealed class BreakingChannel : IDuplexByteChannel
+    {
+        public readonly TaskCompletionSource<int> Read = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public int Writes;
+        public string Description => "breaking test channel";
+        public ValueTask WriteAsync(ReadOnlyMemory<byte> data, CancellationToken cancellationToken)
+        {
+            Interlocked.Increment(ref Writes);
+            return ValueTask.CompletedTask;
+        }
+        public ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken) => new(Read.Task);
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    }
+
+    [Fact]
+    public async Task Failed_read_ends_the_pending_request_as_a_transport_error()
+    {
+        var channel = new BreakingChannel();
+        await using var session = new OppoSession(channel);
+        session.Start();
+        var pending = session.RequestAsync(Battery, TimeSpan.FromSeconds(5));
+        await InMemoryDuplexChannel.WaitUntilAsync(() => Volatile.Read(ref channel.Writes) > 0);
+        channel.Read.SetException(new IOException("link lost"));
+        Assert.Equal(RequestStatus.TransportError, (await pending).Status);
     }
 
     [Fact]
