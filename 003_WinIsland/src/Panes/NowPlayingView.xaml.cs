@@ -58,6 +58,7 @@ public partial class NowPlayingView : UserControl
         if (e.LeftButton != MouseButtonState.Pressed)
         {
             EndSeek();
+            SeekHit.ReleaseMouseCapture();
             return;
         }
         UpdateSeek(e.GetPosition(SeekHit).X);
