@@ -616,9 +616,9 @@ public sealed class DeviceManager : IDeviceCommandService, IAdvancedDeviceComman
             {
                 // RFCOMM control goes through the bridge when it is present, with a link state
                 // that the bridge can also report.
-                var device = new BridgedLinkState(link, _store, choice.Identity.DeviceId);
-                linkForController = device;
-                connector = new BridgeRoutingConnector(_connector, bridge, device);
+                var bridgedLink = new BridgedLinkState(link, _store, choice.Identity.DeviceId);
+                linkForController = bridgedLink;
+                connector = new BridgeRoutingConnector(_connector, bridge, bridgedLink);
             }
 
             // The supervisor gets the bridged link and connector when they exist, so it follows
@@ -719,91 +719,91 @@ public sealed class DeviceManager : IDeviceCommandService, IAdvancedDeviceComman
 
     /// <inheritdoc />
     public Task<CommandResult> SetSpatialAudioAsync(SpatialAudioMode mode, CancellationToken cancellationToken = default) =>
-        WithController(c => ((IAdvancedDeviceCommands)c).SetSpatialAudioAsync(mode, cancellationToken));
+        WithController(c => c.SetSpatialAudioAsync(mode, cancellationToken));
 
     /// <inheritdoc />
     public Task<CommandResult> SetLeBrSwitchAsync(bool enabled, CancellationToken cancellationToken = default) =>
-        WithController(c => ((IAdvancedDeviceCommands)c).SetLeBrSwitchAsync(enabled, cancellationToken));
+        WithController(c => c.SetLeBrSwitchAsync(enabled, cancellationToken));
 
     /// <inheritdoc />
     public Task<CommandResult> ReportLeAudioTransportAsync(CancellationToken cancellationToken = default) =>
-        WithController(c => ((IAdvancedDeviceCommands)c).ReportLeAudioTransportAsync(cancellationToken));
+        WithController(c => c.ReportLeAudioTransportAsync(cancellationToken));
 
     /// <inheritdoc />
     public Task<CommandResult> SetGameSoundAsync(int type, CancellationToken cancellationToken = default) =>
-        WithController(c => ((IAdvancedDeviceCommands)c).SetGameSoundAsync(type, cancellationToken));
+        WithController(c => c.SetGameSoundAsync(type, cancellationToken));
 
     /// <inheritdoc />
     public Task<CommandResult> RefreshGameModeAsync(CancellationToken cancellationToken = default) =>
-        WithController(c => ((IAdvancedDeviceCommands)c).RefreshGameModeAsync(cancellationToken));
+        WithController(c => c.RefreshGameModeAsync(cancellationToken));
 
     /// <inheritdoc />
     public Task<CommandResult> SetPromptVolumeAsync(int level, CancellationToken cancellationToken = default) =>
-        WithController(c => ((IAdvancedDeviceCommands)c).SetPromptVolumeAsync(level, cancellationToken));
+        WithController(c => c.SetPromptVolumeAsync(level, cancellationToken));
 
     /// <inheritdoc />
     public Task<CommandResult> SetGainAsync(int level, CancellationToken cancellationToken = default) =>
-        WithController(c => ((IAdvancedDeviceCommands)c).SetGainAsync(level, cancellationToken));
+        WithController(c => c.SetGainAsync(level, cancellationToken));
 
     /// <inheritdoc />
     public Task<CommandResult> SetBassEngineLevelAsync(int level, CancellationToken cancellationToken = default) =>
-        WithController(c => ((IAdvancedDeviceCommands)c).SetBassEngineLevelAsync(level, cancellationToken));
+        WithController(c => c.SetBassEngineLevelAsync(level, cancellationToken));
 
     /// <inheritdoc />
     public Task<CommandResult> SetKeyFunctionAsync(KeyFunction assignment, CancellationToken cancellationToken = default) =>
-        WithController(c => ((IAdvancedDeviceCommands)c).SetKeyFunctionAsync(assignment, cancellationToken));
+        WithController(c => c.SetKeyFunctionAsync(assignment, cancellationToken));
 
     /// <inheritdoc />
     public Task<CommandResult> SetNoiseCycleAsync(EarSide side, uint modeMask, CancellationToken cancellationToken = default) =>
-        WithController(c => ((IAdvancedDeviceCommands)c).SetNoiseCycleAsync(side, modeMask, cancellationToken));
+        WithController(c => c.SetNoiseCycleAsync(side, modeMask, cancellationToken));
 
     /// <inheritdoc />
     public Task<CommandResult> SetHeadMotionTypeAsync(int type, CancellationToken cancellationToken = default) =>
-        WithController(c => ((IAdvancedDeviceCommands)c).SetHeadMotionTypeAsync(type, cancellationToken));
+        WithController(c => c.SetHeadMotionTypeAsync(type, cancellationToken));
 
     /// <inheritdoc />
     public Task<CommandResult> FindEarbudsAsync(bool ring, CancellationToken cancellationToken = default) =>
-        WithController(c => ((IAdvancedDeviceCommands)c).FindEarbudsAsync(ring, cancellationToken));
+        WithController(c => c.FindEarbudsAsync(ring, cancellationToken));
 
     /// <inheritdoc />
     public Task<CommandResult> RunFitTestAsync(CancellationToken cancellationToken = default) =>
-        WithController(c => ((IAdvancedDeviceCommands)c).RunFitTestAsync(cancellationToken));
+        WithController(c => c.RunFitTestAsync(cancellationToken));
 
     /// <inheritdoc />
     public Task<CommandResult> MultiConnectAsync(MultiConnectOperation operation, byte[] address,
         CancellationToken cancellationToken = default) =>
-        WithController(c => ((IAdvancedDeviceCommands)c).MultiConnectAsync(operation, address, cancellationToken));
+        WithController(c => c.MultiConnectAsync(operation, address, cancellationToken));
 
     /// <inheritdoc />
     public Task<CommandResult> SetPreferredDeviceAsync(byte[] address, CancellationToken cancellationToken = default) =>
-        WithController(c => ((IAdvancedDeviceCommands)c).SetPreferredDeviceAsync(address, cancellationToken));
+        WithController(c => c.SetPreferredDeviceAsync(address, cancellationToken));
 
     /// <inheritdoc />
     public Task<CommandResult> SelectCustomEqualizerAsync(int id, CancellationToken cancellationToken = default) =>
         _usbSettings is { } settings ? settings.SelectCustomEqualizerAsync(id, cancellationToken)
-            : WithController(c => ((IAdvancedDeviceCommands)c).SelectCustomEqualizerAsync(id, cancellationToken));
+            : WithController(c => c.SelectCustomEqualizerAsync(id, cancellationToken));
 
     /// <inheritdoc />
     public Task<CommandResult> SaveCustomEqualizerAsync(CustomEqualizer preset, CancellationToken cancellationToken = default) =>
         _usbSettings is { } settings ? settings.SaveCustomEqualizerAsync(preset, cancellationToken)
-            : WithController(c => ((IAdvancedDeviceCommands)c).SaveCustomEqualizerAsync(preset, cancellationToken));
+            : WithController(c => c.SaveCustomEqualizerAsync(preset, cancellationToken));
 
     /// <inheritdoc />
     public Task<CommandResult> AddCustomEqualizerAsync(CancellationToken cancellationToken = default) =>
-        WithController(c => ((IAdvancedDeviceCommands)c).AddCustomEqualizerAsync(cancellationToken));
+        WithController(c => c.AddCustomEqualizerAsync(cancellationToken));
 
     /// <inheritdoc />
     public Task<CommandResult> DeleteCustomEqualizerAsync(int id, CancellationToken cancellationToken = default) =>
-        WithController(c => ((IAdvancedDeviceCommands)c).DeleteCustomEqualizerAsync(id, cancellationToken));
+        WithController(c => c.DeleteCustomEqualizerAsync(id, cancellationToken));
 
     /// <inheritdoc />
     public Task<CommandResult> SetOptionAsync(string id, int value, CancellationToken cancellationToken = default) =>
         _usbSettings is { } settings ? settings.SetOptionAsync(id, value, cancellationToken)
-            : WithController(c => ((IAdvancedDeviceCommands)c).SetOptionAsync(id, value, cancellationToken));
+            : WithController(c => c.SetOptionAsync(id, value, cancellationToken));
 
     /// <inheritdoc />
     public Task<CommandResult> FactoryResetAsync(CancellationToken cancellationToken = default) =>
-        WithController(c => ((IAdvancedDeviceCommands)c).FactoryResetAsync(cancellationToken));
+        WithController(c => c.FactoryResetAsync(cancellationToken));
 
     /// <inheritdoc />
     public Task<CommandResult> ReconnectAsync(CancellationToken cancellationToken = default)
@@ -902,7 +902,7 @@ public sealed class DeviceManager : IDeviceCommandService, IAdvancedDeviceComman
         // supervisor does not fight the device leaving.
         supervisor.HoldReconnects();
         active.Link.ReleaseMaintainedLinks();
-        var result = await ((IAdvancedDeviceCommands)controller).MultiConnectAsync(MultiConnectOperation.MoveKnownDevice,
+        var result = await controller.MultiConnectAsync(MultiConnectOperation.MoveKnownDevice,
             otherDevice, cancellationToken).ConfigureAwait(false);
         // Success, Failed and MalformedResponse all count as the device having moved. If the link
         // is already down, the device is treated as leaving whatever the result.

@@ -105,7 +105,7 @@ public sealed record AppSettings
         // clamping, so 2.0 becomes 1.6 and 0.3 becomes 0.6. An enum value matching no declared
         // member falls back to System for the panel theme and BottomRight for the popup
         // position.
-        var result = this with
+        return this with
         {
             MainWindowBounds = MainWindowBounds is { Width: > 0, Height: > 0 } ? MainWindowBounds : null,
             Hotkeys = Hotkeys?.Normalize(),
@@ -119,6 +119,5 @@ public sealed record AppSettings
             PopupPosition = Enum.IsDefined(PopupPosition) ? PopupPosition : PopupPosition.BottomRight,
             LowBatteryThreshold = Math.Clamp(LowBatteryThreshold, 5, 50),
         };
-        return result;
     }
 }

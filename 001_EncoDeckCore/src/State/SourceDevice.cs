@@ -10,7 +10,7 @@ public sealed record SourceDevice(
     int DeviceType = 0)
 {
     /// Whether the reported connection state is connected (2).
-    public bool IsConnected => State == 2;
+    public bool IsConnected => State == SourceDeviceState.Connected;
 
     /// Address in display's uppercase colon-separated form.
     public string AddressText => string.Join(':', Address.Select(b => b.ToString("X2")));

@@ -108,7 +108,7 @@ public sealed partial class PairedDeviceWatcher : IDisposable
             .Select(d => new PairedDevice(
                 new DeviceIdentity(d.DeviceId, d.Name, new BluetoothAddress(d.Address)),
                 IsConnected: false,
-                MajorClass: 4)); // 4 = Audio/Video
+                MajorClass: PairedDevice.AudioVideoMajorClass));
 
     /// <summary>True when a connected bonded LE entry matches the device's address, or its name
     /// and upper address bytes.</summary>
@@ -287,18 +287,18 @@ public sealed partial class PairedDeviceWatcher : IDisposable
             isConnected,
             codMajor);
 
-        bool hadLeBond;
+        bool noMatchingLeBond;
         lock (_gate)
         {
             _devices[info.Id] = device;
             // After LE enumeration completes, a device on the LE-only list that no bond matches is
             // taken off that list. A match is by address, or by name plus upper address bytes. The
             // removal runs after _gate is released.
-            hadLeBond = _leEnumerated && address is ulong resolved
+            noMatchingLeBond = _leEnumerated && address is ulong resolved
                         && LeAudioOnlyDevices.Find(resolved) is not null
                         && !_leBonds.Values.Any(b => b.Address == resolved || (b.Address >> 16 == resolved >> 16 && b.Name == info.Name));
         }
-        if (hadLeBond)
+        if (noMatchingLeBond)
         {
             LeAudioOnlyDevices.Remove(address!.Value);
         }
@@ -388,18 +388,18 @@ public sealed partial class PairedDeviceWatcher : IDisposable
         LeAudioOnlyDevices.Changed -= OnLeOnlyChanged;
         // Interlocked.Exchange takes each watcher once, so repeated or concurrent Dispose calls
         // detach and stop it only one time.
-        DeviceWatcher? socket = Interlocked.Exchange(ref _leWatcher, null);
-        if (socket is not null)
+        DeviceWatcher? leWatcher = Interlocked.Exchange(ref _leWatcher, null);
+        if (leWatcher is not null)
         {
-            socket.Added -= OnLeAdded;
-            socket.Updated -= OnLeUpdated;
-            socket.Removed -= OnLeRemoved;
-            socket.EnumerationCompleted -= OnLeEnumerationCompleted;
+            leWatcher.Added -= OnLeAdded;
+            leWatcher.Updated -= OnLeUpdated;
+            leWatcher.Removed -= OnLeRemoved;
+            leWatcher.EnumerationCompleted -= OnLeEnumerationCompleted;
             // Stop is called only in the running states Started and EnumerationCompleted. A
             // watcher in any other state is left as is.
-            if (socket.Status is DeviceWatcherStatus.Started or DeviceWatcherStatus.EnumerationCompleted)
+            if (leWatcher.Status is DeviceWatcherStatus.Started or DeviceWatcherStatus.EnumerationCompleted)
             {
-                socket.Stop();
+                leWatcher.Stop();
             }
         }
         DeviceWatcher? watcher = Interlocked.Exchange(ref _watcher, null);

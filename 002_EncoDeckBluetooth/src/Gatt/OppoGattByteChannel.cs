@@ -194,8 +194,7 @@ internal sealed class OppoGattByteChannel : IDuplexByteChannel
         }
         catch (Exception ex) when (ex is ArgumentException or UnauthorizedAccessException or COMException)
         {
-            ChannelOpenStatus status = ChannelOpenStatus.Failed;
-            return ChannelOpenResult.Failed(status, $"OPPO GATT: 0x{ex.HResult:X8}");
+            return ChannelOpenResult.Failed(ChannelOpenStatus.Failed, $"OPPO GATT: 0x{ex.HResult:X8}");
         }
         finally
         {

@@ -444,8 +444,7 @@ internal sealed class StreamGattByteChannel : IDuplexByteChannel
             var charResult = await service.GetCharacteristicsAsync(BluetoothCacheMode.Uncached).AsTask(attempt.Token).ConfigureAwait(false);
             if (charResult.Status != GattCommunicationStatus.Success)
             {
-                var status = ChannelOpenStatus.Failed;
-                return ChannelOpenResult.Failed(status, $"{endpoint.Name} characteristics: {charResult.Status}");
+                return ChannelOpenResult.Failed(ChannelOpenStatus.Failed, $"{endpoint.Name} characteristics: {charResult.Status}");
             }
             // Each characteristic is picked by its configured UUID when that one has a suitable
             // property. Otherwise the first characteristic with any write (or notify/indicate)
@@ -683,7 +682,7 @@ internal sealed class StreamGattByteChannel : IDuplexByteChannel
         {
             // The session may be gone or disposed. Those errors become null rather than throwing
             // into WriteAsync or the open log.
-            return (int)_service.Session.MaxPduSize;
+            return _service.Session.MaxPduSize;
         }
         catch (Exception ex) when (ex is COMException or ObjectDisposedException or InvalidOperationException)
         {

@@ -1032,10 +1032,9 @@ public static class LeAudioPairing
             PnpObjectCollection nodes = await PnpObject.FindAllAsync(PnpObjectType.Device, ["System.Devices.DeviceInstanceId"], query).AsTask(cancellationToken).ConfigureAwait(false);
             // The query alone can match other enumerators; only IDs starting with the given prefix
             // count, compared case-insensitively.
-            var any = nodes.Any(n => n.Properties.TryGetValue("System.Devices.DeviceInstanceId", out var id)
+            if (!nodes.Any(n => n.Properties.TryGetValue("System.Devices.DeviceInstanceId", out var id)
                 && id is string identity
-                && identity.StartsWith(enumerator, StringComparison.OrdinalIgnoreCase));
-            if (!any)
+                && identity.StartsWith(enumerator, StringComparison.OrdinalIgnoreCase)))
             {
                 removed = true;
                 break;

@@ -105,11 +105,11 @@ public sealed class SdpDataElement
         // The header byte holds the type in its top five bits and a size index in its low three
         // bits; for example, 0x35 gives type 6 with size index 5.
         SdpElementType type =
-            (SdpElementType)(byte)(span[0] >> 3);
+            (SdpElementType)(span[0] >> 3);
         int sizeIndex = span[0] & 0x07, header = 1;
         int length;
         // Type 0 has no value bytes, whatever its size index.
-        if ((byte)type == 0)
+        if (type == SdpElementType.Nil)
         {
             length = 0;
         }
@@ -156,7 +156,7 @@ public sealed class SdpDataElement
         consumed = header + length;
         // Types 6 and 7 contain nested elements. Each child is parsed from the slice that is left,
         // so a child can never read past its parent's value.
-        if ((byte)type is 6 or 7)
+        if (type is SdpElementType.Sequence or SdpElementType.Alternative)
         {
             List<SdpDataElement> children = [];
             for (int offset = 0; offset < length;)

@@ -41,9 +41,7 @@ internal static class UsbVendorBattery
             device.UsageId
         ))
             return null;
-        UsbQueryKind? kind =
-            UsbVendorBatteryProtocol.Kind(vendor, product);
-        if (kind is not { } queryKind)
+        if (UsbVendorBatteryProtocol.Kind(vendor, product) is not { } queryKind)
             return null;
         // Feature-report devices are polled directly and report level only, so charging and
         // connection stay null.
