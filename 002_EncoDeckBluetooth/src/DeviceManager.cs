@@ -48,7 +48,7 @@ namespace EncoDeck.Bluetooth;
 public sealed class DeviceManager : IDeviceCommandService, IAdvancedDeviceCommands, IAsyncDisposable
 {
     // The USB product whose settings interface is driven here.
-    private const ushort SettingsProductId = 0x0550;
+    private const ushort SettingsProductId = RazerPaSettings.BarracudaX;
 
     /// <summary>
     /// Watches paired Bluetooth devices. Its IsEnumerated flag decides whether a change may trigger

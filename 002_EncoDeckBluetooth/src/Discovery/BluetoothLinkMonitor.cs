@@ -458,15 +458,15 @@ public sealed class BluetoothLinkMonitor : ILinkStateSource, IDisposable
     private LeAudioLinkState EvaluateLinks()
     {
         var devices = _leDevices;
-        var primary = devices.Length > 0
+        var primaryConnected = devices.Length > 0
             && devices[0].ConnectionStatus is BluetoothConnectionStatus.Connected;
         // A single unit never reports a secondary. Otherwise the secondary exists when there are
-        // two or more identities and is up when any identity after the primary is connected.
+        // two or more identities and is up when any identity after the primaryConnected is connected.
         return _singleUnit
-            ? new LeAudioLinkState(devices.Length > 0, primary, false, false)
+            ? new LeAudioLinkState(devices.Length > 0, primaryConnected, false, false)
             : new LeAudioLinkState(
                 devices.Length > 0,
-                primary,
+                primaryConnected,
                 devices.Length > 1,
                 devices.Skip(1)
                     .Any(le => le.ConnectionStatus is BluetoothConnectionStatus.Connected));

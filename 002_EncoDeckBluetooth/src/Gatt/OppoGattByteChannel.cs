@@ -111,15 +111,15 @@ internal sealed class OppoGattByteChannel : IDuplexByteChannel
         // Until ownership is handed to the caller, the finally block below disposes this instance
         // on every failure path.
         var channel = new OppoGattByteChannel { _primaryAddress = bluetoothAddress };
-        using var owner = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        using var joinCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         // Cancels the linked token after JoinTimeout, so an OperationCanceledException while the
         // caller's token is still uncancelled means the open ran out of time.
-        owner.CancelAfter(JoinTimeout);
+        joinCancellation.CancelAfter(JoinTimeout);
         try
         {
             BluetoothLEDevice? primary = await BluetoothLEDevice
                 .FromBluetoothAddressAsync(bluetoothAddress, BluetoothAddressType.Public)
-                .AsTask(owner.Token)
+                .AsTask(joinCancellation.Token)
                 .ConfigureAwait(false);
             // A null result returns Disconnected rather than throwing, so the caller can retry once the
             // device is known.
@@ -138,7 +138,7 @@ internal sealed class OppoGattByteChannel : IDuplexByteChannel
                 if (includeSecondary)
                 {
                     candidates.AddRange(await LeAudioPairing.FindSecondaryBondsAsync(
-                        bluetoothAddress, primary.Name, owner.Token).ConfigureAwait(false));
+                        bluetoothAddress, primary.Name, joinCancellation.Token).ConfigureAwait(false));
                 }
             }
             catch (Exception ex) when (
@@ -166,7 +166,7 @@ internal sealed class OppoGattByteChannel : IDuplexByteChannel
 
                 // TryJoinAsync returns null on success or when it skips, so the ?? keeps the most
                 // recent real failure to report if nothing joins.
-                lastFailure = await channel.TryJoinAsync(candidate, owner.Token).ConfigureAwait(false)
+                lastFailure = await channel.TryJoinAsync(candidate, joinCancellation.Token).ConfigureAwait(false)
                     ?? lastFailure;
                 // Only one earbud is ever joined; the rest stay candidates that are watched for
                 // connection changes.

@@ -112,10 +112,10 @@ internal sealed class SonyGattByteChannel : IDuplexByteChannel
             // connect through its device id instead.
             if (device is null)
             {
-                var sibling = await DiscoverEndpointAsync(bluetoothAddress, connectionCancellation.Token)
+                var endpointId = await DiscoverEndpointAsync(bluetoothAddress, connectionCancellation.Token)
                     .ConfigureAwait(false);
-                if (sibling is not null)
-                    device = await BluetoothLEDevice.FromIdAsync(sibling)
+                if (endpointId is not null)
+                    device = await BluetoothLEDevice.FromIdAsync(endpointId)
                         .AsTask(connectionCancellation.Token).ConfigureAwait(false);
             }
             if (device is null)
@@ -136,13 +136,13 @@ internal sealed class SonyGattByteChannel : IDuplexByteChannel
 
             // Uncached makes the characteristic list come from the device rather than from a
             // stored copy.
-            var charactersResult = await service.GetCharacteristicsAsync(BluetoothCacheMode.Uncached)
+            var characteristicsResult = await service.GetCharacteristicsAsync(BluetoothCacheMode.Uncached)
                 .AsTask(connectionCancellation.Token).ConfigureAwait(false);
-            if (charactersResult.Status != GattCommunicationStatus.Success)
-                return Failed(charactersResult.Status, "Sony LE Audio control characteristics");
-            var write = charactersResult.Characteristics
+            if (characteristicsResult.Status != GattCommunicationStatus.Success)
+                return Failed(characteristicsResult.Status, "Sony LE Audio control characteristics");
+            var write = characteristicsResult.Characteristics
                 .FirstOrDefault(c => c.Uuid == WriteCharacteristicUuid);
-            var notify = charactersResult.Characteristics
+            var notify = characteristicsResult.Characteristics
                 .FirstOrDefault(c => c.Uuid == NotifyCharacteristicUuid);
             if (write is null)
                 return ChannelOpenResult.Failed(

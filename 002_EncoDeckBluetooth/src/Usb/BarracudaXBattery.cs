@@ -35,7 +35,7 @@ internal static class BarracudaXBattery
         }
         // Product id 1360 selects the replacement path throughout: other query builders,
         // acknowledged writes and a different decoder mode.
-        var replacement = device.ProductId == 1360;
+        var replacement = device.ProductId == RazerPaSettings.BarracudaX;
         var (receive, detach) = Listen(device);
         try
         {
@@ -93,7 +93,7 @@ internal static class BarracudaXBattery
                 }
 
                 var report = device.CreateOutputReport(data[0]);
-                if (report.Data.Length != 64)
+                if (report.Data.Length != BarracudaXProtocol.ReportLength)
                 {
                     throw new IOException("Unexpected Barracuda HID report length");
                 }
@@ -103,7 +103,7 @@ internal static class BarracudaXBattery
                 // OperationCanceledException, so ReadReportsAsync logs it with the current stage
                 // and rethrows.
                 var written = await device.SendOutputReportAsync(report).AsTask(token).WaitAsync(TimeSpan.FromMilliseconds(800), token).ConfigureAwait(false);
-                if (written != 64)
+                if (written != BarracudaXProtocol.ReportLength)
                 {
                     throw new IOException("Incomplete Barracuda HID report");
                 }
@@ -114,7 +114,7 @@ internal static class BarracudaXBattery
 
                 var input = await device.GetInputReportAsync(2).AsTask(token).WaitAsync(TimeSpan.FromMilliseconds(1200), token).ConfigureAwait(false);
                 var ack = input.Data.ToArray();
-                if (ack.Length != 64 || ack[0] != 2 || ack[1] is not 79 and not 70)
+                if (ack.Length != BarracudaXProtocol.ReportLength || ack[0] != 2 || ack[1] is not 79 and not 70)
                 {
                     throw new IOException("Barracuda replacement receiver did not acknowledge HID output");
                 }
@@ -194,7 +194,7 @@ internal static class BarracudaXBattery
             // Success means an acknowledgement carrying this same sequence number arrived within
             // the default 1200 ms.
             var seq = ++sequence;
-            await send(replacement ? BarracudaXProtocol.ReplacementQuery(seq, 0xE1, remote) : BarracudaXProtocol.Query(seq, 0xE1, remote), token).ConfigureAwait(false);
+            await send(replacement ? BarracudaXProtocol.ReplacementQuery(seq, BarracudaXProtocol.SelectRouteCommand, remote) : BarracudaXProtocol.Query(seq, BarracudaXProtocol.SelectRouteCommand, remote), token).ConfigureAwait(false);
             return await ReceiveMatching(f => BarracudaXProtocol.IsAck(f, seq), token).ConfigureAwait(false) is not null;
         }
 
@@ -246,7 +246,7 @@ internal static class BarracudaXBattery
 
                 stage = "wireless link (E3)";
                 var linkSeq = ++sequence;
-                await send(BarracudaXProtocol.Query(linkSeq, 0xE3), ct).ConfigureAwait(false);
+                await send(BarracudaXProtocol.Query(linkSeq, BarracudaXProtocol.LinkCommand), ct).ConfigureAwait(false);
                 var acknowledged = false;
                 byte[]? linkReply = null;
                 // The acknowledgement and the link frame may arrive in either order, and each is
@@ -265,8 +265,8 @@ internal static class BarracudaXBattery
                 }
 
                 stage = "local route (E0)";
-                var local = ++sequence;
-                await send(BarracudaXProtocol.Query(local, 0xE0, false), ct).ConfigureAwait(false);
+                var routeSequence = ++sequence;
+                await send(BarracudaXProtocol.Query(routeSequence, BarracudaXProtocol.RouteCommand, false), ct).ConfigureAwait(false);
                 var route = await ReceiveMatching(f => BarracudaXProtocol.Route(f) is not null, ct).ConfigureAwait(false);
                 // Switching requires route 0. A missing reply or any other route returns before
                 // remoteMayChange is set, so no restore is attempted.
@@ -309,7 +309,7 @@ internal static class BarracudaXBattery
                     if (!replacement)
                     {
                         var seq = ++sequence;
-                        await send(BarracudaXProtocol.Query(seq, 0xE0, false), restoreTimeout.Token).ConfigureAwait(false);
+                        await send(BarracudaXProtocol.Query(seq, BarracudaXProtocol.RouteCommand, false), restoreTimeout.Token).ConfigureAwait(false);
                         restored = await ReceiveMatching(f => BarracudaXProtocol.Route(f) == 0, restoreTimeout.Token).ConfigureAwait(false) is not null;
                     }
                     if (!restored)

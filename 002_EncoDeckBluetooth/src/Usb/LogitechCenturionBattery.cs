@@ -59,13 +59,13 @@ internal static class LogitechCenturionBattery
                 // index to route its commands through it.
                 var bridge = await MatchAsync(
                     (i, f, p) => SendAsync(send, receive, ct, i, f, p),
-                    0x0003).ConfigureAwait(false);
+                    LogitechCenturionProtocol.Bridge).ConfigureAwait(false);
                 if (bridge == null)
                     return default;
 
                 var battery = await MatchAsync(
                     (i, f, p) => SendBridgedAsync(send, receive, ct, bridge.Value, i, f, p),
-                    0x0104).ConfigureAwait(false);
+                    LogitechCenturionProtocol.Battery).ConfigureAwait(false);
                 if (battery == null)
                     return default;
 

@@ -29,7 +29,7 @@ public static class UsbHeadsetSettings
         var (listen, detach) = BarracudaXBattery.Listen(device);
         try
         {
-            return await ReadReportsAsync(device.ProductId, settings, BarracudaXBattery.Sender(device, device.ProductId == 0x0550), listen, ct).ConfigureAwait(false);
+            return await ReadReportsAsync(device.ProductId, settings, BarracudaXBattery.Sender(device, device.ProductId == RazerPaSettings.BarracudaX), listen, ct).ConfigureAwait(false);
         }
         finally { detach(); }
     }
@@ -45,7 +45,7 @@ public static class UsbHeadsetSettings
         var (listen, detach) = BarracudaXBattery.Listen(device);
         try
         {
-            return await WriteReportsAsync(device.ProductId, setting, values, BarracudaXBattery.Sender(device, device.ProductId == 0x0550), listen, ct).ConfigureAwait(false);
+            return await WriteReportsAsync(device.ProductId, setting, values, BarracudaXBattery.Sender(device, device.ProductId == RazerPaSettings.BarracudaX), listen, ct).ConfigureAwait(false);
         }
         finally { detach(); }
     }
@@ -64,8 +64,8 @@ public static class UsbHeadsetSettings
             // The id match is checked again on the opened device, and only the collection with
             // usage page 0xFF00 and usage 0x01 is accepted. Every other opened device is disposed
             // before the loop moves on.
-            if (device is { VendorId: 0x1532, ProductId: var p } && p == product
-                && (p is 0x0550 or 0x0555) && device.UsagePage == 0xFF00 && device.UsageId == 0x01)
+            if (device is { VendorId: BarracudaXProtocol.VendorId, ProductId: var p } && p == product
+                && (p is RazerPaSettings.BarracudaX or RazerPaSettings.BlackSharkV2Pro) && device.UsagePage == 0xFF00 && device.UsageId == 0x01)
                 return device;
 
             device?.Dispose();
@@ -113,7 +113,7 @@ public static class UsbHeadsetSettings
             // On 0x0555 the preset slot is not set with a plain set request. It is applied through
             // the longer preset sequence and confirmed by read-back, with four tries and a 100 ms
             // settle time before each read.
-            if (product == 0x0555 && setting == RazerPaSetting.Equalizer)
+            if (product == RazerPaSettings.BlackSharkV2Pro && setting == RazerPaSetting.Equalizer)
             {
                 for (int attempt = 0; attempt < 4; attempt++)
                 {
@@ -137,7 +137,7 @@ public static class UsbHeadsetSettings
     private sealed class Session(
         ushort product, Func<byte[], CancellationToken, Task> send, Func<CancellationToken, Task<byte[]?>> receive)
     {
-        private bool Barracuda => product == 0x0550;
+        private bool Barracuda => product == RazerPaSettings.BarracudaX;
         /// <summary>
         /// Next steps this value through 1 to 127 and never produces 0. The remote-mode and preset
         /// frames use sequence 0.
@@ -161,7 +161,7 @@ public static class UsbHeadsetSettings
             // _remote is set only after the product check. Because of that order, LeaveAsync sends
             // the off request whenever an enter request was sent, even if 0x0550 never
             // acknowledged it.
-            if (product is not 0x0550 and not 0x0555) return false;
+            if (product is not RazerPaSettings.BarracudaX and not RazerPaSettings.BlackSharkV2Pro) return false;
             _remote = true;
             if (!Barracuda)
             {

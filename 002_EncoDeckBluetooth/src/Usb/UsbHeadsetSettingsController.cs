@@ -214,20 +214,20 @@ internal sealed class UsbHeadsetSettingsController
     {
         // 255 is the only custom slot; selecting it writes 255 as the equalizer value, which Apply
         // then uses to flag the custom entry as selected.
-        if (id != 255)
+        if (id != BarracudaXSettingValues.CustomPresetId)
         {
             return Task.FromResult(CommandResult.Unsupported(
                 "The Barracuda X has a single custom EQ."));
         }
 
-        return WriteAsync(RazerPaSetting.Equalizer, [255], "equalizer", ct);
+        return WriteAsync(RazerPaSetting.Equalizer, [BarracudaXSettingValues.CustomPresetId], "equalizer", ct);
     }
 
     public Task<CommandResult> SaveCustomEqualizerAsync(CustomEqualizer preset, CancellationToken ct)
     {
         // A wrong id and gains the band mapper cannot convert both end as Rejected with the same
         // range message.
-        if (preset.Id != 255 ||
+        if (preset.Id != BarracudaXSettingValues.CustomPresetId ||
             BarracudaXSettingValues.Bands(preset.Bands.Select(static b => b.Gain).ToArray()) is not { } bands)
         {
             return Task.FromResult(new CommandResult(CommandStatus.Rejected,
@@ -469,9 +469,9 @@ internal sealed class UsbHeadsetSettingsController
                             CustomEqualizers = Observed.From<IReadOnlyList<CustomEqualizer>>(
                                 [
                                     new CustomEqualizer(
-                                        255, "",
-                                        -5,
-                                        5, false,
+                                        BarracudaXSettingValues.CustomPresetId, "",
+                                        BarracudaXSettingValues.BandMin,
+                                        BarracudaXSettingValues.BandMax, false,
                                         raw.Select((b, i) => new EqualizerBand(
                                             BarracudaXSettingValues.BandFrequencies[i],
                                             BarracudaXSettingValues.Gain(b))).ToArray()),
@@ -507,7 +507,7 @@ internal sealed class UsbHeadsetSettingsController
                 // An equalizer raw value of 255 marks the custom entry selected; any preset value,
                 // or no equalizer yet, clears it. This runs on every Apply, so writing either
                 // setting alone keeps both consistent.
-                var selected = s.Equalizer?.Value.RawPresetValue == 255;
+                var selected = s.Equalizer?.Value.RawPresetValue == BarracudaXSettingValues.CustomPresetId;
                 if (saved[0].IsSelected != selected)
                 {
                     s = s with
@@ -536,6 +536,6 @@ internal sealed class UsbHeadsetSettingsController
     {
         RazerPaSetting.Equalizer or RazerPaSetting.AutoPowerOff => raw.Length == 1,
         _ => RazerPaSettings.IsValid(
-            0x0550, setting, raw),
+            RazerPaSettings.BarracudaX, setting, raw),
     };
 }

@@ -299,7 +299,7 @@ internal static class UsbVendorBattery
         UsbHeadsetReading reading = default;
         // The reply window for each attempt depends on the product: 200 ms for 0x0555 and 600 ms
         // for all others.
-        int window = product == 0x0555 ? 200 : 600;
+        int window = product == RazerPaSettings.BlackSharkV2Pro ? 200 : 600;
         try
         {
             await send(
@@ -321,7 +321,7 @@ internal static class UsbVendorBattery
                     await Task.Delay(35, ct).ConfigureAwait(false);
                     await send(
                         UsbVendorBatteryProtocol.Query(
-                            0x1532, product, command), ct
+                            BarracudaXProtocol.VendorId, product, command), ct
                     ).ConfigureAwait(false);
                     value = await WaitAsync(
                         receive, bytes => UsbVendorBatteryProtocol.ReadPa(
