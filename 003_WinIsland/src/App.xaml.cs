@@ -136,11 +136,11 @@ public partial class App : System.Windows.Application
                 return """{"action":"show"}""";
             case "--pane" or "pane":
             {
-                var idx = 0;
+                var pane = 0;
                 // A missing or non-numeric index gives pane 0; "12" is clamped to 10.
                 if (args.Length > 1 && int.TryParse(args[1], out var parsed))
-                    idx = parsed;
-                return JsonSerializer.Serialize(new { action = "show", pane = Math.Clamp(idx, 0, 10) });
+                    pane = parsed;
+                return JsonSerializer.Serialize(new { action = "show", pane = Math.Clamp(pane, 0, 10) });
             }
             case "--collapse" or "collapse":
                 return """{"action":"collapse"}""";
@@ -164,17 +164,17 @@ public partial class App : System.Windows.Application
             case "--timer" or "-t" or "timer":
             {
                 // timer <时长，0.1–600> [标题]
-                var seconds = 5.0;
+                var minutes = 5.0;
                 // A value that fails to parse falls back to 5; "1000" is clamped to 600.
-                if (args.Length > 1 && !double.TryParse(args[1], out seconds))
-                    seconds = 5.0;
-                seconds = Math.Clamp(seconds, 0.1, 600.0);
+                if (args.Length > 1 && !double.TryParse(args[1], out minutes))
+                    minutes = 5.0;
+                minutes = Math.Clamp(minutes, 0.1, 600.0);
                 var label = args.Length > 2 && !string.IsNullOrWhiteSpace(args[2])
                     ? args[2] : "计时";
                 return JsonSerializer.Serialize(new
                 {
                     action = "timer",
-                    minutes = seconds,
+                    minutes,
                     title = label,
                 });
             }

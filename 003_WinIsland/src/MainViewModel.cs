@@ -842,7 +842,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     public bool UsageRefresh10 { get => _s.Settings.Current.UsageRefreshMinutes == 10; set { if (value) SetUsageRefresh(10); } }
     public bool UsageRefresh15 { get => _s.Settings.Current.UsageRefreshMinutes == 15; set { if (value) SetUsageRefresh(15); } }
 
-    public string PipeNameText => @"\\.\pipe\WinIsland";
+    public string PipeNameText => NotificationPipeServer.PipePath;
     public string VersionText => typeof(MainViewModel).Assembly.GetName().Version?.ToString(3) ?? "1.0.0";
 
     // ===== Formatting =====

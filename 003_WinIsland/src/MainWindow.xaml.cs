@@ -312,14 +312,14 @@ public partial class MainWindow : Window
     /// </summary>
     public void RemoveAlert(IslandAlert alert)
     {
-        Guid alertId = default;
+        Guid reminderId = default;
         bool found = false;
         foreach (var pair in _reminderAlerts)
         {
-            if (ReferenceEquals(pair.Value, alert)) { alertId = pair.Key; found = true; break; }
+            if (ReferenceEquals(pair.Value, alert)) { reminderId = pair.Key; found = true; break; }
         }
         Vm.RemoveAlert(alert);
-        if (found) _s.Reminders.Dismiss(alertId);
+        if (found) _s.Reminders.Dismiss(reminderId);
     }
 
     public void ApplyTopmost(bool topmost) => Topmost = topmost;
@@ -359,7 +359,7 @@ public partial class MainWindow : Window
         }
         else if (_surface == Surface.Sliver)
         {
-            var a = ResolveActivity(); if (a is null) ShowIdle(true); else ShowCompact(a);
+            var activity = ResolveActivity(); if (activity is null) ShowIdle(true); else ShowCompact(activity);
         }
         else SetWindowSizeAtomic(Width, Height);
     }
@@ -566,13 +566,13 @@ public partial class MainWindow : Window
         {
             _surface = Surface.Compact; SetInteraction(Surface.Compact); UpdateCompact(activity); CompactFace.Visibility = Visibility.Visible;
             SetOpacity(CompactFace, 0.2); Fade(CompactFace, 1, 150); Fade(IdleFace, 0, 90);
-            AnimateTo(CompactWidth, CompactHeight, 33, 280, () => { if (id == _animationId && _surface == Surface.Compact) { HideFace(ExpandedFace); HideFace(IdleFace); } });
+            AnimateTo(CompactWidth, CompactHeight, CompactHeight / 2, 280, () => { if (id == _animationId && _surface == Surface.Compact) { HideFace(ExpandedFace); HideFace(IdleFace); } });
         }
         else
         {
             _surface = Surface.Idle; SetInteraction(Surface.Idle); IdleFace.Visibility = Visibility.Visible;
             SetOpacity(IdleFace, 0.2); Fade(IdleFace, 1, 150); Fade(CompactFace, 0, 90);
-            AnimateTo(IdleWidth, IdleHeight, 26, 280, () => { if (id == _animationId && _surface == Surface.Idle) { HideFace(ExpandedFace); HideFace(CompactFace); } });
+            AnimateTo(IdleWidth, IdleHeight, IdleHeight / 2, 280, () => { if (id == _animationId && _surface == Surface.Idle) { HideFace(ExpandedFace); HideFace(CompactFace); } });
         }
     }
     /// <summary>
@@ -586,7 +586,7 @@ public partial class MainWindow : Window
         HideSliverFace(); _surface = Surface.Idle; SetInteraction(Surface.Idle);
         int id = ++_animationId; IdleFace.Visibility = Visibility.Visible; SetOpacity(IdleFace, 0.2); Fade(IdleFace, 1, 150);
         Fade(CompactFace, 0, 100); Fade(ExpandedFace, 0, 110);
-        AnimateTo(IdleWidth, IdleHeight, 26, 260, () => { if (id == _animationId && _surface == Surface.Idle) { HideFace(CompactFace); HideFace(ExpandedFace); HideFace(DropFace); } });
+        AnimateTo(IdleWidth, IdleHeight, IdleHeight / 2, 260, () => { if (id == _animationId && _surface == Surface.Idle) { HideFace(CompactFace); HideFace(ExpandedFace); HideFace(DropFace); } });
     }
     /// <summary>
     /// Refused while expanded or in drop mode. When already compact, only the content is refreshed
@@ -602,7 +602,7 @@ public partial class MainWindow : Window
         if (wasCompact) { SetOpacity(CompactFace, 1); return; }
         SetOpacity(CompactFace, 0.2); Fade(CompactFace, 1, 160); Fade(IdleFace, 0, 120);
         int id = ++_animationId;
-        AnimateTo(CompactWidth, CompactHeight, 33, 260, () => { if (id == _animationId && _surface == Surface.Compact) HideFace(IdleFace); });
+        AnimateTo(CompactWidth, CompactHeight, CompactHeight / 2, 260, () => { if (id == _animationId && _surface == Surface.Compact) HideFace(IdleFace); });
     }
     /// <summary>
     /// Skipped during an animation or in the expanded, drop and sliver surfaces; the 400 ms timer
@@ -948,7 +948,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// Power-source changes show a 3.5 s battery banner, with a green accent while charging.
     /// </summary>
-    private void OnAcChanged(bool charging) { if (_surface != Surface.Expanded) ShowTransient(BuildBatteryActivity(), 3.5); }
+    private void OnAcChanged(bool onAc) { if (_surface != Surface.Expanded) ShowTransient(BuildBatteryActivity(), 3.5); }
     private void OnLowBattery(int percent) => PushAlert("电量偏低", $"剩余 {percent}%，建议连接电源。", "电源", "warning", 4);
     /// <summary>
     /// Connection banners last 3 s, disconnection banners 2.6 s.
@@ -1146,7 +1146,7 @@ public partial class MainWindow : Window
         double newIdle = IdleWidth;
         IdleFace.Width = newIdle;
         if (_surface == Surface.Idle && !_edgeMode && Math.Abs(IslandBorder.Width - newIdle) > 0.5)
-            AnimateTo(newIdle, IdleHeight, 26, 220);
+            AnimateTo(newIdle, IdleHeight, IdleHeight / 2, 220);
     }
     /// <summary>
     /// Only chip-related property changes resize the idle pill.

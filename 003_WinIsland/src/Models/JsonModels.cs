@@ -72,7 +72,7 @@ public sealed class IslandCommand
                 // A missing action, or one that is not a string, becomes "notify". Matching
                 // ignores case, so "TIMER" maps to Timer, and any unknown word also falls back to
                 // Notify.
-                IslandCommandAction command = (ReadString(root, "action") ?? "notify").ToLowerInvariant() switch
+                IslandCommandAction action = (ReadString(root, "action") ?? "notify").ToLowerInvariant() switch
                 {
                     "show" => IslandCommandAction.Show,
                     "collapse" => IslandCommandAction.Collapse,
@@ -107,7 +107,7 @@ public sealed class IslandCommand
                 // "name" to empty. Kind is lowercased here, just like action.
                 return new IslandCommand
                 {
-                    Action = command,
+                    Action = action,
                     Title = ReadString(root, "title") ?? "通知",
                     Message = ReadString(root, "message") ?? string.Empty,
                     App = ReadString(root, "app") ?? "外部应用",

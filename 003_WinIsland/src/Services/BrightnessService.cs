@@ -147,12 +147,11 @@ public sealed class BrightnessService : IDisposable
                 return;
             }
 
-            if (!Native.GetMonitorBrightness(_handle, out _, out uint raw, out _))
+            if (!Native.GetMonitorBrightness(_handle, out _, out uint value, out _))
             {
                 return;
             }
 
-            uint value = raw;
             // Raising readings below the minimum to the minimum keeps the unsigned subtraction
             // below from wrapping.
             if (value <= _minimum)

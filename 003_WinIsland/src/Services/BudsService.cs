@@ -326,7 +326,7 @@ public sealed class BudsService : INotifyPropertyChanged, IDisposable
     public bool IsNoiseAdaptive => NoiseMode == NoiseControlMode.Adaptive;
     public bool CanNoiseControl => HasCapability(DeviceCapability.NoiseCancellation);
     /// <summary>
-    /// A mode is offered when the profile lists it with any support other than Unavailable; this
+    /// A mode is offered when the profile lists it with any support other than Unsupported; this
     /// checks the profile only, not whether the device is connected.
     /// </summary>
     public bool CanNoiseCancellation => Profile?.NoiseControlOptions.Any(o => o.Mode == NoiseControlMode.NoiseCancellation && o.Support != CapabilitySupport.Unsupported) == true;
@@ -538,7 +538,7 @@ public sealed class BudsService : INotifyPropertyChanged, IDisposable
     }
 
     /// <summary>
-    /// Tries to reconnect the active device first; only NotAvailable falls back to a fresh connect,
+    /// Tries to reconnect the active device first; only NotConnected falls back to a fresh connect,
     /// and any other result, failures included, is returned as it is.
     /// </summary>
     private async Task<CommandResult> RetryOrConnectAsync(string deviceId)
@@ -750,7 +750,7 @@ public sealed class BudsService : INotifyPropertyChanged, IDisposable
     private void RefreshEqualizerOptions()
     {
         var profile = IsConnected ? Profile : null;
-        // Presets marked Unavailable are left out, and the list is empty while disconnected.
+        // Presets marked Unsupported are left out, and the list is empty while disconnected.
         var profilePresets = profile is null
             ? Array.Empty<EncoDeck.Core.Profiles.EqualizerPreset>()
             : profile.EqualizerPresets.Where(p => p.Support != CapabilitySupport.Unsupported).ToArray();

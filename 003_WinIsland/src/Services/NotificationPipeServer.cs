@@ -24,7 +24,7 @@ public sealed class NotificationPipeServer : IDisposable
     /// <summary>
     /// The full Windows path form of PipeName.
     /// </summary>
-    public const string DisplayName = @"\\.\pipe\WinIsland";
+    public const string PipePath = @"\\.\pipe\WinIsland";
 
     private readonly CancellationTokenSource _cancellation = new();
     private Task? _loop;

@@ -58,7 +58,7 @@ public sealed class PowerService : IDisposable
         var hasBattery = status.BatteryFlag != 128 && status.BatteryLifePercent != 255;
         // Holds the AC state from the previous poll and is used below to detect plug and unplug
         // edges.
-        var wasCharging = _onAc;
+        var wasOnAc = _onAc;
         // 笔记本接入 AC 电源时 BatteryFlag 常会保留瞬间的 discharging 位直到下一轮
         // Windows 更新标志, 这里把 "AC 在线" 视为充电的充分条件之一, 配合未充满
         // 判定避免芯片一瞬间的过期状态把充电动画闪成放电.
@@ -98,7 +98,7 @@ public sealed class PowerService : IDisposable
             TimeText = string.Empty;
         }
 
-        if (!_firstPoll && onAc != wasCharging)
+        if (!_firstPoll && onAc != wasOnAc)
             AcChanged?.Invoke(onAc);
 
         if (_firstPoll && !onAc && hasBattery)

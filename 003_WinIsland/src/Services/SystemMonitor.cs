@@ -52,8 +52,7 @@ public sealed class SystemMonitor : IDisposable
 
     private void SampleCpu()
     {
-        if (!GetSystemTimes(out var idleTime, out var kernelTime, out var userTime)) return;
-        ulong idle = idleTime, kernel = kernelTime, user = userTime;
+        if (!GetSystemTimes(out var idle, out var kernel, out var user)) return;
         if (_lastKernel != 0)
         {
             // Kernel time includes idle time.

@@ -176,7 +176,7 @@ public sealed class UsbBatteryTests
 
         Assert.Equal(new UsbHeadsetStatus(level, charging, connected), status);
         var expected = sent.Split(' ').Select((step, i) => step.Length == 3
-            ? BarracudaXProtocol.ReplacementQuery((byte)(i + 1), 0xE1, step[2] == '+')
+            ? BarracudaXProtocol.ReplacementQuery((byte)(i + 1), BarracudaXProtocol.SelectRouteCommand, step[2] == '+')
             : BarracudaXProtocol.ReplacementQuery((byte)(i + 1), Convert.FromHexString(step)[0]));
         Assert.Equal(expected, io.Sent);
     }

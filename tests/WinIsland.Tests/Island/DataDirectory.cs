@@ -22,7 +22,7 @@ public sealed class DataDirectory : IDisposable
     }
 
     /// <summary>The folder SettingsService.DataDirectory resolves to.</summary>
-    public string Settings => Path.Combine(_root, "WinIsland");
+    public string DataFolder => Path.Combine(_root, "WinIsland");
 
     /// <summary>Creates an empty file outside the data folder, for the shelf to hold.</summary>
     public string NewFile(string name)

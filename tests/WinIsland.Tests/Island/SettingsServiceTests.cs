@@ -28,7 +28,7 @@ public sealed class SettingsServiceTests : IDisposable
         var second = new SettingsService();
         second.Load();
 
-        Assert.Equal(_data.Settings, second.DataDirectory);
+        Assert.Equal(_data.DataFolder, second.DataDirectory);
         Assert.Equal((true, 2, 42.5m, 7), (second.Current.PlaySound, second.Current.UiFontSizeMode, second.Current.DeepSeekBudget, second.Current.Version));
         Assert.False(second.Current.UsageProviders["opencode-go"]);
         Assert.Equal(["buds-1"], second.Current.BudsDisconnectedDeviceIds);

@@ -19,7 +19,7 @@ public sealed class ShelfServiceTests : IDisposable
         var (a, b, c) = (_data.NewFile("a.txt"), _data.NewFile("b.txt"), _data.NewFile("c.txt"));
         var shelf = new ShelfService(new SettingsService());
 
-        Assert.Equal(2, shelf.Add([a, b, a, "", Path.Combine(_data.Settings, "missing.txt")]));
+        Assert.Equal(2, shelf.Add([a, b, a, "", Path.Combine(_data.DataFolder, "missing.txt")]));
         Assert.Equal(1, shelf.Add([c, b]));
         shelf.Remove(shelf.Items.Single(i => i.Path == b));
         File.Delete(a);
@@ -28,7 +28,7 @@ public sealed class ShelfServiceTests : IDisposable
         restarted.Load();
 
         Assert.Equal([c], restarted.Items.Select(i => i.Path));
-        Assert.Equal(Path.Combine(_data.Settings, "shelf.json"), restarted.ShelfPath);
+        Assert.Equal(Path.Combine(_data.DataFolder, "shelf.json"), restarted.ShelfPath);
     }
 
     [Fact]
