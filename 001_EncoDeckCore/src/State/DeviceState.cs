@@ -1,148 +1,93 @@
 /*
- * Models what a headphone device reports: equalizer presets, a battery observation for each
- * component, and a bridge audio stream. BatteryStatus is immutable. With returns a copy with one
- * component replaced, and both Get and With treat any component other than Left or Right as Case.
- * CodecDisplay.Resolve reads a DeviceState through an ordered chain of checks and returns the
- * first that matches, so the order of the checks decides which label wins.
+ * An immutable record of one device's state: every property is init-only, so a change means
+ * building a new instance with a `with` expression rather than editing this one. Collection
+ * properties default to empty instances, so a fresh state can be queried without null checks.
+ * IsPending answers queries by scanning the pending-command list.
  */
+using System.Collections.Immutable;
+using EncoDeck.Core.Commands;
 using EncoDeck.Core.Devices;
+using EncoDeck.Core.Profiles;
 
 namespace EncoDeck.Core.State;
 
-/// <summary>One equalizer band: a centre frequency and a gain, in dB.</summary>
-public sealed record EqualizerBand(int FrequencyHz, int Gain);
-
-/// <summary>A custom equalizer preset.</summary>
-public sealed record CustomEqualizer(
-    int Id,
-    string Name,
-    int MinGain,
-    int MaxGain,
-    bool IsSelected,
-    IReadOnlyList<EqualizerBand> Bands);
-
-/// <summary>
-/// Battery of a single component. Level and charging state may each be unknown.
-/// </summary>
-public sealed record BatteryReading(int? Level, bool? IsCharging = null)
+public sealed record DeviceState
 {
-    /// <summary>Nothing reported yet.</summary>
-    public static BatteryReading Unknown { get; } = new(null, null);
+    public DeviceIdentity? Device { get; init; }
+    public IDeviceProfile? Profile { get; init; }
 
-    /// <summary>Whether the level is a valid percentage.</summary>
-    public bool HasLevel => Level is >= 0 and <= 100;
-}
-
-/// <summary>Battery of every component a device reports, each with its own link's observation time.</summary>
-public sealed record BatteryStatus(
-    Observed<BatteryReading>? Left,
-    Observed<BatteryReading>? Right,
-    Observed<BatteryReading>? Case)
-{
-    /// <summary>Nothing reported yet.</summary>
-    public static BatteryStatus Unknown { get; } = new(null, null, null);
-
-    /// <summary>The observation of one component, if any.</summary>
-    public Observed<BatteryReading>? Get(BatteryComponent component) => component switch
-    {
-        BatteryComponent.Left => Left,
-        BatteryComponent.Right => Right,
-        _ => Case,
-    };
-
-    /// <summary>This status with one component's observation replaced.</summary>
-    public BatteryStatus With(BatteryComponent component, Observed<BatteryReading> reading) => component switch
-    {
-        BatteryComponent.Left => this with { Left = reading },
-        BatteryComponent.Right => this with { Right = reading },
-        _ => this with { Case = reading },
-    };
-
-    /// <summary>The lowest valid level across the earbuds.</summary>
-    public int? LowestEarbudLevel
-    {
-        get
-        {
-            // A null level or one outside 0 to 100 counts as missing, so it never lowers the
-            // result; for example, left 40 and right 150 gives 40.
-            int? left = Left?.Value.HasLevel == true ? Left.Value.Level : null;
-            int? right = Right?.Value.HasLevel == true ? Right.Value.Level : null;
-            // With neither level valid the result is null, with one valid it is that one, and with
-            // 30 and 55 it is 30.
-            return (left, right) is (null, null) ? null
-                : left is null ? right
-                : right is null ? left
-                : Math.Min(left.Value, right.Value);
-        }
-    }
-}
-
-/// <summary>
-/// The audio stream of a bridge connection. <paramref name="CanCarryControl"/> tells whether
-/// control frames can be sent over it.
-/// </summary>
-public sealed record BridgeAudioLink(
-    bool IsStreaming,
-    string Codec,
-    int BitrateKbps,
-    int SampleRate,
-    string Profile,
-    bool CanCarryControl = false);
-
-/// <summary>
-/// The codec row shown for a device.
-/// </summary>
-public sealed record CodecDisplay(CodecDisplayKind Kind, string? Codec = null)
-{
+    public DeviceConnectionState Connection { get; init; }
+    public bool IsLeAudio { get; init; }
     /// <summary>
-    /// These are compared case-insensitively with the state's A2dpDriver; a driver matching
-    /// WindowsA2dpDriver falls through to the Windows codec checks.
+    /// Starts as LeAudioLinkState.Empty rather than null, so the links can be read before any LE
+    /// Audio information arrives.
     /// </summary>
-    public const string WindowsA2dpDriver = "BthA2dp";
-    public const string LhdcA2dpDriver = "lhdc-transport";
+    public LeAudioLinkState LeAudioLinks { get; init; } = LeAudioLinkState.Empty;
+    public bool IsLeAudioBonded { get; init; }
+    public BridgeAudioLink? Bridge { get; init; }
+    public bool LinkViaBridge { get; init; }
+    public BatteryStatus Battery { get; init; } = BatteryStatus.Unknown;
+    public Observed<WearStatus> Wear { get; init; }
+    public Observed<NoiseControlState> NoiseControl { get; init; }
+    public Observed<EqualizerState> Equalizer { get; init; }
 
-    /// <summary>The codec row for <paramref name="state"/>; Kind None when no codec row shows.</summary>
-    public static CodecDisplay Resolve(DeviceState state)
-    {
-        // Only Bluetooth devices get a codec row; a null Device also yields None.
-        if (state.Device is not { Transport: EncoDeck.Core.Devices.DeviceTransport.Bluetooth })
-            return new(CodecDisplayKind.None);
+    /// <summary>
+    /// Keyed by toggle; a toggle with no entry has not been recorded in this state.
+    /// </summary>
+    public ImmutableDictionary<DeviceToggle, Observed<bool>> Toggles { get; init; }
+        = ImmutableDictionary<DeviceToggle, Observed<bool>>.Empty;
 
-        var bridge = state.Bridge;
-        // A streaming bridge is checked before the link, so it shows even when Connection reports
-        // no link; a blank codec gives UnknownBridgeStream, otherwise the trimmed name.
-        if (bridge is { IsStreaming: true })
-            return string.IsNullOrWhiteSpace(bridge.Codec)
-                ? new(CodecDisplayKind.UnknownBridgeStream)
-                : new(CodecDisplayKind.BridgeStream, bridge.Codec.Trim());
+    /// <summary>
+    /// Keyed by a string identifier instead of an enum, so any option name can be stored without a
+    /// new type.
+    /// </summary>
+    public ImmutableDictionary<string, Observed<DeviceOption>> Options { get; init; }
+        = ImmutableDictionary<string, Observed<DeviceOption>>.Empty;
 
-        if (!state.Connection.IsLinkUp())
-            return new(CodecDisplayKind.None);
+    public Observed<FirmwareInfo> Firmware { get; init; }
+    public bool WindowsCodecLogged { get; init; }
+    public string? WindowsCodec { get; init; }
+    public string? A2dpDriver { get; init; }
+    public int LhdcKbps { get; init; }
+    public uint? ProductId { get; init; }
+    public int? ColorId { get; init; }
+    public byte[]? ControlCapabilities { get; init; }
+    public int? BudFirmware { get; init; }
+    public Observed<SpatialAudioMode> Spatial { get; init; }
+    public Observed<GameSoundState> GameSound { get; init; }
+    public Observed<int> PromptVolume { get; init; }
+    public Observed<int> Gain { get; init; }
+    public Observed<BassEngineState> BassEngine { get; init; }
+    public Observed<IReadOnlyList<KeyFunction>> KeyFunctions { get; init; }
+    public Observed<NoiseCycleState> NoiseCycle { get; init; }
+    public string? SmartLevelId { get; init; }
+    public Observed<IReadOnlyList<SourceDevice>> SourceDevices { get; init; }
+    public Observed<PreferredDeviceState> PreferredDevice { get; init; }
+    public Observed<IReadOnlyList<CustomEqualizer>> CustomEqualizers { get; init; }
+    public Observed<int> HeadMotionType { get; init; }
+    public Observed<LeAudioSwitchState> LeAudioSwitch { get; init; }
+    public FitTestResult? FitTest { get; init; }
+    public bool IsFitTestRunning { get; init; }
+    public bool IsFindingEarbuds { get; init; }
+    /// <summary>
+    /// Starts empty, so IsPending returns false on a new state.
+    /// </summary>
+    public ImmutableList<PendingCommand> PendingCommands { get; init; } = ImmutableList<PendingCommand>.Empty;
+    public DateTimeOffset? LastResponseAt { get; init; }
+    public StateSource? LastUpdateSource { get; init; }
+    public DeviceError? LastError { get; init; }
+    public long Revision { get; init; }
 
-        // LE Audio is checked before LinkViaBridge, so an LE link through a bridge still shows
-        // LeLink.
-        if (state.IsLeAudio)
-            return new(CodecDisplayKind.LeLink);
+    /// <summary>
+    /// Built with every default above; because the properties are init-only, it serves as the
+    /// shared starting value.
+    /// </summary>
+    public static DeviceState Empty { get; } = new();
 
-        // A bridge link that is not streaming shows no row, ahead of every driver check.
-        if (state.LinkViaBridge)
-            return new(CodecDisplayKind.None);
-
-        var driver = state.A2dpDriver;
-        // A null or empty driver, or one matching WindowsA2dpDriver in any case, falls through;
-        // lhdc-transport gets the fixed LHDC V5 label, and any other name gives A2dpOtherDriver.
-        if (driver is { Length: > 0 } && !driver.Equals(WindowsA2dpDriver, StringComparison.OrdinalIgnoreCase))
-            return driver.Equals(LhdcA2dpDriver, StringComparison.OrdinalIgnoreCase)
-                ? new CodecDisplay(CodecDisplayKind.LhdcStream, "LHDC V5")
-                : new CodecDisplay(CodecDisplayKind.A2dpOtherDriver);
-
-        // The Windows codec is used only when logging is on; with logging on but an empty or null
-        // codec, the row is A2dpNotLogged.
-        if (!state.WindowsCodecLogged)
-            return new(CodecDisplayKind.A2dpLogOff);
-
-        return state.WindowsCodec is { Length: > 0 } wc
-            ? new CodecDisplay(CodecDisplayKind.WindowsStream, wc)
-            : new CodecDisplay(CodecDisplayKind.A2dpNotLogged);
-    }
+    /// <summary>
+    /// Uses an ordinal, case-sensitive prefix test, so the prefix "Set" matches "SetEqualizer" but
+    /// not "setEqualizer"; it stops at the first match and returns false on an empty list.
+    /// </summary>
+    public bool IsPending(string descriptionPrefix) =>
+        PendingCommands.Any(p => p.Description.StartsWith(descriptionPrefix, StringComparison.Ordinal));
 }
