@@ -44,7 +44,7 @@ internal static class VivoCatalog
     public static byte? NormalizeReportedEffect(byte reported) => reported switch
     {
         >= 6 and <= 10 => 4, // immersive
-        16 => null,
+        VivoConstants.DeepXCustomEffect => null,
         _ => reported
     };
 

@@ -140,9 +140,9 @@ public sealed class VivoDeviceController : BrandControllerBase
     protected override async Task<bool> StartSessionAsync(CancellationToken cancellationToken)
     {
         var hello = await RequestAsync(
-            0x0300,
+            VivoCommands.Handshake,
             [],
-            f => f.Command == 0x8300,
+            f => f.Command == VivoCommands.HandshakeResponse,
             HandshakeTimeout,
             cancellationToken).ConfigureAwait(false);
         if (hello is null)
@@ -193,27 +193,27 @@ public sealed class VivoDeviceController : BrandControllerBase
     private async Task<bool> QueryAllAsync(CancellationToken ct)
     {
         var answered = await QueryAsync(
-            0x0207, [], 0x8207, ct).ConfigureAwait(false) is not null;
+            VivoCommands.QueryBattery, [], VivoCommands.ReportBattery, ct).ConfigureAwait(false) is not null;
 
         // The 0x020D query, whose reply Apply parses as wear state, is skipped for headphone
         // models.
         if (!Model.Headphones)
         {
             answered |= await QueryAsync(
-                0x020D, [], 0x820D, ct).ConfigureAwait(false) is not null;
+                VivoCommands.QueryWearState, [], VivoCommands.ReportWearState, ct).ConfigureAwait(false) is not null;
         }
 
         if (Supported(DeviceCapability.NoiseCancellation))
         {
             answered |= await QueryAsync(
-                0x0230, Model.NoiseQueryPayload, 0x8230,
+                VivoCommands.QueryNoiseMode, Model.NoiseQueryPayload, VivoCommands.ReportNoiseMode,
                 ct).ConfigureAwait(false) is not null;
         }
 
         if (Supported(DeviceCapability.Equalizer))
         {
             answered |= await QueryAsync(
-                0x0218, [], 0x8218, ct).ConfigureAwait(false) is not null;
+                VivoCommands.QueryAudioEffect, [], VivoCommands.ReportAudioEffect, ct).ConfigureAwait(false) is not null;
         }
 
         if (Supported(DeviceCapability.GamingMode))
@@ -226,7 +226,7 @@ public sealed class VivoDeviceController : BrandControllerBase
         if (Store.Current.Firmware is null)
         {
             answered |= await QueryAsync(
-                0x021C, [], 0x821C, ct).ConfigureAwait(false) is not null;
+                VivoCommands.QueryFirmware, [], VivoCommands.ReportFirmware, ct).ConfigureAwait(false) is not null;
         }
 
         // Settings queries run last and read the confirmed flags and the cached gestures as they
@@ -253,7 +253,7 @@ public sealed class VivoDeviceController : BrandControllerBase
         if (HasEarbudSettings && confirmed.HasFlag(VivoConfirmed.DoubleTap))
         {
             answered |= await QueryAsync(
-                0x0250, [], 0x8250, ct).ConfigureAwait(false) is not null;
+                VivoCommands.QueryLongPress, [], VivoCommands.ReportLongPress, ct).ConfigureAwait(false) is not null;
 
             byte? pressAndHold;
             // Read after the 0x0250 query completes. Apply stores a frame before OnReceived
@@ -269,7 +269,7 @@ public sealed class VivoDeviceController : BrandControllerBase
                 // [0x05] is the same leading byte that the noise-cycle write and its fallback
                 // query use.
                 answered |= await QueryAsync(
-                    0x0231, [0x05], 0x8231, ct)
+                    VivoCommands.QueryNoiseCycle, [VivoConstants.NoiseCycleSubCommand], VivoCommands.ReportNoiseCycle, ct)
                     .ConfigureAwait(false) is not null;
             }
         }
@@ -279,7 +279,7 @@ public sealed class VivoDeviceController : BrandControllerBase
         if (_profile.MayQuerySourceDevices(Context.AllowExperimental()))
         {
             answered |= await QueryAsync(
-                0x0249, [], 0x8249, ct).ConfigureAwait(false) is not null;
+                VivoCommands.QuerySourceDevices, [], VivoCommands.ReportSourceDevices, ct).ConfigureAwait(false) is not null;
         }
 
         return answered;
@@ -303,14 +303,14 @@ public sealed class VivoDeviceController : BrandControllerBase
         byte[] payload = [modeByte, .. Model.NoiseSetSuffix];
 
         var result = await WriteConfirmedAsync(
-            0x0130,
+            VivoCommands.SetNoiseMode,
             payload,
-            f => f.Command == 0x8230
+            f => f.Command == VivoCommands.ReportNoiseMode
                  && VivoParsers.TryParseNoise(f.Payload, out var mode)
                  && mode == target.Mode,
-            0x0230,
+            VivoCommands.QueryNoiseMode,
             Model.NoiseQueryPayload,
-            0x8230,
+            VivoCommands.ReportNoiseMode,
             cancellationToken).ConfigureAwait(false);
 
         if (result.IsSuccess)
@@ -345,15 +345,15 @@ public sealed class VivoDeviceController : BrandControllerBase
 
         // Either the write's own reply or the equalizer report confirms.
         var result = await WriteConfirmedAsync(
-            0x0118,
+            VivoCommands.SetAudioEffect,
             [effect],
-            f => (f.Command == 0x8118
-                  || f.Command == 0x8218)
+            f => (f.Command == VivoCommands.AckAudioEffect
+                  || f.Command == VivoCommands.ReportAudioEffect)
                 && VivoParsers.TryParseValue(f.Payload, out var reported)
                 && VivoCatalog.NormalizeReportedEffect(reported) == effect,
-            0x0218,
+            VivoCommands.QueryAudioEffect,
             [],
-            0x8218,
+            VivoCommands.ReportAudioEffect,
             cancellationToken).ConfigureAwait(false);
 
         // The stored state keeps the caller's preset id and effect byte, replacing what Apply
@@ -431,9 +431,9 @@ public sealed class VivoDeviceController : BrandControllerBase
 
         var indication = (byte)(ring ? 0x01 : 0x00);
         var response = await RequestAsync(
-            0x0120,
+            VivoCommands.SetFindDevice,
             [indication],
-            f => f.Command == 0x8120,
+            f => f.Command == VivoCommands.AckFindDevice,
             ConfirmTimeout,
             cancellationToken).ConfigureAwait(false);
         // With no reply, the result is NotConnected if the session has closed and Timeout
@@ -469,14 +469,14 @@ public sealed class VivoDeviceController : BrandControllerBase
         var result = await RunPendingAsync(
             $"toggle:{DeviceToggle.InEarDetection}",
             c => WriteConfirmedAsync(
-                0x0103,
+                VivoCommands.SetWearDetection,
                 [value],
-                f => f.Command == 0x8203
+                f => f.Command == VivoCommands.ReportWearDetection
                      && VivoParsers.TryParseWearDetection(f.Payload, out var wearDetectionEnabled)
                      && wearDetectionEnabled == enabled,
-                0x0203,
+                VivoCommands.QueryWearDetection,
                 [],
-                0x8203,
+                VivoCommands.ReportWearDetection,
                 c),
             ct).ConfigureAwait(false);
 
@@ -531,19 +531,19 @@ public sealed class VivoDeviceController : BrandControllerBase
             // Right-side codes are offset by 0x10: function 3 on the right sends 0x13 and waits
             // for a report whose right value is 0x13. On the left it sends 0x03 and checks the
             // left value.
-            var code = (byte)(assignment.Function + (right ? 0x10 : 0x00));
+            var code = (byte)(assignment.Function + (right ? VivoConstants.RightDoubleTapBase : 0x00));
             var index = right ? 1 : 0;
             return await RunPendingAsync(
                 "key-function",
                 c => WriteConfirmedAsync(
-                    0x0102,
+                    VivoCommands.SetDoubleTap,
                     [code],
-                    f => f.Command == 0x8202
+                    f => f.Command == VivoCommands.ReportDoubleTap
                          && VivoParsers.TryParseDoubleTap(f.Payload, out var l, out var r)
                          && (index == 0 ? l : r) == code,
-                    0x0202,
+                    VivoCommands.QueryDoubleTap,
                     [],
-                    0x8202,
+                    VivoCommands.ReportDoubleTap,
                     c),
                 cancellationToken).ConfigureAwait(false);
         }
@@ -560,14 +560,14 @@ public sealed class VivoDeviceController : BrandControllerBase
             return await RunPendingAsync(
                 "key-function",
                 c => WriteConfirmedAsync(
-                    0x0150,
-                    [0x03, function],
-                    f => f.Command == 0x8250
+                    VivoCommands.SetLongPress,
+                    [VivoConstants.LongPressSubCommand, function],
+                    f => f.Command == VivoCommands.ReportLongPress
                          && VivoParsers.TryParseLongPress(f.Payload, out var applied)
                          && applied == function,
-                    0x0250,
+                    VivoCommands.QueryLongPress,
                     [],
-                    0x8250,
+                    VivoCommands.ReportLongPress,
                     c),
                 cancellationToken).ConfigureAwait(false);
         }
@@ -575,25 +575,25 @@ public sealed class VivoDeviceController : BrandControllerBase
         // The noise-cycle write for button 1 press and hold needs a known cycle and a long-press
         // value of exactly 2.
         if (assignment is { Button: 1, Action: GestureAction.SqueezeAndHold }
-            && earbudSide && VivoGestures.CycleCodes.Contains(assignment.Function) && cycle is { } wear
+            && earbudSide && VivoGestures.CycleCodes.Contains(assignment.Function) && cycle is { } currentCycle
             && longPress is (byte)2)
         {
             // Both sides are always written, so the other side keeps its last reported code. If 3
             // is a cycle code, assigning it to the left with a cached cycle of (1, 2) sends [0x05,
             // 3, 2] and confirms only on a report of (3, 2).
-            var left = assignment.Side == EarSide.Left ? (byte)assignment.Function : wear.Left;
-            var right = assignment.Side == EarSide.Right ? (byte)assignment.Function : wear.Right;
+            var left = assignment.Side == EarSide.Left ? (byte)assignment.Function : currentCycle.Left;
+            var right = assignment.Side == EarSide.Right ? (byte)assignment.Function : currentCycle.Right;
             return await RunPendingAsync(
                 "key-function",
                 c => WriteConfirmedAsync(
-                    0x0131,
-                    [0x05, left, right],
-                    f => f.Command == 0x8231
+                    VivoCommands.SetNoiseCycle,
+                    [VivoConstants.NoiseCycleSubCommand, left, right],
+                    f => f.Command == VivoCommands.ReportNoiseCycle
                          && VivoParsers.TryParseNoiseCycle(f.Payload, out var l, out var r)
                          && l == left && r == right,
-                    0x0231,
-                    [0x05],
-                    0x8231,
+                    VivoCommands.QueryNoiseCycle,
+                    [VivoConstants.NoiseCycleSubCommand],
+                    VivoCommands.ReportNoiseCycle,
                     c),
                 cancellationToken).ConfigureAwait(false);
         }
@@ -638,7 +638,7 @@ public sealed class VivoDeviceController : BrandControllerBase
         }
 
         // States 0x01 and 0x02 both count as connected, matching ToSourceDevice.
-        var connected = device.State is 0x01 or 0x02;
+        var connected = device.State is VivoConstants.SourceConnected or VivoConstants.SourceActive;
         var hostIsPeer = _hostAddress is not null && address.AsSpan().SequenceEqual(_hostAddress);
 
         // Finds the same address in a newly reported list; the completion tests below use it.
@@ -654,11 +654,11 @@ public sealed class VivoDeviceController : BrandControllerBase
         switch (operation)
         {
             case MultiConnectOperation.Connect:
-                if (device.State == 0x00)
+                if (device.State == VivoConstants.SourceDisconnected)
                 {
-                    command = 0x014A;
-                    payload = SourceTable(list, device, 0x02);
-                    done = sources => Find(sources)?.State is 0x01 or 0x02;
+                    command = VivoCommands.SetSourceDevices;
+                    payload = SourceTable(list, device, VivoConstants.SourceActive);
+                    done = sources => Find(sources)?.State is VivoConstants.SourceConnected or VivoConstants.SourceActive;
                     // A connect waits SourceConnectTimeout, not ConfirmTimeout, before falling
                     // back to a query.
                     window = SourceConnectTimeout;
@@ -674,11 +674,11 @@ public sealed class VivoDeviceController : BrandControllerBase
                 }
                 if (connected)
                 {
-                    command = 0x014A;
+                    command = VivoCommands.SetSourceDevices;
                     // Connect and Disconnect both resend the whole table with only the target's
                     // state changed: 0x02 to connect, 0x00 to disconnect.
-                    payload = SourceTable(list, device, 0x00);
-                    done = sources => Find(sources)?.State == 0x00;
+                    payload = SourceTable(list, device, VivoConstants.SourceDisconnected);
+                    done = sources => Find(sources)?.State == VivoConstants.SourceDisconnected;
                 }
                 break;
 
@@ -689,9 +689,9 @@ public sealed class VivoDeviceController : BrandControllerBase
                 {
                     return new CommandResult(CommandStatus.Rejected, "remove-connected");
                 }
-                if (device.State == 0x00 && _hostAddress is not null)
+                if (device.State == VivoConstants.SourceDisconnected && _hostAddress is not null)
                 {
-                    command = 0x014D;
+                    command = VivoCommands.RemoveSourceDevice;
                     // The target address followed by the host address, which makes 12 bytes for
                     // six-byte addresses.
                     payload = [.. address, .. _hostAddress];
@@ -708,23 +708,22 @@ public sealed class VivoDeviceController : BrandControllerBase
         // One test serves both the live wait and the fallback query; the query also waits for
         // 0x8249 and then runs this test on the report.
         Func<VivoFrame, bool> confirms = f =>
-            f.Command == 0x8249
+            f.Command == VivoCommands.ReportSourceDevices
             && VivoParsers.TryParseSourceDevices(f.Payload, out var reported)
             && done(reported);
         // The window is passed through, so a connect keeps its longer wait during the live wait.
-        var result = await RunPendingAsync(
+        return await RunPendingAsync(
             "multi-connect",
             c => WriteConfirmedAsync(
                 command,
                 payload,
                 confirms,
-                0x0249,
+                VivoCommands.QuerySourceDevices,
                 [],
-                0x8249,
+                VivoCommands.ReportSourceDevices,
                 c,
                 window),
             cancellationToken).ConfigureAwait(false);
-        return result;
     }
 
     /// <summary>
@@ -998,7 +997,7 @@ public sealed class VivoDeviceController : BrandControllerBase
         var payload = frame.Payload;
         switch (frame.Command)
         {
-            case 0x8207:
+            case VivoCommands.ReportBattery:
                 // Left, right and case may each be missing; a missing value is stored as null
                 // rather than keeping the previous one.
                 if (VivoParsers.TryParseBattery(payload, out var left, out var right, out var @case))
@@ -1017,7 +1016,7 @@ public sealed class VivoDeviceController : BrandControllerBase
 
                 break;
 
-            case 0x820D:
+            case VivoCommands.ReportWearState:
                 if (VivoParsers.TryParseWear(payload, out var wear))
                 {
                     Store.TryUpdate(
@@ -1027,7 +1026,7 @@ public sealed class VivoDeviceController : BrandControllerBase
 
                 break;
 
-            case 0x8230:
+            case VivoCommands.ReportNoiseMode:
                 if (VivoParsers.TryParseNoise(payload, out var mode))
                 {
                     Store.TryUpdate(
@@ -1041,8 +1040,8 @@ public sealed class VivoDeviceController : BrandControllerBase
 
                 break;
 
-            case 0x8118:
-            case 0x8218:
+            case VivoCommands.AckAudioEffect:
+            case VivoCommands.ReportAudioEffect:
                 if (VivoParsers.TryParseValue(payload, out var effect))
                 {
                     // The raw effect is always stored; the preset id is null when the normalized
@@ -1062,10 +1061,10 @@ public sealed class VivoDeviceController : BrandControllerBase
 
                 break;
 
-            case 0x8151:
-            case 0x8251:
+            case VivoCommands.AckLowLatency:
+            case VivoCommands.ReportLowLatency:
                 // Only 0x00 and 0x01 are accepted; any other value leaves the toggle unchanged.
-                if (VivoParsers.TryParseValue(payload, out var bassEnabled) && bassEnabled <= 0x01)
+                if (VivoParsers.TryParseValue(payload, out var lowLatencyEnabled) && lowLatencyEnabled <= 0x01)
                 {
                     Store.TryUpdate(
                         DeviceId,
@@ -1073,7 +1072,7 @@ public sealed class VivoDeviceController : BrandControllerBase
                         {
                             Toggles = s.Toggles.SetItem(
                                 DeviceToggle.LowLatency,
-                                Observed.From(bassEnabled == 0x01, now, source)),
+                                Observed.From(lowLatencyEnabled == 0x01, now, source)),
                             LastUpdateSource = source
                         });
                 }
@@ -1082,7 +1081,7 @@ public sealed class VivoDeviceController : BrandControllerBase
 
             // Firmware is always marked as Read and leaves LastUpdateSource untouched; once it is
             // stored, QueryAllAsync stops asking for it.
-            case 0x821C:
+            case VivoCommands.ReportFirmware:
                 if (VivoParsers.ParseFirmware(payload) is { } version)
                 {
                     var info = new FirmwareInfo(version, Model.ProjectName, new Dictionary<string, string>());
@@ -1101,13 +1100,13 @@ public sealed class VivoDeviceController : BrandControllerBase
 
             // The time request is answered in the background, so the receive path does not wait on
             // the send.
-            case 0x8509:
+            case VivoCommands.PeerTimeRequest:
                 _ = AnswerTimeAsync();
                 break;
 
             // The first wear-detection report that parses also confirms the switch, which is what
             // makes SetWearDetectionAsync available.
-            case 0x8203:
+            case VivoCommands.ReportWearDetection:
                 if (HasEarbudSettings && VivoParsers.TryParseWearDetection(payload, out var wearDetectionEnabled))
                 {
                     Confirm(VivoConfirmed.WearDetectionSwitch);
@@ -1124,7 +1123,7 @@ public sealed class VivoDeviceController : BrandControllerBase
 
                 break;
 
-            case 0x8202:
+            case VivoCommands.ReportDoubleTap:
                 if (HasEarbudSettings && VivoParsers.TryParseDoubleTap(payload, out var tapLeft, out var tapRight))
                 {
                     // Each cache is written under the lock before PublishGestures reads all three,
@@ -1140,7 +1139,7 @@ public sealed class VivoDeviceController : BrandControllerBase
 
                 break;
 
-            case 0x8250:
+            case VivoCommands.ReportLongPress:
                 if (HasEarbudSettings && VivoParsers.TryParseLongPress(payload, out var hold))
                 {
                     lock (_stateGate)
@@ -1154,7 +1153,7 @@ public sealed class VivoDeviceController : BrandControllerBase
 
                 break;
 
-            case 0x8231:
+            case VivoCommands.ReportNoiseCycle:
                 if (HasEarbudSettings && VivoParsers.TryParseNoiseCycle(payload, out var cycleLeft, out var cycleRight))
                 {
                     lock (_stateGate)
@@ -1170,7 +1169,7 @@ public sealed class VivoDeviceController : BrandControllerBase
 
             // The list is cached only for dual-connection models, and MultiConnectAsync depends on
             // this cache.
-            case 0x8249:
+            case VivoCommands.ReportSourceDevices:
                 if (Model.DualConnection
                     && VivoParsers.TryParseSourceDevices(payload, out var sources))
                 {
@@ -1257,12 +1256,12 @@ public sealed class VivoDeviceController : BrandControllerBase
                 functions.Add(new KeyFunction(EarSide.Both, 0, GestureAction.SqueezeAndHold, hold));
             }
 
-            if (_noiseCycle is (var wearLeft, var wearRight))
+            if (_noiseCycle is (var cycleLeft, var cycleRight))
             {
                 functions.Add(new KeyFunction(
-                    EarSide.Left, 1, GestureAction.SqueezeAndHold, wearLeft));
+                    EarSide.Left, 1, GestureAction.SqueezeAndHold, cycleLeft));
                 functions.Add(new KeyFunction(
-                    EarSide.Right, 1, GestureAction.SqueezeAndHold, wearRight));
+                    EarSide.Right, 1, GestureAction.SqueezeAndHold, cycleRight));
             }
         }
 
@@ -1281,8 +1280,8 @@ public sealed class VivoDeviceController : BrandControllerBase
         // connecting.
         var state = device.State switch
         {
-            0x00 => SourceDeviceState.Disconnected,
-            0x01 or 0x02 => SourceDeviceState.Connected,
+            VivoConstants.SourceDisconnected => SourceDeviceState.Disconnected,
+            VivoConstants.SourceConnected or VivoConstants.SourceActive => SourceDeviceState.Connected,
             _ => SourceDeviceState.Connecting,
         };
 
@@ -1294,7 +1293,7 @@ public sealed class VivoDeviceController : BrandControllerBase
             state,
             _hostAddress is not null
                 && device.Address.AsSpan().SequenceEqual(_hostAddress),
-            device.State == 0x02,
+            device.State == VivoConstants.SourceActive,
             VivoParsers.DeviceType(device.DeviceClass));
     }
 
@@ -1318,7 +1317,7 @@ public sealed class VivoDeviceController : BrandControllerBase
         // Send failures are logged at debug level and swallowed, because nothing awaits this task.
         try
         {
-            await SendAsync(0x0509, payload, CancellationToken.None).ConfigureAwait(false);
+            await SendAsync(VivoCommands.HostTimeResponse, payload, CancellationToken.None).ConfigureAwait(false);
         }
         catch (Exception e)
         {

@@ -89,7 +89,7 @@ public static class VivoGestures
     {
         // Examples: right earbud code 18 gives 2, right code 3 gives 259, left code 20 gives 276,
         // and left code 5 stays 5.
-        int baseCode = side == EarSide.Right ? 16 : 0;
+        int baseCode = side == EarSide.Right ? VivoConstants.RightDoubleTapBase : 0;
         return code < baseCode || code >= baseCode + 16 ? 256 + code : code - baseCode;
     }
 }

@@ -18,24 +18,24 @@ public sealed record VivoFrame(ushort Command, byte[] Payload)
     {
         // The payload length must fit the one-byte length field, and both decoders reject a length
         // of 255.
-        if (Payload.Length > 254)
+        if (Payload.Length > VivoConstants.MaxPayload)
         {
             throw new ArgumentException("Payload too long.", nameof(Payload));
         }
 
         // Example: command 0x0207 with payload AA BB and gaiaVersion 3 encodes as FF 04 00 02 00
         // 1B 02 07 AA BB. Only a push frame gets flags 000A.
-        bool push = Command == 0x0300;
-        bool cleartext = Command is 0x0207 or 0x8207;
+        bool handshake = Command == VivoCommands.Handshake;
+        bool cleartext = Command is VivoCommands.QueryBattery or VivoCommands.ReportBattery;
 
-        byte[] frame = new byte[8 + Payload.Length];
-        frame[0] = 0xFF;
-        frame[1] = push || cleartext ? (byte)4 : (byte)gaiaVersion;
+        byte[] frame = new byte[VivoConstants.HeaderLength + Payload.Length];
+        frame[0] = VivoConstants.Preamble;
+        frame[1] = handshake || cleartext ? VivoConstants.HandshakeVersion : (byte)gaiaVersion;
         frame[2] = 0;
         frame[3] = (byte)Payload.Length;
-        BinaryPrimitives.WriteUInt16BigEndian(frame.AsSpan(4), push ? (ushort)0x000A : (ushort)0x001B);
+        BinaryPrimitives.WriteUInt16BigEndian(frame.AsSpan(4), handshake ? VivoConstants.GaiaVendor : VivoConstants.VivoVendor);
         BinaryPrimitives.WriteUInt16BigEndian(frame.AsSpan(6), Command);
-        Payload.CopyTo(frame.AsSpan(8));
+        Payload.CopyTo(frame.AsSpan(VivoConstants.HeaderLength));
         return frame;
     }
 
@@ -54,15 +54,15 @@ public sealed record VivoFrame(ushort Command, byte[] Payload)
     {
         // The first four bytes are the flags and the command, and the rest is the payload. Its
         // length comes from the message size itself, not from a prefix.
-        if (message.Length < 4 || message.Length - 4 > 254)
+        if (message.Length < 4 || message.Length - 4 > VivoConstants.MaxPayload)
         {
             return null;
         }
 
-        // Despite its name, this reads the flags field that Encode writes, so only the two flag
-        // values Encode produces are accepted.
-        ushort version = BinaryPrimitives.ReadUInt16BigEndian(message);
-        if (version is not (0x000A or 0x001B))
+        // This reads the flags field that Encode writes, so only the two flag values Encode
+        // produces are accepted.
+        ushort vendor = BinaryPrimitives.ReadUInt16BigEndian(message);
+        if (vendor is not (VivoConstants.GaiaVendor or VivoConstants.VivoVendor))
         {
             return null;
         }
@@ -99,9 +99,9 @@ public sealed class VivoFrameDecoder
         {
             // Jumps to the next sync byte. With none, everything buffered is garbage and is
             // cleared.
-            if (_buffer[0] != 0xFF)
+            if (_buffer[0] != VivoConstants.Preamble)
             {
-                int next = _buffer.IndexOf(0xFF);
+                int next = _buffer.IndexOf(VivoConstants.Preamble);
                 if (next < 0)
                 {
                     _buffer.Clear();
@@ -112,18 +112,18 @@ public sealed class VivoFrameDecoder
             }
 
             // Eight bytes are needed before the header can be judged.
-            if (_buffer.Count < 8)
+            if (_buffer.Count < VivoConstants.HeaderLength)
             {
                 break;
             }
 
             // These two bytes are the flags field. The check accepts version 3 or 4, a zero byte,
             // a length up to 254 and the two known flag values.
-            ushort command = (ushort)(_buffer[4] << 8 | _buffer[5]);
+            ushort vendor = (ushort)(_buffer[4] << 8 | _buffer[5]);
             bool looksLikeHeader = _buffer[1] is 3 or 4
                 && _buffer[2] == 0
-                && _buffer[3] <= 254
-                && command is 0x000A or 0x001B;
+                && _buffer[3] <= VivoConstants.MaxPayload
+                && vendor is VivoConstants.GaiaVendor or VivoConstants.VivoVendor;
             if (!looksLikeHeader)
             {
                 // A real frame can contain the sync byte inside its payload; dropping one
@@ -134,16 +134,16 @@ public sealed class VivoFrameDecoder
 
             // Example: FF 04 00 01 00 1B 02 07 AA gives a total of 9 and yields 0x0207 [AA]. With
             // only 8 of those bytes buffered, the loop waits for more.
-            int total = 8 + _buffer[3];
+            int total = VivoConstants.HeaderLength + _buffer[3];
             if (_buffer.Count < total)
             {
                 break;
             }
 
-            ushort wireCommand = (ushort)(_buffer[6] << 8 | _buffer[7]);
-            byte[] payload = _buffer.GetRange(8, _buffer[3]).ToArray();
+            ushort command = (ushort)(_buffer[6] << 8 | _buffer[7]);
+            byte[] payload = _buffer.GetRange(VivoConstants.HeaderLength, _buffer[3]).ToArray();
             _buffer.RemoveRange(0, total);
-            frames.Add(new VivoFrame(wireCommand, payload));
+            frames.Add(new VivoFrame(command, payload));
         }
 
         return frames;
