@@ -47,8 +47,8 @@ public sealed partial class OppoDeviceController
         {
             return await ExecuteConfirmedAsync("spatial",
                 state => state,
-                new OppoRequest(0x0422, [(byte)mode], SequenceMode.FixedSet),
-                ct => ReadBackAsync(new OppoRequest(0x012A, [], SequenceMode.Auto),
+                new OppoRequest(OppoCommand.SetSpatialAudio, [(byte)mode], SequenceMode.FixedSet),
+                ct => ReadBackAsync(new OppoRequest(OppoCommand.QuerySpatialType, [], SequenceMode.Auto),
                     d => d.Spatial?.Value == mode, ct),
                 cancellationToken).ConfigureAwait(false);
         }
@@ -68,9 +68,9 @@ public sealed partial class OppoDeviceController
     {
         // An answer that is not the switch shape counts as a mismatch rather than a failure, so
         // the settle retries still run.
-        var result = await ExecuteConfirmedAsync("le-br-switch", s => s, new OppoRequest(0x0433, [(byte)(enabled ? 1 : 0)], SequenceMode.FixedSet), async ct =>
+        var result = await ExecuteConfirmedAsync("le-br-switch", s => s, new OppoRequest(OppoCommand.SetLeBrSwitch, [(byte)(enabled ? 1 : 0)], SequenceMode.FixedSet), async ct =>
         {
-            var response = await _session.RequestAsync(new OppoRequest(0x0136, [], SequenceMode.Auto), CommandTimeout, ct).ConfigureAwait(false);
+            var response = await _session.RequestAsync(new OppoRequest(OppoCommand.QueryLeBrSwitch, [], SequenceMode.Auto), CommandTimeout, ct).ConfigureAwait(false);
             if (response.Response is not { } frame)
             {
                 return (false, response.Status);
@@ -100,8 +100,8 @@ public sealed partial class OppoDeviceController
         IsAvailable(DeviceCapability.GamingMode) && Model.GameSoundTypes.Contains(type)
             ? ExecuteConfirmedAsync("game-sound",
                 state => state,
-                new OppoRequest(0x0423, [(byte)type, 0x01], SequenceMode.FixedSet),
-                ct => ReadBackAsync(new OppoRequest(0x012B, [], SequenceMode.Auto),
+                new OppoRequest(OppoCommand.SetGameSound, [(byte)type, 0x01], SequenceMode.FixedSet),
+                ct => ReadBackAsync(new OppoRequest(OppoCommand.QueryGameSound, [], SequenceMode.Auto),
                     d => d.GameSound?.Value.SelectedType == type, ct),
                 cancellationToken)
             : Task.FromResult(CommandResult.Unsupported("Game sound type not offered."));
@@ -128,11 +128,11 @@ public sealed partial class OppoDeviceController
         var requests = new List<OppoRequest>();
         if (toggles.Length > 0)
         {
-            requests.Add(new OppoRequest(0x010D, [(byte)toggles.Length, .. toggles], SequenceMode.FixedQuery));
+            requests.Add(new OppoRequest(OppoCommand.QueryFeatureStatus, [(byte)toggles.Length, .. toggles], SequenceMode.FixedQuery));
         }
         if (Model.GameSoundTypes.Count > 0)
         {
-            requests.Add(new OppoRequest(0x012B, [], SequenceMode.Auto));
+            requests.Add(new OppoRequest(OppoCommand.QueryGameSound, [], SequenceMode.Auto));
         }
         return ToCommandResult(await RunQueriesAsync(requests, cancellationToken).ConfigureAwait(false), "Game mode");
     }
@@ -152,8 +152,8 @@ public sealed partial class OppoDeviceController
         }
         return ExecuteConfirmedAsync("prompt-volume",
             state => state,
-            new OppoRequest(0x0427, [(byte)level], SequenceMode.FixedSet),
-            ct => ReadBackAsync(new OppoRequest(0x0130, [], SequenceMode.Auto),
+            new OppoRequest(OppoCommand.SetPromptVolume, [(byte)level], SequenceMode.FixedSet),
+            ct => ReadBackAsync(new OppoRequest(OppoCommand.QueryPromptVolume, [], SequenceMode.Auto),
                 d => d.PromptVolume?.Value == level, ct),
             cancellationToken);
     }
@@ -184,8 +184,8 @@ public sealed partial class OppoDeviceController
         // The write carries the range followed by the value: min, max, value.
         return ExecuteConfirmedAsync("bass-engine",
             state => state,
-            new OppoRequest(0x041B, [(byte)range.Min, (byte)range.Max, (byte)value], SequenceMode.FixedSet),
-            ct => ReadBackAsync(new OppoRequest(0x0124, [], SequenceMode.Auto),
+            new OppoRequest(OppoCommand.SetBassEngine, [(byte)range.Min, (byte)range.Max, (byte)value], SequenceMode.FixedSet),
+            ct => ReadBackAsync(new OppoRequest(OppoCommand.QueryBassEngine, [], SequenceMode.Auto),
                 d => d.BassEngine?.Value.Current == value, ct),
             cancellationToken);
     }
@@ -210,15 +210,15 @@ public sealed partial class OppoDeviceController
         }
         // For call-control or both-ears rows the side sent is Both, whatever the caller chose, and
         // the read-back accepts a matching entry on any side.
-        var once = row.IsCallControl || row.BothEars;
-        var wireSide = once ? EarSide.Both : assignment.Side;
+        var sideAgnostic = row.IsCallControl || row.BothEars;
+        var wireSide = sideAgnostic ? EarSide.Both : assignment.Side;
         var request = new OppoRequest(
-            0x0401,
+            OppoCommand.SetKeyFunction,
             [0x01, (byte)wireSide, (byte)row.Button, (byte)assignment.Action, (byte)assignment.Function],
             SequenceMode.FixedSet);
         return ExecuteConfirmedAsync("gesture", s => s, request,
-            ct => ReadBackAsync(new OppoRequest(0x0108, [0x02, 0x03, 0x01], SequenceMode.Auto),
-                d => d.KeyFunctions?.Value.Any(k => (k.Side == wireSide || once) && k.Button == row.Button
+            ct => ReadBackAsync(new OppoRequest(OppoCommand.QueryTouchControls, [0x02, 0x03, 0x01], SequenceMode.Auto),
+                d => d.KeyFunctions?.Value.Any(k => (k.Side == wireSide || sideAgnostic) && k.Button == row.Button
                     && k.Action == assignment.Action && k.Function == assignment.Function) == true,
                 ct),
             cancellationToken);
@@ -252,12 +252,12 @@ public sealed partial class OppoDeviceController
         var type = Model.NoiseCycleShared ? (byte)1 : side == EarSide.Left ? (byte)3 : (byte)4;
         return ExecuteConfirmedAsync("noise-cycle",
             state => state,
-            new OppoRequest(0x0404, [0x02, type, .. MinimalMask(mask)], SequenceMode.FixedSet),
+            new OppoRequest(OppoCommand.SetNoiseControl, [0x02, type, .. MinimalMask(mask)], SequenceMode.FixedSet),
             async ct =>
             {
                 // A right-side edit of a split cycle compares RightMask; every other case compares
                 // LeftMask, which ApplyNoise also fills for a shared cycle.
-                return await ReadBackAsync(new OppoRequest(0x010C, [0x02, type], SequenceMode.Auto), d =>
+                return await ReadBackAsync(new OppoRequest(OppoCommand.QueryNoiseControl, [0x02, type], SequenceMode.Auto), d =>
                     (side == EarSide.Right && !Model.NoiseCycleShared ? d.NoiseCycle?.Value.RightMask : d.NoiseCycle?.Value.LeftMask)
                         == mask, ct).ConfigureAwait(false);
             },
@@ -274,8 +274,8 @@ public sealed partial class OppoDeviceController
         }
         return ExecuteConfirmedAsync("head-motion",
             s => s,
-            new OppoRequest(0x0431, [(byte)type], SequenceMode.FixedSet),
-            ct => ReadBackAsync(new OppoRequest(0x0134, [], SequenceMode.Auto),
+            new OppoRequest(OppoCommand.SetHeadMotionType, [(byte)type], SequenceMode.FixedSet),
+            ct => ReadBackAsync(new OppoRequest(OppoCommand.QueryHeadMotionType, [], SequenceMode.Auto),
                 d => d.HeadMotionType?.Value == type, ct),
             cancellationToken);
     }
@@ -289,7 +289,7 @@ public sealed partial class OppoDeviceController
         }
         // Payload 1 starts ringing and 0 stops it.
         var result = await SendAckedAsync(
-            new OppoRequest(0x0400, [(byte)(ring ? 1 : 0)], SequenceMode.FixedSet),
+            new OppoRequest(OppoCommand.FindEarbuds, [(byte)(ring ? 1 : 0)], SequenceMode.FixedSet),
             cancellationToken).ConfigureAwait(false);
         // A failed start is followed by a stop that ignores the caller's cancellation; the stop's
         // own result is not checked.
@@ -297,7 +297,7 @@ public sealed partial class OppoDeviceController
         {
             // Make sure a half-started ring is stopped.
             await SendAckedAsync(
-                new OppoRequest(0x0400, [0x00], SequenceMode.FixedSet),
+                new OppoRequest(OppoCommand.FindEarbuds, [0x00], SequenceMode.FixedSet),
                 CancellationToken.None).ConfigureAwait(false);
         }
         // Stopping, or a failed start, clears IsFindingEarbuds even when the stop write itself
@@ -357,7 +357,7 @@ public sealed partial class OppoDeviceController
             FitTest = null,
         });
         var ack = await SendAckedAsync(
-            new OppoRequest(0x0405, [0x01], SequenceMode.FixedSet), cancellationToken).ConfigureAwait(false);
+            new OppoRequest(OppoCommand.FitTest, [0x01], SequenceMode.FixedSet), cancellationToken).ConfigureAwait(false);
         if (!ack.IsSuccess)
         {
             _store.TryUpdate(_identity.DeviceId, s => s with { IsFitTestRunning = false });
@@ -376,7 +376,7 @@ public sealed partial class OppoDeviceController
             // On timeout the test is stopped with payload 0, ignoring cancellation, and Failed
             // is stored for both sides.
             await SendAckedAsync(
-                new OppoRequest(0x0405, [0x00], SequenceMode.FixedSet), CancellationToken.None).ConfigureAwait(false);
+                new OppoRequest(OppoCommand.FitTest, [0x00], SequenceMode.FixedSet), CancellationToken.None).ConfigureAwait(false);
             _store.TryUpdate(_identity.DeviceId, s => s with
             {
                 IsFitTestRunning = false,
@@ -388,7 +388,7 @@ public sealed partial class OppoDeviceController
         {
             // Cancelled: remove the interactive test mode, as the apps do.
             await SendAckedAsync(
-                new OppoRequest(0x0405, [0x00], SequenceMode.FixedSet), CancellationToken.None).ConfigureAwait(false);
+                new OppoRequest(OppoCommand.FitTest, [0x00], SequenceMode.FixedSet), CancellationToken.None).ConfigureAwait(false);
             _store.TryUpdate(_identity.DeviceId, s => s with { IsFitTestRunning = false });
             return new CommandResult(CommandStatus.Cancelled, null);
         }
@@ -435,11 +435,11 @@ public sealed partial class OppoDeviceController
         // Payload is the operation byte followed by the six address bytes.
         return await ExecuteConfirmedAsync("multi-connect",
             s => s,
-            new OppoRequest(0x0429, [(byte)operation, .. address], SequenceMode.FixedSet),
+            new OppoRequest(OppoCommand.OperateMultiConnect, [(byte)operation, .. address], SequenceMode.FixedSet),
             async ct =>
             {
                 // No read query exists — the confirmation is the refreshed paired-device list.
-                var response = await _session.RequestAsync(new OppoRequest(0x0112, [], SequenceMode.Auto), CommandTimeout, ct)
+                var response = await _session.RequestAsync(new OppoRequest(OppoCommand.QueryConnectedDevices, [], SequenceMode.Auto), CommandTimeout, ct)
                     .ConfigureAwait(false);
                 if (response.Response is not { } frame)
                 {
@@ -492,9 +492,9 @@ public sealed partial class OppoDeviceController
             : [0x04, 0x00];
         return await ExecuteConfirmedAsync("preferred-device",
             s => s,
-            new OppoRequest(0x0429, set, SequenceMode.FixedSet),
+            new OppoRequest(OppoCommand.OperateMultiConnect, set, SequenceMode.FixedSet),
             ct => ReadBackAsync(
-                new OppoRequest(0x0132, [0x02], SequenceMode.Auto),
+                new OppoRequest(OppoCommand.QueryPriorityDevice, [0x02], SequenceMode.Auto),
                 d => address is null
                     ? d.PreferredDevice?.Value.Address is null
                     : d.PreferredDevice?.Value.Address?.AsSpan().SequenceEqual(address) == true,
@@ -602,15 +602,15 @@ public sealed partial class OppoDeviceController
         // The action byte comes from the callers: 1 to add, 2 to select or save, 3 to delete.
         return ExecuteConfirmedAsync(name,
             s => s,
-            new OppoRequest(0x0418, OppoFeatureParsers.EncodeCustomEqualizer(action, preset), SequenceMode.Auto),
+            new OppoRequest(OppoCommand.SetCustomEqualizer, OppoFeatureParsers.EncodeCustomEqualizer(action, preset), SequenceMode.Auto),
             async ct =>
             {
                 var (read, status) = await ReadBackAsync(
-                    new OppoRequest(0x0122, [], SequenceMode.Auto), confirmed, ct).ConfigureAwait(false);
+                    new OppoRequest(OppoCommand.QueryEqualizerList, [], SequenceMode.Auto), confirmed, ct).ConfigureAwait(false);
                 // The 0x010F read-back too — the firmware applies the mutual exclusion then;
                 // without it the client holds a stale stock-preset selection.
                 var response = await _session.RequestAsync(
-                    new OppoRequest(0x010F, [], SequenceMode.Auto), CommandTimeout, ct)
+                    new OppoRequest(OppoCommand.QueryEqualizer, [], SequenceMode.Auto), CommandTimeout, ct)
                     .ConfigureAwait(false);
                 if (response.Response is { } frame)
                 {

@@ -37,7 +37,7 @@ public sealed partial class OppoDeviceController
             return;
         }
         // Event frames: body[0] is the event kind. Unlisted kinds count as unhandled.
-        if (frame.Command == 0x0204 && frame.Payload.Length > 0)
+        if (frame.Command == OppoCommand.DeviceEvent && frame.Payload.Length > 0)
         {
             // Event kinds not listed fall through to the command switch below and usually end up
             // counted as unhandled.
@@ -56,26 +56,26 @@ public sealed partial class OppoDeviceController
         }
         switch (frame.Command)
         {
-            case 0x0504:
+            case OppoCommand.EqualizerChangedNotification:
                 if (OppoParsers.TryParseEqualizerChanged(frame, out var equalizerSlot))
                 {
                     ApplyEqualizer(equalizerSlot, StateSource.Event);
                     return;
                 }
                 break;
-            case 0x0503:
+            case OppoCommand.FeatureChangedNotification:
                 if (OppoParsers.TryParseFeatureChanged(frame, out var changed))
                 {
                     ApplyFeatures(changed, StateSource.Event);
                     return;
                 }
                 break;
-            case 0x0506:
-            case 0x0508:
+            case OppoCommand.CustomEqualizerChangedNotification:
+            case OppoCommand.BassEngineChangedNotification:
                 ApplyFeatureResponse(frame, StateSource.Event);
                 return;
             // Device-side queries: each gets an answer so the device's request does not stay open.
-            case 0x0500: // time query
+            case OppoCommand.TimeRequest: // time query
                 _ = ReplyAsync(frame, TimeReply());
                 return;
             case 0x051C: // second-bud proxy read: no secondary bud
@@ -410,7 +410,7 @@ public sealed partial class OppoDeviceController
         }
         // The paired-device answer is recognised by its command code, because ApplySourceDevices
         // treats a query answer differently from an event.
-        if (frame.Command == OppoCommand.ResponseOf(0x0112))
+        if (frame.Command == OppoCommand.ResponseOf(OppoCommand.QueryConnectedDevices))
         {
             ApplySourceDevices(frame);
             return;
@@ -440,7 +440,7 @@ public sealed partial class OppoDeviceController
         {
             return;
         }
-        var query = frame.Command == OppoCommand.ResponseOf(0x0112);
+        var query = frame.Command == OppoCommand.ResponseOf(OppoCommand.QueryConnectedDevices);
         // For example a stored list of two devices survives an empty event but is cleared by an
         // empty query answer.
         if (query || devices.Count > 0 || _store.Current.SourceDevices is null)

@@ -67,7 +67,7 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
     /// Shared noise-mode query; ModelQueries adds it and the noise-control read-back sends it, and
     /// ApplyNoise parses its answer.
     /// </summary>
-    private static readonly OppoRequest NoiseQuery = new(0x010C, new byte[] { 1, 1 }, SequenceMode.Auto);
+    private static readonly OppoRequest NoiseQuery = new(OppoCommand.QueryNoiseControl, new byte[] { 1, 1 }, SequenceMode.Auto);
 
     /// <summary>
     /// Detail text for commands that need the buds in the ears; it comes from the local wear checks
@@ -223,7 +223,7 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
         // and three timeouts leave the last timeout in response.
         for (var attempt = 0; attempt < HandshakeAttempts; attempt++)
         {
-            response = await _session.RequestAsync(new OppoRequest(0x0100, [], SequenceMode.Auto),
+            response = await _session.RequestAsync(new OppoRequest(OppoCommand.Handshake, [], SequenceMode.Auto),
                 HandshakeTimeout, cancellationToken).ConfigureAwait(false);
             if (response.Status != RequestStatus.Timeout)
             {
@@ -254,7 +254,7 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
 
         // Goes through the bitmap filter, so a device without this command is skipped; the answer
         // is neither applied nor checked.
-        await RequestIfAllowedAsync(new OppoRequest(0x0419, [0x00], SequenceMode.FixedSet),
+        await RequestIfAllowedAsync(new OppoRequest(OppoCommand.SetHostCapabilities, [0x00], SequenceMode.FixedSet),
             cancellationToken).ConfigureAwait(false);
 
         // The LE Audio transport state comes with the handshake on devices whose bitmap says so.
@@ -289,19 +289,19 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
             return CommandResult.NotConnected;
         }
         // 0x0433 activates it instead (OEM 1040 model: [1F 01]).
-        if (capabilities.Allows(0x0433))
+        if (capabilities.Allows(OppoCommand.SetLeBrSwitch))
         {
             return CommandResult.Unsupported("These earbuds use the LE/BR switch (0x0433).");
         }
 
         var result = await _session.RequestAsync(
-            new OppoRequest(0x0403, [LeAudioTransportFeature, 0x01], SequenceMode.FixedSet),
+            new OppoRequest(OppoCommand.SetFeature, [LeAudioTransportFeature, 0x01], SequenceMode.FixedSet),
             CommandTimeout, cancellationToken).ConfigureAwait(false);
         // Stays 0xFF when no response arrived, because TryParseAck then never runs and the log
         // must not show a fake status 0.
         var status = byte.MaxValue;
         var ok = result.Response is { } response
-            && OppoParsers.TryParseAck(response, 0x0403, out status) && status == 0;
+            && OppoParsers.TryParseAck(response, OppoCommand.SetFeature, out status) && status == 0;
         _logger.LogInformation(
             "LE Audio transport reported (0x0403 [1F 01]): {Status} {Ack}",
             result.Status, ok ? "ok" : $"status 0x{status:X2}");
@@ -346,7 +346,7 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
                 {
                     // QueryAsync applies the battery answer to the store as Read and retries a
                     // timeout once.
-                    await QueryAsync(new OppoRequest(0x0106, [], SequenceMode.FixedSet),
+                    await QueryAsync(new OppoRequest(OppoCommand.QueryBattery, [], SequenceMode.FixedSet),
                         cancellationToken).ConfigureAwait(false);
                 }
             }
@@ -421,7 +421,7 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
     {
         // The wear answer reaches the store through QueryAsync; callers read Wear from the store
         // again afterwards.
-        var result = await QueryAsync(new OppoRequest(0x0109, [], SequenceMode.Auto),
+        var result = await QueryAsync(new OppoRequest(OppoCommand.QueryWearState, [], SequenceMode.Auto),
             cancellationToken).ConfigureAwait(false);
         // A timeout or a skipped request returns null, so callers fall back to the stored wear
         // instead of failing.
@@ -448,15 +448,15 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
         {
             requests.Add(new OppoRequest(0x0102, [0xFF, 0xFF], SequenceMode.Auto)); // features 1+2
         }
-        requests.Add(new OppoRequest(0x0106, [], SequenceMode.FixedSet)); // battery (unsolicited updates after)
+        requests.Add(new OppoRequest(OppoCommand.QueryBattery, [], SequenceMode.FixedSet)); // battery (unsolicited updates after)
 
         if (initial)
         {
             // Identity queries: colour, product id and firmware versions.
-            requests.Add(new OppoRequest(0x010B, [], SequenceMode.Auto));
-            requests.Add(new OppoRequest(0x0103, [], SequenceMode.Auto));
+            requests.Add(new OppoRequest(OppoCommand.QueryColor, [], SequenceMode.Auto));
+            requests.Add(new OppoRequest(OppoCommand.QueryProductId, [], SequenceMode.Auto));
             requests.Add(new OppoRequest(0x0101, [0x00, 0x02], SequenceMode.Auto));
-            requests.Add(new OppoRequest(0x0105, [], SequenceMode.Auto));
+            requests.Add(new OppoRequest(OppoCommand.QueryFirmware, [], SequenceMode.Auto));
             requests.Add(new OppoRequest(0x0107, [], SequenceMode.Auto));
         }
 
@@ -481,7 +481,7 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
         {
             if (Model.GestureRows.Count > 0)
             {
-                requests.Add(new OppoRequest(0x0108, [0x02, 0x03, 0x01], SequenceMode.Auto));
+                requests.Add(new OppoRequest(OppoCommand.QueryTouchControls, [0x02, 0x03, 0x01], SequenceMode.Auto));
             }
             if (Model.NoiseModes.Count > 0)
             {
@@ -490,20 +490,20 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
                 // 3 and 4 as the left and right masks.
                 if (Model.NoiseCycleIndices.Count > 0 && Model.NoiseCycleShared)
                 {
-                    requests.Add(new OppoRequest(0x010C, [0x02, 0x01], SequenceMode.Auto)); // one shared cycle
+                    requests.Add(new OppoRequest(OppoCommand.QueryNoiseControl, [0x02, 0x01], SequenceMode.Auto)); // one shared cycle
                 }
                 else if (Model.NoiseCycleIndices.Count > 0)
                 {
-                    requests.Add(new OppoRequest(0x010C, [0x02, 0x03], SequenceMode.Auto)); // left cycle
-                    requests.Add(new OppoRequest(0x010C, [0x02, 0x04], SequenceMode.Auto)); // right cycle
+                    requests.Add(new OppoRequest(OppoCommand.QueryNoiseControl, [0x02, 0x03], SequenceMode.Auto)); // left cycle
+                    requests.Add(new OppoRequest(OppoCommand.QueryNoiseControl, [0x02, 0x04], SequenceMode.Auto)); // right cycle
                 }
                 requests.Add(NoiseQuery);
-                requests.Add(new OppoRequest(0x010C, [0x03, 0x01], SequenceMode.Auto));
-                requests.Add(new OppoRequest(0x010C, [0x04, 0x01], SequenceMode.Auto));
+                requests.Add(new OppoRequest(OppoCommand.QueryNoiseControl, [0x03, 0x01], SequenceMode.Auto));
+                requests.Add(new OppoRequest(OppoCommand.QueryNoiseControl, [0x04, 0x01], SequenceMode.Auto));
             }
             if (Model.EqualizerPresets.Count > 0)
             {
-                requests.Add(new OppoRequest(0x010F, [], SequenceMode.Auto));
+                requests.Add(new OppoRequest(OppoCommand.QueryEqualizer, [], SequenceMode.Auto));
             }
             if (Model.FeatureStatusIds.Count > 0)
             {
@@ -511,47 +511,47 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
                 // 9].
                 var switchableIds = Model.FeatureStatusIds.ToArray();
                 requests.Add(new OppoRequest(
-                    0x010D,
+                    OppoCommand.QueryFeatureStatus,
                     [(byte)switchableIds.Length, .. switchableIds],
                     SequenceMode.FixedQuery));
             }
             if (Model.HasSpatialAudioV2)
             {
-                requests.Add(new OppoRequest(0x012A, [], SequenceMode.Auto));
+                requests.Add(new OppoRequest(OppoCommand.QuerySpatialType, [], SequenceMode.Auto));
             }
             if (Model.GameSoundTypes.Count > 0)
             {
-                requests.Add(new OppoRequest(0x012B, [], SequenceMode.Auto));
+                requests.Add(new OppoRequest(OppoCommand.QueryGameSound, [], SequenceMode.Auto));
             }
             if (Model.CustomEqualizer is not null)
             {
-                requests.Add(new OppoRequest(0x0122, [], SequenceMode.Auto));
+                requests.Add(new OppoRequest(OppoCommand.QueryEqualizerList, [], SequenceMode.Auto));
             }
             // IsAvailable also reads the experimental switch, so this list can differ from one
             // call to the next.
             if (IsAvailable(DeviceCapability.PromptVolume))
             {
-                requests.Add(new OppoRequest(0x0130, [], SequenceMode.Auto));
+                requests.Add(new OppoRequest(OppoCommand.QueryPromptVolume, [], SequenceMode.Auto));
             }
             if (IsAvailable(DeviceCapability.BassEngine))
             {
-                requests.Add(new OppoRequest(0x0124, [], SequenceMode.Auto));
+                requests.Add(new OppoRequest(OppoCommand.QueryBassEngine, [], SequenceMode.Auto));
             }
             // Dual connection: the paired-device list, then the preferred device.
             if (Model.FeatureSwitches.Any(f => f.Toggle == DeviceToggle.DualDeviceConnection))
             {
-                requests.Add(new OppoRequest(0x0112, [], SequenceMode.Auto));
-                requests.Add(new OppoRequest(0x0132, [0x02], SequenceMode.Auto));
+                requests.Add(new OppoRequest(OppoCommand.QueryConnectedDevices, [], SequenceMode.Auto));
+                requests.Add(new OppoRequest(OppoCommand.QueryPriorityDevice, [0x02], SequenceMode.Auto));
             }
             if (Model.FeatureSwitches.Any(f => f.Toggle == DeviceToggle.HeadGestures))
             {
-                requests.Add(new OppoRequest(0x0134, [], SequenceMode.Auto));
+                requests.Add(new OppoRequest(OppoCommand.QueryHeadMotionType, [], SequenceMode.Auto));
             }
             // These two reads, the LE/BR switch state that SetLeBrSwitchAsync also reads and the
             // wear state, go out for every non-generic model; the bitmap filter drops them where
             // the device does not list them.
-            requests.Add(new OppoRequest(0x0136, [], SequenceMode.Auto));
-            requests.Add(new OppoRequest(0x0109, [], SequenceMode.Auto));
+            requests.Add(new OppoRequest(OppoCommand.QueryLeBrSwitch, [], SequenceMode.Auto));
+            requests.Add(new OppoRequest(OppoCommand.QueryWearState, [], SequenceMode.Auto));
         }
         return requests;
     }
@@ -589,7 +589,7 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
             }
             // Only the first failure is kept, since worst is overwritten only while it is still
             // Success.
-            if (request.Command is 0x0106 or 0x010C && worst == RequestStatus.Success)
+            if (request.Command is OppoCommand.QueryBattery or OppoCommand.QueryNoiseControl && worst == RequestStatus.Success)
             {
                 worst = result.Status;
             }
@@ -603,27 +603,27 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
         // same case as the one without it.
         switch (frame.Command & 0x7FFF)
         {
-            case 0x0106: ApplyBattery(frame, source); return;
-            case 0x0109: ApplyWear(frame, source); return;
-            case 0x010C: ApplyNoise(frame, source); return;
+            case OppoCommand.QueryBattery: ApplyBattery(frame, source); return;
+            case OppoCommand.QueryWearState: ApplyWear(frame, source); return;
+            case OppoCommand.QueryNoiseControl: ApplyNoise(frame, source); return;
             // In the cases that break, a parse failure falls through to ApplyFeatureResponse,
             // which tries the remaining frame shapes; battery, wear, noise and firmware always
             // return.
-            case 0x010F:
+            case OppoCommand.QueryEqualizer:
                 if (OppoParsers.TryParseEqualizer(frame, out var equalizer))
                 {
                     ApplyEqualizer(equalizer, source);
                     return;
                 }
                 break;
-            case 0x010D:
+            case OppoCommand.QueryFeatureStatus:
                 if (OppoParsers.TryParseFeatureStatus(frame, out var features))
                 {
                     ApplyFeatures(features, source);
                     return;
                 }
                 break;
-            case 0x0103:
+            case OppoCommand.QueryProductId:
                 if (OppoParsers.TryParseProductId(frame, out var productId))
                 {
                     // ProductId is set before ApplyProductId runs, and ApplyFirmware formats it
@@ -634,17 +634,17 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
                     return;
                 }
                 break;
-            case 0x010B:
+            case OppoCommand.QueryColor:
                 // The colour id is payload byte 1; a shorter or non-OK answer falls through to the
                 // feature parsers.
                 if (OppoParsers.IsResponseOk(frame) && frame.Payload.Length >= 2)
                 {
-                    var colorId = (int)frame.Payload[1];
+                    var colorId = frame.Payload[1];
                     _store.TryUpdate(_identity.DeviceId, s => s with { ColorId = colorId });
                     return;
                 }
                 break;
-            case 0x0105: ApplyFirmware(frame); return;
+            case OppoCommand.QueryFirmware: ApplyFirmware(frame); return;
         }
         ApplyFeatureResponse(frame, source);
     }
@@ -678,58 +678,58 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
                 return new CommandResult(CommandStatus.Rejected, WearRequiredDetail);
             }
         }
-        // The lambdas below capture target1, so the prediction and the read-back both use the
-        // target as rewritten here.
-        var target1 = target;
+        // The lambdas below capture effectiveTarget, so the prediction and the read-back both use
+        // the target as rewritten here.
+        var effectiveTarget = target;
         // A mode-only target whose parent slot is not allowed but has a default level is pinned to
         // that level, so it is matched below as an exact mode and level entry.
-        if (target1.LevelId is null
-            && Model.NoiseModeParents.TryGetValue(target1.Mode, out var parent)
+        if (effectiveTarget.LevelId is null
+            && Model.NoiseModeParents.TryGetValue(effectiveTarget.Mode, out var parent)
             && !IsAllowed(parent.Support)
             && parent.DefaultLevelId is { } defaultLevel)
         {
             // Some native modes activate the parent's last remembered level rather than operand 2.
-            target1 = target1 with { LevelId = defaultLevel };
+            effectiveTarget = effectiveTarget with { LevelId = defaultLevel };
         }
         // Slot choice in order: an allowed parent slot for a mode-only target, then the exact
         // mode-only entry, then FindNoiseMode's mode and level match; anything not allowed is
         // refused before anything is sent.
         int setIndex;
-        if (target1.LevelId is null
-            && Model.NoiseModeParents.TryGetValue(target1.Mode, out var direct) && IsAllowed(direct.Support))
+        if (effectiveTarget.LevelId is null
+            && Model.NoiseModeParents.TryGetValue(effectiveTarget.Mode, out var direct) && IsAllowed(direct.Support))
         {
             setIndex = direct.Index;
         }
         else
         {
             var noiseMode = Model.NoiseModes.FirstOrDefault(m =>
-                m.Option.Mode == target1.Mode && m.Option.LevelId is null);
-            if (target1.LevelId is null && noiseMode is not null && IsAllowed(noiseMode.Option.Support))
+                m.Option.Mode == effectiveTarget.Mode && m.Option.LevelId is null);
+            if (effectiveTarget.LevelId is null && noiseMode is not null && IsAllowed(noiseMode.Option.Support))
             {
                 // Mode-only target: the reverse index's first hit is often a parent-derived slot or
                 // a heuristic row colliding with another assignment (0x9259 share points at setIndex 1);
                 // the exact-match entry is the one the mode ring activates, which is what read-back confirms.
                 setIndex = noiseMode.SetIndex;
             }
-            else if (Model.FindNoiseMode(target1) is { } exact && IsAllowed(exact.Option.Support))
+            else if (Model.FindNoiseMode(effectiveTarget) is { } exact && IsAllowed(exact.Option.Support))
             {
                 setIndex = exact.SetIndex;
             }
             else
             {
                 return CommandResult.Unsupported(
-                    $"{target1.Mode}/{target1.LevelId} is not a verified option for {Model.DisplayName}.");
+                    $"{effectiveTarget.Mode}/{effectiveTarget.LevelId} is not a verified option for {Model.DisplayName}.");
             }
         }
 
         // The slot index becomes a one-hot byte mask after the two leading bytes; for example
         // index 10 sends [0x01, 0x01, 0x00, 0x04].
-        var setMode = new OppoRequest(0x0404, [0x01, 0x01, .. MaskBytes(setIndex)], SequenceMode.FixedSet);
-        var result = await ExecuteConfirmedAsync("noise-control",
+        var setMode = new OppoRequest(OppoCommand.SetNoiseControl, [0x01, 0x01, .. MaskBytes(setIndex)], SequenceMode.FixedSet);
+        return await ExecuteConfirmedAsync("noise-control",
             state => state with
             {
                 NoiseControl = new Observed<NoiseControlState>(
-                    target1, _time.GetUtcNow(), StateSource.OptimisticWrite),
+                    effectiveTarget, _time.GetUtcNow(), StateSource.OptimisticWrite),
             },
             setMode,
             async ct =>
@@ -744,11 +744,10 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
                 // Applied as WriteConfirmed even when it shows another mode; a match needs the same
                 // mode and, only when a level was requested, the same level.
                 var state = ApplyNoise(frame, StateSource.WriteConfirmed);
-                return (state is not null && state.Mode == target1.Mode
-                    && (target1.LevelId is null || state.LevelId == target1.LevelId), RequestStatus.Success);
+                return (state is not null && state.Mode == effectiveTarget.Mode
+                    && (effectiveTarget.LevelId is null || state.LevelId == effectiveTarget.LevelId), RequestStatus.Success);
             },
             cancellationToken).ConfigureAwait(false);
-        return result;
     }
 
     public Task<CommandResult> SetEqualizerBandsAsync(
@@ -774,7 +773,7 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
             return CommandResult.Unsupported($"EQ preset {presetId} is not verified.");
         }
         var index = entry.Key;
-        var set = new OppoRequest(0x0406, [index], SequenceMode.Auto);
+        var set = new OppoRequest(OppoCommand.SetEqualizer, [index], SequenceMode.Auto);
         return await ExecuteConfirmedAsync("equalizer",
             // Firmware mutual exclusion: selecting a stock preset drops the custom one,
             // locally and remotely.
@@ -787,7 +786,7 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
             async ct =>
             {
                 var response = await _session.RequestAsync(
-                    new OppoRequest(0x010F, [], SequenceMode.Auto), CommandTimeout, ct)
+                    new OppoRequest(OppoCommand.QueryEqualizer, [], SequenceMode.Auto), CommandTimeout, ct)
                     .ConfigureAwait(false);
                 if (response.Response is not { } frame
                     || !OppoParsers.TryParseEqualizer(frame, out var selected))
@@ -830,7 +829,7 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
         }
 
         // Write payload is the feature id followed by 1 or 0.
-        var set = new OppoRequest(0x0403, [feature.FeatureId, enabled ? (byte)1 : (byte)0], SequenceMode.FixedSet);
+        var set = new OppoRequest(OppoCommand.SetFeature, [feature.FeatureId, enabled ? (byte)1 : (byte)0], SequenceMode.FixedSet);
         return await ExecuteConfirmedAsync($"toggle:{toggle}",
             state => state with
             {
@@ -841,7 +840,7 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
             async ct =>
             {
                 // Reads back only this feature: a count of 1 followed by its id.
-                var query = new OppoRequest(0x010D, [0x01, feature.FeatureId], SequenceMode.FixedQuery);
+                var query = new OppoRequest(OppoCommand.QueryFeatureStatus, [0x01, feature.FeatureId], SequenceMode.FixedQuery);
                 var response = await _session.RequestAsync(query, CommandTimeout, ct)
                     .ConfigureAwait(false);
                 if (response.Response is not { } frame
@@ -921,24 +920,24 @@ public sealed partial class OppoDeviceController : IDeviceController, IAdvancedD
                     // match, the prediction is published again and the read-back repeats after
                     // each settle delay.
                     await Task.Delay(ReadBackDelay, _time, cancellationToken).ConfigureAwait(false);
-                    var (confirmed, status2) = await readBack(cancellationToken).ConfigureAwait(false);
+                    var (confirmed, readBackStatus) = await readBack(cancellationToken).ConfigureAwait(false);
                     foreach (var delay in settleDelays ?? SettleDelays)
                     {
                         // Stops early on a match or on any read-back failure; a failed read-back
                         // is then reported by its status, not as a mismatch.
-                        if (confirmed || status2 != RequestStatus.Success)
+                        if (confirmed || readBackStatus != RequestStatus.Success)
                         {
                             break;
                         }
                         // Some firmware reports mask updates only after a short settle window.
                         _store.TryUpdate(_identity.DeviceId, applyOptimistic);
                         await Task.Delay(delay, _time, cancellationToken).ConfigureAwait(false);
-                        (confirmed, status2) = await readBack(cancellationToken).ConfigureAwait(false);
+                        (confirmed, readBackStatus) = await readBack(cancellationToken).ConfigureAwait(false);
                     }
                     // Three outcomes: read-back failure by its status, a match as Ok, or
                     // acknowledged but with a different value.
-                    result = status2 != RequestStatus.Success
-                        ? ToCommandResult(status2, "Read-back")
+                    result = readBackStatus != RequestStatus.Success
+                        ? ToCommandResult(readBackStatus, "Read-back")
                         : confirmed
                             ? CommandResult.Ok
                             : new CommandResult(

@@ -513,8 +513,8 @@ public static class OppoParsers
 
             var address = payload.AsSpan(offset, 6).ToArray();
             var deviceLength = payload[offset + 6];
-            var index2 = payload[offset + 7];
-            var state = payload[offset + 8];
+            var connectionState = payload[offset + 7];
+            var flags = payload[offset + 8];
             var nameLength = payload[offset + 9];
             var nameOffset = offset + 10;
             // deviceLength counts the bytes after itself, so it must cover the index, state, name
@@ -535,7 +535,7 @@ public static class OppoParsers
             {
                 continue;
             }
-            parsed.Add(new OppoSourceDevice(address, index2, state, name));
+            parsed.Add(new OppoSourceDevice(address, connectionState, flags, name));
         }
 
         devices = parsed;

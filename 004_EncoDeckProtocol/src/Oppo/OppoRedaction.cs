@@ -14,16 +14,16 @@ public static class OppoRedaction
     public static bool IsSensitive(OppoFrame frame)
     {
         var payload = frame.Payload;
-        if (frame.Command == 0x0204)
+        if (frame.Command == OppoCommand.DeviceEvent)
         {
             return payload.Length > 0 && payload[0] == 0x06;
         }
-        if (frame.Command == OppoCommand.ResponseOf(0x0100))
+        if (frame.Command == OppoCommand.ResponseOf(OppoCommand.Handshake))
         {
             // A payload of only a status byte has nothing to hide; anything longer is hidden.
             return payload.Length > 1;
         }
-        if (frame.Command == OppoCommand.ResponseOf(0x0112))
+        if (frame.Command == OppoCommand.ResponseOf(OppoCommand.QueryConnectedDevices))
         {
             return payload.Length > 1;
         }

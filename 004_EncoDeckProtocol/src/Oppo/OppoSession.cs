@@ -286,8 +286,8 @@ public sealed class OppoSession : IAsyncDisposable
     /// </summary>
     private byte PickSequence(SequenceMode mode) => mode switch
     {
-        SequenceMode.FixedQuery => 0x00,
-        SequenceMode.FixedSet => 0xF0,
+        SequenceMode.FixedQuery => OppoSequenceAllocator.FixedQuery,
+        SequenceMode.FixedSet => OppoSequenceAllocator.FixedSet,
         _ => _sequences.Next(),
     };
 

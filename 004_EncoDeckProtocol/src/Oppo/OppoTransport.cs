@@ -268,7 +268,7 @@ public static class OppoCommand
     public const ushort FitTest = 0x0405;
 
     /// <summary>The device's response code for a request (0x8000 bit set), e.g. 0x8406 for 0x0406.</summary>
-    public static ushort ResponseOf(ushort request) => (ushort)(request | 0x8000);
+    public static ushort ResponseOf(ushort request) => (ushort)(request | OppoFrame.ResponseFlag);
     /// <summary>
     /// Shares bit 38 with QueryBassEngine, so the bitmap allows or refuses both together.
     /// </summary>
@@ -362,7 +362,7 @@ public static class OppoCommand
         SpatialAudioNotification => "SpatialAudioNotification",
         0x0203 => "EventCodes(alt)",
         _ => "Unknown"
-    } + ((command & 0x8000) != 0 ? ".Response" : string.Empty);
+    } + ((command & OppoFrame.ResponseFlag) != 0 ? ".Response" : string.Empty);
 }
 
 /// <summary>

@@ -85,7 +85,7 @@ internal static partial class OppoCatalog
             // that bit is not offered for them.
             if (control.Action is 3 or 18 && zen == 3)
             {
-                support &= ~(1 << 16);
+                support &= ~ZenBit;
             }
             // Action 4 is dropped when longPressVolume is 1; the same flag adds status id 53 in
             // StatusIds.
@@ -93,12 +93,12 @@ internal static partial class OppoCatalog
             {
                 continue;
             }
-            var functions2 = Functions(support);
+            var supportFunctions = Functions(support);
             // Functions never returns null, so this test only drops controls whose mask matches no
             // SupportBits entry.
-            if (functions2 is { Count: > 0 })
+            if (supportFunctions is { Count: > 0 })
             {
-                rows.Add(new(WireAction(control.Action), false, functions2,
+                rows.Add(new(WireAction(control.Action), false, supportFunctions,
                     ControlLabel(control.Action))
                 { BothEars = control.ShowEar == 1, DefaultFunction = DefaultFunction(control.DefaultFunction) });
             }
@@ -197,50 +197,50 @@ internal static partial class OppoCatalog
         // Id 5 is always requested, so the list is never empty even when no flag is set.
         var ids = new List<byte> { 5 };
         var wear = m.Flag("wearDetection");
-        // Ach appends in call order and only when its condition holds, so the result is not
+        // AddIf appends in call order and only when its condition holds, so the result is not
         // sorted; with only zenMode above 0 it is [5, 15]. No duplicate check is made, and each id
         // appears in just one call.
-        Ach(wear is 1 or 2, 4);
-        Ach(m.Flag("hearingEnhancement") == 1 || m.Flag("hearingEnhancementNew") == 1, 11);
-        Ach(m.Flag("personalNoise") == 1 || m.Has("personalNoiseCompat"), 12);
-        Ach(m.Flag("clickTakePic") == 1 || m.Flag("clickTakePicNew") == 1, 13);
-        Ach(m.Flag("zenMode") > 0, 15);
-        Ach(m.Flag("multiDevicesConnect") is 1 or 2, 17);
-        Ach(m.Flag("vocalEnhance") == 1, 9);
-        Ach(m.Flag("headSetSoundRecord") == 1, 19);
-        Ach(m.Flag("highToneQuality") is 1 or 2, 24);
-        Ach(m.Flag("longPowerMode") == 1, 23);
-        Ach(m.Flag("smartCall") == 1, 21);
-        Ach(m.Flag("deviceLostRemind") == 1, 22);
-        Ach(m.Flag("voiceWake") is 1 or 3, 20);
-        Ach(m.Flag("voiceCommand") is 1 or 2, 25);
-        Ach(m.Flag("gameMode") == 1 || m.Has("gameModeList"), 6);
-        Ach(m.List("spatialTypes").Count > 0, 27);
-        Ach(m.Flag("bassEngineSupport") == 1, 29);
-        Ach(m.Flag("controlAutoVolumeSupport") == 1, 28);
-        Ach(m.Flag("collectLogs") == 1, 30);
-        Ach(m.Has("gameEqPkgList"), 33);
+        AddIf(wear is 1 or 2, 4);
+        AddIf(m.Flag("hearingEnhancement") == 1 || m.Flag("hearingEnhancementNew") == 1, 11);
+        AddIf(m.Flag("personalNoise") == 1 || m.Has("personalNoiseCompat"), 12);
+        AddIf(m.Flag("clickTakePic") == 1 || m.Flag("clickTakePicNew") == 1, 13);
+        AddIf(m.Flag("zenMode") > 0, 15);
+        AddIf(m.Flag("multiDevicesConnect") is 1 or 2, 17);
+        AddIf(m.Flag("vocalEnhance") == 1, 9);
+        AddIf(m.Flag("headSetSoundRecord") == 1, 19);
+        AddIf(m.Flag("highToneQuality") is 1 or 2, 24);
+        AddIf(m.Flag("longPowerMode") == 1, 23);
+        AddIf(m.Flag("smartCall") == 1, 21);
+        AddIf(m.Flag("deviceLostRemind") == 1, 22);
+        AddIf(m.Flag("voiceWake") is 1 or 3, 20);
+        AddIf(m.Flag("voiceCommand") is 1 or 2, 25);
+        AddIf(m.Flag("gameMode") == 1 || m.Has("gameModeList"), 6);
+        AddIf(m.List("spatialTypes").Count > 0, 27);
+        AddIf(m.Flag("bassEngineSupport") == 1, 29);
+        AddIf(m.Flag("controlAutoVolumeSupport") == 1, 28);
+        AddIf(m.Flag("collectLogs") == 1, 30);
+        AddIf(m.Has("gameEqPkgList"), 33);
         // A value of 1 or 2 adds three ids at once. Only 2 also adds 60 on the next line, so 2
         // yields four ids.
-        Ach(m.Flag("spineHealth") is 1 or 2, 34, 35, 36);
-        Ach(m.Flag("spineHealth") == 2, 60);
+        AddIf(m.Flag("spineHealth") is 1 or 2, 34, 35, 36);
+        AddIf(m.Flag("spineHealth") == 2, 60);
         // Any game sound type adds both 39 and 40.
-        Ach(m.GameSoundTypes.Count > 0, 39, 40);
-        Ach(m.Flag("adaptiveVolume") == 1, 48);
-        Ach(m.Flag("adaptiveEar") == 1, 49);
-        Ach(m.Flag("speechPerception") == 1, 50);
-        Ach(m.Flag("meetingAssistant") == 1, 52);
-        Ach(m.Flag("longPressVolume") == 1, 53);
-        Ach(m.Flag("swiftPair") == 1, 55);
-        Ach(m.Flag("hearingOptimize") == 1, 56);
-        Ach(m.Flag("incomingCallControl") == 1, 57);
-        Ach(m.Flag("headMotion") == 1, 59);
-        Ach(m.Flag("gmnVoiceAssist") is 1 or 2, 61);
-        Ach(m.Flag("sleepDetection") == 1, 58);
+        AddIf(m.GameSoundTypes.Count > 0, 39, 40);
+        AddIf(m.Flag("adaptiveVolume") == 1, 48);
+        AddIf(m.Flag("adaptiveEar") == 1, 49);
+        AddIf(m.Flag("speechPerception") == 1, 50);
+        AddIf(m.Flag("meetingAssistant") == 1, 52);
+        AddIf(m.Flag("longPressVolume") == 1, 53);
+        AddIf(m.Flag("swiftPair") == 1, 55);
+        AddIf(m.Flag("hearingOptimize") == 1, 56);
+        AddIf(m.Flag("incomingCallControl") == 1, 57);
+        AddIf(m.Flag("headMotion") == 1, 59);
+        AddIf(m.Flag("gmnVoiceAssist") is 1 or 2, 61);
+        AddIf(m.Flag("sleepDetection") == 1, 58);
         return ids;
 
         // A local function that appends to the ids list of the enclosing method.
-        void Ach(bool enabled, params byte[] capIds)
+        void AddIf(bool enabled, params byte[] capIds)
         {
             if (enabled)
             {

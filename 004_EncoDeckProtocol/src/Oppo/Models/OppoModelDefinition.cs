@@ -85,13 +85,13 @@ namespace EncoDeck.Protocol.Oppo.Models
                 // Multi-connect operations are turned off only for models that list a
                 // multi-connect switch and whose bitmap lacks 1065.
                 if (FeatureSwitches.Any(f => f.Toggle == DeviceToggle.DualDeviceConnection)
-                    && !bits.Allows(1065))
+                    && !bits.Allows(OppoCommand.OperateMultiConnect))
                 {
                     result = result with { SupportsMultiConnectOperations = false };
                     tokens.Add("mc0");
                 }
 
-                bool spatialV2 = bits.Allows(1058);
+                bool spatialV2 = bits.Allows(OppoCommand.SetSpatialAudio);
                 if (SpatialTypes.Count > 0 && spatialV2 != HasSpatialAudioV2)
                     result = result with { HasSpatialAudioV2 = spatialV2 };
                 // The s1 or s2 token is added for every model with spatial types, even when the
@@ -99,7 +99,7 @@ namespace EncoDeck.Protocol.Oppo.Models
                 if (SpatialTypes.Count > 0)
                     tokens.Add(spatialV2 ? "s2" : "s1");
 
-                if (bits.Allows(1059))
+                if (bits.Allows(OppoCommand.SetGameSound))
                 {
                     OppoFeatureSwitch? single = FeatureSwitches.FirstOrDefault(
                         f => f.Toggle == DeviceToggle.SpatialAudio);
@@ -126,7 +126,7 @@ namespace EncoDeck.Protocol.Oppo.Models
 
                 // The custom equalizer is dropped only when the model defines one; its capability
                 // is then marked unsupported with a reason.
-                if (CustomEqualizer is not null && !bits.Allows(1048))
+                if (CustomEqualizer is not null && !bits.Allows(OppoCommand.SetCustomEqualizer))
                 {
                     result = result with
                     {
