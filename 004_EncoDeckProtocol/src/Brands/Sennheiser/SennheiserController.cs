@@ -620,7 +620,7 @@ internal sealed class SennheiserController : RequestReplyController
         {
             // Six bytes form three big-endian numbers. For example, 00 03 00 01 00 0A becomes
             // "3.1.10" with major 3.
-            _firmwareMajor = (int)BinaryPrimitives.ReadUInt16BigEndian(p);
+            _firmwareMajor = BinaryPrimitives.ReadUInt16BigEndian(p);
             SetFirmware($"{_firmwareMajor}."
                 + $"{BinaryPrimitives.ReadUInt16BigEndian(p.AsSpan(2))}."
                 + $"{BinaryPrimitives.ReadUInt16BigEndian(p.AsSpan(4))}");
@@ -853,9 +853,9 @@ internal sealed class SennheiserController : RequestReplyController
             // becomes TimedOut only if no error was recorded already.
             foreach (byte side in new[] { (byte)0, (byte)1 })
             {
-                var command = await SetValueAsync(ring ? (ushort)11266 : (ushort)11265,
+                var written = await SetValueAsync(ring ? (ushort)11266 : (ushort)11265,
                     [side], cancellationToken).ConfigureAwait(false);
-                if (!command.IsSuccess) { result = command; }
+                if (!written.IsSuccess) { result = written; }
                 var read = await ReadRingAsync(side, cancellationToken).ConfigureAwait(false);
                 if (read is not { Type: SennheiserPacketType.Query or SennheiserPacketType.Notification })
                 { result = result.IsSuccess ? TimedOut : result; }
@@ -965,7 +965,7 @@ internal sealed class SennheiserController : RequestReplyController
         var preset = mode == 0 || (mode == 2 && Has(SennheiserTraits.Podcast)) ? SennheiserProfile.SoundModePreset(mode) : null;
         // The curve's bounds widen to include any current gain outside the device range. For
         // example, range −12..12 with a band at −15 gives −15..12.
-        var curve = new CustomEqualizer(1, string.Empty,
+        var curve = new CustomEqualizer(UserCurveId, string.Empty,
             Math.Min(range.MinGain, gains.Min()), Math.Max(range.MaxGain, gains.Max()),
             mode == CurveMode,
             [.. _eqFrequencies.Select((hz, i) => new EqualizerBand(hz, gains[i]))]);

@@ -94,9 +94,9 @@ internal sealed class SonyMdrController : BrandControllerBase
         Logger.LogInformation("Starting Sony MDR protocol handshake");
         // Handshake probe: command 0, reply 1, subtype 0. An 8-byte reply selects v2 and any other
         // length selects v1; no reply aborts the session.
-        var v2 = await Query(0, 1, 0, cancellationToken).ConfigureAwait(false);
-        if (v2 is null) return false;
-        _v2 = v2.Length == 8;
+        var handshake = await Query(0, 1, 0, cancellationToken).ConfigureAwait(false);
+        if (handshake is null) return false;
+        _v2 = handshake.Length == 8;
         Logger.LogInformation("Sony MDR protocol {Protocol} confirmed", _v2 ? "v2" : "v1");
         var deviceInfo = await Query(4, 5, 2, cancellationToken).ConfigureAwait(false);
         // Firmware is optional. A missing or unparsable device-info reply leaves it unset and the
@@ -133,9 +133,9 @@ internal sealed class SonyMdrController : BrandControllerBase
         else
         {
             // A missing table is treated as EQ-capable, and on a headset as battery type 1.
-            if (_functions is null || Has(81)) _eqType = 1;
-            _batteryType = Has(21) || (_functions is null && _profile.Form == DeviceForm.Headphones) ? (byte)1 : (byte)0;
-            if (Has(24)) _caseType = 2;
+            if (_functions is null || Has(SonySettings.V1PresetEq)) _eqType = 1;
+            _batteryType = Has(SonySettings.V1LeftRightBattery) || (_functions is null && _profile.Form == DeviceForm.Headphones) ? (byte)1 : (byte)0;
+            if (Has(SonySettings.V1CradleBattery)) _caseType = 2;
         }
         // Options are cleared before the first refresh so only options reported in this session
         // appear.
@@ -235,7 +235,7 @@ internal sealed class SonyMdrController : BrandControllerBase
             // A noise read runs only where a layout can exist: v2 needs a noise type; v1 needs
             // function 98 or no table. Whether it succeeded decides the noise and ambient profile
             // flags.
-            if (_v2 ? _noiseType is not null : (_functions is null || Has(98))) _noiseReady = await ReadNoise(cancellationToken).ConfigureAwait(false) is not null;
+            if (_v2 ? _noiseType is not null : (_functions is null || Has(SonySettings.V1NoiseAndAmbient))) _noiseReady = await ReadNoise(cancellationToken).ConfigureAwait(false) is not null;
             _profile = _profile.WithNoiseSupport(_noiseReady).WithAmbientModes(_noiseReady);
             PublishProfile();
             if (_eqType is not null) await RefreshEqualizer(cancellationToken).ConfigureAwait(false);
@@ -429,17 +429,17 @@ internal sealed class SonyMdrController : BrandControllerBase
             // Checked again after the await, since the device may have been replaced while this
             // call waited.
             if (Store.Current.Device?.DeviceId != DeviceId) return CommandResult.NotConnected;
-            var current = false;
+            var parsed = false;
             byte selected = 0;
             int[]? bands = null;
-            if (reply is not null && SonyEqualizer.TryParameter(reply, out selected, out bands, !_v2)) current = true;
-            var result = reply is null ? new CommandResult(CommandStatus.Failed) : current && selected == id ? CommandResult.Ok : new(CommandStatus.Rejected, "The device kept a different EQ preset.");
+            if (reply is not null && SonyEqualizer.TryParameter(reply, out selected, out bands, !_v2)) parsed = true;
+            var result = reply is null ? new CommandResult(CommandStatus.Failed) : parsed && selected == id ? CommandResult.Ok : new(CommandStatus.Rejected, "The device kept a different EQ preset.");
             // On success the readback is stored as WriteConfirmed, replacing what Handle stored from
             // the same reply. On failure the equalizer stays as it was and the failure is recorded
             // in LastError.
             Store.TryUpdate(DeviceId, s => s with
             {
-                Equalizer = result.IsSuccess && current ? Observed.From(new EqualizerState(presetId, id, bands!), Now, StateSource.WriteConfirmed) : s.Equalizer,
+                Equalizer = result.IsSuccess && parsed ? Observed.From(new EqualizerState(presetId, id, bands!), Now, StateSource.WriteConfirmed) : s.Equalizer,
                 LastError = result.IsSuccess ? null : new(result.Detail ?? result.Status.ToString(), result.Status, Now)
             });
             return result;
@@ -503,7 +503,7 @@ internal sealed class SonyMdrController : BrandControllerBase
         foreach (var (type, toggle) in _generalSettings)
             if (await Query(214, 215, type, ct).ConfigureAwait(false) is { } response && SonySettings.TryGeneralSettingValue(response, _v2, type) is not null) _toggles.Add(toggle);
         await RefreshAutoOff(ct).ConfigureAwait(false);
-        if (_v2 && Has(243)) await RefreshKeys(ct).ConfigureAwait(false);
+        if (_v2 && Has(SonySettings.V2AssignableSetting)) await RefreshKeys(ct).ConfigureAwait(false);
         // Toggles are published last, after every setting read has run.
         _profile = _profile.WithToggles(_toggles);
         PublishProfile();
@@ -517,8 +517,8 @@ internal sealed class SonyMdrController : BrandControllerBase
         // The type is chosen once: v2 uses 4 for function 36 or 5 for 37, and v1 uses 4 for
         // function 244.
         _autoOffType ??= _v2
-            ? Has(36) ? (byte)4 : Has(37) ? (byte)5 : (byte?)null
-            : Has(244) ? (byte)4 : (byte?)null;
+            ? Has(SonySettings.V2AutoPowerOff) ? (byte)4 : Has(SonySettings.V2AutoPowerOffWearing) ? (byte)5 : (byte?)null
+            : Has(SonySettings.V1AutoPowerOff) ? (byte)4 : (byte?)null;
         if (_autoOffType is not { } type) return;
         var capability = _v2 ? (byte)32 : (byte)240;
         var get = _v2 ? (byte)38 : (byte)246;
@@ -566,7 +566,7 @@ internal sealed class SonyMdrController : BrandControllerBase
             if (!IsAutoOffElement(element)) return false;
             // Without a known range, 0x11 is the only listed choice. The current element is always
             // added, so the reported value is one of the choices.
-            var options = (_autoOffCapability is { Count: > 0 } ? _autoOffCapability : [(byte)0x11]).Append(element).Distinct();
+            var options = (_autoOffCapability is { Count: > 0 } ? _autoOffCapability : [SonySettings.AutoOffDisabled]).Append(element).Distinct();
             SetOption(new(AutoOffOption, "AutoOff_Title", element, [.. options.Select(e => SonySettings.AutoOffChoice(e, _v2))], 10));
             return true;
         }
@@ -610,8 +610,8 @@ internal sealed class SonyMdrController : BrandControllerBase
             else if (_generalSettings?.FirstOrDefault(g => g.Value == toggle) is { } general && general.Value == toggle)
             {
                 if (!await Send(216, SonySettings.GeneralSettingPayload(_v2, general.Key, enabled), ct).ConfigureAwait(false)) return new(CommandStatus.NotConnected);
-                var ret = await Query(214, 215, general.Key, ct).ConfigureAwait(false);
-                readback = ret is null ? null : SonySettings.TryGeneralSettingValue(ret, _v2, general.Key);
+                var reply = await Query(214, 215, general.Key, ct).ConfigureAwait(false);
+                readback = reply is null ? null : SonySettings.TryGeneralSettingValue(reply, _v2, general.Key);
             }
             else return NotSupported(toggle.ToString());
             // A missing readback is reported as Failed; a readback that differs from the request

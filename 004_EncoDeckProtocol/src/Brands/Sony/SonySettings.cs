@@ -138,10 +138,10 @@ internal static class SonySettings
     public static DeviceOptionChoice AutoOffChoice(byte element, bool v2) =>
         element switch
         {
-            AutoOffWhenRemoved => new((int)element, "AutoOff_WhenRemoved"),
-            AutoOffDisabled => new((int)element, "AutoOff_Off"),
-            _ when AutoOffMinutes(element, v2) is { } minutes => new((int)element, "AutoOff_Minutes", minutes.ToString(System.Globalization.CultureInfo.InvariantCulture)),
-            _ => new((int)element, "SonyOption_Unknown", element.ToString("X2"))
+            AutoOffWhenRemoved => new(element, "AutoOff_WhenRemoved"),
+            AutoOffDisabled => new(element, "AutoOff_Off"),
+            _ when AutoOffMinutes(element, v2) is { } minutes => new(element, "AutoOff_Minutes", minutes.ToString(System.Globalization.CultureInfo.InvariantCulture)),
+            _ => new(element, "SonyOption_Unknown", element.ToString("X2"))
         };
     /// <summary>
     /// After F1 03 and a key count, each key has a four-byte header: key, type, an unread byte and
@@ -181,7 +181,7 @@ internal static class SonySettings
     /// </summary>
     public static byte[]? TryAssignablePresets(ReadOnlySpan<byte> p, int keys) => p is [0xF7 or 0xF9, 3, _, ..] && p.Length == 3 + keys && p[2] == keys ? p[3..].ToArray() : null;
     public static string KeyLabel(byte key) => key switch { 0 => "SonyKey_Left", 1 => "SonyKey_Right", 2 => "SonyKey_Custom", 4 or 5 => "SonyKey_NcAmbient", _ => "SonyKey_Other" };
-    public static DeviceOptionChoice PresetChoice(byte preset) => NamedPresets.Contains(preset) ? new((int)preset, $"SonyPreset_{preset:X2}") : new((int)preset, "SonyOption_Unknown", preset.ToString("X2"));
+    public static DeviceOptionChoice PresetChoice(byte preset) => NamedPresets.Contains(preset) ? new(preset, $"SonyPreset_{preset:X2}") : new(preset, "SonyOption_Unknown", preset.ToString("X2"));
     /// <summary>
     /// Returns a localisation key and an English fallback. The legacy flag only changes 0xA0 to
     /// 0xA5, which become Custom and User Setting n instead of Manual and Custom n, with n = id −
@@ -207,7 +207,7 @@ internal static class SonySettings
 }
 public static class SonyV2Noise
 {
-    public const int MaximumAmbientLevel = 20; public static byte? InquiredType(byte function) => function switch { 0x64 => 0x13, 0x65 => (byte)MaximumAmbientLevel, 0x68 => 0x15, 0x6A => 0x16, 0x6B => 0x17, 0x6C => 0x18, 0x6D => 0x19, _ => null };
+    public const int MaximumAmbientLevel = 20; public static byte? InquiredType(byte function) => function switch { 0x64 => 0x13, 0x65 => 0x14, 0x68 => 0x15, 0x6A => 0x16, 0x6B => 0x17, 0x6C => 0x18, 0x6D => 0x19, _ => null };
     /// <summary>
     /// Types 0x15 and 0x16 keep the level at byte 7 and the others at byte 6; the voice flag is
     /// always the byte before the level.
