@@ -56,9 +56,9 @@ internal sealed class SamsungDeviceController : RequestReplyController
                 // ExtendedStatus before parsing. The write result is discarded, and an unparsable
                 // payload is ignored here rather than withdrawn as in ReadStatusAsync.
                 _ = WriteAsync(SamsungFrameCodec.Encode(Ack, [ExtendedStatus, 0], response: false), CancellationToken.None).GetAwaiter().GetResult();
-                var ack = SamsungProfiles.ParseStatus(Model, packet.Payload);
-                if (ack is not null)
-                    Apply(ack, StateSource.Event);
+                var status = SamsungProfiles.ParseStatus(Model, packet.Payload);
+                if (status is not null)
+                    Apply(status, StateSource.Event);
                 break;
             // Seven bytes are needed because the case level sits at index 6, with left and right
             // at 1 and 2. Charging is unknown here. Example: bytes 80, 255 and 40 at those indexes
@@ -104,7 +104,7 @@ internal sealed class SamsungDeviceController : RequestReplyController
             // Every setting is overwritten from the status, and a missing equalizer clears the
             // stored one. Except on the four-mode model, the TouchControls toggle stores the
             // negation of TouchLocked.
-            var updated = s with
+            return s with
             {
                 Profile = _profile,
                 Battery = new(Reading(status.Left, status.Charging?.Left), Reading(status.Right, status.Charging?.Right), Reading(status.Case, status.Charging?.Case)),
@@ -114,7 +114,6 @@ internal sealed class SamsungDeviceController : RequestReplyController
                 LastResponseAt = Now,
                 LastUpdateSource = source,
             };
-            return updated;
         });
     }
 

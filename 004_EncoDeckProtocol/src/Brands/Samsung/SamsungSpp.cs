@@ -129,8 +129,8 @@ public static partial class SamsungProfiles
         var normalized = Normalize(PairingSuffix().Replace((name ?? string.Empty).Trim(), string.Empty));
         foreach (var model in Enum.GetValues<SamsungModel>())
         {
-            var model_ = Normalize(DisplayName(model));
-            if (normalized == model_ || normalized == "samsung" + model_) return model;
+            var candidate = Normalize(DisplayName(model));
+            if (normalized == candidate || normalized == "samsung" + candidate) return model;
         }
         return null;
     }
@@ -165,10 +165,10 @@ public static partial class SamsungProfiles
     public static byte[]? TouchLockPayload(SamsungModel model, bool locked, SamsungStatus current)
     {
         if (model == SamsungModel.Buds4Pro) return null;
-        int[] removed = model == SamsungModel.Buds2 && current.Revision >= 7 || model == SamsungModel.Buds2Pro && current.Revision >= 1 ? [3, 2, 1, 0, 4, 5] : [3, 2, 1, 0];
+        int[] bits = model == SamsungModel.Buds2 && current.Revision >= 7 || model == SamsungModel.Buds2Pro && current.Revision >= 1 ? [3, 2, 1, 0, 4, 5] : [3, 2, 1, 0];
         // The first byte is 0 to lock and 1 to unlock, followed by single TouchFlags bits in the
         // listed order. TouchFlags 0x0A on an older Buds2 with locked false gives [1,1,0,1,0].
-        return [.. new[] { (byte)(locked ? 0 : 1) }, .. removed.Select(b => (byte)((current.TouchFlags >> b) & 1))];
+        return [.. new[] { (byte)(locked ? 0 : 1) }, .. bits.Select(b => (byte)((current.TouchFlags >> b) & 1))];
     }
     /// <summary>
     /// This is the inverse of the mapping in ParseStatus. Adaptive is offered only on Buds4Pro, and

@@ -175,8 +175,8 @@ internal sealed class XiaomiDeviceController(
         {
             // The buds' own challenge: a leading 1 followed by 16 bytes. That means at least 17
             // bytes, and only those 16 are passed to the cipher.
-            case XiaomiProtocol.AuthCheckOpCode when frame.Payload.Length >= 17 && frame.Payload[0] == 1:
-                byte[] offer = XiaomiAuth.GetEncryptedAuthCheckData(frame.Payload.AsSpan(1, 16));
+            case XiaomiProtocol.AuthCheckOpCode when frame.Payload.Length >= XiaomiAuth.BlockLength + 1 && frame.Payload[0] == 1:
+                byte[] offer = XiaomiAuth.GetEncryptedAuthCheckData(frame.Payload.AsSpan(1, XiaomiAuth.BlockLength));
                 Reply(frame, XiaomiAuth.BuildAuthCheckPayload(offer, ciphersPresentCount: 1));
                 break;
 
@@ -642,7 +642,7 @@ internal sealed class XiaomiDeviceController(
     {
         foreach (var (type, value) in XiaomiProtocol.ParseInfoRecords(payload))
         {
-            if (type == 10 && value is { Length: 1 } && value[0] <= 1)
+            if (type == XiaomiProtocol.WearDetectionRecord && value is { Length: 1 } && value[0] <= 1)
             {
                 lock (_gate) _profile = _profile.WithConfig(XiaomiProtocol.WearDetectionDeviceApiId);
                 var profile = _profile;
@@ -670,7 +670,7 @@ internal sealed class XiaomiDeviceController(
             return null;
         foreach (var (type, value) in XiaomiProtocol.ParseInfoRecords(response.Payload))
         {
-            if (type == 10 && value is { Length: 1 } && value[0] <= 1)
+            if (type == XiaomiProtocol.WearDetectionRecord && value is { Length: 1 } && value[0] <= 1)
                 return value[0] == 0; // 0x00 means enabled on this model family
         }
         return null;
@@ -735,12 +735,11 @@ internal sealed class XiaomiDeviceController(
     private void Report(CommandResult result) =>
         Store.TryUpdate(DeviceId, s =>
         {
-            var next = s with
+            return s with
             {
                 LastError = result.IsSuccess ? null
                     : new DeviceError(result.Detail ?? result.Status.ToString(), result.Status, Now),
             };
-            return next;
         });
 
     /// <summary>

@@ -43,14 +43,14 @@ public sealed partial class XiaomiDeviceProfile : IControllableProfile, IDeviceP
     private readonly IReadOnlySet<ushort> _confirmed;
 
     /// <summary>
-    /// Capabilities are fixed here from the confirmed configs and the catalog data; S maps an unmet
+    /// Capabilities are fixed here from the confirmed configs and the catalog data; SupportIf maps an unmet
     /// condition to Unknown rather than Enabled.
     /// </summary>
     private XiaomiDeviceProfile(string modelId, string displayName, string[] nameMarkers, int score,
                                 bool gamingMode, XiaomiModelFeatures? model = null,
                                 XiaomiCommunityModel? community = null, IReadOnlySet<ushort>? confirmed = null)
     {
-        CapabilitySupport S(bool on) => on ? CapabilitySupport.Supported : CapabilitySupport.Unknown;
+        CapabilitySupport SupportIf(bool on) => on ? CapabilitySupport.Supported : CapabilitySupport.Unknown;
         _score = score;
         ModelId = modelId;
         DisplayName = displayName;
@@ -64,20 +64,20 @@ public sealed partial class XiaomiDeviceProfile : IControllableProfile, IDeviceP
             .Set(DeviceCapability.BatteryLevel, CapabilitySupport.Supported,
                  "Device-info record 7: left, right, case (community captures).")
             .Set(DeviceCapability.ChargingStatus, CapabilitySupport.Supported, "Bit 7 of each battery byte (community captures).")
-            .Set(DeviceCapability.NoiseCancellation, S(HasNoiseControl),
+            .Set(DeviceCapability.NoiseCancellation, SupportIf(HasNoiseControl),
                  "Config 11 readback on a model with noise control; the firmware also answers on models without ANC.")
-            .Set(DeviceCapability.NoiseCancellationLevel, S(HasNoiseControl && (_model?.NoiseLevels.Length ?? 0) > 0),
+            .Set(DeviceCapability.NoiseCancellationLevel, SupportIf(HasNoiseControl && (_model?.NoiseLevels.Length ?? 0) > 0),
                  "Levels from the regional product catalogs.")
-            .Set(DeviceCapability.AdaptiveNoiseCancellation, S(HasAdaptiveAnc), $"Config 37 (adaptive noise cancellation) readback. {ProtocolNote}")
-            .Set(DeviceCapability.Equalizer, S(HasEqualizer), "Catalog EQ preset list and config 7 readback.")
-            .Set(DeviceCapability.CustomEqualizer, S(HasCustomEqualizer), $"Config 55 custom curve readback. {ProtocolNote}")
-            .Set(DeviceCapability.DualDeviceConnection, S(HasConfig(4)), "Config 4, confirmed by live response.")
-            .Set(DeviceCapability.InEarDetection, S(HasConfig(29)), "Config 29 bit 0.")
-            .Set(DeviceCapability.AutoAnswerCalls, S(HasConfig(29)), "Config 29 bit 3.")
-            .Set(DeviceCapability.PromptVolume, S(HasConfig(161)), "Config 161 with device-reported bounds.")
-            .Set(DeviceCapability.TouchCustomization, S(HasGestures), $"Config 2 per-earbud gestures. {ProtocolNote}")
-            .Set(DeviceCapability.AutomaticEarbudSwitching, S(HasConfig(61450)), $"Run-info record 10 (inverted). {ProtocolNote}")
-            .Set(DeviceCapability.FindMyEarbuds, S(HasFind), $"Config 9; refused while config 12 reports an earbud in the ear. {ProtocolNote}");
+            .Set(DeviceCapability.AdaptiveNoiseCancellation, SupportIf(HasAdaptiveAnc), $"Config 37 (adaptive noise cancellation) readback. {ProtocolNote}")
+            .Set(DeviceCapability.Equalizer, SupportIf(HasEqualizer), "Catalog EQ preset list and config 7 readback.")
+            .Set(DeviceCapability.CustomEqualizer, SupportIf(HasCustomEqualizer), $"Config 55 custom curve readback. {ProtocolNote}")
+            .Set(DeviceCapability.DualDeviceConnection, SupportIf(HasConfig(XiaomiProtocol.DualConnectionId)), "Config 4, confirmed by live response.")
+            .Set(DeviceCapability.InEarDetection, SupportIf(HasConfig(XiaomiProtocol.WearDetectionId)), "Config 29 bit 0.")
+            .Set(DeviceCapability.AutoAnswerCalls, SupportIf(HasConfig(XiaomiProtocol.WearDetectionId)), "Config 29 bit 3.")
+            .Set(DeviceCapability.PromptVolume, SupportIf(HasConfig(XiaomiProtocol.PromptVolumeId)), "Config 161 with device-reported bounds.")
+            .Set(DeviceCapability.TouchCustomization, SupportIf(HasGestures), $"Config 2 per-earbud gestures. {ProtocolNote}")
+            .Set(DeviceCapability.AutomaticEarbudSwitching, SupportIf(HasConfig(XiaomiProtocol.WearDetectionDeviceApiId)), $"Run-info record 10 (inverted). {ProtocolNote}")
+            .Set(DeviceCapability.FindMyEarbuds, SupportIf(HasFind), $"Config 9; refused while config 12 reports an earbud in the ear. {ProtocolNote}");
 
         // LowLatencyMode follows gamingMode, which WithConfig turns on once config 47 is
         // confirmed.
@@ -105,29 +105,29 @@ public sealed partial class XiaomiDeviceProfile : IControllableProfile, IDeviceP
     public IReadOnlyCollection<DeviceToggle> Toggles =>
         [
             ..HasGamingMode ? new[] { DeviceToggle.GamingMode } : [],
-            ..HasConfig(4) ? new[] { DeviceToggle.DualDeviceConnection } : [],
-            ..HasConfig(61450) ? new[] { DeviceToggle.AutomaticEarbudSwitching } : [],
+            ..HasConfig(XiaomiProtocol.DualConnectionId) ? new[] { DeviceToggle.DualDeviceConnection } : [],
+            ..HasConfig(XiaomiProtocol.WearDetectionDeviceApiId) ? new[] { DeviceToggle.AutomaticEarbudSwitching } : [],
             ..HasConfig(3) ? new[] { DeviceToggle.NoiseReductionForCalls } : [],
         ];
     /// <summary>
     /// A confirmed config 11 is not enough on its own, because the firmware also answers it on
     /// models without ANC; the model must have ANC as well.
     /// </summary>
-    public bool HasNoiseControl => HasConfig(11) && ModelHasAnc;
+    public bool HasNoiseControl => HasConfig(XiaomiProtocol.NoiseControlId) && ModelHasAnc;
     public bool HasAdaptiveAnc => HasNoiseControl && HasConfig(37);
     /// <summary>
     /// Both equaliser flags need config 7; presets also need a catalog list, while the custom curve
     /// needs config 55.
     /// </summary>
-    public bool HasEqualizer => HasConfig(7) && (_model?.Equalizers.Length ?? 0) > 0;
-    public bool HasCustomEqualizer => HasConfig(7) && HasConfig(55);
-    public bool HasGestures => HasConfig(2);
+    public bool HasEqualizer => HasConfig(XiaomiProtocol.EqualizerPresetId) && (_model?.Equalizers.Length ?? 0) > 0;
+    public bool HasCustomEqualizer => HasConfig(XiaomiProtocol.EqualizerPresetId) && HasConfig(XiaomiProtocol.CustomEqualizerId);
+    public bool HasGestures => HasConfig(XiaomiProtocol.GesturesId);
     public IReadOnlyList<BrandGestureSlot> GestureSlots => XiaomiGestures.Slots;
     /// <summary>
     /// With no community entry the find command is assumed present; a community entry can switch it
     /// off.
     /// </summary>
-    public bool HasFind => HasConfig(12) && (_community?.FindCommand ?? true);
+    public bool HasFind => HasConfig(XiaomiProtocol.WearDetectionStatusId) && (_community?.FindCommand ?? true);
     public string? ModelName => _model?.Name ?? _community?.Name;
     /// <summary>
     /// A community Anc flag, when present, decides outright; otherwise any catalog noise or ambient
@@ -176,7 +176,7 @@ public sealed partial class XiaomiDeviceProfile : IControllableProfile, IDeviceP
     /// </summary>
     public IReadOnlyList<EqualizerPreset> EqualizerPresets =>
         HasEqualizer
-            ? _model!.Equalizers.Where(n => n != 10).Select(n => new EqualizerPreset(
+            ? _model!.Equalizers.Where(n => n != XiaomiProtocol.CustomEqualizerSlotId).Select(n => new EqualizerPreset(
                   $"xiaomi-{n}", $"EQ {n}", $"Xiaomi_Eq_{n}", CapabilitySupport.Supported)).ToArray()
             : [];
 
@@ -231,10 +231,10 @@ public sealed partial class XiaomiDeviceProfile : IControllableProfile, IDeviceP
     /// feature of those earbuds rather than a guessed default.
     /// </summary>
     internal XiaomiDeviceProfile WithConfig(ushort id) =>
-        HasConfig(id) && (id != 47 || HasGamingMode)
+        HasConfig(id) && (id != XiaomiProtocol.GamingModeId || HasGamingMode)
             ? this
             : new XiaomiDeviceProfile(ModelId, DisplayName, _nameMarkers, _score,
-                                      HasGamingMode || id == 47, _model, _community,
+                                      HasGamingMode || id == XiaomiProtocol.GamingModeId, _model, _community,
                                       new HashSet<ushort>(_confirmed) { id });
 
     /// <summary>
