@@ -42,14 +42,14 @@ public static class NothingFrameCodec
         ArgumentOutOfRangeException.ThrowIfGreaterThan(payload.Length, Math.Min(maxPayload, MaxPayload));
         // The layout is 8 header bytes, then the payload, then the checksum of everything before
         // it. All 16-bit fields are low byte first, so a 2-byte payload gives a 12-byte frame.
-        var legacy = new byte[payload.Length + 10];
-        legacy[0] = 0x55; legacy[1] = 0x60; legacy[2] = 1;
-        legacy[3] = (byte)command; legacy[4] = (byte)(command >> 8);
-        legacy[5] = (byte)payload.Length; legacy[6] = (byte)(payload.Length >> 8);
-        legacy[7] = sequence; payload.CopyTo(legacy.AsSpan(8));
-        var crc = Checksum(legacy.AsSpan(0, payload.Length + 8));
-        legacy[^2] = (byte)crc; legacy[^1] = (byte)(crc >> 8);
-        return legacy;
+        var frame = new byte[payload.Length + 10];
+        frame[0] = 0x55; frame[1] = 0x60; frame[2] = 1;
+        frame[3] = (byte)command; frame[4] = (byte)(command >> 8);
+        frame[5] = (byte)payload.Length; frame[6] = (byte)(payload.Length >> 8);
+        frame[7] = sequence; payload.CopyTo(frame.AsSpan(8));
+        var crc = Checksum(frame.AsSpan(0, payload.Length + 8));
+        frame[^2] = (byte)crc; frame[^1] = (byte)(crc >> 8);
+        return frame;
     }
 
     public static byte[] Encode(NothingRequest request, byte sequence) => Encode(request.Command, sequence, request.Payload, MaxPayload);

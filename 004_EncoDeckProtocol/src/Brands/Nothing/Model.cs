@@ -125,16 +125,16 @@ public sealed class NothingModel
             // Triples are id, value, 0. Id 1 supplies the mode and id 2 must hold 1 to 4, so [1,
             // 3, 0, 2, 2, 0] gives 3. A payload without id 1 gives null.
             if (Kind == NothingModelKind.Headphone1 || payload.Length is not (3 or 6)) return null;
-            byte? ear = null;
+            byte? reportedMode = null;
             var ids = new HashSet<byte>();
             for (var i = 0; i < payload.Length; i += 3)
             {
                 if (payload[i + 2] != 0 || !ids.Add(payload[i])) return null;
-                if (payload[i] == 1) ear = payload[i + 1];
+                if (payload[i] == 1) reportedMode = payload[i + 1];
                 else if (payload[i] == 2 && payload[i + 1] is < 1 or > 4) return null;
             }
-            if (ear is null) return null;
-            mode = ear.Value;
+            if (reportedMode is null) return null;
+            mode = reportedMode.Value;
         }
         return mode is >= 1 and <= 5 or 7 ? mode : null;
     }

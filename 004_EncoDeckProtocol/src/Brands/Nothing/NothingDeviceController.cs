@@ -74,7 +74,7 @@ internal sealed class NothingDeviceController : BrandControllerBase
     {
         _profile = profile;
         _model = profile.Model;
-        _decoder = new NothingFrameDecoder(_model, 1024);
+        _decoder = new NothingFrameDecoder(_model, NothingFrameCodec.MaxPayload);
         _timeout = timeout ?? DefaultTimeout;
     }
 

@@ -82,7 +82,7 @@ public static class BarracudaXSettingValues
     /// Fixed presets keyed by raw byte; PresetId and PresetValue search this table in both
     /// directions.
     /// </summary>
-    private static readonly (byte Raw, string Id, string Legacy, string Display)[] Presets =
+    private static readonly (byte Raw, string Id, string ResourceKey, string Display)[] Presets =
     {
         ((byte)0, "default", "UsbEq_Default", "Default"),
         (7, "game", "UsbEq_Game", "Game"),
@@ -98,7 +98,7 @@ public static class BarracudaXSettingValues
     {
         var presets = new List<EqualizerPreset>();
         presets.AddRange(Presets.Select(p => new EqualizerPreset(
-            p.Id, p.Display, p.Legacy, CapabilitySupport.Supported, false)));
+            p.Id, p.Display, p.ResourceKey, CapabilitySupport.Supported, false)));
         presets.AddRange(customBandsKnown
             ? Array.Empty<EqualizerPreset>()
             : new[]
@@ -284,8 +284,8 @@ public static class LogitechCenturionProtocol
         // For example, [80, x, 2] gives 80 with true, [80, x, 0] gives false, and [80] or [80, x,
         // 7] leave the flag null.
         if (data.Length < 1 || data[0] > 100) return null;
-        var level = data.Length < 3 || data[2] > 3 ? null : (bool?)(data[2] != 0);
-        return new UsbHeadsetReading(data[0], level, true);
+        var isCharging = data.Length < 3 || data[2] > 3 ? null : (bool?)(data[2] != 0);
+        return new UsbHeadsetReading(data[0], isCharging, true);
     }
 }
 
@@ -316,18 +316,18 @@ public static class RazerPaSettings
             return values.Length == 10;
         }
         if (values.Length != 1) return false;
-        var parameters = values[0];
+        var raw = values[0];
         // In these patterns "and" binds tighter than "or". BarracudaX presets are 0, 7..9 or 255;
         // BlackSharkV2Pro presets are 250..254, 255 or 7..9. BarracudaX auto-off accepts only the
         // AutoOffMinutes values, while BlackSharkV2Pro accepts any value from 15 to 60, or 0.
         return setting switch
         {
-            RazerPaSetting.Sidetone or RazerPaSetting.DoNotDisturb => parameters <= 1,
-            _ when product == BarracudaX && setting == RazerPaSetting.Equalizer => parameters is 0 or >= 7 and <= 9 or 255,
-            _ when product == BarracudaX && setting == RazerPaSetting.AutoPowerOff => parameters is 0 or 5 or 15 or 30 or 45 or 60,
-            _ when product == BlackSharkV2Pro && setting == RazerPaSetting.Equalizer => parameters is >= 250 and <= 254 or 255 or >= 7 and <= 9,
-            _ when product == BlackSharkV2Pro && setting == RazerPaSetting.AutoPowerOff => parameters is >= 15 and <= 60 or 0,
-            _ when product == BlackSharkV2Pro && setting == RazerPaSetting.SidetoneLevel => parameters is >= 1 and <= 10,
+            RazerPaSetting.Sidetone or RazerPaSetting.DoNotDisturb => raw <= 1,
+            _ when product == BarracudaX && setting == RazerPaSetting.Equalizer => raw is 0 or >= 7 and <= 9 or 255,
+            _ when product == BarracudaX && setting == RazerPaSetting.AutoPowerOff => raw is 0 or 5 or 15 or 30 or 45 or 60,
+            _ when product == BlackSharkV2Pro && setting == RazerPaSetting.Equalizer => raw is >= 250 and <= 254 or 255 or >= 7 and <= 9,
+            _ when product == BlackSharkV2Pro && setting == RazerPaSetting.AutoPowerOff => raw is >= 15 and <= 60 or 0,
+            _ when product == BlackSharkV2Pro && setting == RazerPaSetting.SidetoneLevel => raw is >= 1 and <= 10,
             _ => false
         };
     }
@@ -372,7 +372,7 @@ public static class RazerPaSettings
     /// Group 14 with a two-byte body: 0xE1, then 1 or 0.
     /// </summary>
     public static byte[] Remote(ushort product, byte sequence, bool enabled) =>
-        Wrap(product, sequence, 14, [0xE1, (byte)(enabled ? 1 : 0)]);
+        Wrap(product, sequence, 14, [BarracudaXProtocol.SelectRouteCommand, (byte)(enabled ? 1 : 0)]);
 
     private static byte[] Wrap(ushort product, byte sequence, byte group, ReadOnlySpan<byte> body)
     {

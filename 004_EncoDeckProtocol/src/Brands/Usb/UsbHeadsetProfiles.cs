@@ -50,7 +50,7 @@ public static class UsbHeadsetProfiles
     /// <summary>
     /// Only vendor 0x1532 with these two product ids gives a model; any other pair gives null.
     /// </summary>
-    private static string? RecognizedOnly(ushort vendor, ushort product) => vendor == 0x1532 ? product switch
+    private static string? RecognizedOnly(ushort vendor, ushort product) => vendor == BarracudaXProtocol.VendorId ? product switch
     {
         0x0577 => "razer-usb-blackshark-v3-pro",
         0x057A => "razer-usb-blackshark-v3",

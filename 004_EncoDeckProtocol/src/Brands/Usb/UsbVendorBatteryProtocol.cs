@@ -103,14 +103,14 @@ public static class UsbVendorBatteryProtocol
         Require(vendor, product).Kind == UsbQueryKind.PaRemote && command is 0x21 or 0x2A
             ? PaReport(product, 0x08, [command, 0x00, 0x00])
             : throw new ArgumentOutOfRangeException(nameof(command));
-    public static byte[] Remote(bool enabled) => Remote(0x0555, enabled);
+    public static byte[] Remote(bool enabled) => Remote(RazerPaSettings.BlackSharkV2Pro, enabled);
     /// <summary>
     /// Only vendor 0x1532 products of PaRemote kind are accepted; the body is E1 followed by 1 or
     /// 0, sent in group 0x0E.
     /// </summary>
     public static byte[] Remote(ushort product, bool enabled) =>
-        Find(0x1532, product)?.Kind == UsbQueryKind.PaRemote
-            ? PaReport(product, 0x0E, [0xE1, enabled ? (byte)1 : (byte)0])
+        Find(BarracudaXProtocol.VendorId, product)?.Kind == UsbQueryKind.PaRemote
+            ? PaReport(product, 0x0E, [BarracudaXProtocol.SelectRouteCommand, enabled ? (byte)1 : (byte)0])
             : throw new ArgumentException("Undocumented receiver");
 
     /// <summary>
@@ -121,19 +121,19 @@ public static class UsbVendorBatteryProtocol
     /// </summary>
     private static byte[] PaReport(ushort product, byte group, byte[] body)
     {
-        bool old = product == 0x0555;
+        bool isBlackSharkV2Pro = product == RazerPaSettings.BlackSharkV2Pro;
         var raw = new List<byte> { 0x50, 0x41, group };
-        raw.Add(old ? (byte)0x00 : (byte)0x08);
+        raw.Add(isBlackSharkV2Pro ? (byte)0x00 : (byte)0x08);
         raw.Add((byte)body.Length);
         raw.AddRange(body);
-        var raw2 = raw.ToArray();
+        var payload = raw.ToArray();
         var report = new byte[64];
-        report[0] = old ? (byte)2 : (byte)1;
+        report[0] = isBlackSharkV2Pro ? (byte)2 : (byte)1;
         report[1] = 0x80;
         // Byte 2 holds the payload length, which is 5 plus the body length, e.g. 8 for a
         // three-byte body.
-        report[2] = (byte)raw2.Length;
-        raw2.CopyTo(report, old ? 5 : 3);
+        report[2] = (byte)payload.Length;
+        payload.CopyTo(report, isBlackSharkV2Pro ? 5 : 3);
         return report;
     }
     public static int? Parse(ushort vendor, ushort product, ReadOnlySpan<byte> frame)
@@ -161,14 +161,14 @@ public static class UsbVendorBatteryProtocol
     /// (0x21 battery, 0x2A charging).</summary>
     public static UsbHeadsetReading? ReadPa(ushort product, ReadOnlySpan<byte> frame, byte command)
     {
-        if (Find(0x1532, product)?.Kind != UsbQueryKind.PaRemote || frame.Length != 64) return null;
-        bool old = product == 0x0555;
+        if (Find(BarracudaXProtocol.VendorId, product)?.Kind != UsbQueryKind.PaRemote || frame.Length != 64) return null;
+        bool isBlackSharkV2Pro = product == RazerPaSettings.BlackSharkV2Pro;
         // Replies use the same per-product header as PaReport but carry 50 49. The payload starts
         // at byte 2 for 0x0555 and at byte 3 otherwise, and the command echo sits ten bytes later.
         // Example: for 0x053A the command is at byte 13, two 0x01 bytes follow, and the value is
         // at byte 16.
-        int offset = old ? 2 : 3, body = offset + 10;
-        if (frame[0] != (old ? 2 : 1) || (!old && frame[1] != 0x80)
+        int offset = isBlackSharkV2Pro ? 2 : 3, body = offset + 10;
+        if (frame[0] != (isBlackSharkV2Pro ? 2 : 1) || (!isBlackSharkV2Pro && frame[1] != 0x80)
             || frame[offset] != 0x50 || frame[offset + 1] != 0x49
             || frame[body] != command
             || frame[body + 1] != 0x01 || frame[body + 2] != 0x01) return null;
