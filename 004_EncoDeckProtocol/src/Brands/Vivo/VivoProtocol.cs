@@ -24,7 +24,7 @@ public sealed record VivoFrame(ushort Command, byte[] Payload)
         }
 
         // Example: command 0x0207 with payload AA BB and gaiaVersion 3 encodes as FF 04 00 02 00
-        // 1B 02 07 AA BB. Only a push frame gets flags 000A.
+        // 1B 02 07 AA BB. Only a handshake frame gets flags 000A.
         bool handshake = Command == VivoCommands.Handshake;
         bool cleartext = Command is VivoCommands.QueryBattery or VivoCommands.ReportBattery;
 
