@@ -51,7 +51,7 @@ public sealed partial class EdifierDeviceController : BrandControllerBase
 	/// Commands whose payloads are traced in full; any other payload longer than four bytes is
 	/// traced only by its length.
 	/// </summary>
-	static readonly HashSet<byte> TracedPayloads = [208, 242, 204, 193, 8, 9, 211, 209, 210, 240, 241, 196, 213, 251, 252];
+	static readonly HashSet<byte> TracedPayloads = [EdifierConstants.QueryBattery, EdifierConstants.QueryTwsState, EdifierConstants.QueryNoiseMode, EdifierConstants.SetNoiseMode, EdifierConstants.QueryGameMode, EdifierConstants.SetGameMode, EdifierConstants.QueryPowerOffTimer, EdifierConstants.SetPowerOffTimer, EdifierConstants.DisablePowerOffTimer, EdifierConstants.QueryKeyControl, EdifierConstants.SetKeyControl, EdifierConstants.SetSoundEffect, EdifierConstants.QuerySoundEffect, EdifierConstants.QueryInEarSwitch, EdifierConstants.SetInEarSwitch];
 	readonly Lock _gate = new();
 	/// <summary>
 	/// A list rather than a map, so two requests for the same command can wait at once; a reply
@@ -255,9 +255,9 @@ public sealed partial class EdifierDeviceController : BrandControllerBase
 	async Task QuerySettingsAsync(CancellationToken ct)
 	{
 		var features = Spec.Features;
-		if (features.HasFlag(EdifierFeatures.KeyControl)) await QueryAsync(0xF0, [10], ct).ConfigureAwait(false);
-		if (features.HasFlag(EdifierFeatures.SoundEffect)) await QueryAsync(0xD5, [], ct).ConfigureAwait(false);
-		if (features.HasFlag(EdifierFeatures.InEarSwitch)) await QueryAsync(0xFB, [], ct).ConfigureAwait(false);
+		if (features.HasFlag(EdifierFeatures.KeyControl)) await QueryAsync(EdifierConstants.QueryKeyControl, [EdifierConstants.KeyControlSlot], ct).ConfigureAwait(false);
+		if (features.HasFlag(EdifierFeatures.SoundEffect)) await QueryAsync(EdifierConstants.QuerySoundEffect, [], ct).ConfigureAwait(false);
+		if (features.HasFlag(EdifierFeatures.InEarSwitch)) await QueryAsync(EdifierConstants.QueryInEarSwitch, [], ct).ConfigureAwait(false);
 	}
 
 	/// <summary>
@@ -275,8 +275,8 @@ public sealed partial class EdifierDeviceController : BrandControllerBase
 			var features = Spec.Features;
 			// A single 0x08 read serves both game mode and scene mode, because both settings are
 			// read back with that command.
-			if (features.HasFlag(EdifierFeatures.GameMode) || features.HasFlag(EdifierFeatures.SceneMode)) await QueryAsync(0x08, [], ct).ConfigureAwait(false);
-			if (features.HasFlag(EdifierFeatures.PowerOffTimer)) await QueryAsync(0xD3, [], ct).ConfigureAwait(false);
+			if (features.HasFlag(EdifierFeatures.GameMode) || features.HasFlag(EdifierFeatures.SceneMode)) await QueryAsync(EdifierConstants.QueryGameMode, [], ct).ConfigureAwait(false);
+			if (features.HasFlag(EdifierFeatures.PowerOffTimer)) await QueryAsync(EdifierConstants.QueryPowerOffTimer, [], ct).ConfigureAwait(false);
 		}
 		finally
 		{
@@ -342,7 +342,7 @@ public sealed partial class EdifierDeviceController : BrandControllerBase
 			{
 				// Counted for scene refusal detection and then applied like any other unsolicited
 				// frame.
-				if (frame.Command == 0x16) Interlocked.Increment(ref _notices);
+				if (frame.Command == EdifierConstants.StateNotice) Interlocked.Increment(ref _notices);
 				Apply(frame, StateSource.Event);
 			}
 		}
@@ -363,24 +363,24 @@ public sealed partial class EdifierDeviceController : BrandControllerBase
 			// The state response starts with 1 to 3 in plaintext, which tells whether the
 			// payloads arrive XOR-ed.
 			if (!_xorKnown
-				&& frame is { Command: 0xF2, Payload: [var plainState, ..] }
+				&& frame is { Command: EdifierConstants.QueryTwsState, Payload: [var plainState, ..] }
 				&& plainState is >= 1 and <= 3)
 			{
 				_xorKnown = true;
 			}
 			else if (!_xorKnown
-				&& frame is { Command: 0xF2, Payload: [var encryptedState, ..] }
-				&& ((byte)(encryptedState ^ 0xA5)) is >= 1 and <= 3)
+				&& frame is { Command: EdifierConstants.QueryTwsState, Payload: [var encryptedState, ..] }
+				&& ((byte)(encryptedState ^ EdifierConstants.PayloadXor)) is >= 1 and <= 3)
 			{
 				_xorKnown = _xor = true;
 			}
 
 			// A battery level of at most 100 settles it too, when the battery is not read
 			// through the state command.
-			if (!_xorKnown && !Spec.StateBattery && frame is { Command: 0xD0, Payload: [var plainLevel, ..] })
+			if (!_xorKnown && !Spec.StateBattery && frame is { Command: EdifierConstants.QueryBattery, Payload: [var plainLevel, ..] })
 			{
 				if (plainLevel <= 100) _xorKnown = true;
-				else if ((plainLevel ^ 0xA5) <= 100) _xorKnown = _xor = true;
+				else if ((plainLevel ^ EdifierConstants.PayloadXor) <= 100) _xorKnown = _xor = true;
 			}
 
 			if (!_xor) return frame;
@@ -404,7 +404,7 @@ public sealed partial class EdifierDeviceController : BrandControllerBase
 		var noise = CanQueryNoise && await RefreshNoiseAsync(cancellationToken).ConfigureAwait(false) is not null;
 		// Uses the confirmed features, whereas the deferred read uses the declared ones.
 		if (Has(EdifierFeatures.GameMode) || Has(EdifierFeatures.SceneMode))
-			await QueryAsync(0x08, [], cancellationToken).ConfigureAwait(false);
+			await QueryAsync(EdifierConstants.QueryGameMode, [], cancellationToken).ConfigureAwait(false);
 		// A headset that never echoes its noise mode is only proven alive by the battery
 		// answer, or the host would read a dead profile as connected.
 		var noiseAnswered = CanQueryNoise && (Spec.StaticNoise && !IsTws || Has(EdifierFeatures.Noise));
@@ -451,7 +451,7 @@ public sealed partial class EdifierDeviceController : BrandControllerBase
 		CommandResult result;
 		try
 		{
-			var ack = await RequestAsync(0xC1, payload, cancellationToken).ConfigureAwait(false);
+			var ack = await RequestAsync(EdifierConstants.SetNoiseMode, payload, cancellationToken).ConfigureAwait(false);
 			var state = await RefreshNoiseAsync(cancellationToken).ConfigureAwait(false);
 			// These models can leave the first read-back unanswered while they apply the
 			// mode; one retry covers that without letting a refusal stall.
@@ -503,12 +503,12 @@ public sealed partial class EdifierDeviceController : BrandControllerBase
 		return toggle switch
 		{
 			DeviceToggle.GamingMode when CurrentProfile.Offers(EdifierFeatures.GameMode) => WriteSettingAsync(
-				$"toggle:{toggle}", 0x09, [value],
-				0x08, [],
+				$"toggle:{toggle}", EdifierConstants.SetGameMode, [value],
+				EdifierConstants.QueryGameMode, [],
 				s => s.Toggles.TryGetValue(toggle, out var observed) && observed.Value == enabled, cancellationToken),
 			DeviceToggle.InEarDetection when CurrentProfile.Offers(EdifierFeatures.InEarSwitch) => WriteSettingAsync(
-				$"toggle:{toggle}", 0xFC, [value],
-				0xFB, [],
+				$"toggle:{toggle}", EdifierConstants.SetInEarSwitch, [value],
+				EdifierConstants.QueryInEarSwitch, [],
 				s => s.Toggles.TryGetValue(toggle, out var observed) && observed.Value == enabled, cancellationToken),
 			_ => Task.FromResult<CommandResult>(NotSupported(toggle.ToString())),
 		};
@@ -525,8 +525,8 @@ public sealed partial class EdifierDeviceController : BrandControllerBase
 		// byte in the slot the query reads.
 		var mask = (byte)assignment.Function;
 		return WriteSettingAsync(
-			"key-function", 0xF1, [10, mask],
-			0xF0, [10],
+			"key-function", EdifierConstants.SetKeyControl, [EdifierConstants.KeyControlSlot, mask],
+			EdifierConstants.QueryKeyControl, [EdifierConstants.KeyControlSlot],
 			s => s.KeyFunctions?.Value.Any(k => EdifierSettings.KeyControlSlot.Matches(k) && k.Function == mask) == true,
 			cancellationToken);
 	}
@@ -538,7 +538,7 @@ public sealed partial class EdifierDeviceController : BrandControllerBase
 			return Task.FromResult<CommandResult>(NotSupported("This equalizer preset"));
 
 		// Success compares the store's active preset id with the requested id string exactly.
-		return WriteSettingAsync("equalizer", 0xC4, [preset], 0xD5, [],
+		return WriteSettingAsync("equalizer", EdifierConstants.SetSoundEffect, [preset], EdifierConstants.QuerySoundEffect, [],
 			s => s.Equalizer?.Value.ActivePresetId == presetId, cancellationToken);
 	}
 
@@ -584,9 +584,9 @@ public sealed partial class EdifierDeviceController : BrandControllerBase
 
 		// Off has a command of its own with no payload; a timer carries its minutes big-endian.
 		return minutes == 0
-			? WriteSettingAsync("power-off-timer", 0xD2, [], 0xD3, [],
+			? WriteSettingAsync("power-off-timer", EdifierConstants.DisablePowerOffTimer, [], EdifierConstants.QueryPowerOffTimer, [],
 				s => PowerOffMinutes(s) == 0, cancellationToken)
-			: WriteSettingAsync("power-off-timer", 0xD1, [(byte)(minutes >> 8), (byte)minutes], 0xD3, [],
+			: WriteSettingAsync("power-off-timer", EdifierConstants.SetPowerOffTimer, [(byte)(minutes >> 8), (byte)minutes], EdifierConstants.QueryPowerOffTimer, [],
 				s => PowerOffMinutes(s) == minutes, cancellationToken);
 	}
 
@@ -598,7 +598,7 @@ public sealed partial class EdifierDeviceController : BrandControllerBase
 		if (!CurrentProfile.Offers(EdifierFeatures.SceneMode))
 			return NotSupported("Scene mode");
 
-		if (scene is not (0 or 1 or 2))
+		if (scene is not (EdifierSettings.SceneMusic or EdifierSettings.SceneGame or EdifierSettings.SceneSpatial))
 			return NotSupported($"Scene {scene}");
 
 		try
@@ -627,7 +627,7 @@ public sealed partial class EdifierDeviceController : BrandControllerBase
 			{
 				result = new(CommandStatus.Rejected, SceneUnavailableDetail);
 				Store.TryUpdate(DeviceId, s => s with { LastError = new(SceneUnavailableDetail, CommandStatus.Rejected, Now) });
-				Logger.LogInformation("Command scene-mode -> refused by the headset ({Notice:X2} notice)", (byte)0x16);
+				Logger.LogInformation("Command scene-mode -> refused by the headset ({Notice:X2} notice)", EdifierConstants.StateNotice);
 			}
 			// The headset rejects a write that arrives while it is still acting on the
 			// button press that triggered it, and reports that with no notice at all. The
@@ -709,13 +709,13 @@ public sealed partial class EdifierDeviceController : BrandControllerBase
 	{
 		// StateBattery models read battery through 0xF2, whose reply also settles XOR in Decrypt;
 		// the others use 0xD0.
-		var frame = await RequestAsync(Spec.StateBattery ? (byte)0xF2 : (byte)0xD0, [], cancellationToken).ConfigureAwait(false);
+		var frame = await RequestAsync(Spec.StateBattery ? EdifierConstants.QueryTwsState : EdifierConstants.QueryBattery, [], cancellationToken).ConfigureAwait(false);
 		return frame is not null && Apply(frame, StateSource.Read);
 	}
 
 	async Task<NoiseControlState?> RefreshNoiseAsync(CancellationToken cancellationToken)
 	{
-		var frame = await RequestAsync(0xCC, [], cancellationToken).ConfigureAwait(false);
+		var frame = await RequestAsync(EdifierConstants.QueryNoiseMode, [], cancellationToken).ConfigureAwait(false);
 		if (frame is null || !Apply(frame, StateSource.Read)) return null;
 		// The result is read from the store after Apply, not parsed from the frame here.
 		return Store.Current.NoiseControl?.Value;
@@ -805,7 +805,7 @@ public sealed partial class EdifierDeviceController : BrandControllerBase
 	{
 		var trace = Context.Trace;
 		if (trace is null) return;
-		var text = TracedPayloads.Contains(command) || payload.Length <= 4
+		var text = TracedPayloads.Contains(command) || payload.Length <= TracedShortPayload
 			? Convert.ToHexString(payload)
 			: $"<{payload.Length} bytes>";
 		trace.OnBrandFrame(direction, $"EDIFIER {(version2 ? "v2" : "v1")} {command:X2} {text}{(unsolicited ? " unsolicited" : string.Empty)}", Now);

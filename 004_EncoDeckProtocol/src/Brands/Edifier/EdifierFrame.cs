@@ -25,14 +25,14 @@ public static class EdifierFrameCodec
 
     /// <summary>Encode a v1 frame with the 0xAA head.</summary>
     public static byte[] Encode(byte command, ReadOnlySpan<byte> payload)
-        => Encode(0xAA, command, payload);
+        => Encode(EdifierConstants.RequestHead, command, payload);
 
     /// <summary>
     /// Encode a v2 frame: [head][marker 0xEC][command][payload length hi][payload length
     /// lo][payload][crc8], where the CRC is the byte sum of everything before it.
     /// <paramref name="xor"/> XORs the payload bytes with 0xA5 before the CRC is taken.
     /// </summary>
-    public static byte[] EncodeV2(byte command, ReadOnlySpan<byte> payload, byte head = 0xAA, bool xor = false)
+    public static byte[] EncodeV2(byte command, ReadOnlySpan<byte> payload, byte head = EdifierConstants.RequestHead, bool xor = false)
     {
         // The 4096 cap keeps the length within the two length bytes and equals the limit the
         // decoder accepts.
@@ -72,7 +72,7 @@ public static class EdifierFrameCodec
         // The XOR works in place on the caller's span, and applying it twice restores the input.
         for (var i = 0; i < payload.Length; i++)
         {
-            payload[i] ^= 0xA5;
+            payload[i] ^= EdifierConstants.PayloadXor;
         }
     }
 
@@ -101,7 +101,7 @@ public static class EdifierFrameCodec
     internal static ushort Checksum(ReadOnlySpan<byte> bytes)
     {
         // The sum starts at 8217 (0x2019), not zero. The ushort cast keeps only the low 16 bits.
-        var sum = 8217;
+        int sum = EdifierConstants.ChecksumSeed;
         foreach (var b in bytes)
         {
             sum += b;
@@ -157,7 +157,7 @@ public sealed class EdifierFrameDecoder
         {
             // Only 0xBB and 0xCC start a frame. 0xAA, the codec's default head, is treated like
             // any other leading byte and skipped.
-            var start = _buffer.FindIndex(b => b is 0xBB or 0xCC);
+            var start = _buffer.FindIndex(b => b is EdifierConstants.ResponseHeadBb or EdifierConstants.ResponseHeadCc);
             if (start < 0)
             {
                 // With no head anywhere, none of the bytes can begin a frame, so the whole buffer

@@ -290,7 +290,7 @@ public sealed class EdifierProfile : IControllableProfile, IBrandGestureProfile
             case EdifierAnc.V1:
                 if (Confirmed.HasFlag(EdifierFeatures.AmbientLevel))
                 {
-                    for (int level = -3; level <= 3; level++)
+                    for (int level = EdifierConstants.AmbientLevelMin; level <= EdifierConstants.AmbientLevelMax; level++)
                     {
                         options.Add(Option(NoiseControlMode.Transparency, EdifierSettings.AmbientLevelId(level), level.ToString("+0;-0;0", System.Globalization.CultureInfo.InvariantCulture), string.Empty));
                     }
@@ -313,7 +313,7 @@ public sealed class EdifierProfile : IControllableProfile, IBrandGestureProfile
                 // Seven transparency levels from -3 to 3; the format string writes positives with
                 // a plus, so the names read -3 to -1, 0, then +1 to +3, each with an empty
                 // resource key.
-                for (int level = -3; level <= 3; level++)
+                for (int level = EdifierConstants.AmbientLevelMin; level <= EdifierConstants.AmbientLevelMax; level++)
                 {
                     options.Add(Option(NoiseControlMode.Transparency, EdifierSettings.AmbientLevelId(level), level.ToString("+0;-0;0", System.Globalization.CultureInfo.InvariantCulture), string.Empty));
                 }

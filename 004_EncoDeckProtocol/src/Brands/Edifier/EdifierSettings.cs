@@ -47,7 +47,7 @@ internal static class EdifierSettings
         level = 0;
         return id is not null && id.StartsWith(AmbientPrefix, StringComparison.Ordinal)
             && int.TryParse(id.AsSpan(AmbientPrefix.Length), NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out level)
-            && level is >= -3 and <= 3;
+            && level is >= EdifierConstants.AmbientLevelMin and <= EdifierConstants.AmbientLevelMax;
     }
 
     /// <summary>The four sound effect presets.</summary>
@@ -101,10 +101,10 @@ internal static class EdifierSettings
     /// <summary>The brand-local anc slot for this model, or null when unsupported.</summary>
     public static byte? Slot(EdifierAnc anc) => anc switch
     {
-        EdifierAnc.SlotW860 => 0x10,
-        EdifierAnc.SlotEvo => 0x1B,
+        EdifierAnc.SlotW860 => EdifierConstants.AncSlotW860,
+        EdifierAnc.SlotEvo => EdifierConstants.AncSlotEvo,
         EdifierAnc.SlotW830 => 0x1B,
-        EdifierAnc.SlotX5 => 0x17,
+        EdifierAnc.SlotX5 => EdifierConstants.AncSlotX5,
         _ => null,
     };
 
@@ -163,10 +163,10 @@ internal static class EdifierSettings
         // rejected, so the result is plain ambient.
         return p[0] switch
         {
-            0x01 => new(NoiseControlMode.Off),
-            0x02 => new(NoiseControlMode.NoiseCancellation),
-            0x03 => ambientLevels && p.Length >= 2 && AmbientLevel(p[1]) is { } lvl2
-                ? new(NoiseControlMode.Transparency, AmbientLevelId(lvl2)) : new(NoiseControlMode.Transparency),
+            EdifierConstants.NoiseOff => new(NoiseControlMode.Off),
+            EdifierConstants.NoiseAnc => new(NoiseControlMode.NoiseCancellation),
+            EdifierConstants.NoiseTransparency => ambientLevels && p.Length >= 2 && AmbientLevel(p[1]) is { } lvl
+                ? new(NoiseControlMode.Transparency, AmbientLevelId(lvl)) : new(NoiseControlMode.Transparency),
             _ => null,
         };
     }
@@ -176,8 +176,8 @@ internal static class EdifierSettings
     {
         // The byte is widened to int before subtracting, so 0 becomes -6 and is rejected rather
         // than wrapping. Valid bytes map as 6→-3, 9→0 and 12→+3.
-        int level = value - 6;
-        return level is >= -3 and <= 3 ? level : null;
+        int level = value - EdifierConstants.AmbientLevelOffset;
+        return level is >= EdifierConstants.AmbientLevelMin and <= EdifierConstants.AmbientLevelMax ? level : null;
     }
 
     /// <summary>Encode a desired mode into [selector(, value)]; null = unreachable.</summary>
@@ -193,8 +193,8 @@ internal static class EdifierSettings
             if (target.LevelId is not null && !TryParseAmbientLevelId(target.LevelId, out lvl)) return null;
             // An out-of-range fallback is forced to 0, which is byte 6. For example, a fallback of
             // 2 gives [0x1B, 0x05, 0x08].
-            if (lvl is < -3 or > 3) lvl = 0;
-            return [0x1B, 0x05, (byte)(lvl + 6)];
+            if (lvl is < EdifierConstants.AmbientLevelMin or > EdifierConstants.AmbientLevelMax) lvl = 0;
+            return [0x1B, W830Ambient, (byte)(lvl + EdifierConstants.AmbientLevelOffset)];
         }
 
         if (Slot(anc) is { } slot)
@@ -232,10 +232,10 @@ internal static class EdifierSettings
         if (anc is not (EdifierAnc.V1 or EdifierAnc.Probe)) return null;
         return (target.Mode, target.LevelId) switch
         {
-            (NoiseControlMode.Off, null) => [0x01],
-            (NoiseControlMode.NoiseCancellation, null) => [0x02],
-            (NoiseControlMode.Transparency, null) => [0x03],
-            (NoiseControlMode.Transparency, var id) when ambientLevels && TryParseAmbientLevelId(id, out int lvl) => [0x03, (byte)(lvl + 6)],
+            (NoiseControlMode.Off, null) => [EdifierConstants.NoiseOff],
+            (NoiseControlMode.NoiseCancellation, null) => [EdifierConstants.NoiseAnc],
+            (NoiseControlMode.Transparency, null) => [EdifierConstants.NoiseTransparency],
+            (NoiseControlMode.Transparency, var id) when ambientLevels && TryParseAmbientLevelId(id, out int lvl) => [EdifierConstants.NoiseTransparency, (byte)(lvl + EdifierConstants.AmbientLevelOffset)],
             _ => null,
         };
     }
