@@ -46,7 +46,7 @@ internal sealed class HonorDeviceController : RequestReplyController
     {
         // Payloads that fail TLV parsing or contain tag 0x7F are dropped for every command, so
         // such replies never change state.
-        if (!HuaweiWire.TryParseTlv(packet.Payload, out var fields) || fields.ContainsKey(0x7F)) return;
+        if (!HuaweiWire.TryParseTlv(packet.Payload, out var fields) || fields.ContainsKey(HuaweiCommands.ErrorTlv)) return;
         switch (packet.Command)
         {
             case Battery or BatteryNotify:
@@ -159,7 +159,7 @@ internal sealed class HonorDeviceController : RequestReplyController
     private static bool Fields(BrandPacket? packet, out Dictionary<byte, byte[]> fields)
     {
         fields = [];
-        return packet is not null && HuaweiWire.TryParseTlv(packet.Payload, out fields) && !fields.ContainsKey(0x7F);
+        return packet is not null && HuaweiWire.TryParseTlv(packet.Payload, out fields) && !fields.ContainsKey(HuaweiCommands.ErrorTlv);
     }
     protected override async Task<bool> StartSessionAsync(CancellationToken cancellationToken)
     {

@@ -62,8 +62,8 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
     /// </summary>
     private static readonly SmartFeature[] SmartFeatureTable =
     {
-        new(0x02, DeviceToggle.AutoVolume, HuaweiSmartFeatures.AdaptiveVolume, new byte[] { 0x01, 0x01, 0x02, 0x02, 0x00 }),
-        new(0x0B, DeviceToggle.HeadGestures, HuaweiSmartFeatures.HeadGestures, new byte[] { 0x01, 0x01, 0x0B }),
+        new(HuaweiCommands.FeatureAdaptiveVolume, DeviceToggle.AutoVolume, HuaweiSmartFeatures.AdaptiveVolume, new byte[] { 0x01, 0x01, 0x02, 0x02, 0x00 }),
+        new(HuaweiCommands.FeatureHeadGestures, DeviceToggle.HeadGestures, HuaweiSmartFeatures.HeadGestures, new byte[] { 0x01, 0x01, 0x0B }),
     };
     /// <summary>
     /// Read-back for spatial audio; ParseSpatial reads its reply as the entry with feature ID 0x18.
@@ -269,7 +269,7 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
             var ack = HuaweiWire.IsSuccessAck(fields);
             // Acks and frames with field 0x7F never count as a probe reply; only a plausible
             // battery or noise payload does.
-            if (!ack && !fields.ContainsKey(0x7F) && IsDeviceProbeResponse(frame.Command, fields))
+            if (!ack && !fields.ContainsKey(HuaweiCommands.ErrorTlv) && IsDeviceProbeResponse(frame.Command, fields))
             {
                 _responded = true;
             }
@@ -332,7 +332,7 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
         // TryParseTlv already succeeded on this payload in OnReceived, so this parse of the same
         // bytes is expected to succeed too.
         var fields = HuaweiWire.ParseTlv(frame.Payload);
-        if (fields.ContainsKey(0x7F))
+        if (fields.ContainsKey(HuaweiCommands.ErrorTlv))
         {
             return;
         }
@@ -475,9 +475,9 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
         var sub = value[0];
         return value[1] switch
         {
-            0x00 => new NoiseControlState(NoiseControlMode.Off, null),
-            0x01 => new NoiseControlState(NoiseControlMode.NoiseCancellation, Model.AncLevels.FirstOrDefault(l => l.SubMode == sub)?.LevelId),
-            0x02 => new NoiseControlState(NoiseControlMode.Transparency, Model.TransparencyLevels.FirstOrDefault(l => l.SubMode == sub)?.LevelId),
+            HuaweiCommands.AncModeOff => new NoiseControlState(NoiseControlMode.Off, null),
+            HuaweiCommands.AncModeNoiseCancellation => new NoiseControlState(NoiseControlMode.NoiseCancellation, Model.AncLevels.FirstOrDefault(l => l.SubMode == sub)?.LevelId),
+            HuaweiCommands.AncModeTransparency => new NoiseControlState(NoiseControlMode.Transparency, Model.TransparencyLevels.FirstOrDefault(l => l.SubMode == sub)?.LevelId),
             _ => null,
         };
     }
@@ -614,17 +614,17 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
         switch (target.Mode)
         {
             case NoiseControlMode.Off:
-                mode = 0x00;
+                mode = HuaweiCommands.AncModeOff;
                 sub = 0x00;
                 break;
             case NoiseControlMode.NoiseCancellation:
-                mode = 0x01;
+                mode = HuaweiCommands.AncModeNoiseCancellation;
                 // When no ANC level matches the target's LevelId, the sub-mode falls back to 0xFF
                 // and the write is still sent.
                 sub = Model.AncLevels.FirstOrDefault(l => l.LevelId == target.LevelId)?.SubMode ?? 0xFF;
                 break;
             case NoiseControlMode.Transparency:
-                mode = 0x02;
+                mode = HuaweiCommands.AncModeTransparency;
                 // Models without a transparency level list use their single TransparencySubMode,
                 // whatever the target's LevelId.
                 sub = Model.TransparencyLevels.Count > 0
@@ -759,7 +759,7 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
                 // A rejected write skips the read-back entirely and goes straight to rollback.
                 if (fields is not null && HuaweiWire.IsError(fields))
                 {
-                    result = new CommandResult(CommandStatus.Rejected, $"Device rejected {name} (error {Convert.ToHexString(fields[0x7F])}).");
+                    result = new CommandResult(CommandStatus.Rejected, $"Device rejected {name} (error {Convert.ToHexString(fields[HuaweiCommands.ErrorTlv])}).");
                 }
                 else
                 {
@@ -820,33 +820,33 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
         Store.TryUpdate(DeviceId, s =>
         {
             // The pending entry is removed in every outcome.
-            var s2 = s with { PendingCommands = s.PendingCommands.RemoveAll(p => p.Id == pending.Id) };
+            var next = s with { PendingCommands = s.PendingCommands.RemoveAll(p => p.Id == pending.Id) };
             if (result.IsSuccess)
             {
-                return s2;
+                return next;
             }
             if (before is not null)
             {
                 // A facet that a device reply replaced during the round-trip no longer carries
                 // OptimisticWrite, so it keeps the device value.
-                if (s2.NoiseControl?.Source == StateSource.OptimisticWrite)
+                if (next.NoiseControl?.Source == StateSource.OptimisticWrite)
                 {
-                    s2 = s2 with { NoiseControl = before.NoiseControl };
+                    next = next with { NoiseControl = before.NoiseControl };
                 }
-                if (s2.Equalizer?.Source == StateSource.OptimisticWrite)
+                if (next.Equalizer?.Source == StateSource.OptimisticWrite)
                 {
-                    s2 = s2 with { Equalizer = before.Equalizer };
+                    next = next with { Equalizer = before.Equalizer };
                 }
-                foreach (var (toggle, _) in s2.Toggles.Where(t => t.Value.Source == StateSource.OptimisticWrite).ToList())
+                foreach (var (toggle, _) in next.Toggles.Where(t => t.Value.Source == StateSource.OptimisticWrite).ToList())
                 {
                     // A toggle that was absent before the command is removed rather than left as a
                     // guess.
-                    s2 = s2 with { Toggles = before.Toggles.TryGetValue(toggle, out var observed) ? s2.Toggles.SetItem(toggle, observed) : s2.Toggles.Remove(toggle) };
+                    next = next with { Toggles = before.Toggles.TryGetValue(toggle, out var observed) ? next.Toggles.SetItem(toggle, observed) : next.Toggles.Remove(toggle) };
                 }
             }
             // The message falls back to the status name when the result carries no detail, as with
             // Cancelled.
-            return s2 with { LastError = new DeviceError(result.Detail ?? result.Status.ToString(), result.Status, Now) };
+            return next with { LastError = new DeviceError(result.Detail ?? result.Status.ToString(), result.Status, Now) };
         });
         Logger.LogInformation("Command {Name} -> {Result}", name, result);
         return result;
@@ -922,7 +922,7 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
             }
             // Head-gesture actions are read from the same entry even when field 2 is absent or
             // invalid.
-            if (feature.Id == 0x0B && fields is not null)
+            if (feature.Id == HuaweiCommands.FeatureHeadGestures && fields is not null)
             {
                 ApplyHeadActions(fields, source);
             }
@@ -941,7 +941,7 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
             return;
         }
         _headActions = (left[0], right[0]);
-        int? type = (left[0], right[0]) switch { (1, 2) => 0, (2, 1) => 1, _ => null };
+        int? type = (left[0], right[0]) switch { (HuaweiCommands.HeadActionAnswer, HuaweiCommands.HeadActionDecline) => 0, (HuaweiCommands.HeadActionDecline, HuaweiCommands.HeadActionAnswer) => 1, _ => null };
         Store.TryUpdate(DeviceId, s => s with
         {
             HeadMotionType = type is { } t ? Observed.From(t, Now, source) : null,
@@ -960,8 +960,8 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
         {
             return Task.FromResult(NotSupported("Head gestures"));
         }
-        var nod = type == 0 ? (byte)0x01 : (byte)0x02;
-        var shake = type == 0 ? (byte)0x02 : (byte)0x01;
+        var nod = type == 0 ? HuaweiCommands.HeadActionAnswer : HuaweiCommands.HeadActionDecline;
+        var shake = type == 0 ? HuaweiCommands.HeadActionDecline : HuaweiCommands.HeadActionAnswer;
         var query = FeatureFor(DeviceToggle.HeadGestures)!.Query;
         return SerializedAsync(async ct =>
         {
@@ -981,7 +981,7 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
                     name: "head-motion",
                     applyOptimistic: s => s,
                     setCommand: CommandIds.SmartFeature,
-                    setPayload: FeatureWrite(0x0B, field, value),
+                    setPayload: FeatureWrite(HuaweiCommands.FeatureHeadGestures, field, value),
                     queryCommand: CommandIds.SmartFeature,
                     queryPayload: query,
                     confirmed: _ => _headActions is (var left, var right) && (field == 0x03 ? left : right) == value,
@@ -1094,7 +1094,7 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
         }
         // An entry that carries field 0x7F is rejected, as is one whose field 1 is not exactly the
         // single requested byte.
-        return !fields.ContainsKey(0x7F) && fields.TryGetValue(0x01, out var id) && id is [var j] && j == feature ? fields : null;
+        return !fields.ContainsKey(HuaweiCommands.ErrorTlv) && fields.TryGetValue(0x01, out var id) && id is [var j] && j == feature ? fields : null;
     }
 
     /// <summary>
@@ -1103,7 +1103,7 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
     /// </summary>
     internal static SpatialAudioMode? ParseSpatial(ReadOnlySpan<byte> payload)
     {
-        var fields = ParseFeature(payload, 0x18);
+        var fields = ParseFeature(payload, HuaweiCommands.FeatureSpatialAudio);
         return fields is { } f && f.TryGetValue(0x02, out var value) && value is [var v] ? v switch
         {
             0x00 => SpatialAudioMode.Off,
@@ -1182,7 +1182,7 @@ internal sealed class HuaweiDeviceController : BrandControllerBase
             {
                 return NotSupported("Spatial mode");
             }
-            if (!await WriteAsync(_codec.Encode(CommandIds.SmartFeature, FeatureWrite(0x18, 0x02, value)), ct).ConfigureAwait(false))
+            if (!await WriteAsync(_codec.Encode(CommandIds.SmartFeature, FeatureWrite(HuaweiCommands.FeatureSpatialAudio, 0x02, value)), ct).ConfigureAwait(false))
             {
                 return new CommandResult(CommandStatus.NotConnected, null);
             }

@@ -96,7 +96,7 @@ public static class HuaweiWire
     public static bool TryGetResultCode(Dictionary<byte, byte[]> fields, out uint code)
     {
         code = 0;
-        if (!fields.TryGetValue(0x7F, out var v))
+        if (!fields.TryGetValue(HuaweiCommands.ErrorTlv, out var v))
             return false;
         // A result field that is not exactly four bytes long becomes 0xFFFFFFFF, so IsError treats
         // it as a failure rather than a success.
@@ -111,10 +111,10 @@ public static class HuaweiWire
     /// neither success nor error.
     /// </summary>
     public static bool IsSuccessAck(Dictionary<byte, byte[]> fields)
-        => TryGetResultCode(fields, out var code) && code == 100000u;
+        => TryGetResultCode(fields, out var code) && code == HuaweiCommands.ResultSuccess;
 
     public static bool IsError(Dictionary<byte, byte[]> fields)
-        => TryGetResultCode(fields, out var code) && code != 100000u;
+        => TryGetResultCode(fields, out var code) && code != HuaweiCommands.ResultSuccess;
 
     /// <summary>The stream codec a model's transport needs (cached per connection).</summary>
     public static IHuaweiFrameCodec CreateCodec(HuaweiProtocol protocol)
