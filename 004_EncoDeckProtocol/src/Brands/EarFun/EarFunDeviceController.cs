@@ -123,7 +123,7 @@ internal sealed class EarFunDeviceController : RequestReplyController
     _traced = [.. Enum.GetValues<EarFunSetting>().SelectMany(s => new[] { EarFunSettings.Command(profile.Model, s).read, EarFunSettings.Command(profile.Model, s).write }).Where(static c => c != 0),
       EarFunGestures.Read(profile.Model), EarFunGestures.Write(profile.Model),
       EarFunSettings.ConnectHost(profile.Model), EarFunSettings.DisconnectHost(profile.Model), EarFunSettings.Reset(profile.Model),
-      profile.Model.Gaia ? (ushort)0x0E01u : (ushort)0x2095u];
+      profile.Model.Gaia ? EarFunEqualizer.GaiaCommand : EarFunEqualizer.EfCommand];
     _reads = [.. Enum.GetValues<EarFunSetting>().Select(s => EarFunSettings.Command(profile.Model, s).read).Where(static c => c != 0), EarFunGestures.Read(profile.Model)];
     _unreadable = [];
     // A device id that does not parse leaves _host null.
@@ -247,7 +247,7 @@ internal sealed class EarFunDeviceController : RequestReplyController
     }
     // Play-state frames need at least four bytes: three identify the source and a fourth byte of 1
     // means playing; shorter frames fall through to Apply.
-    if (Model.Has("play") && packet.Command == 0x0358 && packet.Payload is { Length: >= 4 } payload)
+    if (Model.Has("play") && packet.Command == EarFunSettings.PlayList && packet.Payload is { Length: >= 4 } payload)
     {
       lock (_sourceGate) _playing[Convert.ToHexString(packet.Payload, 0, 3)] = payload[3] == 1;
       PublishSources();
@@ -303,8 +303,7 @@ internal sealed class EarFunDeviceController : RequestReplyController
   private async Task<bool> RequestSourcesAsync(CancellationToken ct)
   {
     lock (_sourceGate) _freshSources = true;
-    var replies = await Send(EarFunSettings.DeviceList(Model), [], ct).ConfigureAwait(false) && (!Model.Has("play") || await Send(0x0358, [], ct).ConfigureAwait(false));
-    return replies;
+    return await Send(EarFunSettings.DeviceList(Model), [], ct).ConfigureAwait(false) && (!Model.Has("play") || await Send(EarFunSettings.PlayList, [], ct).ConfigureAwait(false));
   }
 
   /// <summary>
@@ -491,62 +490,62 @@ internal sealed class EarFunDeviceController : RequestReplyController
     }
     // Every remaining setting is decoded from the first byte alone.
     if (payload.Length < 1) return false;
-    var value2 = payload[0];
+    var raw = payload[0];
     switch (setting)
     {
       case EarFunSetting.Battery or EarFunSetting.RightBattery or EarFunSetting.Case:
         // TW700's case byte carries its charging flag in the top bit.
-        var masked = setting == EarFunSetting.Case && Model.Tw700 && value2 != 0xFF ? (byte)(value2 & 0x7F) : value2;
+        var masked = setting == EarFunSetting.Case && Model.Tw700 && raw != 0xFF ? (byte)(raw & 0x7F) : raw;
         if (masked is > 100 and not 0xFF) return false;
         Battery(setting == EarFunSetting.Battery ? BatteryComponent.Left : setting == EarFunSetting.RightBattery ? BatteryComponent.Right : BatteryComponent.Case,
-          (byte)masked, setting == EarFunSetting.Case && Model.Tw700 && value2 != 0xFF ? (value2 & 0x80) != 0 : null, source);
+          masked, setting == EarFunSetting.Case && Model.Tw700 && raw != 0xFF ? (raw & 0x80) != 0 : null, source);
         break;
       case EarFunSetting.Charging:
         // Only bits 1 and 3 may be set: 0x02 means left charging, 0x08 right, 0x0A both; any other
         // bit rejects the packet.
-        if ((value2 & ~0b1010) != 0) return false;
-        Charge(BatteryComponent.Left, (value2 & 2) != 0, source);
-        Charge(BatteryComponent.Right, (value2 & 8) != 0, source);
+        if ((raw & ~0b1010) != 0) return false;
+        Charge(BatteryComponent.Left, (raw & 2) != 0, source);
+        Charge(BatteryComponent.Right, (raw & 8) != 0, source);
         break;
       case EarFunSetting.CaseCharging:
-        if (value2 is not (0 or 1)) return false;
-        Charge(BatteryComponent.Case, value2 == 1, source);
+        if (raw is not (0 or 1)) return false;
+        Charge(BatteryComponent.Case, raw == 1, source);
         break;
       case EarFunSetting.Noise:
         // Bytes without an entry in the model's noise table are rejected.
-        if (EarFunSettings.NoiseModes(Model).FirstOrDefault(n => n.Item1 == value2) is not (_, { } state, _, _)) return false;
+        if (EarFunSettings.NoiseModes(Model).FirstOrDefault(n => n.Value == raw) is not (_, { } state, _, _)) return false;
         Store.TryUpdate(DeviceId, s => s with { NoiseControl = Observed.From(state, Now, source) });
         break;
       case EarFunSetting.Game or EarFunSetting.Dual or EarFunSetting.Wear or EarFunSetting.Spatial:
         // Accepted ranges: wear is 0 or 1 except on Tw700, which takes any byte; other Gaia
         // toggles are 0 or 1; other legacy toggles are 1 or 2.
-        if (setting == EarFunSetting.Wear ? !Model.Tw700 && value2 > 1 : Model.Gaia ? value2 > 1 : value2 is not (1 or 2)) return false;
+        if (setting == EarFunSetting.Wear ? !Model.Tw700 && raw > 1 : Model.Gaia ? raw > 1 : raw is not (1 or 2)) return false;
         // Enabled means: on Tw700 wear, a low nibble other than 0xF; on other wear, any value but
         // 1; otherwise 1 on Gaia and 2 elsewhere. ToggleValue writes the same encoding.
-        var enabled = setting == EarFunSetting.Wear ? Model.Tw700 ? (value2 & 0xF) != 0xF : value2 != 1 : value2 == (Model.Gaia ? 1 : 2);
+        var enabled = setting == EarFunSetting.Wear ? Model.Tw700 ? (raw & 0xF) != 0xF : raw != 1 : raw == (Model.Gaia ? 1 : 2);
         if (setting == EarFunSetting.Spatial)
           Store.TryUpdate(DeviceId, s => s with { Spatial = Observed.From(enabled ? SpatialAudioMode.HeadTracking : SpatialAudioMode.Off, Now, source) });
         else Store.TryUpdate(DeviceId, s => s with { Toggles = s.Toggles.SetItem(setting == EarFunSetting.Game ? DeviceToggle.GamingMode : setting == EarFunSetting.Dual ? DeviceToggle.DualDeviceConnection : DeviceToggle.InEarDetection, Observed.From(enabled, Now, source)) });
         break;
       case EarFunSetting.Prompt:
-        if (Model.Gaia ? value2 > 4 : value2 is < 1 or > 5) return false;
+        if (Model.Gaia ? raw > 4 : raw is < 1 or > 5) return false;
         // Gaia steps 0 to 4 map to 100, 75, 50, 25, 0; other models map steps 1 to 5 to 0, 25, 50,
         // 75, 100.
-        Store.TryUpdate(DeviceId, s => s with { PromptVolume = Observed.From(Model.Gaia ? 100 - 25 * (int)value2 : 25 * (value2 - 1), Now, source) });
+        Store.TryUpdate(DeviceId, s => s with { PromptVolume = Observed.From(Model.Gaia ? 100 - 25 * raw : 25 * (raw - 1), Now, source) });
         break;
       case EarFunSetting.Find:
         // On this path any value from 0 to 3 is accepted, and any non-zero value means ringing.
-        if (value2 > 3) return false;
-        Store.TryUpdate(DeviceId, s => s with { IsFindingEarbuds = value2 != 0 });
+        if (raw > 3) return false;
+        Store.TryUpdate(DeviceId, s => s with { IsFindingEarbuds = raw != 0 });
         break;
       case EarFunSetting.Sub or EarFunSetting.Ambient or EarFunSetting.AutoOff or EarFunSetting.Mic:
-        if (EarFunSettings.Option(Model, setting, value2) is not { } option) return false;
+        if (EarFunSettings.Option(Model, setting, raw) is not { } option) return false;
         Store.TryUpdate(DeviceId, s => s with { Options = s.Options.SetItem(option.Id, Observed.From(option, Now, source)) });
         break;
       case EarFunSetting.Quality:
         // The byte is a bit field, so every codec toggle of the model is published from its own
         // mask bit.
-        Store.TryUpdate(DeviceId, s => s with { Toggles = EarFunSettings.CodecBits(Model).Aggregate(s.Toggles, (toggles, bit) => toggles.SetItem(bit.Key, Observed.From((value2 & bit.Value) != 0, Now, source))) });
+        Store.TryUpdate(DeviceId, s => s with { Toggles = EarFunSettings.CodecBits(Model).Aggregate(s.Toggles, (toggles, bit) => toggles.SetItem(bit.Key, Observed.From((raw & bit.Value) != 0, Now, source))) });
         break;
       default: return false;
     }
@@ -719,7 +718,7 @@ internal sealed class EarFunDeviceController : RequestReplyController
   private async Task<CommandResult> SetDual(bool enabled, CancellationToken ct)
   {
     // Two connection methods cannot be active at once.
-    if (enabled && Store.Current.Toggles.TryGetValue(DeviceToggle.Ldac, out var custom) && custom.Value)
+    if (enabled && Store.Current.Toggles.TryGetValue(DeviceToggle.Ldac, out var ldac) && ldac.Value)
       if (await WriteCodec(DeviceToggle.Ldac, false, ct).ConfigureAwait(false) is var lost && (!lost.IsSuccess || Closed.IsCompleted)) return lost;
     // Whether the dual write restarts the buds depends on the "dualrestart" and "dualrestartoff"
     // feature flags for the chosen direction.
@@ -788,9 +787,9 @@ internal sealed class EarFunDeviceController : RequestReplyController
   {
     // The default tuple has a null state, which marks a target missing from the model's noise
     // table.
-    var option = EarFunSettings.NoiseModes(Model).FirstOrDefault(p => p.Item2 == target);
-    if (option.Item2 is not null)
-      return Change(EarFunSetting.Noise, [option.Item1], p => p[0] == option.Item1, cancellationToken);
+    var option = EarFunSettings.NoiseModes(Model).FirstOrDefault(p => p.Level == target);
+    if (option.Level is not null)
+      return Change(EarFunSetting.Noise, [option.Value], p => p[0] == option.Value, cancellationToken);
     return Task.FromResult(NotSupported("Noise mode"));
   }
 

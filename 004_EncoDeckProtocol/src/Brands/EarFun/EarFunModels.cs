@@ -47,13 +47,13 @@ public sealed record EarFunModel(
 public static class EarFunProfiles
 {
     /// <summary>Feature keys shared per model family.</summary>
-    private const string Q = "noise game dual prompt find mic quality ear list aptx"; // QCC
+    private const string QccFeatures = "noise game dual prompt find mic quality ear list aptx"; // QCC
     /// <summary>
     /// Each base set is joined to a suffix that starts with a space, so the single-space split in
     /// Has sees every key as a separate token. A key listed twice only repeats a token and does not
     /// change any check.
     /// </summary>
-    private const string E = "game dual prompt find quality autooff"; // ef
+    private const string EfFeatures = "game dual prompt find quality autooff"; // ef
 
     /// <summary>
     /// Order matters because Named returns the first match, so when two entries normalize to the
@@ -62,26 +62,26 @@ public static class EarFunProfiles
     /// </summary>
     public static System.Collections.Generic.IReadOnlyList<EarFunModel> Models { get; } =
     [
-        new("TW600", "EarFun Air Pro 4", true, "tw600", Q + " sub ambient ldac dualrestart"),
-        new("TW700", "EarFun Air Pro 4+", true, "tw700", Q + " autooff sub ambient play ldac dualrestart"),
-        new("TW700AI", "EarFun Air Pro 4+AI", true, "tw700", Q + " autooff sub ambient play ldac dualrestart"),
-        new("TW800", "EarFun Air Pro 5", true, "tw700", Q + " autooff sub ambient play ldac dualrestart"),
-        new("TW500", "EarFun Air Pro 3", true, "qcc", Q + " sub"),
-        new("TW500_3072", "EarFun Air Pro 3 (3072)", true, "qcc", Q + " sub"),
-        new("TW400", "EarFun Free Pro 3", true, "qcc", Q + " sub"),
+        new("TW600", "EarFun Air Pro 4", true, "tw600", QccFeatures + " sub ambient ldac dualrestart"),
+        new("TW700", "EarFun Air Pro 4+", true, "tw700", QccFeatures + " autooff sub ambient play ldac dualrestart"),
+        new("TW700AI", "EarFun Air Pro 4+AI", true, "tw700", QccFeatures + " autooff sub ambient play ldac dualrestart"),
+        new("TW800", "EarFun Air Pro 5", true, "tw700", QccFeatures + " autooff sub ambient play ldac dualrestart"),
+        new("TW500", "EarFun Air Pro 3", true, "qcc", QccFeatures + " sub"),
+        new("TW500_3072", "EarFun Air Pro 3 (3072)", true, "qcc", QccFeatures + " sub"),
+        new("TW400", "EarFun Free Pro 3", true, "qcc", QccFeatures + " sub"),
         new("TWA01", "EarFun Air S", true, "qcc", "noise game"),
         new("TW201", "EarFun Air S (TW201)", true, "qcc", "noise game"),
         new("ATVEL_TW201", "ATVEL Tune S5 ProX", true, "qcc", "noise game"),
         new("TW101S", "EarFun Free 2S", true, "qcc", "game"),
         new("HP1000", "EarFun Wave Pro X", true, "hp1000", "noise game dual prompt quality autooff sub ambient list play ldac aptx dualrestart", true),
-        new("TW220", "EarFun Air 2 NC", false, "ef", E + " noise spatial ldac"),
-        new("TW220_VDL", "EarFun Air 2 NC (VDL)", false, "ef", E + " noise spatial ldac"),
+        new("TW220", "EarFun Air 2 NC", false, "ef", EfFeatures + " noise spatial ldac"),
+        new("TW220_VDL", "EarFun Air 2 NC (VDL)", false, "ef", EfFeatures + " noise spatial ldac"),
         new("TW205", "EarFun Air Life", false, "tw205", "game find autooff"),
-        new("TW230", "EarFun Air Pro 4i", false, "tw230", E + " noise sub ambient ldac dualrestart"),
-        new("OW100", "EarFun OpenJump", false, "ef", E + " spatial list ldac"),
-        new("OW100_NEW", "EarFun OpenJump (新)", false, "ef", E + " spatial list ldac"),
-        new("CW100", "EarFun Clip", false, "cw100", E + " list ldac dualrestart dualrestartoff"),
-        new("CW200", "EarFun Clip 2", false, "cw200", E + " list ldac dualrestart noresend"),
+        new("TW230", "EarFun Air Pro 4i", false, "tw230", EfFeatures + " noise sub ambient ldac dualrestart"),
+        new("OW100", "EarFun OpenJump", false, "ef", EfFeatures + " spatial list ldac"),
+        new("OW100_NEW", "EarFun OpenJump (新)", false, "ef", EfFeatures + " spatial list ldac"),
+        new("CW100", "EarFun Clip", false, "cw100", EfFeatures + " list ldac dualrestart dualrestartoff"),
+        new("CW200", "EarFun Clip 2", false, "cw200", EfFeatures + " list ldac dualrestart noresend"),
         new("HP201", "EarFun Wave Life", false, "head", "noise game dual autooff list connectedonly", true),
         new("HP220", "EarFun Tune Pro", false, "head", "noise game dual autooff spatial list", true),
         new("HP300", "EarFun Wave Pro 2", false, "head", "noise game dual autooff spatial list", true),

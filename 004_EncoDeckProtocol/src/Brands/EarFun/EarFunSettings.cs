@@ -182,24 +182,24 @@ public static class EarFunSettings
     {
         // A stored 0 for auto-off is read as 255, the "never" choice.
         if (setting == EarFunSetting.AutoOff && value == 0) value = 255;
-        DeviceOptionChoice C(int v, string key) => new(v, "EarFun_" + key, null);
+        DeviceOptionChoice Choice(int v, string key) => new(v, "EarFun_" + key, null);
         // The Sub arms are tested in order, so Tw700 wins over any Variant match, and variants
         // with no arm fall back to Strong and Wind.
         IReadOnlyList<DeviceOptionChoice> choices = setting switch
         {
             EarFunSetting.Sub when model.Tw700 => [
-                C(0, "EarAdaptive"), C(4, "Adaptive"), C(6, "Level1"), C(5, "Level2"), C(3, "Level3"), C(2, "Level4"), C(1, "Wind")],
-            EarFunSetting.Sub when model.Variant == "tw600" => [C(2, "Strong"), C(3, "Balanced"), C(4, "Adaptive"), C(0, "EarAdaptive"), C(1, "Wind")],
+                Choice(0, "EarAdaptive"), Choice(4, "Adaptive"), Choice(6, "Level1"), Choice(5, "Level2"), Choice(3, "Level3"), Choice(2, "Level4"), Choice(1, "Wind")],
+            EarFunSetting.Sub when model.Variant == "tw600" => [Choice(2, "Strong"), Choice(3, "Balanced"), Choice(4, "Adaptive"), Choice(0, "EarAdaptive"), Choice(1, "Wind")],
             EarFunSetting.Sub when model.Variant == "hp1000" => [
-                C(6, "EarAdaptive"), C(0, "Adaptive"), C(5, "Level1"), C(4, "Level2"), C(3, "Level3"), C(2, "Level4"), C(1, "Wind")],
-            EarFunSetting.Sub when model.Variant == "tw230" => [C(1, "Strong"), C(2, "Balanced"), C(4, "Adaptive"), C(3, "Wind")],
-            EarFunSetting.Sub => [C(0, "Strong"), C(1, "Wind")],
-            EarFunSetting.Ambient => [C(model.Gaia ? 0 : 1, "Default"), C(model.Gaia ? 1 : 2, "Natural")],
+                Choice(6, "EarAdaptive"), Choice(0, "Adaptive"), Choice(5, "Level1"), Choice(4, "Level2"), Choice(3, "Level3"), Choice(2, "Level4"), Choice(1, "Wind")],
+            EarFunSetting.Sub when model.Variant == "tw230" => [Choice(1, "Strong"), Choice(2, "Balanced"), Choice(4, "Adaptive"), Choice(3, "Wind")],
+            EarFunSetting.Sub => [Choice(0, "Strong"), Choice(1, "Wind")],
+            EarFunSetting.Ambient => [Choice(model.Gaia ? 0 : 1, "Default"), Choice(model.Gaia ? 1 : 2, "Natural")],
             EarFunSetting.AutoOff => new List<DeviceOptionChoice> { new(255, "EarFun_Never", null) }
                 .Concat(AutoOff(model).Select(p => new DeviceOptionChoice(p.Value, "EarFun_Minutes",
                     p.Minutes.ToString(CultureInfo.InvariantCulture)))).ToArray(),
-            EarFunSetting.Mic => [C(0, "MicAuto"), C(1, "MicLeft"), C(2, "MicRight")],
-            EarFunSetting.TouchLock => [C(0, "TouchLockOff"), C(1, "TouchLockBoth"), C(2, "TouchLockLeft"), C(3, "TouchLockRight")],
+            EarFunSetting.Mic => [Choice(0, "MicAuto"), Choice(1, "MicLeft"), Choice(2, "MicRight")],
+            EarFunSetting.TouchLock => [Choice(0, "TouchLockOff"), Choice(1, "TouchLockBoth"), Choice(2, "TouchLockLeft"), Choice(3, "TouchLockRight")],
             _ => []
         };
         // Returns null when the value is not among the choices, which is always the case for
