@@ -53,8 +53,8 @@ internal sealed class GoogleDeviceController : BrandControllerBase
     /// Built once and reused by every noise or EQ read, including probe reads on routes that are
     /// not yet selected.
     /// </summary>
-    private static readonly byte[] ReadNoisePayload = ProtoFields.Encode(4, new ProtoValue.UInt(13));
-    private static readonly byte[] ReadEqualizerPayload = ProtoFields.Encode(4, new ProtoValue.UInt(16));
+    private static readonly byte[] ReadNoisePayload = ProtoFields.Encode(4, new ProtoValue.UInt(GoogleMaestro.NoiseSetting));
+    private static readonly byte[] ReadEqualizerPayload = ProtoFields.Encode(4, new ProtoValue.UInt(GoogleMaestro.EqualizerSetting));
 
     /// <summary>
     /// Frame is null whenever the call produced no usable reply, so callers test Frame first; a
@@ -227,7 +227,7 @@ internal sealed class GoogleDeviceController : BrandControllerBase
             _lastBattery = Now;
             Store.TryUpdate(DeviceId, s => s with
             {
-                Battery = new BatteryStatus(ObserveBattery(battery.Item2), ObserveBattery(battery.Item3), ObserveBattery(battery.Item1)),
+                Battery = new BatteryStatus(ObserveBattery(battery.Left), ObserveBattery(battery.Right), ObserveBattery(battery.Case)),
                 LastUpdateSource = StateSource.Event
             });
         }

@@ -81,11 +81,11 @@ public sealed class GaiaFrameDecoder
             {
                 int command = _buffer[offset + 2] >> 1, status = _buffer[offset + 3] & 0x7F;
                 bool hasError = ((_buffer[offset + 2] & 1) != 0 && (_buffer[offset + 3] & 0x80) != 0);
-                // headerLength is the payload length: 4 for 0x0A packets, otherwise taken from
+                // The payload length is 4 for 0x0A packets, otherwise taken from
                 // known command/status pairs. Byte 2 = 0x1C gives command 14, and status 1 then
                 // gives 3 bytes, so end is 7. If both type bits are set, the length is treated as
                 // unknown.
-                int headerLength = _buffer[offset + 1] == 0x0A ? 4 : hasError ? -1 : command switch
+                int payloadLength = _buffer[offset + 1] == 0x0A ? 4 : hasError ? -1 : command switch
                 {
                     14 when status == 1 => 3,
                     22 when status == 2 => 5,
@@ -97,7 +97,7 @@ public sealed class GaiaFrameDecoder
                 };
                 // An unknown length swallows the rest of the buffer only when burstEnd says no
                 // more bytes follow; otherwise it waits for more data.
-                int end = headerLength < 0 ? burstEnd ? _buffer.Count - offset : -1 : 4 + headerLength;
+                int end = payloadLength < 0 ? burstEnd ? _buffer.Count - offset : -1 : 4 + payloadLength;
                 if (end < 0 || _buffer.Count - offset < end) break;
                 // The span stays valid because the list is not modified until RemoveRange, and
                 // Decode copies its slice.
@@ -108,22 +108,22 @@ public sealed class GaiaFrameDecoder
             }
             else if (_buffer[offset] == 0xFF && _buffer[offset + 1] is 3 or 4)
             {
-                int header = _buffer[offset + 2];
-                int headerLength = _buffer[offset + 1] >= 4 && (header & 2) != 0 ? 5 : 4;
+                int flags = _buffer[offset + 2];
+                int headerLength = _buffer[offset + 1] >= 4 && (flags & 2) != 0 ? 5 : 4;
                 if (_buffer.Count - offset < headerLength) break;
-                int payload = headerLength == 5 ? (_buffer[offset + 3] << 8) | _buffer[offset + 4] : _buffer[offset + 3];
+                int payloadLength = headerLength == 5 ? (_buffer[offset + 3] << 8) | _buffer[offset + 4] : _buffer[offset + 3];
                 // With bytes FF 04 01 02, a two-byte payload gives 4 + 4 + 2 + 1 checksum = 11
                 // bytes.
-                int end = headerLength + 4 + payload + (header & 1);
+                int end = headerLength + 4 + payloadLength + (flags & 1);
                 if (_buffer.Count - offset < end) break;
                 byte check = 0;
                 // XOR over the whole frame, checksum byte included, must be zero. When flag bit 1
                 // is clear, check stays 0 and the frame passes.
-                if ((header & 1) != 0) for (int i = 0; i < end; i++) check ^= _buffer[offset + i];
+                if ((flags & 1) != 0) for (int i = 0; i < end; i++) check ^= _buffer[offset + i];
                 if (check == 0)
                 {
                     var bufferSpan = CollectionsMarshal.AsSpan(_buffer);
-                    var candidate = GaiaFrameCodec.Decode(bufferSpan.Slice(offset + headerLength, 4 + payload));
+                    var candidate = GaiaFrameCodec.Decode(bufferSpan.Slice(offset + headerLength, 4 + payloadLength));
                     if (candidate is not null) frames.Add(candidate);
                 }
                 // Frames with a bad checksum are still consumed, so they are dropped rather than
