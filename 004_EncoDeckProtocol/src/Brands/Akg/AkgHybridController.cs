@@ -137,10 +137,9 @@ internal sealed class AkgHybridController : RequestReplyController
                     p => p is [0x00, var r, _] && r == role && p[2] <= 1, cancellationToken).ConfigureAwait(false);
                 // Battery counts as read if any role answered with 0x5D: for earbuds, a left
                 // answer and a right timeout still give true.
-                bool read = battery;
                 var b = await Query(BatteryLevel, [role], 0x5D,
                     p => p is [0x00, var r, _] && r == role && p[2] <= 100, cancellationToken).ConfigureAwait(false);
-                battery = read || Answered(b, 0x5D);
+                battery |= Answered(b, 0x5D);
             }
             if (_earbuds)
             {
@@ -335,8 +334,7 @@ internal sealed class AkgHybridController : RequestReplyController
                 return CommandResult.Unsupported("Ambient sound needs the chip's pass-through numbering, which is not known yet.");
             // If the headset is already in the target mode, this returns Ok without sending a
             // change.
-            var state = Store.Current.NoiseControl?.Value.Mode;
-            if (state == target.Mode)
+            if (Store.Current.NoiseControl?.Value.Mode == target.Mode)
                 return CommandResult.Ok;
 
             var reply = await Send(0x0E06, payload,

@@ -120,9 +120,8 @@ internal sealed class BoseDeviceController : RequestReplyController
             {
                 // Only this model gets an initial Get on block 0, function 1. It is written
                 // without waiting for any reply, so only a failed write aborts the start-up.
-                var write = await WriteAsync(BoseFrameCodec.Encode(
-                    new BoseFrame(0, 1, BoseOperation.Get, [], 0)), cancellationToken).ConfigureAwait(false);
-                if (!write)
+                if (!await WriteAsync(BoseFrameCodec.Encode(
+                    new BoseFrame(0, 1, BoseOperation.Get, [], 0)), cancellationToken).ConfigureAwait(false))
                 {
                     return false;
                 }
