@@ -131,17 +131,13 @@ public sealed class BrightnessService : IDisposable
             return;
         }
 
-        // This keeps a reading taken before the device applies a SetPercent write from undoing the
-        // value just reported.
-        if (DateTime.UtcNow < _ignorePollUntil)
-        {
-            return;
-        }
-
         _polling = true;
         System.Threading.Monitor.Enter(_gate);
         try
         {
+            // Checked under the lock, so a Dispose or SetPercent that got in first is seen. The
+            // ignore window keeps a reading taken before the device applies a SetPercent write
+            // from undoing the value just reported.
             if (!_available || DateTime.UtcNow < _ignorePollUntil)
             {
                 return;
