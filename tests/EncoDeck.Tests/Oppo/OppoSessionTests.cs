@@ -13,7 +13,7 @@ public sealed class OppoSessionTests
 {
     private static readonly OppoRequest Battery = new(OppoCommand.QueryBattery, []);
 
-    private static OppoSession Start(InMemoryDuplexChannel channel)
+    private static OppoSession Start(IDuplexByteChannel channel)
     {
         var session = new OppoSession(channel);
         session.Start();
@@ -89,8 +89,7 @@ public sealed class OppoSessionTests
     public async Task Failed_read_ends_the_pending_request_as_a_transport_error()
     {
         var channel = new BreakingChannel();
-        await using var session = new OppoSession(channel);
-        session.Start();
+        await using var session = Start(channel);
         var pending = session.RequestAsync(Battery, TimeSpan.FromSeconds(5));
         await InMemoryDuplexChannel.WaitUntilAsync(() => Volatile.Read(ref channel.Writes) > 0);
         channel.Read.SetException(new IOException("link lost"));
