@@ -1,8 +1,9 @@
 /*
  * The one GET every usage provider makes: the key goes as a bearer token, the answer comes back as
  * its status code and body; a failed connection or a timeout throws, for UsageService to report.
- * FromHttpStatus turns a non-OK status into the result the card shows; ParseQuota reads the quota answer of the
- * plan-based providers: {"plan": name, "limits": [{"id", "name", "used_percent", "resets_at"}]}.
+ * FromHttpStatus turns a non-OK status into the result the card shows; ParseQuota reads the quota
+ * answer of the plan-based providers: {"plan": name, "limits": [{"id", "name", "used_percent",
+ * "resets_at"}]}.
  */
 using System.Net;
 using System.Net.Http;
