@@ -2,6 +2,7 @@
  * Galaxy Buds jobs over the in-memory channel, created as the program creates them, with the
  * earbuds' status frames built by SamsungFrameCodec; then the SPP framing's error paths.
  */
+using EncoDeck.Core.Capabilities;
 using EncoDeck.Core.Commands;
 using EncoDeck.Core.Profiles;
 using EncoDeck.Core.State;
@@ -86,6 +87,7 @@ public sealed class SamsungControllerTests
         Assert.Equal(new BatteryReading(50, false), h.State.Battery.Case!.Value);
         Assert.Equal(new NoiseControlState(NoiseControlMode.Transparency), h.State.NoiseControl!.Value);
         Assert.Equal("4", h.State.Equalizer!.Value.ActivePresetId);
+        Assert.Equal(CapabilitySupport.Supported, h.State.Profile!.Capabilities.Get(DeviceCapability.NoiseCancellation).Support);
     }
 
     [Fact]

@@ -53,7 +53,7 @@ public sealed class SamsungProfile : IControllableProfile
                 model == SamsungModel.Buds4Pro ? CapabilitySupport.Unsupported : CapabilitySupport.Supported,
                 model == SamsungModel.Buds4Pro ? "No confirmed charge field for this generation." : "Charge flags on Buds2 revision 10+ / Buds2 Pro revision 11+ only.")
             .Set(DeviceCapability.InEarDetection, Confirmed(StatusConfirmed), Evidence)
-            .Set(DeviceCapability.NoiseCancellation, model == SamsungModel.Buds4Pro ? Confirmed(StatusConfirmed) : CapabilitySupport.Unsupported, Evidence)
+            .Set(DeviceCapability.NoiseCancellation, Confirmed(StatusConfirmed), Evidence)
             .Set(DeviceCapability.NoiseCancellationLevel, model == SamsungModel.Buds4Pro ? Confirmed(AncLevelConfirmed) : CapabilitySupport.Unsupported, Evidence)
             .Set(DeviceCapability.Equalizer, Confirmed(EqualizerConfirmed), Evidence)
             .Set(DeviceCapability.FirmwareInformation, CapabilitySupport.Unsupported, "Not implemented.")
