@@ -4,6 +4,8 @@
  * framing's error paths.
  */
 using System.Buffers.Binary;
+using EncoDeck.Core.Capabilities;
+using EncoDeck.Core.Devices;
 using EncoDeck.Core.State;
 using EncoDeck.Protocol.Brands;
 using EncoDeck.Protocol.Brands.Moondrop;
@@ -50,13 +52,18 @@ public sealed class MoondropControllerTests
 
         public FakePudding(InMemoryDuplexChannel channel) => channel.Device = Answer;
 
+        /// <summary>Over RFCOMM a write may carry the four-byte outer header; its reply is wrapped alike.</summary>
         private IEnumerable<byte[]> Answer(byte[] bytes)
         {
-            var frame = GaiaFrameCodec.Decode(bytes)!;
+            var headered = bytes[0] == 0xFF;
+            var pdu = headered ? bytes[4..] : bytes;
+            byte[] Wrap(byte[] reply) => headered ? [0xFF, 0x04, 0, (byte)(reply.Length - 4), .. reply] : reply;
+            if (pdu is [0, 0x0A, 3, 0]) return [Wrap([0, 0x0A, 0x83, 0, 0, 1, 0, 0])];
+            var frame = GaiaFrameCodec.Decode(pdu)!;
             Received.Add(frame);
             var key = (frame.Feature, frame.Command);
-            if (Writes.TryGetValue(key, out var read)) { Values[read] = frame.Payload; return [Reply(key, [], 2)]; }
-            return [Values.TryGetValue(key, out var value) ? Reply(key, value, 2) : Reply(key, [], 3)];
+            if (Writes.TryGetValue(key, out var read)) { Values[read] = frame.Payload; return [Wrap(Reply(key, [], 2))]; }
+            return [Wrap(Values.TryGetValue(key, out var value) ? Reply(key, value, 2) : Reply(key, [], 3))];
         }
 
         /// <summary>The codec writes type 0 (command); a reply is type 2 and an error type 3.</summary>
@@ -79,11 +86,15 @@ public sealed class MoondropControllerTests
         }
     }
 
-    private static async Task<(ControllerHarness Harness, FakePudding Device)> StartAsync(bool experimental = true)
+    private static MoondropProfile Profile(DeviceIdentity identity) =>
+        MoondropProfiles.CreateBuiltIn().OfType<MoondropProfile>().MaxBy(p => p.MatchScore(identity))!;
+
+    private static async Task<(ControllerHarness Harness, FakePudding Device)> StartAsync(bool experimental = true,
+        string channelDescription = "GATT test channel")
     {
         var identity = ControllerHarness.Identity("MOONDROP PUDDING");
-        var profile = MoondropProfiles.CreateBuiltIn().OfType<MoondropProfile>().MaxBy(p => p.MatchScore(identity))!;
-        var channel = new InMemoryDuplexChannel("GATT test channel");
+        var profile = Profile(identity);
+        var channel = new InMemoryDuplexChannel(channelDescription);
         var device = new FakePudding(channel);
         var harness = await ControllerHarness.CreateAsync(profile, channel, identity, allowExperimental: experimental);
         device.Received.Clear();
@@ -111,6 +122,26 @@ public sealed class MoondropControllerTests
         Assert.True(h.State.Toggles[DeviceToggle.DualDeviceConnection].Value);
         Assert.True(h.State.Toggles[DeviceToggle.IndicatorLight].Value);
         Assert.True(h.State.Toggles[DeviceToggle.PromptTone].Value);
+    }
+
+    [Fact]
+    public async Task Rfcomm_link_keeps_the_frame_header_that_the_version_reply_confirms()
+    {
+        var (h, _) = await StartAsync(channelDescription: "RFCOMM test channel");
+        await using var _ = h;
+
+        Assert.True((await h.Controller.RefreshAsync(CancellationToken.None)).IsSuccess);
+
+        Assert.All(h.Channel.Written, w => Assert.Equal(0xFF, w[0]));
+    }
+
+    [Fact]
+    public void Four_mode_table_offers_transparency_as_supported_as_noise_cancelling()
+    {
+        var capabilities = Profile(ControllerHarness.Identity("MOONDROP GOLDEN AGES 2")).Capabilities;
+
+        Assert.Equal(capabilities.Get(DeviceCapability.NoiseCancellation).Support,
+            capabilities.Get(DeviceCapability.Transparency).Support);
     }
 
     [Fact]

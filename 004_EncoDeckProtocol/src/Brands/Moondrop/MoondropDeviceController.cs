@@ -128,10 +128,11 @@ public sealed class MoondropDeviceController : BrandControllerBase
         // SOF order is unreliable, so the first GET_VERSION is its own probe. The
         // firmware confirms header support only with MESSAGE_TYPE 0x03.
         _decoder.Reset();
-        // Feature -1 makes RequestAsync send the version probe instead of a normal command. A
-        // reply that is null, an error or anything other than type 3 leaves the link headerless.
+        // Feature -1 makes RequestAsync send the version probe instead of a normal command. Only
+        // the 0x83 reply (MESSAGE_TYPE 0x03) decodes as a feature -1 frame; no reply leaves the
+        // link headerless.
         var version = await RequestAsync(-1, 0, [], ct).ConfigureAwait(false);
-        if (version?.Type == 3) _usesHeader = true;
+        if (version is not null) _usesHeader = true;
         else { _usesHeader = false; _decoder.Reset(); }
     }
 

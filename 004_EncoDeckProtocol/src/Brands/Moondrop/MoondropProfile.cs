@@ -92,7 +92,7 @@ public sealed class MoondropProfile :
         Capabilities = DeviceCapabilities.CreateBuilder()
             .Set(DeviceCapability.BatteryLevel, FeatureSupport(13, confirmed: model.Verified, hint: true), Evidence("GAIA battery feature 13"))
             .Set(DeviceCapability.NoiseCancellation, _noiseSupport, Evidence("Model-specific ANC GET and SET mappings"))
-            .Set(DeviceCapability.Transparency, _setMap.Length >= 5? _noiseSupport : CapabilitySupport.Unsupported,  Evidence("ANC mode table"))
+            .Set(DeviceCapability.Transparency, _setMap.Length >= 3? _noiseSupport : CapabilitySupport.Unsupported,  Evidence("ANC mode table"))
             .Set(DeviceCapability.NoiseCancellationLevel, _setMap.Length >= 4 ? _noiseSupport : CapabilitySupport.Unsupported,
                 Evidence("Anti-wind ANC mode"))
             .Set(DeviceCapability.PromptVolume, FeatureSupport(14, model.Id == "pudding", model.PromptVolume),
