@@ -313,7 +313,7 @@ public sealed class BudsService : INotifyPropertyChanged, IDisposable
     public string CompactText => new[] { LeftBattery, RightBattery }.Where(v => v.HasValue).ToArray() is { Length: > 0 } values
         ? $"{values.Min()!.Value}%"
         : "--";
-    public string DetailText => IsConnected ? $"左 {LeftBatteryText} · 右 {RightBatteryText} · 盒 {CaseBatteryText}" : "未连接";
+    public string DetailText => IsConnected || State.Connection == DeviceConnectionState.UsbHeadsetConnected ? $"左 {LeftBatteryText} · 右 {RightBatteryText} · 盒 {CaseBatteryText}" : "未连接";
 
     /// <summary>
     /// With no noise-control state reported, the mode reads as Off, so the Off button is the one
