@@ -461,7 +461,7 @@ public sealed class BluetoothLinkMonitor : ILinkStateSource, IDisposable
         var primaryConnected = devices.Length > 0
             && devices[0].ConnectionStatus is BluetoothConnectionStatus.Connected;
         // A single unit never reports a secondary. Otherwise the secondary exists when there are
-        // two or more identities and is up when any identity after the primaryConnected is connected.
+        // two or more identities and is up when any identity after the primary is connected.
         return _singleUnit
             ? new LeAudioLinkState(devices.Length > 0, primaryConnected, false, false)
             : new LeAudioLinkState(
